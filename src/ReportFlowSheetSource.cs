@@ -1,0 +1,21 @@
+using System.Text.Json;
+using System.Windows;
+using OBLELIX.Commands;
+using OBLELIX.Commands.Session;
+using OBLELIX.Converters;
+using OBLELIX.Models;
+using OBLELIX.Models.Logging;
+using OBLELIX.Models.Session;
+using OBLELIX.Services.Calculations;
+using OBLELIX.Services.Processors;
+using OBLELIX.ViewModels.Session;
+using OBLELIX.Views.Dialogs;
+using Action = System.Action;
+
+namespace OBLELIX;
+
+/// <summary>
+/// Positional record, so equality compares the two FrameworkElement references, not their visual
+/// content; two sources match only when sharing the same element instances.
+/// </summary>
+internal sealed record ReportFlowSheetSource(string Id, string Name, FrameworkElement FlowSheet, FrameworkElement AnnotationSheet);
