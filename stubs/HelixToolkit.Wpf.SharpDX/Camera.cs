@@ -28,7 +28,12 @@ namespace HelixToolkit.Wpf.SharpDX
         public abstract Matrix CreateProjectionMatrix(double aspectRatio);
     }
 
-    public class PerspectiveCamera : Camera
+    /// <summary>Base of the perspective and orthographic cameras.</summary>
+    public abstract class ProjectionCamera : Camera
+    {
+    }
+
+    public class PerspectiveCamera : ProjectionCamera
     {
         /// <summary>Field of view in degrees.</summary>
         public double FieldOfView { get; set; } = 45;
@@ -40,7 +45,7 @@ namespace HelixToolkit.Wpf.SharpDX
         }
     }
 
-    public class OrthographicCamera : Camera
+    public class OrthographicCamera : ProjectionCamera
     {
         /// <summary>Width of the view volume in world units.</summary>
         public double Width { get; set; } = 10;

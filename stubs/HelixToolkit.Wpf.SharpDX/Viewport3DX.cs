@@ -2,6 +2,7 @@
 using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using System.Windows.Markup;
 using System.Windows.Media;
 
@@ -45,6 +46,8 @@ namespace HelixToolkit.Wpf.SharpDX
 
         public bool IsRotationEnabled { get; set; } = true;
 
+        public bool IsZoomEnabled { get; set; } = true;
+
         public bool ZoomAroundMouseDownPoint { get; set; }
 
         public double ZoomDistanceLimitNear { get; set; } = 0.001;
@@ -68,6 +71,16 @@ namespace HelixToolkit.Wpf.SharpDX
         {
             Items.Clear();
         }
+    }
+
+    /// <summary>The camera commands that input bindings of a viewport name; nothing executes them here.</summary>
+    public static class ViewportCommands
+    {
+        public static readonly RoutedCommand Rotate = new RoutedCommand(nameof(Rotate), typeof(ViewportCommands));
+
+        public static readonly RoutedCommand Pan = new RoutedCommand(nameof(Pan), typeof(ViewportCommands));
+
+        public static readonly RoutedCommand ZoomExtents = new RoutedCommand(nameof(ZoomExtents), typeof(ViewportCommands));
     }
 
     /// <summary>The render host of a viewport: its size and its render context.</summary>
