@@ -1,6 +1,5 @@
-// Stand-in for HelixToolkit.Wpf.SharpDX's scene elements (models, groups, lights): hold what the code sets, draw nothing.
+// Stand-in for HelixToolkit.Wpf.SharpDX's scene elements (models, lights): hold what the code sets, draw nothing.
 using System.Windows;
-using System.Windows.Markup;
 using System.Windows.Media.Media3D;
 using SharpDX.Direct3D11;
 using WpfColor = System.Windows.Media.Color;
@@ -13,14 +12,7 @@ namespace HelixToolkit.Wpf.SharpDX
     {
         public Transform3D Transform { get; set; } = Transform3D.Identity;
 
-        public Visibility Visibility { get; set; } = Visibility.Visible;
-
         public bool IsHitTestVisible { get; set; } = true;
-    }
-
-    public class GroupModel3D : Element3D
-    {
-        public ObservableElement3DCollection Children { get; } = new ObservableElement3DCollection();
     }
 
     public abstract class GeometryModel3D : Element3D

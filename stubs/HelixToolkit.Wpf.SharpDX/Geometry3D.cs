@@ -11,8 +11,6 @@ namespace HelixToolkit.Wpf.SharpDX
 
     public class Vector2Collection : List<Vector2>
     {
-        public Vector2Collection() { }
-        public Vector2Collection(IEnumerable<Vector2> items) : base(items) { }
     }
 
     public class IntCollection : List<int>
@@ -25,29 +23,15 @@ namespace HelixToolkit.Wpf.SharpDX
     {
         public Vector3Collection Positions { get; set; }
 
+        /// <summary>Three position indices per triangle of a mesh, two per segment of a line list.</summary>
         public IntCollection Indices { get; set; }
-
-        /// <summary>Axis-aligned box around the positions; an empty box when there are none.</summary>
-        public BoundingBox Bound => Positions == null || Positions.Count == 0
-            ? new BoundingBox()
-            : BoundingBox.FromPoints(Positions.ToArray());
     }
 
     public class MeshGeometry3D : Geometry3D
     {
-        public Vector3Collection Normals { get; set; }
-
         public Vector2Collection TextureCoordinates { get; set; }
-
-        /// <summary>Three indices per triangle (the same list as Indices).</summary>
-        public IntCollection TriangleIndices
-        {
-            get => Indices;
-            set => Indices = value;
-        }
     }
 
-    /// <summary>Line list: Indices hold two position indices per segment.</summary>
     public class LineGeometry3D : Geometry3D
     {
     }
@@ -55,8 +39,6 @@ namespace HelixToolkit.Wpf.SharpDX
     /// <summary>One text placed in 3D.</summary>
     public class TextInfo
     {
-        public TextInfo() { }
-
         public TextInfo(string text, Vector3 origin)
         {
             Text = text;
@@ -72,26 +54,13 @@ namespace HelixToolkit.Wpf.SharpDX
         public float Scale { get; set; } = 1f;
     }
 
-    public abstract class BillboardBase : Geometry3D
+    /// <summary>A single text that always faces the camera.</summary>
+    public class BillboardSingleText3D : Geometry3D
     {
+        public TextInfo TextInfo { get; set; }
+
         public float FontSize { get; set; } = 12;
 
         public string FontFamily { get; set; } = "Arial";
-    }
-
-    /// <summary>A single billboard text; its position is the text's origin.</summary>
-    public class BillboardSingleText3D : BillboardBase
-    {
-        private TextInfo _textInfo;
-
-        public TextInfo TextInfo
-        {
-            get => _textInfo;
-            set
-            {
-                _textInfo = value;
-                Positions = value == null ? null : new Vector3Collection { value.Origin };
-            }
-        }
     }
 }

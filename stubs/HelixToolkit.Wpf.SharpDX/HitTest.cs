@@ -23,8 +23,8 @@ namespace HelixToolkit.Wpf.SharpDX
     public static class ViewportExtensions
     {
         /// <summary>
-        /// Hits of the visible, hit-testable mesh models (also inside groups) under the screen
-        /// point, nearest first.
+        /// Hits of the hit-testable mesh models under the screen point, nearest first
+        /// (one hit per model: its nearest triangle).
         /// </summary>
         public static IList<HitTestResult> FindHits(this Viewport3DX viewport, WpfPoint position)
         {
@@ -34,7 +34,7 @@ namespace HelixToolkit.Wpf.SharpDX
 
             var viewProjection = viewport.Camera.CreateViewMatrix() * viewport.Camera.CreateProjectionMatrix(w / h);
             var ray = Ray.GetPickRay((int)position.X, (int)position.Y, new ViewportF(0, 0, (float)w, (float)h), viewProjection);
-            foreach (var element in viewport.Items) HitTest(element, Matrix.Identity, ray, hits);
+            foreach (var element in viewport.Items) HitTest(element, ray, hits);
             return hits.OrderBy(hit => hit.Distance).ToList();
         }
 
@@ -54,15 +54,10 @@ namespace HelixToolkit.Wpf.SharpDX
             return bitmap;
         }
 
-        private static void HitTest(Element3D element, Matrix parent, Ray ray, List<HitTestResult> hits)
+        private static void HitTest(Element3D element, Ray ray, List<HitTestResult> hits)
         {
-            if (!element.IsHitTestVisible || element.Visibility != System.Windows.Visibility.Visible) return;
-            var world = ToMatrix(element.Transform) * parent;
-            if (element is GroupModel3D group)
-            {
-                foreach (var child in group.Children) HitTest(child, world, ray, hits);
-                return;
-            }
+            if (!element.IsHitTestVisible) return;
+            var world = ToMatrix(element.Transform);
             if (!(element is MeshGeometryModel3D model) || !(model.Geometry is MeshGeometry3D mesh)
                 || mesh.Positions == null || mesh.Indices == null) return;
 

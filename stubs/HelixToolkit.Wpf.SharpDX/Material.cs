@@ -6,7 +6,6 @@ namespace HelixToolkit.Wpf.SharpDX
 {
     public abstract class Material
     {
-        public string Name { get; set; }
     }
 
     public class PhongMaterial : Material
@@ -34,17 +33,14 @@ namespace HelixToolkit.Wpf.SharpDX
         public bool EnableUnLit { get; set; }
     }
 
-    /// <summary>A texture read from a stream.</summary>
+    /// <summary>A texture read from an image stream.</summary>
     public class TextureModel
     {
         public TextureModel(Stream stream, bool autoCloseStream)
         {
             CompressedStream = stream;
-            AutoCloseStream = autoCloseStream;
         }
 
         public Stream CompressedStream { get; }
-
-        public bool AutoCloseStream { get; }
     }
 }
