@@ -12,7 +12,7 @@ namespace HelixToolkit.Wpf.SharpDX
 
     public enum MSAALevel { Disable, Maximum, Two, Four, Eight }
 
-    /// <summary>The scene elements of a viewport or group.</summary>
+    /// <summary>The scene elements of a viewport.</summary>
     public class ObservableElement3DCollection : ObservableCollection<Element3D>
     {
     }
