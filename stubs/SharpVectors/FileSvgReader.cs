@@ -1,4 +1,4 @@
-// Stand-in for SharpVectors' FileSvgReader (SharpVectors is not served here): it draws nothing.
+// Stand-in for SharpVectors' FileSvgReader (SharpVectors is not served here): the code only names it; it draws nothing.
 namespace SharpVectors.Converters
 {
     public class FileSvgReader
