@@ -1,18 +1,13 @@
-// Stand-in for Fluent.CheckBox: a WPF System.Windows.Controls.CheckBox with the ribbon's Header and icon properties; the theme shows the header as its content.
+// Stand-in for Fluent.CheckBox: a WPF CheckBox with the ribbon's Header; its header shows as its content.
 using System.Windows;
 
 namespace Fluent
 {
     public class CheckBox : System.Windows.Controls.CheckBox
     {
-        public static readonly DependencyProperty HeaderProperty = RibbonControlProperties.HeaderProperty.AddOwner(typeof(CheckBox));
-        public static readonly DependencyProperty IconProperty = RibbonControlProperties.IconProperty.AddOwner(typeof(CheckBox));
-        public static readonly DependencyProperty SmallIconProperty = RibbonControlProperties.SmallIconProperty.AddOwner(typeof(CheckBox));
-        public static readonly DependencyProperty LargeIconProperty = RibbonControlProperties.LargeIconProperty.AddOwner(typeof(CheckBox));
+        public static readonly DependencyProperty HeaderProperty = RibbonControlProperties.HeaderProperty.AddOwner(typeof(CheckBox),
+            new FrameworkPropertyMetadata(null, RibbonControlProperties.OnHeaderChanged));
 
         public object Header { get => GetValue(HeaderProperty); set => SetValue(HeaderProperty, value); }
-        public object Icon { get => GetValue(IconProperty); set => SetValue(IconProperty, value); }
-        public object SmallIcon { get => GetValue(SmallIconProperty); set => SetValue(SmallIconProperty, value); }
-        public object LargeIcon { get => GetValue(LargeIconProperty); set => SetValue(LargeIconProperty, value); }
     }
 }
