@@ -25,6 +25,7 @@ namespace Xceed.Wpf.AvalonDock
 
         public DockingManager()
         {
+            AddLogicalChild(_tabControl);
             AddVisualChild(_tabControl);
             _tabControl.SelectionChanged += OnTabSelectionChanged;
         }
@@ -40,6 +41,8 @@ namespace Xceed.Wpf.AvalonDock
                 OnLayoutChanged();
             }
         }
+
+        protected override System.Collections.IEnumerator LogicalChildren => new[] { _tabControl }.GetEnumerator();
 
         protected override int VisualChildrenCount => 1;
 
