@@ -1432,7 +1432,7 @@ namespace OBLELIX
         {
             GridCatalogDefaults.EnsureLoaded();
             this.chekresultsR1VM.SetColumns(AllItems, "chek");
-            ChekResultsGridR1.ConfigureWidths(leftW: 240, rightW: 0);
+            ChekResultsGridR1.ConfigureWidths(240, 0);
             ChekResultsGridR1.SetData(this.chekresultsR1VM.Rows, new[] { currentItem.Data[0] });
         }
 

@@ -368,7 +368,7 @@ namespace OBLELIX
         {
             GridCatalogDefaults.EnsureLoaded();
             compresultsR1VM.SetColumns(AllItems, "comp");
-            CompResultsGridR1.ConfigureWidths(firstColumnWidth: 240, unitColumnWidth: 0);
+            CompResultsGridR1.ConfigureWidths(240, 0);
             // The results grid has a single value column, headed by this item's Data[0].
             CompResultsGridR1.SetData(compresultsR1VM.Rows, new[] { currentItem.Data[0] });
         }

@@ -82,13 +82,13 @@ namespace OBLELIX
                 currentItem,
                 AllItems,
                 "prli",
-                allowMultipleStreams: true);
+                true);
             Helpers.ShapeWinGridResult.BindConnectedStreamResultsGrid(
                 StreamResultsGridR2Prnn,
                 currentItem,
                 AllItems,
                 "prnn",
-                allowMultipleStreams: true);
+                true);
 
 
             // Pressures & Pressure Drop
@@ -595,13 +595,13 @@ namespace OBLELIX
                 item,
                 AllItems,
                 "prli",
-                allowMultipleStreams: true);
+                true);
             Helpers.ShapeWinGridResult.BindConnectedStreamResultsGrid(
                 StreamResultsGridR2Prnn,
                 item,
                 AllItems,
                 "prnn",
-                allowMultipleStreams: true);
+                true);
 
             // ✅ 단위/표시/연결 상태가 바뀌면 OPEN된 창들도 같이 새로고침
             foreach (Window w in System.Windows.Application.Current.Windows)
@@ -1748,7 +1748,7 @@ namespace OBLELIX
         {
             OBLELIX.Helpers.GridCatalogDefaults.EnsureLoaded();
             hetsresultsR1VM.SetColumns(AllItems, "hets");
-            HetsResultsGridR1.ConfigureWidths(width1: 240, width2: 0);
+            HetsResultsGridR1.ConfigureWidths(240, 0);
             HetsResultsGridR1.SetData(hetsresultsR1VM.Rows, new[] { currentItem.Data[0] });
         }
 

@@ -127,8 +127,8 @@ namespace OBLELIX
             GridResultsR1Initial();
             GridResultsR1AddRows();
 
-            ShapeWinGridResult.BindConnectedStreamResultsGrid(StreamResultsGridR2Prli, currentItem, AllItems, "prli", bindReferrer: true);
-            ShapeWinGridResult.BindConnectedStreamResultsGrid(StreamResultsGridR2Prnn, currentItem, AllItems, "prnn", bindReferrer: true);
+            ShapeWinGridResult.BindConnectedStreamResultsGrid(StreamResultsGridR2Prli, currentItem, AllItems, "prli", true);
+            ShapeWinGridResult.BindConnectedStreamResultsGrid(StreamResultsGridR2Prnn, currentItem, AllItems, "prnn", true);
 
             // Column visibility depends on Data[994] and Data[995], which RefreshViewModelFromData
             // has already loaded and padded.
@@ -1016,8 +1016,8 @@ namespace OBLELIX
             GridResultsR1Initial();
             GridResultsR1AddRows();
 
-            ShapeWinGridResult.BindConnectedStreamResultsGrid(StreamResultsGridR2Prli, item, AllItems, "prli", bindReferrer: true);
-            ShapeWinGridResult.BindConnectedStreamResultsGrid(StreamResultsGridR2Prnn, item, AllItems, "prnn", bindReferrer: true);
+            ShapeWinGridResult.BindConnectedStreamResultsGrid(StreamResultsGridR2Prli, item, AllItems, "prli", true);
+            ShapeWinGridResult.BindConnectedStreamResultsGrid(StreamResultsGridR2Prnn, item, AllItems, "prnn", true);
 
             UpdateNozzleColumnVisibility();
 

@@ -13,7 +13,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using OBLELIX.Helpers;
-using OBLELIX.Helpers.Viewport3DCommonHelper;
+using static OBLELIX.Helpers.Viewport3DCommonHelper;
 using OBLELIX.Models;
 using OBLELIX.Utils;
 

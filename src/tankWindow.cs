@@ -923,9 +923,9 @@ namespace OBLELIX
             GridResultsR1AddRows();
 
             ShapeWinGridResult.BindConnectedStreamResultsGrid(
-                StreamResultsGridR2Prli, currentItem, AllItems, "prli", updateDataTag: true);
+                StreamResultsGridR2Prli, currentItem, AllItems, "prli", true);
             ShapeWinGridResult.BindConnectedStreamResultsGrid(
-                StreamResultsGridR2Prnn, currentItem, AllItems, "prnn", updateDataTag: true);
+                StreamResultsGridR2Prnn, currentItem, AllItems, "prnn", true);
 
             // Keep condition and nozzle table options in sync with tank type.
             UpdateConditionColumnVisibility();
@@ -1998,9 +1998,9 @@ namespace OBLELIX
             GridResultsR1AddRows();
 
             ShapeWinGridResult.BindConnectedStreamResultsGrid(
-                StreamResultsGridR2Prli, item, AllItems, "prli", updateDataTag: true);
+                StreamResultsGridR2Prli, item, AllItems, "prli", true);
             ShapeWinGridResult.BindConnectedStreamResultsGrid(
-                StreamResultsGridR2Prnn, item, AllItems, "prnn", updateDataTag: true);
+                StreamResultsGridR2Prnn, item, AllItems, "prnn", true);
 
             UpdateConditionColumnVisibility();
             UpdateNozzleColumnVisibility();

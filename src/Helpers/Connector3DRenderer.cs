@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using HelixToolkit.Wpf.SharpDX;
 using OBLELIX.Models;
-using Shape3DRenderer;
+using static OBLELIX.Helpers.Shape3DRenderer;
 using SharpDX;
 
 namespace OBLELIX.Helpers
