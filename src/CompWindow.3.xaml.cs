@@ -3,7 +3,6 @@ using OxyPlot;
 using OxyPlot.Annotations;
 using OBLELIX.Helpers;
 using OBLELIX.Models;
-using OBLELIX.Service;
 using OBLELIX.Utils;
 using System;
 using System.Collections.Generic;
@@ -27,8 +26,6 @@ using PsiAxis = OxyPlot.Axes.LinearAxis;
 using RedAxis = OxyPlot.Axes.LinearAxis;
 using ScS = OxyPlot.Series.ScatterSeries;
 using SPt = OxyPlot.Series.ScatterPoint;
-using UCCAlg = OBLELIX.Service.UCC_Service.UCCAlgorithms;
-using UCCConv = OBLELIX.Service.UCC_Service.Conversions;
 using WinCtrl = System.Windows.Controls.TextBox;
 
 

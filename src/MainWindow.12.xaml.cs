@@ -6,7 +6,6 @@ using OBLELIX.Graphics;
 using OBLELIX.Helpers;
 using OBLELIX.Labs;
 using OBLELIX.Models;
-using OBLELIX.Services;
 using System;
 using System.Buffers.Text;
 using System.ComponentModel;

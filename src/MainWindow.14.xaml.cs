@@ -11,7 +11,6 @@ using OxyPlot.Wpf;
 using OBLELIX.DynamicFluidTransient;
 using OBLELIX.Helpers;
 using OBLELIX.Models;
-using OBLELIX.Parser;
 using SharpDX;
 using System;
 using System.Collections.Concurrent;

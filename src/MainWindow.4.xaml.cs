@@ -17,7 +17,6 @@ using System.Xml.Serialization;
 using OBLELIX.Controls;
 using OBLELIX.Helpers;
 using OBLELIX.Models;
-using OBLELIX.Windows;
 using OBLELIX.ViewModels;
 using Color = System.Windows.Media.Color;
 using Colors = System.Windows.Media.Colors;

@@ -16,8 +16,6 @@ using OBLELIX.ORC.OC_R_03.Hybrid;
 using OBLELIX.ORC.OC_R_03.Transcritical;
 using OBLELIX.ORC_ONE.OC_R_01.Transcritical;
 using OBLELIX.ORC_ONE.OC_R_02.Transcritical;
-using OBLELIX.Services;
-using OBLELIX.UserControls;
 using OBLELIX.WPFCharts;
 using OBLELIX.WPFMessageBox;
 using OBLELIX.WPFMessageBoxTasks;

@@ -3,7 +3,6 @@ using OBLELIX.Helpers;
 using OBLELIX.Models;
 using OBLELIX.Symbol2D;
 using OBLELIX.Settings;
-using OBLELIX.Services;
 using System;
 using System.ComponentModel;
 using System.Data;

@@ -1,7 +1,6 @@
 using OBLELIX.Helpers;
 using OBLELIX.Models;
 using OBLELIX.Utils;
-using OBLELIX.Windows;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

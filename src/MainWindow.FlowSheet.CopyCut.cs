@@ -1,12 +1,8 @@
 using HelixToolkit.Wpf.SharpDX;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
-using OBLELIX.Converters;
 using OBLELIX.Helpers;
 using OBLELIX.Models;
-using OBLELIX.Services;
-using OBLELIX.Services.ProjectFileService;
-using OBLELIX.Windows;
 using System;
 using System.Collections.Generic;
 using System.Collections.Concurrent;

@@ -12,7 +12,6 @@ using OBLELIX.Helpers.Tagging;
 using OBLELIX.Helpers.UndoRedo;
 using OBLELIX.Models;
 using OBLELIX.Models.Tagging;
-using OBLELIX.View;
 using OBLELIX.ViewModels;
 using System;
 using System.Buffers.Text;

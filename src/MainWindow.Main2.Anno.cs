@@ -11,7 +11,6 @@ using OBLELIX.Engine;
 using OBLELIX.Helpers;
 using OBLELIX.Models;
 using OBLELIX.ViewModels;
-using OBLELIX.Windows;
 using static OBLELIX.Helpers.Common;
 using Button = Fluent.Button;
 using Colors = System.Windows.Media.Colors;

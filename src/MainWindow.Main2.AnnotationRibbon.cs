@@ -8,7 +8,6 @@ using Microsoft.Win32;
 using Fluent;
 using OxyPlot;
 using OBLELIX.ViewModels;
-using OBLELIX.Windows;
 using Path = System.IO.Path;
 using MessageBox = OBLELIX.Helpers.HelpMessageBox;
 using Color = System.Windows.Media.Color;

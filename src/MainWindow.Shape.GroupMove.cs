@@ -10,8 +10,6 @@ using OBLELIX.Models.Runtime;
 using OBLELIX.Models.Shape;
 using OBLELIX.Models.Shape.Group;
 using OBLELIX.ULO;
-using OBLELIX.Views.Mods;
-using OBLELIX.Views.Windows;
 using System;
 using System.Collections.Generic;
 using System.Data;

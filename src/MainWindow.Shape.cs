@@ -16,8 +16,6 @@ using OBLELIX.Models.Shape.Group;
 using ComboBox = System.Windows.Controls.ComboBox;
 using MessageBox = System.Windows.MessageBox;
 using OBLELIX.ULO;
-using OBLELIX.Views.Mods;
-using OBLELIX.Views.Windows;
 using static OBLELIX.Models.DrawingItem;
 using Brushes = System.Windows.Media.Brushes;
 using Path = System.Windows.Shapes.Path;

@@ -11,7 +11,6 @@ using System.Windows.Shapes;
 using Fluent;
 using OBLELIX.Helpers;
 using OBLELIX.Models;
-using OBLELIX.Views;
 using SharpVectors.Converters;
 using static OBLELIX.Helpers.OffPagePlacementEngine;
 using MenuItem = Fluent.MenuItem;

@@ -4,7 +4,6 @@ using OxyPlot;
 using OxyPlot.Axes;
 using OxyPlot.Series;
 using OBLELIX.Models;
-using OBLELIX.Properties;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -25,8 +25,6 @@ using OBLELIX.Application.Workbooks.Pipes.Batch;
 using OBLELIX.Application.Pipes;
 using OBLELIX.Geometry;
 using OBLELIX.Models.Drawings;
-using OBLELIX.Services;
-using OBLELIX.View.Components.OffPage;
 using WorkbookPipeBatch = OBLELIX.Application.Workbooks.Pipes.Batch.WorkbookPipeBatchService;
 using WorkbookPipeBatchOperations = OBLELIX.Application.Workbooks.Pipes.Batch.PipeBatchOperations;
 using WorkbookPipeBatchGeometry = OBLELIX.Application.Workbooks.Pipes.Batch.PipeLineGeometry;

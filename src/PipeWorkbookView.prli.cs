@@ -1,6 +1,5 @@
 using OBLELIX.Helpers;
 using OBLELIX.Models;
-using OBLELIX.Services;
 using OBLELIX.Utils;
 using System;
 using System.Linq;

@@ -2,14 +2,10 @@ using System.Text.Json;
 using System.Windows;
 using OBLELIX.Commands;
 using OBLELIX.Commands.Session;
-using OBLELIX.Converters;
 using OBLELIX.Models;
 using OBLELIX.Models.Logging;
 using OBLELIX.Models.Session;
-using OBLELIX.Services.Calculations;
-using OBLELIX.Services.Processors;
 using OBLELIX.ViewModels.Session;
-using OBLELIX.Views.Dialogs;
 using Action = System.Action;
 
 namespace OBLELIX;

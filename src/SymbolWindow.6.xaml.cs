@@ -1,5 +1,4 @@
 using OBLELIX.Helpers;
-using OBLELIX.Services;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

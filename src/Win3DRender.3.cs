@@ -5,7 +5,7 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using HelixToolkit.Wpf.SharpDX;
-using OBLELIX.Fluent;
+using Fluent;
 using OBLELIX.Helpers;
 using OBLELIX.Models;
 using OBLELIX.Utils;

@@ -4,7 +4,6 @@ using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 using OBLELIX.Helpers;
 using OBLELIX.Models;
-using OBLELIX.Windows;
 using SharpDX;
 using System;
 using System.Collections.Generic;

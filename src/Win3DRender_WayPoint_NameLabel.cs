@@ -8,7 +8,6 @@ using System.Windows.Shapes;
 using OxyPlot;
 using OBLELIX.Models;
 using OBLELIX.Helpers;
-using OBLELIX.UserControls;
 using HelixToolkit.Wpf.SharpDX;
 using HelixToolkit.Wpf.SharpDX.Model.Scene;
 using Colors = System.Windows.Media.Colors;

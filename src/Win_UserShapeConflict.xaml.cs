@@ -12,7 +12,6 @@ using System.Windows.Media;
 using System.Windows.Markup;
 using OBLELIX.Models;
 using OBLELIX.ViewModels;
-using OBLELIX.Views.Controls;
 
 namespace OBLELIX
 {

@@ -5,7 +5,6 @@ using OxyPlot.Axes;
 using OxyPlot.Series;
 using OBLELIX.Helpers;
 using OBLELIX.Models;
-using OBLELIX.Properties;
 using OBLELIX.Utils;
 using System;
 using System.Collections.Generic;

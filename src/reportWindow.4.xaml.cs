@@ -1,9 +1,7 @@
 using OBLELIX.Helpers;
 using OBLELIX.Models;
-using OBLELIX.Services;
 using OBLELIX.Utils;
 using OBLELIX.ViewModels; // For the ViewModels
-using OBLELIX.Views;      // For the PlotView binding
 using System;
 using System.Collections.Generic;
 using System.IO.Packaging;

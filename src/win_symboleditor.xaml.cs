@@ -1,5 +1,5 @@
 using ControlzEx.Theming;
-using OBLELIX.Fluent;
+using Fluent;
 using OBLELIX.Helpers;
 using System;
 using System.Collections.Generic;

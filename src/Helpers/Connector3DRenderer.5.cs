@@ -1,6 +1,5 @@
 using HelixToolkit.Wpf.SharpDX;
 using OBLELIX.Models;
-using OBLELIX.Services;
 using OBLELIX.Utils;
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-using OBLELIX.Services;
 
 namespace OBLELIX.Helpers;
 

@@ -17,7 +17,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using OBLELIX.Models;
 using OBLELIX.ViewModels;
-using OBLELIX.Windows;
 using Microsoft.Win32;
 using Xceed.Wpf.AvalonDock.Controls;
 

@@ -5,7 +5,6 @@ using System.Threading;
 using System.Windows;
 using OBLELIX.Helpers;
 using OBLELIX.ViewModels;
-using OBLELIX.Views.ProcessWindows.processmodel;
 
 namespace OBLELIX.Models
 {

@@ -9,7 +9,6 @@ using System.Text.Json.Nodes;
 using System.Text.Json;
 using OBLELIX.Utils;
 using OBLELIX.Helpers;
-using OBLELIX.Services;
 
 namespace OBLELIX.Models
 {
