@@ -169,6 +169,7 @@ public class WorkbookGrid : WorkbookGridBase
     private Action<MatrixRow, string, string>? _write;
     private string _editOld = "";
     private bool _editing;
+    private (MatrixRow Row, string Key, string Value)? _checkDown;
 
     public event EventHandler<WorkbookGridCellEditEventArgs>? CellEditBeginning;
     public event EventHandler<WorkbookGridCellEditEventArgs>? CellEditCommitting;
@@ -180,6 +181,42 @@ public class WorkbookGrid : WorkbookGridBase
         CommandBindings.Add(new CommandBinding(ApplicationCommands.Paste,
             (_, e) => { PasteClipboard(); e.Handled = true; },
             (_, e) => { e.CanExecute = !IsReadOnly && !_editing; e.Handled = true; }));
+        // A check box in view mode writes its row at once, without an edit; its click is turned
+        // into a commit here so the committing checks and the committed handlers still run.
+        AddHandler(PreviewMouseLeftButtonDownEvent, new MouseButtonEventHandler(CheckMouseDown), true);
+        AddHandler(System.Windows.Controls.Primitives.ButtonBase.ClickEvent, new RoutedEventHandler(CheckClicked), true);
+    }
+
+    private void CheckMouseDown(object sender, MouseButtonEventArgs e)
+    {
+        _checkDown = null;
+        if (!_editing && FindAncestor<CheckBox>(e.OriginalSource as DependencyObject) != null &&
+            FindAncestor<DataGridCell>(e.OriginalSource as DependencyObject) is DataGridCell cell &&
+            TryGetCell(cell.DataContext, cell.Column, out var row, out var key))
+            _checkDown = (row, key, ReadCell(row, key));
+    }
+
+    private void CheckClicked(object sender, RoutedEventArgs e)
+    {
+        if (_editing || _checkDown is not var (row, key, old) || e.OriginalSource is not CheckBox box ||
+            FindAncestor<DataGridCell>(box) is not DataGridCell cell || cell.DataContext != row ||
+            !TryGetCell(cell.DataContext, cell.Column, out _, out var clickedKey) || clickedKey != key)
+            return;
+        _checkDown = null;
+        if (!CanWrite(row, key))
+        {
+            WriteCell(row, key, old);
+            return;
+        }
+        CommitCell(row, key, old, ReadCell(row, key), false);
+    }
+
+    private static T? FindAncestor<T>(DependencyObject? element) where T : DependencyObject
+    {
+        while (element != null && element is not T)
+            element = element is Visual or System.Windows.Media.Media3D.Visual3D
+                ? VisualTreeHelper.GetParent(element) : LogicalTreeHelper.GetParent(element);
+        return element as T;
     }
 
     /// <summary>Binds rows whose cells are read and written through the rows' indexers.</summary>
