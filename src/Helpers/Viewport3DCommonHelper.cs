@@ -7,6 +7,8 @@ using System.Windows.Input;
 using System.Windows.Media.Media3D;
 using HelixToolkit.Wpf.SharpDX;
 using Color4 = SharpDX.Color4;
+using OrthographicCamera = HelixToolkit.Wpf.SharpDX.OrthographicCamera;
+using ProjectionCamera = HelixToolkit.Wpf.SharpDX.ProjectionCamera;
 using DxVector3 = SharpDX.Vector3;
 
 namespace OBLELIX.Helpers;
