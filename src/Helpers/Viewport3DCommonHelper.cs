@@ -45,8 +45,8 @@ public static class Viewport3DCommonHelper
         [
             ("South", new Vector3D(0, 0, 1), new Color4(0.55f, 0.70f, 0.90f, 1f)),
             ("North", new Vector3D(0, 0, -1), new Color4(0.45f, 0.60f, 0.80f, 1f)),
-            ("East", new Vector3D(-1, 0, 0), new Color4(0.90f, 0.60f, 0.55f, 1f)),
-            ("West", new Vector3D(1, 0, 0), new Color4(0.80f, 0.50f, 0.45f, 1f)),
+            ("East", new Vector3D(1, 0, 0), new Color4(0.90f, 0.60f, 0.55f, 1f)),
+            ("West", new Vector3D(-1, 0, 0), new Color4(0.80f, 0.50f, 0.45f, 1f)),
             ("Top", new Vector3D(0, 1, 0), new Color4(0.60f, 0.85f, 0.60f, 1f)),
             ("Bottom", new Vector3D(0, -1, 0), new Color4(0.50f, 0.75f, 0.50f, 1f)),
         ];
