@@ -32,8 +32,9 @@ public abstract class WorkbookGridBase : DataGrid, IDisposable
         HeadersVisibility = DataGridHeadersVisibility.Column;
         SelectionUnit = DataGridSelectionUnit.Cell;
         SelectionMode = DataGridSelectionMode.Extended;
-        // Callers scroll by row index times 20, so the row height is fixed at 20.
+        // Callers scroll by row index times 20 pixels, so rows are 20 high and scrolling is by pixel.
         RowHeight = 20;
+        VirtualizingPanel.SetScrollUnit(this, ScrollUnit.Pixel);
         FrozenColumnCount = FrozenCount;
         EnableRowVirtualization = true;
         EnableColumnVirtualization = true;
