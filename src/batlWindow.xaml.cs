@@ -877,7 +877,7 @@ namespace OBLELIX
             GridCatalogDefaults.EnsureLoaded();
 
             batlresultsR1VM.SetColumns(AllItems, "batl");
-            BatlResultsGridR1.ConfigureWidths(columnHeaderWidth: 240);
+            BatlResultsGridR1.ConfigureWidths(240);
             BatlResultsGridR1.SetData(batlresultsR1VM.Rows, new[] { currentItem.Data[0] });
         }
         private void GridResultsR1AddRows()

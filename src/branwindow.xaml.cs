@@ -1512,10 +1512,10 @@ namespace OBLELIX
             branresultsR1VM.SetColumns(AllItems, "bran");
 
             // 결과표 컬럼 폭 고정 (Value 240, Definition/Unit은 폭 0 + 헤더 툴팁)
-            BranResultsGridR1.ConfigureWidths(valueWidth: 240d);
+            BranResultsGridR1.ConfigureWidths(240d);
 
             // 화면에 바인드
-            BranResultsGridR1.SetData(branresultsR1VM.Rows, tagsToStrip: new[] { currentItem!.Data[0] });
+            BranResultsGridR1.SetData(branresultsR1VM.Rows, new[] { currentItem!.Data[0] });
         }
 
         private void GridResultsR1AddRows()

@@ -480,6 +480,6 @@ public class WorkBookGridResult : WorkbookGridBase
     /// <summary>Rebuilds the item columns in the given order, keeping the rows.</summary>
     public void SetColumns(IEnumerable<string> itemKeys) => BuildColumns(itemKeys, ResultColumn);
 
-    public void ConfigureWidths(double labelWidth, double unitWidth) =>
+    public void ConfigureWidths(double labelWidth, double unitWidth = 0) =>
         SetWidths(labelWidth, unitWidth, secondForAll: false);
 }
