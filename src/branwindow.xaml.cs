@@ -13,7 +13,7 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using HelixToolkit.Wpf.SharpDX;
 using OBLELIX.Helpers;
-using static OBLELIX.Helpers.TextBoxHelper;
+using OBLELIX.Helpers.TextBoxHelper;
 using OBLELIX.Models;
 using OBLELIX.Utils;
 
