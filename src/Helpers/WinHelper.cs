@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
@@ -34,8 +35,9 @@ namespace OBLELIX.Helpers
         /// <summary>True once anything in the project changed after the last open or save.</summary>
         public static bool IsDirty { get; set; }
 
-        /// <summary>The reason is written to the developer window's dirty log when it is open.</summary>
-        public static void MarkDirty(string reason)
+        /// <summary>The reason (the calling member when none is given) is written to the developer
+        /// window's dirty log when it is open.</summary>
+        public static void MarkDirty([CallerMemberName] string reason = "")
         {
             IsDirty = true;
             WriteDirtyLog("DIRTY", reason);
