@@ -322,11 +322,11 @@ namespace OBLELIX
                 if (UsePositiveNot0(_editRow.DataIndex))
                 {
                     newVal = TextBoxHelper.ValidationHelper.NumericPositiveOrEmptyNot0(
-                        input: newVal,
-                        dataIndex: _editRow.DataIndex,
+                        text: newVal,
+                        index: _editRow.DataIndex,
                         label: Label(_editRow.DataIndex),
-                        getPrevious: _ => string.IsNullOrWhiteSpace(_oldValue) ? "<empty>" : _oldValue,
-                        onWarn: Warn
+                        getOldValue: _ => string.IsNullOrWhiteSpace(_oldValue) ? "<empty>" : _oldValue,
+                        warn: Warn
                     );
                 }
                 else if (UseDesignMarginLimit(_editRow.DataIndex) &&

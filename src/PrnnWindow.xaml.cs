@@ -292,8 +292,8 @@ namespace OBLELIX
                 () => _currentViewFace,
                 ApplyFaceView,
                 () => currentItem,
-                viewCubeSize: 532,
-                projectionModeSwitcher: SwitchProjectionKeepCamera
+                orthoDataIndex: 532,
+                switchProjection: SwitchProjectionKeepCamera
                 );
             WinHelper.HookDispose3DResources(this, view1, ViewCubeView, _viewCubeController, _projectionModeController, OverlayCanvas, _cameraPosTimer, "effectsManager");
         }

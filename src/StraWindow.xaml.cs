@@ -90,15 +90,15 @@ namespace OBLELIX
             BtnPerspectiveView,
             BtnOrthographicView,
             getCurrentFace: () => _currentViewFace,
-            applyFace: ApplyFaceView,
+            applyFaceView: ApplyFaceView,
             getCurrentItem: () => currentItem,
-            windowWidth: 438,
-            switchProjectionKeepCamera: SwitchProjectionKeepCamera,
-            source: "ProjectionModeController_Click"
+            orthoDataIndex: 438,
+            switchProjection: SwitchProjectionKeepCamera,
+            logTag: "ProjectionModeController_Click"
             );
 
-            _viewCubeController = vcController.viewCube;
-            _projectionModeController = vcController.projection;
+            _viewCubeController = vcController.ViewCube;
+            _projectionModeController = vcController.Projection;
 
             WinHelper.HookDispose3DResources(
             this,

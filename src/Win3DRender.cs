@@ -177,8 +177,8 @@ namespace OBLELIX
                     owner: this,
                     totalSteps: total,
                     title: "Rebuild 3D Routes",
-                    indetDetail: "Rebuilding pipe routes...",
-                    onCancel: () => _rebuildCts?.Cancel()
+                    initialMessage: "Rebuilding pipe routes...",
+                    onCancelRequested: () => _rebuildCts?.Cancel()
                 ))
                 {
                     // Each loop and stage checks the token first; a cancel throws

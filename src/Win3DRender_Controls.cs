@@ -6,7 +6,7 @@ using HelixToolkit.Wpf.SharpDX;
 using System.Windows.Input;
 using SharpDX;
 using OBLELIX.Models;
-using OBLELIX.Helpers.TextBoxHelper;
+using static OBLELIX.Helpers.TextBoxHelper;
 using OBLELIX.Helpers;
 using OBLELIX.UOM;
 using Fluent;

@@ -1,7 +1,7 @@
 using System.Windows.Controls;
 using System.Windows.Media;
 using Fluent;
-using OBLELIX.Helpers.TextBoxHelper;
+using static OBLELIX.Helpers.TextBoxHelper;
 using OBLELIX.Models;
 using OBLELIX.UOM;
 using HelixToolkit.Wpf.SharpDX.Elements2D;

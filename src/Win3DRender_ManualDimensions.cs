@@ -1,6 +1,6 @@
 using System;
 using System.Windows;
-using OBLELIX.Helpers.TextBoxHelper;
+using static OBLELIX.Helpers.TextBoxHelper;
 using OBLELIX.Models;
 using OBLELIX.UOM;
 using SharpDX;

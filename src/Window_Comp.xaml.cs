@@ -8,7 +8,7 @@ using OBLELIX.Converters;
 using OBLELIX.Helpers;
 using OBLELIX.Helpers.CurveHelpers;
 using OBLELIX.Helpers.SpecGridHelpers;
-using OBLELIX.Helpers.TextBoxHelper;
+using static OBLELIX.Helpers.TextBoxHelper;
 using OBLELIX.Models;
 using OBLELIX.Parser;
 using OBLELIX.Properties;

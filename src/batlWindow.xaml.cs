@@ -65,8 +65,8 @@ namespace OBLELIX
             (_viewCubeController, _projectionModeController) = WinHelper.CreateViewCubeAndProjection(
                 view1: view1, viewCubeView: ViewCubeView, btnPerspective: BtnPerspectiveView, btnOrthographic: BtnOrthographicView,
                 getCurrentFace: () => _currentViewFace, applyFaceView: ApplyFaceView,
-                getCubeLength: () => currentItem, defaultCubeLength: 438,
-                switchProjection: SwitchProjectionKeepCamera, debugMethodName: "ProjectionModeController_Click");
+                getCurrentItem: () => currentItem, orthoDataIndex: 438,
+                switchProjection: SwitchProjectionKeepCamera, logTag: "ProjectionModeController_Click");
 
             WinHelper.HookDispose3DResources(this, view1, ViewCubeView, _viewCubeController, _projectionModeController, OverlayCanvas, _cameraPosTimer, "effectsManager");
         }

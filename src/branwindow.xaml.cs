@@ -13,7 +13,7 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using HelixToolkit.Wpf.SharpDX;
 using OBLELIX.Helpers;
-using OBLELIX.Helpers.TextBoxHelper;
+using static OBLELIX.Helpers.TextBoxHelper;
 using OBLELIX.Models;
 using OBLELIX.Utils;
 
@@ -110,10 +110,10 @@ namespace OBLELIX
 
             (_viewCubeController, _projectionModeController) = Helpers.WinHelper.CreateViewCubeAndProjection(
                 view1, ViewCubeView, BtnPerspectiveView, BtnOrthographicView,
-                getFace: () => _currentViewFace,
-                applyFace: ApplyFaceView,
-                getItem: () => currentItem,
-                itemGridMaxHeight: 438,
+                getCurrentFace: () => _currentViewFace,
+                applyFaceView: ApplyFaceView,
+                getCurrentItem: () => currentItem,
+                orthoDataIndex: 438,
                 switchProjection: SwitchProjectionKeepCamera);
 
             Helpers.WinHelper.HookDispose3DResources(this, view1, ViewCubeView,

@@ -76,14 +76,14 @@ namespace OBLELIX
             ShowChekRenderingErrorUI(currentItem);
 
             var (viewCube, projMode) = WinHelper.CreateViewCubeAndProjection(
-                hostViewport: view1,
+                view1: view1,
                 viewCubeView: ViewCubeView,
                 btnPerspective: BtnPerspectiveView,
                 btnOrthographic: BtnOrthographicView,
-                currentFaceProvider: () => _currentViewFace,
+                getCurrentFace: () => _currentViewFace,
                 applyFaceView: ApplyFaceView,
-                itemProvider: () => currentItem,
-                mainWindowTimeoutMs: 438,
+                getCurrentItem: () => currentItem,
+                orthoDataIndex: 438,
                 switchProjection: SwitchProjectionKeepCamera,
                 logTag: "ProjectionModeController_Click");
 

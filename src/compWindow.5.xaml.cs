@@ -13,7 +13,7 @@ using OxyPlot;
 using OxyPlot.Axes;
 using OxyPlot.Wpf;
 using OBLELIX.Helpers;
-using OBLELIX.Helpers.TextBoxHelper;
+using static OBLELIX.Helpers.TextBoxHelper;
 using SharpDX;
 using Color = System.Windows.Media.Color;
 using PLine = OxyPlot.Series.LineSeries;

@@ -104,12 +104,12 @@ namespace OBLELIX
             (_viewCubeController, _projectionModeController) = WinHelper.CreateViewCubeAndProjection(
                 view1, ViewCubeView,
                 BtnPerspectiveView, BtnOrthographicView,
-                getCurrentViewFace: () => _currentViewFace,
+                getCurrentFace: () => _currentViewFace,
                 applyFaceView: ApplyFaceView,
                 getCurrentItem: () => currentItem,
-                viewSize: 438,
-                switchProjectionKeepCamera: SwitchProjectionKeepCamera,
-                diagSource: "ProjectionModeController_Click");
+                orthoDataIndex: 438,
+                switchProjection: SwitchProjectionKeepCamera,
+                logTag: "ProjectionModeController_Click");
 
             WinHelper.HookDispose3DResources(this, view1, ViewCubeView, _viewCubeController, _projectionModeController, OverlayCanvas, _cameraPosTimer, "effectsManager");
         }

@@ -99,7 +99,7 @@ namespace OBLELIX
             this.PreviewKeyDown += Window_PreviewKeyDown;
 
             // Hooks the save for this item's window with a 120 ms delay.
-            WinHelper.HookSaveForItemWindow(this, currentItem, delayMs: 120);
+            WinHelper.HookSaveForItemWindow(this, currentItem, debounceMs: 120);
 
             _cameraPosTimer.Interval = TimeSpan.FromMilliseconds(50);
             _cameraPosTimer.Tick += (_, __) => _viewCubeController?.UpdateOrientation();
@@ -146,8 +146,8 @@ namespace OBLELIX
                 () => _currentViewFace,
                 face => ApplyFaceView(face),
                 () => currentItem,
-                fieldOfView: 438,
-                toggleProjectionHandler: SwitchProjectionKeepCamera,
+                orthoDataIndex: 438,
+                switchProjection: SwitchProjectionKeepCamera,
                 "ProjectionModeController_Click");
 
             WinHelper.HookDispose3DResources(this, view1, ViewCubeView, _viewCubeController, _projectionModeController, OverlayCanvas, _cameraPosTimer, effectsManagerFieldName: "effectsManager");

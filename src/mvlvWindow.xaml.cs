@@ -107,21 +107,21 @@ public partial class mvlvWindow : Window
 			viewCubeView: ViewCubeView,
 			btnPerspective: BtnPerspectiveView,
 			btnOrthographic: BtnOrthographicView,
-			currentFace: () => _currentViewFace,
+			getCurrentFace: () => _currentViewFace,
 			applyFaceView: ApplyFaceView,
 			getCurrentItem: () => currentItem,
-			viewCubeSizePx: 438,
-			switchProjectionKeepCamera: SwitchProjectionKeepCamera,
-			tag: "ProjectionModeController_Click");
+			orthoDataIndex: 438,
+			switchProjection: SwitchProjectionKeepCamera,
+			logTag: "ProjectionModeController_Click");
 		WinHelper.HookDispose3DResources(
-			window: this,
-			view: view1,
+			owner: this,
+			view1: view1,
 			viewCubeView: ViewCubeView,
 			viewCubeController: _viewCubeController,
-			projectionController: _projectionModeController,
+			projectionModeController: _projectionModeController,
 			overlayCanvas: OverlayCanvas,
 			cameraPosTimer: _cameraPosTimer,
-			effectsManagerName: "effectsManager");
+			effectsManagerFieldName: "effectsManager");
 	}
 
 	private void NameBox_KeyDown(

@@ -124,16 +124,16 @@ namespace OBLELIX
             ShowPumpRenderingErrorUI(currentItem);
 
             var result = WinHelper.CreateViewCubeAndProjection(
-                mainViewport: view1,
-                viewCubeViewport: ViewCubeView,
+                view1: view1,
+                viewCubeView: ViewCubeView,
                 btnPerspective: BtnPerspectiveView,
                 btnOrthographic: BtnOrthographicView,
-                currentViewFaceGetter: () => _currentViewFace,
-                applyFaceViewAction: ApplyFaceView,
-                itemGetter: () => currentItem,
-                ignoreSize: 438,
+                getCurrentFace: () => _currentViewFace,
+                applyFaceView: ApplyFaceView,
+                getCurrentItem: () => currentItem,
+                orthoDataIndex: 438,
                 switchProjection: SwitchProjectionKeepCamera,
-                projectionEventSource: "ProjectionModeController_Click");
+                logTag: "ProjectionModeController_Click");
 
             _viewCubeController = result.ViewCube;
             _projectionModeController = result.Projection;

@@ -941,29 +941,29 @@ namespace OBLELIX
 
             // View Cube. Projection Mode
             var (viewCubeController, projectionModeController) = WinHelper.CreateViewCubeAndProjection(
-                view: view1,
-                viewCube: ViewCubeView,
+                view1: view1,
+                viewCubeView: ViewCubeView,
                 btnPerspective: BtnPerspectiveView,
                 btnOrthographic: BtnOrthographicView,
                 getCurrentFace: () => _currentViewFace,
-                applyFace: ApplyFaceView,
-                getItem: () => currentItem,
-                clickPixel: 438,
-                switchKeepCamera: SwitchProjectionKeepCamera,
-                logCaller: "ProjectionModeController_Click");
+                applyFaceView: ApplyFaceView,
+                getCurrentItem: () => currentItem,
+                orthoDataIndex: 438,
+                switchProjection: SwitchProjectionKeepCamera,
+                logTag: "ProjectionModeController_Click");
 
             _viewCubeController = viewCubeController;
             _projectionModeController = projectionModeController;
 
             // 3D resource cleanup when the window closes.
             WinHelper.HookDispose3DResources(this,
-                view: view1,
-                viewCube: ViewCubeView,
+                view1: view1,
+                viewCubeView: ViewCubeView,
                 viewCubeController: _viewCubeController,
                 projectionModeController: _projectionModeController,
                 overlayCanvas: OverlayCanvas,
-                timer: _cameraPosTimer,
-                effectsManagerName: "effectsManager");
+                cameraPosTimer: _cameraPosTimer,
+                effectsManagerFieldName: "effectsManager");
         }
 
 

@@ -401,14 +401,14 @@ namespace OBLELIX
 
             (Viewport3DCommonHelper.ViewCubeController viewCubeController, Viewport3DCommonHelper.ProjectionModeController projectionModeController) =
                 Helpers.WinHelper.CreateViewCubeAndProjection(
-                    mainViewport: view1,
-                    viewCubeViewport: ViewCubeView,
-                    perspectiveButton: BtnPerspectiveView,
-                    orthographicButton: BtnOrthographicView,
-                    getCurrentViewFace: () => _currentViewFace,
+                    view1: view1,
+                    viewCubeView: ViewCubeView,
+                    btnPerspective: BtnPerspectiveView,
+                    btnOrthographic: BtnOrthographicView,
+                    getCurrentFace: () => _currentViewFace,
                     applyFaceView: ApplyFaceView,
-                    getCurrentShapeCenter: () => currentItem,
-                    cameraZ: 438,
+                    getCurrentItem: () => currentItem,
+                    orthoDataIndex: 438,
                     switchProjection: SwitchProjectionKeepCamera);
             _viewCubeController = viewCubeController;
             _projectionModeController = projectionModeController;

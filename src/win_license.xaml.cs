@@ -228,7 +228,7 @@ namespace OBLELIX
                     "Starting Trial",
                     "Checking this PC and contacting the trial server...",
                     delayMs: 200,
-                    timeoutMs: 60000);
+                    estimatedDurationMs: 60000);
 
                 // ここから完了後処理
                 if (res == null)

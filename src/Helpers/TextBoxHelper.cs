@@ -3,81 +3,7 @@ using System.Globalization;
 using System.Windows.Controls;
 using System.Windows.Input;
 
-// The windows reach the input checks in three ways: as TextBoxHelper.ValidationHelper, by the
-// full name OBLELIX.Helpers.TextBoxHelper.ValidationHelper, and as a bare ValidationHelper under
-// "using OBLELIX.Helpers.TextBoxHelper;". The checks live in that namespace; the TextBoxHelper
-// class of the windows' namespace carries the text box handlers and the nested name.
-namespace OBLELIX.Helpers.TextBoxHelper
-{
-    /// <summary>
-    /// Each check returns the text to store: the trimmed input when it passes, "&lt;empty&gt;"
-    /// for a blank input where blanks are allowed, and otherwise the stored value read through
-    /// <c>getOldValue(index)</c> after <c>warn</c> has been given the message.
-    /// </summary>
-    public class ValidationHelper
-    {
-        protected ValidationHelper() { }
-
-        private const string EmptyValue = "<empty>";
-
-        public static string NumericOrEmpty(string text, int index, string label, Func<int, string> getOldValue, Action<string> warn)
-            => Check(text, index, getOldValue, warn, true, v => null,
-                     $"{label}: enter a number.");
-
-        public static string NumericPositiveOrEmpty(string text, int index, string label, Func<int, string> getOldValue, Action<string> warn)
-            => Check(text, index, getOldValue, warn, true, v => v < 0 ? $"{label} must be 0 or greater." : null,
-                     $"{label}: enter a number of 0 or greater.");
-
-        public static string NumericPositiveOrEmptyNot0(string text, int index, string label, Func<int, string> getOldValue, Action<string> warn)
-            => Check(text, index, getOldValue, warn, true, v => v <= 0 ? $"{label} must be greater than 0." : null,
-                     $"{label}: enter a number greater than 0.");
-
-        /// <summary>Bounds are inclusive; a blank input is refused.</summary>
-        public static string NumericBetween(string text, int index, string label, Func<int, string> getOldValue, double min, double max, Action<string> warn)
-            => Check(text, index, getOldValue, warn, false, v => v < min || v > max ? RangeMessage(label, min, max) : null,
-                     RangeMessage(label, min, max));
-
-        public static string NumericBetweenInclusiveOrEmpty(string text, int index, string label, Func<int, string> getOldValue, double min, double max, Action<string> warn)
-            => Check(text, index, getOldValue, warn, true, v => v < min || v > max ? RangeMessage(label, min, max) : null,
-                     RangeMessage(label, min, max));
-
-        public static string IntegerBetweenInclusiveOrEmpty(string text, int index, string label, Func<int, string> getOldValue, int min, int max, Action<string> warn)
-            => Check(text, index, getOldValue, warn, true,
-                     v => v != Math.Floor(v) ? $"{label} must be a whole number between {min} and {max}."
-                          : v < min || v > max ? RangeMessage(label, min, max) : null,
-                     $"{label}: enter a whole number between {min} and {max}.");
-
-        private static string RangeMessage(string label, double min, double max)
-            => string.Format(CultureInfo.CurrentCulture, "{0} must be between {1} and {2}.", label, min, max);
-
-        private static string Check(string text, int index, Func<int, string> getOldValue, Action<string> warn,
-                                    bool allowEmpty, Func<double, string> rule, string notNumberMessage)
-        {
-            string s = (text ?? "").Trim();
-            string message;
-            if (s.Length == 0 || string.Equals(s, EmptyValue, StringComparison.OrdinalIgnoreCase))
-            {
-                if (allowEmpty) return EmptyValue;
-                message = notNumberMessage;
-            }
-            else if (!TryParse(s, out double v))
-                message = notNumberMessage;
-            else if ((message = rule(v)) == null)
-                return s;
-
-            warn?.Invoke(message);
-            string old = getOldValue?.Invoke(index);
-            return string.IsNullOrWhiteSpace(old) ? EmptyValue : old;
-        }
-
-        private static bool TryParse(string s, out double value)
-            => (double.TryParse(s, NumberStyles.Float, CultureInfo.CurrentCulture, out value)
-                || double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
-               && !double.IsNaN(value) && !double.IsInfinity(value);
-    }
-}
-
-namespace OBLELIX
+namespace OBLELIX.Helpers
 {
     /// <summary>
     /// Shared behaviour of the numeric text boxes in the item and settings windows: the whole
@@ -106,9 +32,69 @@ namespace OBLELIX
                 tb.SelectAll();
         }
 
-        /// <summary>The checks of <see cref="OBLELIX.Helpers.TextBoxHelper.ValidationHelper"/>.</summary>
-        public sealed class ValidationHelper : OBLELIX.Helpers.TextBoxHelper.ValidationHelper
+        /// <summary>
+        /// Each check returns the text to store: the trimmed input when it passes, "&lt;empty&gt;"
+        /// for a blank input where blanks are allowed, and otherwise the stored value read through
+        /// <c>getOldValue(index)</c> after <c>warn</c> has been given the message.
+        /// </summary>
+        public static class ValidationHelper
         {
+            private const string EmptyValue = "<empty>";
+
+            public static string NumericOrEmpty(string text, int index, string label, Func<int, string> getOldValue, Action<string> warn)
+                => Check(text, index, getOldValue, warn, true, v => null,
+                         $"{label}: enter a number.");
+
+            public static string NumericPositiveOrEmpty(string text, int index, string label, Func<int, string> getOldValue, Action<string> warn)
+                => Check(text, index, getOldValue, warn, true, v => v < 0 ? $"{label} must be 0 or greater." : null,
+                         $"{label}: enter a number of 0 or greater.");
+
+            public static string NumericPositiveOrEmptyNot0(string text, int index, string label, Func<int, string> getOldValue, Action<string> warn)
+                => Check(text, index, getOldValue, warn, true, v => v <= 0 ? $"{label} must be greater than 0." : null,
+                         $"{label}: enter a number greater than 0.");
+
+            /// <summary>Bounds are inclusive; a blank input is refused.</summary>
+            public static string NumericBetween(string text, int index, string label, Func<int, string> getOldValue, double min, double max, Action<string> warn)
+                => Check(text, index, getOldValue, warn, false, v => v < min || v > max ? RangeMessage(label, min, max) : null,
+                         RangeMessage(label, min, max));
+
+            public static string NumericBetweenInclusiveOrEmpty(string text, int index, string label, Func<int, string> getOldValue, double min, double max, Action<string> warn)
+                => Check(text, index, getOldValue, warn, true, v => v < min || v > max ? RangeMessage(label, min, max) : null,
+                         RangeMessage(label, min, max));
+
+            public static string IntegerBetweenInclusiveOrEmpty(string text, int index, string label, Func<int, string> getOldValue, int min, int max, Action<string> warn)
+                => Check(text, index, getOldValue, warn, true,
+                         v => v != Math.Floor(v) ? $"{label} must be a whole number between {min} and {max}."
+                              : v < min || v > max ? RangeMessage(label, min, max) : null,
+                         $"{label}: enter a whole number between {min} and {max}.");
+
+            private static string RangeMessage(string label, double min, double max)
+                => string.Format(CultureInfo.CurrentCulture, "{0} must be between {1} and {2}.", label, min, max);
+
+            private static string Check(string text, int index, Func<int, string> getOldValue, Action<string> warn,
+                                        bool allowEmpty, Func<double, string> rule, string notNumberMessage)
+            {
+                string s = (text ?? "").Trim();
+                string message;
+                if (s.Length == 0 || string.Equals(s, EmptyValue, StringComparison.OrdinalIgnoreCase))
+                {
+                    if (allowEmpty) return EmptyValue;
+                    message = notNumberMessage;
+                }
+                else if (!TryParse(s, out double v))
+                    message = notNumberMessage;
+                else if ((message = rule(v)) == null)
+                    return s;
+
+                warn?.Invoke(message);
+                string old = getOldValue?.Invoke(index);
+                return string.IsNullOrWhiteSpace(old) ? EmptyValue : old;
+            }
+
+            private static bool TryParse(string s, out double value)
+                => (double.TryParse(s, NumberStyles.Float, CultureInfo.CurrentCulture, out value)
+                    || double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
+                   && !double.IsNaN(value) && !double.IsInfinity(value);
         }
     }
 }
