@@ -13,7 +13,9 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media.Animation;
+using System.Windows.Media.Media3D;
 using System.Windows.Threading;
+using static OBLELIX.Helpers.Viewport3DCommonHelper;
 
 namespace OBLELIX.Helpers
 {
@@ -286,8 +288,8 @@ namespace OBLELIX.Helpers
         public static ViewCubeAndProjection CreateViewCubeAndProjection(
             Viewport3DX view1,
             Viewport3DX viewCubeView,
-            ToggleButton btnPerspective,
-            ToggleButton btnOrthographic,
+            ButtonBase btnPerspective,
+            ButtonBase btnOrthographic,
             Func<string> getCurrentFace,
             Action<string> applyFaceView,
             Func<DrawingItem> getCurrentItem,
@@ -295,7 +297,9 @@ namespace OBLELIX.Helpers
             Action<bool> switchProjection,
             string logTag = "ProjectionModeController_Click")
         {
-            var viewCube = new ViewCubeController(view1, viewCubeView, face => applyFaceView?.Invoke(face), () => null, () => { });
+            var viewCube = new ViewCubeController(view1, viewCubeView, face => applyFaceView?.Invoke(face),
+                () => Viewport3DCommonHelper.TryGetActualHelixPivot(view1, out var pivot) ? pivot : (Point3D?)null);
+            viewCube.Initialize();
 
             var projection = new ProjectionModeController(
                 view1, btnPerspective, btnOrthographic, getCurrentFace, face => applyFaceView?.Invoke(face),
@@ -307,6 +311,9 @@ namespace OBLELIX.Helpers
                     MarkDirty($"{logTag} ({(item.Data.Count > 2 ? item.Data[2] : "")})");
                 },
                 isOrtho => switchProjection?.Invoke(isOrtho));
+            DrawingItem current = getCurrentItem?.Invoke();
+            projection.Initialize(current?.Data != null && current.Data.Count > orthoDataIndex
+                && string.Equals(current.Data[orthoDataIndex], "true", StringComparison.OrdinalIgnoreCase));
 
             return new ViewCubeAndProjection { ViewCubeController = viewCube, ProjectionModeController = projection };
         }
