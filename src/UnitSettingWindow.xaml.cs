@@ -139,6 +139,11 @@ namespace OBLELIX
                 settingsWindow.settingsApplyUnitChange();
                 Win3DRender.Render3DApplyUnitChange();
                 LineCalculation.RefreshAllPressureLockGrids();
+                PipeWorkbookView.Active?.PipeworkRefreshFromData();
+                EquipmentWorkbookView.Active?.EquipmentworkRefreshFromData();
+                InstrumentWorkbookView.Active?.InstrumentworkRefreshFromData();
+                foreach (var render in Application.Current.Windows.OfType<Win3DRender>())
+                    render.Render3DRefreshFromData();
                 WinHelper.MarkDirty("UnitSettingWindow OK");
             }
 
