@@ -336,14 +336,14 @@ namespace OBLELIX.Helpers
             owner.Closed += (_, __) =>
             {
                 cameraPosTimer?.Stop();
-                ((object)viewCubeController as IDisposable)?.Dispose();
-                ((object)projectionModeController as IDisposable)?.Dispose();
+                viewCubeController?.Dispose();
+                projectionModeController?.Dispose();
                 overlayCanvas?.Children.Clear();
                 foreach (var vp in new[] { view1, viewCubeView })
                 {
                     if (vp == null) continue;
                     vp.Items.Clear();
-                    ((object)vp as IDisposable)?.Dispose();
+                    vp.Dispose();
                 }
                 if (!string.IsNullOrEmpty(effectsManagerFieldName) && owner.Resources.Contains(effectsManagerFieldName))
                 {
