@@ -1,6 +1,5 @@
 using HelixToolkit.Wpf.SharpDX;
 using OBLELIX.Models;
-using OBLELIX.Utils;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
