@@ -706,7 +706,7 @@ namespace OBLELIX
         /// </summary>
         private void BtnAnnotationCircle_Click(object sender, RoutedEventArgs e)
         {
-            MainWindow.LogAutoCaller();
+            LogAutoCaller();
 
             _annotationMode = true;
             _annotationTextMode = false;

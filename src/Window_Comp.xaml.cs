@@ -7,7 +7,7 @@ using OBLELIX.Controls.Input;
 using OBLELIX.Helpers;
 using OBLELIX.Helpers.CurveHelpers;
 using OBLELIX.Helpers.SpecGridHelpers;
-using OBLELIX.Helpers.TextBoxHelper;
+using static OBLELIX.Helpers.TextBoxHelper;
 using OBLELIX.Models;
 using OBLELIX.Utils;
 using OBLELIX.Utils.BackupRestoreHelpers;
