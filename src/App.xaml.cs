@@ -64,7 +64,7 @@ public partial class App : Application
                 TryActivateOrTrialAndSave(api, machineGuid, windowsSid, systemUuid, baseBoard, biosSerial, tpmEk),
             showMessage: (message, title, kind) =>
             {
-                if (kind == Helpers.LicenseNoticeKind.Information) { MessageBox.Show(message); return; }
+                if (kind == Helpers.LicenseNoticeKind.None) { MessageBox.Show(message); return; }
                 MessageBox.Show(
                     message,
                     title,
@@ -127,11 +127,16 @@ public partial class App : Application
         );
     }
 
+    /// <summary>
+    /// The environment variable OBLELIX_LICENSE_SERVER, when set, replaces the default server
+    /// address (for a local test server).
+    /// </summary>
     public static Helpers.ILicenseApi CreateLicenseApi()
     {
+        var serverAddress = Environment.GetEnvironmentVariable("OBLELIX_LICENSE_SERVER");
         var http = new HttpClient
         {
-            BaseAddress = new Uri("https://activation-service.example/")
+            BaseAddress = new Uri(string.IsNullOrWhiteSpace(serverAddress) ? "https://activation-service.example/" : serverAddress)
         };
 
         return new Helpers.LicenseApi(http);
@@ -148,8 +153,8 @@ public partial class App : Application
     {
         var activationWindow = new LicenseActivationWindow(
             apiLocal,
-            defaultMachineGuid: mgHash,
-            usedCanned: false);
+            mg: mgHash,
+            manualChangeMode: false);
 
         // A false or null dialog result saves nothing.
         var ok = Helpers.WinHelper.ShowDialogWithShake(activationWindow) == true;

@@ -81,7 +81,7 @@ namespace OBLELIX
                 string biosRaw = DeviceFingerprintCollector.GetBiosSerial();
                 string tpmRaw = DeviceFingerprintCollector.GetTpmEkIdOrNull();
 
-                // ② 1回目：通常アクティベート（switchDevice=false）
+                // ② 1回目：通常アクティベート（forceDeviceChange=false）
                 var res = await _api.ActivateAsync(key, mgRaw, sidRaw, uuidRaw, bbRaw, biosRaw, tpmRaw);
 
                 // ③ サーバーが「別PCにいる」系のHTTP(409)を返した場合のUX
@@ -115,8 +115,8 @@ namespace OBLELIX
                         if (confirmMove != MessageBoxResult.OK)
                             return;
 
-                        // ④ 2回目：switchDevice=true で再送（switch 条件に入る）
-                        var res2 = await _api.ActivateAsync(key, mgRaw, sidRaw, uuidRaw, bbRaw, biosRaw, tpmRaw, switchDevice: true);
+                        // ④ 2回目：forceDeviceChange=true で再送（switch 条件に入る）
+                        var res2 = await _api.ActivateAsync(key, mgRaw, sidRaw, uuidRaw, bbRaw, biosRaw, tpmRaw, forceDeviceChange: true);
 
                         if (!res2.Success)
                         {

@@ -157,12 +157,12 @@ namespace OBLELIX
 
                 LicenseStore.SaveActivationResult(
                     win.Result,
-                    licenseFingerprintHash: local.Item1,
-                    cpuFingerprintHash: local.Item2,
-                    gpuFingerprintHash: local.Item3,
-                    diskFingerprintHash: local.Item4,
-                    boardFingerprintHash: local.Item5,
-                    biosFingerprintHash: local.Item6);
+                    machineGuidHash: local.Item1,
+                    windowsSidHash: local.Item2,
+                    systemUuidHash: local.Item3,
+                    baseBoardSerialHash: local.Item4,
+                    biosSerialHash: local.Item5,
+                    tpmEkHash: local.Item6);
 
                 // Reloads from the store, so the fields show what was saved rather than the raw
                 // activation result.

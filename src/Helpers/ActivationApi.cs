@@ -31,6 +31,63 @@ namespace OBLELIX.Helpers
 		public DateTime? ServerTimeUtc { get; set; }
 	}
 
+	public sealed class RunLicenseValidationRequest
+	{
+		[JsonPropertyName("validationPurpose")]
+		public string ValidationPurpose { get; set; }
+
+		[JsonPropertyName("appVersion")]
+		public string AppVersion { get; set; }
+
+		[JsonPropertyName("buildId")]
+		public string BuildId { get; set; }
+
+		[JsonPropertyName("licenseType")]
+		public string LicenseType { get; set; }
+
+		[JsonPropertyName("activationToken")]
+		public string ActivationToken { get; set; }
+
+		[JsonPropertyName("trialToken")]
+		public string TrialToken { get; set; }
+
+		[JsonPropertyName("machineGuidHash")]
+		public string MachineGuidHash { get; set; }
+
+		[JsonPropertyName("windowsSidHash")]
+		public string WindowsSidHash { get; set; }
+
+		[JsonPropertyName("systemUuidHash")]
+		public string SystemUuidHash { get; set; }
+
+		[JsonPropertyName("baseBoardSerialHash")]
+		public string BaseBoardSerialHash { get; set; }
+
+		[JsonPropertyName("biosSerialHash")]
+		public string BiosSerialHash { get; set; }
+
+		[JsonPropertyName("tpmEkHash")]
+		public string TpmEkHash { get; set; }
+
+		[JsonPropertyName("machineName")]
+		public string MachineName { get; set; }
+
+		[JsonPropertyName("windowsAccountName")]
+		public string WindowsAccountName { get; set; }
+
+		[JsonPropertyName("windowsUserName")]
+		public string WindowsUserName { get; set; }
+
+		[JsonPropertyName("windowsDisplayName")]
+		public string WindowsDisplayName { get; set; }
+
+		[JsonPropertyName("windowsAccountUpn")]
+		public string WindowsAccountUpn { get; set; }
+
+		[JsonPropertyName("windowsAccountEmail")]
+		public string WindowsAccountEmail { get; set; }
+	}
+
 	public sealed class RunLicenseValidationResult
 	{
 		/// <summary>
