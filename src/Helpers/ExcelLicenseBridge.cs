@@ -22,15 +22,19 @@ public static class ExcelLicenseBridge
     /// </summary>
     public static async Task<int> CheckAsync()
     {
-        var result = await RunLicenseGuard.EnsureValidatedAsync();
-
-        return result.State switch
-        {
-            RunLicenseValidationState.Valid => ExitValid,
-            RunLicenseValidationState.Invalid => ExitInvalid,
-            _ => ExitUnavailable
-        };
+        return ToExitCode(await RunLicenseGuard.EnsureValidatedAsync());
     }
+
+    /// <summary>
+    /// 0 only for a Valid answer; a refusal gives 77, and no definite answer (server unreachable,
+    /// busy or failing) gives 69.
+    /// </summary>
+    internal static int ToExitCode(RunLicenseValidationResult result) => result.State switch
+    {
+        RunLicenseValidationState.Valid => ExitValid,
+        RunLicenseValidationState.Invalid => ExitInvalid,
+        _ => ExitUnavailable
+    };
 
     /// <summary>
     /// File the add-in reads to find the program.
