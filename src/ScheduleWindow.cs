@@ -1,7 +1,7 @@
 using Microsoft.Win32;
 using OBLELIX.Helpers;
 using OBLELIX.Models;
-using OBLELIX.Models.AppSettings;
+using static OBLELIX.Models.AppSettings;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -39,7 +39,7 @@ namespace OBLELIX
             AddPrnn(382, 80, true);
 
             // Pipe columns.
-            prnnResultSummaryVM.AddFieldRaw("Line Type", item => DesignBasisGridHelper.SafeGet(item, PIPE_TYPE_INDEX), columnName: "LineType", width: 240, minWidth: 240, isVisible: true);
+            prnnResultSummaryVM.AddFieldRaw("Line Type", item => DesignBasisGridHelper.SafeGet(item, PIPE_TYPE_INDEX), key: "LineType", width: 240, minWidth: 240);
             AddPrnn(11, 80, true);
             AddPrnn(12, 80, true);
             AddPrnn(17, 80, true);
@@ -73,7 +73,7 @@ namespace OBLELIX
             AddFlow(201, 160, true);
 
             // Flowmeter columns
-            flowResultSummaryVM.AddFieldRaw("Flowmeter Type", item => DesignBasisGridHelper.SafeGet(item, 991), columnName: "FlowmeterType", width: 180, minWidth: 180, isVisible: true);
+            flowResultSummaryVM.AddFieldRaw("Flowmeter Type", item => DesignBasisGridHelper.SafeGet(item, 991), key: "FlowmeterType", width: 180, minWidth: 180);
             AddFlow(1104, 90, true);
             AddFlow(1105, 90, true);
             AddFlow(1106, 90, true);
@@ -103,7 +103,7 @@ namespace OBLELIX
             AddCvlv(201, 160, true);
 
             // Control valve columns
-            cvlvResultSummaryVM.AddFieldRaw("Control Valve Type", item => DesignBasisGridHelper.SafeGet(item, 991), columnName: "ControlValveType", width: 180, minWidth: 180, isVisible: true);
+            cvlvResultSummaryVM.AddFieldRaw("Control Valve Type", item => DesignBasisGridHelper.SafeGet(item, 991), key: "ControlValveType", width: 180, minWidth: 180);
             AddCvlv(1104, 90, true);
             AddCvlv(1105, 90, true);
             AddCvlv(1106, 90, true);
@@ -133,8 +133,8 @@ namespace OBLELIX
             AddHexr(201, 160, true);
 
             // Heat exchanger columns
-            hexrResultSummaryVM.AddFieldRaw("Shell Service Type", item => DesignBasisGridHelper.SafeGet(item, HEXR_SHELL_TYPE_INDEX), columnName: "ShellServiceType", width: 180, minWidth: 180, isVisible: true);
-            hexrResultSummaryVM.AddFieldRaw("Tube Service Type", item => DesignBasisGridHelper.SafeGet(item, HEXR_TUBE_TYPE_INDEX), columnName: "TubeServiceType", width: 180, minWidth: 180, isVisible: true);
+            hexrResultSummaryVM.AddFieldRaw("Shell Service Type", item => DesignBasisGridHelper.SafeGet(item, HEXR_SHELL_TYPE_INDEX), key: "ShellServiceType", width: 180, minWidth: 180);
+            hexrResultSummaryVM.AddFieldRaw("Tube Service Type", item => DesignBasisGridHelper.SafeGet(item, HEXR_TUBE_TYPE_INDEX), key: "TubeServiceType", width: 180, minWidth: 180);
             AddHexr(1104, 90, true);
             AddHexr(1105, 90, true);
             AddHexr(1106, 90, true);
@@ -167,7 +167,7 @@ namespace OBLELIX
             AddHets(201, 160, true);
 
             // Heater columns
-            hetsResultSummaryVM.AddFieldRaw("Heater Type", item => DesignBasisGridHelper.SafeGet(item, 991), columnName: "HeaterType", width: 180, minWidth: 180, isVisible: true);
+            hetsResultSummaryVM.AddFieldRaw("Heater Type", item => DesignBasisGridHelper.SafeGet(item, 991), key: "HeaterType", width: 180, minWidth: 180);
             AddHets(1104, 90, true);
             AddHets(1105, 90, true);
             AddHets(1106, 90, true);
