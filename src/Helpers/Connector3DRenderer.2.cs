@@ -15,7 +15,6 @@ using Application = System.Windows.Application;
 using DashStyle = System.Drawing.Drawing2D.DashStyle;
 using SDXColor = SharpDX.Color;
 using SDXVector3 = SharpDX.Vector3;
-using Shared2D = OBLELIX.Helpers.Shared2DRenderer;
 
 namespace OBLELIX.Helpers
 {
@@ -424,7 +423,7 @@ namespace OBLELIX.Helpers
                 innerDiameter,
                 outerDiameter,
                 thickness,
-                protectStubEnds: true);
+                includeFlanges: true);
 
             // Data[2] is the item tag; with no tag, selection bounds are not registered, but they
             // are still returned.

@@ -10,8 +10,6 @@ using System.Text.Json.Serialization;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
-using static OBLELIX.Helpers.CommonHelper;
-using static OBLELIX.Helpers.Shape3DGeometryHelper;
 using KeyEventArgs = System.Windows.Input.KeyEventArgs;
 using MessageBox = System.Windows.MessageBox;
 using MouseEventArgs = System.Windows.Input.MouseEventArgs;
@@ -229,6 +227,29 @@ namespace OBLELIX.Helpers
                 $"obstacles={obstacles.Count}, start={V3(start)}, goal={V3(goal)}");
 
             return result;
+
+            // An obstacle blocks a seed leg when the leg's tube box, widened by the axis-line
+            // clearance, overlaps it.
+            void AddBlockersOnStraightSegment(SharpDX.Vector3 a, SharpDX.Vector3 b)
+            {
+                float pad = GetAabbGraphAxisObstacleOffset(outerDiameter, routeGrid);
+                var min = SharpDX.Vector3.Min(a, b) - new SharpDX.Vector3(pad);
+                var max = SharpDX.Vector3.Max(a, b) + new SharpDX.Vector3(pad);
+                for (int i = 0; i < obstacles.Count; i++)
+                {
+                    var o = obstacles[i];
+                    if (min.X < o.Max.X && max.X > o.Min.X &&
+                        min.Y < o.Max.Y && max.Y > o.Min.Y &&
+                        min.Z < o.Max.Z && max.Z > o.Min.Z)
+                        AddObstacle(i);
+                }
+            }
+
+            void AddObstacle(int index)
+            {
+                if (seen.Add(index))
+                    result.Add(obstacles[index]);
+            }
         }
 
         private static void AddBlockersOnSeedRoute(
