@@ -300,6 +300,8 @@ namespace OBLELIX.Helpers
         {
             while (pipe.Data.Count <= Index522_WayPointSpools) pipe.Data.Add("");
             pipe.Data[Index522_WayPointSpools] = JsonSerializer.Serialize(spools ?? new List<Shape3DRenderer.WayPointSpool522Dto>());
+            GetPipeSize(pipe, out _, out _, out float outer);
+            RegisterWayPointSpoolBounds(pipe, outer);
         }
 
         private static List<Shape3DRenderer.WayPointSpool522Dto> ReadWayPointSpools522(DrawingItem pipe)
@@ -332,9 +334,16 @@ namespace OBLELIX.Helpers
             return true;
         }
 
+        /// <summary>Waypoint tags of each pipe tag, so a pipe is not reported colliding with its own spools.</summary>
+        private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, string[]> WayPointTagsByPipe = new(StringComparer.Ordinal);
+
         private static void RegisterWayPointSpoolBounds(DrawingItem pipe, float outerDiameter)
         {
-            foreach (var spool in ReadWayPointSpools522(pipe))
+            var spools = ReadWayPointSpools522(pipe);
+            string pipeTag = pipe.Data.Count > 2 ? pipe.Data[2] ?? "" : "";
+            if (!string.IsNullOrWhiteSpace(pipeTag))
+                WayPointTagsByPipe[pipeTag] = spools.Select(s => s.wpTag).Where(t => !string.IsNullOrWhiteSpace(t)).ToArray();
+            foreach (var spool in spools)
             {
                 if (string.IsNullOrWhiteSpace(spool.wpTag) || !TryGetSpoolEnds(spool, out Vector3 p0, out _, out Vector3 p1, out _))
                     continue;
@@ -404,6 +413,8 @@ namespace OBLELIX.Helpers
             {
                 if (!string.IsNullOrWhiteSpace(t)) excluded.Add(t);
             }
+            if (!string.IsNullOrWhiteSpace(tag) && WayPointTagsByPipe.TryGetValue(tag, out string[] wpTags))
+                excluded.UnionWith(wpTags);
             return Shape3DRenderer.ShapeBoundsManager.FindIntersectingTags(pipeBoxes, excluded);
         }
 

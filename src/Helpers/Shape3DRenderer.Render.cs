@@ -242,8 +242,8 @@ public static partial class Shape3DRenderer
         var axis = PlanAxis(rot);
         bool inline = code.StartsWith("mvlv") || code.StartsWith("cvlv") || code.StartsWith("chek") || code.StartsWith("stra") ||
                       code.StartsWith("bran") || code.StartsWith("batl") || code.StartsWith("flow") || code.StartsWith("redu") ||
-                      code.StartsWith("pump") || code.StartsWith("hdru");
-        int inlineNo = 0;
+                      code.StartsWith("pump");
+        bool usedStart = false, usedEnd = false;
 
         for (int slot = 3; slot <= 22 && slot < item.Data.Count; slot++)
         {
@@ -260,16 +260,24 @@ public static partial class Shape3DRenderer
             DxVector3 basePt, dir;
             if (inline && !body.IsBox)
             {
+                // Inlets ("i...") take the start end of the body and outlets ("o...") the far end;
+                // a pump's discharge, and any further branch, leaves the middle crosswise.
                 var along = SafeDir(body.P2 - body.P1);
-                if (inlineNo == 0) { basePt = body.P1; dir = -along; }
-                else if (inlineNo == 1 && !code.StartsWith("pump")) { basePt = body.P2; dir = along; }
+                bool pump = code.StartsWith("pump");
+                bool inlet = conn.StartsWith("i", StringComparison.OrdinalIgnoreCase);
+                if (!usedStart && (inlet || (!pump && usedEnd)))
+                {
+                    basePt = body.P1; dir = -along; usedStart = true;
+                }
+                else if (!usedEnd && !pump)
+                {
+                    basePt = body.P2; dir = along; usedEnd = true;
+                }
                 else
                 {
-                    // Pump discharge and branch outlets leave the middle of the body crosswise.
-                    dir = MathF.Abs(along.Y) > 0.9f ? axis : (code.StartsWith("pump") ? DxVector3.UnitY : DxVector3.Cross(DxVector3.UnitY, along));
+                    dir = MathF.Abs(along.Y) > 0.9f ? axis : (pump ? DxVector3.UnitY : DxVector3.Cross(DxVector3.UnitY, along));
                     basePt = (body.P1 + body.P2) * 0.5f + dir * (body.Diameter / 2f);
                 }
-                inlineNo++;
             }
             else
             {
@@ -432,7 +440,10 @@ public static partial class Shape3DRenderer
             if (string.IsNullOrWhiteSpace(conn) || conn == "<empty>" || item.Data.Count <= 2510 + slot ||
                 !TryParseFlangeSlot(item.Data[2510 + slot], out var pos, out _))
                 continue;
-            var label = new TextBlock { Text = conn, Tag = labelTag, FontSize = 11, IsHitTestVisible = false };
+            string text = conn.Trim();
+            if (text.Length > 1 && (text[0] == 'i' || text[0] == 'o' || text[0] == 'I' || text[0] == 'O'))
+                text = text.Substring(1).Trim();
+            var label = new TextBlock { Text = text, Tag = labelTag, FontSize = 11, IsHitTestVisible = false };
             if (w > 1f && h > 1f && view.Camera != null)
             {
                 var screen = new SharpDX.Viewport(0, 0, (int)w, (int)h).Project(pos,
