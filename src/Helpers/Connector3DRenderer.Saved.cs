@@ -356,7 +356,8 @@ namespace OBLELIX.Helpers
         /// <summary>
         /// One spool per waypoint, in waypoint order: a straight of two flange lengths plus one
         /// outer diameter, centred on the waypoint, along its plan axis (rotation about +Y) when
-        /// Horizontal or along +Y when Vertical, reversed by flip "Reverse". The route reaches side
+        /// Horizontal (degrees from +X toward +Z) or along +Y when Vertical, reversed by flip
+        /// "Flipped": the flow direction the 3D view stores for the waypoint. The route reaches side
         /// 1 and leaves from side 0; each flange direction points out of the spool.
         /// </summary>
         private static List<Shape3DRenderer.WayPointSpool522Dto> BuildPipeWayPointSpools522(
@@ -377,9 +378,9 @@ namespace OBLELIX.Helpers
                 else
                 {
                     float ra = wp.rotation * MathF.PI / 180f;
-                    axis = new Vector3(MathF.Cos(ra), 0f, -MathF.Sin(ra));
+                    axis = new Vector3(MathF.Cos(ra), 0f, MathF.Sin(ra));
                 }
-                if (string.Equals((wp.flip ?? "").Trim(), "Reverse", StringComparison.OrdinalIgnoreCase))
+                if (string.Equals((wp.flip ?? "").Trim(), "Flipped", StringComparison.OrdinalIgnoreCase))
                     axis = -axis;
 
                 var center = new Vector3(wp.x, wp.y, wp.z);

@@ -105,7 +105,7 @@ public static partial class Shape3DRenderer
             if (p.IsBox)
             {
                 float ra = p.Rotation * MathF.PI / 180f;
-                var xAxis = new DxVector3(MathF.Cos(ra), 0f, -MathF.Sin(ra));
+                var xAxis = new DxVector3(MathF.Cos(ra), 0f, MathF.Sin(ra));
                 mb.AddBox(p.Center, xAxis, DxVector3.UnitY, p.Size.X, p.Size.Y, p.Size.Z);
             }
             else
@@ -217,6 +217,18 @@ public static partial class Shape3DRenderer
             var dir = horizontal ? axis : DxVector3.UnitY;
             parts.Add(ShapePart.Cylinder(basePt - dir * (h / 2f), basePt + dir * (h / 2f), d));
         }
+        else if (code.StartsWith("pits") || code.StartsWith("floo") || code.StartsWith("rack"))
+        {
+            // Pits, floors and racks: the stored point is a plan corner; depth 1982 runs along the
+            // plan axis, width 1981 across it, height 1983 (a rack up to its highest tier).
+            bool pit = code.StartsWith("pits"), floor = code.StartsWith("floo");
+            float w = F(item, 1981, pit || floor ? 1f : 6f), dp = F(item, 1982, pit || floor ? 1f : 12f);
+            float ht = F(item, 1983, pit ? 0.5f : floor ? 0.2f : 8f);
+            if (!pit && !floor)
+                for (int i = 2013; i <= 2022; i++) ht = MathF.Max(ht, F(item, i, ht));
+            var perp = DxVector3.Cross(axis, DxVector3.UnitY);
+            parts.Add(ShapePart.Box(basePt - axis * (dp / 2f) - perp * (w / 2f), new DxVector3(dp, ht, w), rot));
+        }
         else
             parts.Add(ShapePart.Box(basePt + DxVector3.UnitY * (d / 2f), new DxVector3(h, d, d), rot));
 
@@ -283,7 +295,7 @@ public static partial class Shape3DRenderer
             {
                 string alloc = Get(item, 1940 + slot).Trim();
                 float ang = (F(item, 900 + slot, 0f) + rot) * MathF.PI / 180f;
-                var radial = new DxVector3(MathF.Cos(ang), 0f, -MathF.Sin(ang));
+                var radial = new DxVector3(MathF.Cos(ang), 0f, MathF.Sin(ang));
                 float offset = F(item, 1820 + slot, 0f);
                 var center = (bounds.Min + bounds.Max) * 0.5f;
                 if (alloc.Equals("Top", StringComparison.OrdinalIgnoreCase))
@@ -580,7 +592,7 @@ public static partial class Shape3DRenderer
     private static DxVector3 PlanAxis(float rotationDeg)
     {
         float ra = rotationDeg * MathF.PI / 180f;
-        return new DxVector3(MathF.Cos(ra), 0f, -MathF.Sin(ra));
+        return new DxVector3(MathF.Cos(ra), 0f, MathF.Sin(ra));
     }
 
     private static DxVector3 SafeDir(DxVector3 v)
