@@ -286,17 +286,27 @@ namespace OBLELIX.Helpers
             var xs = BuildAabbGraphAxisValues(start.X, goal.X, source, 0, outerDiameter, routeGrid);
             var ys = BuildAabbGraphAxisValues(start.Y, goal.Y, source, 1, outerDiameter, routeGrid);
             var zs = BuildAabbGraphAxisValues(start.Z, goal.Z, source, 2, outerDiameter, routeGrid);
+            AddAabbGraphApproachAxisValues(xs, ys, zs, start, goal,
+                startDir.LengthSquared() > 1e-12f ? startDir : null,
+                arriveDir.LengthSquared() > 1e-12f ? arriveDir : null,
+                outerDiameter, routeGrid);
             int sx = FindAxisValueIndex(xs, start.X), sy = FindAxisValueIndex(ys, start.Y), sz = FindAxisValueIndex(zs, start.Z);
             int gx = FindAxisValueIndex(xs, goal.X), gy = FindAxisValueIndex(ys, goal.Y), gz = FindAxisValueIndex(zs, goal.Z);
             if (sx < 0 || sy < 0 || sz < 0 || gx < 0 || gy < 0 || gz < 0)
                 return false;
 
             // A bend costs the arc's two tangents plus one grid cell, so fewer bends win over
-            // slightly shorter runs.
+            // slightly shorter runs. A straight between two bends must hold both tangents, and the
+            // last run before a bend at the goal the bend-to-bend minimum as well.
             float bendCost = TangentLen(outerDiameter * ElbowRadiusFactor, MathF.PI / 2f) * 2f + routeGrid;
+            float bendToBendMin = GetAabbGraphBendToBendCornerMin(outerDiameter);
+            float endToBendMin = GetAabbGraphEndToBendCornerMin(outerDiameter);
             var startState = new AabbGraphState(sx, sy, sz, (sbyte)MathF.Sign(startDir.X), (sbyte)MathF.Sign(startDir.Y), (sbyte)MathF.Sign(startDir.Z));
             var open = new PriorityQueue<AabbGraphState, float>();
             var g = new Dictionary<AabbGraphState, float> { [startState] = 0f };
+            // Length of the straight run that ends in each state; the run off the start stub has
+            // the flange straight behind it and never limits the first bend.
+            var run = new Dictionary<AabbGraphState, float> { [startState] = float.MaxValue };
             var came = new Dictionary<AabbGraphState, AabbGraphState>();
             var closed = new HashSet<AabbGraphState>();
             open.Enqueue(startState, GetAabbGraphHeuristic(start, goal));
@@ -330,14 +340,23 @@ namespace OBLELIX.Helpers
                         continue;
 
                     Vector3 nextPos = ToAabbGraphPoint(next, xs, ys, zs);
-                    float cost = g[cur] + (nextPos - curPos).Length();
-                    if (HasAabbGraphDir(cur) && Vector3.Dot(dir, curDir) < 0.99f)
+                    float hop = (nextPos - curPos).Length();
+                    bool turn = HasAabbGraphDir(cur) && Vector3.Dot(dir, curDir) < 0.99f;
+                    if (turn && run[cur] + 1e-4f < bendToBendMin)
+                        continue;
+                    float nextRun = turn || !HasAabbGraphDir(cur) ? hop : MathF.Min(float.MaxValue, run[cur] + hop);
+                    bool turnAtGoal = atGoal && arriveDir.LengthSquared() > 1e-12f && Vector3.Dot(dir, arriveDir) < 0.99f;
+                    if (atGoal && nextRun + 1e-4f < (turnAtGoal ? bendToBendMin : endToBendMin) && (turn || turnAtGoal))
+                        continue;
+                    float cost = g[cur] + hop;
+                    if (turn)
                         cost += bendCost;
-                    if (atGoal && arriveDir.LengthSquared() > 1e-12f && Vector3.Dot(dir, arriveDir) < 0.99f)
+                    if (turnAtGoal)
                         cost += bendCost;
                     if (closed.Contains(next) || (g.TryGetValue(next, out float known) && known <= cost))
                         continue;
                     g[next] = cost;
+                    run[next] = nextRun;
                     came[next] = cur;
                     open.Enqueue(next, cost + GetAabbGraphHeuristic(nextPos, goal));
                 }

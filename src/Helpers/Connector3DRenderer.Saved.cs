@@ -256,7 +256,7 @@ namespace OBLELIX.Helpers
         /// </summary>
         private static bool TryGetPipeFlangeInfo(
             List<DrawingItem> allItems, DrawingItem pipe,
-            out Vector3 startPos, out Vector3 endPos, out Vector3 startDir, out Vector3 endDir)
+            out Vector3 startPos, out Vector3 startDir, out Vector3 endPos, out Vector3 endDir)
         {
             startPos = endPos = startDir = endDir = Vector3.Zero;
             if (allItems == null || pipe?.Data == null || pipe.Data.Count <= 382)
@@ -281,7 +281,7 @@ namespace OBLELIX.Helpers
             string text = shape.Data.Count > 2510 + slot ? shape.Data[2510 + slot] : "";
             if (!Shape3DRenderer.TryParseFlangeSlot(text, out pos, out dir))
             {
-                Shape3DRenderer.RenderShapeGeometryAndObstacle(null, null, shape, allItems, false, false);
+                Shape3DRenderer.LayoutShape(shape, allItems, out _, out _);
                 text = shape.Data.Count > 2510 + slot ? shape.Data[2510 + slot] : "";
                 if (!Shape3DRenderer.TryParseFlangeSlot(text, out pos, out dir))
                     return false;

@@ -186,7 +186,7 @@ namespace OBLELIX.Helpers
                 return false;
             }
 
-            SaveStartEndFlangeData(pipe, startFlangePos, startDir, endFlangePos, endDir, routeKind: "init");
+            SaveStartEndFlangeData(pipe, startFlangePos, endFlangePos, startDir, endDir, routeKind: "init");
 
             UpdatePipeElevation(pipe);
 

@@ -75,29 +75,9 @@ public static partial class Shape3DRenderer
 
     private static void RenderShape(Viewport3DX view, DrawingItem item, List<DrawingItem> allItems, bool visible, bool bringToFront)
     {
-        if (item?.Data == null || item.Data.Count <= 2)
+        if (!LayoutShape(item, allItems, out var parts, out var nozzles) || view == null || !visible)
             return;
         string tag = item.Data[2] ?? "";
-        string code = Get(item, 1);
-        // Waypoints are drawn as spools of their pipe (Connector3DRenderer.RenderWayPointSpoolsFrom522).
-        if (code.StartsWith("wayp", StringComparison.OrdinalIgnoreCase))
-            return;
-
-        var parts = BuildShapeBody(item);
-        var nozzles = BuildNozzles(item, allItems);
-        foreach (var n in nozzles)
-        {
-            while (item.Data.Count <= 2510 + n.Slot) item.Data.Add("");
-            item.Data[2510 + n.Slot] = FormatFlangePosition(n.Flange, n.Dir);
-            parts.Add(ShapePart.Cylinder(n.Base, n.Flange, n.Bore));
-        }
-
-        var boxes = parts.Select(p => p.Bounds).ToList();
-        ObstacleManager.ReplaceAabbTag(tag, boxes);
-        ShapeBoundsManager.ReplaceAabbTag(tag, boxes);
-
-        if (view == null || !visible)
-            return;
 
         var mb = new MeshBuilder();
         foreach (var p in parts)
@@ -128,6 +108,35 @@ public static partial class Shape3DRenderer
             Tag = tag
         };
         view.Items.Add(mesh);
+    }
+
+    /// <summary>
+    /// Lays the shape out without drawing: body and nozzles, the flange positions written to
+    /// Data[2510+slot], and its obstacle and selection boxes registered. False for items without
+    /// data and for waypoints (drawn as spools of their pipe by RenderWayPointSpoolsFrom522).
+    /// </summary>
+    public static bool LayoutShape(DrawingItem item, List<DrawingItem> allItems,
+        out List<ShapePart> parts, out List<NozzleGeometry> nozzles)
+    {
+        parts = new List<ShapePart>();
+        nozzles = new List<NozzleGeometry>();
+        if (item?.Data == null || item.Data.Count <= 2 || Get(item, 1).StartsWith("wayp", StringComparison.OrdinalIgnoreCase))
+            return false;
+        string tag = item.Data[2] ?? "";
+
+        parts = BuildShapeBody(item);
+        nozzles = BuildNozzles(item, allItems);
+        foreach (var n in nozzles)
+        {
+            while (item.Data.Count <= 2510 + n.Slot) item.Data.Add("");
+            item.Data[2510 + n.Slot] = FormatFlangePosition(n.Flange, n.Dir);
+            parts.Add(ShapePart.Cylinder(n.Base, n.Flange, n.Bore));
+        }
+
+        var boxes = parts.Select(p => p.Bounds).ToList();
+        ObstacleManager.ReplaceAabbTag(tag, boxes);
+        ShapeBoundsManager.ReplaceAabbTag(tag, boxes);
+        return true;
     }
 
     /// <summary>
