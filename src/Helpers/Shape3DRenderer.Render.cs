@@ -238,6 +238,13 @@ public static partial class Shape3DRenderer
             var perp = DxVector3.Cross(axis, DxVector3.UnitY);
             parts.Add(ShapePart.Box(basePt - axis * (dp / 2f) - perp * (w / 2f), new DxVector3(dp, ht, w), rot));
         }
+        else if (code.StartsWith("tlor"))
+        {
+            // Lorry: a block of length 1982 along the plan axis, width 1981 and height 1983 standing
+            // on its point (the drop defaults 15 x 2.5 x 4).
+            float w = F(item, 1981, 2.5f), len = F(item, 1982, 15f), ht = F(item, 1983, 4f);
+            parts.Add(ShapePart.Box(basePt + DxVector3.UnitY * (ht / 2f), new DxVector3(len, ht, w), rot));
+        }
         else
             parts.Add(ShapePart.Box(basePt + DxVector3.UnitY * (d / 2f), new DxVector3(h, d, d), rot));
 
@@ -481,8 +488,8 @@ public static partial class Shape3DRenderer
 
     /// <summary>
     /// Adds the paved ground (tag "Ground"): the plot of the settings (width Data[501] along X,
-    /// length Data[502] along Z, from the origin), grown to hold the given items. An existing ground
-    /// is kept unless forceShow, which builds it again.
+    /// length Data[502] along Z, from the origin), grown to hold the given items, open where a pit
+    /// among them lies. An existing ground is kept unless forceShow, which builds it again.
     /// </summary>
     public static void AddGroundPaved(Viewport3DX view, List<DrawingItem> items = null, bool forceShow = false)
     {
@@ -494,8 +501,9 @@ public static partial class Shape3DRenderer
         var plot = GetGroundRect(items);
         var mb = new MeshBuilder();
         float thickness = 0.02f;
-        mb.AddBox(new DxVector3((plot.MinX + plot.MaxX) / 2f, -thickness / 2f, (plot.MinZ + plot.MaxZ) / 2f),
-            DxVector3.UnitX, DxVector3.UnitY, plot.MaxX - plot.MinX, thickness, plot.MaxZ - plot.MinZ);
+        foreach (var (minX, minZ, maxX, maxZ) in GetGroundCells(plot, items))
+            mb.AddBox(new DxVector3((minX + maxX) / 2f, -thickness / 2f, (minZ + maxZ) / 2f),
+                DxVector3.UnitX, DxVector3.UnitY, maxX - minX, thickness, maxZ - minZ);
         view.Items.Add(new MeshGeometryModel3D
         {
             Geometry = mb.ToMeshGeometry3D(),
@@ -503,6 +511,36 @@ public static partial class Shape3DRenderer
             Tag = GroundTag,
             IsHitTestVisible = false
         });
+    }
+
+    /// <summary>
+    /// The paved cells of the plot: the plot cut along the plan bounds of the pits among the items,
+    /// leaving out the cells a pit covers.
+    /// </summary>
+    public static List<(float MinX, float MinZ, float MaxX, float MaxZ)> GetGroundCells(
+        (float MinX, float MinZ, float MaxX, float MaxZ) plot, List<DrawingItem> items)
+    {
+        var pits = (items ?? []).Where(it => it?.Data != null && it.Data.Count > 2001 &&
+                                             Get(it, 1).StartsWith("pits", StringComparison.OrdinalIgnoreCase))
+            .Select(it => Combine(BuildShapeBody(it).Select(p => p.Bounds))).ToList();
+        var xs = new SortedSet<float> { plot.MinX, plot.MaxX };
+        var zs = new SortedSet<float> { plot.MinZ, plot.MaxZ };
+        foreach (var b in pits)
+        {
+            xs.Add(Math.Clamp(b.Min.X, plot.MinX, plot.MaxX)); xs.Add(Math.Clamp(b.Max.X, plot.MinX, plot.MaxX));
+            zs.Add(Math.Clamp(b.Min.Z, plot.MinZ, plot.MaxZ)); zs.Add(Math.Clamp(b.Max.Z, plot.MinZ, plot.MaxZ));
+        }
+        var xl = xs.ToList();
+        var zl = zs.ToList();
+        var cells = new List<(float, float, float, float)>();
+        for (int i = 0; i + 1 < xl.Count; i++)
+            for (int j = 0; j + 1 < zl.Count; j++)
+            {
+                float cx = (xl[i] + xl[i + 1]) / 2f, cz = (zl[j] + zl[j + 1]) / 2f;
+                if (!pits.Any(b => cx > b.Min.X && cx < b.Max.X && cz > b.Min.Z && cz < b.Max.Z))
+                    cells.Add((xl[i], zl[j], xl[i + 1], zl[j + 1]));
+            }
+        return cells;
     }
 
     /// <summary>Plot rectangle (X, Z) of the ground: settings 501 x 502, grown by the items' positions with a 1 m margin.</summary>
