@@ -30,7 +30,7 @@ namespace OBLELIX
             var item = AllItems.FirstOrDefault(i => StringComparer.OrdinalIgnoreCase.Equals(i.Data[0], itemKey));
             if (item == null) return;
 
-            bool IsEmptyAt(int index) => MatrixRow.IsEmptyValue(item.Data[index]);
+            bool IsEmptyAt(int index) => LineCalculation.IsEmptyValue(item.Data[index]);
 
             var dataIndex = editedRow?.DataIndex ?? -1;
             var type = item.Data[1]?.ToLowerInvariant() ?? "";
@@ -125,10 +125,10 @@ namespace OBLELIX
             // Pipe items were already refreshed in 3D by the size change above, so only the other
             // types get a full shape rebuild here.
             if (!type.StartsWith("prli") && !type.StartsWith("prnn"))
-                Win3DRender.RefreshShape3D(AllItems, item, recalcZZZZ: true, fullRefresh: true);
+                Win3DRender.RefreshShape3D(AllItems, item, true, true);
             Win3DRender.Active?.RefreshSelectedGridByItem(item.Data[0]);
             if (Application.Current.MainWindow is MainWindow mw)
-                mw.RefreshDataGrid(item.Data[2], preserveScroll: true, applyBackgrounds: true);
+                mw.RefreshDataGrid(item.Data[2], true, true);
             WinHelper.MarkDirty("LightweightWorkbookGrid_Edit");
         }
 
@@ -145,7 +145,7 @@ namespace OBLELIX
 
             // The catalog is reloaded on every call so newly added classes and sizes show up in
             // the combo.
-            PipeCatalogHelper.Load(AllItems, forceReload: true);
+            PipeCatalogHelper.Load(AllItems);
             var selectedClass = pipeClassRow[itemKey]?.Trim() ?? "";
             var availableSizes = PipeCatalogHelper.PipeTotalDataEntries
                 .Where(p => p.Class == selectedClass)
@@ -409,6 +409,8 @@ namespace OBLELIX
             _dmRef = null;
         }
 
+        public void Dispose() => ReleaseWorkbookResources();
+
         private WorkbookGrid[] GetAllWorkbookGrids() =>
             new[] { WorkPrliGridW1, WorkPrliGridW2, WorkPrliGridW3, WorkPrnnGridW1, WorkPrnnGridW2, WorkPrnnGridW3,
                     WorkBatlGridW1, WorkBatlGridW2, WorkBranGridW1, WorkBranGridW2, WorkReduGridW1, WorkReduGridW2,
@@ -430,6 +432,18 @@ namespace OBLELIX
             {
                 p = VisualTreeHelper.GetParent(p);
                 if (p is T t) return t;
+            }
+            return null;
+        }
+
+        private static T? FindVisualChild<T>(DependencyObject? parent) where T : DependencyObject
+        {
+            if (parent == null) return null;
+            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(parent); i++)
+            {
+                var child = VisualTreeHelper.GetChild(parent, i);
+                if (child is T t) return t;
+                if (FindVisualChild<T>(child) is T found) return found;
             }
             return null;
         }

@@ -9,18 +9,8 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media.Media3D;
 using SharpVectors.Converters.Wpf.BaseClasses;
-using OBLELIX.Core;
-using OBLELIX.DataBase;
-using OBLELIX.Export;
 using OBLELIX.Helpers;
-using OBLELIX.Helpers.PressuseDropHelpers;
-using OBLELIX.LineWindows.WinPipeWorkbook;
 using OBLELIX.Models;
-using OBLELIX.Models.Plotting;
-using OBLELIX.Plotting;
-using OBLELIX.PressureDropRoot;
-using OBLELIX.Steam;
-using OBLELIX.Steam.Results;
 using HelixToolkit.Wpf;
 
 namespace OBLELIX
@@ -420,7 +410,7 @@ namespace OBLELIX
                 WorkBranGridW1,
                 branW1VM,
                 AllItems,
-                defaultPrefix: "bran");
+                tabPrefix: "bran");
         }
 
         void BranGridW2Initial()
@@ -429,7 +419,7 @@ namespace OBLELIX
                 WorkBranGridW2,
                 branW2VM,
                 AllItems,
-                defaultPrefix: "bran"
+                tabPrefix: "bran"
             );
         }
 
@@ -439,7 +429,7 @@ namespace OBLELIX
                 WorkBranGridR1,
                 branR1VM,
                 AllItems,
-                defaultPrefix: "bran");
+                tabPrefix: "bran");
         }
 
         /// <summary>
@@ -802,7 +792,7 @@ namespace OBLELIX
                 WorkReduGridW1,
                 reduW1VM,
                 AllItems,
-                defaultPrefix: "redu");
+                tabPrefix: "redu");
         }
 
         void ReduGridW2Initial()
@@ -811,7 +801,7 @@ namespace OBLELIX
                 WorkReduGridW2,
                 reduW2VM,
                 AllItems,
-                defaultPrefix: "redu"
+                tabPrefix: "redu"
             );
         }
 
@@ -821,7 +811,7 @@ namespace OBLELIX
                 WorkReduGridR1,
                 reduR1VM,
                 AllItems,
-                defaultPrefix: "redu");
+                tabPrefix: "redu");
         }
 
         /// <summary>

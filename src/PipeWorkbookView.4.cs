@@ -168,8 +168,8 @@ namespace OBLELIX
             if (cb.DataContext is not MatrixRow row)
                 return;
 
-            var cell = FindAncestor<DataGridCell>(cb);
-            var dg = FindAncestor<DataGrid>(cb) ?? (DataGrid)sender;
+            var cell = FindParent<DataGridCell>(cb);
+            var dg = FindParent<DataGrid>(cb) ?? (DataGrid)sender;
 
             if (cell == null || dg == null)
                 return;
@@ -630,8 +630,8 @@ namespace OBLELIX
             if (cb.DataContext is not MatrixRow row)
                 return;
 
-            var cell = FindAncestor<DataGridCell>(cb);
-            var dg = FindAncestor<DataGrid>(cb) ?? (DataGrid)sender;
+            var cell = FindParent<DataGridCell>(cb);
+            var dg = FindParent<DataGrid>(cb) ?? (DataGrid)sender;
 
             if (cell == null || dg == null)
                 return;

@@ -129,8 +129,8 @@ namespace OBLELIX
                 _prliHelperW1 = new WorkbookGridDataHelper<MatrixRow>(
                     WorkPrliGridW1,
                     prliW1VM.Rows,
-                  editRow: null,        // PRST/pP/pT aren’t relevant here
-                  editHeader: null,
+                  currentItem: null,        // PRST/pP/pT aren’t relevant here
+                  cellToDataIndex: null,
                   AllItems
                 );
             };
@@ -142,8 +142,8 @@ namespace OBLELIX
                 _prliHelperW2 = new WorkbookGridDataHelper<MatrixRow>(
                     WorkPrliGridW2,
                     prliW2VM.Rows,
-                  editRow: null,        // PRST/pP/pT aren’t relevant here
-                  editHeader: null,
+                  currentItem: null,        // PRST/pP/pT aren’t relevant here
+                  cellToDataIndex: null,
                   AllItems
                 );
             };
@@ -174,8 +174,8 @@ namespace OBLELIX
                 _prliHelperW3 = new WorkbookGridDataHelper<MatrixRow>(
                     WorkPrliGridW3,
                     prliW3VM.Rows,
-                  editRow: null,        // PRST/pP/pT aren’t relevant here
-                  editHeader: null,
+                  currentItem: null,        // PRST/pP/pT aren’t relevant here
+                  cellToDataIndex: null,
                   AllItems
                 );
             };

@@ -200,7 +200,7 @@ namespace OBLELIX
                 // mapping from an earlier source carries over.
                 if (e.Row.DataIndex == 216)
                 {
-                    e.Row.ComboSource = GetPipeLineTypeComboSource();
+                    e.Row.ComboSource = WinHelper.GetCriteriaTypes("pipe");
                     e.Row.ComboValueToDisplay.Clear();
                     e.Row.ComboDisplayToValue.Clear();
                 }

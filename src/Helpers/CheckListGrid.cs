@@ -75,9 +75,9 @@ public sealed class CheckListGrid : UserControl, IDisposable
         CommandBindings.Add(new CommandBinding(ApplicationCommands.Copy, (_, _) => CopyCells(), (_, e) => e.CanExecute = _selected.Count > 0));
     }
 
-    public void SetData(IEnumerable rows, IEnumerable<ShapeWinGridColumn> columns, Func<object, bool> getCheck, Action<object, bool> setCheck)
+    public void SetData(IEnumerable rows, IEnumerable<ShapeWinGridColumn> columns, Func<object, bool> getIsChecked, Action<object, bool> setIsChecked)
     {
-        _columns.Clear(); _columns.AddRange(columns); _getCheck = getCheck; _setCheck = setCheck;
+        _columns.Clear(); _columns.AddRange(columns); _getCheck = getIsChecked; _setCheck = setIsChecked;
         SetRows(rows);
     }
 
@@ -304,7 +304,7 @@ public sealed class CheckListGrid : UserControl, IDisposable
         if (ctrl && e.Key == Key.C) { CopyCells(); e.Handled = true; return; }
         if (ctrl && e.Key == Key.A)
         {
-            _selected.Clear(); foreach (var row in _rows) for (int c = 0; c <= _columns.Count; c++) _selected.Add((row, c));
+            _selected.Clear(); foreach (var r in _rows) for (int c = 0; c <= _columns.Count; c++) _selected.Add((r, c));
             if (_rows.Count > 0) { _active = _anchor = 0; _activeColumn = _anchorColumn = 0; }
             _body.InvalidateVisual(); e.Handled = true; return;
         }

@@ -102,6 +102,15 @@ namespace OBLELIX.Helpers
         public bool UseCombo { get; set; }
         public bool UseCheck { get; set; }
 
+        /// <summary>Row key of the AI workbook tools: the data index as text, as WorkbookGrid finds rows.</summary>
+        public string ItemKey => DataIndex.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        /// <summary>The values a combo or check row accepts; null when cells take typed values.</summary>
+        public IList<string> Rule => UseCombo ? ComboSource : UseCheck ? new[] { bool.TrueString, bool.FalseString } : null;
+        /// <summary>"Total" for derived rows computed from the item, else "".</summary>
+        public string Style => IsVirtualReadOnly ? "Total" : "";
+        /// <summary>Derived rows ignore writes, so the whole row is locked.</summary>
+        public bool Locked => IsVirtualReadOnly;
+
         /// <summary>
         /// Increments when per-column read-only updates so MultiBinding converters re-evaluate (WPF does
         /// not always re-apply Style / IsReadOnly on virtualized cells when only a separate service dict changes).
@@ -342,11 +351,11 @@ namespace OBLELIX.Helpers
                 };
             }
 
-        public static System.Windows.Data.MultiBinding MakeBoolBinding(string indexKey, bool invert)
+        public static System.Windows.Data.MultiBinding MakeBoolBinding(string indexKey, bool disabled)
             {
             return new System.Windows.Data.MultiBinding
                 {
-                Converter = new MatrixReadOnlyBoolConverter { Invert = invert },
+                Converter = new MatrixReadOnlyBoolConverter { Invert = disabled },
                 ConverterParameter = indexKey,
                 Mode = System.Windows.Data.BindingMode.OneWay,
                 Bindings =
@@ -433,11 +442,11 @@ namespace OBLELIX.Helpers
                 System.Windows.Data.BindingOperations.SetBinding(
                     control,
                     System.Windows.Controls.Control.IsEnabledProperty,
-                    MatrixReadOnlyBindingFactory.MakeBoolBinding(_indexKey, invert: true));
+                    MatrixReadOnlyBindingFactory.MakeBoolBinding(_indexKey, disabled: true));
                 System.Windows.Data.BindingOperations.SetBinding(
                     control,
                     System.Windows.Controls.Control.IsHitTestVisibleProperty,
-                    MatrixReadOnlyBindingFactory.MakeBoolBinding(_indexKey, invert: true));
+                    MatrixReadOnlyBindingFactory.MakeBoolBinding(_indexKey, disabled: true));
                 System.Windows.Data.BindingOperations.SetBinding(
                     control,
                     System.Windows.Controls.Control.OpacityProperty,

@@ -32,13 +32,13 @@ public sealed class MatrixViewModel
     /// Items need at least three tokens: 0 is the header, 1 is the type matched case-insensitively
     /// against the prefix, and 2 is the sort key. Items that are null or too short are skipped.
     /// </summary>
-    public void SetColumns(IEnumerable<DrawingItem> allItems, string typePrefix)
+    public void SetColumns(IEnumerable<DrawingItem> allItems, string gridTag)
     {
         // 1) keep only the items whose type token starts with the prefix
         _targets = allItems
             .Where(i => i?.Data != null
                      && i.Data.Count > 2
-                     && i.Data[1].StartsWith(typePrefix, StringComparison.OrdinalIgnoreCase))
+                     && i.Data[1].StartsWith(gridTag, StringComparison.OrdinalIgnoreCase))
             .OrderBy(i => i.Data[2], StringComparer.OrdinalIgnoreCase)   // stable order
             .ToList();
 

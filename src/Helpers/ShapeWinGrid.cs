@@ -285,7 +285,7 @@ public bool ShowColumnHeaders { get; set; } = true;
         _surface.InvalidateVisual();
     }
 
-    public void SetData(System.Collections.IList rows, IEnumerable<ShapeWinGridColumn> columns)
+    public void SetData(System.Collections.IList rows, params IEnumerable<ShapeWinGridColumn> columns)
     {
         SetColumns(columns);
         SetRows(rows);
@@ -796,7 +796,7 @@ public bool ShowColumnHeaders { get; set; } = true;
             return;
         // Typing starts an edit only in text-box columns. The typed character replaces the cell
         // contents instead of being added to them.
-        if (_activeRow < 0 || _activeColumn < 0 || IsCellReadOnly(_activeRow, _activeColumn) || _columns[_activeColumn].EditorType != ShapeWinGridType.TextBox)
+        if (_activeRow < 0 || _activeColumn < 0 || IsCellReadOnly(_activeRow, _activeColumn) || _columns[_activeColumn].EditorType != ShapeWinGridType.Text)
             return;
         BeginEdit(_activeRow, _activeColumn, false);
         if (_activeEditor is TextBox text)

@@ -220,10 +220,10 @@ public static class WorkbookGridSupport
         WorkbookGrid grid,
         MatrixViewModel vm,
         List<DrawingItem> items,
-        string typePrefix)
+        string tabPrefix)
     {
         GridCatalogDefaults.EnsureLoaded();
-        vm.SetColumns(items, typePrefix);
+        vm.SetColumns(items, tabPrefix);
         grid.SetData(vm.Rows, OrderNames(vm.ColumnNames, items));
     }
 
@@ -231,10 +231,10 @@ public static class WorkbookGridSupport
         WorkBookGridResult grid,
         MatrixViewModel vm,
         List<DrawingItem> items,
-        string typePrefix)
+        string tabPrefix)
     {
         GridCatalogDefaults.EnsureLoaded();
-        vm.SetColumns(items, typePrefix);
+        vm.SetColumns(items, tabPrefix);
         grid.SetData(vm.Rows, OrderNames(vm.ColumnNames, items));
     }
 
@@ -249,14 +249,16 @@ public static class WorkbookGridSupport
     public static void ResizeGrid(object sender, System.Windows.Controls.Primitives.DragDeltaEventArgs e)
     {
         if (sender is not System.Windows.Controls.Primitives.Thumb thumb ||
-            System.Windows.Media.VisualTreeHelper.GetParent(thumb) is not System.Windows.Controls.Grid grid)
+            System.Windows.Media.VisualTreeHelper.GetParent(thumb) is not Panel grid)
         {
             return;
         }
 
+        // The bar resizes the workbook grid standing above it.
         var workbook = grid.Children
             .OfType<FrameworkElement>()
-            .FirstOrDefault(x => x is WorkbookGrid or WorkBookGridResult);
+            .Take(grid.Children.IndexOf(thumb))
+            .LastOrDefault(x => x is WorkbookGrid or WorkBookGridResult);
 
         if (workbook is null)
             return;
