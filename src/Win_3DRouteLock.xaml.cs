@@ -369,8 +369,8 @@ namespace OBLELIX
                         IsReadOnly = true
                     }
                 },
-                getCheck: row => ((RouteLockRow)row).IsChecked,
-                setCheck: (row, value) => ((RouteLockRow)row).IsChecked = value
+                getIsChecked: row => ((RouteLockRow)row).IsChecked,
+                setIsChecked: (row, value) => ((RouteLockRow)row).IsChecked = value
             );
 
             FilterGrid.HeaderCheckClicked += HeaderCheckBox_Click;
