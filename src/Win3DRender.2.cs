@@ -452,8 +452,8 @@ namespace OBLELIX
                 placementTarget,
                 GetUserColor(targets[0]),
                 ApplyUserColorToSelected3DItems,
-                allowAutomatic: false,
-                closedCallback: () =>
+                allowNoColor: false,
+                recentColorsChanged: () =>
                 {
                     if (Application.Current.MainWindow is MainWindow mw)
                         mw.RefreshFormatColorPalette();

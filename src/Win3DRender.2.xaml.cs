@@ -353,17 +353,18 @@ namespace OBLELIX
 
                 return grid;
             }
+            TextBox MakeBox(string value) => new TextBox { Text = value, VerticalContentAlignment = VerticalAlignment.Center };
             // 記錄原始值以便取消還原
-            double oldWidth = viewModel.GridWidth;
-            double oldDepth = viewModel.GridDepth;
-            double oldHeight = viewModel.GridHeight;
-            double oldSize = viewModel.GridSize;
-            double oldX = viewModel.GridX;
+            string oldWidth = viewModel.GridWidth;
+            string oldDepth = viewModel.GridDepth;
+            string oldHeight = viewModel.GridHeight;
+            string oldSize = viewModel.GridSize;
+            string oldX = viewModel.GridX;
             // GridY and GridZ are read crosswise: the box labelled Y shows GridZ and the box
             // labelled Z shows GridY. The OK and Cancel handlers undo this with the same swap, so
             // the three places must change together.
-            double oldY = viewModel.GridZ;
-            double oldZ = viewModel.GridY;
+            string oldY = viewModel.GridZ;
+            string oldZ = viewModel.GridY;
 
             // === TextBox改為使用記錄的原始值而非ViewModel中的屬性 ===
             var widthBox = MakeBox(oldWidth);   // 寬度控制 (X)
@@ -415,12 +416,12 @@ namespace OBLELIX
             {
                 // A box that does not parse keeps the current ViewModel value rather than becoming
                 // zero.
-                viewModel.GridWidth = double.TryParse(widthBox.Text, out double w) ? w : viewModel.GridWidth;
-                viewModel.GridDepth = double.TryParse(depthBox.Text, out double d) ? d : viewModel.GridDepth;
-                viewModel.GridHeight = double.TryParse(heightBox.Text, out double h) ? h : viewModel.GridHeight;
-                viewModel.GridX = double.TryParse(xBox.Text, out double x) ? x : viewModel.GridX;
-                viewModel.GridZ = double.TryParse(yBox.Text, out double y) ? y : viewModel.GridZ;
-                viewModel.GridY = double.TryParse(zBox.Text, out double z) ? z : viewModel.GridY;
+                viewModel.GridWidth = double.TryParse(widthBox.Text, out double w) ? w.ToString() : viewModel.GridWidth;
+                viewModel.GridDepth = double.TryParse(depthBox.Text, out double d) ? d.ToString() : viewModel.GridDepth;
+                viewModel.GridHeight = double.TryParse(heightBox.Text, out double h) ? h.ToString() : viewModel.GridHeight;
+                viewModel.GridX = double.TryParse(xBox.Text, out double x) ? x.ToString() : viewModel.GridX;
+                viewModel.GridZ = double.TryParse(yBox.Text, out double y) ? y.ToString() : viewModel.GridZ;
+                viewModel.GridY = double.TryParse(zBox.Text, out double z) ? z.ToString() : viewModel.GridY;
 
                 // Failed parses here leave the value at 0f because TryParse sets its out value to
                 // default.
@@ -433,7 +434,7 @@ namespace OBLELIX
                 {
                     // The argument order here differs from GridCheckBox_Click. Mind which position
                     // each value takes if the signature changes.
-                    Shape3DRenderer.RenderFull3DGrid(view1, (float)viewModel.GridWidth, (float)viewModel.GridHeight, (float)viewModel.GridDepth, sgc, mgc, lgc, (float)viewModel.GridSize, "MAIN_GRID");
+                    Shape3DRenderer.RenderFull3DGrid(view1, (float)Utils.CalculationHelper.ToDouble(viewModel.GridWidth), (float)Utils.CalculationHelper.ToDouble(viewModel.GridHeight), (float)Utils.CalculationHelper.ToDouble(viewModel.GridDepth), sgc, mgc, lgc, (float)Utils.CalculationHelper.ToDouble(viewModel.GridSize), "MAIN_GRID");
                 }
                 catch (Exception ex)
                 {
@@ -444,7 +445,7 @@ namespace OBLELIX
                     // Because this is in finally, GridSize is assigned and the dialog closes even
                     // when rendering throws. The wrapping exception still propagates out of the
                     // click handler.
-                    viewModel.GridSize = double.TryParse(sizeBox.Text, out double sgcc) ? sgcc : viewModel.GridSize; //渲染成功才賦值
+                    viewModel.GridSize = double.TryParse(sizeBox.Text, out double sgcc) ? sgcc.ToString() : viewModel.GridSize; //渲染成功才賦值
                     WinHelper.MarkDirty(nameof(GridSetup_Click));
                     win.DialogResult = true;
                     win.Close();

@@ -2,10 +2,9 @@
 
 using HelixToolkit.Wpf.SharpDX;
 using OxyPlot;
-using OBLELIX.Bridge;
 using OBLELIX.Helpers;
 using OBLELIX.Models;
-using OBLELIX.Models.AppSettings;
+using static OBLELIX.Models.AppSettings;
 using SharpDX;
 using SharpDX.Direct3D11;
 using System;
@@ -25,6 +24,10 @@ using Color = SharpDX.Color;
 using Media3D = System.Windows.Media.Media3D;
 using Point3D = System.Windows.Media.Media3D.Point3D;
 using Vector3 = SharpDX.Vector3;
+using MeshGeometry3D = HelixToolkit.Wpf.SharpDX.MeshGeometry3D;
+using DiffuseMaterial = HelixToolkit.Wpf.SharpDX.DiffuseMaterial;
+using PerspectiveCamera = HelixToolkit.Wpf.SharpDX.PerspectiveCamera;
+using OrthographicCamera = HelixToolkit.Wpf.SharpDX.OrthographicCamera;
 
 namespace OBLELIX
 {

@@ -1,39 +1,8 @@
 using Fluent;
 using OBLELIX.Helpers;
-using OBLELIX.Infrastructure;
-using OBLELIX.Infrastructure.XML;
-using OBLELIX.Lib.ExtrusionUtilities.UI;
-using OBLELIX.Lib.Generation.Standards;
-using OBLELIX.Lib.Generation.Utility;
-using OBLELIX.Lib.Generation.Utility.GeneralUtility;
-using OBLELIX.Lib.Generation.Utility.Numerical;
-using OBLELIX.Lib.Generation.Utility.Numerical.Matrix3D;
-using OBLELIX.Lib.PHASERCalcItem;
-using OBLELIX.Lib.PHASERCalcItemCollection;
-using OBLELIX.Lib.PHASERData.PHASERItemData;
-using OBLELIX.Lib.PHASERData.PHASERProjectData;
-using OBLELIX.Lib.PHASERGrid.PHASERGridClass;
-using OBLELIX.Lib.PHASERGrid.PHASERGridClass.TableGrid;
-using OBLELIX.Lib.PHASERGrid.PHASERGridClass.TableGrid.TableGridExtensions;
-using OBLELIX.Lib.PHASERItem.PHASERItemBase;
-using OBLELIX.Lib.PHASERItem.PHASERTextEditorItem;
-using OBLELIX.Lib.PHASERSheet.PHASERCBItem;
-using OBLELIX.Lib.PHASERSheet.PHASERSheetClass;
-using OBLELIX.Lib.PHASERSheet.PHASERSheetStandardItem.PHASERLSItem.PHASERBMCondition;
-using OBLELIX.Lib.PHASERSheet.PHASERSheetStandardItem.PHASERLSItem.PHASERBMItem;
-using OBLELIX.Lib.PHASERSheet.PHASERSheetStandardItem.PHASERLSItem.PHASERBMItem.Utility.Shape;
-using OBLELIX.Lib.PHASERSheet.PHASERSheetStandardItem.PHASERLSItem.PHASERLoadcase;
-using OBLELIX.Lib.PHASERSheet.PHASERSheetStandardItem.PHASERLSItem.PHASERLSTable.PHASERREBWindow;
-using OBLELIX.Lib.PHASERSheet.PHASERSheetStandardItem.PHASERLSItem.PHASERNode;
-using OBLELIX.Lib.PHASERSheet.PHASERSheetStandardItem.PHASERLSItem.PHASERSectionProfile;
-using OBLELIX.Lib.WindowsBase;
-using OBLELIX.Main.Main;
 using OBLELIX.Models;
-using OBLELIX.ParseWindows.ModePage.Setting;
 using OBLELIX.Utils;
 using OBLELIX.ViewModels;
-using PyPhaserSEC.DynamicColorCombobox;
-using PyPhaserSEC.TableGrid;
 using SharpDX;
 using SharpVectors.Converters;
 using HelixToolkit.Wpf.SharpDX;
@@ -960,7 +929,7 @@ namespace OBLELIX
             if (type.StartsWith("SHP", StringComparison.OrdinalIgnoreCase) ||
                 type.StartsWith("3DA", StringComparison.OrdinalIgnoreCase))
             {
-                return DeleteSelectedShapeFrom3DWindow(item, refreshPalette: true);
+                return DeleteSelectedShapeFrom3DWindow(item, showConfirmation: true);
             }
 
             // CON만 Data Set 도면에서 완전 삭제
@@ -977,7 +946,7 @@ namespace OBLELIX
 
                 if (!ownerWindow.DeleteSelectedConnector(
                         item,
-                        refreshPalette: true))
+                        showConfirmation: true))
                 {
                     return false;
                 }

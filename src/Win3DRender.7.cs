@@ -57,7 +57,7 @@ public partial class Win3DRender : Window
         // is read again. Only a second failure is reported to the user.
         if (!TryGetPipeRoutePoints(pipe, out var routePoints) || routePoints.Count < 2)
         {
-            RefreshConnector3D(AllItems, pipe, rerouteFromElements: false, preserveManualDirections: true, invalidateRender: true);
+            RefreshConnector3D(AllItems, pipe, refreshConnectedShapes: false);
 
             if (!TryGetPipeRoutePoints(pipe, out routePoints) || routePoints.Count < 2)
             {
@@ -136,7 +136,7 @@ public partial class Win3DRender : Window
 
         // The pipe is refreshed again after the way point is added, so its route can take the new
         // way point into account.
-        RefreshConnector3D(AllItems, pipe, rerouteFromElements: false, preserveManualDirections: true, invalidateRender: true);
+        RefreshConnector3D(AllItems, pipe, refreshConnectedShapes: false);
 
         RefreshOpenItemWindow(pipe);
         PipeWorkbookView.Active?.PipeworkRefreshByItem(pipe.Data[0]);

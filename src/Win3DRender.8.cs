@@ -7,8 +7,6 @@ using Color = System.Windows.Media.Color;
 using MouseButton = System.Windows.Input.MouseButton;
 using Matrix = System.Windows.Media.Matrix;
 using Point = System.Windows.Point;
-using News3D;
-using News3D.Models;
 using OBLELIX.Helpers;
 using OBLELIX.Models;
 using Microsoft.Win32;

@@ -346,7 +346,7 @@ namespace OBLELIX
 
             // The pipe catalog is loaded silently before Loaded fires, because pipe rendering in
             // the restore relies on it.
-            PipeCatalogHelper.Load(AllItems, silent: true);
+            PipeCatalogHelper.Load(AllItems, showMessage: false);
             Loaded += Win3DRender_Loaded;
             // The check keeps a second Start from being issued if the timer is already running.
             if (!_cameraPosTimer.IsEnabled)
@@ -442,7 +442,7 @@ namespace OBLELIX
             Helpers.Shape3DRenderer.ShapeBoundsManager.InvalidateAll();
             // The routing grid is rebuilt from project settings before pipes are rendered, because
             // pipe routing further down depends on it.
-            AppSettings.Configure3DRoutingGridFromProject(rebuildGrid: true);
+            AppSettings.Configure3DRoutingGridFromProject(force: true);
             RefreshGroundForPlotPlanUnderlay();
             RenderReferenceImage3D();
 
@@ -517,7 +517,7 @@ namespace OBLELIX
                         allItems,
                         con,
                         pipeVisible,
-                        silent: false);
+                        ignoreCrash: false);
 
                 if (!pipeRendered)
                 {

@@ -3,7 +3,6 @@ using System.Windows.Media;
 using Fluent;
 using static OBLELIX.Helpers.TextBoxHelper;
 using OBLELIX.Models;
-using OBLELIX.UOM;
 using HelixToolkit.Wpf.SharpDX.Elements2D;
 using SharpDX;
 

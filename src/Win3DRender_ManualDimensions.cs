@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using static OBLELIX.Helpers.TextBoxHelper;
 using OBLELIX.Models;
-using OBLELIX.UOM;
 using SharpDX;
 
 namespace OBLELIX

@@ -325,13 +325,13 @@ namespace OBLELIX
             HideHoverTable3D();
             if (_isMoveModeDirectDragging)
             {
-                // apply: false discards the drag in progress instead of committing a partial move.
-                EndMoveModeDirectDrag(apply: false);
+                // keepPreview: false discards the drag in progress instead of committing a partial move.
+                EndMoveModeDirectDrag(keepPreview: false);
             }
 
             if (_isMoveGizmoDragging)
             {
-                EndMoveGizmoDrag(apply: false);
+                EndMoveGizmoDrag(keepPreview: false);
             }
 
             if (viewModel != null && viewModel.IsMoveMode)
@@ -659,6 +659,37 @@ namespace OBLELIX
 
             _referenceImageBorderModel = null;
             _referenceImageHandleModels.Clear();
+        }
+
+        /// <summary>
+        /// Outline of the plot plan underlay's footprint at height y, tagged so the ground refresh
+        /// finds and removes it again.
+        /// </summary>
+        private void AddPlotOutline(Viewport3DX view, float y)
+        {
+            if (view == null || _referenceImageData == null ||
+                _referenceImageData.Width3D <= 0 || _referenceImageData.Depth3D <= 0)
+                return;
+
+            float minX = (float)_referenceImageData.PositionX;
+            float minZ = (float)_referenceImageData.PositionZ;
+            float maxX = minX + (float)_referenceImageData.Width3D;
+            float maxZ = minZ + (float)_referenceImageData.Depth3D;
+
+            var lb = new LineBuilder();
+            lb.AddLine(new Vector3(minX, y, minZ), new Vector3(maxX, y, minZ));
+            lb.AddLine(new Vector3(maxX, y, minZ), new Vector3(maxX, y, maxZ));
+            lb.AddLine(new Vector3(maxX, y, maxZ), new Vector3(minX, y, maxZ));
+            lb.AddLine(new Vector3(minX, y, maxZ), new Vector3(minX, y, minZ));
+
+            view.Items.Add(new LineGeometryModel3D
+            {
+                Geometry = lb.ToLineGeometry3D(false),
+                Color = System.Windows.Media.Color.FromRgb(90, 90, 90),
+                Thickness = 1.5,
+                Tag = "__3D_PLOT_OUTLINE__",
+                IsHitTestVisible = false
+            });
         }
     }
 }

@@ -64,12 +64,12 @@ namespace OBLELIX
             // 3DFeature 원본 데이터는 앞에서 이미 수정됨.
             foreach (DrawingItem shape in shapesToRefresh.Values)
             {
-                // Colors are left as they are; collision status of related items is refreshed per
-                // shape.
+                // Connected pipes are left to the pipe pass below; collision status of related items
+                // is refreshed per shape.
                 RefreshShape3D(
                     allItems,
                     shape,
-                    updateMaterialColors: false,
+                    refreshConnectedPipes: false,
                     refreshRelatedCollisionStatus: true);
 
                 RefreshOpenItemWindow(shape);
@@ -135,7 +135,7 @@ namespace OBLELIX
                 RefreshShape3D(
                     allItems,
                     shape,
-                    updateMaterialColors: false,
+                    refreshConnectedPipes: false,
                     refreshRelatedCollisionStatus: true);
 
                 RefreshOpenItemWindow(shape);
@@ -225,7 +225,7 @@ namespace OBLELIX
                 RefreshShape3D(
                     allItems,
                     shape,
-                    updateMaterialColors: false,
+                    refreshConnectedPipes: false,
                     refreshRelatedCollisionStatus: true);
 
                 RefreshOpenItemWindow(shape);

@@ -132,7 +132,7 @@ bool forcePipeUpdate = false)
 
                             // The collision refresh for this shape is held back and done once,
                             // together with the pipe, below.
-                            RefreshShape3D(allItems, connectedShape, updateMaterialColors: false, refreshRelatedCollisionStatus: false);
+                            RefreshShape3D(allItems, connectedShape, refreshConnectedPipes: false, refreshRelatedCollisionStatus: false);
                             
                             if (refreshRelatedCollisionStatus &&
                                 !SuppressRelatedCollisionRefresh)

@@ -17,6 +17,7 @@ using Button = System.Windows.Controls.Button;
 using Size = System.Windows.Size;
 using Brushes = System.Windows.Media.Brushes;
 using Brush = System.Windows.Media.Brush;
+using FontWeights = System.Windows.FontWeights;
 using PixelFormats = System.Windows.Media.PixelFormats;
 
 namespace OBLELIX

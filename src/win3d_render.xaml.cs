@@ -18,7 +18,6 @@ using Line3DGeometryModel3D = HelixToolkit.Wpf.SharpDX.LineGeometryModel3D;
 using OBLELIX.Utils;
 using DrawingItem = OBLELIX.Models.DrawingItem;
 using OBLELIX.ViewModels;
-using CadCircle = OBLELIX.Models.Circle;
 using System.DirectoryServices.ActiveDirectory;
 using System.Windows.Controls;
 using System.Windows.Media.Media3D;

@@ -10,10 +10,8 @@ using System.Windows.Input;
 using HelixToolkit.Wpf.SharpDX;
 using OBLELIX.Helpers;
 using OBLELIX.Models;
+using static OBLELIX.Models.AppSettings;
 using static OBLELIX.Helpers.Viewport3DCommonHelper;
-using static OBLELIX.annalysis;
-using static OBLELIX.objselViewSelect;
-using static OBLELIX.comFunction;
 using static OBLELIX.Helpers.WinHelper;
 using OrthographicCamera = HelixToolkit.Wpf.SharpDX.OrthographicCamera;
 using PerspectiveCamera = HelixToolkit.Wpf.SharpDX.PerspectiveCamera;
@@ -791,7 +789,7 @@ namespace OBLELIX
             // Projection follows the stored report setting, not the current camera type.
             // ApplySavedCameraView writes that setting, so the last applied saved view decides the
             // projection here.
-            if (System.Windows.Application.Current.MainWindow is Apps f1 &&
+            if (System.Windows.Application.Current.MainWindow is MainWindow f1 &&
                 GlobalProjectData.UserSetItem.Data[268] == "true")
             {
                 // 改正交投影！
