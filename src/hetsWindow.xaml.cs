@@ -795,7 +795,7 @@ namespace OBLELIX
 
             // ── 문서 전체 새로고침
             EquipmentWorkbookView.Active?.EquipmentworkRefreshByItem(currentItem.Data[0]);
-            (System.Windows.Application.Current.MainWindow as MainWindow)?.RefreshDataGrid(currentItem.Data[2], autoSelect: true, scrollIntoView: true);
+            (System.Windows.Application.Current.MainWindow as MainWindow)?.RefreshDataGrid(currentItem.Data[2], true, true);
         }
 
         private void CriteriaComboBox_DropDownOpened(object sender, EventArgs e)
@@ -809,7 +809,7 @@ namespace OBLELIX
 
             // Match Heater_Type; refresh immediately after the popup closes.
             EquipmentWorkbookView.Active?.EquipmentworkRefreshByItem(currentItem.Data[0]);
-            (System.Windows.Application.Current.MainWindow as MainWindow)?.RefreshDataGrid(currentItem.Data[2], autoSelect: true, scrollIntoView: true);
+            (System.Windows.Application.Current.MainWindow as MainWindow)?.RefreshDataGrid(currentItem.Data[2], true, true);
         }
 
         private void ExcludeDesignCriteriaCheckBox_Click(object sender, RoutedEventArgs e)
@@ -1044,14 +1044,14 @@ namespace OBLELIX
 
             var lineCal = new OBLELIX.Models.LineCalculation();
             hetsCalculations1(currentItem);
-            Win3DRender.RefreshShape3D(AllItems, currentItem, zoomFit: true, keepCameraDirection: true);
+            Win3DRender.RefreshShape3D(AllItems, currentItem, true, true);
             // Same double pass as in CompleteNozzleGridEdit: the pass after the refresh picks up
             // flange heights from the redrawn shape.
             hetsCalculations1(currentItem);
             lineCal.CheckAllErrorsAndRefreshOpenWindowsLocal(AllItems, currentItem);
 
             EquipmentWorkbookView.Active?.EquipmentworkRefreshByItem(currentItem.Data[2]); // shp.name
-            mainWindow.RefreshDataGrid(currentItem.Data[2], autoSelect: true, scrollIntoView: true);
+            mainWindow.RefreshDataGrid(currentItem.Data[2], true, true);
             Helpers.WinHelper.MarkDirty($"SaveOtherData ({currentItem.Data[2]})");
         }
 
@@ -1069,7 +1069,7 @@ namespace OBLELIX
 
             EquipmentWorkbookView.Active?.EquipmentworkRefreshByItem(currentItem.Data[0]); // shp.name
             Win3DRender.Active?.RefreshSelectedGridByItem(currentItem.Data[0]);
-            mainWindow.RefreshDataGrid(currentItem.Data[2], autoSelect: true, scrollIntoView: true);
+            mainWindow.RefreshDataGrid(currentItem.Data[2], true, true);
             Helpers.WinHelper.MarkDirty($"SaveMinorData ({currentItem.Data[2]})");
         }
 
@@ -1632,7 +1632,7 @@ namespace OBLELIX
                 // The second hetsCalculations1 runs nozzleHeightInput again after the shape is
                 // refreshed, so fixed heights come from the updated model.
                 hetsCalculations1(currentItem);
-                Win3DRender.RefreshShape3D(AllItems, currentItem, zoomFit: true, keepCameraDirection: true);
+                Win3DRender.RefreshShape3D(AllItems, currentItem, true, true);
                 hetsCalculations1(currentItem);
                 ApplyNozzleHeightRO();
                 lineCal.CheckAllErrorsAndRefreshOpenWindowsLocal(AllItems, currentItem);
@@ -1787,7 +1787,7 @@ namespace OBLELIX
             // 3) Render (SHP + CON 자동)
             if (item.Data[1].StartsWith("hets"))
             {
-                Helpers.Shape3DRenderer.RenderHets(view1, OverlayCanvas, item, AllItems, bringToFront: true);
+                Helpers.Shape3DRenderer.RenderHets(view1, OverlayCanvas, item, AllItems, true);
             }
             // Flange stream names (top/tail) near nozzles
             Helpers.Shape3DRenderer.AddFlangeStreamLabels(view1, OverlayCanvas, item);
@@ -1799,7 +1799,7 @@ namespace OBLELIX
             if (!GeometryTab.IsSelected) return;
 
             // (1) Render ground
-            Helpers.Shape3DRenderer.AddGroundPaved(view1, null, bringToFront: true);
+            Helpers.Shape3DRenderer.AddGroundPaved(view1, null, true);
 
             // (2) Layout pass가 끝난 뒤 줌핏 (Render 순서 변경 금지)
             Dispatcher.BeginInvoke(new Action(() =>
@@ -1832,7 +1832,7 @@ namespace OBLELIX
             if (currentItem?.Data == null || view1 == null) return;
 
             RerenderSigleShape3D(currentItem);
-            Helpers.Shape3DZoomHelper.ZoomFitSingleShape3D(view1, currentItem, view, margin, bringCurrentToFront: true);
+            Helpers.Shape3DZoomHelper.ZoomFitSingleShape3D(view1, currentItem, view, margin);
         }
 
         private void SouthView_Click(object s, RoutedEventArgs e) => ApplyFaceView("South");

@@ -2814,7 +2814,7 @@ namespace OBLELIX
             // the first usable SizeChanged, and that handler then detaches itself.
             if (!GeometryTab.IsSelected)
                 return;
-            Helpers.Shape3DRenderer.AddGroundPaved(view1, originalMaterial: null, isActive: true);
+            Helpers.Shape3DRenderer.AddGroundPaved(view1, null, true);
 
             Dispatcher.BeginInvoke(new Action(() =>
             {

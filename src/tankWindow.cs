@@ -1370,7 +1370,7 @@ namespace OBLELIX
             // The first calculation supplies base sizes for the render. The render moves the
             // nozzle flanges, and the second calculation picks up fixed Top/Bottom heights from
             // the new flange positions. Dropping either pass leaves heights one edit behind.
-            Win3DRender.RefreshShape3D(AllItems, currentItem, calcStarted: true, useGridSize: true);
+            Win3DRender.RefreshShape3D(AllItems, currentItem, true, true);
             tankCalculations1(currentItem);
             ApplyNozzleHeightRO();
             calc.CheckAllErrorsAndRefreshOpenWindowsLocal(AllItems, currentItem);
@@ -2403,14 +2403,14 @@ namespace OBLELIX
             tankCalculations1(currentItem);
             // Same two-pass order as on a type change: base sizes, then render, then recompute
             // heights from the new flanges.
-            Win3DRender.RefreshShape3D(AllItems, currentItem, calcStarted: true, useGridSize: true);
+            Win3DRender.RefreshShape3D(AllItems, currentItem, true, true);
             tankCalculations1(currentItem);
             calc.CheckAllErrorsAndRefreshOpenWindowsLocal(AllItems, currentItem);
 
             // Unlike the other saves, this refresh passes the tag (Data[2]) rather than Data[0].
             EquipmentWorkbookView.Active?.EquipmentworkRefreshByItem(currentItem.Data[2]);
 
-            mw.RefreshDataGrid(currentItem.Data[2], refresh: true);
+            mw.RefreshDataGrid(currentItem.Data[2], true);
 
             WinHelper.MarkDirty($"SaveOtherData ({currentItem.Data[2]})");
         }
@@ -2427,7 +2427,7 @@ namespace OBLELIX
 
             EquipmentWorkbookView.Active?.EquipmentworkRefreshByItem(currentItem.Data[0]);
             Win3DRender.Active?.RefreshSelectedGridByItem(currentItem.Data[0]);
-            ((System.Windows.Application.Current.MainWindow as MainWindow)).RefreshDataGrid(currentItem.Data[2], refresh: true);
+            ((System.Windows.Application.Current.MainWindow as MainWindow)).RefreshDataGrid(currentItem.Data[2], true);
 
             WinHelper.MarkDirty($"SaveMinorData ({currentItem.Data[2]})");
         }
@@ -2794,7 +2794,7 @@ namespace OBLELIX
 
             LineCalculation.UpdateRunButtonEnabledStatus(AllItems);
             EquipmentWorkbookView.Active?.EquipmentworkRefreshByItem(currentItem.Data[0]);
-            Win3DRender.RefreshShape3D(AllItems, currentItem, calcStarted: true, useGridSize: true);
+            Win3DRender.RefreshShape3D(AllItems, currentItem, true, true);
 
             WinHelper.MarkDirty($"TankLevelGrid edit ({currentItem.Data[2]})");
         }
@@ -2944,7 +2944,7 @@ namespace OBLELIX
                 tankCalculations1(currentItem);
                 // Same two-pass order: the render updates flange positions that the second
                 // calculation reads for fixed heights.
-                Win3DRender.RefreshShape3D(AllItems, currentItem, calcStarted: true, useGridSize: true);
+                Win3DRender.RefreshShape3D(AllItems, currentItem, true, true);
                 tankCalculations1(currentItem);
                 ApplyConditionHeightRO();
                 ApplyNozzleHeightRO();
@@ -3022,7 +3022,7 @@ namespace OBLELIX
                 var calc = new LineCalculation();
                 tankCalculations1(currentItem);
                 // Same two-pass order as the condition grid edit.
-                Win3DRender.RefreshShape3D(AllItems, currentItem, calcStarted: true, useGridSize: true);
+                Win3DRender.RefreshShape3D(AllItems, currentItem, true, true);
                 tankCalculations1(currentItem);
                 ApplyConditionHeightRO();
                 ApplyNozzleHeightRO();
@@ -3288,12 +3288,7 @@ namespace OBLELIX
             // Re-render the tank before fitting.
             RerenderSigleShape3D(currentItem);
 
-            Shape3DZoomHelper.ZoomFitSingleShape3D(
-                view1: view1,
-                item: currentItem,
-                view: view,
-                margin: margin,
-                includeLabels: true);
+            Shape3DZoomHelper.ZoomFitSingleShape3D(view1, currentItem, view, margin);
         }
 
         // ViewCube & Orthographic/Perspective view.

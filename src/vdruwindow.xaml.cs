@@ -1576,12 +1576,12 @@ namespace OBLELIX
             // change: the render updates flange positions that the nozzle heights depend on.
             vdruCalculations1(currentItem);
 
-            Win3DRender.RefreshShape3D(AllItems, currentItem, isTopShape: true, updateTitles: true);
+            Win3DRender.RefreshShape3D(AllItems, currentItem, true, true);
 
             vdruCalculations1(currentItem);
             linecalculation.CheckAllErrorsAndRefreshOpenWindowsLocal(AllItems, currentItem);
             EquipmentWorkbookView.Active?.EquipmentworkRefreshByItem(currentItem.Data[2]);
-            mw.RefreshDataGrid(currentItem.Data[2], isForced: true, recalcAll: true);
+            mw.RefreshDataGrid(currentItem.Data[2], true, true);
             WinHelper.MarkDirty($"SaveOtherData ({currentItem.Data[2]})");
 
         }
@@ -1600,7 +1600,7 @@ namespace OBLELIX
            
             EquipmentWorkbookView.Active?.EquipmentworkRefreshByItem(currentItem.Data[0]);
             Win3DRender.Active?.RefreshSelectedGridByItem(currentItem.Data[0]);
-            mw.RefreshDataGrid(currentItem.Data[2], isForced: true, recalcAll: true);
+            mw.RefreshDataGrid(currentItem.Data[2], true, true);
             WinHelper.MarkDirty($"SaveMinorData ({currentItem.Data[2]})");
 
         }
@@ -1934,7 +1934,7 @@ namespace OBLELIX
             LineCalculation.UpdateRunButtonEnabledStatus(AllItems);
 
             EquipmentWorkbookView.Active?.EquipmentworkRefreshByItem(currentItem.Data[0]);
-            Win3DRender.RefreshShape3D(AllItems, currentItem, isTopShape: true, updateTitles: true);
+            Win3DRender.RefreshShape3D(AllItems, currentItem, true, true);
             WinHelper.MarkDirty($"VdruLevelGrid edit ({currentItem.Data[2]})");
         }
 
@@ -2046,7 +2046,7 @@ namespace OBLELIX
 
                 vdruCalculations1(currentItem);
 
-                Win3DRender.RefreshShape3D(AllItems, currentItem, isTopShape: true, updateTitles: true);
+                Win3DRender.RefreshShape3D(AllItems, currentItem, true, true);
                 vdruCalculations1(currentItem);
 
                 ApplyConditionHeightRO();
@@ -2120,7 +2120,7 @@ namespace OBLELIX
 
                 vdruCalculations1(currentItem);                
 
-                Win3DRender.RefreshShape3D(AllItems, currentItem, isTopShape: true, updateTitles: true);                
+                Win3DRender.RefreshShape3D(AllItems, currentItem, true, true);                
                 vdruCalculations1(currentItem);
 
                 ApplyConditionHeightRO();
@@ -2264,7 +2264,7 @@ namespace OBLELIX
 
             // 2. Re-render
             if (item.Data[1].StartsWith("vdru"))
-                Shape3DRenderer.RenderVdru(view1, OverlayCanvas, item, AllItems,isTopShape:true);
+                Shape3DRenderer.RenderVdru(view1, OverlayCanvas, item, AllItems, true);
             
             
             Shape3DRenderer.AddFlangeStreamLabels(view1, OverlayCanvas, item);
