@@ -1222,9 +1222,9 @@ namespace OBLELIX
 
             // ToCleanDoubleString15 is used only for the user-entered pressures, presumably to
             // limit round-trip digits. Other fields use the default ToString.
-            item.Data[1101] = item.Data[1101] == "<empty>" ? "<empty>" : ((CalculationHelper.ToDouble(item.Data[2101])) * UnitSettingWindow.GetA("Presg")).ToCleanDoubleString15();
-            item.Data[1102] = item.Data[1102] == "<empty>" ? "<empty>" : ((CalculationHelper.ToDouble(item.Data[2102])) * UnitSettingWindow.GetA("Presg")).ToCleanDoubleString15();
-            item.Data[1103] = item.Data[1103] == "<empty>" ? "<empty>" : ((CalculationHelper.ToDouble(item.Data[2103])) * UnitSettingWindow.GetA("Presa")).ToCleanDoubleString15();
+            item.Data[1101] = item.Data[1101] == "<empty>" ? "<empty>" : CalculationHelper.ToCleanDoubleString15(CalculationHelper.ToDouble(item.Data[2101]) * UnitSettingWindow.GetA("Presg"));
+            item.Data[1102] = item.Data[1102] == "<empty>" ? "<empty>" : CalculationHelper.ToCleanDoubleString15(CalculationHelper.ToDouble(item.Data[2102]) * UnitSettingWindow.GetA("Presg"));
+            item.Data[1103] = item.Data[1103] == "<empty>" ? "<empty>" : CalculationHelper.ToCleanDoubleString15(CalculationHelper.ToDouble(item.Data[2103]) * UnitSettingWindow.GetA("Presa"));
 
             for (int i = 0; i < 20; i++)
             {
