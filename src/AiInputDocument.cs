@@ -1,5 +1,4 @@
 using OBLELIX.Models;
-using OBLELIX.Services.AI.Abstractions;
 
 namespace OBLELIX;
 

@@ -401,7 +401,7 @@ internal sealed partial class PesComputerUseAgent
         await ResumeContextDeletesAsync(client, diagnostic, token);
         // Local history drops the same ids that are queued for deletion, and the new summary is
         // added at the end.
-        var next = history.Where(old => !remove.Contains(Field(old, "id"))).ToList();
+        var next = history.Where(old => !remove.Contains(Field((JsonElement)old, "id"))).ToList();
         next.AddRange(additions);
         return next;
     }

@@ -188,7 +188,7 @@ internal sealed partial class PesComputerUseAgent
         }
         // The guide text is hashed as UTF-8 with SHA-256; any change to the built instructions
         // gives a new 64-character hex version and a new guide item in the conversation.
-        string developerGuide = BuildRunInstructions(new(), new());
+        string developerGuide = BuildRunInstructions(new Dictionary<string, string>(), new HashSet<string>());
         string guideVersion = Convert.ToHexString(SHA256.HashData(
             Encoding.UTF8.GetBytes(developerGuide)));
         object guideItem = new

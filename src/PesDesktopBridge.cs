@@ -1,5 +1,6 @@
 using OBLELIX.Models;
 using System.ComponentModel;
+using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -785,8 +786,8 @@ internal sealed class PesDesktopBridge
                 // reported as not verified rather than rejected.
                 token.ThrowIfCancellationRequested(); started = true;
                 bool wholeGroup = main.ExecuteAiNativeGroupMove(plans);
-                var state = main.GetAiPipeConnectionState(); _pipeSnapshot = state.snapshot;
-                var verifyPlans = plans.Select(p => p with { Snapshot = state.snapshot, Item = state.snapshot.Ports.TryGetValue((p.Item.Id, p.Port), out var fresh)
+                var state = main.GetAiPipeConnectionState(); _pipeSnapshot = state.Snapshot;
+                var verifyPlans = plans.Select(p => p with { Snapshot = state.Snapshot, Item = state.Snapshot.Ports.TryGetValue((p.Item.Id, p.Port), out var fresh)
                     ? fresh : throw new PesPipeRejectedException("Group member missing after native move.", "connection_rejected") }).ToArray();
                 var verifications = verifyPlans.Select(p => JsonSerializer.SerializeToElement(main.VerifyAiShapeMove(p))).ToArray();
                 var actual = verifyPlans.Select(main.ResolveAiGroupMoveBounds).ToArray();
@@ -804,7 +805,7 @@ internal sealed class PesDesktopBridge
                     verifications, uniform_translation = uniform,
                     existing_connections_and_paths_verified = safetyVerified,
                     restored, partial_changes_possible = !completed && !restored, retryable = false,
-                    native_moves = 1, sent_clicks = 0, method = "native_move", state = state.report });
+                    native_moves = 1, sent_clicks = 0, method = "native_move", state = state.PublicResult });
             });
             log("shape_group_move_result", json); return new PesPipeToolReply(json, false, !json.GetProperty("completed").GetBoolean(), 0);
         }
@@ -841,8 +842,8 @@ internal sealed class PesDesktopBridge
                 {
                     var main = PipeMain(token);
                     var state = main.GetAiPipeConnectionState();
-                    var report = main.ReadAiRoutingObstacles(state.snapshot, x, y, w, h);
-                    _pipeSnapshot = state.snapshot;
+                    var report = main.ReadAiRoutingObstacles(state.Snapshot, x, y, w, h);
+                    _pipeSnapshot = state.Snapshot;
                     return JsonSerializer.SerializeToElement(report);
                 });
                 log("routing_obstacles", json);
@@ -860,8 +861,8 @@ internal sealed class PesDesktopBridge
                 var plan = main.PrepareAiShapeMove(snapshot, id, tx, ty, null);
                 token.ThrowIfCancellationRequested(); started = true;
                 bool methodSent = main.ExecuteAiNativeShapeMove(plan);
-                var state = main.GetAiPipeConnectionState(); _pipeSnapshot = state.snapshot;
-                var finalPlan = plan with { Snapshot = state.snapshot, Item = state.snapshot.Ports.TryGetValue((id, plan.Port), out var movedPort)
+                var state = main.GetAiPipeConnectionState(); _pipeSnapshot = state.Snapshot;
+                var finalPlan = plan with { Snapshot = state.Snapshot, Item = state.Snapshot.Ports.TryGetValue((id, plan.Port), out var movedPort)
                     ? movedPort : throw new PesPipeRejectedException("Shape missing after native move.", "connection_rejected") };
                 var verification = JsonSerializer.SerializeToElement(main.VerifyAiShapeMove(finalPlan));
                 bool failed = !methodSent || verification.GetProperty("status").GetString() != "moved";
@@ -869,7 +870,7 @@ internal sealed class PesDesktopBridge
                 // and the shape's top-left is within 0.01 DIP of the start.
                 bool restored = !methodSent && verification.GetProperty("existing_connections_verified").GetBoolean() &&
                     (main.ResolveAiGroupMoveBounds(finalPlan).TopLeft - plan.Before.TopLeft).Length <= 0.01;
-                return new PesPipeToolReply(JsonSerializer.SerializeToElement(new { type = "shape_move_result", verification, state = state.report, sent_clicks = 0, method = "native_move", restored, partial_changes_possible = failed && !restored, retryable = false }), false, failed, 0);
+                return new PesPipeToolReply(JsonSerializer.SerializeToElement(new { type = "shape_move_result", verification, state = state.PublicResult, sent_clicks = 0, method = "native_move", restored, partial_changes_possible = failed && !restored, retryable = false }), false, failed, 0);
             });
             log("shape_move_result", reply.Result); return reply;
         }
@@ -888,6 +889,142 @@ internal sealed class PesDesktopBridge
             var json = JsonSerializer.SerializeToElement(new { type = started ? "move_not_verified" : "recovery_rejected", message = ex.Message, sent_clicks = sent, started, resume = modalRisk ? "Stop and inspect PES; a native modal warning or partial move may exist. Do not dismiss it blindly." : "Inspect current obstacle/placement data and correct the request. Use PNG only for unresolved UI state." });
             log("recovery_error", json); return new PesPipeToolReply(json, modalRisk, modalRisk, sent);
         }
+    }
+
+    /// <summary>
+    /// Runs one pipe tool through the native MainWindow paths. connect_pipe_pairs, delete_items and
+    /// reconnect_anchors accept only the state_id last handed out; pairs run in order and the batch
+    /// stops at the first pair that is not connected. An uncertain outcome stops the run.
+    /// </summary>
+    internal async Task<PesPipeToolReply> ExecutePipeToolAsync(string tool, JsonElement call, Action<string, object?> log, CancellationToken token)
+    {
+        JsonElement args;
+        try
+        {
+            using (var doc = JsonDocument.Parse(call.GetProperty("arguments").GetString() ?? "{}")) args = doc.RootElement.Clone();
+            switch (tool)
+            {
+                case "get_pipe_connection_state" or "get_opc_state": PipeKeys(args); break;
+                case "connect_pipe_pairs" or "pair_opcs": PipeKeys(args, "state_id", "pairs"); break;
+                case "delete_items": PipeKeys(args, "state_id", "item_ids"); break;
+                case "reconnect_anchors": PipeKeys(args, "state_id", "connections"); break;
+                default: throw new PesPipeRejectedException("Unknown pipe tool.", "connection_rejected");
+            }
+            if (tool is "connect_pipe_pairs" or "delete_items" or "reconnect_anchors"
+                && (_pipeSnapshot == null || PipeString(args, "state_id") != _pipeSnapshot.Id))
+                throw new PesPipeRejectedException("Request the latest pipe state first.", "connection_rejected");
+        }
+        catch (Exception ex) when (ex is PesPipeRejectedException or JsonException or InvalidOperationException or KeyNotFoundException)
+        {
+            var rejected = JsonSerializer.SerializeToElement(new { type = "pipe_tool_rejected", status = (ex as PesPipeRejectedException)?.Status ?? "connection_rejected", message = ex.Message, sent_clicks = 0, retryable = false });
+            log("pipe_batch_feedback", rejected);
+            return new PesPipeToolReply(rejected, false, false, 0);
+        }
+        if (tool == "get_pipe_connection_state") return new PesPipeToolReply(await ReadFreshPipeStateAsync(token), false, false, 0);
+        var dispatcher = System.Windows.Application.Current.Dispatcher;
+        if (tool != "connect_pipe_pairs")
+        {
+            try
+            {
+                return await dispatcher.InvokeAsync(() =>
+                {
+                    var main = PipeMain(token);
+                    object result = tool switch
+                    {
+                        "get_opc_state" => main.GetAiOpcState(),
+                        "pair_opcs" => main.PairAiOpcBatch(PipeString(args, "state_id"), args.GetProperty("pairs").EnumerateArray()
+                            .Select(p => { PipeKeys(p, "sender_id", "receiver_id"); return new PesOpcPair(PipeString(p, "sender_id"), PipeString(p, "receiver_id")); }).ToArray(), token),
+                        "delete_items" => main.DeleteAiItems(_pipeSnapshot!, args.GetProperty("item_ids").EnumerateArray()
+                            .Select(i => i.ValueKind == JsonValueKind.String ? i.GetString()! : throw new PesPipeRejectedException("Item IDs must be strings.", "delete_rejected")).ToArray(), token),
+                        _ => main.ReconnectAiAnchors(_pipeSnapshot!, args.GetProperty("connections").EnumerateArray()
+                            .Select(c => { PipeKeys(c, "anchor_id", "target_item", "target_port"); return new PesAnchorReconnect(PipeString(c, "anchor_id"), PipeString(c, "target_item"), PipeString(c, "target_port")); }).ToArray(), token)
+                    };
+                    // Edits invalidate the old snapshot; the fresh state goes back with the result.
+                    object? state = null;
+                    if (tool is "delete_items" or "reconnect_anchors")
+                    {
+                        var fresh = main.GetAiPipeConnectionState(); _pipeSnapshot = fresh.Snapshot; state = fresh.PublicResult;
+                    }
+                    var json = JsonSerializer.SerializeToElement(new { type = tool + "_result", result, state, sent_clicks = 0 });
+                    log("pipe_batch_feedback", json);
+                    return new PesPipeToolReply(json, false, false, 0);
+                });
+            }
+            catch (Exception ex) when (ex is PesPipeRejectedException or PesPipeExecutionException or InvalidOperationException)
+            {
+                if (tool is "delete_items" or "reconnect_anchors") _pipeSnapshot = null;
+                bool partial = ex is PesPipeExecutionException { PartialChangesPossible: true };
+                var json = JsonSerializer.SerializeToElement(new { type = tool + "_failed", status = ex is PesPipeRejectedException r ? r.Status : ex is PesPipeExecutionException e ? e.Status : "failed", message = ex.Message, partial_changes_possible = partial, sent_clicks = 0, retryable = false });
+                log("pipe_batch_feedback", json);
+                return new PesPipeToolReply(json, partial, partial, 0);
+            }
+        }
+        var snapshot = _pipeSnapshot!;
+        PesPipePair[] pairs;
+        try
+        {
+            var array = args.GetProperty("pairs");
+            if (array.ValueKind != JsonValueKind.Array || array.GetArrayLength() < 1 || array.GetArrayLength() > 100)
+                throw new PesPipeRejectedException("Supply 1..100 pairs.", "connection_rejected");
+            pairs = array.EnumerateArray().Select(p =>
+            {
+                PipeKeys(p, "from_item", "from_port", "to_item", "to_port");
+                return new PesPipePair(PipeString(p, "from_item"), PipeString(p, "from_port"), PipeString(p, "to_item"), PipeString(p, "to_port"));
+            }).ToArray();
+        }
+        catch (PesPipeRejectedException ex)
+        {
+            var rejected = JsonSerializer.SerializeToElement(new { type = "pipe_tool_rejected", status = ex.Status, message = ex.Message, sent_clicks = 0, retryable = false });
+            log("pipe_batch_feedback", rejected);
+            return new PesPipeToolReply(rejected, false, false, 0);
+        }
+        var results = new List<object>();
+        bool stopped = false, uncertain = false;
+        foreach (var pair in pairs)
+        {
+            if (stopped) { results.Add(new { status = "not_executed", pair }); continue; }
+            token.ThrowIfCancellationRequested();
+            log("pipe_pair_start", new { pair });
+            JsonElement outcome;
+            try
+            {
+                outcome = await dispatcher.InvokeAsync(() =>
+                {
+                    var main = PipeMain(token);
+                    try { return JsonSerializer.SerializeToElement(main.ConnectAiPipePair(snapshot, pair, token)); }
+                    finally { main.EndAiPipePair(snapshot); }
+                });
+            }
+            catch (Exception ex) when (ex is PesPipeRejectedException or PesPipeExecutionException or InvalidOperationException)
+            {
+                bool partial = ex is PesPipeExecutionException { PartialChangesPossible: true };
+                uncertain |= partial;
+                outcome = JsonSerializer.SerializeToElement(new { status = ex is PesPipeRejectedException r ? r.Status : ex is PesPipeExecutionException e ? e.Status : "connection_failed", pair, message = ex.Message, partial_changes_possible = partial });
+            }
+            log("pipe_pair_result", outcome);
+            results.Add(outcome);
+            string status = outcome.TryGetProperty("status", out var s) ? s.GetString() ?? "" : "";
+            if (status is not ("connected" or "already_connected")) stopped = true;
+        }
+        object? freshState = null;
+        try
+        {
+            freshState = await dispatcher.InvokeAsync(() => { var fresh = PipeMain(token).GetAiPipeConnectionState(); _pipeSnapshot = fresh.Snapshot; return fresh.PublicResult; });
+        }
+        catch (PesPipeRejectedException) { _pipeSnapshot = null; }
+        var batch = JsonSerializer.SerializeToElement(new
+        {
+            type = "pipe_batch_result",
+            requested = pairs.Length,
+            completed = !stopped,
+            results,
+            partial_changes_possible = uncertain,
+            state = freshState,
+            sent_clicks = 0,
+            resume = stopped ? "Batch stopped at the first failed pair. Earlier pipes remain; inspect results before any retry." : "All pairs verified."
+        });
+        log("pipe_batch_feedback", batch);
+        return new PesPipeToolReply(batch, uncertain, uncertain, 0);
     }
 
     internal async Task<JsonElement> PrepareWorkspaceAsync(JsonElement call, CancellationToken token)

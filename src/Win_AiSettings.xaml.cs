@@ -138,7 +138,7 @@ namespace OBLELIX
             _mcpDurationLoading = false;
         }
 
-        private void McpTaskDuration_SelectionChanged(object sender, Controls.SelectionChangedEventArgs e)
+        private void McpTaskDuration_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
         {
             if (_mcpDurationLoading || McpTaskDuration.SelectedIndex < 0 || Owner is not MainWindow) return;
             int selected = McpTaskDuration.SelectedIndex switch { 0 => 30, 1 => 60, 2 => 120, _ => 0 };
@@ -177,7 +177,7 @@ namespace OBLELIX
         }
         /// <summary>화면 조작 권한 유지 시간 선택</summary>
         private void McpDesktopControlDuration_SelectionChanged(
-            object sender, Controls.SelectionChangedEventArgs e)
+            object sender, System.Windows.Controls.SelectionChangedEventArgs e)
         {
             if (_mcpDesktopDurationLoading
                 || McpDesktopControlDuration.SelectedIndex < 0
@@ -1275,7 +1275,7 @@ namespace OBLELIX
             var bridge = _mcpBridge;
             var toolArgs = JsonSerializer.SerializeToElement(new
             {
-                json = JsonSerializer.Serialize(args.EnumerateObject()
+                arguments = JsonSerializer.Serialize(args.EnumerateObject()
                     .Where(p => p.Name != "context_id" && p.Name != "operation_id" && p.Name != "control_id")
                     .ToDictionary(p => p.Name, p => p.Value.Clone()))
             });

@@ -134,7 +134,7 @@ public partial class AiApiChatPanel
         // A new store is created when the Windows user key changes; otherwise the store is
         // reloaded from disk.
         if (_conversationStore == null || _conversationStore.UserKey != userKey)
-            _conversationStore = new PesConversationStore(userKey, resume: true);
+            _conversationStore = new PesConversationStore(userKey, load: true);
         else _conversationStore.Reload();
         ChatHistory.Text = _conversationStore.State.ChatText;
         ChatHistory.ScrollToEnd();
@@ -145,7 +145,7 @@ public partial class AiApiChatPanel
         if (!CanRun || IsBusy) return;
         try
         {
-            _conversationStore = new PesConversationStore(PesConversationStore.CurrentUserKey(), resume: false);
+            _conversationStore = new PesConversationStore(PesConversationStore.CurrentUserKey(), load: false);
             _conversationStore.Reset();
             ChatHistory.Clear();
             MessageInput.Clear();
@@ -328,7 +328,7 @@ public partial class AiApiChatPanel
             else
             {
                 runAgent = new PesComputerUseAgent(key, model,
-                    reasoningEffort: reasoningEffort, conversationStore: _conversationStore);
+                    reasoningEffort: reasoningEffort, conversation: _conversationStore);
                 AppendMessage("AI", await runAgent.RunAsync(task, documents, desktop, progress, token));
             }
         }
