@@ -157,10 +157,18 @@ namespace OBLELIX
             if (overlaps)
                 return Rejected("The footprint overlaps an existing shape. Choose a free position from the occupied bounds.");
             var before = AllItems.ToHashSet();
+            string failure = "";
             _aiPlacementTracking = true;
             try { CreatePaletteShapeCore(shapeType, symbolId, def, topLeft); }
+            catch (Exception ex) { failure = ex.Message; }
             finally { _aiPlacementTracking = false; }
             var created = AllItems.Where(i => !before.Contains(i)).ToArray();
+            if (failure.Length > 0)
+                return new
+                {
+                    status = "creation_failed", choice, created_count = created.Length,
+                    partial_changes_possible = created.Length > 0, message = failure
+                };
             var grid = created.Length == 1
                 ? FlowSheet.Children.OfType<Grid>().FirstOrDefault(g => ReferenceEquals(g.Tag, created[0])) : null;
             if (grid == null)
