@@ -100,7 +100,7 @@ public partial class Win_AiRequest : RibbonWindow
     }
     private void OptionSelectionChanged(object sender, RoutedEventArgs e)
     {
-        if (sender is RadioButton { Tag: RequestOption option } button)
+        if (sender is System.Windows.Controls.RadioButton { Tag: RequestOption option } button)
         {
             // IsChecked binds OneTime, so the model's IsSelected is kept in step here, not by the
             // binding.
