@@ -17,8 +17,22 @@ namespace OBLELIX
         private static readonly int[] AiTaskMinuteChoices = { 0, 30, 60, 120 };
         private static readonly int[] AiDesktopMinuteChoices = { 1, 2, 5, 10, 30 };
 
-        /// <summary>AI tools run only while this is set; every run and MCP tool call sets and clears it.</summary>
-        internal void SetAiRunState(bool active) => _isAiMode = active;
+        private int _aiRunDepth;
+        private bool _aiModeBeforeRun;
+
+        /// <summary>
+        /// The AI tool paths run only while _isAiMode is set. An agent run or MCP tool call sets it
+        /// for its duration; when the outermost one ends, the value from before it comes back.
+        /// </summary>
+        internal void SetAiRunState(bool active)
+        {
+            if (active)
+            {
+                if (_aiRunDepth++ == 0) _aiModeBeforeRun = _isAiMode;
+                _isAiMode = true;
+            }
+            else if (_aiRunDepth > 0 && --_aiRunDepth == 0) _isAiMode = _aiModeBeforeRun;
+        }
 
         internal int GetAiTaskDurationMinutes() => ReadAiMinutes("task-minutes.txt", AiTaskMinuteChoices, 60);
         internal void SaveAiTaskDurationMinutes(int minutes) => WriteAiMinutes("task-minutes.txt", AiTaskMinuteChoices, minutes);

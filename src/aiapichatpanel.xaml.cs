@@ -62,6 +62,18 @@ public partial class AiApiChatPanel
     private MainWindow? MainOwner => Window.GetWindow(this) as MainWindow;
     private bool CanRun => ApiModeEnabled && IsEnabled && MainOwner?.CanStartApiChat == true;
 
+    /// <summary>
+    /// What the activity log records beside each entry: the Windows account, the panel's current
+    /// status line, and whether the stored licence has not expired. Reading it changes nothing.
+    /// </summary>
+    internal (string Source, (string WindowsUser, string Note, bool IsLicensed) details) GetRuntimeLogEntry()
+    {
+        var licence = OBLELIX.Helpers.LicenseStore.Load();
+        return (ApiModeEnabled ? "API chat" : "PES",
+            (Environment.UserDomainName + "\\" + Environment.UserName, StatusText?.Text ?? "",
+                licence?.ExpiresAtUtc is { } expires && expires > DateTime.UtcNow));
+    }
+
     private static string SavedApiKeyPath =>
         Path.Combine(AppSettings.Paths.ApiChatCredentialsDirectory, "openai-key.dat");
 
