@@ -89,7 +89,7 @@ namespace OBLELIX
             _mcpTaskTimer.Tick += McpTaskTimer_Tick;
             AddHandler(System.Windows.Input.Keyboard.PreviewKeyDownEvent,
                 new System.Windows.Input.KeyEventHandler((_, e) => Win_AiLogViewer.HandleShortcut(this, e)), true);
-            Loaded += (_, _) => RefreshMcpSettingsUi();
+            Loaded += (_, _) => { LoadMcpTaskDuration(); LoadMcpDesktopControlDuration(); RefreshMcpSettingsUi(); };
             IsVisibleChanged += (_, _) =>
             {
                 if (IsVisible) RefreshMcpSettingsUi();
