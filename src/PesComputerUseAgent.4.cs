@@ -6,7 +6,6 @@ using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
 using System.Windows;
-using OBLELIX.Services;
 using Image = System.Windows.Controls.Image;
 
 namespace OBLELIX;

@@ -4,7 +4,6 @@ using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using OBLELIX.Models;
-using OBLELIX.Services;
 namespace OBLELIX;
 internal sealed class PesMcpHost{internal const int Port=37861;string _path="";readonly Func<string,JsonElement,CancellationToken,Task<object>> _execute;readonly Action<string> _status;readonly HttpListener _listener=new();readonly CancellationTokenSource _shutdown=new();readonly SemaphoreSlim _toolGate=new(1,1);readonly List<Task>_requests=[];readonly object _sync=new();readonly Dictionary<string,(string Signature,object Result)> _operations=new(StringComparer.Ordinal);IDisposable? _lease;StreamWriter? _log;Task? _loop;CancellationTokenSource? _active;string? _activeId;bool _userStopped;internal string LogPath{get;private set;}="";internal string LocalUrl=>"http://127.0.0.1:"+Port+_path;internal string EndpointPath=>_path;
 static readonly JsonSerializerOptions JsonOptions=new(){Encoder=JavaScriptEncoder.UnsafeRelaxedJsonEscaping};internal PesMcpHost(Func<string,JsonElement,CancellationToken,Task<object>> execute,Action<string> status){_execute=execute;_status=status;}
