@@ -51,46 +51,12 @@ namespace OBLELIX
     {
         #region === 1. FIELDS (Campos Privados) ===
         // Flags de control de modos/momentos
-        private bool _cutMode = false;
-        private bool _cutUsesOpcPolicy = false;
-        private bool isPastePreviewing = false;
-        private const string PesFlowsheetClipboardFormat = "OBLELIX_FLOWSHEET_CLIPBOARD";
-        private bool _pasteRequiresUnitConversion = false;
-        private const int PesUnitStartIndex = 1001;
-        private const int PesUnitEndIndex = 1018;
 
         // Colecciones internas
-        public List<DrawingItem> AllItems;
-        private Dictionary<Grid, Point> groupOriginalPositions;
-        private Dictionary<Grid, Point> groupAnnoOriginalPositions;
-        private List<DrawingItem> copiedShapes;
-        private List<DrawingItem> copiedConnectors;
-        private List<DrawingItem> copiedWayPoints;
-        private List<DrawingItem> copiedAnnotations;
-
-        private readonly List<DrawingItem> _cutCreatedAnchors = new List<DrawingItem>();
-        private readonly List<DrawingItem> _cutBackupShapes = new List<DrawingItem>();
-        private readonly List<ShapeDefinition> _cutBackupShapeDefs = new List<ShapeDefinition>();
-        private readonly List<DrawingItem> _cutBackupConnectors = new List<DrawingItem>();
-        private readonly List<DrawingItem> _cutBackupWayPoints = new List<DrawingItem>();
-
-        private readonly List<DrawingItem> _cutBackupAnnotations = new List<DrawingItem>();
-        private readonly Dictionary<string, (string flowDir, string calcDir, string mass, string fluid, string pressure, string temperature, string vapor, string oldMass)> _cutDetachedConnBackup = new Dictionary<string, (string, string, string, string, string, string, string, string)>();
-        private readonly Dictionary<string, List<(int index, string shpTag)>> _cutParentShapeRefBackup = new Dictionary<string, List<(int index, string shpTag)>>();
-        private readonly List<OpcCutPlan> _activeOpcCutPlans = new List<OpcCutPlan>();
-        private readonly Dictionary<string, DrawingItem> _cutOpcRelationBackup = new Dictionary<string, DrawingItem>();
-        private List<Grid> previewPasteGrids = new List<Grid>();
-        private List<Grid> previewPasteAnnoGrids = new List<Grid>();
-        private List<DrawingItem> previewPasteConnectors = new List<DrawingItem>();
-        private List<DrawingItem> previewPasteWayPoints = new List<DrawingItem>();
-        private List<DrawingItem> previewPasteAnnotations = new List<DrawingItem>();
-        private readonly LineCalculation calc;
         #endregion Fields
 
         #region === 3. PASTE & CUT (Finalización) ===
 
-        public Canvas FlowSheet { get; }
-        public Canvas AnnotationSheet { get; }
 
         /// <summary>
         /// Commits the previewed paste: items are placed, connectors re-anchored and routes

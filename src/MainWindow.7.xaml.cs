@@ -16,23 +16,6 @@ namespace OBLELIX;
 
 public partial class MainWindow : RibbonWindow, INotifyPropertyChanged
 {
-    private UIElement selectedElement;
-    private Viewbox cachedPreviewViewbox;
-    private string cachedPreviewShapeId;
-
-    public Canvas FlowSheet { get; }
-    public Viewbox PreviewImage { get; }
-    private Point lastPreviewPosition = new Point(0, 0);
-    public static string clickedUserShapeId;
-    private bool isDropAllowed;
-
-    // Flat list containing all elements
-    public List<DrawingItem> AllItems;
-    List<Grid> groupedGrids;
-    List<Grid> groupedAnnotations;
-    private string _activeFlowSheetId;
-
-    private readonly LineCalculation calc;
 
     public static bool isPaletteClickMode;
     public static string clickedShapeType;

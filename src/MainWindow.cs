@@ -421,7 +421,6 @@ namespace OBLELIX
             };
         }
 
-        private string _aiDocumentRevision;
         internal string AiDocumentRevision => _aiDocumentRevision;
         internal string AiDocumentName => string.IsNullOrWhiteSpace(_currentFilePath)
             ? "Untitled PES document"
