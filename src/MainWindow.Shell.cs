@@ -1,0 +1,197 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.IO;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Text.Json;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using OBLELIX.Helpers;
+using OBLELIX.Models;
+using Color = System.Windows.Media.Color;
+using Path = System.IO.Path;
+
+namespace OBLELIX
+{
+    /// <summary>
+    /// Shell members of the main window: the bound ribbon properties over the backing fields of
+    /// MainWindow.4, the backup store paths and file constants, and the per-sheet view state.
+    /// </summary>
+    public partial class MainWindow
+    {
+        private void OnPropertyChanged([CallerMemberName] string propertyName = null)
+            => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+
+        private void SetField<T>(ref T field, T value, [CallerMemberName] string propertyName = null)
+        {
+            if (EqualityComparer<T>.Default.Equals(field, value)) return;
+            field = value;
+            OnPropertyChanged(propertyName);
+        }
+
+        #region Annotation ribbon properties
+        public FontFamily SelectedFontFamilyAnno { get => _selectedFontFamilyAnno; set => SetField(ref _selectedFontFamilyAnno, value); }
+        public double SelectedFontSizeAnno { get => _selectedFontSizeAnno; set => SetField(ref _selectedFontSizeAnno, value); }
+        public Color SelectedFontColorAnno { get => _selectedFontColorAnno; set => SetField(ref _selectedFontColorAnno, value); }
+        public Color SelectedLineColorAnno { get => _selectedLineColorAnno; set => SetField(ref _selectedLineColorAnno, value); }
+        public Color SelectedFillColorAnno { get => _selectedFillColorAnno; set => SetField(ref _selectedFillColorAnno, value); }
+        public double SelectedLineThickness { get => _selectedLineThickness; set => SetField(ref _selectedLineThickness, value); }
+        public string SelectedLineStyle { get => _selectedLineStyle; set => SetField(ref _selectedLineStyle, value); }
+        public double AnnoPaddingLeft { get => _annoPaddingLeft; set => SetField(ref _annoPaddingLeft, value); }
+        public double AnnoPaddingTop { get => _annoPaddingTop; set => SetField(ref _annoPaddingTop, value); }
+        public double AnnoPaddingRight { get => _annoPaddingRight; set => SetField(ref _annoPaddingRight, value); }
+        public double AnnoPaddingBottom { get => _annoPaddingBottom; set => SetField(ref _annoPaddingBottom, value); }
+        public bool IsBoldAnno { get => _isBoldAnno; set => SetField(ref _isBoldAnno, value); }
+        public bool IsItalicAnno { get => _isItalicAnno; set => SetField(ref _isItalicAnno, value); }
+        public bool IsUnderlineAnno { get => _isUnderlineAnno; set => SetField(ref _isUnderlineAnno, value); }
+        public bool IsVertTopAnno { get => _isVertTopAnno; set => SetField(ref _isVertTopAnno, value); }
+        public bool IsVertCenterAnno { get => _isVertCenterAnno; set => SetField(ref _isVertCenterAnno, value); }
+        public bool IsVertBottomAnno { get => _isVertBottomAnno; set => SetField(ref _isVertBottomAnno, value); }
+        public bool IsHoriLeftAnno { get => _isHoriLeftAnno; set => SetField(ref _isHoriLeftAnno, value); }
+        public bool IsHoriCenterAnno { get => _isHoriCenterAnno; set => SetField(ref _isHoriCenterAnno, value); }
+        public bool IsHoriRightAnno { get => _isHoriRightAnno; set => SetField(ref _isHoriRightAnno, value); }
+        public double TextTransparency { get => _textTransparency; set => SetField(ref _textTransparency, value); }
+        public double LineTransparency { get => _lineTransparency; set => SetField(ref _lineTransparency, value); }
+        public double FillTransparency { get => _fillTransparency; set => SetField(ref _fillTransparency, value); }
+        public string Author { get => _author; set => SetField(ref _author, value); }
+        public string SelectedPipeColorOption { get => _selectedPipeColorOption; set => SetField(ref _selectedPipeColorOption, value); }
+
+        /// <summary>
+        /// Pushes the current annotation ribbon values of one group ("text", "line", "fill" or
+        /// "padding") onto every targeted annotation; any other mode applies all groups.
+        /// </summary>
+        private void ApplyCurrentAnnoPropertiesToTargets(string mode, string reason)
+        {
+            if (_suppressFontEvents) return;
+            bool changed = false;
+            foreach (Grid grid in GetTargetAnnotationGrids())
+            {
+                DrawingItem item = GetAnnoItemFromGrid(grid);
+                if (item == null) continue;
+                string type = item.Data.ElementAtOrDefault(1) ?? "";
+                bool all = mode != "text" && mode != "line" && mode != "fill" && mode != "padding";
+                if (all || mode == "text") ApplyAnnoTextOnlyToGrid(grid, item, type);
+                if (all || mode == "line") ApplyAnnoLineOnlyToGrid(grid, item, type);
+                if (all || mode == "fill") ApplyAnnoFillOnlyToGrid(grid, item, type);
+                if (all || mode == "padding") ApplyAnnoPaddingOnlyToGrid(grid, item, type);
+                changed = true;
+            }
+            if (changed) WinHelper.MarkDirty(reason);
+        }
+        #endregion
+
+        #region Format colour palette
+        private static IEnumerable<T> FindVisualChildren<T>(DependencyObject parent) where T : DependencyObject
+        {
+            if (parent == null) yield break;
+            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(parent); i++)
+            {
+                DependencyObject child = VisualTreeHelper.GetChild(parent, i);
+                if (child is T match) yield return match;
+                foreach (T descendant in FindVisualChildren<T>(child)) yield return descendant;
+            }
+        }
+
+        private static Brush TryParseBrushOrDefault(string value, string fallback, BrushConverter converter)
+        {
+            try
+            {
+                if (!string.IsNullOrWhiteSpace(value) && converter.ConvertFromString(value) is Brush brush)
+                    return brush;
+            }
+            catch (FormatException)
+            {
+            }
+            return (Brush)converter.ConvertFromString(fallback);
+        }
+
+        private void SetAnnoColorButtonNormal(Fluent.Button button)
+        {
+            button.BorderThickness = new Thickness(1);
+            button.BorderBrush = (Brush)Application.Current.FindResource("ColorSwatchNormalBorderBrush");
+            button.ApplyTemplate();
+            if (button.Template?.FindName("OuterBorder", button) is Border outerBorder)
+                outerBorder.ClearValue(Border.BackgroundProperty);
+        }
+
+        /// <summary>
+        /// The first eight swatches of the format tab share settings slots 189..196 with the
+        /// annotation rows (see ApplyAnnoColorPalette); the other eight keep their fixed colours.
+        /// </summary>
+        private void ApplyColorPalette()
+        {
+            if (AppSettings.GlobalProjectData.UserSetItem?.Data is not { } d) return;
+            var bc = new BrushConverter();
+            var buttons = new[] { BtnColor01, BtnColor02, BtnColor03, BtnColor04, BtnColor05, BtnColor06, BtnColor07, BtnColor08 };
+            for (int i = 0; i < buttons.Length; i++)
+                buttons[i].Background = TryParseBrushOrDefault(d.ElementAtOrDefault(189 + i), "#FF000000", bc);
+        }
+
+        internal void RefreshFormatColorPalette()
+        {
+            ApplyColorPalette();
+            ApplyAnnoColorPalette();
+        }
+        #endregion
+
+        #region Project file and backup constants
+        // "PES" followed by a zero byte; LoadFromPath rejects a file whose first four bytes differ.
+        private static readonly byte[] PES_MAGIC = { 0x50, 0x45, 0x53, 0x00 };
+        private static readonly JsonSerializerOptions PesJsonOptions = new() { WriteIndented = true };
+        private static readonly JsonSerializerOptions BackupJsonOptions = new() { WriteIndented = true };
+        private static string BackupDirectory => AppSettings.Paths.BackupDirectory;
+        private static string BackupIndexPath => Path.Combine(BackupDirectory, "index.json");
+        private const string BackupMutexName = "PHASER_ES_BackupStore";
+        #endregion
+
+        #region Flowsheet view state
+        private static void SaveFlowSheetViewState(FlowSheetDocumentContext context)
+        {
+            if (context == null) return;
+            context.Info.Zoom = context.CurrentZoom;
+            context.Info.HorizontalOffset = context.View.MainScrollViewer.HorizontalOffset;
+            context.Info.VerticalOffset = context.View.MainScrollViewer.VerticalOffset;
+        }
+
+        private void SaveActiveFlowSheetViewState() => SaveFlowSheetViewState(_activeFlowSheetContext);
+
+        private void SaveAllFlowSheetViewStates()
+        {
+            foreach (FlowSheetDocumentContext context in _flowSheetContexts.Values)
+                SaveFlowSheetViewState(context);
+        }
+
+        /// <summary>
+        /// Puts back the saved zoom of a sheet at once and its scroll offsets after layout, when
+        /// the scroll viewer knows its extent.
+        /// </summary>
+        private void RestoreFlowSheetViewState(FlowSheetDocumentContext context)
+        {
+            if (context == null) return;
+            double zoom = Math.Clamp(context.Info.Zoom <= 0 ? 1 : context.Info.Zoom, MinZoom, MaxZoom);
+            context.CurrentZoom = zoom;
+            context.PreviousZoom = zoom;
+            context.View.OverallSheet.LayoutTransform = new ScaleTransform(zoom, zoom);
+            Dispatcher.BeginInvoke(new Action(() =>
+            {
+                context.View.MainScrollViewer.ScrollToHorizontalOffset(context.Info.HorizontalOffset);
+                context.View.MainScrollViewer.ScrollToVerticalOffset(context.Info.VerticalOffset);
+            }), System.Windows.Threading.DispatcherPriority.Loaded);
+        }
+
+        private void RestoreActiveFlowSheetViewState() => RestoreFlowSheetViewState(_activeFlowSheetContext);
+
+        /// <summary>
+        /// Redraws every sheet inside its own context; the OPC link info is synced first when asked,
+        /// so continuation labels show the current sheet names.
+        /// </summary>
+        private void RefreshAllFlowSheetDocuments(bool rebuild3DObstacleCache = false, bool syncOpcWidths = false)
+        {
+            if (syncOpcWidths) SyncOpcSheetLinkInfo();
+            RunOnAllFlowSheetContexts(() => RefreshFlowSheet(rebuild3DObstacleCache));
+        }
+        #endregion
+    }
+}
