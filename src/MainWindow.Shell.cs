@@ -32,6 +32,18 @@ namespace OBLELIX
         }
 
         #region Annotation ribbon properties
+        /// <summary>
+        /// The padding and transparency boxes have no handler of their own: a changed value is
+        /// pushed onto the targeted annotations here, unless a selection is being loaded.
+        /// </summary>
+        private void SetAnnoField(ref double field, double value, string mode, [CallerMemberName] string propertyName = null)
+        {
+            if (field == value) return;
+            field = value;
+            OnPropertyChanged(propertyName);
+            ApplyCurrentAnnoPropertiesToTargets(mode, "Annotation " + propertyName + " changed");
+        }
+
         public FontFamily SelectedFontFamilyAnno { get => _selectedFontFamilyAnno; set => SetField(ref _selectedFontFamilyAnno, value); }
         public double SelectedFontSizeAnno { get => _selectedFontSizeAnno; set => SetField(ref _selectedFontSizeAnno, value); }
         public Color SelectedFontColorAnno { get => _selectedFontColorAnno; set => SetField(ref _selectedFontColorAnno, value); }
@@ -39,10 +51,10 @@ namespace OBLELIX
         public Color SelectedFillColorAnno { get => _selectedFillColorAnno; set => SetField(ref _selectedFillColorAnno, value); }
         public double SelectedLineThickness { get => _selectedLineThickness; set => SetField(ref _selectedLineThickness, value); }
         public string SelectedLineStyle { get => _selectedLineStyle; set => SetField(ref _selectedLineStyle, value); }
-        public double AnnoPaddingLeft { get => _annoPaddingLeft; set => SetField(ref _annoPaddingLeft, value); }
-        public double AnnoPaddingTop { get => _annoPaddingTop; set => SetField(ref _annoPaddingTop, value); }
-        public double AnnoPaddingRight { get => _annoPaddingRight; set => SetField(ref _annoPaddingRight, value); }
-        public double AnnoPaddingBottom { get => _annoPaddingBottom; set => SetField(ref _annoPaddingBottom, value); }
+        public double AnnoPaddingLeft { get => _annoPaddingLeft; set => SetAnnoField(ref _annoPaddingLeft, value, "padding"); }
+        public double AnnoPaddingTop { get => _annoPaddingTop; set => SetAnnoField(ref _annoPaddingTop, value, "padding"); }
+        public double AnnoPaddingRight { get => _annoPaddingRight; set => SetAnnoField(ref _annoPaddingRight, value, "padding"); }
+        public double AnnoPaddingBottom { get => _annoPaddingBottom; set => SetAnnoField(ref _annoPaddingBottom, value, "padding"); }
         public bool IsBoldAnno { get => _isBoldAnno; set => SetField(ref _isBoldAnno, value); }
         public bool IsItalicAnno { get => _isItalicAnno; set => SetField(ref _isItalicAnno, value); }
         public bool IsUnderlineAnno { get => _isUnderlineAnno; set => SetField(ref _isUnderlineAnno, value); }
@@ -52,9 +64,9 @@ namespace OBLELIX
         public bool IsHoriLeftAnno { get => _isHoriLeftAnno; set => SetField(ref _isHoriLeftAnno, value); }
         public bool IsHoriCenterAnno { get => _isHoriCenterAnno; set => SetField(ref _isHoriCenterAnno, value); }
         public bool IsHoriRightAnno { get => _isHoriRightAnno; set => SetField(ref _isHoriRightAnno, value); }
-        public double TextTransparency { get => _textTransparency; set => SetField(ref _textTransparency, value); }
-        public double LineTransparency { get => _lineTransparency; set => SetField(ref _lineTransparency, value); }
-        public double FillTransparency { get => _fillTransparency; set => SetField(ref _fillTransparency, value); }
+        public double TextTransparency { get => _textTransparency; set => SetAnnoField(ref _textTransparency, value, "text"); }
+        public double LineTransparency { get => _lineTransparency; set => SetAnnoField(ref _lineTransparency, value, "line"); }
+        public double FillTransparency { get => _fillTransparency; set => SetAnnoField(ref _fillTransparency, value, "fill"); }
         public string Author { get => _author; set => SetField(ref _author, value); }
         public string SelectedPipeColorOption { get => _selectedPipeColorOption; set => SetField(ref _selectedPipeColorOption, value); }
 
