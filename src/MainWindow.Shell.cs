@@ -31,6 +31,35 @@ namespace OBLELIX
             OnPropertyChanged(propertyName);
         }
 
+        /// <summary>
+        /// Work deferred until the window is shown: the saved user settings (quick access toolbar,
+        /// recent projects and backups) and the AI status panel.
+        /// </summary>
+        private void MainWindow_Loaded(object sender, RoutedEventArgs e)
+        {
+            _userSettings = UserSettingsStore.Load();
+            LoadQuickAccessToolbar();
+            LoadRecentProjects();
+            WireAiCommandCenter();
+            _isFontEventReady = true;
+        }
+
+        public enum TableVariableProfile { Table, QuickView }
+
+        private static double MeasureTableTextWidth(string text, Typeface typeface, double fontSize, double pixelsPerDip) =>
+            new FormattedText(text ?? "", System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight, typeface, fontSize, Brushes.Black, pixelsPerDip).WidthIncludingTrailingWhitespace;
+
+        private static double MeasureTableTextHeight(string text, Typeface typeface, double fontSize, double pixelsPerDip) =>
+            new FormattedText(text ?? "", System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight, typeface, fontSize, Brushes.Black, pixelsPerDip).Height;
+
+        // Developer mode only: once a second the developer window shows the project counters.
+        private void UpdateDeveloperWindow(object sender, EventArgs e) =>
+            _shapeInfoWin?.AppendStatus($"{DateTime.Now:HH:mm:ss}  items {AllItems.Count} · sheets {_flowSheets.Count} · dirty {WinHelper.IsDirty}");
+
+        public void RefreshLeftPalette() => LeftPalette?.RebuildFromAllItems();
+
+        public void UpdateLeftPaletteStatusIconFor2DWin(DrawingItem item) => LeftPalette?.UpdateStatusIcon(item);
+
         #region Annotation ribbon properties
         /// <summary>
         /// The padding and transparency boxes have no handler of their own: a changed value is
