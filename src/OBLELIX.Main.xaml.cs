@@ -128,19 +128,6 @@ namespace OBLELIX
                 SetAiControlMode("ON");
         }
 
-        private void ClearAiActivityLog_Click(object sender, RoutedEventArgs e)
-        {
-            // The entries are cleared under the same lock that appends use, so a concurrent append
-            // cannot land in a document that is about to be replaced. The filter also resets to
-            // "전체".
-            lock (_aiLogLock)
-            {
-                _aiLogEntries.Clear();
-                AiActivityLogBox.Document = CreateAiLogDocument();
-                SetAiLogFilter("전체");
-            }
-        }
-
         private void SetAiPanelState(string operationState, string? statusText = null, string? targetState = null, bool? isBusy = null)
         {
             // UI elements may only be touched on the dispatcher thread. Calls from other threads
@@ -393,19 +380,6 @@ namespace OBLELIX
 
             AiCommandLamp.Fill = ParseColor("#1F8A70");
             AiTargetText.Text = _aiCommandTarget;
-        }
-
-        private void AiActivityScroll_ScrollChanged(object sender, ScrollChangedEventArgs e)
-        {
-            // A zero extent means there is no content yet, and the auto-scroll flag is left as it
-            // was.
-            if (AiActivityLogBox.ExtentHeight <= 0)
-                return;
-
-            double distanceToBottom = Math.Max(0, AiActivityLogBox.ExtentHeight - AiActivityLogBox.VerticalOffset - AiActivityLogBox.ViewportHeight);
-            // Auto-scroll stays on when the view is within 12 px of the bottom or the content just
-            // grew. Scrolling further up pauses it.
-            _aiLogAutoScroll = distanceToBottom <= 12 || e.ExtentHeightChange > 0;
         }
 
         private void SetAiLogAutoScroll(bool autoScroll)
