@@ -7,6 +7,7 @@ using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using System.Windows.Media;
 using OBLELIX.Helpers;
 using OBLELIX.Models;
@@ -59,6 +60,98 @@ namespace OBLELIX
         public void RefreshLeftPalette() => LeftPalette?.RebuildFromAllItems();
 
         public void UpdateLeftPaletteStatusIconFor2DWin(DrawingItem item) => LeftPalette?.UpdateStatusIcon(item);
+
+        /// <summary>Fluid model chosen on the palette: non-Newtonian pipes are drawn as prnn01.</summary>
+        public static bool IsNonNewtonian;
+
+        #region Project user symbols
+        internal IReadOnlyDictionary<string, ProjectUserShape> ProjectUserShapes => _projectUserShapes;
+
+        internal bool TryGetProjectUserShape(string symbolId, out ProjectUserShape userShape) =>
+            _projectUserShapes.TryGetValue(symbolId ?? "", out userShape);
+
+        private void ClearProjectUserShapes() => _projectUserShapes.Clear();
+
+        private void ReplaceProjectUserShapes(IEnumerable<ProjectUserShape> userShapes)
+        {
+            _projectUserShapes.Clear();
+            foreach (ProjectUserShape userShape in userShapes ?? Enumerable.Empty<ProjectUserShape>())
+                _projectUserShapes[userShape.SymbolId] = userShape;
+        }
+
+        internal void RegisterOrUpdateProjectUserShape(ProjectUserShape userShape)
+        {
+            _projectUserShapes[userShape.SymbolId] = userShape;
+            WinHelper.MarkDirty("User symbol saved (" + userShape.SymbolId + ")");
+        }
+
+        internal bool RemoveProjectUserShape(string symbolId)
+        {
+            if (!_projectUserShapes.Remove(symbolId ?? "")) return false;
+            WinHelper.MarkDirty("User symbol deleted (" + symbolId + ")");
+            return true;
+        }
+
+        internal int CountProjectUserShapeUsages(string symbolId) =>
+            AllItems.Count(item => TryGetDrawingItemUserShapeId(item, out string id) &&
+                                   string.Equals(id, symbolId, StringComparison.OrdinalIgnoreCase));
+
+        // The user symbol of a shape is kept in Data[USER_SHAPE_ID_DATA_INDEX]; blank means none.
+        private static bool TryGetDrawingItemUserShapeId(DrawingItem item, out string userShapeId)
+        {
+            userShapeId = item?.Data?.ElementAtOrDefault(USER_SHAPE_ID_DATA_INDEX)?.Trim() ?? "";
+            return userShapeId.Length > 0;
+        }
+
+        private static void SetDrawingItemUserShapeId(DrawingItem item, string userShapeId)
+        {
+            while (item.Data.Count <= USER_SHAPE_ID_DATA_INDEX) item.Data.Add(null);
+            item.Data[USER_SHAPE_ID_DATA_INDEX] = userShapeId ?? "";
+        }
+        #endregion
+
+        #region Flowsheet tabs and options
+        internal void OpenProjectOptions(ProjectOptionSection section, Window owner)
+        {
+            var options = new Win_Options(this, section) { Owner = owner };
+            WinHelper.ShowDialogWithShake(options);
+        }
+
+        private void FlowSheetTabRenameMenu_Click(object sender, RoutedEventArgs e) => RenameFlowSheet(_flowSheetContextMenuSheetId);
+        private void FlowSheetTabDeleteMenu_Click(object sender, RoutedEventArgs e) => DeleteFlowSheet(_flowSheetContextMenuSheetId);
+
+        private void RemoveFlowSheetDocument(Xceed.Wpf.AvalonDock.Layout.LayoutDocument document)
+        {
+            if (document != null) DocumentsHost.Children.Remove(document);
+        }
+
+        // Tab titles follow the sheet names; tab colours are applied when a header loads.
+        private void RefreshFlowSheetTabs()
+        {
+            foreach (FlowSheetInfo sheet in _flowSheets)
+                if (TryGetFlowSheetContext(sheet.Id, out FlowSheetDocumentContext context) && context.Document != null)
+                    context.Document.Title = sheet.Name;
+        }
+
+        /// <summary>
+        /// Drops every half-done interaction (connecting, panning, moving, selections) so that it
+        /// does not carry over to another sheet or project.
+        /// </summary>
+        private void ResetFlowSheetInteractionState()
+        {
+            if (isConnecting) ExitCtrlConnectMode();
+            isPanning = false;
+            _tempPanByMiddle = false;
+            isGroupMoving = false;
+            groupStartPoint = null;
+            selectedElement = null;
+            selectedConnector = null;
+            selectedLabel = null;
+            selectedDataGrid = null;
+            Mouse.Capture(null);
+            CancelGroupSelection();
+        }
+        #endregion
 
         #region Annotation ribbon properties
         /// <summary>
