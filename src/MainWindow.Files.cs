@@ -29,7 +29,7 @@ namespace OBLELIX
             AppSettings.EnsureCurrentHmbFile();
             SaveActiveFlowSheetViewState();
             SyncOpcSheetLinkInfo();
-            UpdateFlowSheetOrderData();
+            UpdateFlowSheetOrderData(false);
 
             if (!path.EndsWith(".pes", StringComparison.OrdinalIgnoreCase))
                 path = path + ".pes";

@@ -64,6 +64,36 @@ namespace OBLELIX
         /// <summary>Fluid model chosen on the palette: non-Newtonian pipes are drawn as prnn01.</summary>
         public static bool IsNonNewtonian;
 
+        #region Palette placement
+        /// <summary>
+        /// A click on a palette symbol arms click placement: the next click on the flowsheet
+        /// places that shape (a user symbol when an id is given).
+        /// </summary>
+        internal void BeginShapeClickPlacement(string shapeType, string userShapeId)
+        {
+            isPaletteClickMode = true;
+            clickedShapeType = shapeType;
+            clickedUserShapeId = userShapeId;
+            BeginPalettePlacementPassThrough();
+            Mouse.OverrideCursor = Cursors.Cross;
+        }
+
+        // While a palette shape is dragged or placed, the annotation layer lets the mouse through
+        // to the flowsheet under it.
+        internal void BeginPalettePlacementPassThrough()
+        {
+            _isPalettePlacementPassThrough = true;
+            AnnotationSheet.IsHitTestVisible = false;
+        }
+
+        internal void EndPalettePlacementPassThrough()
+        {
+            _isPalettePlacementPassThrough = false;
+            if (!isConnecting)
+                AnnotationSheet.IsHitTestVisible = true;
+        }
+        #endregion
+
         #region Project user symbols
         internal IReadOnlyDictionary<string, ProjectUserShape> ProjectUserShapes => _projectUserShapes;
 
