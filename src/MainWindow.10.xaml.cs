@@ -160,7 +160,7 @@ namespace OBLELIX
                 Point finalpoint = goalConnector.TranslatePoint(new Point(goalConnector.Width / 2, goalConnector.Height / 2), FlowSheet);
                 // The preview is finalized at the goal's centre rather than the last mouse
                 // position, so the pipe ends exactly on the ellipse.
-                DrawPreviewPath(finalpoint, finalize: true);
+                DrawPreviewPath(finalpoint, isFinal: true);
 
                 // プレビュー線のクリア
                 foreach (var line in previewPathLines)

@@ -27,6 +27,8 @@ using ComboBox = System.Windows.Controls.ComboBox;
 using Image = System.Windows.Controls.Image;
 using TextBox = System.Windows.Controls.TextBox;
 using WinForms = System.Windows.Forms;
+using FontWeights = System.Windows.FontWeights;
+using VerticalAlignment = System.Windows.VerticalAlignment;
 
 namespace OBLELIX
 {

@@ -449,7 +449,7 @@ namespace OBLELIX
 
             if (!ReferenceEquals(_activeFlowSheetContext, context))
             {
-                ActivateFlowSheetContext(context.Info.Id, bringDocumentToFront: true, reportActivation: false);
+                ActivateFlowSheetContext(context.Info.Id, activateDocument: true, focusCanvas: false);
             }
 
             HookFlowSheetHostWindow(context);
@@ -463,7 +463,7 @@ namespace OBLELIX
                 !string.IsNullOrWhiteSpace(clickedShapeType) &&
                 !ReferenceEquals(_activeFlowSheetContext, context))
             {
-                ActivateFlowSheetContext(context.Info.Id, bringDocumentToFront: true, reportActivation: false);
+                ActivateFlowSheetContext(context.Info.Id, activateDocument: true, focusCanvas: false);
             }
 
             // Mouse moves over an inactive sheet are ignored.
@@ -570,7 +570,7 @@ namespace OBLELIX
 
             view.PreviewMouseDown += (_, e) =>
             {
-                ActivateFlowSheetContext(context.Info.Id, bringDocumentToFront: true, reportActivation: false);
+                ActivateFlowSheetContext(context.Info.Id, activateDocument: true, focusCanvas: false);
                 HookFlowSheetHostWindow(context);
                 // A click in a text box, password box or combo box keeps its keyboard focus; any
                 // other click moves focus to the canvas so shortcuts reach it.
@@ -583,7 +583,7 @@ namespace OBLELIX
             };
             view.MainScrollViewer.PreviewMouseWheel += (_, __) =>
             {
-                ActivateFlowSheetContext(context.Info.Id, bringDocumentToFront: true, reportActivation: false);
+                ActivateFlowSheetContext(context.Info.Id, activateDocument: true, focusCanvas: false);
                 HookFlowSheetHostWindow(context);
             };
 

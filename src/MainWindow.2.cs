@@ -95,7 +95,7 @@ namespace OBLELIX
             DrawConnectorPath(connName);
             DelConnectionLabel(connName);
             AddConnectionLabel(connName);
-            RefreshDataGrid(connName, updateType: true);
+            RefreshDataGrid(connName);
             WinHelper.MarkDirty("Connector rerouting");
             return true;
         }

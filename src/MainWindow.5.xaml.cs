@@ -48,7 +48,7 @@ namespace OBLELIX
         /// Shows a selection frame for one shape (Grid) or connector (Path) and its label; a null
         /// or any other element only resets the canvas to the unselected state and hides the box.
         /// </summary>
-        private void UpdatePreviewBox(UIElement element)
+        private void UpdatePreviewBox(UIElement element = null)
         {
             // Every earlier highlight is undone before anything is drawn, so at most one
             // single-item frame and one PreviewBox are visible at a time.
@@ -371,7 +371,7 @@ namespace OBLELIX
                 }
                 else
                 {
-                    var (snappedPt, bounds, overlaps) = GeneratePreviewInfo(clickedShapeType, mousePos, clickedUserShapeId: clickedUserShapeId);
+                    var (snappedPt, bounds, overlaps) = GeneratePreviewInfo(clickedShapeType, mousePos, userShapeId: clickedUserShapeId);
                     if (overlaps)
                     {
                         MessageBox.Show("It overlaps with another block.", "Overlaps",

@@ -91,8 +91,8 @@ namespace OBLELIX
                     // at the other moving shapes. The location it returns replaces the raw target
                     // before the offset from Data[114] is added.
                     var result = GeneratePreviewInfo(shapeName, loc, g, groupedGrids);
-                    loc = result.locPt;
-                    bool isColliding = result.isColliding;
+                    loc = result.topLeft;
+                    bool isColliding = result.collision;
 
                     // Single anchor drag hovering over a connector → snap anchor onto it.
                     if (groupedGrids.Count == 1 && IsAnchorItem(draggedItem)
@@ -211,8 +211,8 @@ namespace OBLELIX
 
                     Point loc = new Point(targetLeft, targetTop);
                     var result = GeneratePreviewInfo(shapeName, loc, g, previewPasteGrids);
-                    loc = result.locPt;
-                    bool isColliding = result.isColliding;
+                    loc = result.topLeft;
+                    bool isColliding = result.collision;
                     string[] offsetData = item.Data[114].Split(',');
                     if (offsetData != null && offsetData.Length == 2
                         && offsetData[0] is { } xs && offsetData[1] is { } ys
@@ -311,7 +311,7 @@ namespace OBLELIX
                 // The collision test uses the raw cursor point, while the preview is drawn at the
                 // grid-rounded origin.
                 var previewResult = GeneratePreviewInfo(clickedShapeType, cp, null, null, clickedUserShapeId);
-                bool isColliding = previewResult.isColliding;
+                bool isColliding = previewResult.collision;
 
                 if (TryLoadShapePreviewViewbox(sd!, puShape, out Viewbox? vb, out string? _)
                     && vb != null)
@@ -462,7 +462,7 @@ namespace OBLELIX
                 }
                 // If the commit fails, the rest of the handler is skipped, including hiding the
                 // preview and finishing the rubber band.
-                if (!CommitGroupMove()) return;
+                if (!CommitGroupMove(showWarning: true)) return;
             }
 
 

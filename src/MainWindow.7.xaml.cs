@@ -11,6 +11,7 @@ using System.Windows.Shapes;
 using System.Xml;
 using Fluent;
 using OBLELIX.Models;
+using TextBox = System.Windows.Controls.TextBox;
 
 namespace OBLELIX;
 

@@ -47,6 +47,7 @@ using ListBoxItem = System.Windows.Controls.ListBoxItem;
 using MessageBox = System.Windows.MessageBox;
 using Path = System.IO.Path;
 using TextBox = System.Windows.Controls.TextBox;
+using Point = System.Windows.Point;
 namespace OBLELIX
 {
     public partial class MainWindow : RibbonWindow, INotifyPropertyChanged
@@ -259,7 +260,7 @@ namespace OBLELIX
                 : connector;
             if (owner == null || !OffPageConnectionCore.IsPhysicalPipe(owner)) return;
 
-            Win3DRender.RefreshConnector3D(AllItems, owner, rebuildModel: true, refreshNozzleOrientation: true, forceConnectionCheck: false);
+            Win3DRender.RefreshConnector3D(AllItems, owner, true, true, false);
         }
 
         private void FlowSheet_DrawPreviewPath(object sender, MouseEventArgs e)

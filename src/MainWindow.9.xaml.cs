@@ -714,7 +714,7 @@ public partial class MainWindow : RibbonWindow, INotifyPropertyChanged
             WinHelper.MarkDirty("Connector new added");
 
             AddConnectionLabel(connectorItem.Data[2]);
-            RefreshDataGrid(connectorItem.Data[2], keepCurrent: true);
+            RefreshDataGrid(connectorItem.Data[2], useSavedPosition: true);
 
             if (attempt == null)
                 DrawConnectorPath(connectorItem.Data[2]);
@@ -722,10 +722,10 @@ public partial class MainWindow : RibbonWindow, INotifyPropertyChanged
             RefreshConnector3DFrom2DChange(connectorItem);
 
             // Select connector calculation direction
-            lineCalculation.SelectConnectorCalculationDirection((IEnumerable<DrawingItem>)AllItems, null);
+            lineCalculation.SelectConnectorCalculationDirection(AllItems, null);
 
             // Update RUN button enabled status
-            OBLELIX.Models.LineCalculation.UpdateRunButtonEnabledStatus((IEnumerable<DrawingItem>)AllItems);
+            OBLELIX.Models.LineCalculation.UpdateRunButtonEnabledStatus(AllItems);
 
             if (isPsed)
             {

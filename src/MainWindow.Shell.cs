@@ -64,6 +64,91 @@ namespace OBLELIX
         /// <summary>Fluid model chosen on the palette: non-Newtonian pipes are drawn as prnn01.</summary>
         public static bool IsNonNewtonian;
 
+        /// <summary>
+        /// Reads a saved "x, y" pair (positions and sizes of annotations); anything else gives the
+        /// defaults.
+        /// </summary>
+        private static (double X, double Y) ParsePointString(string text, double defaultX, double defaultY)
+        {
+            string[] parts = (text ?? "").Split(',');
+            if (parts.Length == 2 && double.TryParse(parts[0].Trim(), out double x) && double.TryParse(parts[1].Trim(), out double y))
+                return (x, y);
+            return (defaultX, defaultY);
+        }
+
+        #region Selection and annotation mode
+        // Drag state of Shape_MouseDown: the pressed shape, its icon and the press points, and the
+        // handlers attached to the grid until the drag starts or the button is released.
+        private string shapeType;
+        private string iconPath;
+        private Point startPoint;
+        private Point startCanvasPoint;
+        private MouseEventHandler mouseMoveHandler;
+        private MouseButtonEventHandler mouseUpHandler;
+        private MouseEventHandler lostCaptureHandler;
+
+        private void HandleShapeSelected(Grid grid)
+        {
+            if (grid?.Tag is DrawingItem item)
+                LogAutoCaller(item, nameof(HandleShapeSelected));
+        }
+
+        private void HideLineHandles()
+        {
+            if (_lineHandleStart != null) _lineHandleStart.Visibility = Visibility.Collapsed;
+            if (_lineHandleEnd != null) _lineHandleEnd.Visibility = Visibility.Collapsed;
+        }
+
+        /// <summary>
+        /// Leaves every annotation drawing mode, drops an unfinished preview and the annotation
+        /// selection, and lets clicks on empty parts of the annotation layer fall through again.
+        /// </summary>
+        private void EndAnnotationMode()
+        {
+            _annotationMode = false;
+            _annotationTextMode = false;
+            _annotationBorderMode = false;
+            _annotationCircleMode = false;
+            _annotationLineMode = false;
+            _isDrawingBorder = false;
+            _isDrawingLine = false;
+            if (_tempAnnoBorder != null)
+            {
+                AnnotationSheet.Children.Remove(_tempAnnoBorder);
+                _tempAnnoBorder = null;
+            }
+            if (_tempAnnoLineGrid != null)
+            {
+                AnnotationSheet.Children.Remove(_tempAnnoLineGrid);
+                _tempAnnoLineGrid = null;
+            }
+            _selectedBorderAnno = null;
+            currentAnnotationItem = null;
+            HideBorderResizeHandle();
+            HideLineHandles();
+            AnnotationSheet.Background = null;
+            AnnotationSheet.ClearValue(CursorProperty);
+        }
+        #endregion
+
+        #region AI tool results
+        // A refused AI workbook request; nothing was changed.
+        private static object Err(string message) => new { status = "workbook_rejected", applied = false, message };
+
+        // Coordinates and sizes go back to the AI rounded to two decimals.
+        private static double AiNumber(double value) => Math.Round(value, 2);
+
+        private static object AiRectData(Rect rect) =>
+            new { x = AiNumber(rect.X), y = AiNumber(rect.Y), width = AiNumber(rect.Width), height = AiNumber(rect.Height) };
+
+        /// <summary>
+        /// The part of the active flowsheet visible in its scroll viewer, in canvas coordinates.
+        /// </summary>
+        private Rect AiVisiblePlacementArea() =>
+            new(MainScrollViewer.HorizontalOffset / currentZoom, MainScrollViewer.VerticalOffset / currentZoom,
+                MainScrollViewer.ViewportWidth / currentZoom, MainScrollViewer.ViewportHeight / currentZoom);
+        #endregion
+
         #region Palette placement
         /// <summary>
         /// A click on a palette symbol arms click placement: the next click on the flowsheet

@@ -175,7 +175,7 @@ namespace OBLELIX
                 ApplyCanvasSettings();DrawOuterBorderLine();RefreshFlowSheet(false);
             }
             currentZoom=Math.Min(4.0,requestedZoom);
-            ApplyZoom(reflowPanels:false);
+            ApplyZoom(fromMouseWheel:false);
             OverallSheet.UpdateLayout();MainScrollViewer.UpdateLayout();
             // Centres the view: its midpoint is scaled by the zoom, then half the viewport is
             // subtracted. The result is clamped at 0.

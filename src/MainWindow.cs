@@ -69,6 +69,33 @@ namespace OBLELIX
             public int ColumnWidth = 1;
             public int CurrentColumn;
             public int PlacedCount;
+
+            // The workbook paste layout issued by get_workbook_paste_layout (MainWindow.3.xaml.cs):
+            // a paste must come back with this id, on this view and grid, for these items.
+            public AiWorkbookLayout(string id, string revision, string workbook, string kind, string section,
+                object view, WorkbookGrid grid, string[] itemIds, int[] rowIndices, string signature)
+            {
+                Id = id;
+                Revision = revision;
+                Workbook = workbook;
+                Kind = kind;
+                Section = section;
+                View = view;
+                Grid = grid;
+                ItemIds = itemIds;
+                RowIndices = rowIndices;
+                Signature = signature;
+            }
+
+            public string Id = "";
+            public string Workbook = "";
+            public string Kind = "";
+            public string Section = "";
+            public object View;
+            public WorkbookGrid Grid;
+            public string[] ItemIds = System.Array.Empty<string>();
+            public int[] RowIndices = System.Array.Empty<int>();
+            public string Signature = "";
         }
         private AiWorkbookLayout _aiWorkbookLayout;
 
