@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -223,6 +224,29 @@ namespace OBLELIX
             while (item.Data.Count <= USER_SHAPE_ID_DATA_INDEX) item.Data.Add(null);
             item.Data[USER_SHAPE_ID_DATA_INDEX] = userShapeId ?? "";
         }
+        #endregion
+
+        #region Workbook tabs
+        /// <summary>
+        /// A workbook opens once as a document next to the flowsheets; opening it again brings
+        /// the existing tab to the front. The await lets the view load before the caller uses it.
+        /// </summary>
+        private async Task OpenWorkbookTabAsync(string contentId, string title, Func<object> createView)
+        {
+            var document = DocumentsHost.Children.OfType<Xceed.Wpf.AvalonDock.Layout.LayoutDocument>()
+                .FirstOrDefault(d => d.ContentId == contentId);
+            if (document == null)
+            {
+                document = new Xceed.Wpf.AvalonDock.Layout.LayoutDocument { ContentId = contentId, Title = title, Content = createView() };
+                DocumentsHost.Children.Add(document);
+            }
+            document.IsActive = true;
+            await Dispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.Loaded);
+        }
+
+        private Task OpenPipebookTabAsync() => OpenWorkbookTabAsync("PipeWorkbook", "Pipe List", () => new PipeWorkbookView(AllItems));
+        private Task OpenEquipmentbookTabAsync() => OpenWorkbookTabAsync("EquipmentWorkbook", "Equipment List", () => new EquipmentWorkbookView(AllItems));
+        private Task OpenInstrumentbookTabAsync() => OpenWorkbookTabAsync("InstrumentWorkbook", "Instrument List", () => new InstrumentWorkbookView(AllItems));
         #endregion
 
         #region Flowsheet tabs and options
