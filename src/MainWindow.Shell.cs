@@ -226,6 +226,40 @@ namespace OBLELIX
         }
         #endregion
 
+        #region Find
+        /// <summary>
+        /// The find window's "locate": the item named by the tag (Data[2]) is shown on its own
+        /// sheet, selected and scrolled to the middle of the view.
+        /// </summary>
+        private void LocateByNameonFlowsheet(string name)
+        {
+            DrawingItem item = AllItems.FirstOrDefault(i => string.Equals(i.Data.ElementAtOrDefault(2), name, StringComparison.OrdinalIgnoreCase)
+                                                            && IsFlowSheetVisualItem(i));
+            if (item == null) return;
+            if (!string.IsNullOrWhiteSpace(item.SheetId) && item.SheetId != _activeFlowSheetId)
+                ActivateFlowSheetContext(item.SheetId, activateDocument: true, focusCanvas: false);
+
+            Point target;
+            if (FlowSheet.Children.OfType<Grid>().FirstOrDefault(g => ReferenceEquals(g.Tag, item)) is Grid grid)
+            {
+                selectedElement = grid;
+                UpdatePreviewBox(grid);
+                target = new Point(Canvas.GetLeft(grid) + grid.ActualWidth / 2, Canvas.GetTop(grid) + grid.ActualHeight / 2);
+            }
+            else
+            {
+                List<Point> points = GetConnectorPathPoints(item);
+                if (points.Count == 0) return;
+                selectedConnector = FlowSheet.Children.OfType<System.Windows.Shapes.Path>().FirstOrDefault(p => ReferenceEquals(p.Tag, item));
+                UpdatePreviewBox(selectedConnector);
+                target = points[points.Count / 2];
+            }
+            MainScrollViewer.ScrollToHorizontalOffset(Math.Max(0, target.X * currentZoom - MainScrollViewer.ViewportWidth / 2));
+            MainScrollViewer.ScrollToVerticalOffset(Math.Max(0, target.Y * currentZoom - MainScrollViewer.ViewportHeight / 2));
+            Activate();
+        }
+        #endregion
+
         #region Workbook tabs
         /// <summary>
         /// A workbook opens once as a document next to the flowsheets; opening it again brings
