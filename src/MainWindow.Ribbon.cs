@@ -169,13 +169,38 @@ namespace OBLELIX
                 default:
                     return;
             }
-            if (selectedLabel == null) return;
-            selectedLabel.FontFamily = _selectedFontFamily;
-            selectedLabel.FontSize = _selectedFontSize;
-            selectedLabel.FontWeight = _isBold ? FontWeights.Bold : FontWeights.Normal;
-            selectedLabel.FontStyle = _isItalic ? FontStyles.Italic : FontStyles.Normal;
-            selectedLabel.TextDecorations = _isUnderline ? TextDecorations.Underline : null;
-            WinHelper.MarkDirty("Label font changed");
+            bool changed = false;
+            if (selectedLabel != null && FindItemByTag(selectedLabel.Tag) is DrawingItem labelItem)
+            {
+                // Label style slots 403..407: family, size, bold, italic, underline.
+                WriteFontSlots(labelItem, 403);
+                selectedLabel.FontFamily = _selectedFontFamily;
+                selectedLabel.FontSize = _selectedFontSize;
+                selectedLabel.FontWeight = _isBold ? FontWeights.Bold : FontWeights.Normal;
+                selectedLabel.FontStyle = _isItalic ? FontStyles.Italic : FontStyles.Normal;
+                selectedLabel.TextDecorations = _isUnderline ? TextDecorations.Underline : null;
+                changed = true;
+            }
+            if (selectedDataGrid != null && FindItemByTag(selectedDataGrid.Tag) is DrawingItem tableItem)
+            {
+                // Table style slots 413..417, read back when the table is rebuilt.
+                WriteFontSlots(tableItem, 413);
+                RefreshDataGrid(tableItem.Data[2], true, false);
+                changed = true;
+            }
+            if (changed) WinHelper.MarkDirty("Label or table font changed");
+        }
+
+        private DrawingItem FindItemByTag(object tag) =>
+            tag is string name ? AllItems.FirstOrDefault(i => i.Data.Count > 2 && string.Equals(i.Data[2], name, StringComparison.OrdinalIgnoreCase)) : null;
+
+        private void WriteFontSlots(DrawingItem item, int first)
+        {
+            item.Data[first] = _selectedFontFamily.Source;
+            item.Data[first + 1] = _selectedFontSize.ToString(System.Globalization.CultureInfo.CurrentCulture);
+            item.Data[first + 2] = _isBold ? "true" : "false";
+            item.Data[first + 3] = _isItalic ? "true" : "false";
+            item.Data[first + 4] = _isUnderline ? "true" : "false";
         }
 
         private void ColorGalleryItem_Click(object sender, RoutedEventArgs e)
@@ -194,12 +219,39 @@ namespace OBLELIX
             _phaserColorPicker.Show(host, _selectedFontColor, ApplyFontColor, false, "No Color", null, RefreshFormatColorPalette);
         }
 
+        // The colour goes to slot 408 of a selected label and slot 418 of a selected table.
         private void ApplyFontColor(Color color)
         {
             _selectedFontColor = color;
-            if (selectedLabel == null) return;
-            selectedLabel.Foreground = new SolidColorBrush(color);
-            WinHelper.MarkDirty("Label color changed");
+            bool changed = false;
+            if (selectedLabel != null && FindItemByTag(selectedLabel.Tag) is DrawingItem labelItem)
+            {
+                labelItem.Data[408] = color.ToString();
+                selectedLabel.Foreground = new SolidColorBrush(color);
+                changed = true;
+            }
+            if (selectedDataGrid != null && FindItemByTag(selectedDataGrid.Tag) is DrawingItem tableItem)
+            {
+                tableItem.Data[418] = color.ToString();
+                RefreshDataGrid(tableItem.Data[2], true, false);
+                changed = true;
+            }
+            if (changed) WinHelper.MarkDirty("Label or table color changed");
+        }
+
+        // Label rotation is kept in slot 402 and table rotation in slot 412, in degrees.
+        private void RotateLabel(TextBox label, double delta) => RotateByTag(label, delta, 402, "Label rotated");
+        private void RotateDataGrid(FrameworkElement table, double delta) => RotateByTag(table, delta, 412, "Table rotated");
+
+        private void RotateByTag(FrameworkElement element, double delta, int angleIndex, string reason)
+        {
+            if (FindItemByTag(element.Tag) is not DrawingItem item) return;
+            double.TryParse(item.Data.ElementAtOrDefault(angleIndex), out double angle);
+            angle = ((angle + delta) % 360 + 360) % 360;
+            item.Data[angleIndex] = angle.ToString(System.Globalization.CultureInfo.CurrentCulture);
+            element.RenderTransformOrigin = new Point(0.5, 0.5);
+            element.RenderTransform = new RotateTransform(angle);
+            WinHelper.MarkDirty(reason + " (" + item.Data[2] + ")");
         }
 
         private void ConnectorSetting_Changed(object sender, SelectionChangedEventArgs e)
