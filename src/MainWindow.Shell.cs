@@ -280,6 +280,7 @@ namespace OBLELIX
 
         private Task OpenPipebookTabAsync() => OpenWorkbookTabAsync("PipeWorkbook", "Pipe List", () => new PipeWorkbookView(AllItems));
         private Task OpenEquipmentbookTabAsync() => OpenWorkbookTabAsync("EquipmentWorkbook", "Equipment List", () => new EquipmentWorkbookView(AllItems));
+        private Task OpenHMBbookTabAsync() => OpenWorkbookTabAsync("HMBWorkbook", "HMB", () => new HMBbookView());
         private Task OpenInstrumentbookTabAsync() => OpenWorkbookTabAsync("InstrumentWorkbook", "Instrument List", () => new InstrumentWorkbookView(AllItems));
         #endregion
 
