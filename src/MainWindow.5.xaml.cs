@@ -61,15 +61,15 @@ namespace OBLELIX
             // Single-selection frames are rectangles tagged "SinglePreviewBorder" placed inside
             // each shape grid; they are collected into a list first because removing them while
             // enumerating Children would throw.
-            foreach (var grid in FlowSheet.Children.OfType<Grid>())
+            foreach (var shapeGrid in FlowSheet.Children.OfType<Grid>())
             {
-                var oldPreviewBorders = grid.Children
+                var oldPreviewBorders = shapeGrid.Children
                     .OfType<System.Windows.Shapes.Rectangle>()
                     .Where(r => r.Tag?.ToString() == "SinglePreviewBorder")
                     .ToList();
 
                 foreach (var border in oldPreviewBorders)
-                    grid.Children.Remove(border);
+                    shapeGrid.Children.Remove(border);
             }
             // Data[2] holds the item name; blank names are skipped and the second Distinct stops a
             // connector drawn as several paths from being recoloured more than once.
