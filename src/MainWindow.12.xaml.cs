@@ -6,7 +6,6 @@ using OBLELIX.Graphics;
 using OBLELIX.Helpers;
 using OBLELIX.Labs;
 using OBLELIX.Models;
-using OBLELIX.Services;
 using System;
 using System.Buffers.Text;
 using System.ComponentModel;
@@ -709,7 +708,7 @@ namespace OBLELIX
         /// </summary>
         private void BtnAnnotationCircle_Click(object sender, RoutedEventArgs e)
         {
-            MainWindow.LogAutoCaller();
+            LogAutoCaller();
 
             _annotationMode = true;
             _annotationTextMode = false;

@@ -110,10 +110,10 @@ namespace OBLELIX
 
             (_viewCubeController, _projectionModeController) = Helpers.WinHelper.CreateViewCubeAndProjection(
                 view1, ViewCubeView, BtnPerspectiveView, BtnOrthographicView,
-                getFace: () => _currentViewFace,
-                applyFace: ApplyFaceView,
-                getItem: () => currentItem,
-                itemGridMaxHeight: 438,
+                getCurrentFace: () => _currentViewFace,
+                applyFaceView: ApplyFaceView,
+                getCurrentItem: () => currentItem,
+                orthoDataIndex: 438,
                 switchProjection: SwitchProjectionKeepCamera);
 
             Helpers.WinHelper.HookDispose3DResources(this, view1, ViewCubeView,
@@ -1512,10 +1512,10 @@ namespace OBLELIX
             branresultsR1VM.SetColumns(AllItems, "bran");
 
             // 결과표 컬럼 폭 고정 (Value 240, Definition/Unit은 폭 0 + 헤더 툴팁)
-            BranResultsGridR1.ConfigureWidths(valueWidth: 240d);
+            BranResultsGridR1.ConfigureWidths(240d);
 
             // 화면에 바인드
-            BranResultsGridR1.SetData(branresultsR1VM.Rows, tagsToStrip: new[] { currentItem!.Data[0] });
+            BranResultsGridR1.SetData(branresultsR1VM.Rows, new[] { currentItem!.Data[0] });
         }
 
         private void GridResultsR1AddRows()
