@@ -285,9 +285,8 @@ namespace OBLELIX
                 this,
                 () => OpenPesFromPath(
                     backup.BackupFilePath,
-                    resetWindowState: false,
-                    isBackupRecovery: true,
-                    originalFilePath: backup.OriginalFilePath),
+                    openAsRecovered: true,
+                    recoveredOriginalFilePath: backup.OriginalFilePath),
                 "Opening Backup…",
                 "Opening the backup as a recovered project. Save As will be required before saving.",
                 delayMs: 2000,
@@ -601,7 +600,7 @@ namespace OBLELIX
 
             await AppProgressTracker.RunWithDelayedBusyPopupAsync(
                 this,
-                () => OpenPesFromPath(open.FileName, isBackupRecovery: isBackupRecovery),
+                () => OpenPesFromPath(open.FileName, openAsRecovered: isBackupRecovery),
                 isBackupRecovery ? "Opening Backup…" : "Opening Project…",
                 isBackupRecovery
                     ? "Opening the backup as a recovered project. Save As will be required before saving."
