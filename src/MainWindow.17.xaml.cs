@@ -589,6 +589,13 @@ namespace OBLELIX
                     }
                 }
             }
+
+            // Each related item is backed up once, keyed by id, in its state before the cut.
+            void dct(DrawingItem item)
+            {
+                if (item != null && !_cutOpcRelationBackup.ContainsKey(item.Id))
+                    _cutOpcRelationBackup[item.Id] = CloneDrawingItemState(item);
+            }
         }
 
     }

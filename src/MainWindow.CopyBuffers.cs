@@ -14,6 +14,25 @@ namespace OBLELIX
     /// </summary>
     public partial class MainWindow
     {
+        /// <summary>
+        /// One off-page pair touched by a cut: its sender and receiver OPCs, the master pipe and
+        /// the continuation segment (PSED), and which of them the user selected. Cutting the
+        /// receiver takes its continuation segment with it.
+        /// </summary>
+        private sealed class OpcCutPlan
+        {
+            public string PairId = "";
+            public DrawingItem Sender;
+            public DrawingItem Receiver;
+            public DrawingItem Master;
+            public DrawingItem Psed;
+            public bool SenderSelected;
+            public bool ReceiverSelected;
+            public bool MasterSelected;
+            public bool PsedSelected;
+            public bool DeletePsed => ReceiverSelected;
+        }
+
         private static string GetCopySourceId(DrawingItem item) => item?.Data?.ElementAtOrDefault(0) ?? "";
 
         private DrawingItem FindCopiedShapeBySourceId(string sourceId) =>
