@@ -15,7 +15,9 @@ namespace OBLELIX
         public Canvas AnnotationSheet => AnnotationCanvas;
         public Viewbox PreviewImage => PreviewImageControl;
         /// <summary>
-        /// Lies outside the scroll viewer, so it stays fixed while the sheet layers scroll.
+        /// Lies in the overall canvas above both layers, so it is placed in flowsheet coordinates.
+        /// The preview image is a child of the flowsheet canvas, which a refresh clears and
+        /// refills.
         /// </summary>
         public Rectangle PreviewBox => PreviewBoxControl;
 
