@@ -73,6 +73,8 @@ namespace OBLELIX
             public bool MasterSelected;
             public bool PsedSelected;
             public bool DeletePsed => ReceiverSelected;
+            // Cutting only one of the master pipe and the sender OPC separates them.
+            public bool BreakMasterSender => SenderSelected != MasterSelected;
         }
 
         // The user symbols that the copied shapes use, each once.

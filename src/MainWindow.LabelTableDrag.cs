@@ -116,7 +116,7 @@ namespace OBLELIX
         }
 
         // A label leaving selection shows its item's name again, dropping unapplied typing.
-        private static void RestoreLabelDisplayText(TextBox label)
+        private void RestoreLabelDisplayText(TextBox label)
         {
             label.Text = label.Tag?.ToString() ?? "";
             label.Select(0, 0);
