@@ -878,7 +878,7 @@ namespace OBLELIX
                 LineCalculation lineCalc = new LineCalculation();
                 // The connector path is refreshed before the pipe is re-rendered, because
                 // RerenderSigleShape3D draws from the saved path only.
-                Win3DRender.RefreshConnector3D(AllItems, currentItem, updatePath: false, shouldSave: true, refreshWaypoints: true);
+                Win3DRender.RefreshConnector3D(AllItems, currentItem, false, true, true);
                 RerenderSigleShape3D(currentItem);
                 lineCalc.CheckAllErrorsAndRefreshOpenWindowsLocal(AllItems, currentItem);
                 Win3DRender.Active?.RefreshSelectedGridByItem(currentItem.Data[0]);
@@ -1496,7 +1496,7 @@ namespace OBLELIX
             PrnnStreamConditionGrid.CellEditCommitting += ConditionGrid_CellEditCommitting;
             PrnnStreamConditionGrid.CellEditCommitted += ConditionGrid_CellEditCommitted;
             PrnnStreamConditionGrid.BulkEditCompleted += ConditionGrid_BulkEditCompleted;
-            PrnnStreamConditionGrid.SetData(StreamConditionRows,
+            PrnnStreamConditionGrid.SetData(StreamConditionRows, new[] {
                 // Column 1: condition name - no visible header text, read-only
                 new ShapeWinGridColumn
                 {
@@ -1526,7 +1526,7 @@ namespace OBLELIX
                     FontWeight = FontWeights.Bold,
                     IsNumeric = true,
                 }
-                );
+                });
 
             PrnnStreamConditionGrid.SetCellReadOnly(1, 2, true);
             PrnnStreamConditionGrid.SetCellReadOnly(2, 2, true);
@@ -1537,7 +1537,7 @@ namespace OBLELIX
             PrnnLiquidConditionGrid.CellEditCommitting += ConditionGrid_CellEditCommitting;
             PrnnLiquidConditionGrid.CellEditCommitted += ConditionGrid_CellEditCommitted;
             PrnnLiquidConditionGrid.BulkEditCompleted += ConditionGrid_BulkEditCompleted;
-            PrnnLiquidConditionGrid.SetData(LiquidConditionRows,
+            PrnnLiquidConditionGrid.SetData(LiquidConditionRows, new[] {
                 // Column 1: condition name - no visible header text, read-only
                 new ShapeWinGridColumn
                 {
@@ -1567,14 +1567,14 @@ namespace OBLELIX
                     FontWeight = FontWeights.Bold,
                     IsNumeric = true,
                 }
-                );
+                });
         }
         private void InitializeNnConditionGrid()
         {
             NnConditionGrid.CellEditCommitting += ConditionGrid_CellEditCommitting;
             NnConditionGrid.CellEditCommitted += ConditionGrid_CellEditCommitted;
             NnConditionGrid.BulkEditCompleted += ConditionGrid_BulkEditCompleted;
-            NnConditionGrid.SetData(NnConditionRows,
+            NnConditionGrid.SetData(NnConditionRows, new[] {
                 // Column 1: condition name - no visible header text, read-only
                 new ShapeWinGridColumn
                 {
@@ -1604,7 +1604,7 @@ namespace OBLELIX
                     FontWeight = FontWeights.Bold,
                     IsNumeric = true,
                 }
-                );
+                });
         }
         private Dictionary<(int row, int col), int> GetConditionDataMap(object sender)
         {
@@ -1729,7 +1729,7 @@ namespace OBLELIX
             PipeSizesGrid.CellEditCommitting += PipeSizesGrid_CellEditCommitting;
             PipeSizesGrid.CellEditCommitted += PipeSizesGrid_CellEditCommitted;
             PipeSizesGrid.BulkEditCompleted += PipeSizesGrid_BulkEditCompleted;
-            PipeSizesGrid.SetData(PipeSizesRows,
+            PipeSizesGrid.SetData(PipeSizesRows, new[] {
                 // Column 1: label - no visible header text
                 new ShapeWinGridColumn
                 {
@@ -1759,7 +1759,7 @@ namespace OBLELIX
                     FontWeight = FontWeights.Bold,
                     EditorType = ShapeWinGridType.ComboBox,
                     ItemsSourceGetter = (row) => ((PipeSizesRow)row).AvailableOptions
-                });
+                } });
         }
         private void PipeSizesGrid_CellEditCommitting(object sender, ShapeWinGridCellEditEventArgs e)
         {
@@ -1853,7 +1853,7 @@ namespace OBLELIX
             PrnnFittingGridW3.CellEditCommitting += ValidateInputGridCell;
             PrnnFittingGridW3.CellEditCommitted += FittingGrid_CellEditCommitted;
             PrnnFittingGridW3.BulkEditCompleted += FittingGrid_BulkEditCompleted;
-            PrnnFittingGridW3.SetData(prnnfittingW3VM.Rows,
+            PrnnFittingGridW3.SetData(prnnfittingW3VM.Rows, new[] {
                 new ShapeWinGridColumn
                 {
                     PropertyName = "Label",
@@ -1876,7 +1876,7 @@ namespace OBLELIX
                     FontWeight = FontWeights.Bold,
                     ValueGetter = (row) => ((MatrixRow)row)[currentItem.Data[0]],
                     ValueSetter = (row, value) => ((MatrixRow)row)[currentItem.Data[0]] = value
-                });
+                } });
         }
         private void FittingGrid_CellEditCommitted(object sender, ShapeWinGridCellEditEventArgs e)
         {
@@ -1944,7 +1944,7 @@ namespace OBLELIX
         }
         private void InitializeModeledElbowsGrid()
         {
-            ModeledElbowsGrid.SetColumns(
+            ModeledElbowsGrid.SetColumns(new[] {
                 new ShapeWinGridColumn
                 {
                     Header = "Fitting",
@@ -1968,7 +1968,7 @@ namespace OBLELIX
                     Width = 80,
                     IsReadOnly = true,
                     TextAlignment = TextAlignment.Left
-                });
+                } });
         }
         // Hides and shows the Pipe Fittings panel and Modeled Elbow grid according to the fitting selection.
         private void RefreshPipeFittingsUi(DrawingItem item)
@@ -2003,7 +2003,7 @@ namespace OBLELIX
             PipeWayPointGrid.AllowDisjointSelection = true;
 
             PipeWayPointGrid.SetData(
-                PipeWayPointRows,
+                PipeWayPointRows, new[] {
 
                 new ShapeWinGridColumn
                 {
@@ -2078,7 +2078,7 @@ namespace OBLELIX
                     EditorType = ShapeWinGridType.ComboBox,
                     ItemsSourceGetter = row => ((PipeWayPointRow)row).Flips
                 }
-            );
+            });
         }
 
         private void WayPointGrid_CellEditCommitting(
@@ -2356,7 +2356,7 @@ namespace OBLELIX
             // A zoom-fit is skipped while the viewport is smaller than 2 px on either side.
             if (view1.ActualWidth < 2 || view1.ActualHeight < 2) return;
             RerenderSigleShape3D(currentItem);
-            Shape3DZoomHelper.ZoomFitSingleShape3D(view1, currentItem, view, margin, resetUpDirection: true);
+            Shape3DZoomHelper.ZoomFitSingleShape3D(view1, currentItem, view, margin, true);
         }
         private void SouthView_Click(object s, RoutedEventArgs e) => ApplyFaceView("South");
         private void NorthView_Click(object s, RoutedEventArgs e) => ApplyFaceView("North");

@@ -877,7 +877,7 @@ namespace OBLELIX
             GridCatalogDefaults.EnsureLoaded();
 
             batlresultsR1VM.SetColumns(AllItems, "batl");
-            BatlResultsGridR1.ConfigureWidths(columnHeaderWidth: 240);
+            BatlResultsGridR1.ConfigureWidths(240, 0);
             BatlResultsGridR1.SetData(batlresultsR1VM.Rows, new[] { currentItem.Data[0] });
         }
         private void GridResultsR1AddRows()
@@ -913,7 +913,7 @@ namespace OBLELIX
             // Only items whose type slot starts with "batl" get the body drawn; flange and stream
             // labels are added either way.
             if (item.Data[1].StartsWith("batl"))
-                Shape3DRenderer.RenderBatl(view1, OverlayCanvas, item, AllItems, allowMeasureUpdate: true);
+                Shape3DRenderer.RenderBatl(view1, OverlayCanvas, item, AllItems, true);
 
             Shape3DRenderer.AddFlangeStreamLabels(view1, OverlayCanvas, item);
         }
@@ -922,7 +922,7 @@ namespace OBLELIX
         {
             if (!GeometryTab.IsSelected) return;
 
-            Shape3DRenderer.AddGroundPaved(view1, null, allowMeasureUpdate: true);
+            Shape3DRenderer.AddGroundPaved(view1, null, true);
             // Zoom is deferred to render priority because the viewport has no size yet when the
             // tab first opens.
             Dispatcher.BeginInvoke(new Action(() =>
@@ -943,7 +943,7 @@ namespace OBLELIX
 
             RerenderSigleShape3D(currentItem);
 
-            Shape3DZoomHelper.ZoomFitSingleShape3D(view1, currentItem, view, margin, allowMeasureUpdate: true);
+            Shape3DZoomHelper.ZoomFitSingleShape3D(view1, currentItem, view, margin, true);
         }
         private void SouthView_Click(object s, RoutedEventArgs e) => ApplyFaceView("South");
         private void NorthView_Click(object s, RoutedEventArgs e) => ApplyFaceView("North");

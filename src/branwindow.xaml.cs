@@ -1222,9 +1222,9 @@ namespace OBLELIX
 
             // ToCleanDoubleString15 is used only for the user-entered pressures, presumably to
             // limit round-trip digits. Other fields use the default ToString.
-            item.Data[1101] = item.Data[1101] == "<empty>" ? "<empty>" : ((CalculationHelper.ToDouble(item.Data[2101])) * UnitSettingWindow.GetA("Presg")).ToCleanDoubleString15();
-            item.Data[1102] = item.Data[1102] == "<empty>" ? "<empty>" : ((CalculationHelper.ToDouble(item.Data[2102])) * UnitSettingWindow.GetA("Presg")).ToCleanDoubleString15();
-            item.Data[1103] = item.Data[1103] == "<empty>" ? "<empty>" : ((CalculationHelper.ToDouble(item.Data[2103])) * UnitSettingWindow.GetA("Presa")).ToCleanDoubleString15();
+            item.Data[1101] = item.Data[1101] == "<empty>" ? "<empty>" : CalculationHelper.ToCleanDoubleString15(CalculationHelper.ToDouble(item.Data[2101]) * UnitSettingWindow.GetA("Presg"));
+            item.Data[1102] = item.Data[1102] == "<empty>" ? "<empty>" : CalculationHelper.ToCleanDoubleString15(CalculationHelper.ToDouble(item.Data[2102]) * UnitSettingWindow.GetA("Presg"));
+            item.Data[1103] = item.Data[1103] == "<empty>" ? "<empty>" : CalculationHelper.ToCleanDoubleString15(CalculationHelper.ToDouble(item.Data[2103]) * UnitSettingWindow.GetA("Presa"));
 
             for (int i = 0; i < 20; i++)
             {
@@ -1512,10 +1512,10 @@ namespace OBLELIX
             branresultsR1VM.SetColumns(AllItems, "bran");
 
             // 결과표 컬럼 폭 고정 (Value 240, Definition/Unit은 폭 0 + 헤더 툴팁)
-            BranResultsGridR1.ConfigureWidths(valueWidth: 240d);
+            BranResultsGridR1.ConfigureWidths(240d, 0);
 
             // 화면에 바인드
-            BranResultsGridR1.SetData(branresultsR1VM.Rows, tagsToStrip: new[] { currentItem!.Data[0] });
+            BranResultsGridR1.SetData(branresultsR1VM.Rows, new[] { currentItem!.Data[0] });
         }
 
         private void GridResultsR1AddRows()

@@ -1045,8 +1045,8 @@ public partial class mvlvWindow : Window
 		}
 
 		// 사용자 메시지 출력
-		if(Application.Current.MainWindow is MainWindow mw)
-			mw?.PrintConvergenceMessage(shp);
+		if(Application.Current.MainWindow is MainWindow mainWindow)
+			mainWindow?.PrintConvergenceMessage(shp);
 	}
 
 	public static void mvlvCalculations3(DrawingItem item)
