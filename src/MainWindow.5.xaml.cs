@@ -48,7 +48,7 @@ namespace OBLELIX
         /// Shows a selection frame for one shape (Grid) or connector (Path) and its label; a null
         /// or any other element only resets the canvas to the unselected state and hides the box.
         /// </summary>
-        private void UpdatePreviewBox(UIElement element)
+        private void UpdatePreviewBox(UIElement element = null)
         {
             // Every earlier highlight is undone before anything is drawn, so at most one
             // single-item frame and one PreviewBox are visible at a time.
@@ -61,15 +61,15 @@ namespace OBLELIX
             // Single-selection frames are rectangles tagged "SinglePreviewBorder" placed inside
             // each shape grid; they are collected into a list first because removing them while
             // enumerating Children would throw.
-            foreach (var grid in FlowSheet.Children.OfType<Grid>())
+            foreach (var shapeGrid in FlowSheet.Children.OfType<Grid>())
             {
-                var oldPreviewBorders = grid.Children
+                var oldPreviewBorders = shapeGrid.Children
                     .OfType<System.Windows.Shapes.Rectangle>()
                     .Where(r => r.Tag?.ToString() == "SinglePreviewBorder")
                     .ToList();
 
                 foreach (var border in oldPreviewBorders)
-                    grid.Children.Remove(border);
+                    shapeGrid.Children.Remove(border);
             }
             // Data[2] holds the item name; blank names are skipped and the second Distinct stops a
             // connector drawn as several paths from being recoloured more than once.
@@ -371,7 +371,7 @@ namespace OBLELIX
                 }
                 else
                 {
-                    var (snappedPt, bounds, overlaps) = GeneratePreviewInfo(clickedShapeType, mousePos, clickedUserShapeId: clickedUserShapeId);
+                    var (snappedPt, bounds, overlaps) = GeneratePreviewInfo(clickedShapeType, mousePos, userShapeId: clickedUserShapeId);
                     if (overlaps)
                     {
                         MessageBox.Show("It overlaps with another block.", "Overlaps",

@@ -1512,7 +1512,7 @@ namespace OBLELIX
             branresultsR1VM.SetColumns(AllItems, "bran");
 
             // 결과표 컬럼 폭 고정 (Value 240, Definition/Unit은 폭 0 + 헤더 툴팁)
-            BranResultsGridR1.ConfigureWidths(240d, 0);
+            BranResultsGridR1.ConfigureWidths(240d);
 
             // 화면에 바인드
             BranResultsGridR1.SetData(branresultsR1VM.Rows, new[] { currentItem!.Data[0] });
