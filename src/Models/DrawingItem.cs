@@ -335,6 +335,21 @@ namespace OBLELIX.Models
         [JsonIgnore]
         public FrameworkElement EndConnector { get; set; }
 
+        /// <summary>
+        /// The pipe line, flow arrow and end marks last drawn for a connector on the flowsheet.
+        /// </summary>
+        [JsonIgnore]
+        public System.Windows.Shapes.Shape UiPath { get; set; }
+
+        [JsonIgnore]
+        public System.Windows.Shapes.Shape UiArrowPath { get; set; }
+
+        [JsonIgnore]
+        public System.Windows.Shapes.Shape UiStartMark { get; set; }
+
+        [JsonIgnore]
+        public System.Windows.Shapes.Shape UiEndMark { get; set; }
+
         public sealed class TagPrefixDefinition
         {
             public string Key { get; }
