@@ -562,10 +562,10 @@ namespace OBLELIX
                 // A conflict without a recorded decision falls back to Overwrite.
                 var action = decisions.TryGetValue(restoredId, out var conflictAction)
                     ? conflictAction
-                    : UserShapeConflictAction.Overwrite;
+                    : UserShapeConflictAction.ReplaceExisting;
 
                 // Use keeps the project's definition, so the pasted items simply refer to it.
-                if (action == UserShapeConflictAction.Use)
+                if (action == UserShapeConflictAction.UseExisting)
                     continue;
 
                 if (action == UserShapeConflictAction.ImportAsNew)

@@ -565,12 +565,12 @@ namespace OBLELIX
                 }
 
                 // normal path for currently visible sheet
-                Grid g = AddOrUpdateShapeUI(item, def);
+                Grid g = AddOrUpdateShapeUI(item, def, false);
                 if (g != null)
                 {
                     g.Opacity = 1;
                     MarkShapeAsObstacle(g);
-                    AddShapeLabel(item.Data[2]);
+                    AddShapeLabel(item.Data[2], true);
                     RefreshDataGrid(item.Data[2]);   // sekarang aman: ID_DRAW sudah ada
                     RefreshPressureDataGrid(item.Data[2]);
                 }

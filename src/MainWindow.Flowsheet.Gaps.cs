@@ -114,7 +114,7 @@ namespace OBLELIX
             {
                 Data = RouteGeometry(),
                 Stroke = Brushes.White,
-                StrokeThickness = thickness + 4,
+                StrokeThickness = thickness,
                 IsHitTestVisible = false,
                 Tag = item
             };

@@ -595,12 +595,12 @@ namespace OBLELIX
                     selectedItem.Tag is DrawingItem connectorItem &&
                     !IsAnchorItem(connectorItem))
                 {
-                    DeleteSelectedShape(connectorItem, disconnectConnectors: true);
+                    DeleteSelectedShape(connectorItem, showConfirmation: true);
                 }
                 if (selectedConnector is FrameworkElement fe &&
                                 fe.Tag is DrawingItem item)
                 {
-                    DeleteSelectedConnector(item, disconnectConnectors: true);
+                    DeleteSelectedConnector(item, showConfirmation: true);
                 }
                 if (_selectedBorderAnno != null)
                 {

@@ -245,12 +245,12 @@ namespace OBLELIX
             // each cell lands in only one run. Runs are emitted row by row as [row, firstX,
             // lastX], both inclusive.
             for (int yy=y0; yy<=y1; yy++) for(int xx=x0; xx<=x1; xx++) if(map[xx,yy]){ int start=xx; while(xx<x1 && map[xx+1,yy])xx++; runs.Add(new[]{yy,start,xx}); }
-            // A segment is kept when its row is in range and its column span overlaps [x0, x1] in
-            // either direction, because c1 may be greater than c2.
-            var segments = _connSegmentsAll.Where(s=>s.r>=y0 && s.r<=y1 && Math.Max(s.c1,s.c2)>=x0 && Math.Min(s.c1,s.c2)<=x1).ToArray();
+            // A segment is kept when its span overlaps the region on both axes, in either
+            // direction, because x1 may be greater than x2.
+            var segments = _connSegmentsAll.Where(s=>Math.Max(s.y1,s.y2)>=y0 && Math.Min(s.y1,s.y2)<=y1 && Math.Max(s.x1,s.x2)>=x0 && Math.Min(s.x1,s.x2)<=x1).ToArray();
             var corners = _connCornersAll.Where(c=>c.x>=x0 && c.x<=x1 && c.y>=y0 && c.y<=y1).ToArray();
             var escapedGrids = FlowSheet.Children.OfType<Grid>().Where(g => g.Tag is not DrawingItem).ToArray();
-            var shapeItems = AllItems.Where(i => ReferenceEquals(i.Model, FlowSheet) && !Helper_Functions.IsGeneralPipe(i) && !Helper_Functions.IsAnnotation(i) && !IsContextFrame(i)).ToArray();
+            var shapeItems = FlowSheet.Children.OfType<Grid>().Where(g => g.Tag is DrawingItem d && !IsConnectorItem(d)).ToArray();
             // complete is false whenever any list below is cut by its Take limit. The counts are
             // reported alongside so the caller can tell how much was omitted.
             return new
@@ -265,12 +265,12 @@ namespace OBLELIX
                 blockedRuns = runs.Take(400).ToArray(),
                 blockedRunCount = runs.Count,
                 blockedRunFormat = "[row_y, first_x, last_x], inclusive grid indices",
-                existingSegments = segments.Take(300).Select(s=>new[]{s.r,s.c1,s.c2,s.dir}).ToArray(),
+                existingSegments = segments.Take(300).Select(s=>new[]{s.x1,s.y1,s.x2,s.y2}).ToArray(),
                 existingCorners = corners.Take(300).Select(c=>new[]{c.x,c.y}).ToArray(),
                 totalExistingSegments = segments.Length, totalExistingCorners = corners.Length,
                 complete = runs.Count <= 400 && segments.Length <= 300 && corners.Length <= 300 && escapedGrids.Length <= 20 && shapeItems.Length <= 20,
                 escapedGrids = escapedGrids.Take(20).Select(g => new { tag = PipeData((DrawingItem)g.Tag, 2), type = PipeData((DrawingItem)g.Tag, 1), rect = AiRectData(new Rect(Canvas.GetLeft(g), Canvas.GetTop(g), g.ActualWidth, g.ActualHeight)) }).ToArray(),
-                drawingItems = shapeItems.Take(20).Select(i => new { id = i.Id, type = PipeData(i, 1), tag = PipeData(i, 2), label = PipeData(i, 3), rect = AiRectData(new Rect(Canvas.GetLeft(i), Canvas.GetTop(i), i.ActualWidth, i.ActualHeight)) }).ToArray(),
+                drawingItems = shapeItems.Take(20).Select(i => new { id = ((DrawingItem)i.Tag).Id, type = PipeData((DrawingItem)i.Tag, 1), tag = PipeData((DrawingItem)i.Tag, 2), label = PipeData((DrawingItem)i.Tag, 3), rect = AiRectData(new Rect(Canvas.GetLeft(i), Canvas.GetTop(i), i.ActualWidth, i.ActualHeight)) }).ToArray(),
                 notes = "Actual caches, not a simulated route. Coordinates of segments/corners/runs are GRID indices; multiply by cell size for DIPs. Router forbids blocked shape nodes, exact directed segment edges and entering corner nodes; it does not treat every pipe pixel as a solid wall. Start/end shape cells are cleared for a route attempt. No inlet/outlet approach direction is enforced by this router. Outside this region is UNKNOWN. If incomplete, request a smaller region. Move equipment only when justified, then query fresh state and test ONE failed pair before resuming batch. PNG only for unresolved UI/hit-test/modal problems."
             };
         }

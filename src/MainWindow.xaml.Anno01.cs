@@ -587,7 +587,7 @@ namespace OBLELIX
             }
 
             // Writes the cleaned list back to settings without saving them yet.
-            SyncRecentProjectsToSettings(saveAfterUpdate: false);
+            SyncRecentProjectsToSettings(saveImmediately: false);
             LoadBackupProjects();
         }
 
@@ -613,7 +613,7 @@ namespace OBLELIX
                 RecentProjects.RemoveAt(RecentProjects.Count - 1);
             }
 
-            SyncRecentProjectsToSettings(saveAfterUpdate: true);
+            SyncRecentProjectsToSettings(saveImmediately: true);
         }
     }
 }

@@ -102,8 +102,8 @@ public partial class MainWindow : Fluent.RibbonWindow
                         x = AiNumber(physical.X),
                         y = AiNumber(physical.Y),
                         connection_role = connectionRole,
-                        can_use_as_opc_source = OBLELIX.Helpers.OffPageConnectionCore.CanUseOpcEllipse(p.Item, p.Ellipse.Name, asSource: true),
-                        can_use_as_opc_destination = OBLELIX.Helpers.OffPageConnectionCore.CanUseOpcEllipse(p.Item, p.Ellipse.Name, asSource: false),
+                        can_use_as_opc_source = OBLELIX.Helpers.OffPageConnectionCore.CanUseOpcEllipse(p.Item, p.Ellipse.Name, selectingStart: true),
+                        can_use_as_opc_destination = OBLELIX.Helpers.OffPageConnectionCore.CanUseOpcEllipse(p.Item, p.Ellipse.Name, selectingStart: false),
                         occupied = PipePortOccupied(p),
                         added_pipe_ref = PipeData(p.Item, PipePortIndex(p.Ellipse)),
                         in_visible_placement_area = visibleArea.Contains(physical),
@@ -173,9 +173,9 @@ public partial class MainWindow : Fluent.RibbonWindow
         string reference = (start ? "o" : "i") + PipeData(pipe, 2);
         string tag = PipeData(pipe, start ? 391 : 392);
 
-        var matches = s.Ports.Where(pair => PipeData(pair.Value, PipePortIndex(pair.Key.Port)) == reference
+        var matches = s.Ports.Where(pair => PipeData(pair.Value, PipePortIndex(pair.Key.Item2)) == reference
             && PipeData(pair.Value, 2) == tag
-            && PipeEndpointMatches(start ? pipe.StartConnector : pipe.EndConnector, pair.Value, pair.Key.Port)).ToArray();
+            && PipeEndpointMatches(start ? pipe.StartConnector : pipe.EndConnector, pair.Value, pair.Key.Item2)).ToArray();
 
         // Zero or several matches both give null, so an ambiguous endpoint is never reported as a
         // link.

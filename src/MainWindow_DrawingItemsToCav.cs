@@ -279,7 +279,7 @@ namespace OBLELIX
             _connCornersAll.Clear();
             _connSegmentsByName.Clear();
             _connCornersByName.Clear();
-            AppSettings.Configure3DRoutingGridFromProject(keepExistingData: false);
+            AppSettings.Configure3DRoutingGridFromProject(force: false);
 
             if (AppSettings.GlobalProjectData.UserSetItem.Data[102] == "true")
             {
