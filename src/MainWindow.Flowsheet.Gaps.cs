@@ -14,59 +14,12 @@ using Point = System.Windows.Point;
 namespace OBLELIX
 {
     /// <summary>
-    /// Flowsheet members that the shell files and the flowsheet files call about equally: shape
-    /// definition lookup, connector drawing and rerouting after a shape moves, and the copy
-    /// buffers and selection shared by Copy and Cut.
+    /// Flowsheet members that the shell files and the flowsheet files call about equally:
+    /// connector drawing, rerouting after a shape moves, and the copy buffers shared by Copy and
+    /// Cut.
     /// </summary>
     public partial class MainWindow
     {
-        #region Shape definitions
-        /// <summary>
-        /// A user symbol id wins over the built-in library: the definition is then built from the
-        /// project's user shape, whose ShapeType is the name the item stores in Data[1].
-        /// </summary>
-        private bool TryResolveShapeDefinition(string shapeType, string userShapeId,
-            out ShapeDefinition shapeDef, out ProjectUserShape userShape)
-        {
-            shapeDef = null;
-            userShape = null;
-
-            if (!string.IsNullOrWhiteSpace(userShapeId))
-            {
-                if (!_projectUserShapes.TryGetValue(userShapeId.Trim(), out userShape) || userShape == null)
-                    return false;
-
-                shapeDef = new ShapeDefinition
-                {
-                    Type = userShape.BaseType,
-                    Name = userShape.ShapeType,
-                    Width = userShape.Width,
-                    Height = userShape.Height,
-                    ImagePath = userShape.ImagePath,
-                    DisplayName = userShape.DisplayName,
-                    Connectors = (userShape.Connectors ?? new List<ProjectUserShapeConnector>())
-                        .Select(c => new ConnectorDefinition { Name = c.Name, X = c.X, Y = c.Y })
-                        .ToList()
-                };
-                return true;
-            }
-
-            return !string.IsNullOrWhiteSpace(shapeType) && shapeDict.TryGetValue(shapeType, out shapeDef) && shapeDef != null;
-        }
-
-        // The item's type is Data[1] and its user symbol, if any, Data[USER_SHAPE_ID_DATA_INDEX].
-        private bool TryResolveShapeDefinition(DrawingItem item, out ShapeDefinition shapeDef, out ProjectUserShape userShape)
-        {
-            shapeDef = null;
-            userShape = null;
-            if (item?.Data == null || item.Data.Count < 2)
-                return false;
-
-            string userShapeId = item.Data.ElementAtOrDefault(USER_SHAPE_ID_DATA_INDEX)?.Trim() ?? "";
-            return TryResolveShapeDefinition(item.Data[1], userShapeId, out shapeDef, out userShape);
-        }
-        #endregion
-
         #region Connector drawing
         /// <summary>
         /// Draws a connector from its stored path points as four paths tagged with the item, in the
@@ -277,45 +230,6 @@ namespace OBLELIX
         #endregion
 
         #region Copy buffers and selection
-        private void ClearCopiedItemBuffers()
-        {
-            copiedShapes.Clear();
-            copiedShapeDefs.Clear();
-            copiedConnectors.Clear();
-            copiedWayPoints.Clear();
-            copiedAnnotations.Clear();
-            copiedNameMap.Clear();
-        }
-
-        /// <summary>
-        /// The items Copy and Cut act on, all on the active sheet: the group selection when there
-        /// is one, otherwise the single selected shape, connector or annotation.
-        /// </summary>
-        private void GetCurrentFlowSheetSelectionTargets(
-            out List<Grid> shapeTargets,
-            out List<DrawingItem> selectedConnectorItems,
-            out List<Grid> annotationTargets)
-        {
-            shapeTargets = groupedGrids.Where(g => g?.Tag is DrawingItem).Distinct().ToList();
-            selectedConnectorItems = groupedConnectors.Where(c => c != null).Distinct().ToList();
-            annotationTargets = groupedAnnotations.Where(g => g?.Tag is string).Distinct().ToList();
-
-            if (shapeTargets.Count == 0 && selectedElement is Grid grid && grid.Tag is DrawingItem)
-                shapeTargets.Add(grid);
-            if (selectedConnectorItems.Count == 0 && selectedConnector is FrameworkElement fe && fe.Tag is DrawingItem conn)
-                selectedConnectorItems.Add(conn);
-            if (annotationTargets.Count == 0)
-            {
-                if (_selectedBorderAnno?.Tag is string)
-                    annotationTargets.Add(_selectedBorderAnno);
-                else if (_selectedLineGridAnno?.Tag is string)
-                    annotationTargets.Add(_selectedLineGridAnno);
-            }
-
-            shapeTargets.RemoveAll(g => !IsItemOnActiveFlowSheet((DrawingItem)g.Tag));
-            selectedConnectorItems.RemoveAll(c => !IsItemOnActiveFlowSheet(c));
-        }
-
         /// <summary>
         /// Way points are "3DA" items of type "wayp..." whose Data[91] is the id of their pipe.
         /// </summary>
