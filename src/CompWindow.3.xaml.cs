@@ -451,7 +451,7 @@ namespace OBLELIX
             CompCurvePlot.InvalidatePlot(true);
 
             // Perform synchronization after the plot has rendered to get ActualMinimum/ActualMaximum
-            Dispatcher.BeginInvoke(new Action(InitializeXScrollBar), System.Windows.Threading.DispatcherPriority.Background);
+            Dispatcher.BeginInvoke(new Action(UpdateScrollBarsFromAxes), System.Windows.Threading.DispatcherPriority.Background);
         }
         #endregion
 

@@ -651,15 +651,15 @@ namespace OBLELIX
         {
             string V1(string value, int idx, string label) =>
                 TextBoxHelper.ValidationHelper.NumericOrEmpty(
-                    value, idx, label, idx2 => SafeGet(idx2, "-"), ShowWarning);
+                    value, idx, label, idx2 => SafeGet(idx2, "-"), ShowErrorMessage);
 
             string V2(string value, int idx, string label) =>
                 TextBoxHelper.ValidationHelper.NumericPositiveOrEmpty(
-                    value, idx, label, id2 => SafeGet(id2, "-"), ShowWarning);
+                    value, idx, label, id2 => SafeGet(id2, "-"), ShowErrorMessage);
 
             string V3(string v, int idx, string label, double min, double max) =>
                 TextBoxHelper.ValidationHelper.NumericBetween(
-                    v, idx, label, id => SafeGet(id, "-"), min, max, ShowWarning);
+                    v, idx, label, id => SafeGet(id, "-"), min, max, ShowErrorMessage);
 
             MainWindow mainWindow = System.Windows.Application.Current.MainWindow as MainWindow;
             // 호출 함수 표시
@@ -712,9 +712,9 @@ namespace OBLELIX
             LoadCurveDataFromCurrentItem();
 
             LineCalculation lineCal = new LineCalculation();
-            // forceRedraw is used because size, elevation and rotation changes alter the 3D shape
-            // and the pipe margins around it.
-            Win3DRender.RefreshShape3D(AllItems, currentItem, forceRedraw: true, refreshPipeMargin: true);
+            // The connected pipes and the collision status are refreshed too, because size,
+            // elevation and rotation changes alter the 3D shape and the pipes around it.
+            Win3DRender.RefreshShape3D(AllItems, currentItem, true, true);
             lineCal.CheckAllErrorsAndRefreshOpenWindowsLocal(AllItems, currentItem);
             EquipmentWorkbookView.Active?.EquipmentworkRefreshByItem(currentItem.Data[2]);
             mainWindow.RefreshDataGrid(currentItem.Data[2], true, true);
@@ -724,7 +724,7 @@ namespace OBLELIX
 
         private void SaveMinorData()
         {
-            string V1(string value, int idx, string label) => TextBoxHelper.ValidationHelper.NumericOrEmpty(value, idx, label, idx2 => SafeGet(idx2, "-"), ShowWarning);
+            string V1(string value, int idx, string label) => TextBoxHelper.ValidationHelper.NumericOrEmpty(value, idx, label, idx2 => SafeGet(idx2, "-"), ShowErrorMessage);
 
             MainWindow mainWindow = System.Windows.Application.Current.MainWindow as MainWindow;
             // 호출 함수 표시

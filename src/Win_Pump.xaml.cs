@@ -13,7 +13,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
-using static OBLELIX.HelpWindow;
 using static OBLELIX.MainWindow;
 using Application = System.Windows.Application;
 using Button = System.Windows.Controls.Button;
@@ -277,7 +276,7 @@ namespace OBLELIX
             // The flow direction must be the same throughout the entire process.
             var directions = Enumerable.Range(3, 20) // Data[3]~[22]
                 .Select(i => item.Data[i])
-                .Where(s => !IsEmpty(s))
+                .Where(s => !IsEmptyInput(s))
                 .Select(s => s.Trim())
                 .Select(s => s.Length == 0 ? '\0' : char.ToLowerInvariant(s[0]))
                 .Where(c => c == 'i' || c == 'o')  // Only if it starts with "i" or "o"
@@ -296,11 +295,11 @@ namespace OBLELIX
                 Errors.Add($"pump{item.Data[1090]}");
 
             // Pump103 - Curve was not obtained
-            if (IsEmpty(item.Data[1095]))
+            if (IsEmptyInput(item.Data[1095]))
                 Errors.Add($"pumpE101");
 
             // Pump111 - Power specified with Curve
-            if (Enumerable.Range(1193, 8).Any(i => !IsEmpty(item.Data[i])) && item.Data[1109] == "Curve")
+            if (Enumerable.Range(1193, 8).Any(i => !IsEmptyInput(item.Data[i])) && item.Data[1109] == "Curve")
                 Errors.Add($"pumpE111");
 
             // Pump999-m - Returns if there are no errors.

@@ -1,21 +1,9 @@
 using OBLELIX;
-using OBLELIX.Components;
-using OBLELIX.Components.GridMappers;
-using OBLELIX.Controls.GridColumn;
-using OBLELIX.Controls.Grid;
-using OBLELIX.Controls.Input;
 using OBLELIX.Helpers;
-using OBLELIX.Helpers.CurveHelpers;
-using OBLELIX.Helpers.SpecGridHelpers;
 using static OBLELIX.Helpers.TextBoxHelper;
 using OBLELIX.Models;
 using OBLELIX.Utils;
-using OBLELIX.Utils.BackupRestoreHelpers;
-using OBLELIX.Utils.Bottleneck;
-using OBLELIX.Utils.Undo;
 using OBLELIX.ViewModels;
-using OBLELIX.ViewModels.OtherData;
-using OBLELIX.ViewModels.Winterface;
 using System;
 using System.Collections.Generic;
 using System.Drawing.Drawing2D;
@@ -35,7 +23,6 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Threading;
 using System.Xml.Linq;
-using VelocityUserInputEngine;
 using Application = System.Windows.Application;
 using Button = System.Windows.Controls.Button;
 using CheckBox = System.Windows.Controls.CheckBox;
@@ -751,7 +738,7 @@ namespace OBLELIX
         private void SaveMinorData()
         {
             string V1(string value, int idx, string label) =>
-                TextBoxHelper.ValidationHelper.NumericOrEmpty(value, idx, label, idx2 => SafeGet(idx2, "-"), ShowMinorInputWarning);
+                TextBoxHelper.ValidationHelper.NumericOrEmpty(value, idx, label, idx2 => SafeGet(idx2, "-"), ShowInputWarning);
             var parent = System.Windows.Application.Current.MainWindow as MainWindow;
             parent.LogAutoCaller(currentItem, "SaveMinorData");
             viewModel.XMin = V1(viewModel.XMin, 1240, "X Min");

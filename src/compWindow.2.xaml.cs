@@ -265,6 +265,7 @@ namespace OBLELIX
 
             string Get(int i) => i < item.Data.Count ? item.Data[i] : null;
             static bool IsBlank(string s) => string.IsNullOrWhiteSpace(s) || s == "<empty>";
+            static bool IsNumeric(string s) => double.TryParse(s, out _);
 
 
             // === Process check ===

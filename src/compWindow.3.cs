@@ -7,7 +7,6 @@ using System.Text.Json;
 using static OBLELIX.MainWindow;
 using OBLELIX.Helpers;
 using OBLELIX.Models;
-using OBLELIX.Managers;
 using OBLELIX.Utils;
 
 namespace OBLELIX
@@ -103,7 +102,7 @@ namespace OBLELIX
                 int fieldNumber = i + 1;
                 // Fixed nozzle heights override the level field only when one is returned.
                 // Otherwise the existing value is kept.
-                string fixedHeight = GetFixedNozzleHeight(item, item.Data[0943 + i] ?? "", fieldNumber, isData: false);
+                string fixedHeight = GetFixedNozzleHeight(item, item.Data[0943 + i] ?? "", fieldNumber, isHeight2: false);
                 if (fixedHeight != null)
                     item.Data[1013 + i] = fixedHeight;
             }

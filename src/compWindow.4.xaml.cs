@@ -449,7 +449,7 @@ namespace OBLELIX
             if (currentItem?.Data == null || view1 == null) return;
             RerenderSigleShape3D(currentItem);
             Helpers.Shape3DZoomHelper.ZoomFitSingleShape3D(
-                view1, currentItem, view, margin, forceShow: true);
+                view1, currentItem, view, margin, true);
         }
 
         private void SouthView_Click(object s, RoutedEventArgs e) => ApplyFaceView("South");

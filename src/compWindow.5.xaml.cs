@@ -117,10 +117,6 @@ namespace OBLELIX
             public string ComboValue1 { get; set; }
 
             private string _value2;
-            private string _value3;
-            private string _value4;
-            private string _value5;
-            private string _value;
 
             public string Value2
             {

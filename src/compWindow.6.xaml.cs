@@ -22,7 +22,7 @@ namespace OBLELIX
         /// Grid row for an outlet nozzle. Every setter raises PropertyChanged only when the stored
         /// text actually changes.
         /// </summary>
-        public class OutletNozzleRow : IGridEditableRow, INotifyPropertyChanged
+        public partial class OutletNozzleRow : IGridEditableRow, INotifyPropertyChanged
         {
             private string _value3;
             private string _value4;

@@ -446,9 +446,9 @@ namespace OBLELIX
             PumpCurvePlot.Model = model;
             PumpCurvePlot.InvalidatePlot(true);
 
-            // Queued at Background priority, so eco runs after the new model has been handled by
+            // Queued at Background priority, so InitScrollBars runs after the new model has been handled by
             // higher-priority dispatcher work.
-            Dispatcher.BeginInvoke((Action)eco, DispatcherPriority.Background);
+            Dispatcher.BeginInvoke((Action)InitScrollBars, DispatcherPriority.Background);
         }
 
         private void OnXAxisChanged(object sender, AxisChangedEventArgs e)
