@@ -440,6 +440,15 @@ namespace OBLELIX
                 verification = section == "R1" ? "not_verified" : "not_applicable",
                 note2 = "Values read from the opened workbook. No paste or calculation command was issued. Opening/focusing a workbook may finish ordinary UI edits. R1 values may be from an earlier calculation. This TSV includes headers/labels/units; do not pass it unchanged to paste_workbook_tsv."
             };
+
+            // The grid of the requested kind and section in the workbook view now in the document.
+            AiWorkbookReadSource GetSource() => document.Content switch
+            {
+                PipeWorkbookView v => v.GetAiWorkbookReadSource(kind, section),
+                EquipmentWorkbookView v => v.GetAiWorkbookReadSource(kind, section),
+                InstrumentWorkbookView v => v.GetAiWorkbookReadSource(kind, section),
+                _ => null
+            };
         }
         private ImageSource GetAiActivityIcon(string category)
         {
