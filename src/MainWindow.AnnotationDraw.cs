@@ -132,6 +132,47 @@ namespace OBLELIX
             return item;
         }
 
+        private Point ClampToCanvas(Point point)
+        {
+            double width = AnnotationSheet.Width > 0 ? AnnotationSheet.Width : AnnotationSheet.ActualWidth;
+            double height = AnnotationSheet.Height > 0 ? AnnotationSheet.Height : AnnotationSheet.ActualHeight;
+            return new Point(Math.Clamp(point.X, 0, Math.Max(0, width)), Math.Clamp(point.Y, 0, Math.Max(0, height)));
+        }
+
+        /// <summary>
+        /// The preview box framed around an annotation, padded and turned with it.
+        /// </summary>
+        private void ShowRotatedPreviewBox(Grid border, double pad)
+        {
+            PreviewBox.Width = border.ActualWidth + pad * 2;
+            PreviewBox.Height = border.ActualHeight + pad * 2;
+            Canvas.SetLeft(PreviewBox, Canvas.GetLeft(border) - pad);
+            Canvas.SetTop(PreviewBox, Canvas.GetTop(border) - pad);
+            PreviewBox.RenderTransformOrigin = new Point(0.5, 0.5);
+            PreviewBox.RenderTransform = border.RenderTransform is RotateTransform rotate ? new RotateTransform(rotate.Angle) : Transform.Identity;
+            PreviewBox.Visibility = Visibility.Visible;
+        }
+
+        // The colour swatch highlighted for one annotation colour group goes back to normal.
+        private void ClearAnnoHighlight(string mode)
+        {
+            switch (mode?.ToLowerInvariant())
+            {
+                case "text":
+                    if (_selectedColorButtonAnnoText != null) SetAnnoColorButtonNormal(_selectedColorButtonAnnoText);
+                    _selectedColorButtonAnnoText = null;
+                    break;
+                case "line":
+                    if (_selectedColorButtonAnnoLine != null) SetAnnoColorButtonNormal(_selectedColorButtonAnnoLine);
+                    _selectedColorButtonAnnoLine = null;
+                    break;
+                case "fill":
+                    if (_selectedColorButtonAnnoFill != null) SetAnnoColorButtonNormal(_selectedColorButtonAnnoFill);
+                    _selectedColorButtonAnnoFill = null;
+                    break;
+            }
+        }
+
         /// <summary>
         /// Stores a line annotation's end points in sheet coordinates: slot 5 the start, slot 27
         /// the end.

@@ -8,6 +8,48 @@ using OBLELIX.Models;
 namespace OBLELIX
 {
     /// <summary>
+    /// The flowsheet clipboard payload (JSON under PesFlowsheetClipboardFormat): the unit
+    /// settings it was copied with, the copied items, and the user symbols they use.
+    /// </summary>
+    internal sealed class PesFlowsheetClipboardData
+    {
+        public int SchemaVersion { get; set; }
+        public List<string> Units { get; set; } = new();
+        public List<PesClipboardItem> Shapes { get; set; } = new();
+        public List<PesClipboardItem> Connectors { get; set; } = new();
+        public List<PesClipboardItem> WayPoints { get; set; } = new();
+        public List<PesClipboardItem> Annotations { get; set; } = new();
+        public List<PesClipboardUserShape> UserShapes { get; set; } = new();
+    }
+
+    /// <summary>A copied item: its id, its Data length and the non-empty Data values by index.</summary>
+    internal sealed class PesClipboardItem
+    {
+        public string Id { get; set; } = "";
+        public int DataCount { get; set; }
+        public Dictionary<int, string> Values { get; set; } = new();
+    }
+
+    /// <summary>
+    /// A user symbol on the clipboard, XAML and design included (ProjectUserShape leaves those
+    /// out of its own JSON).
+    /// </summary>
+    internal sealed class PesClipboardUserShape
+    {
+        public string SymbolId { get; set; } = "";
+        public string BaseType { get; set; } = "";
+        public string ShapeType { get; set; } = "";
+        public string DisplayName { get; set; } = "";
+        public double Width { get; set; }
+        public double Height { get; set; }
+        public string ImagePath { get; set; } = "";
+        public string DesignPath { get; set; } = "";
+        public List<ProjectUserShapeConnector> Connectors { get; set; } = new();
+        public string XamlText { get; set; } = "";
+        public ProjectUserShapeDesign Design { get; set; } = new();
+    }
+
+    /// <summary>
     /// The copy buffers: what a copy or cut takes from the current sheet, and how a copy is
     /// found again by the id of the item it was made from (slot 0 keeps the source id until the
     /// paste gives the copy its own).
@@ -34,6 +76,45 @@ namespace OBLELIX
             // Cutting only one of the master pipe and the sender OPC separates them.
             public bool BreakMasterSender => SenderSelected != MasterSelected;
         }
+
+        // The user symbols that the copied shapes use, each once.
+        private List<ProjectUserShape> GetCopiedProjectUserShapes() =>
+            copiedShapes.Select(item => TryGetDrawingItemUserShapeId(item, out string id) ? id : null)
+                .Where(id => id != null)
+                .Distinct(StringComparer.OrdinalIgnoreCase)
+                .Select(id => _projectUserShapes.TryGetValue(id, out var shape) ? shape : null)
+                .Where(shape => shape != null)
+                .ToList();
+
+        private static PesClipboardUserShape CreatePesClipboardUserShape(ProjectUserShape shape) => new()
+        {
+            SymbolId = shape.SymbolId,
+            BaseType = shape.BaseType,
+            ShapeType = shape.ShapeType,
+            DisplayName = shape.DisplayName,
+            Width = shape.Width,
+            Height = shape.Height,
+            ImagePath = shape.ImagePath,
+            DesignPath = shape.DesignPath,
+            Connectors = shape.Connectors.Select(c => new ProjectUserShapeConnector { Name = c.Name, X = c.X, Y = c.Y }).ToList(),
+            XamlText = shape.XamlText,
+            Design = shape.Design
+        };
+
+        private static ProjectUserShape RestorePesClipboardUserShape(PesClipboardUserShape shape) => new()
+        {
+            SymbolId = shape.SymbolId?.Trim() ?? "",
+            BaseType = shape.BaseType ?? "",
+            ShapeType = shape.ShapeType ?? "",
+            DisplayName = shape.DisplayName ?? "",
+            Width = shape.Width,
+            Height = shape.Height,
+            ImagePath = shape.ImagePath ?? "",
+            DesignPath = shape.DesignPath ?? "",
+            Connectors = shape.Connectors ?? new List<ProjectUserShapeConnector>(),
+            XamlText = shape.XamlText ?? "",
+            Design = shape.Design ?? new ProjectUserShapeDesign()
+        };
 
         private static string GetCopySourceId(DrawingItem item) => item?.Data?.ElementAtOrDefault(0) ?? "";
 
