@@ -402,7 +402,7 @@ namespace OBLELIX
                         // Only the first value seen for each slot is recorded, so a second pass
                         // over the same parent (for example after OPC PSEDs were detached earlier)
                         // cannot overwrite the original reference with an already cleared "".
-                        if (!backupRows.Any(x => x.Index == i))
+                        if (!backupRows.Any(x => x.Item1 == i))
                             backupRows.Add((i, v));
 
                         parent.Data[i] = "";
@@ -731,8 +731,8 @@ namespace OBLELIX
                 foreach (var row in rows)
                 {
                     // Indices outside the parent's current Data range are ignored.
-                    if (row.Index >= 0 && row.Index < parent.Data.Count)
-                        parent.Data[row.Index] = row.Value;
+                    if (row.Item1 >= 0 && row.Item1 < parent.Data.Count)
+                        parent.Data[row.Item1] = row.Item2;
                 }
 
                 RefreshDataGrid(parent.Data[2]);

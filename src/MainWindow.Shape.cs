@@ -219,7 +219,7 @@ namespace OBLELIX
             }
             if (TryResolveShapeDefinition(item, out var newshapeDef, out userShape))
             {
-                var newGrid = AddOrUpdateShapeUI(item, newshapeDef);
+                var newGrid = AddOrUpdateShapeUI(item, newshapeDef, false);
                 DelShapeLabel(item.Data[2]);
                 AddShapeLabel(item.Data[2], false);
                 RefreshPressureDataGrid(item.Data[2]);
@@ -330,7 +330,7 @@ namespace OBLELIX
             }
             if (TryResolveShapeDefinition(item, out var newshapeDef, out userShape))
             {
-                var newGrid = AddOrUpdateShapeUI(item, newshapeDef);
+                var newGrid = AddOrUpdateShapeUI(item, newshapeDef, false);
                 DelShapeLabel(item.Data[2]);
                 AddShapeLabel(item.Data[2], false);
                 RefreshPressureDataGrid(item.Data[2]);
@@ -425,7 +425,7 @@ namespace OBLELIX
             }
             if (TryResolveShapeDefinition(item, out var shapeDef, out var userShape))
             {
-                var newGrid = AddOrUpdateShapeUI(item, shapeDef);
+                var newGrid = AddOrUpdateShapeUI(item, shapeDef, false);
                 DelShapeLabel(item.Data[2]);
                 AddShapeLabel(item.Data[2], false);
                 RefreshPressureDataGrid(item.Data[2]);
@@ -517,7 +517,7 @@ namespace OBLELIX
             }
             if (TryResolveShapeDefinition(item, out var shapeDef, out var userShape))
             {
-                var newGrid = AddOrUpdateShapeUI(item, shapeDef);
+                var newGrid = AddOrUpdateShapeUI(item, shapeDef, false);
                 DelShapeLabel(item.Data[2]);
                 AddShapeLabel(item.Data[2], false);
                 RefreshPressureDataGrid(item.Data[2]);

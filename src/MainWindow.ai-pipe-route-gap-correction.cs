@@ -92,8 +92,8 @@ namespace OBLELIX
                 pointCount = points.Count,
                 firstPoint = points.Count == 0 ? null : XY(points[0]),
                 lastPoint = points.Count == 0 ? null : XY(points[^1]),
-                startDistance = startDistance.HasValue ? AiNumber(startDistance.Value) : null,
-                endDistance = endDistance.HasValue ? AiNumber(endDistance.Value) : null,
+                startDistance = startDistance.HasValue ? AiNumber(startDistance.Value) : (double?)null,
+                endDistance = endDistance.HasValue ? AiNumber(endDistance.Value) : (double?)null,
                 endpointTolerance = tolerance,
                 renderedPaths = paths.Select(v => new { uid = v.Uid, geometry = v.Data?.GetType().Name, visibility = v.Visibility.ToString(), opacity = AiNumber(v.Opacity), stroke = v.Stroke?.GetType().Name, strokeThickness = AiNumber(v.StrokeThickness), hasNonzeroFigure = IsRenderedPath(v) }).ToArray()
             });
@@ -163,9 +163,7 @@ namespace OBLELIX
                     // Each cleanup step runs even if an earlier one throws. Its errors are
                     // collected rather than stopping the rollback halfway.
                     TryAiCleanup(() => AllItems.RemoveAll(i => i.Id == candidate.Id), cleanupErrors);
-                    TryAiCleanup(() => UndoRedoManager.Undos.RemoveAll(u => u is AddItemCommand c && c.Item.Id == candidate.Id || u.Tag == tag), cleanupErrors);
-                    TryAiCleanup(() => FlowSheet.Children.Remove(candidate), cleanupErrors);
-                    TryAiCleanup(() => UndoRedoManager.Redos.RemoveAll(u => u is AddItemCommand c && c.Item.Id == candidate.Id || u.Tag == tag), cleanupErrors);
+                    TryAiCleanup(() => { foreach (var v in FlowSheet.Children.OfType<FrameworkElement>().Where(v => ReferenceEquals(v.Tag, candidate)).ToList()) FlowSheet.Children.Remove(v); }, cleanupErrors);
                 }
                 TryAiCleanup(() => from.Item.Data[fromIndex] = oldFrom, cleanupErrors);
                 TryAiCleanup(() => to.Item.Data[toIndex] = oldTo, cleanupErrors);

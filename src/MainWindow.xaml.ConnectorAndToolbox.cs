@@ -313,7 +313,7 @@ namespace OBLELIX
                         foreach (var ell in grid.Children.OfType<Ellipse>())
                         {
                             bool gridOpcVisible = OffPageConnectionCore.CanUseOpcEllipse(
-                                pItem, ell.Name, allowManualOnlyEp: true);
+                                pItem, ell.Name, selectingStart: true);
                             ell.Visibility = gridOpcVisible
                                 ? Visibility.Visible
                                 : Visibility.Collapsed;

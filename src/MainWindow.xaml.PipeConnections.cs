@@ -32,7 +32,7 @@ public partial class MainWindow : Fluent.RibbonWindow
 
         // The active sheet is activated and laid out first, so the port positions and bounds read
         // below are current.
-        ActivateFlowSheetContext(_activeFlowSheetId, suppressPreview: true, updateFocusedValue: true);
+        ActivateFlowSheetContext(_activeFlowSheetId, activateDocument: true, focusCanvas: true);
 
         FlowSheet.UpdateLayout();
 
@@ -179,7 +179,7 @@ public partial class MainWindow : Fluent.RibbonWindow
 
         // Zero or several matches both give null, so an ambiguous endpoint is never reported as a
         // link.
-        return matches is [var one] ? new { equipment_id = one.Key.ItemId, port = one.Key.Port } : null;
+        return matches is [var one] ? new { equipment_id = one.Key.Item1, port = one.Key.Item2 } : null;
     }
 
     private void CheckAiOpcReady()

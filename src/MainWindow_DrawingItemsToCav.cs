@@ -176,7 +176,7 @@ namespace OBLELIX
 
             if (IsAnchorItem(item))
             {
-                AddOrUpdateAnchorUI(item, redraw: false);
+                AddOrUpdateAnchorUI(item, isNew: false);
                 return;
             }
 
@@ -203,7 +203,7 @@ namespace OBLELIX
             {
                 if (TryResolveShapeDefinition(item, out ShapeDefinition resolvedShapeDef, out _))
                 {
-                    AddOrUpdateShapeUI(item, resolvedShapeDef, redraw: false);
+                    AddOrUpdateShapeUI(item, resolvedShapeDef, isNew: false);
                 }
             }
         }
@@ -312,7 +312,7 @@ namespace OBLELIX
                 }
                 else if (IsAnchorItem(item))
                 {
-                    AddOrUpdateAnchorUI(item, redraw: false);
+                    AddOrUpdateAnchorUI(item, isNew: false);
                 }
             }
             foreach (var item in AllItems.Where(IsItemOnActiveFlowSheet))
