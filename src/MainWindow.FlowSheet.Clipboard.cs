@@ -74,64 +74,6 @@ namespace OBLELIX
         }
 
         /// <summary>
-        /// The project user symbols used by the copied shapes, each once.
-        /// </summary>
-        private List<ProjectUserShape> GetCopiedProjectUserShapes()
-        {
-            return copiedShapes
-                .Select(item => item?.Data?.ElementAtOrDefault(USER_SHAPE_ID_DATA_INDEX)?.Trim() ?? "")
-                .Where(id => id.Length > 0)
-                .Distinct(StringComparer.OrdinalIgnoreCase)
-                .Select(id => _projectUserShapes.TryGetValue(id, out ProjectUserShape shape) ? shape : null)
-                .Where(shape => shape != null)
-                .ToList();
-        }
-
-        private static PesClipboardUserShape CreatePesClipboardUserShape(ProjectUserShape shape)
-        {
-            ProjectUserShape copy = CloneProjectUserShape(shape, null);
-            return new PesClipboardUserShape
-            {
-                SymbolId = copy.SymbolId,
-                BaseType = copy.BaseType,
-                ShapeType = copy.ShapeType,
-                DisplayName = copy.DisplayName,
-                Width = copy.Width,
-                Height = copy.Height,
-                ImagePath = copy.ImagePath,
-                DesignPath = copy.DesignPath,
-                Connectors = copy.Connectors,
-                XamlText = copy.XamlText,
-                Design = copy.Design
-            };
-        }
-
-        /// <summary>
-        /// A symbol without an id cannot be matched to the pasted items, so it is rejected.
-        /// </summary>
-        private static ProjectUserShape RestorePesClipboardUserShape(PesClipboardUserShape shape)
-        {
-            string symbolId = shape?.SymbolId?.Trim() ?? "";
-            if (symbolId.Length == 0)
-                throw new InvalidDataException("The copied data contains a user symbol without an ID.");
-
-            return CloneProjectUserShape(new ProjectUserShape
-            {
-                SymbolId = symbolId,
-                BaseType = shape.BaseType ?? "",
-                ShapeType = shape.ShapeType ?? "",
-                DisplayName = shape.DisplayName ?? "",
-                Width = shape.Width,
-                Height = shape.Height,
-                ImagePath = shape.ImagePath ?? "",
-                DesignPath = shape.DesignPath ?? "",
-                Connectors = shape.Connectors ?? new List<ProjectUserShapeConnector>(),
-                XamlText = shape.XamlText ?? "",
-                Design = shape.Design ?? new ProjectUserShapeDesign()
-            }, null);
-        }
-
-        /// <summary>
         /// A deep copy; newId, when given, replaces the symbol id.
         /// </summary>
         private static ProjectUserShape CloneProjectUserShape(ProjectUserShape shape, string newId)
