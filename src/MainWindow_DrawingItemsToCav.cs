@@ -32,7 +32,7 @@ using Size = System.Windows.Size;
 using TextBox = System.Windows.Controls.TextBox;
 using ToggleButton = System.Windows.Controls.Primitives.ToggleButton;
 using Vector = System.Windows.Vector;
-using Win3DRender = OBLELIX.Models.Functions.Win3DRender;
+using Win3DRender = OBLELIX.Win3DRender;
 
 namespace OBLELIX
 {
