@@ -1,4 +1,4 @@
-using OBLELIX.Helpers.Shape3DRenderer;
+using static OBLELIX.Helpers.Shape3DRenderer;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -235,6 +235,49 @@ namespace OBLELIX.Models
             }
         }
         /// <summary>
+        /// The prli counterpart of prnnCalculations1: user-entered display columns go back to their
+        /// internal columns (105 above), divided by the factors prliApplyUnitChange multiplies by.
+        /// Pressure (8) and elevation (15) are results of the run here, not inputs.
+        /// </summary>
+        public void prliCalculations1(DrawingItem connectorItem)
+        {
+            MainWin.LogAutoCaller(connectorItem);
+            if (connectorItem.Data[7] == "<empty>") { connectorItem.Data[112] = "<empty>"; } else { connectorItem.Data[112] = Convert.ToString((Utils.CalculationHelper.ToDouble(connectorItem.Data[7]) - UnitSettingWindow.GetB("Temp")) / UnitSettingWindow.GetA("Temp")); }
+
+            connectorItem.Data[115] = Utils.CalculationHelper.ToStringCustom(connectorItem.Data[10]);
+            connectorItem.Data[116] = connectorItem.Data[11];
+            connectorItem.Data[117] = Utils.CalculationHelper.ToStringCustom(connectorItem.Data[12]);
+            if (connectorItem.Data[13] == "<empty>") { connectorItem.Data[118] = "<empty>"; } else { connectorItem.Data[118] = Convert.ToString(Utils.CalculationHelper.ToDouble(connectorItem.Data[13]) / UnitSettingWindow.GetA("Length")); }
+            connectorItem.Data[119] = Utils.CalculationHelper.ToStringCustom(connectorItem.Data[14]);
+
+            // Liquid side.
+            connectorItem.Data[125] = ToInternal(connectorItem.Data[20], "Mflow");
+            connectorItem.Data[126] = ToInternal(connectorItem.Data[21], null);
+            connectorItem.Data[127] = ToInternal(connectorItem.Data[22], "Density");
+            connectorItem.Data[128] = ToInternal(connectorItem.Data[23], "Viscosity");
+            if (Utils.CalculationHelper.ToBlank(connectorItem.Data[24])) { connectorItem.Data[129] = "<empty>"; } else { connectorItem.Data[129] = Convert.ToString(Utils.CalculationHelper.ToDouble(connectorItem.Data[24]) / UnitSettingWindow.GetA("Surface")); }
+
+            // Vapor side: 38 and 39 (molecular weight, compressibility) carry no unit.
+            connectorItem.Data[140] = ToInternal(connectorItem.Data[35], "Mflow");
+            connectorItem.Data[141] = ToInternal(connectorItem.Data[36], null);
+            connectorItem.Data[142] = ToInternal(connectorItem.Data[37], "Density");
+            connectorItem.Data[143] = ToInternal(connectorItem.Data[38], null);
+            connectorItem.Data[144] = ToInternal(connectorItem.Data[39], null);
+            connectorItem.Data[145] = ToInternal(connectorItem.Data[40], "Viscosity");
+
+            // Two-phase method (Dukler, HTFS, Homogeneous), read by prliCalculations2 from 159.
+            connectorItem.Data[159] = Utils.CalculationHelper.ToStringCustom(connectorItem.Data[54]);
+
+            // Same three cases as prnnCalculations1: "<empty>" is kept, null becomes "", anything
+            // else is divided by the unit factor (none when unit is null).
+            static string ToInternal(string value, string unit)
+            {
+                if (value == "<empty>") return "<empty>";
+                if (value == null) return "";
+                return Convert.ToString(Utils.CalculationHelper.ToDouble(value) / (unit == null ? 1.0 : UnitSettingWindow.GetA(unit)));
+            }
+        }
+        /// <summary>
         /// Turns user-entered display values back into internal units by dividing by the same
         /// factors that prliCalculations3 and prliApplyUnitChange multiply by. Temperature also
         /// subtracts its offset first.

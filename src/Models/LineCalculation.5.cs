@@ -156,7 +156,7 @@ namespace OBLELIX.Models
             // Runs only after directions have settled, so error checks and pressure labels see the
             // final state. The surrounding allItems is passed as opccAllItems when the call comes
             // from a local recalculation.
-            _ = CheckAllErrorsAndRefreshOpenWindows(allItems, null, opccAllItems);
+            CheckAllErrorsAndRefreshOpenWindows(allItems, null, opccAllItems);
             RefreshPressureLabelsForItems(allItems);
         }
 

@@ -11,6 +11,12 @@ namespace OBLELIX.Models
 {
     internal partial class LineCalculation
     {
+        // Set by the main window when it is created; the calculations log through it.
+        public static MainWindow MainWin;
+        private CancellationToken _token;
+        // Pressure pair (Data[113], Data[114]) of one pipe, kept before and after a round.
+        private sealed record lm<T1, T2>(T1 Val113, T2 Val114);
+
         /// <summary>
         /// Takes a cancellation token. Each return on cancellation leaves data partially updated,
         /// and the timestamp in slot 58 and the view refresh are then skipped.
@@ -656,7 +662,7 @@ namespace OBLELIX.Models
                                     if (AppSettings.GlobalProjectData.UserSetItem.Data.Count > entry.SlotIndex &&
                                         AppSettings.GlobalProjectData.UserSetItem.Data[entry.SlotIndex] == "visible")
                                     {
-                                        mainWin.RefreshDataGrid(SHP.Data[2], isNumeric: true, setLeftTab: true);
+                                        mainWin.RefreshDataGrid(SHP.Data[2], true, true);
                                     }
                                     // The first matching prefix wins, so each item refreshes at
                                     // most once.

@@ -14,7 +14,7 @@ namespace OBLELIX.Utils
     {
         public static List<PipeTotalDataEntry> PipeTotalDataEntries { get; } = new();
 
-        public static bool Load(List<DrawingItem> allItems, bool showMessage = false)
+        public static bool Load(List<DrawingItem> allItems, bool showMessage = false, bool ignoreSingleQuotes = false)
         {
             // The catalogue is the first item whose Data[1] is "piss01"; any later match is
             // ignored.
@@ -42,6 +42,10 @@ namespace OBLELIX.Utils
 
                 if (string.IsNullOrWhiteSpace(cell))
                     continue;
+
+                // Cells pasted from a spreadsheet may carry text-marking single quotes.
+                if (ignoreSingleQuotes)
+                    cell = cell.Replace("'", "");
 
                 var parts = cell.Split(',');
                 if (parts.Length >= 4)
