@@ -6,7 +6,6 @@ using OBLELIX.Graphics;
 using OBLELIX.Helpers;
 using OBLELIX.Labs;
 using OBLELIX.Models;
-using OBLELIX.Services;
 using System;
 using System.Buffers.Text;
 using System.ComponentModel;
@@ -27,6 +26,8 @@ using ComboBox = System.Windows.Controls.ComboBox;
 using Image = System.Windows.Controls.Image;
 using TextBox = System.Windows.Controls.TextBox;
 using WinForms = System.Windows.Forms;
+using FontWeights = System.Windows.FontWeights;
+using VerticalAlignment = System.Windows.VerticalAlignment;
 
 namespace OBLELIX
 {
@@ -707,7 +708,7 @@ namespace OBLELIX
         /// </summary>
         private void BtnAnnotationCircle_Click(object sender, RoutedEventArgs e)
         {
-            MainWindow.LogAutoCaller();
+            LogAutoCaller();
 
             _annotationMode = true;
             _annotationTextMode = false;

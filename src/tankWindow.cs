@@ -923,9 +923,9 @@ namespace OBLELIX
             GridResultsR1AddRows();
 
             ShapeWinGridResult.BindConnectedStreamResultsGrid(
-                StreamResultsGridR2Prli, currentItem, AllItems, "prli", updateDataTag: true);
+                StreamResultsGridR2Prli, currentItem, AllItems, "prli", true);
             ShapeWinGridResult.BindConnectedStreamResultsGrid(
-                StreamResultsGridR2Prnn, currentItem, AllItems, "prnn", updateDataTag: true);
+                StreamResultsGridR2Prnn, currentItem, AllItems, "prnn", true);
 
             // Keep condition and nozzle table options in sync with tank type.
             UpdateConditionColumnVisibility();
@@ -941,29 +941,29 @@ namespace OBLELIX
 
             // View Cube. Projection Mode
             var (viewCubeController, projectionModeController) = WinHelper.CreateViewCubeAndProjection(
-                view: view1,
-                viewCube: ViewCubeView,
+                view1: view1,
+                viewCubeView: ViewCubeView,
                 btnPerspective: BtnPerspectiveView,
                 btnOrthographic: BtnOrthographicView,
                 getCurrentFace: () => _currentViewFace,
-                applyFace: ApplyFaceView,
-                getItem: () => currentItem,
-                clickPixel: 438,
-                switchKeepCamera: SwitchProjectionKeepCamera,
-                logCaller: "ProjectionModeController_Click");
+                applyFaceView: ApplyFaceView,
+                getCurrentItem: () => currentItem,
+                orthoDataIndex: 438,
+                switchProjection: SwitchProjectionKeepCamera,
+                logTag: "ProjectionModeController_Click");
 
             _viewCubeController = viewCubeController;
             _projectionModeController = projectionModeController;
 
             // 3D resource cleanup when the window closes.
             WinHelper.HookDispose3DResources(this,
-                view: view1,
-                viewCube: ViewCubeView,
+                view1: view1,
+                viewCubeView: ViewCubeView,
                 viewCubeController: _viewCubeController,
                 projectionModeController: _projectionModeController,
                 overlayCanvas: OverlayCanvas,
-                timer: _cameraPosTimer,
-                effectsManagerName: "effectsManager");
+                cameraPosTimer: _cameraPosTimer,
+                effectsManagerFieldName: "effectsManager");
         }
 
 
@@ -1998,9 +1998,9 @@ namespace OBLELIX
             GridResultsR1AddRows();
 
             ShapeWinGridResult.BindConnectedStreamResultsGrid(
-                StreamResultsGridR2Prli, item, AllItems, "prli", updateDataTag: true);
+                StreamResultsGridR2Prli, item, AllItems, "prli", true);
             ShapeWinGridResult.BindConnectedStreamResultsGrid(
-                StreamResultsGridR2Prnn, item, AllItems, "prnn", updateDataTag: true);
+                StreamResultsGridR2Prnn, item, AllItems, "prnn", true);
 
             UpdateConditionColumnVisibility();
             UpdateNozzleColumnVisibility();
