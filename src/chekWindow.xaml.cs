@@ -76,14 +76,14 @@ namespace OBLELIX
             ShowChekRenderingErrorUI(currentItem);
 
             var (viewCube, projMode) = WinHelper.CreateViewCubeAndProjection(
-                hostViewport: view1,
+                view1: view1,
                 viewCubeView: ViewCubeView,
                 btnPerspective: BtnPerspectiveView,
                 btnOrthographic: BtnOrthographicView,
-                currentFaceProvider: () => _currentViewFace,
+                getCurrentFace: () => _currentViewFace,
                 applyFaceView: ApplyFaceView,
-                itemProvider: () => currentItem,
-                mainWindowTimeoutMs: 438,
+                getCurrentItem: () => currentItem,
+                orthoDataIndex: 438,
                 switchProjection: SwitchProjectionKeepCamera,
                 logTag: "ProjectionModeController_Click");
 
@@ -1432,7 +1432,7 @@ namespace OBLELIX
         {
             GridCatalogDefaults.EnsureLoaded();
             this.chekresultsR1VM.SetColumns(AllItems, "chek");
-            ChekResultsGridR1.ConfigureWidths(leftW: 240, rightW: 0);
+            ChekResultsGridR1.ConfigureWidths(240, 0);
             ChekResultsGridR1.SetData(this.chekresultsR1VM.Rows, new[] { currentItem.Data[0] });
         }
 
