@@ -1,6 +1,5 @@
 using Fluent;
 using OBLELIX.Helpers;
-using OBLELIX.Interface;
 using OBLELIX.Models;
 using System;
 using System.Collections.Generic;
@@ -12,7 +11,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using static OBLELIX.Helpers.IdHelper;
 using static OBLELIX.MainWindow;
 using Line = System.Windows.Shapes.Line;
 

@@ -5,7 +5,6 @@ using System.Windows;
 using OBLELIX.Common;
 using OBLELIX.Controls;
 using OBLELIX.Helpers;
-using OBLELIX.Helpers.Interactions;
 using OBLELIX.Models;
 using OBLELIX.ViewModels;
 

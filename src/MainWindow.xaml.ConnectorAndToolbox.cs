@@ -12,7 +12,6 @@ using Fluent;
 using OBLELIX.Helpers;
 using OBLELIX.Models;
 using SharpVectors.Converters;
-using static OBLELIX.Helpers.OffPagePlacementEngine;
 using MenuItem = Fluent.MenuItem;
 using ContextMenu = Fluent.ContextMenu;
 using TextBox = System.Windows.Controls.TextBox;
