@@ -60,8 +60,10 @@ namespace OBLELIX
                 return geometry;
             }
 
-            double thickness = _selectedConnectorThickness > 0 ? _selectedConnectorThickness : 2;
-            DoubleCollection dash = _selectedConnectorStyle == "Solid" ? null : GetLineDashArray(_selectedConnectorStyle);
+            // The pipe keeps its own line thickness and style in slots 421 and 423.
+            double thickness = double.TryParse(item.Data.ElementAtOrDefault(421), out double t) && t > 0 ? t : _selectedConnectorThickness;
+            string style = string.IsNullOrWhiteSpace(item.Data.ElementAtOrDefault(423)) ? _selectedConnectorStyle : item.Data[423];
+            DoubleCollection dash = GetLineDashArray(style);
 
             var liner = new Path
             {
