@@ -251,8 +251,8 @@ namespace OBLELIX
                 DelDataGrid(conn.Data[2]);
 
                 foreach (FrameworkElement child in FlowSheet.Children.OfType<FrameworkElement>()
-                    .Where(ch => ReferenceEquals(ch.Tag, $"CON{conn.Data[2]}") || ReferenceEquals(ch.Tag, $"SIG{conn.Data[2]}")||
-                    ReferenceEquals(ch.Tag, $"CON{conn.Data[0]}") || ReferenceEquals(ch.Tag, $"SIG{conn.Data[386]}"))
+                    .Where(ch => ReferenceEquals(ch.Tag, conn) || Equals(ch.Tag, $"CON{conn.Data[2]}") || Equals(ch.Tag, $"SIG{conn.Data[2]}")||
+                    Equals(ch.Tag, $"CON{conn.Data[0]}") || Equals(ch.Tag, $"SIG{conn.Data[386]}"))
                     .ToList())
                 {
                     FlowSheet.Children.Remove(child);
