@@ -316,11 +316,15 @@ namespace OBLELIX
 
             Handle(ref _lineHandleStart, true);
             Handle(ref _lineHandleEnd, false);
-            PlaceLineHandles(lineGrid, mainLine);
+            UpdateHandlePositions(mainLine);
         }
 
-        private void PlaceLineHandles(Grid lineGrid, Line mainLine)
+        // The two end handles go back onto the ends of the line.
+        private void UpdateHandlePositions(Line mainLine)
         {
+            if (mainLine?.Parent is not Grid lineGrid)
+                return;
+
             lineGrid.UpdateLayout();
             Point start = lineGrid.TranslatePoint(new Point(mainLine.X1, mainLine.Y1), AnnotationSheet);
             Point end = lineGrid.TranslatePoint(new Point(mainLine.X2, mainLine.Y2), AnnotationSheet);
@@ -376,8 +380,15 @@ namespace OBLELIX
                 WinHelper.MarkDirty("Annotation line end moved (" + id + ")");
             }
 
-            PlaceLineHandles(lineGrid, mainLine);
+            UpdateHandlePositions(mainLine);
             e.Handled = true;
+        }
+
+        // The ribbon's current line look is put on the selected line annotation.
+        private void ApplyCurrentLineVisualToUI()
+        {
+            if (_selectedLineGridAnno != null && _selectedLineMainAnno != null)
+                ApplyCurrentLineVisualToGrid(_selectedLineGridAnno, _selectedLineMainAnno);
         }
 
         /// <summary>

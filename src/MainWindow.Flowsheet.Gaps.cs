@@ -197,20 +197,29 @@ namespace OBLELIX
         /// Reroutes every connector attached to the moved shape from its current ports. Returns
         /// false as soon as one connector finds no route; the caller then restores its backup.
         /// </summary>
-        private bool UpdateLinesAfterShapeMove(string shapeName)
+        private bool UpdateLinesAfterShapeMove(string shapeName) =>
+            RerouteConnectorsOf(new[] { shapeName });
+
+        /// <summary>
+        /// After a group move, the connectors of every moved block or anchor are routed again
+        /// from their current ports; false when one of them finds no route.
+        /// </summary>
+        private bool RerouteConnectorsAfterGroupMove(IEnumerable<Grid> movedGrids) =>
+            RerouteConnectorsOf(movedGrids
+                .Select(g => (g?.Tag as DrawingItem)?.Data?.ElementAtOrDefault(2))
+                .Where(name => !string.IsNullOrWhiteSpace(name)));
+
+        private bool RerouteConnectorsOf(IEnumerable<string> shapeNames)
         {
-            DrawingItem shape = AllItems.FirstOrDefault(i =>
-                !IsDrawable2DConnector(i) && string.Equals(i.Data.ElementAtOrDefault(2), shapeName, StringComparison.OrdinalIgnoreCase));
-            if (shape == null)
-                return true;
+            var names = shapeNames.ToHashSet(StringComparer.OrdinalIgnoreCase);
 
             // A connector names its two ends in slots 391 (start) and 392 (end).
             List<DrawingItem> connectors = AllItems
                 .Where(i => IsDrawable2DConnector(i) && i.Data.Count > 392 &&
-                            (string.Equals(i.Data[391], shapeName, StringComparison.OrdinalIgnoreCase) ||
-                             string.Equals(i.Data[392], shapeName, StringComparison.OrdinalIgnoreCase)))
+                            (names.Contains(i.Data[391] ?? "") || names.Contains(i.Data[392] ?? "")))
                 .ToList();
 
+            // The connectors being rerouted may cross each other's old routes.
             var movedNames = connectors.Select(c => c.Data[2]).ToHashSet(StringComparer.OrdinalIgnoreCase);
             foreach (DrawingItem conn in connectors)
             {
@@ -229,9 +238,129 @@ namespace OBLELIX
 
             return true;
         }
+
+        // The pipe end at its start (port token "o") or end ("i") parent.
+        private bool TryResolvePipePathPoint(DrawingItem pipe, bool start, out Point point)
+        {
+            point = default;
+            return pipe?.Data != null && pipe.Data.Count > 2 &&
+                   TryGetEndpointFromConnectorParents(pipe.Data[2], start ? 'o' : 'i', out point);
+        }
+
+        /// <summary>
+        /// Writes a new or reconnected pipe into the ports of its two blocks: the start port takes
+        /// "o" and the end port "i" followed by the pipe tag. Earlier references to the pipe are
+        /// cleared first, so a reconnected pipe leaves its old port.
+        /// </summary>
+        private void UpdateShapeDataWithLine(DrawingItem connector)
+        {
+            if (connector?.Data == null || connector.Data.Count <= 2)
+                return;
+
+            string connName = connector.Data[2];
+            RemoveConnectorRefFromAllParents(connName);
+
+            foreach (var (end, prefix) in new[] { (connector.StartConnector, "o"), (connector.EndConnector, "i") })
+            {
+                if (end is not Ellipse port || GetShapeFromConnectorEllipse(port) is not DrawingItem owner)
+                    continue;
+
+                int index = PipePortIndex(port);
+                if (index >= 3 && index < owner.Data.Count)
+                    owner.Data[index] = prefix + connName;
+            }
+        }
+
+        /// <summary>
+        /// Joins the pipe end held by an anchor to a block port: the port takes the pipe's end
+        /// token, the pipe names the block at that end, the anchor goes and the pipe is routed
+        /// again (to lockedPortPoint when given). When the port is taken or no route is found,
+        /// everything is put back and false is returned; a message is shown unless silent.
+        /// </summary>
+        private bool ReconnectAnchorToEllipse(DrawingItem anchor, Ellipse targetEllipse, bool silent = false, Point? lockedPortPoint = null)
+        {
+            string token = anchor?.Data?.ElementAtOrDefault(3) ?? "";
+            DrawingItem target = GetShapeFromConnectorEllipse(targetEllipse);
+            int port = targetEllipse == null ? -1 : PipePortIndex(targetEllipse);
+            if (token.Length < 2 || target == null || ReferenceEquals(target, anchor) || port < 3 || port >= target.Data.Count)
+                return false;
+
+            bool isStart = token[0] == 'o' || token[0] == 'O';
+            string connName = token.Substring(1);
+            DrawingItem conn = AllItems.FirstOrDefault(i =>
+                IsDrawable2DConnector(i) && string.Equals(i.Data[2], connName, StringComparison.OrdinalIgnoreCase));
+
+            string refusal = conn == null ? "The pipe of this anchor was not found."
+                : !string.IsNullOrWhiteSpace(target.Data[port]) && target.Data[port] != "<empty>" ? "The connection point is already in use."
+                : !OffPageConnectionCore.CanUseOpcEllipse(target, targetEllipse.Name, isStart) ? "This connection point cannot be used for this pipe end."
+                : null;
+            if (refusal != null)
+            {
+                if (!silent)
+                    MessageBox.Show(refusal, "Reconnection", MessageBoxButton.OK, MessageBoxImage.Information);
+                return false;
+            }
+
+            List<string> connBackup = conn.Data.ToList();
+            string portBackup = target.Data[port];
+            FrameworkElement endBackup = isStart ? conn.StartConnector : conn.EndConnector;
+
+            target.Data[port] = token;
+            conn.Data[isStart ? 391 : 392] = target.Data[2];
+            if (isStart) conn.StartConnector = targetEllipse; else conn.EndConnector = targetEllipse;
+            SetHexrSideInfoForConnectorEnd(conn, target, targetEllipse, isStart);
+            RemoveAnchorItemOnly(anchor);
+
+            UnmarkConnectorAsObstacle(connName);
+            bool routed = TryGetEndpointFromConnectorParents(connName, 'o', out Point startPt) &
+                          TryGetEndpointFromConnectorParents(connName, 'i', out Point endPt);
+            if (lockedPortPoint is Point locked)
+            {
+                if (isStart) startPt = locked; else endPt = locked;
+            }
+            routed = routed && DrawReroutingPath(connName, startPt, endPt, new HashSet<string>(StringComparer.OrdinalIgnoreCase) { connName });
+
+            if (!routed)
+            {
+                conn.Data.Clear();
+                conn.Data.AddRange(connBackup);
+                target.Data[port] = portBackup;
+                if (isStart) conn.StartConnector = endBackup; else conn.EndConnector = endBackup;
+                AllItems.Add(anchor);
+                AddOrUpdateAnchorUI(anchor, false);
+                MarkConnectorAsObstacle(conn);
+                if (!silent)
+                    MessageBox.Show("The pipe path could not be found. The anchor is kept.", "Reconnection",
+                        MessageBoxButton.OK, MessageBoxImage.Warning);
+                return false;
+            }
+
+            MarkConnectorAsObstacle(conn);
+            RefreshOpcTopologyState();
+            RefreshConnector3DFrom2DChange(conn);
+            WinHelper.MarkDirty("Anchor reconnected");
+            return true;
+        }
         #endregion
 
         #region Copy buffers and selection
+        /// <summary>
+        /// A continuation segment (PSED) is copied only together with its master pipe; copied
+        /// alone it would point at a pipe the paste does not have.
+        /// </summary>
+        private List<DrawingItem> FilterOpcConnectorsForCopy(List<Grid> shapeTargets, List<DrawingItem> selectedConnectorItems)
+        {
+            var selectedIds = selectedConnectorItems.Where(c => c != null).Select(c => c.Id).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            return selectedConnectorItems
+                .Where(c => c != null && (!OffPageConnectionCore.IsPsed(c) ||
+                                          OffPageConnectionCore.GetMasterForPsed(AllItems, c) is DrawingItem master && selectedIds.Contains(master.Id)))
+                .ToList();
+        }
+
+        // The end of the master pipe that touches the sender; the stored side when neither does.
+        private static string ResolveMasterContinuationSide(DrawingItem masterPipe, DrawingItem sender) =>
+            OffPageConnectionCore.TryGetConnectedSide(masterPipe, sender, out string side) ? side : masterPipe?.ContinuationSide ?? "";
+
         /// <summary>
         /// Way points are "3DA" items of type "wayp..." whose Data[91] is the id of their pipe.
         /// </summary>

@@ -1195,7 +1195,7 @@ namespace OBLELIX.Helpers
             return true;
         }
 
-        private static bool TryGetConnectedSide(
+        internal static bool TryGetConnectedSide(
             DrawingItem connector,
             DrawingItem opc,
             out string side)
