@@ -1,7 +1,6 @@
 using Fluent;
 using Microsoft.Win32;
 using OBLELIX.Controls;
-using OBLELIX.Controls.SmartGuides;
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Windows;

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Text.Json;
 using OBLELIX.Models;
-using ProjectModels = OBLELIX.Models.Project;
 using System.Windows;
 using System.Windows.Controls;
 using Application = System.Windows.Application;

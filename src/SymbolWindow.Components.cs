@@ -622,5 +622,13 @@ namespace OBLELIX
                 or SymbolElementKind.Venturi
                 or SymbolElementKind.Semicircle;
         }
+
+        // Kinds drawn at half their width in height (2:1), as the palette previews them.
+        private static bool IsHalfFunctionPrimitiveKind(SymbolElementKind kind)
+        {
+            return kind is SymbolElementKind.Semicircle
+                or SymbolElementKind.Arc
+                or SymbolElementKind.Wave;
+        }
     }
 }

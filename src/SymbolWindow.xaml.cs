@@ -1,10 +1,7 @@
 #nullable enable
 
 using Microsoft.Win32;
-using OBLELIX.LeftPalette;
 using OBLELIX.Models;
-using OBLELIX.ProjectSetting;
-using Symbol.Palette;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -74,14 +71,11 @@ namespace OBLELIX
         // The same RenderTransform may be applied to every primitive Rectangle or Path
         // inside one Symbol Schema component Grid. The original geometry is a snapshot
         // of that component before any persisted transform is applied.
-        private sealed class ComponentTransformState
+        private sealed partial class ComponentTransformState
         {
             public RectangleGeometry? OriginalRectangleGeometry { get; set; }
             public PathGeometry? OriginalPathGeometry { get; set; }
             public EllipseGeometry? OriginalEllipseGeometry { get; set; }
-            public double Rotation { get; set; }
-            public bool FlipHorizontal { get; set; }
-            public bool FlipVertical { get; set; }
         }
         private readonly Dictionary<Grid, ComponentTransformState> _componentTransformStates = new();
         private const double ComponentPreviewSize = 56;
@@ -154,71 +148,6 @@ namespace OBLELIX
         private bool IsSnapEnabled => SnapCheckBox.IsChecked == true;
         #endregion
 
-        #region "Layout"
-        internal TabControl MainTabControl;
-        internal ComboBox CurrentSymbolTypeComboBox;
-        internal ScrollViewer LeftPaletteScrollViewer;
-        internal WrapPanel CurrentSymbol;
-        internal ScrollViewer LeftComponentScrollViewer;
-        internal WrapPanel BasicShapePalettePanel;
-        internal WrapPanel ComponentPalettePanel;
-        internal Button NewCreateButton;
-        internal Button DeleteSymbolButton;
-        internal Button SaveSymbolButton;
-        internal Button SaveAsSymbolButton;
-        internal TextBlock SaveStatusText;
-        internal StackPanel SymbolNamePanel;
-        internal TextBox CurrentSymbolNameTextBox;
-        internal StackPanel CanvasSizePanel;
-        internal TextBox CanvasWidthTextBox;
-        internal TextBox CanvasHeightTextBox;
-        internal Button ApplyCanvasSizeButton;
-        internal CheckBox SnapCheckBox;
-        internal StackPanel ComponentCommandPanel;
-        internal TextBox ComponentWidthTextBox;
-        internal TextBox ComponentHeightTextBox;
-        internal Button ApplyComponentSizeButton;
-        internal StackPanel TextSettingsPanel;
-        internal TextBox TextContentTextBox;
-        internal ComboBox TextFontFamilyComboBox;
-        internal TextBox TextFontSizeTextBox;
-        internal ToggleButton TextBoldToggleButton;
-        internal ToggleButton TextItalicToggleButton;
-        internal ToggleButton TextUnderlineToggleButton;
-        internal ComboBox TextAlignmentComboBox;
-        internal CheckBox TextMainColorCheckBox;
-        internal Button RotateLeftButton;
-        internal Button RotateRightButton;
-        internal Button FlipHorizontalButton;
-        internal Button FlipVerticalButton;
-        internal Button BringForwardButton;
-        internal Button BringToFrontButton;
-        internal Button SendBackwardButton;
-        internal Button SendToBackButton;
-        internal StackPanel GeneralEllipPanel;
-        internal Button EllipButton;
-        internal TextBlock EllipCountText;
-        internal StackPanel HexrEllipPanel;
-        internal Button ShellEllipButton;
-        internal TextBlock ShellEllipCountText;
-        internal Button TubeEllipButton;
-        internal TextBlock TubeEllipCountText;
-        internal Button RemoveLastEllipButton;
-        internal StackPanel ColorMappingPanel;
-        internal CheckBox OutlineMainColorCheckBox;
-        internal CheckBox EnableFillCheckBox;
-        internal CheckBox FillAccentMainColorCheckBox;
-        internal StackPanel StrokeSettingPanel;
-        internal ComboBox StrokeThicknessComboBox;
-        internal ComboBox StrokeStyleComboBox;
-        internal StackPanel LineMarkerSettingPanel;
-        internal ComboBox LineStartMarkerComboBox;
-        internal ComboBox LineEndMarkerComboBox;
-        internal TextBlock CanvasTitleText;
-        internal Border SymbolCanvasInteractionHost;
-        internal Border DesignSurfaceBorder;
-        internal Canvas SymbolCanvas;
-        #endregion
 
         /// <summary>
         /// Throws if the string is not a valid color. It is only called with the fixed hex
