@@ -66,6 +66,11 @@ namespace OBLELIX
                 case "stra": straWindow.straApplyUnitChange(item); break;
                 case "tank": tankWindow.tankApplyUnitChange(item); break;
                 case "vdru": vdruWindow.vdruApplyUnitChange(item); break;
+                case "colu": coluWindow.coluApplyUnitChange(item); break;
+                case "hdru": hdruWindow.hdruApplyUnitChange(item); break;
+                case "cvlv": cvlvWindow.cvlvApplyUnitChange(item); break;
+                case "redu": reduWindow.reduApplyUnitChange(item); break;
+                case "flow": flowWindow.flowApplyUnitChange(item); break;
                 case "pits": a3dsWindows.pitsApplyUnitChange(item); break;
                 case "floo": a3dsWindows.flooApplyUnitChange(item); break;
                 case "tlor": a3dsWindows.tlorApplyUnitChange(item); break;
