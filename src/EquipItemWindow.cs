@@ -118,7 +118,8 @@ namespace OBLELIX
             NameBoxEl.Text = item.Data[2];
             foreach (var (f, editor) in editors)
             {
-                string value = SafeGet(f.Index, "-");
+                // A choice or a read-only row keeps a blank slot "<empty>" rather than writing "-" into it.
+                string value = SafeGet(f.Index, f.Options != null || f.ReadOnly ? "<empty>" : "-");
                 if (editor is ComboBox cb) cb.SelectedItem = f.Options.Contains(value) ? value : null;
                 else if (editor is TextBox tb)
                 {
@@ -309,18 +310,13 @@ namespace OBLELIX
             Shape3DRenderer.AddFlangeStreamLabels(View, Overlay, item);
         }
 
-        /// <summary>The item's non-empty connection slots (3..22), the choices of a base line.</summary>
-        protected string[] ConnectedSlots() =>
-            Enumerable.Range(3, 20).Select(i => SafeGet(i, "<empty>")).Where(s => !EquipCalc.IsEmpty(s)).ToArray();
-
         /// <summary>
         /// Rows of a vessel: plot, size, elevation, the entered operating pressure or the line
-        /// that carries it (1101 inlet, 1102 outlet), the nine levels, each connected nozzle's
+        /// that carries it (1101 inlet, 1102 outlet, read only), the nine levels, each connected nozzle's
         /// height, level, drop and allocation, and the results.
         /// </summary>
         protected List<Field> VesselFields(string size1, string size2)
         {
-            var lines = ConnectedSlots();
             var fields = new List<Field>
             {
                 new("Service", 201, FieldKind.Text), new("Note", 202, FieldKind.Text), new("Memo", 203, FieldKind.Text),
@@ -329,8 +325,9 @@ namespace OBLELIX
                 new(size1, 999, FieldKind.Number, 1018), new(size2, 1000, FieldKind.Number, 1018),
                 new("Elevation", 1001, FieldKind.Number, 1016),
                 new("Operating Pressure", 1108, FieldKind.Pressure, 1003),
-                new("Base Inlet Line", 1101, FieldKind.Pressure, -1, lines),
-                new("Base Outlet Line", 1102, FieldKind.Pressure, -1, lines),
+                // The line run picks the line that carries the pressure when none is entered.
+                new("Base Inlet Line", 1101, FieldKind.Text, -1, null, true),
+                new("Base Outlet Line", 1102, FieldKind.Text, -1, null, true),
             };
             string[] levels = { "HHHH", "HHH", "HH", "H", "N", "L", "LL", "LLL", "LLLL" };
             for (int i = 0; i < 9; i++)
