@@ -1,10 +1,7 @@
 using Fluent;
 using Microsoft.Web.WebView2.Core;
 using OxyPlot;
-using OBLELIX.Admin;
-using OBLELIX.Graphics;
 using OBLELIX.Helpers;
-using OBLELIX.Labs;
 using OBLELIX.Models;
 using System;
 using System.Buffers.Text;

@@ -8,7 +8,6 @@ using OxyPlot;
 using OxyPlot.Annotations;
 using OxyPlot.Axes;
 using OxyPlot.Wpf;
-using OBLELIX.DynamicFluidTransient;
 using OBLELIX.Helpers;
 using OBLELIX.Models;
 using SharpDX;

@@ -2,7 +2,6 @@ using Fluent;
 using Microsoft.Win32;
 using OxyPlot;
 using OBLELIX.Helpers;
-using OBLELIX.Helpers.Output;
 using OBLELIX.Models;
 using SharpDX.Direct3D11;
 using System;

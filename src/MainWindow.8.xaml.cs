@@ -1,8 +1,5 @@
-using OBLELIX.Annotation;
 using OBLELIX.Helpers;
 using OBLELIX.Models;
-using OBLELIX.Symbol2D;
-using OBLELIX.Settings;
 using System;
 using System.ComponentModel;
 using System.Data;
@@ -23,7 +20,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Shapes;
-using RWES.Settings;
 using Fluent;
 using Markdig;
 using HelixToolkit.Wpf.SharpDX;

@@ -7,17 +7,14 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using OBLELIX.Controls;
-using OBLELIX.Engine;
 using OBLELIX.Helpers;
 using OBLELIX.Models;
 using OBLELIX.ViewModels;
-using static OBLELIX.Helpers.Common;
 using Button = Fluent.Button;
 using Colors = System.Windows.Media.Colors;
 using FontFamily = System.Windows.Media.FontFamily;
 using Grid = System.Windows.Controls.Grid;
 using Line = System.Windows.Shapes.Line;
-using MessageBox = OBLELIX.Helpers.HelpMessageBox;
 
 namespace OBLELIX
 {

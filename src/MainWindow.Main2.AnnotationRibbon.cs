@@ -9,7 +9,6 @@ using Fluent;
 using OxyPlot;
 using OBLELIX.ViewModels;
 using Path = System.IO.Path;
-using MessageBox = OBLELIX.Helpers.HelpMessageBox;
 using Color = System.Windows.Media.Color;
 using FontFamily = System.Windows.Media.FontFamily;
 

@@ -8,7 +8,6 @@ using OBLELIX.Controls;
 using OBLELIX.Helpers;
 using OBLELIX.Models;
 using OBLELIX.ViewModels;
-using static OBLELIX.Helpers.Common;
 using Application = System.Windows.Application;
 using Button = Fluent.Button;
 

@@ -16,7 +16,6 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Xml.Serialization;
 using Xceed.Wpf.AvalonDock.Layout;
-using OBLELIX.V200;
 using HelixToolkit.SharpDX;
 using HelixToolkit.Wpf.SharpDX;
 using HelixToolkit.Wpf.SharpDX.Model;
@@ -27,7 +26,6 @@ using Microsoft.Web.WebView2.Core;
 using SharpDX;
 using SharpVectors;
 using SharpDXViewport3D = HelixToolkit.Wpf.SharpDX.Viewport3DX;
-using WpfCylinder = OBLELIX.Models.Cylinder;
 
 namespace OBLELIX
 {
