@@ -57,9 +57,22 @@ internal sealed record PesMovePlan(PesPipeSnapshot Snapshot, DrawingItem Item, s
     Dictionary<string, string> Topology);
 internal static class PesWorkbookPaste
 {
+    /// <summary>Row key (data index) of the tag-number row; the tag names the item.</summary>
+    internal const string ItemTagNo = "2";
+    /// <summary>The workbook grid last shown; PropertyMaster and DisplayUnitConverter read its rows.</summary>
+    internal static WorkbookGrid Shown { get; private set; }
+    /// <summary>
+    /// The category initial (C, L or V) of the HMB property with an absolute value whose label the
+    /// shown grid's row carries; null for a row that takes no HMB value.
+    /// </summary>
+    internal static char? AbsoluteHmb(string rowKey) =>
+        Shown?.Rows.FirstOrDefault(r => r.ItemKey == rowKey) is MatrixRow row
+        && AppSettings.HmbPropertyCatalog.FirstOrDefault(p => p.HasAbsoluteValue && p.Label == row.Label) is { } hmb
+            ? hmb.Category[0] : null;
     // Selects every enclosing tab, outermost first, so the grid becomes visible.
     internal static void ShowGrid(FrameworkElement grid)
     {
+        Shown = grid as WorkbookGrid;
         List<TabItem> tabs = [];
         DependencyObject d = grid;
         // Each step takes the logical parent, then Parent, then the visual parent, and the visual
