@@ -14,7 +14,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
-using static OBLELIX.RibbonWindow_Events;
 using static System.Runtime.InteropServices.JavaScript.JSType;
 using Color = System.Windows.Media.Color;
 using Exception = System.Exception;
@@ -151,10 +150,10 @@ namespace OBLELIX
                     throw new PesPipeRejectedException("Deletion requires unique tags and valid sheet contexts: " + item.Id, "delete_rejected");
             }
             var shapeTags = selectedShapes.Select(i => PipeData(i, 2)).ToHashSet(StringComparer.OrdinalIgnoreCase);
-            // Each pipe end that survives should keep an anchor afterwards; a non-Link end is
-            // expected to resolve through a Link anchor, and a Link end through an OPC.
+            // Each end of a surviving pipe whose item is deleted should keep an anchor afterwards
+            // ("o" plus the pipe tag for a start end, "i" for an end).
             var expectedAnchors = all.Where(IsAiPipeConnector).Where(i => !planned.Contains(i))
-                .SelectMany(i => new[] { (Item: ConnectedAnchor(i.StartConnector), OpcAnchor: i.StartConnector is not Link), (Item: ConnectedAnchor(i.EndConnector), OpcAnchor: i.EndConnector is not Link) }).ToArray();
+                .SelectMany(i => new[] { (Pipe: i, Start: true, Item: ConnectedAnchor(i.StartConnector)), (Pipe: i, Start: false, Item: ConnectedAnchor(i.EndConnector)) }).Where(e => e.Item != null && planned.Contains(e.Item)).ToArray();
             // OPC state is recorded beforehand so that OPCs changed as a side effect can be
             // reported afterwards.
             var opcBefore = all.Where(OffPageConnectionCore.IsOpc).ToDictionary(i => i.Id, i => JsonSerializer.Serialize(new { i.OpcRole, i.OpcPairId, i.ConnectedOpcId, i.MasterConnectorId, i.PsedConnectorId, Data = i.Data.ToArray() }));
@@ -189,11 +188,10 @@ namespace OBLELIX
             var tagsOK = !AllItems.Any(i => deletedItemTags.Contains(PipeData(i, 2)));
             var changedOpcIds = AllItems.Where(OffPageConnectionCore.IsOpc).Where(i => !opcBefore.TryGetValue(i.Id, out var ov) || ov != JsonSerializer.Serialize(new { i.OpcRole, i.OpcPairId, i.ConnectedOpcId, i.MasterConnectorId, i.PsedConnectorId, Data = i.Data.ToArray() })).Select(i => i.Id).ToArray();
             var newAnchors = AllItems.Where(i => IsOpcAnchorItem(i) && !before.ContainsKey(i.Id)).ToArray();
-            // Anchor check: every new anchor must be a separate item with 400 data slots and "c"
-            // at index 392, their count must equal the pipe ends that were expected to leave an
-            // anchor behind, and each surviving end item must now resolve by its tag to a matching
-            // Link or OPC.
-            var anchorsOK = newAnchors.All(a => a.SheetId != a.Id && a.Data.Count == 400 && a.Data[392] == "c") && newAnchors.Length == expectedAnchors.Length && expectedAnchors.All(e => PhaserPipeIds.TryGet(e.Item, PhaserPipeIds.PIPE_TAG, out var tag) && AllItems.Contains(e.OpcAnchor ? FlowSheetAnchorChangeCore.Find(AllItems.OfType<Link>(), tag) : FlowSheetAnchorChangeCore.Find(AllItems.OfType<OPC>(), tag)));
+            // Anchor check: every new item must be a separate anchor item, their count must equal
+            // the pipe ends that were expected to leave an anchor behind, and each such end must
+            // now be held by an anchor naming its pipe end.
+            var anchorsOK = newAnchors.All(a => a.SheetId != a.Id && IsAnchorItem(a)) && newAnchors.Length == expectedAnchors.Length && expectedAnchors.All(e => FindAnchorsConnectedToConnector(PipeData(e.Pipe, 2)).Any(a => a.Data[3].StartsWith(e.Start ? "o" : "i", StringComparison.OrdinalIgnoreCase)));
             // The non-short-circuit & evaluates all three checks.
             bool verified = (failure == null && plannedIds.All(id => !remaining.Contains(id))) & tagsOK & anchorsOK;
             return new
