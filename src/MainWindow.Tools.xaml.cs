@@ -60,7 +60,7 @@ namespace OBLELIX
             var area=new Rect(0,0,FlowSheet.Width,FlowSheet.Height);area.Inflate(-40,-40);if(area.IsEmpty||!area.Contains(before)||!area.Contains(target))throw new PesPipeRejectedException("Both complete footprints must be inside the canvas with a 40 DIP margin. Expand the workspace first.","connection_rejected");
             // Pipe grids and the shape itself are skipped. Shapes in movingIds are skipped too,
             // because they are moving in the same group operation.
-            if(FlowSheet.Children.OfType<Grid>().Any(g=>!ReferenceEquals(g,source.Grid)&&(movingIds==null||!(g.Tag is DrawingItem t&&movingIds.Contains(t.Id)))&&(g.Tag is not DrawingItem ti||ti.DiagramType!="connectingPipe")&&target.IntersectsWith(GetBounds(g))))throw new PesPipeRejectedException("Move target overlaps equipment. Query get_routing_obstacles and select another position.","connection_rejected");
+            if(FlowSheet.Children.OfType<Grid>().Any(g=>!ReferenceEquals(g,source.Grid)&&(movingIds==null||!(g.Tag is DrawingItem t&&movingIds.Contains(t.Id)))&&(g.Tag is not DrawingItem ti||!IsConnectorItem(ti))&&target.IntersectsWith(GetBounds(g))))throw new PesPipeRejectedException("Move target overlaps equipment. Query get_routing_obstacles and select another position.","connection_rejected");
             // Measured after snapping, so a requested move can still be rejected when it rounds
             // back to almost the original position.
             var delta=target.TopLeft-before.TopLeft;if(delta.Length<8)throw new PesPipeRejectedException("Move must be at least 8 DIPs after snapping.","connection_rejected");
