@@ -791,7 +791,7 @@ namespace OBLELIX
         /// The view model is always updated, but the project is only written and marked dirty when
         /// the stored value actually changes.
         /// </summary>
-        private void SetPipeUpdatePaused(bool paused, string dirtyReason)
+        internal void SetPipeUpdatePaused(bool paused, string dirtyReason)
         {
             viewModel.IsPipeUpdatePaused = paused;
 
