@@ -21,7 +21,9 @@ namespace OBLELIX.Services
             Label = label;
             // Section grids are named after their tab, e.g. WorkPrliGridW1.
             Section = Regex.Match(grid.Name ?? "", "(W[1-3]|R1)$").Value;
-            AppliesTo = row?.TypePrefix ?? grid.Rows.FirstOrDefault()?.TypePrefix;
+            // Rows name their kind in either case ("hets", "HETS"); a row without one applies to all.
+            string prefix = row != null ? row.TypePrefix : grid.Rows.Select(r => r.TypePrefix).FirstOrDefault(t => !string.IsNullOrEmpty(t));
+            AppliesTo = string.IsNullOrEmpty(prefix) ? null : prefix.ToLowerInvariant();
             HmbBasis = row == null ? null : PesWorkbookPaste.AbsoluteHmb(row.ItemKey);
             HasClassPath = row != null && grid.GetItemKeys().Any(id => grid.IsClassPasteDependentChoice(row.ItemKey, id, ""));
             IsCritical = row != null && ResultCriteriaHighlightHelper.IsTargetRow(row.TypePrefix, row.DataIndex);
