@@ -193,20 +193,27 @@ namespace OBLELIX
             _projectUserShapes.Clear();
             foreach (ProjectUserShape userShape in userShapes ?? Enumerable.Empty<ProjectUserShape>())
                 _projectUserShapes[userShape.SymbolId] = userShape;
+            RefreshOpenPaletteUserShapes();
         }
 
         internal void RegisterOrUpdateProjectUserShape(ProjectUserShape userShape)
         {
             _projectUserShapes[userShape.SymbolId] = userShape;
             WinHelper.MarkDirty("User symbol saved (" + userShape.SymbolId + ")");
+            RefreshOpenPaletteUserShapes();
         }
 
         internal bool RemoveProjectUserShape(string symbolId)
         {
             if (!_projectUserShapes.Remove(symbolId ?? "")) return false;
             WinHelper.MarkDirty("User symbol deleted (" + symbolId + ")");
+            RefreshOpenPaletteUserShapes();
             return true;
         }
+
+        // An open palette window lists the project's user symbols, so it is rebuilt when they change.
+        private static void RefreshOpenPaletteUserShapes() =>
+            System.Windows.Application.Current?.Windows.OfType<Palette>().FirstOrDefault()?.RefreshUserShapes();
 
         internal int CountProjectUserShapeUsages(string symbolId) =>
             AllItems.Count(item => TryGetDrawingItemUserShapeId(item, out string id) &&
