@@ -16,47 +16,17 @@ public static partial class Shape3DRenderer
     /// </summary>
     public static class ShapeBoundsManager
     {
-        private static readonly object Gate = new();
-        private static readonly Dictionary<string, List<AabbBox>> BoxesByTag = new(StringComparer.Ordinal);
+        private static readonly TagBoxes Store = new();
+        private static object Gate => Store.Gate;
+        private static Dictionary<string, List<AabbBox>> BoxesByTag => Store.BoxesByTag;
 
-        public static void ReplaceAabbTag(string tag, IEnumerable<AabbBox> boxes)
-        {
-            if (string.IsNullOrWhiteSpace(tag))
-                return;
-            lock (Gate)
-            {
-                var list = (boxes ?? []).Where(b => b != null).ToList();
-                if (list.Count == 0)
-                    BoxesByTag.Remove(tag);
-                else
-                    BoxesByTag[tag] = list;
-            }
-        }
+        public static void ReplaceAabbTag(string tag, IEnumerable<AabbBox> boxes) => Store.Replace(tag, boxes);
 
-        public static void RemoveTag(string tag)
-        {
-            if (string.IsNullOrWhiteSpace(tag))
-                return;
-            lock (Gate)
-                BoxesByTag.Remove(tag);
-        }
+        public static void RemoveTag(string tag) => Store.Remove(tag);
 
-        public static void RenameTag(string oldTag, string newTag)
-        {
-            if (string.IsNullOrWhiteSpace(oldTag) || string.IsNullOrWhiteSpace(newTag) || oldTag == newTag)
-                return;
-            lock (Gate)
-            {
-                if (BoxesByTag.Remove(oldTag, out var boxes))
-                    BoxesByTag[newTag] = boxes;
-            }
-        }
+        public static void RenameTag(string oldTag, string newTag) => Store.Rename(oldTag, newTag);
 
-        public static void InvalidateAll()
-        {
-            lock (Gate)
-                BoxesByTag.Clear();
-        }
+        public static void InvalidateAll() => Store.Clear();
 
         /// <summary>The one box that holds every box of the tag; false when the tag has none.</summary>
         public static bool TryGetCombinedAabb(string tag, out AabbBox combined)

@@ -14,14 +14,63 @@ public static partial class Shape3DRenderer
         public DxVector3 Max { get; } = max;
     }
 
+    /// <summary>Boxes keyed by the tag of the shape or pipe that owns them (the store behind both managers).</summary>
+    internal sealed class TagBoxes
+    {
+        public readonly object Gate = new();
+        public readonly Dictionary<string, List<AabbBox>> BoxesByTag = new(StringComparer.Ordinal);
+
+        /// <summary>Drops the tag's previous boxes and registers these in their place.</summary>
+        public void Replace(string tag, IEnumerable<AabbBox> boxes)
+        {
+            if (string.IsNullOrWhiteSpace(tag))
+                return;
+            lock (Gate)
+            {
+                var list = (boxes ?? []).Where(b => b != null).ToList();
+                if (list.Count == 0)
+                    BoxesByTag.Remove(tag);
+                else
+                    BoxesByTag[tag] = list;
+            }
+        }
+
+        public void Remove(string tag)
+        {
+            if (string.IsNullOrWhiteSpace(tag))
+                return;
+            lock (Gate)
+                BoxesByTag.Remove(tag);
+        }
+
+        /// <summary>Moves the boxes of a renamed item to its new tag.</summary>
+        public void Rename(string oldTag, string newTag)
+        {
+            if (string.IsNullOrWhiteSpace(oldTag) || string.IsNullOrWhiteSpace(newTag) || oldTag == newTag)
+                return;
+            lock (Gate)
+            {
+                if (BoxesByTag.Remove(oldTag, out var boxes))
+                    BoxesByTag[newTag] = boxes;
+            }
+        }
+
+        public void Clear()
+        {
+            lock (Gate)
+                BoxesByTag.Clear();
+        }
+    }
+
     /// <summary>
     /// Boxes of the 3D obstacles keyed by the tag of the shape or pipe that owns them, and the
     /// routing grid (cell count per axis and cell size) the pipe router works on.
     /// </summary>
     public static class ObstacleManager
     {
-        private static readonly object Gate = new();
-        private static readonly Dictionary<string, List<AabbBox>> BoxesByTag = new(StringComparer.Ordinal);
+        private static readonly TagBoxes Store = new();
+        private static object Gate => Store.Gate;
+        private static Dictionary<string, List<AabbBox>> BoxesByTag => Store.BoxesByTag;
 
         public static (int X, int Y) GridSize { get; private set; }
         public static float CellSize { get; private set; } = 0.25f;
@@ -46,45 +95,14 @@ public static partial class Shape3DRenderer
         }
 
         /// <summary>Drops the tag's previous boxes and registers these in their place.</summary>
-        public static void ReplaceAabbTag(string tag, IEnumerable<AabbBox> boxes)
-        {
-            if (string.IsNullOrWhiteSpace(tag))
-                return;
-            lock (Gate)
-            {
-                var list = (boxes ?? []).Where(b => b != null).ToList();
-                if (list.Count == 0)
-                    BoxesByTag.Remove(tag);
-                else
-                    BoxesByTag[tag] = list;
-            }
-        }
+        public static void ReplaceAabbTag(string tag, IEnumerable<AabbBox> boxes) => Store.Replace(tag, boxes);
 
-        public static void RemoveTag(string tag)
-        {
-            if (string.IsNullOrWhiteSpace(tag))
-                return;
-            lock (Gate)
-                BoxesByTag.Remove(tag);
-        }
+        public static void RemoveTag(string tag) => Store.Remove(tag);
 
         /// <summary>Moves the boxes of a renamed item to its new tag.</summary>
-        public static void RenameTag(string oldTag, string newTag)
-        {
-            if (string.IsNullOrWhiteSpace(oldTag) || string.IsNullOrWhiteSpace(newTag) || oldTag == newTag)
-                return;
-            lock (Gate)
-            {
-                if (BoxesByTag.Remove(oldTag, out var boxes))
-                    BoxesByTag[newTag] = boxes;
-            }
-        }
+        public static void RenameTag(string oldTag, string newTag) => Store.Rename(oldTag, newTag);
 
         /// <summary>Forgets every box, e.g. when another project is opened; the grid size stays.</summary>
-        public static void InvalidateAll()
-        {
-            lock (Gate)
-                BoxesByTag.Clear();
-        }
+        public static void InvalidateAll() => Store.Clear();
     }
 }
