@@ -1,0 +1,171 @@
+using OBLELIX.Helpers;
+using OBLELIX.Models;
+using Xunit;
+using static OBLELIX.Helpers.Shape3DRenderer;
+using V = SharpDX.Vector3;
+
+namespace OBLELIX.Tests;
+
+/// <summary>
+/// 3D helpers: box geometry of cylinders and turned blocks, the flange slot text, the obstacle and
+/// bounds registries keyed by tag, and the paved ground cells around pits.
+/// </summary>
+public class Geometry3DTests
+{
+    private static void Near(V expected, V actual)
+    {
+        Assert.Equal(expected.X, actual.X, 4);
+        Assert.Equal(expected.Y, actual.Y, 4);
+        Assert.Equal(expected.Z, actual.Z, 4);
+    }
+
+    public static TheoryData<V, V, float, V, V> Cylinders => new()
+    {
+        { new V(0, 0, 0), new V(0, 2, 0), 1f, new V(-0.5f, 0, -0.5f), new V(0.5f, 2, 0.5f) },   // vertical
+        { new V(4, 1, 1), new V(1, 1, 1), 2f, new V(1, 0, 0), new V(4, 2, 2) },                   // along X, ends swapped
+        { new V(0, 0, 0), new V(3, 0, 4), 1f, new V(-0.4f, -0.5f, -0.3f), new V(3.4f, 0.5f, 4.3f) }, // slanted in plan
+        { new V(1, 1, 1), new V(1, 1, 1), 2f, new V(0, 1, 0), new V(2, 1, 2) },                   // zero length: axis +Y
+    };
+
+    [Theory]
+    [MemberData(nameof(Cylinders))]
+    public void CylinderAabb_GrowsTheEndsByTheRadiusAcrossTheAxis(V p1, V p2, float d, V min, V max)
+    {
+        var box = CylinderAabb(p1, p2, d);
+        Near(min, box.Min);
+        Near(max, box.Max);
+    }
+
+    [Theory]
+    [InlineData(0f, 2f, 1f)]
+    [InlineData(90f, 1f, 2f)]
+    [InlineData(180f, 2f, 1f)]
+    [InlineData(45f, 2.1213203f, 2.1213203f)]
+    public void RotatedBoxAabb_TurnsAboutY(float rotation, float halfX, float halfZ)
+    {
+        var box = RotatedBoxAabb(new V(10, 5, -3), 4f, 6f, 2f, rotation);
+        Near(new V(10 - halfX, 2, -3 - halfZ), box.Min);
+        Near(new V(10 + halfX, 8, -3 + halfZ), box.Max);
+    }
+
+    [Fact]
+    public void CombineAndIntersects()
+    {
+        var a = new AabbBox(new V(0, 0, 0), new V(1, 1, 1));
+        var b = new AabbBox(new V(1, 0, 0), new V(2, 1, 1));       // touches a face only
+        var c = new AabbBox(new V(0.5f, -3, 0.5f), new V(0.6f, 0.1f, 9));
+
+        Assert.False(Intersects(a, b));
+        Assert.True(Intersects(a, c));
+        Assert.True(Intersects(c, a));
+        var all = Combine(new[] { a, b, c });
+        Near(new V(0, -3, 0), all.Min);
+        Near(new V(2, 1, 9), all.Max);
+    }
+
+    [Fact]
+    public void FlangeSlot_RoundTripsThroughItsText()
+    {
+        var pos = new V(1.5f, -2f, 0.1f);
+        var dir = new V(0f, 0f, -1f);
+        string text = FormatFlangePosition(pos, dir);
+
+        Assert.Equal("1.5,-2,0.1,0,0,-1", text);
+        Assert.True(TryParseFlangeSlot(text, out var p, out var d));
+        Assert.Equal((pos, dir), (p, d));
+        Assert.Equal(pos, Connector3DRenderer.ParseFlangePosition(text));
+
+        Assert.True(TryParseFlangeSlot(" 1 , 2 ,3", out p, out d));   // direction may be left out
+        Assert.Equal((new V(1, 2, 3), V.Zero), (p, d));
+    }
+
+    [Theory]
+    [InlineData(null)]
+    [InlineData("  ")]
+    [InlineData("<empty>")]
+    [InlineData("1,2")]
+    [InlineData("1,x,3")]
+    [InlineData("1,2,3,0,0,y")]
+    public void FlangeSlot_BlankOrMalformedTextIsRefused(string? text)
+    {
+        Assert.False(TryParseFlangeSlot(text!, out _, out _));
+        Assert.Null(Connector3DRenderer.ParseFlangePosition(text!));
+    }
+
+    private static AabbBox Box(float x) => new(new V(x, 0, 0), new V(x + 1, 1, 1));
+
+    [Fact]
+    public void ObstacleManager_KeepsBoxesPerTag()
+    {
+        ObstacleManager.InvalidateAll();
+        ObstacleManager.ReplaceAabbTag("V-1", new[] { Box(0), null!, Box(2) });
+        ObstacleManager.ReplaceAabbTag("V-2", new[] { Box(5) });
+
+        Assert.Single(ObstacleManager.GetAabbsExcept("V-1"));
+        Assert.Equal(2, ObstacleManager.GetAabbsExcept("V-2").Count);
+        Assert.Equal(3, ObstacleManager.GetAabbsExcept("v-1").Count);   // tags are case-sensitive
+
+        ObstacleManager.RenameTag("V-1", "V-9");
+        Assert.Equal(3, ObstacleManager.GetAabbsExcept("V-1").Count);
+        Assert.Single(ObstacleManager.GetAabbsExcept("V-9"));
+
+        ObstacleManager.RenameTag("V-9", "V-2");   // the renamed boxes replace the target's
+        Assert.Equal(2, ObstacleManager.GetAabbsExcept("none").Count);
+
+        ObstacleManager.ReplaceAabbTag("V-2", Array.Empty<AabbBox>());
+        ObstacleManager.ReplaceAabbTag("V-3", new[] { Box(7) });
+        ObstacleManager.RemoveTag("V-3");
+        Assert.Empty(ObstacleManager.GetAabbsExcept("none"));
+    }
+
+    [Fact]
+    public void ShapeBoundsManager_CombinesAndFindsOverlappingTags()
+    {
+        ShapeBoundsManager.InvalidateAll();
+        ShapeBoundsManager.ReplaceAabbTag("b-tank", new[] { Box(0), Box(3) });
+        ShapeBoundsManager.ReplaceAabbTag("A-pump", new[] { Box(0.5f) });
+        ShapeBoundsManager.ReplaceAabbTag("C-far", new[] { Box(50) });
+
+        Assert.True(ShapeBoundsManager.TryGetCombinedAabb("b-tank", out var combined));
+        Near(new V(0, 0, 0), combined.Min);
+        Near(new V(4, 1, 1), combined.Max);
+        Assert.False(ShapeBoundsManager.TryGetCombinedAabb("missing", out _));
+
+        var probe = new[] { new AabbBox(new V(0.8f, 0, 0), new V(0.9f, 1, 1)) };
+        Assert.Equal(new[] { "A-pump", "b-tank" }, ShapeBoundsManager.FindIntersectingTags(probe, null!));
+        Assert.Equal(new[] { "b-tank" }, ShapeBoundsManager.FindIntersectingTags(probe, new[] { "A-pump" }));
+
+        ShapeBoundsManager.RenameTag("b-tank", "B-TANK");
+        ShapeBoundsManager.RemoveTag("A-pump");
+        Assert.Equal(new[] { "B-TANK" }, ShapeBoundsManager.FindIntersectingTags(probe, null!));
+    }
+
+    private static DrawingItem Placed(string code, float x, float z, float width = 2, float depth = 2)
+    {
+        var item = new DrawingItem { Data = Enumerable.Repeat("", 2100).ToList() };
+        item.Data[1] = code;
+        item.Data[1997] = x.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        item.Data[1998] = z.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        item.Data[1981] = width.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        item.Data[1982] = depth.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        return item;
+    }
+
+    private static float Area(IEnumerable<(float MinX, float MinZ, float MaxX, float MaxZ)> cells)
+        => cells.Sum(c => (c.MaxX - c.MinX) * (c.MaxZ - c.MinZ));
+
+    [Fact]
+    public void GetGroundCells_LeavesOutThePits()
+    {
+        var plot = (0f, 0f, 10f, 10f);
+        // A pit's stored point is its far plan corner: 2 x 2 from (3, 3) to (5, 5).
+        var cells = GetGroundCells(plot, new List<DrawingItem> { Placed("pits01", 5, 5), Placed("vdru01", 8, 8) });
+        Assert.Equal(8, cells.Count);
+        Assert.Equal(96f, Area(cells), 3);
+        Assert.DoesNotContain((3f, 3f, 5f, 5f), cells);
+
+        // A pit reaching past the plot is clipped to it.
+        Assert.Equal(99f, Area(GetGroundCells(plot, new List<DrawingItem> { Placed("PITS", 1, 1) })), 3);
+        Assert.Equal(new[] { (0f, 0f, 10f, 10f) }, GetGroundCells(plot, null!));
+    }
+}
