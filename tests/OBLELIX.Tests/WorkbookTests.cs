@@ -1,0 +1,103 @@
+using OBLELIX.Helpers;
+using OBLELIX.Models;
+using Xunit;
+
+namespace OBLELIX.Tests;
+
+/// <summary>
+/// Workbooks: the per-type field catalog, the column set of a matrix grid, the rows the result
+/// criteria may highlight, and the growing Data accessors.
+/// </summary>
+public class WorkbookTests
+{
+    static WorkbookTests()
+    {
+        var settings = new DrawingItem { Data = Enumerable.Repeat("", 1100).ToList() };
+        settings.Data[1002] = "kg/cm2";
+        settings.Data[1005] = "m";
+        settings.Data[1006] = "kg/m3";
+        AppSettings.GlobalProjectData.UserSetItem = settings;
+        GridCatalogDefaults.EnsureLoaded();
+    }
+
+    [Theory]
+    [InlineData("PRLI", 22, true, "Liquid Density", "Density", "kg/m3")]       // unit from the user settings slot
+    [InlineData("prli", 21, true, "Liquid Mass Flow Rate Design Margin", "Design Margin", "%")]
+    [InlineData("prli", 33, true, null, null, "kg/cm2 / 100 m")]               // drop per 100 length
+    [InlineData("prli", 987654, true, "V987654", "", "")]                       // known type, unknown key
+    [InlineData("zz-none", 22, false, "V22", "", "")]                           // unknown type
+    public void Catalog_TryResolve(string type, int key, bool found, string? label, string? quantity, string unit)
+    {
+        Assert.Equal(found, GridCatalog.TryResolve(type, key, out int addr, out string l, out string q, out string u));
+        Assert.Equal(key, addr);
+        if (label != null) Assert.Equal(label, l);
+        if (quantity != null) Assert.Equal(quantity, q);
+        Assert.Equal(unit, u);
+        Assert.Equal(l, GridCatalog.LabelOf(type, key));
+    }
+
+    [Fact]
+    public void Catalog_LastRegistrationDecidesUnitAndPrecision()
+    {
+        const string type = "tests-catalog";
+        GridCatalog.Register(type, 5, null!, 3, "mm");
+        Assert.Equal(("V5", 3, "mm", -1), (GridCatalog.LabelOf(type, 5), GridCatalog.PrecisionOverrideOf(type, 5), GridCatalog.UnitOf(type, 5), GridCatalog.UnitKeyOf(type, 5)));
+
+        GridCatalog.Register(type, 5, "Length", "Length", 1005);
+        Assert.Null(GridCatalog.PrecisionOverrideOf(type, 5));
+        Assert.Equal(("m", 1005), (GridCatalog.UnitOf(type, 5), GridCatalog.UnitKeyOf(type, 5)));
+
+        // A literal unit does not clear the settings index, which still wins.
+        GridCatalog.Register(type, 5, "Length", "Length", "in");
+        Assert.Equal("m", GridCatalog.UnitOf(type, 5));
+
+        GridCatalog.Register(type, 5, "Length", 2, "in");
+        Assert.Equal(("in", 2, -1), (GridCatalog.UnitOf(type, 5), GridCatalog.PrecisionOverrideOf(type, 5), GridCatalog.UnitKeyOf(type, 5)));
+    }
+
+    private static DrawingItem Item(string key, string type, string sort)
+        => new() { Data = new List<string> { key, type, sort } };
+
+    [Fact]
+    public void SetColumns_KeepsTheTypeAndSortsByTheThirdToken()
+    {
+        var vm = new MatrixViewModel();
+        vm.SetColumns(new List<DrawingItem>
+        {
+            Item("CON3", "prli01", "L-20"), Item("CON1", "PRLI02", "l-10"), Item("SHP1", "pump", "A"),
+            new() { Data = new List<string> { "CON9", "prli" } }, null!, Item("CON2", "prnn", "L-00")
+        }, "prli");
+
+        Assert.Equal(new[] { "CON1", "CON3" }, vm.ColumnNames);
+
+        vm.SetColumns(new List<DrawingItem> { Item("SHP1", "pump", "A") }, "prli");
+        Assert.Empty(vm.ColumnNames);
+    }
+
+    [Theory]
+    [InlineData("prli", new[] { 27, 33, 48, 53, 69, 325 })]
+    [InlineData("PRNN", new[] { 27, 33 })]
+    [InlineData("pump", new int[0])]
+    public void IsTargetRow_OnlyTheCriteriaRowsOfPipes(string type, int[] rows)
+    {
+        var hits = Enumerable.Range(0, 400).Where(i => ResultCriteriaHighlightHelper.IsTargetRow(type, i));
+        Assert.Equal(rows, hits);
+    }
+
+    [Fact]
+    public void SafeGetAndSafeSet_GrowDataAndIgnoreBadTargets()
+    {
+        var item = new DrawingItem { Data = new List<string> { "a", null! } };
+        Assert.Equal("", DataUtils.SafeGet(item, 1));
+        Assert.Equal("", DataUtils.SafeGet(item, 4));
+        Assert.Equal(5, item.Data.Count);           // reading past the end grows the list
+        Assert.Equal("", DataUtils.SafeGet(item, -1));
+        Assert.Equal("", DataUtils.SafeGet(null, 0));
+
+        DataUtils.SafeSet(item, 7, null!);
+        DataUtils.SafeSet(item, 6, "x");
+        DataUtils.SafeSet(item, -2, "y");
+        DataUtils.SafeSet(new DrawingItem { Data = null! }, 0, "z");
+        Assert.Equal(new[] { "a", null, "", "", "", "", "x", "" }, item.Data);
+    }
+}
