@@ -348,6 +348,23 @@ public class CalcTests
     }
 
     [Fact]
+    public void ApplyPipeCatalogDataToItem_WritesScheduleDiameterRoughness()
+    {
+        var json = File.ReadAllText(RepoFile("src", "Data", "pipedata.json"));
+        AppSettings.PipeNPSList = JsonSerializer.Deserialize<List<AppSettings.PipeInsideDiameterEntry>>(json)!;
+        var item = Item("1");
+
+        Assert.True(PipeCatalogHelper.ApplyPipeCatalogDataToItem(item, "2", "40", "0.045"));
+        Assert.Equal(("40", "0.045"), (item.Data[12], item.Data[123]));
+        Assert.Equal(0.052502, double.Parse(item.Data[122]), 9);
+        Assert.Equal(0.052502 * 0.08, double.Parse(item.Data[361]), 12);
+
+        Assert.True(PipeCatalogHelper.ApplyPipeCatalogDataToItem(item, "2", "999", null!));
+        Assert.Equal(("999", "", "", ""), (item.Data[12], item.Data[122], item.Data[123], item.Data[361]));
+        Assert.False(PipeCatalogHelper.ApplyPipeCatalogDataToItem(null!, "2", "40", ""));
+    }
+
+    [Fact]
     public void CreateDefaultHmbFile_HoldsOneCaseOfHundredEmptyStreams()
     {
         var file = AppSettings.CreateDefaultHmbFile();

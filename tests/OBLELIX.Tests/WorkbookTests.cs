@@ -6,16 +6,20 @@ namespace OBLELIX.Tests;
 
 /// <summary>
 /// Workbooks: the per-type field catalog, the column set of a matrix grid, the rows the result
-/// criteria may highlight, and the growing Data accessors.
+/// criteria may highlight, the display precision of the [Format] rows, and the Data accessors.
 /// </summary>
 public class WorkbookTests
 {
     static WorkbookTests()
     {
-        var settings = new DrawingItem { Data = Enumerable.Repeat("", 1100).ToList() };
+        var settings = new DrawingItem { Data = Enumerable.Repeat("", 1300).ToList() };
         settings.Data[1002] = "kg/cm2";
         settings.Data[1005] = "m";
         settings.Data[1006] = "kg/m3";
+        settings.Data[1101] = "Length";             // no digits: skipped
+        settings.Data[1102] = " length , 3";
+        settings.Data[1103] = "Length,5";           // later duplicate: ignored
+        settings.Data[1104] = "Density,x";
         AppSettings.GlobalProjectData.UserSetItem = settings;
         GridCatalogDefaults.EnsureLoaded();
     }
@@ -82,6 +86,16 @@ public class WorkbookTests
     {
         var hits = Enumerable.Range(0, 400).Where(i => ResultCriteriaHighlightHelper.IsTargetRow(type, i));
         Assert.Equal(rows, hits);
+    }
+
+    [Theory]
+    [InlineData("LENGTH", 3)]
+    [InlineData("Density", 2)]     // the only matching row does not parse
+    [InlineData("Viscosity", 2)]
+    [InlineData(" ", 0)]
+    public void PrecisionLookup_FirstParseableFormatRow(string quantity, int digits)
+    {
+        Assert.Equal(digits, PrecisionLookup.GetPrecisionByQuantity(quantity));
     }
 
     [Fact]
