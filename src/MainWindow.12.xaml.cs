@@ -1,10 +1,7 @@
 using Fluent;
 using Microsoft.Web.WebView2.Core;
 using OxyPlot;
-using OBLELIX.Admin;
-using OBLELIX.Graphics;
 using OBLELIX.Helpers;
-using OBLELIX.Labs;
 using OBLELIX.Models;
 using System;
 using System.Buffers.Text;
@@ -26,6 +23,8 @@ using ComboBox = System.Windows.Controls.ComboBox;
 using Image = System.Windows.Controls.Image;
 using TextBox = System.Windows.Controls.TextBox;
 using WinForms = System.Windows.Forms;
+using FontWeights = System.Windows.FontWeights;
+using VerticalAlignment = System.Windows.VerticalAlignment;
 
 namespace OBLELIX
 {

@@ -1,8 +1,5 @@
-using OBLELIX.Annotation;
 using OBLELIX.Helpers;
 using OBLELIX.Models;
-using OBLELIX.Symbol2D;
-using OBLELIX.Settings;
 using System;
 using System.ComponentModel;
 using System.Data;
@@ -23,7 +20,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Shapes;
-using RWES.Settings;
 using Fluent;
 using Markdig;
 using HelixToolkit.Wpf.SharpDX;
@@ -46,6 +42,7 @@ using ListBoxItem = System.Windows.Controls.ListBoxItem;
 using MessageBox = System.Windows.MessageBox;
 using Path = System.IO.Path;
 using TextBox = System.Windows.Controls.TextBox;
+using Point = System.Windows.Point;
 namespace OBLELIX
 {
     public partial class MainWindow : RibbonWindow, INotifyPropertyChanged
@@ -258,7 +255,7 @@ namespace OBLELIX
                 : connector;
             if (owner == null || !OffPageConnectionCore.IsPhysicalPipe(owner)) return;
 
-            Win3DRender.RefreshConnector3D(AllItems, owner, rebuildModel: true, refreshNozzleOrientation: true, forceConnectionCheck: false);
+            Win3DRender.RefreshConnector3D(AllItems, owner, true, true, false);
         }
 
         private void FlowSheet_DrawPreviewPath(object sender, MouseEventArgs e)

@@ -251,8 +251,8 @@ namespace OBLELIX
                 DelDataGrid(conn.Data[2]);
 
                 foreach (FrameworkElement child in FlowSheet.Children.OfType<FrameworkElement>()
-                    .Where(ch => ReferenceEquals(ch.Tag, $"CON{conn.Data[2]}") || ReferenceEquals(ch.Tag, $"SIG{conn.Data[2]}")||
-                    ReferenceEquals(ch.Tag, $"CON{conn.Data[0]}") || ReferenceEquals(ch.Tag, $"SIG{conn.Data[386]}"))
+                    .Where(ch => ReferenceEquals(ch.Tag, conn) || Equals(ch.Tag, $"CON{conn.Data[2]}") || Equals(ch.Tag, $"SIG{conn.Data[2]}")||
+                    Equals(ch.Tag, $"CON{conn.Data[0]}") || Equals(ch.Tag, $"SIG{conn.Data[386]}"))
                     .ToList())
                 {
                     FlowSheet.Children.Remove(child);
@@ -398,7 +398,7 @@ namespace OBLELIX
                         // Only the first value seen for each slot is recorded, so a second pass
                         // over the same parent (for example after OPC PSEDs were detached earlier)
                         // cannot overwrite the original reference with an already cleared "".
-                        if (!backupRows.Any(x => x.Index == i))
+                        if (!backupRows.Any(x => x.Item1 == i))
                             backupRows.Add((i, v));
 
                         parent.Data[i] = "";
@@ -561,12 +561,12 @@ namespace OBLELIX
                 }
 
                 // normal path for currently visible sheet
-                Grid g = AddOrUpdateShapeUI(item, def);
+                Grid g = AddOrUpdateShapeUI(item, def, false);
                 if (g != null)
                 {
                     g.Opacity = 1;
                     MarkShapeAsObstacle(g);
-                    AddShapeLabel(item.Data[2]);
+                    AddShapeLabel(item.Data[2], true);
                     RefreshDataGrid(item.Data[2]);   // sekarang aman: ID_DRAW sudah ada
                     RefreshPressureDataGrid(item.Data[2]);
                 }
@@ -727,8 +727,8 @@ namespace OBLELIX
                 foreach (var row in rows)
                 {
                     // Indices outside the parent's current Data range are ignored.
-                    if (row.Index >= 0 && row.Index < parent.Data.Count)
-                        parent.Data[row.Index] = row.Value;
+                    if (row.Item1 >= 0 && row.Item1 < parent.Data.Count)
+                        parent.Data[row.Item1] = row.Item2;
                 }
 
                 RefreshDataGrid(parent.Data[2]);

@@ -16,7 +16,6 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Xml.Serialization;
 using Xceed.Wpf.AvalonDock.Layout;
-using OBLELIX.V200;
 using HelixToolkit.SharpDX;
 using HelixToolkit.Wpf.SharpDX;
 using HelixToolkit.Wpf.SharpDX.Model;
@@ -27,7 +26,6 @@ using Microsoft.Web.WebView2.Core;
 using SharpDX;
 using SharpVectors;
 using SharpDXViewport3D = HelixToolkit.Wpf.SharpDX.Viewport3DX;
-using WpfCylinder = OBLELIX.Models.Cylinder;
 
 namespace OBLELIX
 {
@@ -126,19 +124,6 @@ namespace OBLELIX
                 SetAiControlMode("OFF");
             else
                 SetAiControlMode("ON");
-        }
-
-        private void ClearAiActivityLog_Click(object sender, RoutedEventArgs e)
-        {
-            // The entries are cleared under the same lock that appends use, so a concurrent append
-            // cannot land in a document that is about to be replaced. The filter also resets to
-            // "전체".
-            lock (_aiLogLock)
-            {
-                _aiLogEntries.Clear();
-                AiActivityLogBox.Document = CreateAiLogDocument();
-                SetAiLogFilter("전체");
-            }
         }
 
         private void SetAiPanelState(string operationState, string? statusText = null, string? targetState = null, bool? isBusy = null)
@@ -393,19 +378,6 @@ namespace OBLELIX
 
             AiCommandLamp.Fill = ParseColor("#1F8A70");
             AiTargetText.Text = _aiCommandTarget;
-        }
-
-        private void AiActivityScroll_ScrollChanged(object sender, ScrollChangedEventArgs e)
-        {
-            // A zero extent means there is no content yet, and the auto-scroll flag is left as it
-            // was.
-            if (AiActivityLogBox.ExtentHeight <= 0)
-                return;
-
-            double distanceToBottom = Math.Max(0, AiActivityLogBox.ExtentHeight - AiActivityLogBox.VerticalOffset - AiActivityLogBox.ViewportHeight);
-            // Auto-scroll stays on when the view is within 12 px of the bottom or the content just
-            // grew. Scrolling further up pauses it.
-            _aiLogAutoScroll = distanceToBottom <= 12 || e.ExtentHeightChange > 0;
         }
 
         private void SetAiLogAutoScroll(bool autoScroll)
