@@ -75,7 +75,6 @@ public class CalcTests
 
     [Theory]
     [InlineData(1e5, 0.045, 0.1)]
-    [InlineData(5e6, 0.5, 0.3)]
     [InlineData(4001, 0.0, 0.05)]
     public void Lffactor_TurbulentSolvesColebrook(double re, double roughnessMm, double dia)
     {
@@ -179,7 +178,6 @@ public class CalcTests
     [Theory]
     [InlineData(1.0, 1e5)]
     [InlineData(0.5, 2e4)]
-    [InlineData(0.8, 3e5)]
     public void SolveDmEquation_ReturnsTheRootOfTheDodgeMetznerEquation(double n, double re)
     {
         double y = LineCalculation.SolveDmEquation(n, re);

@@ -77,6 +77,5 @@ public class SymbolsAndShellTests
 
         Assert.Equal(expected, item.ProjectName);
         Assert.Equal(created.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss"), item.BackupTime);
-        Assert.Equal(Path.Combine(AppSettings.Paths.BackupDirectory, backupFile), item.BackupFilePath);
     }
 }

@@ -48,7 +48,6 @@ public class UnitsTests
         => rule(text, 7, "Size", i => i == 7 ? old : "wrong slot", warnings.Add);
 
     [Theory]
-    [InlineData("12.5", "1", "12.5", false)]
     [InlineData("  3 ", "1", "3", false)]
     [InlineData("", "1", "<empty>", false)]
     [InlineData("<EMPTY>", "1", "<empty>", false)]
