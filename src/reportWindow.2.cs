@@ -209,10 +209,10 @@ namespace OBLELIX
                     // built without it.
                     try
                     {
-                        _overall3DBitmap = await CaptureOverall3D_OffscreenAsync(
+                        _overall3DBitmap = await ExportOverallRenderedImage3DCore(
+                            overall3DOptions,
                             capture3DWidth,
                             capture3DHeight,
-                            overall3DOptions,
                             overall3DOptions.IncludeLabels,
                             ct);
                     }
@@ -243,7 +243,7 @@ namespace OBLELIX
 
                 tracker.StepTask("Rendering preview...", 1);
 
-                await ShowPreview_Cover_Flow_Body_Async(ct);
+                await RebuildPreviewFromMergedPaginatorAsync(ct);
                 ct.ThrowIfCancellationRequested();
 
                 // This empty delegate is queued at Render priority and waited on, so work already

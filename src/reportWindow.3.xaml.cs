@@ -23,6 +23,7 @@ using Fluent;
 using HelixToolkit.Wpf.SharpDX;
 using Microsoft.Win32;
 using OxyPlot;
+using FontWeights = System.Windows.FontWeights;
 using OxyPlot.Axes;
 using OxyPlot.Series;
 using OBLELIX.FlowSheetModule;

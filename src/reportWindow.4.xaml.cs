@@ -20,6 +20,7 @@ using System.Windows.Shapes;
 
 
 using OxyPlot;
+using FontWeights = System.Windows.FontWeights;
 using OxyPlot.Annotations;
 using OxyPlot.Axes;
 using OxyPlot.Series;

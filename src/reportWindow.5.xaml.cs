@@ -38,7 +38,7 @@ using Path = System.IO.Path;
 using Point = System.Windows.Point;
 using RichTextBox = System.Windows.Controls.RichTextBox;
 using RowDefinition = System.Windows.Controls.RowDefinition;
-using Size = HelixToolkit.Wpf.SharpDX.Size;
+using Size = System.Windows.Size;
 using TextBox = System.Windows.Controls.TextBox;
 using Ts3d = OBLELIX.ThreeDView.ThreeDViewer;
 using V3 = SharpDX.Vector3;
@@ -102,7 +102,7 @@ namespace OBLELIX
 				double layoutPageFirstColW = 220;
 				double layoutPageW = 60;
 				double layoutPageRotW = 90;
-				var vdruTable = MakeMatrixTable(vdruR1VM, vdruColumnsToShow, descColW: layoutPageFirstColW, colW: layoutPageW, rotW: layoutPageRotW);
+				var vdruTable = MakeMatrixTable(vdruR1VM, vdruColumnsToShow, labelW: layoutPageFirstColW, unitW: layoutPageW, itemW: layoutPageRotW);
 				vdruTable.Margin = new Thickness(0);
 
 				var inletRows = new ObservableCollection<NozzleConditionRow>();
@@ -291,7 +291,7 @@ namespace OBLELIX
 				double layoutPage2FirstColW = 220;
 				double layoutPage2W = 60;
 				double layoutPage2RotW = 90;
-				Section page2Table = MakeMatrixTable(vdruR1VM, page2ColsToShow, descColW: layoutPage2FirstColW, colW: layoutPage2W, rotW: layoutPage2RotW);
+				Section page2Table = MakeMatrixTable(vdruR1VM, page2ColsToShow, labelW: layoutPage2FirstColW, unitW: layoutPage2W, itemW: layoutPage2RotW);
 				page2Table.Margin = new Thickness(0);
 
 				var inletRows = new ObservableCollection<NozzleConditionRow>();

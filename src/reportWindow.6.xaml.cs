@@ -148,7 +148,7 @@ namespace OBLELIX
             private readonly double _width;
             private readonly double _height;
 
-            public ReportGridRow(double[] widths, string[] cells, bool isHeader, double? verticalPadding = null)
+            public ReportGridRow(double[] widths, string[] cells, bool isHeader = false, double? verticalPadding = null)
             {
                 // The cell count must equal the column count, there must be at least one column,
                 // and every width must be finite and positive, because the total width is later

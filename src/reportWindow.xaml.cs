@@ -168,6 +168,20 @@ namespace OBLELIX
         }
 
         /// <summary>
+        /// A full refresh, or one before both documents exist, runs the whole build as the Auto
+        /// button does; otherwise only the preview is rebuilt from the documents already built.
+        /// </summary>
+        private async Task RefreshPreviewAsync(bool fullCatalogRefresh)
+        {
+            if (fullCatalogRefresh || !HasBuiltDocs())
+            {
+                BtnAuto_Click(this, new RoutedEventArgs());
+                return;
+            }
+            await RebuildPreviewFromMergedPaginatorAsync(CancellationToken.None);
+        }
+
+        /// <summary>
         /// This holds the scope of the preview build in progress, or null when none is active.
         /// </summary>
         private reportWindow.ReportBuildScope? _activePreviewScope;
@@ -180,109 +194,109 @@ namespace OBLELIX
         private void PrliReportInitial()
         {
             GridCatalogDefaults.EnsureLoaded();   
-            prliR1VM.SetColumns(AllItems, gridTag: "prli");
+            prliR1VM.SetColumns(AllItems, typePrefix: "prli");
         }
 
         private void PrnnReportInitial()
         {
             GridCatalogDefaults.EnsureLoaded();
-            prnnR1VM.SetColumns(AllItems, gridTag: "prnn");
+            prnnR1VM.SetColumns(AllItems, typePrefix: "prnn");
         }
 
         private void BatlReportInitial()
         {
             GridCatalogDefaults.EnsureLoaded();
-            batlR1VM.SetColumns(AllItems, gridTag: "batl");
+            batlR1VM.SetColumns(AllItems, typePrefix: "batl");
         }
 
         private void PumpReportInitial()
         {
             GridCatalogDefaults.EnsureLoaded();
-            pumpR1VM.SetColumns(AllItems, gridTag: "pump");
+            pumpR1VM.SetColumns(AllItems, typePrefix: "pump");
         }
 
         private void CompReportInitial()
         {
             GridCatalogDefaults.EnsureLoaded();
-            compR1VM.SetColumns(AllItems, gridTag: "comp");
+            compR1VM.SetColumns(AllItems, typePrefix: "comp");
         }
 
         private void BranReportInitial()
         {
             GridCatalogDefaults.EnsureLoaded();
-            branR1VM.SetColumns(AllItems, gridTag: "bran");
+            branR1VM.SetColumns(AllItems, typePrefix: "bran");
         }
 
         private void VdruReportInitial()
         {
             GridCatalogDefaults.EnsureLoaded();
-            vdruR1VM.SetColumns(AllItems, gridTag: "vdru");
+            vdruR1VM.SetColumns(AllItems, typePrefix: "vdru");
         }
 
         private void HdruReportInitial()
         {
             GridCatalogDefaults.EnsureLoaded();
-            hdruR1VM.SetColumns(AllItems, gridTag: "hdru");
+            hdruR1VM.SetColumns(AllItems, typePrefix: "hdru");
         }
 
         private void ColuReportInitial()
         {
             GridCatalogDefaults.EnsureLoaded();
-            coluR1VM.SetColumns(AllItems, gridTag: "colu");
+            coluR1VM.SetColumns(AllItems, typePrefix: "colu");
         }
 
         private void HetsReportInitial()
         {
             GridCatalogDefaults.EnsureLoaded();
-            hetsR1VM.SetColumns(AllItems, gridTag: "hets");
+            hetsR1VM.SetColumns(AllItems, typePrefix: "hets");
         }
 
         private void HexrReportInitial()
         {
             GridCatalogDefaults.EnsureLoaded();
-            hexrR1VM.SetColumns(AllItems, gridTag: "hexr");
+            hexrR1VM.SetColumns(AllItems, typePrefix: "hexr");
         }
 
         private void TankReportInitial()
         {
             GridCatalogDefaults.EnsureLoaded();
-            tankR1VM.SetColumns(AllItems, gridTag: "tank");
+            tankR1VM.SetColumns(AllItems, typePrefix: "tank");
         }
 
         private void CvlvReportInitial()
         {
             GridCatalogDefaults.EnsureLoaded();
-            cvlvR1VM.SetColumns(AllItems, gridTag: "cvlv");
+            cvlvR1VM.SetColumns(AllItems, typePrefix: "cvlv");
         }
 
         private void FlowReportInitial()
         {
             GridCatalogDefaults.EnsureLoaded();
-            flowR1VM.SetColumns(AllItems, gridTag: "flow");
+            flowR1VM.SetColumns(AllItems, typePrefix: "flow");
         }
 
         private void MvlvReportInitial()
         {
             GridCatalogDefaults.EnsureLoaded();
-            mvlvR1VM.SetColumns(AllItems, gridTag: "mvlv");
+            mvlvR1VM.SetColumns(AllItems, typePrefix: "mvlv");
         }
 
         private void ChekReportInitial()
         {
             GridCatalogDefaults.EnsureLoaded();
-            chekR1VM.SetColumns(AllItems, gridTag: "chek");
+            chekR1VM.SetColumns(AllItems, typePrefix: "chek");
         }
 
         private void StraReportInitial()
         {
             GridCatalogDefaults.EnsureLoaded();
-            straR1VM.SetColumns(AllItems, gridTag: "stra");
+            straR1VM.SetColumns(AllItems, typePrefix: "stra");
         }
 
         private void ReduReportInitial()
         {
             GridCatalogDefaults.EnsureLoaded();
-            reduR1VM.SetColumns(AllItems, gridTag: "redu");
+            reduR1VM.SetColumns(AllItems, typePrefix: "redu");
         }
 
         /// <summary>

@@ -1,7 +1,7 @@
 using HelixToolkit.Wpf.SharpDX;
 using OBLELIX.Class;
 using OBLELIX.Helpers;
-using OBLELIX.Helpers.Shape3DRenderer;
+using static OBLELIX.Helpers.Shape3DRenderer;
 using OBLELIX.Models;
 using System;
 using System.Collections.Generic;
@@ -306,7 +306,7 @@ namespace OBLELIX
                 {
                     // Any exception from the capture turns into a null result, so callers must
                     // treat null as "no image" and not as a bug.
-                    result = await CaptureVdru3D_OffscreenAsync(vdruItem, pixelW, pixelH, viewName);
+                    result = await ExportShapeRenderedImage3DCore(vdruItem, viewName, pixelW, pixelH);
                 }
                 catch
                 {
@@ -626,7 +626,7 @@ namespace OBLELIX
 
             var header = new List<ReportGridRow>
             {
-                new ReportGridRow(new[] { totalWidth }, new[] { sectionTitle }, isHeader: true, rowHeightDip: 3),
+                new ReportGridRow(new[] { totalWidth }, new[] { sectionTitle }, isHeader: true, verticalPadding: 3),
                 new ReportGridRow(
                     widths,
                     new[] { "Stream Name", $"Nozzle \nHeight [{AppSettings.GlobalProjectData.UserSetItem.Data[1017]}]", $"Nozzle Press. \nDrop [{AppSettings.GlobalProjectData.UserSetItem.Data[1002]}]", "Base Liquid \nLevel" },
@@ -718,14 +718,6 @@ namespace OBLELIX
             _closeOnCancel = true;
             CancelReportBuild();
         }
-
-        public class NozzleConditionRow
-    {
-        public string NozzleTag { get; set; }
-        public string NozzleHeight { get; set; }
-        public string NozzlePressureDrop { get; set; }
-        public string BaseLiquidLevel { get; set; }
-    }
 
 
     private static readonly Size A4Portrait = new Size(MmToDip(210), MmToDip(297));

@@ -1,5 +1,5 @@
 using OBLELIX.Models;
-using Win3DRender;
+using static OBLELIX.Win3DRender;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
