@@ -1,6 +1,5 @@
 using Fluent;
 using OBLELIX.Helpers;
-using OBLELIX.Interface;
 using OBLELIX.Models;
 using System;
 using System.Collections.Generic;
@@ -12,7 +11,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using static OBLELIX.Helpers.IdHelper;
 using static OBLELIX.MainWindow;
 using Line = System.Windows.Shapes.Line;
 
@@ -562,10 +560,10 @@ namespace OBLELIX
                 // A conflict without a recorded decision falls back to Overwrite.
                 var action = decisions.TryGetValue(restoredId, out var conflictAction)
                     ? conflictAction
-                    : UserShapeConflictAction.Overwrite;
+                    : UserShapeConflictAction.ReplaceExisting;
 
                 // Use keeps the project's definition, so the pasted items simply refer to it.
-                if (action == UserShapeConflictAction.Use)
+                if (action == UserShapeConflictAction.UseExisting)
                     continue;
 
                 if (action == UserShapeConflictAction.ImportAsNew)

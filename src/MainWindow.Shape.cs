@@ -9,13 +9,8 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using OBLELIX.Helpers;
 using OBLELIX.Models;
-using OBLELIX.Models.Connector;
-using OBLELIX.Models.MetaData;
-using OBLELIX.Models.MetaData.Symbol;
-using OBLELIX.Models.Shape.Group;
 using ComboBox = System.Windows.Controls.ComboBox;
 using MessageBox = System.Windows.MessageBox;
-using OBLELIX.ULO;
 using static OBLELIX.Models.DrawingItem;
 using Brushes = System.Windows.Media.Brushes;
 using Path = System.Windows.Shapes.Path;
@@ -217,7 +212,7 @@ namespace OBLELIX
             }
             if (TryResolveShapeDefinition(item, out var newshapeDef, out userShape))
             {
-                var newGrid = AddOrUpdateShapeUI(item, newshapeDef);
+                var newGrid = AddOrUpdateShapeUI(item, newshapeDef, false);
                 DelShapeLabel(item.Data[2]);
                 AddShapeLabel(item.Data[2], false);
                 RefreshPressureDataGrid(item.Data[2]);
@@ -328,7 +323,7 @@ namespace OBLELIX
             }
             if (TryResolveShapeDefinition(item, out var newshapeDef, out userShape))
             {
-                var newGrid = AddOrUpdateShapeUI(item, newshapeDef);
+                var newGrid = AddOrUpdateShapeUI(item, newshapeDef, false);
                 DelShapeLabel(item.Data[2]);
                 AddShapeLabel(item.Data[2], false);
                 RefreshPressureDataGrid(item.Data[2]);
@@ -423,7 +418,7 @@ namespace OBLELIX
             }
             if (TryResolveShapeDefinition(item, out var shapeDef, out var userShape))
             {
-                var newGrid = AddOrUpdateShapeUI(item, shapeDef);
+                var newGrid = AddOrUpdateShapeUI(item, shapeDef, false);
                 DelShapeLabel(item.Data[2]);
                 AddShapeLabel(item.Data[2], false);
                 RefreshPressureDataGrid(item.Data[2]);
@@ -515,7 +510,7 @@ namespace OBLELIX
             }
             if (TryResolveShapeDefinition(item, out var shapeDef, out var userShape))
             {
-                var newGrid = AddOrUpdateShapeUI(item, shapeDef);
+                var newGrid = AddOrUpdateShapeUI(item, shapeDef, false);
                 DelShapeLabel(item.Data[2]);
                 AddShapeLabel(item.Data[2], false);
                 RefreshPressureDataGrid(item.Data[2]);
@@ -593,12 +588,12 @@ namespace OBLELIX
                     selectedItem.Tag is DrawingItem connectorItem &&
                     !IsAnchorItem(connectorItem))
                 {
-                    DeleteSelectedShape(connectorItem, disconnectConnectors: true);
+                    DeleteSelectedShape(connectorItem, showConfirmation: true);
                 }
                 if (selectedConnector is FrameworkElement fe &&
                                 fe.Tag is DrawingItem item)
                 {
-                    DeleteSelectedConnector(item, disconnectConnectors: true);
+                    DeleteSelectedConnector(item, showConfirmation: true);
                 }
                 if (_selectedBorderAnno != null)
                 {

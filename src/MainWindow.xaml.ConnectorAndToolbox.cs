@@ -12,7 +12,6 @@ using Fluent;
 using OBLELIX.Helpers;
 using OBLELIX.Models;
 using SharpVectors.Converters;
-using static OBLELIX.Helpers.OffPagePlacementEngine;
 using MenuItem = Fluent.MenuItem;
 using ContextMenu = Fluent.ContextMenu;
 using TextBox = System.Windows.Controls.TextBox;
@@ -312,7 +311,7 @@ namespace OBLELIX
                         foreach (var ell in grid.Children.OfType<Ellipse>())
                         {
                             bool gridOpcVisible = OffPageConnectionCore.CanUseOpcEllipse(
-                                pItem, ell.Name, allowManualOnlyEp: true);
+                                pItem, ell.Name, selectingStart: true);
                             ell.Visibility = gridOpcVisible
                                 ? Visibility.Visible
                                 : Visibility.Collapsed;

@@ -31,7 +31,7 @@ using Size = System.Windows.Size;
 using TextBox = System.Windows.Controls.TextBox;
 using ToggleButton = System.Windows.Controls.Primitives.ToggleButton;
 using Vector = System.Windows.Vector;
-using Win3DRender = OBLELIX.Models.Functions.Win3DRender;
+using Win3DRender = OBLELIX.Win3DRender;
 
 namespace OBLELIX
 {
@@ -175,7 +175,7 @@ namespace OBLELIX
 
             if (IsAnchorItem(item))
             {
-                AddOrUpdateAnchorUI(item, redraw: false);
+                AddOrUpdateAnchorUI(item, isNew: false);
                 return;
             }
 
@@ -202,7 +202,7 @@ namespace OBLELIX
             {
                 if (TryResolveShapeDefinition(item, out ShapeDefinition resolvedShapeDef, out _))
                 {
-                    AddOrUpdateShapeUI(item, resolvedShapeDef, redraw: false);
+                    AddOrUpdateShapeUI(item, resolvedShapeDef, isNew: false);
                 }
             }
         }
@@ -278,7 +278,7 @@ namespace OBLELIX
             _connCornersAll.Clear();
             _connSegmentsByName.Clear();
             _connCornersByName.Clear();
-            AppSettings.Configure3DRoutingGridFromProject(keepExistingData: false);
+            AppSettings.Configure3DRoutingGridFromProject(force: false);
 
             if (AppSettings.GlobalProjectData.UserSetItem.Data[102] == "true")
             {
@@ -311,7 +311,7 @@ namespace OBLELIX
                 }
                 else if (IsAnchorItem(item))
                 {
-                    AddOrUpdateAnchorUI(item, redraw: false);
+                    AddOrUpdateAnchorUI(item, isNew: false);
                 }
             }
             foreach (var item in AllItems.Where(IsItemOnActiveFlowSheet))

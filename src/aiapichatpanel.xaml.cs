@@ -62,6 +62,18 @@ public partial class AiApiChatPanel
     private MainWindow? MainOwner => Window.GetWindow(this) as MainWindow;
     private bool CanRun => ApiModeEnabled && IsEnabled && MainOwner?.CanStartApiChat == true;
 
+    /// <summary>
+    /// What the activity log records beside each entry: the Windows account, the panel's current
+    /// status line, and whether the stored licence has not expired. Reading it changes nothing.
+    /// </summary>
+    internal (string Source, (string WindowsUser, string Note, bool IsLicensed) details) GetRuntimeLogEntry()
+    {
+        var licence = OBLELIX.Helpers.LicenseStore.Load();
+        return (ApiModeEnabled ? "API chat" : "PES",
+            (Environment.UserDomainName + "\\" + Environment.UserName, StatusText?.Text ?? "",
+                licence?.ExpiresAtUtc is { } expires && expires > DateTime.UtcNow));
+    }
+
     private static string SavedApiKeyPath =>
         Path.Combine(AppSettings.Paths.ApiChatCredentialsDirectory, "openai-key.dat");
 
@@ -134,7 +146,7 @@ public partial class AiApiChatPanel
         // A new store is created when the Windows user key changes; otherwise the store is
         // reloaded from disk.
         if (_conversationStore == null || _conversationStore.UserKey != userKey)
-            _conversationStore = new PesConversationStore(userKey, resume: true);
+            _conversationStore = new PesConversationStore(userKey, load: true);
         else _conversationStore.Reload();
         ChatHistory.Text = _conversationStore.State.ChatText;
         ChatHistory.ScrollToEnd();
@@ -145,7 +157,7 @@ public partial class AiApiChatPanel
         if (!CanRun || IsBusy) return;
         try
         {
-            _conversationStore = new PesConversationStore(PesConversationStore.CurrentUserKey(), resume: false);
+            _conversationStore = new PesConversationStore(PesConversationStore.CurrentUserKey(), load: false);
             _conversationStore.Reset();
             ChatHistory.Clear();
             MessageInput.Clear();
@@ -328,7 +340,7 @@ public partial class AiApiChatPanel
             else
             {
                 runAgent = new PesComputerUseAgent(key, model,
-                    reasoningEffort: reasoningEffort, conversationStore: _conversationStore);
+                    reasoningEffort: reasoningEffort, conversation: _conversationStore);
                 AppendMessage("AI", await runAgent.RunAsync(task, documents, desktop, progress, token));
             }
         }
