@@ -194,109 +194,109 @@ namespace OBLELIX
         private void PrliReportInitial()
         {
             GridCatalogDefaults.EnsureLoaded();   
-            prliR1VM.SetColumns(AllItems, typePrefix: "prli");
+            prliR1VM.SetColumns(AllItems, gridTag: "prli");
         }
 
         private void PrnnReportInitial()
         {
             GridCatalogDefaults.EnsureLoaded();
-            prnnR1VM.SetColumns(AllItems, typePrefix: "prnn");
+            prnnR1VM.SetColumns(AllItems, gridTag: "prnn");
         }
 
         private void BatlReportInitial()
         {
             GridCatalogDefaults.EnsureLoaded();
-            batlR1VM.SetColumns(AllItems, typePrefix: "batl");
+            batlR1VM.SetColumns(AllItems, gridTag: "batl");
         }
 
         private void PumpReportInitial()
         {
             GridCatalogDefaults.EnsureLoaded();
-            pumpR1VM.SetColumns(AllItems, typePrefix: "pump");
+            pumpR1VM.SetColumns(AllItems, gridTag: "pump");
         }
 
         private void CompReportInitial()
         {
             GridCatalogDefaults.EnsureLoaded();
-            compR1VM.SetColumns(AllItems, typePrefix: "comp");
+            compR1VM.SetColumns(AllItems, gridTag: "comp");
         }
 
         private void BranReportInitial()
         {
             GridCatalogDefaults.EnsureLoaded();
-            branR1VM.SetColumns(AllItems, typePrefix: "bran");
+            branR1VM.SetColumns(AllItems, gridTag: "bran");
         }
 
         private void VdruReportInitial()
         {
             GridCatalogDefaults.EnsureLoaded();
-            vdruR1VM.SetColumns(AllItems, typePrefix: "vdru");
+            vdruR1VM.SetColumns(AllItems, gridTag: "vdru");
         }
 
         private void HdruReportInitial()
         {
             GridCatalogDefaults.EnsureLoaded();
-            hdruR1VM.SetColumns(AllItems, typePrefix: "hdru");
+            hdruR1VM.SetColumns(AllItems, gridTag: "hdru");
         }
 
         private void ColuReportInitial()
         {
             GridCatalogDefaults.EnsureLoaded();
-            coluR1VM.SetColumns(AllItems, typePrefix: "colu");
+            coluR1VM.SetColumns(AllItems, gridTag: "colu");
         }
 
         private void HetsReportInitial()
         {
             GridCatalogDefaults.EnsureLoaded();
-            hetsR1VM.SetColumns(AllItems, typePrefix: "hets");
+            hetsR1VM.SetColumns(AllItems, gridTag: "hets");
         }
 
         private void HexrReportInitial()
         {
             GridCatalogDefaults.EnsureLoaded();
-            hexrR1VM.SetColumns(AllItems, typePrefix: "hexr");
+            hexrR1VM.SetColumns(AllItems, gridTag: "hexr");
         }
 
         private void TankReportInitial()
         {
             GridCatalogDefaults.EnsureLoaded();
-            tankR1VM.SetColumns(AllItems, typePrefix: "tank");
+            tankR1VM.SetColumns(AllItems, gridTag: "tank");
         }
 
         private void CvlvReportInitial()
         {
             GridCatalogDefaults.EnsureLoaded();
-            cvlvR1VM.SetColumns(AllItems, typePrefix: "cvlv");
+            cvlvR1VM.SetColumns(AllItems, gridTag: "cvlv");
         }
 
         private void FlowReportInitial()
         {
             GridCatalogDefaults.EnsureLoaded();
-            flowR1VM.SetColumns(AllItems, typePrefix: "flow");
+            flowR1VM.SetColumns(AllItems, gridTag: "flow");
         }
 
         private void MvlvReportInitial()
         {
             GridCatalogDefaults.EnsureLoaded();
-            mvlvR1VM.SetColumns(AllItems, typePrefix: "mvlv");
+            mvlvR1VM.SetColumns(AllItems, gridTag: "mvlv");
         }
 
         private void ChekReportInitial()
         {
             GridCatalogDefaults.EnsureLoaded();
-            chekR1VM.SetColumns(AllItems, typePrefix: "chek");
+            chekR1VM.SetColumns(AllItems, gridTag: "chek");
         }
 
         private void StraReportInitial()
         {
             GridCatalogDefaults.EnsureLoaded();
-            straR1VM.SetColumns(AllItems, typePrefix: "stra");
+            straR1VM.SetColumns(AllItems, gridTag: "stra");
         }
 
         private void ReduReportInitial()
         {
             GridCatalogDefaults.EnsureLoaded();
-            reduR1VM.SetColumns(AllItems, typePrefix: "redu");
+            reduR1VM.SetColumns(AllItems, gridTag: "redu");
         }
 
         /// <summary>
