@@ -168,6 +168,20 @@ namespace OBLELIX
         }
 
         /// <summary>
+        /// A full refresh, or one before both documents exist, runs the whole build as the Auto
+        /// button does; otherwise only the preview is rebuilt from the documents already built.
+        /// </summary>
+        private async Task RefreshPreviewAsync(bool fullCatalogRefresh)
+        {
+            if (fullCatalogRefresh || !HasBuiltDocs())
+            {
+                BtnAuto_Click(this, new RoutedEventArgs());
+                return;
+            }
+            await RebuildPreviewFromMergedPaginatorAsync(CancellationToken.None);
+        }
+
+        /// <summary>
         /// This holds the scope of the preview build in progress, or null when none is active.
         /// </summary>
         private reportWindow.ReportBuildScope? _activePreviewScope;
