@@ -1,11 +1,6 @@
 using System.Text.Json;
 using System.Windows;
-using OBLELIX.Commands;
-using OBLELIX.Commands.Session;
 using OBLELIX.Models;
-using OBLELIX.Models.Logging;
-using OBLELIX.Models.Session;
-using OBLELIX.ViewModels.Session;
 using Action = System.Action;
 
 namespace OBLELIX;

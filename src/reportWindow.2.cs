@@ -4,11 +4,7 @@ using System.Windows;
 using System.Windows.Markup;
 using HelixToolkit.Wpf.SharpDX;
 using Media3D = System.Windows.Media.Media3D;
-using OBLELIX.Report_Print;
 using SharpDX;
-using OBLELIX.Report_Cover;
-using OBLELIX.Report_Body;
-using OBLELIX.PHASER3D;
 
 namespace OBLELIX
 {

@@ -26,7 +26,6 @@ using OxyPlot;
 using FontWeights = System.Windows.FontWeights;
 using OxyPlot.Axes;
 using OxyPlot.Series;
-using OBLELIX.FlowSheetModule;
 using OBLELIX.Models;
 
 namespace OBLELIX

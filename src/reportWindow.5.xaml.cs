@@ -1,8 +1,5 @@
 using OBLELIX.Helpers;
 using OBLELIX.Models;
-using OBLELIX.Reports.Domain;
-using OBLELIX.Reports.Rendering;
-using OBLELIX.Reports.View;
 using SharpDX.Direct3D;
 using SharpDX.Direct3D11;
 using SharpDX.DXGI;
@@ -16,14 +13,11 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
 using System.Windows.Media;
-using static OBLELIX.Models.MainData;
-using static OBLELIX.Models.PROJECT_SETTING;
 using Brush = System.Windows.Media.Brush;
 using BrushConverter = System.Windows.Media.BrushConverter;
 using Clipboard = System.Windows.Clipboard;
 using Color = System.Windows.Media.Color;
 using ColumnDefinition = System.Windows.Controls.ColumnDefinition;
-using Constants = OBLELIX.Reports.Domain.Constants;
 using DataFormats = System.Windows.DataFormats;
 using DataObject = System.Windows.DataObject;
 using Formatting = System.Xml.Formatting;
@@ -40,7 +34,6 @@ using RichTextBox = System.Windows.Controls.RichTextBox;
 using RowDefinition = System.Windows.Controls.RowDefinition;
 using Size = System.Windows.Size;
 using TextBox = System.Windows.Controls.TextBox;
-using Ts3d = OBLELIX.ThreeDView.ThreeDViewer;
 using V3 = SharpDX.Vector3;
 
 namespace OBLELIX

@@ -1,5 +1,4 @@
 using HelixToolkit.Wpf.SharpDX;
-using OBLELIX.Class;
 using OBLELIX.Helpers;
 using static OBLELIX.Helpers.Shape3DRenderer;
 using OBLELIX.Models;
