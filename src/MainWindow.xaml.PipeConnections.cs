@@ -133,13 +133,13 @@ public partial class MainWindow : Fluent.RibbonWindow
 
         var result = new
         {
-            type = "pipe_connection_state",
+            status = "pipe_connection_state",
             state_id = snapshot.Id,
             sheet_id = snapshot.SheetId,
             pipe_palette_id = IsNonNewtonian ? "prnn01" : "prli01",
             coordinate_space = "Flowsheet DIPs; choose IDs, never return click coordinates.",
             shape_id_data_index = USER_SHAPE_ID_DATA_INDEX,
-            equipment = portResults,
+            shapes = portResults,
             anchors,
             pipes,
             next = "Connect existing equipment on the active sheet by item/port IDs from fresh get_pipe_connection_state. connect_pipe_pairs invokes the native Ellip-to-Ellip creation and A* routing pipeline directly, with no physical mouse input, hover, viewport movement or zoom requirement. Offscreen endpoints are supported inside the routing grid. One pipe per port; no self connections, OPC-to-OPC links, pipe splitting or automatic branches. For off-page work read offpage help BEFORE editing: create all upstream equipment-to-Sender OPC pipes first, call get_opc_state once then pair_opcs with a pairs array (1..100 pairs), switch to the Receiver sheet, refresh context/state, and connect Receiver OPC-to-downstream equipment. Sender uses elli01 as the destination; Receiver uses elli02 as the source. Receiver creation requires the paired Sender master pipe. The native pipeline creates the continuation segment and updates the master logical endpoint; never create a separate physical pipe for it. Infer direction from the PFD; do not guess Shell/Tube allocation. Each pair is verified before continuing. Already-connected pairs are checked and returned without duplication. Stop at first failure; earlier successes remain. An unverified new pipe is rolled back. rollback_failed means cleanup is uncertain; stop and inspect. connected_update_failed means the pipe was verified but a later UI/calculation update failed; keep it and stop, never recreate it blindly. For route_not_found inspect get_routing_obstacles and adjust placement. No HMB values are applied; current fluid mode and native defaults are retained.",
@@ -205,7 +205,7 @@ public partial class MainWindow : Fluent.RibbonWindow
 
         return new
         {
-            type = "opc_state",
+            status = "opc_state",
             state_id = _aiOpcStateId,
             sheet_id = _activeFlowSheetId,
             opcs = AllItems.Where(OBLELIX.Helpers.OffPageConnectionCore.IsOpc).Select(AiOpcEntry).ToArray(),
@@ -555,7 +555,7 @@ public partial class MainWindow : Fluent.RibbonWindow
 
         return new
         {
-            type = "opc_pair_batch_result",
+            status = "opc_pair_batch_result",
             requested = pairs.Length,
             processed,
             created,

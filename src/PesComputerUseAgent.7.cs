@@ -359,10 +359,10 @@ internal sealed partial class PesComputerUseAgent
     {
         var root = result is JsonElement element ? element : JsonSerializer.SerializeToElement(result);
         if (root.ValueKind != JsonValueKind.Object) return null;
-        if (Field(root, "type") == "pipe_connection_state") return root;
+        if (Field(root, "status") == "pipe_connection_state") return root;
         foreach (var name in new[] { "state", "pipe_state", "final_state" })
             if (root.TryGetProperty(name, out var inner) && inner.ValueKind == JsonValueKind.Object
-                && Field(inner, "type") == "pipe_connection_state") return inner.Clone();
+                && Field(inner, "status") == "pipe_connection_state") return inner.Clone();
         return null;
     }
 

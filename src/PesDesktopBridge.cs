@@ -107,8 +107,8 @@ internal sealed class PesDesktopBridge
                 return main.ExecuteAiHmbPasteAsync(tool, args, token, () => EnsureReady(token));
             }));
         }
-        catch (PesHmbPasteValidationException ex) { return JsonSerializer.SerializeToElement(new { type = "hmb_paste_rejected", exit_code = 0, message = ex.Message }); }
-        catch (JsonException) { return JsonSerializer.SerializeToElement(new { type = "hmb_paste_rejected", exit_code = 0, message = "Invalid JSON arguments." }); }
+        catch (PesHmbPasteValidationException ex) { return JsonSerializer.SerializeToElement(new { status = "hmb_paste_rejected", exit_code = 0, message = ex.Message }); }
+        catch (JsonException) { return JsonSerializer.SerializeToElement(new { status = "hmb_paste_rejected", exit_code = 0, message = "Invalid JSON arguments." }); }
     }
 
     /// <summary>Returns a fresh read-only background-run snapshot after checking PES and document identity.</summary>
@@ -682,7 +682,7 @@ internal sealed class PesDesktopBridge
         }
         catch (Exception ex) when (ex is PesPipeRejectedException or JsonException or InvalidOperationException or KeyNotFoundException)
         {
-            return new PesPipeToolReply(JsonSerializer.SerializeToElement(new { type = "recovery_rejected", message = ex.Message, sent_clicks = 0, retryable = false }), false, false, 0);
+            return new PesPipeToolReply(JsonSerializer.SerializeToElement(new { status = "recovery_rejected", message = ex.Message, sent_clicks = 0, retryable = false }), false, false, 0);
         }
         var results = new List<object>(); JsonElement? finalState = null;
         int moved = 0, sent = 0; bool stopped = false, needsImage = false;
@@ -749,7 +749,7 @@ internal sealed class PesDesktopBridge
         }
         JsonElement result = JsonSerializer.SerializeToElement(new
         {
-            type = "shape_move_batch_result",
+            status = "shape_move_batch_result",
             requested_count = moves.Length,
             processed_count = results.Count,
             moved_count = moved,
@@ -801,7 +801,7 @@ internal sealed class PesDesktopBridge
                 // Restored only when the native move reported failure, connections verified, and
                 // every member is back within 0.01 DIP of where it started.
                 bool restored = !wholeGroup && safetyVerified && plans.Select((p, n) => (actual[n].TopLeft - p.Before.TopLeft).Length <= 0.01).All(v => v);
-                return JsonSerializer.SerializeToElement(new { type = "shape_group_move_result", completed, moved_count = plans.Length,
+                return JsonSerializer.SerializeToElement(new { status = "shape_group_move_result", completed, moved_count = plans.Length,
                     verifications, uniform_translation = uniform,
                     existing_connections_and_paths_verified = safetyVerified,
                     restored, partial_changes_possible = !completed && !restored, retryable = false,
@@ -870,7 +870,7 @@ internal sealed class PesDesktopBridge
                 // and the shape's top-left is within 0.01 DIP of the start.
                 bool restored = !methodSent && verification.GetProperty("existing_connections_verified").GetBoolean() &&
                     (main.ResolveAiGroupMoveBounds(finalPlan).TopLeft - plan.Before.TopLeft).Length <= 0.01;
-                return new PesPipeToolReply(JsonSerializer.SerializeToElement(new { type = "shape_move_result", verification, state = state.PublicResult, sent_clicks = 0, method = "native_move", restored, partial_changes_possible = failed && !restored, retryable = false }), false, failed, 0);
+                return new PesPipeToolReply(JsonSerializer.SerializeToElement(new { status = "shape_move_result", verification, state = state.PublicResult, sent_clicks = 0, method = "native_move", restored, partial_changes_possible = failed && !restored, retryable = false }), false, failed, 0);
             });
             log("shape_move_result", reply.Result); return reply;
         }
@@ -886,7 +886,7 @@ internal sealed class PesDesktopBridge
             // error, may leave a native modal or a partial move. It is then flagged for an image
             // and stops the run.
             bool uncertain = started || ex is not (PesPipeRejectedException or JsonException), modalRisk = uncertain;
-            var json = JsonSerializer.SerializeToElement(new { type = started ? "move_not_verified" : "recovery_rejected", message = ex.Message, sent_clicks = sent, started, resume = modalRisk ? "Stop and inspect PES; a native modal warning or partial move may exist. Do not dismiss it blindly." : "Inspect current obstacle/placement data and correct the request. Use PNG only for unresolved UI state." });
+            var json = JsonSerializer.SerializeToElement(new { status = started ? "move_not_verified" : "recovery_rejected", message = ex.Message, sent_clicks = sent, started, resume = modalRisk ? "Stop and inspect PES; a native modal warning or partial move may exist. Do not dismiss it blindly." : "Inspect current obstacle/placement data and correct the request. Use PNG only for unresolved UI state." });
             log("recovery_error", json); return new PesPipeToolReply(json, modalRisk, modalRisk, sent);
         }
     }
@@ -1014,7 +1014,7 @@ internal sealed class PesDesktopBridge
         catch (PesPipeRejectedException) { _pipeSnapshot = null; }
         var batch = JsonSerializer.SerializeToElement(new
         {
-            type = "pipe_batch_result",
+            status = "pipe_batch_result",
             requested = pairs.Length,
             completed = !stopped,
             results,
@@ -1048,7 +1048,7 @@ internal sealed class PesDesktopBridge
         }
         catch (Exception ex) when (ex is JsonException or FormatException or InvalidOperationException or KeyNotFoundException)
         {
-            return JsonSerializer.SerializeToElement(new { type = "workspace_rejected", retryable = false,
+            return JsonSerializer.SerializeToElement(new { status = "workspace_rejected", retryable = false,
                 message = "Provide the exact workspace fields and finite DIP dimensions; use workspace.state_id from the current placement state." });
         }
         return await System.Windows.Application.Current.Dispatcher.InvokeAsync(() => {
