@@ -30,6 +30,16 @@ namespace Xceed.Wpf.AvalonDock
             _tabControl.SelectionChanged += OnTabSelectionChanged;
         }
 
+        public static readonly DependencyProperty DocumentHeaderTemplateProperty =
+            DependencyProperty.Register(nameof(DocumentHeaderTemplate), typeof(DataTemplate), typeof(DockingManager));
+
+        /// <summary>Template of a document's tab header; its data is the document (Title, ContentId...).</summary>
+        public DataTemplate DocumentHeaderTemplate
+        {
+            get => (DataTemplate)GetValue(DocumentHeaderTemplateProperty);
+            set => SetValue(DocumentHeaderTemplateProperty, value);
+        }
+
         public LayoutRoot Layout
         {
             get => _layout;
@@ -132,10 +142,17 @@ namespace Xceed.Wpf.AvalonDock
 
         private TabItem CreateTab(LayoutContent content)
         {
-            var title = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
-            title.SetBinding(TextBlock.TextProperty, new Binding(nameof(LayoutContent.Title)) { Source = content });
             var header = new StackPanel { Orientation = Orientation.Horizontal };
-            header.Children.Add(title);
+            if (DocumentHeaderTemplate != null)
+            {
+                header.Children.Add(new ContentPresenter { Content = content, ContentTemplate = DocumentHeaderTemplate });
+            }
+            else
+            {
+                var title = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
+                title.SetBinding(TextBlock.TextProperty, new Binding(nameof(LayoutContent.Title)) { Source = content });
+                header.Children.Add(title);
+            }
             if (content.CanClose)
             {
                 var close = new Button { Content = "×", Margin = new Thickness(6, 0, 0, 0), Padding = new Thickness(3, 0, 3, 0), BorderThickness = new Thickness(0), Background = Brushes.Transparent };
