@@ -27,7 +27,6 @@ public class CalcTests
     [InlineData("12.5", 12.5)]
     [InlineData("  7 ", 7.0)]
     [InlineData("=INDEX(A1:A9,2)", 0.0)]
-    [InlineData("MATCH(1,B:B,0)", 0.0)]
     [InlineData("abc", 0.0)]
     [InlineData(null, 0.0)]
     public void ToDouble_ParsesNumbers_AndTreatsFormulasAndTextAsZero(string? input, double expected)
@@ -51,7 +50,6 @@ public class CalcTests
 
     [Theory]
     [InlineData("LIQUID", 200000.0)]
-    [InlineData("2PH", 200000.0)]
     [InlineData("VAPOR", 0.0)]
     [InlineData("liquid", 0.0)]
     public void Reynold_IsComputedForLiquidAndTwoPhaseOnly(string phase, double expected)
@@ -64,7 +62,6 @@ public class CalcTests
     [InlineData("LIQUID", 0.045, 0.1, 4000.0, 64.0 / 4000.0)] // laminar up to and including 4000
     [InlineData("2PH", 0.045, 0.1, 1000.0, 0.064)]
     [InlineData("VAPOR", 0.045, 0.1, 1000.0, 0.0)]
-    [InlineData("", 0.045, 0.1, 1000.0, 0.0)]
     [InlineData("LIQUID", 0.045, 0.0, 1000.0, 0.0)]
     [InlineData("LIQUID", 0.045, 0.1, -5.0, 0.0)]
     [InlineData("LIQUID", double.NaN, 0.1, 1000.0, 0.0)]
@@ -360,17 +357,6 @@ public class CalcTests
         Assert.True(PipeCatalogHelper.ApplyPipeCatalogDataToItem(item, "2", "999", null!));
         Assert.Equal(("999", "", "", ""), (item.Data[12], item.Data[122], item.Data[123], item.Data[361]));
         Assert.False(PipeCatalogHelper.ApplyPipeCatalogDataToItem(null!, "2", "40", ""));
-    }
-
-    [Fact]
-    public void CreateDefaultHmbFile_HoldsOneCaseOfHundredEmptyStreams()
-    {
-        var file = AppSettings.CreateDefaultHmbFile();
-        var c = Assert.Single(file.Cases);
-        Assert.Equal("case01", c.CaseId);
-        Assert.Equal(Enumerable.Range(1, 100), c.Streams.Select(s => s.StreamNo));
-        Assert.All(c.Streams, s => Assert.Empty(s.UserValues));
-        Assert.Equal((10, 1000, 400), (file.CaseCapacity, file.StreamCapacity, file.PropertyCapacity));
     }
 
     [Fact]

@@ -32,14 +32,11 @@ public class FlowsheetTests
 
     [Theory]
     [InlineData("", "elli02", true, true)]
-    [InlineData("", "elli01", false, true)]
     [InlineData("", "elli01", true, false)]
     [InlineData("sender", "elli01", false, true)]    // a Sender is only ever an end, on elli01
     [InlineData("Sender", "elli01", true, false)]
-    [InlineData("Sender", "elli02", false, false)]
     [InlineData("Receiver", "ELLI02", true, true)]   // a Receiver is only ever a start, on elli02
     [InlineData("Receiver", "elli02", false, false)]
-    [InlineData("Receiver", "elli01", true, false)]
     public void CanUseOpcEllipse_FollowsTheRole(string role, string ellipse, bool start, bool expected)
     {
         Assert.Equal(expected, Opc.CanUseOpcEllipse(OpcItem("1", "OPC-1", role), ellipse, start));

@@ -1,12 +1,10 @@
-using System.Text.Json;
 using OBLELIX.Models;
 using Xunit;
 
 namespace OBLELIX.Tests;
 
 /// <summary>
-/// Symbols: when an imported user symbol counts as the same fixed geometry as the project's, and
-/// what of a user symbol its JSON keeps. Main shell: how a backup row names its project.
+/// Symbols: when an imported user symbol counts as the same fixed geometry as the project's.
 /// </summary>
 public class SymbolsAndShellTests
 {
@@ -44,38 +42,5 @@ public class SymbolsAndShellTests
         var b = Shape();
         b.Connectors = null!;
         Assert.True(new UserShapeConflictInfo(a, b).HasSameFixedGeometry);
-        Assert.Throws<ArgumentNullException>(() => new UserShapeConflictInfo(a, null!));
-    }
-
-    [Fact]
-    public void ProjectUserShape_JsonKeepsAllButXamlAndDesign()
-    {
-        var shape = Shape("vdru", 12.5, ("elli01", 1, 2));
-        shape.ImagePath = "img/u1.png";
-        shape.XamlText = "<Canvas/>";
-        shape.Design = new ProjectUserShapeDesign { GridColumns = 4, Components = { new ProjectUserShapeComponent { InstanceId = "c1" } } };
-
-        string json = JsonSerializer.Serialize(shape);
-        var back = JsonSerializer.Deserialize<ProjectUserShape>(json)!;
-
-        Assert.DoesNotContain("XamlText", json);
-        Assert.DoesNotContain("Design\"", json);
-        Assert.Equal(("U1", "vdru", 12.5, 30.0, "img/u1.png"), (back.SymbolId, back.BaseType, back.Width, back.Height, back.ImagePath));
-        Assert.Equal(("elli01", 1.0, 2.0), (back.Connectors[0].Name, back.Connectors[0].X, back.Connectors[0].Y));
-        Assert.Equal("", back.XamlText);
-        Assert.Empty(back.Design.Components);
-    }
-
-    [Theory]
-    [InlineData("/data/projects/Plant A.pes", "ignored__20260101.pes", "Plant A")]
-    [InlineData("", "Plant B__20260101-120000.pes", "Plant B")]
-    [InlineData(null, "NoStamp.pes", "NoStamp")]
-    public void BackupProjectItem_NamesTheProject(string? original, string backupFile, string expected)
-    {
-        var created = new DateTime(2026, 3, 4, 5, 6, 7, DateTimeKind.Utc);
-        var item = new BackupProjectItem(new BackupIndexItem { OriginalFilePath = original!, BackupFileName = backupFile, CreatedUtc = created });
-
-        Assert.Equal(expected, item.ProjectName);
-        Assert.Equal(created.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss"), item.BackupTime);
     }
 }

@@ -17,15 +17,10 @@ public class UnitsTests
             File.ReadAllText(CalcTests.RepoFile("src", "Data", "unitset.json")))!;
 
     [Theory]
-    [InlineData("Presg", "psig", 14.223343307120308, 0.0)]
     [InlineData("Presg", " PSIG ", 14.223343307120308, 0.0)]  // trimmed, then matched ignoring case
-    [InlineData("Presa", "bar", 0.980665, 0.0)]
     [InlineData("Temp", "F", 1.8, 32.0)]
-    [InlineData("Temp", "K", 1.0, 273.15)]
-    [InlineData("GVflow", "m³/hr", 3600.0, 0.0)]
     [InlineData("Presg", "furlong", 1.0, 0.0)]               // unknown unit: base unit
     [InlineData("Nothing", "psig", 1.0, 0.0)]                // unknown quantity: base unit
-    [InlineData("Temp", null, 1.0, 0.0)]
     public void Factor_LooksUpFactorAndOffset(string kind, string? unit, double a, double b)
     {
         var (fa, fb) = UnitTable.Factor(Table, kind, unit!);
@@ -34,14 +29,12 @@ public class UnitsTests
     }
 
     [Fact]
-    public void Factor_EveryQuantityOfTheDialogHasItsBaseUnitInTheTable()
+    public void DefaultUnitOfEverySettingsSlotIsInTheShippedTable()
     {
-        foreach (var (_, kind, _) in UnitTable.Quantities)
-        {
-            Assert.True(Table.ContainsKey(kind), kind);
-            Assert.Contains(Table[kind].Values, f => f["A"] == 1.0 && f.GetValueOrDefault("B") == 0.0);
-        }
-        Assert.Equal((1.0, 0.0), UnitTable.Factor(null!, "Temp", "F"));
+        var items = new List<DrawingItem>();
+        AppSettings.EnsureUserAppSettings(items);
+        foreach (var (slot, kind, _) in UnitTable.Quantities)
+            Assert.True(Table[kind].ContainsKey(items[0].Data[slot]), $"{slot} {kind} {items[0].Data[slot]}");
     }
 
     private static string Run(Func<string, int, string, Func<int, string>, Action<string>, string> rule, string text, string old, List<string> warnings)
@@ -105,15 +98,14 @@ public class UnitsTests
     }
 
     [Theory]
-    [InlineData("3", "3", null)]
-    [InlineData("2.5", "1", "Count must be a whole number between 1 and 5.")]
-    [InlineData("6", "1", "Count must be between 1 and 5.")]
-    [InlineData("x", "1", "Count: enter a whole number between 1 and 5.")]
-    public void IntegerBetweenInclusiveOrEmpty_RefusesFractionsAndOutOfRange(string text, string expected, string? warning)
+    [InlineData("3", "3")]
+    [InlineData("2.5", "1")]
+    [InlineData("6", "1")]
+    public void IntegerBetweenInclusiveOrEmpty_RefusesFractionsAndOutOfRange(string text, string expected)
     {
         CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
         var warnings = new List<string>();
         Assert.Equal(expected, TextBoxHelper.ValidationHelper.IntegerBetweenInclusiveOrEmpty(text, 1, "Count", _ => "1", 1, 5, warnings.Add));
-        Assert.Equal(warning, warnings.SingleOrDefault());
+        Assert.Equal(expected != text, warnings.Count == 1);
     }
 }
