@@ -36,14 +36,14 @@ namespace OBLELIX
             new("Liquid Flow Rate", 20, FieldKind.Number, 1004),
             new("Liquid Flow Design Margin", 21, FieldKind.Number),
             new("Liquid Density", 22, FieldKind.Number, 1006),
-            new("Liquid Viscosity", 23, FieldKind.Number),
+            new("Liquid Viscosity", 23, FieldKind.Number, 1012),
             new("Surface Tension", 24, FieldKind.Number, 1013),
             new("Vapour Flow Rate", 35, FieldKind.Number, 1004),
             new("Vapour Flow Design Margin", 36, FieldKind.Number),
             new("Vapour Density", 37, FieldKind.Number, 1006),
             new("Molecular Weight", 38, FieldKind.Number),
             new("Compressibility", 39, FieldKind.Number),
-            new("Vapour Viscosity", 40, FieldKind.Number),
+            new("Vapour Viscosity", 40, FieldKind.Number, 1012),
             new("Phase", 5, FieldKind.Text, -1, null, true),
             new("Inlet Pressure", 8, FieldKind.Number, 1003, null, true),
             new("Outlet Pressure", 9, FieldKind.Number, 1003, null, true),
@@ -90,7 +90,8 @@ namespace OBLELIX
                 codes.Add("prliN101");
             if (Empty(11)) codes.Add("prliE101");
             if (!Empty(20) && Empty(22)) codes.Add("prliE102");
-            if (!Empty(35) && Empty(37) && Empty(38)) codes.Add("prliE103");
+            // The run writes "-" into a density it has none for, so "-" counts as blank, as for E106.
+            if (!Empty(35) && (Empty(37) || Get(37) == "-") && Empty(38)) codes.Add("prliE103");
             if (Empty(20) && Empty(35)) codes.Add("prliE104");
             if (!string.Equals(Get(316), "true", StringComparison.OrdinalIgnoreCase) && Empty(13)) codes.Add("prliE105");
             if (Empty(17) || Get(17) == "-") codes.Add("prliE106");
