@@ -18,6 +18,23 @@ namespace OBLELIX
     {
         public static bool IsEmpty(string value) => string.IsNullOrWhiteSpace(value) || value == "<empty>";
 
+        /// <summary>
+        /// Whether the line run locked the pressure at <paramref name="index"/>, read as the check
+        /// valve and vertical drum windows read it: the single lock in 1096 (LOCK_IN, LOCK_OUT,
+        /// LOCK_PD), overridden by the multi lock in 1097 when there is one (LOCK_ALL, LOCK_IN_OUT,
+        /// LOCK_OUT_PD, ...); in KV mode (1109 "True") the drop is locked; a vessel's operating
+        /// pressure (1108) is locked by LOCK_OPER in 1097.
+        /// </summary>
+        public static bool IsPressureLocked(DrawingItem item, int index)
+        {
+            string Get(int i) => item.Data.Count > i ? item.Data[i] ?? "" : "";
+            if (index == 1108) return Get(1097) == "LOCK_OPER";
+            if (index == 1103 && Get(1109) == "True") return true;
+            string code = Get(1097).StartsWith("LOCK_") ? Get(1097) : Get(1096);
+            string part = index == 1101 ? "IN" : index == 1102 ? "OUT" : "PD";
+            return code == "LOCK_ALL" || code.Split('_').Skip(1).Contains(part);
+        }
+
         /// <summary>Display value at <paramref name="from"/> divided by the unit factor into <paramref name="to"/>.</summary>
         public static void ToBase(DrawingItem item, int from, int to, string quantity) =>
             item.Data[to] = item.Data[from] == "<empty>" ? "<empty>" : (CalculationHelper.ToDouble(item.Data[from]) / UnitSettingWindow.GetA(quantity)).ToString();
@@ -221,9 +238,10 @@ namespace OBLELIX
         /// <summary>
         /// Vessel inputs into base units: plot, size and elevation, operating pressure 1108, the
         /// nozzle blocks of the kind (Level), nozzle heights 1013.., nozzle drops 1113.. and the
-        /// nine liquid levels HHHH..LLLL (1003..1011).
+        /// nine liquid levels HHHH..LLLL (1003..1011). The kind's nozzle allocations start at
+        /// <paramref name="allocationIndex"/>.
         /// </summary>
-        public static void VesselCalculations1(DrawingItem item, int[] nozzleBlocks)
+        public static void VesselCalculations1(DrawingItem item, int[] nozzleBlocks, int allocationIndex)
         {
             ToBase(item, 997, 1997, "Length");
             ToBase(item, 998, 1998, "Length");
@@ -231,7 +249,7 @@ namespace OBLELIX
             ToBase(item, 1000, 2000, "Size");
             ToBase(item, 1001, 2001, "Elevation");
             ToBase(item, 1108, 2108, "Presg");
-            NozzleHeightInput(item);
+            NozzleHeightInput(item, allocationIndex);
             for (int i = 0; i < 20; i++)
             {
                 foreach (int b in nozzleBlocks)
@@ -299,12 +317,12 @@ namespace OBLELIX
             EndErrorCheck(item, kind, codes);
         }
 
-        /// <summary>A Top or Bottom nozzle (allocation 1943+i) takes its height from its drawn flange.</summary>
-        private static void NozzleHeightInput(DrawingItem item)
+        /// <summary>A Top or Bottom nozzle (allocation at allocationIndex+i) takes its height from its drawn flange.</summary>
+        private static void NozzleHeightInput(DrawingItem item, int allocationIndex)
         {
             for (int i = 0; i < 20; i++)
             {
-                string allocation = item.Data[1943 + i] ?? "";
+                string allocation = item.Data[allocationIndex + i] ?? "";
                 if (!allocation.Equals("Top", StringComparison.OrdinalIgnoreCase) && !allocation.Equals("Bottom", StringComparison.OrdinalIgnoreCase))
                     continue;
                 double? flangeY = Shape3DRenderer.GetNozzleFlangeY(item, i + 1);

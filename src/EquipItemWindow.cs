@@ -56,7 +56,7 @@ namespace OBLELIX
             NameBoxEl.LostKeyboardFocus += NameBox_LostKeyboardFocus;
             BuildFields();
             RefreshView(item);
-            Loaded += (_, __) => RerenderSigleShape3D(currentItem);
+            Loaded += (_, __) => ZoomFitSingleShape3D("South");
         }
 
         protected string SafeGet(int index, string defaultIfEmpty = "-")
@@ -127,7 +127,7 @@ namespace OBLELIX
                     // A pressure that the lock state derives is not typed in.
                     if (f.Kind == FieldKind.Pressure)
                     {
-                        bool locked = IsPressureLocked(item, f.Index);
+                        bool locked = EquipCalc.IsPressureLocked(item, f.Index);
                         tb.IsReadOnly = f.ReadOnly || locked;
                         tb.Background = tb.IsReadOnly ? Brushes.WhiteSmoke : Brushes.White;
                     }
@@ -136,18 +136,6 @@ namespace OBLELIX
             refreshing = false;
             AppSettings.LoadErrorMessages();
             ShowErrorUI(item);
-        }
-
-        /// <summary>
-        /// Slot 1095 names the relation that solves one of inlet, outlet and drop from the other
-        /// two; the solved one is not entered.
-        /// </summary>
-        private static bool IsPressureLocked(DrawingItem item, int index)
-        {
-            string rel = item.Data.Count > 1095 ? item.Data[1095] ?? "" : "";
-            return (index == 1101 && rel == "IN=OUT+PD")
-                || (index == 1102 && rel == "OUT=IN-PD")
-                || (index == 1103 && rel == "PD=IN-OUT");
         }
 
         private void Commit(Field f, string text)
@@ -192,11 +180,14 @@ namespace OBLELIX
                 Win3DRender.RefreshShape3D(AllItems, currentItem, true, true);
                 calc.CheckAllErrorsAndRefreshOpenWindowsLocal(AllItems, currentItem);
             }
-            PipeWorkbookView.Active?.PipeworkRefreshByItem(currentItem.Data[2]);
+            RefreshWorkbook();
             mw?.RefreshDataGrid(currentItem.Data[2], true, true);
             RefreshView(currentItem);
             RerenderSigleShape3D(currentItem);
         }
+
+        /// <summary>Refreshes the item's column in the workbook that lists its kind; the pipe workbook unless the kind lists elsewhere.</summary>
+        protected virtual void RefreshWorkbook() => PipeWorkbookView.Active?.PipeworkRefreshByItem(currentItem.Data[0]);
 
         /// <summary>Marks which of inlet, outlet and drop the user entered (1098..1100).</summary>
         public virtual void SavePressuresStatus(DrawingItem item)
@@ -310,12 +301,20 @@ namespace OBLELIX
             Shape3DRenderer.AddFlangeStreamLabels(View, Overlay, item);
         }
 
+        public void ZoomFitSingleShape3D(string view, double margin = 1.3)
+        {
+            if (currentItem?.Data == null || View == null) return;
+            RerenderSigleShape3D(currentItem);
+            Shape3DZoomHelper.ZoomFitSingleShape3D(View, currentItem, view, margin, true);
+        }
+
         /// <summary>
         /// Rows of a vessel: plot, size, elevation, the entered operating pressure or the line
         /// that carries it (1101 inlet, 1102 outlet, read only), the nine levels, each connected nozzle's
-        /// height, level, drop and allocation, and the results.
+        /// height, level, drop and allocation (<paramref name="allocationIndex"/> + i, one of
+        /// <paramref name="allocations"/>), and the results.
         /// </summary>
-        protected List<Field> VesselFields(string size1, string size2)
+        protected List<Field> VesselFields(string size1, string size2, int allocationIndex, string[] allocations)
         {
             var fields = new List<Field>
             {
@@ -339,7 +338,7 @@ namespace OBLELIX
                 fields.Add(new($"{n} Height", 1013 + i, FieldKind.Number, 1017));
                 fields.Add(new($"{n} Level", 1033 + i, FieldKind.Number, -1, levels));
                 fields.Add(new($"{n} Pressure Drop", 1113 + i, FieldKind.Number, 1002));
-                fields.Add(new($"{n} Allocation", 1943 + i, FieldKind.Number, -1, new[] { "Top", "Middle", "Bottom" }));
+                fields.Add(new($"{n} Allocation", allocationIndex + i, FieldKind.Number, -1, allocations));
             }
             fields.Add(new("Calc. Operating Pressure", 1109, FieldKind.Number, 1003, null, true));
             fields.Add(new("Gas Density", 1111, FieldKind.Number, -1, null, true));

@@ -21,11 +21,11 @@ namespace OBLELIX
             InitItemWindow(item, AllItems);
         }
 
-        protected override IReadOnlyList<Field> Fields => fields ??= VesselFields("Diameter", "Height");
+        protected override IReadOnlyList<Field> Fields => fields ??= VesselFields("Diameter", "Height", 1943, new[] { "Top", "Middle", "Bottom" });
         protected override void Calculate1(DrawingItem item) => coluCalculations1(item);
         protected override void Render3D(DrawingItem item) => Shape3DRenderer.RenderColu(View, Overlay, item, AllItems, true);
 
-        public static void coluCalculations1(DrawingItem item) => EquipCalc.VesselCalculations1(item, NozzleBlocks);
+        public static void coluCalculations1(DrawingItem item) => EquipCalc.VesselCalculations1(item, NozzleBlocks, 1943);
         // The vertical extent of the column is its height (2000).
         public static void coluCalculations2(DrawingItem shp, List<DrawingItem> allItems) => EquipCalc.VesselCalculations2(shp, allItems, "colu", 2000);
         public static void coluCalculations3(DrawingItem item) => EquipCalc.VesselCalculations3(item);
@@ -34,6 +34,9 @@ namespace OBLELIX
         public static void ApplyColuState(DrawingItem item) => EquipCalc.ApplyShapeState(item);
 
         public void coluRefreshFromData(DrawingItem item) => RefreshFromData(item, nameof(coluRefreshFromData));
+
+        /// <summary>A vessel is listed in the equipment workbook.</summary>
+        protected override void RefreshWorkbook() => EquipmentWorkbookView.Active?.EquipmentworkRefreshByItem(currentItem.Data[0]);
 
         /// <summary>A vessel marks only whether its operating pressure was entered.</summary>
         public override void SavePressuresStatus(DrawingItem item) =>

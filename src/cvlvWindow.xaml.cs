@@ -33,8 +33,8 @@ namespace OBLELIX
             new Field("Stem Rotation", 994, FieldKind.Number),
             new Field("Calc. Opening", 1121, FieldKind.Number, -1, null, true),
             new Field("Calc. Cv", 1122, FieldKind.Number, -1, null, true),
-            new Field("Gas Flow at Opening", 1123, FieldKind.Number, 1004, null, true),
-            new Field("Liquid Flow at Opening", 1124, FieldKind.Number, 1004, null, true),
+            new Field("Liquid Flow at Opening", 1123, FieldKind.Number, 1004, null, true),
+            new Field("Gas Flow at Opening", 1124, FieldKind.Number, 1004, null, true),
             new Field("Cv at Opening", 1125, FieldKind.Number, -1, null, true),
             new Field("Flow Rate", 1142, FieldKind.Number, 1004, null, true));
         protected override void Calculate1(DrawingItem item) => cvlvCalculations1(item);
@@ -66,5 +66,8 @@ namespace OBLELIX
         public static void ApplyCvlvState(DrawingItem item) => EquipCalc.ApplyShapeState(item);
 
         public void cvlvRefreshFromData(DrawingItem item) => RefreshFromData(item, nameof(cvlvRefreshFromData));
+
+        /// <summary>A control valve is listed in the instrument workbook.</summary>
+        protected override void RefreshWorkbook() => InstrumentWorkbookView.Active?.InstrumentworkRefreshByItem(currentItem.Data[0]);
     }
 }

@@ -9,7 +9,7 @@ namespace OBLELIX
     /// <summary>
     /// Flow element (flowmeter): an in-line item like the strainer and check valve. With the KV
     /// mode on (1109 "True") its pressure drop follows from the KV (1107) and the flow of the
-    /// entering line; the KV itself comes from a reference drop (1114) at a reference flow (1115).
+    /// entering line; a reference drop (1114) at a reference flow (1115) is kept beside the KV.
     /// </summary>
     public partial class flowWindow : EquipItemWindow
     {
@@ -22,7 +22,8 @@ namespace OBLELIX
         }
 
         protected override IReadOnlyList<Field> Fields => fields ??= InlineFields(
-            new Field("Pressure Drop from KV", 1109, FieldKind.Number, -1, new[] { "True", "false" }),
+            // Switching KV mode sets the drop marker and redoes the direction, as a pressure edit does.
+            new Field("Pressure Drop from KV", 1109, FieldKind.Pressure, -1, new[] { "True", "false" }),
             new Field("KV", 1107, FieldKind.Number),
             new Field("Reference Pressure Drop", 1114, FieldKind.Number, 1002),
             new Field("Reference Flow", 1115, FieldKind.Number, 1010));
@@ -74,15 +75,6 @@ namespace OBLELIX
             item.Data[2106] = (Math.Pow(volume / kv, 2) / 98.0665).ToString();
         }
 
-        /// <summary>KV from the reference drop and flow (base units): flow / √(drop × 98.0665); null when either is not positive.</summary>
-        public static double? KvFromReference(DrawingItem item)
-        {
-            double drop = CalculationHelper.ToDouble(item.Data[2114]);
-            double flow = CalculationHelper.ToDouble(item.Data[2115]);
-            if (drop <= 0 || flow <= 0) return null;
-            return flow / Math.Sqrt(drop * 98.0665);
-        }
-
         public static void flowCalculations3(DrawingItem item)
         {
             EquipCalc.InlineCalculations3(item);
@@ -113,16 +105,14 @@ namespace OBLELIX
 
         public void flowRefreshFromData(DrawingItem item) => RefreshFromData(item, nameof(flowRefreshFromData));
 
-        /// <summary>A new reference drop or flow gives the KV from them, as the strainer's KV button does.</summary>
-        protected override void OnFieldCommitted(Field f)
+        /// <summary>A flow element is listed in the instrument workbook.</summary>
+        protected override void RefreshWorkbook() => InstrumentWorkbookView.Active?.InstrumentworkRefreshByItem(currentItem.Data[0]);
+
+        /// <summary>As the check valve marks it: in KV mode the drop counts as entered even when blank.</summary>
+        public override void SavePressuresStatus(DrawingItem item)
         {
-            if (f.Index == 1114 || f.Index == 1115)
-            {
-                flowCalculations1(currentItem);
-                if (KvFromReference(currentItem) is double kv)
-                    currentItem.Data[1107] = kv.ToString();
-            }
-            base.OnFieldCommitted(f);
+            base.SavePressuresStatus(item);
+            item.Data[1100] = EquipCalc.IsEmpty(item.Data[1103]) && string.Equals(item.Data[1109], "false", StringComparison.OrdinalIgnoreCase) ? "<empty>" : "PRESSDROP_ENTERED";
         }
     }
 }

@@ -21,11 +21,12 @@ namespace OBLELIX
             InitItemWindow(item, AllItems);
         }
 
-        protected override IReadOnlyList<Field> Fields => fields ??= VesselFields("Diameter", "Length");
+        // As on the other horizontal vessels, nozzle i+1 is allocated in 943+i ("Front" by default).
+        protected override IReadOnlyList<Field> Fields => fields ??= VesselFields("Diameter", "Length", 943, hetsWindow.AllocationOptions1.ToArray());
         protected override void Calculate1(DrawingItem item) => hdruCalculations1(item);
         protected override void Render3D(DrawingItem item) => Shape3DRenderer.RenderHdru(View, Overlay, item, AllItems, true);
 
-        public static void hdruCalculations1(DrawingItem item) => EquipCalc.VesselCalculations1(item, NozzleBlocks);
+        public static void hdruCalculations1(DrawingItem item) => EquipCalc.VesselCalculations1(item, NozzleBlocks, 943);
         // The vertical extent of the horizontal drum is its diameter (1999).
         public static void hdruCalculations2(DrawingItem shp, List<DrawingItem> allItems) => EquipCalc.VesselCalculations2(shp, allItems, "hdru", 1999);
         public static void hdruCalculations3(DrawingItem item) => EquipCalc.VesselCalculations3(item);
@@ -34,6 +35,9 @@ namespace OBLELIX
         public static void ApplyHdruState(DrawingItem item) => EquipCalc.ApplyShapeState(item);
 
         public void hdruRefreshFromData(DrawingItem item) => RefreshFromData(item, nameof(hdruRefreshFromData));
+
+        /// <summary>A vessel is listed in the equipment workbook.</summary>
+        protected override void RefreshWorkbook() => EquipmentWorkbookView.Active?.EquipmentworkRefreshByItem(currentItem.Data[0]);
 
         /// <summary>A vessel marks only whether its operating pressure was entered.</summary>
         public override void SavePressuresStatus(DrawingItem item) =>
