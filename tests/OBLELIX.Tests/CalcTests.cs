@@ -399,4 +399,19 @@ public class CalcTests
         Assert.NotNull(stream.UserValues);
         Assert.NotNull(stream.AbsoluteValues);
     }
+
+    // The lock codes that the line run writes (single 1096, multi 1097) decide which pressures
+    // an equipment item window leaves open; KV mode locks the drop, LOCK_OPER a vessel's pressure.
+    [Theory]
+    [InlineData("LOCK_IN", "<empty>", "false", true, false, false, false)]
+    [InlineData("LOCK_IN", "LOCK_OUT_PD", "false", false, true, true, false)]
+    [InlineData("<empty>", "LOCK_IN_OUT", "True", true, true, true, false)]
+    [InlineData("<empty>", "LOCK_OPER", "-", false, false, false, true)]
+    public void IsPressureLocked_ReadsTheLockCodesOfTheRun(string single, string multi, string kvMode, bool inlet, bool outlet, bool drop, bool operating)
+    {
+        var item = Item("SHP1", (1096, single), (1097, multi), (1109, kvMode));
+        Assert.Equal((inlet, outlet, drop, operating),
+            (EquipCalc.IsPressureLocked(item, 1101), EquipCalc.IsPressureLocked(item, 1102),
+             EquipCalc.IsPressureLocked(item, 1103), EquipCalc.IsPressureLocked(item, 1108)));
+    }
 }
