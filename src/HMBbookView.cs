@@ -66,7 +66,7 @@ namespace OBLELIX
             }
 
             public string Label => _definition.Label;
-            public string Unit => _definition.UnitKey;
+            public string Unit => DisplayUnit(_definition.UnitKey);
 
             // Blank and "<empty>" clear the user value of that stream.
             public string this[int streamIndex]
@@ -81,6 +81,15 @@ namespace OBLELIX
                     WinHelper.MarkDirty("HMB value changed");
                 }
             }
+        }
+
+        // The unit name the project chose for the quantity (settings slots 1001..1018), as the
+        // workbook grids show it; "" for a row without a quantity.
+        private static string DisplayUnit(string kind)
+        {
+            var data = AppSettings.GlobalProjectData.UserSetItem?.Data;
+            int slot = UnitTable.Quantities.FirstOrDefault(q => q.Kind == kind).Slot;
+            return slot > 0 && data != null && data.Count > slot ? data[slot] ?? "" : "";
         }
 
         private void ShowCase(AppSettings.HmbCase hmbCase)
@@ -124,6 +133,9 @@ namespace OBLELIX
         /// </summary>
         private int PasteBlock(int startRow, int startStream, string[][] block)
         {
+            // Refresh below is refused while a cell is in edit, so the open edit is committed first.
+            _grid.CommitEdit(DataGridEditingUnit.Cell, true);
+            _grid.CommitEdit(DataGridEditingUnit.Row, true);
             var rows = (List<HmbRow>)_grid.ItemsSource;
             int written = 0;
             for (int r = 0; r < block.Length && startRow + r < rows.Count; r++)
@@ -166,7 +178,7 @@ namespace OBLELIX
                 case_id = _case.CaseId,
                 cases = AppSettings.GlobalProjectData.CurrentHmbFile.Cases.Select(x => new { case_id = x.CaseId, name = x.CaseName }).ToArray(),
                 streams = _case.Streams.Select(s => s.StreamNo).ToArray(),
-                rows = _properties.Select(p => new { property_id = p.Address, label = p.Label, unit = p.UnitKey, data_type = p.DataType }).ToArray()
+                rows = _properties.Select(p => new { property_id = p.Address, label = p.Label, unit = DisplayUnit(p.UnitKey), data_type = p.DataType }).ToArray()
             };
         }
 
@@ -191,7 +203,7 @@ namespace OBLELIX
                 throw new PesHmbPasteValidationException("Unknown start_property_id or start_stream.");
             if (startRow + block.Length > _properties.Count || block.Any(r => startStream + r.Length > _case.Streams.Count))
                 throw new PesHmbPasteValidationException("The TSV block does not fit the HMB rows and streams.");
-            if (units.Length != block.Length || Enumerable.Range(0, block.Length).Any(r => units[r] != _properties[startRow + r].UnitKey))
+            if (units.Length != block.Length || Enumerable.Range(0, block.Length).Any(r => units[r] != DisplayUnit(_properties[startRow + r].UnitKey)))
                 throw new PesHmbPasteValidationException("Units do not match the HMB rows.");
 
             int cells = PasteBlock(startRow, startStream, block);
