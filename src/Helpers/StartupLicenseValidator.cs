@@ -113,7 +113,10 @@ public static class StartupLicenseValidator
             return false;
         }
 
-        // The server answered and refused: the stored licence or trial no longer counts.
+        // The server answered and refused: the stored licence or trial no longer counts, offline
+        // either, so its grace ends now.
+        cache.OfflineGraceUntilUtc = null;
+        LicenseStore.Save(cache);
         showMessage(
             "The saved license is no longer valid" +
             (string.IsNullOrWhiteSpace(reason) ? "." : $" ({reason}).") +
