@@ -3,7 +3,6 @@
 // src/Helpers/ActivationApi.cs reads; nothing is ever activated or allowed.
 // Usage: dotnet run --project stubs/LicenseServer [port]   (default port 5080, loopback only)
 using System.Net;
-using System.Text;
 using System.Text.Json;
 
 int port = args.Length > 0 && int.TryParse(args[0], out var p) ? p : 5080;
@@ -32,11 +31,8 @@ static void Handle(HttpListenerContext context)
 {
     var request = context.Request;
     var path = request.Url?.AbsolutePath ?? "";
-    string body;
-    using (var reader = new StreamReader(request.InputStream, request.ContentEncoding ?? Encoding.UTF8))
-        body = reader.ReadToEnd();
 
-    var (status, reply) = Refusal(request.HttpMethod, path, body);
+    var (status, reply) = Refusal(path);
     Console.WriteLine($"{request.HttpMethod} {path} -> {status}");
 
     var bytes = JsonSerializer.SerializeToUtf8Bytes(reply);
@@ -50,15 +46,9 @@ static void Handle(HttpListenerContext context)
 // The field names are those of ActivationApiResponse, ValidateApiResponse,
 // RunLicenseValidationApiResponse and TrialApiResponse. 403 with ok=false is a definite refusal:
 // a 429 or 5xx would read as "server unavailable" instead.
-static (int Status, Dictionary<string, object> Reply) Refusal(string method, string path, string body)
+static (int Status, Dictionary<string, object> Reply) Refusal(string path)
 {
     var now = DateTime.UtcNow;
-
-    if (method != "POST")
-        return (405, new() { ["ok"] = false, ["error"] = "method_not_allowed", ["serverTimeUtc"] = now });
-
-    if (!IsJsonObject(body))
-        return (400, new() { ["ok"] = false, ["isValid"] = false, ["reason"] = "bad_request", ["error"] = "bad_request", ["message"] = "The request body is not a JSON object.", ["serverTimeUtc"] = now });
 
     return path switch
     {
@@ -101,19 +91,6 @@ static (int Status, Dictionary<string, object> Reply) Refusal(string method, str
             ["reason"] = "blocked",
             ["serverTimeUtc"] = now
         }),
-        _ => (404, new() { ["ok"] = false, ["error"] = "not_found", ["serverTimeUtc"] = now })
+        _ => (403, new() { ["ok"] = false, ["error"] = "refused", ["serverTimeUtc"] = now })
     };
-}
-
-static bool IsJsonObject(string body)
-{
-    try
-    {
-        using var doc = JsonDocument.Parse(body);
-        return doc.RootElement.ValueKind == JsonValueKind.Object;
-    }
-    catch (JsonException)
-    {
-        return false;
-    }
 }

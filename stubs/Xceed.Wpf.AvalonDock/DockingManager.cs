@@ -20,7 +20,6 @@ namespace Xceed.Wpf.AvalonDock
         private LayoutRoot _layout;
         private bool _syncing;
 
-        public event EventHandler<DocumentClosingEventArgs> DocumentClosing;
         public event EventHandler<DocumentClosedEventArgs> DocumentClosed;
 
         public DockingManager()
@@ -116,20 +115,11 @@ namespace Xceed.Wpf.AvalonDock
             if (isSelected) SelectTab(content);
         }
 
-        /// <summary>Closes content as the tab's close button does: DocumentClosing (cancelable), then the content's own Closing/Closed, then DocumentClosed.</summary>
+        /// <summary>Closes content as the tab's close button does, then raises DocumentClosed for a document.</summary>
         internal void CloseContent(LayoutContent content)
         {
-            if (content is LayoutDocument document)
-            {
-                var closing = new DocumentClosingEventArgs(document);
-                DocumentClosing?.Invoke(this, closing);
-                if (closing.Cancel) return;
-                if (document.CloseInternal()) DocumentClosed?.Invoke(this, new DocumentClosedEventArgs(document));
-            }
-            else
-            {
-                content.CloseInternal();
-            }
+            content.CloseInternal();
+            if (content is LayoutDocument document) DocumentClosed?.Invoke(this, new DocumentClosedEventArgs(document));
         }
 
         private void SelectTab(LayoutContent content)
@@ -174,13 +164,6 @@ namespace Xceed.Wpf.AvalonDock
             if (_syncing || e.OriginalSource != _tabControl) return;
             if (_tabControl.SelectedItem is TabItem { Tag: LayoutContent content }) content.IsActive = true;
         }
-    }
-
-    public class DocumentClosingEventArgs : CancelEventArgs
-    {
-        public DocumentClosingEventArgs(LayoutDocument document) { Document = document; }
-
-        public LayoutDocument Document { get; }
     }
 
     public class DocumentClosedEventArgs : EventArgs

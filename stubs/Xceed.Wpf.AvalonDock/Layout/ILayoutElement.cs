@@ -12,7 +12,6 @@ namespace Xceed.Wpf.AvalonDock.Layout
     public interface ILayoutContainer : ILayoutElement
     {
         IEnumerable<ILayoutElement> Children { get; }
-        int ChildrenCount { get; }
     }
 
     public interface ILayoutRoot

@@ -1,5 +1,4 @@
 // Stand-in for AvalonDock's LayoutContent: a titled piece of content in a pane that can be activated and closed.
-using System.ComponentModel;
 using System.Windows.Markup;
 
 namespace Xceed.Wpf.AvalonDock.Layout
@@ -13,9 +12,6 @@ namespace Xceed.Wpf.AvalonDock.Layout
         private bool _isSelected;
 
         public event EventHandler IsActiveChanged;
-        public event EventHandler IsSelectedChanged;
-        public event EventHandler<CancelEventArgs> Closing;
-        public event EventHandler Closed;
 
         public string ContentId { get; set; }
         public bool CanClose { get; set; } = true;
@@ -60,7 +56,6 @@ namespace Xceed.Wpf.AvalonDock.Layout
                     foreach (var other in pane.Children)
                         if (other != this) other.IsSelected = false;
                 Root?.Manager?.OnContentSelected(this, value);
-                IsSelectedChanged?.Invoke(this, EventArgs.Empty);
             }
         }
 
@@ -72,15 +67,10 @@ namespace Xceed.Wpf.AvalonDock.Layout
             else CloseInternal();
         }
 
-        internal bool CloseInternal()
+        internal void CloseInternal()
         {
-            var args = new CancelEventArgs();
-            Closing?.Invoke(this, args);
-            if (args.Cancel) return false;
             IsActive = false;
             if (Parent is LayoutDocumentPane pane) pane.Children.Remove(this);
-            Closed?.Invoke(this, EventArgs.Empty);
-            return true;
         }
     }
 }

@@ -18,8 +18,6 @@ namespace Xceed.Wpf.AvalonDock.Layout
 
         IEnumerable<ILayoutElement> ILayoutContainer.Children => Children;
 
-        public int ChildrenCount => Children.Count;
-
         private void OnChildrenCollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
             if (e.OldItems != null)
@@ -28,7 +26,6 @@ namespace Xceed.Wpf.AvalonDock.Layout
             if (e.NewItems != null)
                 foreach (LayoutElement child in e.NewItems)
                     child.Parent = this;
-            RaisePropertyChanged(nameof(ChildrenCount));
             Root?.Manager?.OnLayoutChanged();
         }
     }

@@ -28,7 +28,5 @@ namespace Xceed.Wpf.AvalonDock.Layout
         {
             get { if (_rootPanel != null) yield return _rootPanel; }
         }
-
-        public int ChildrenCount => _rootPanel == null ? 0 : 1;
     }
 }
