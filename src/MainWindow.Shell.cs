@@ -43,7 +43,6 @@ namespace OBLELIX
             LoadQuickAccessToolbar();
             LoadRecentProjects();
             WireAiCommandCenter();
-            _isFontEventReady = true;
         }
 
         public enum TableVariableProfile { Table, QuickView }

@@ -313,7 +313,6 @@ namespace OBLELIX
         private FrameworkElement selectedDataGrid;
         private Point datagridMouseOffset;
         private bool skipNextLostKeyboardFocus = false;
-        private bool _isFontEventReady = false;
         private bool _suppressFontEvents = false;
         private bool _suppressStyleEvent = false;
 

@@ -68,14 +68,13 @@ namespace OBLELIX
             WinHelper.SetGlobalWindowOpenPosition(Application.Current.MainWindow, this, 404);
 
             // Pipe criteria carry the property names ResultCriteriaHighlightHelper reads.
-            string[] limits = { "MinPressureDrop", "MaxPressureDrop" };
             _criteria["pipe"] = new CriteriaTable(PipeCriteriaGrid, PIPE_CRITERIA_DATA_INDEX,
-                new[] { "LineType", "State", "MinVelocityLimit", "MaxVelocityLimit" }.Concat(limits).ToArray());
-            _criteria["pump"] = new CriteriaTable(PumpCriteriaGrid, PUMP_CRITERIA_DATA_INDEX, new[] { "Type" }.Concat(limits).ToArray());
-            _criteria["flow"] = new CriteriaTable(FlowCriteriaGrid, FLOW_CRITERIA_DATA_INDEX, new[] { "Type" }.Concat(limits).ToArray());
-            _criteria["cvlv"] = new CriteriaTable(CvlvCriteriaGrid, CVLV_CRITERIA_DATA_INDEX, new[] { "Type" }.Concat(limits).ToArray());
-            _criteria["hexr"] = new CriteriaTable(HexrCriteriaGrid, HEXR_CRITERIA_DATA_INDEX, new[] { "Type" }.Concat(limits).ToArray());
-            _criteria["hets"] = new CriteriaTable(HetsCriteriaGrid, HETS_CRITERIA_DATA_INDEX, new[] { "Type" }.Concat(limits).ToArray());
+                new[] { "LineType", "State", "MinVelocityLimit", "MaxVelocityLimit", "MinPressureDrop", "MaxPressureDrop" });
+            _criteria["pump"] = new CriteriaTable(PumpCriteriaGrid, PUMP_CRITERIA_DATA_INDEX, new[] { "Type" });
+            _criteria["flow"] = new CriteriaTable(FlowCriteriaGrid, FLOW_CRITERIA_DATA_INDEX, new[] { "Type" });
+            _criteria["cvlv"] = new CriteriaTable(CvlvCriteriaGrid, CVLV_CRITERIA_DATA_INDEX, new[] { "Type" });
+            _criteria["hexr"] = new CriteriaTable(HexrCriteriaGrid, HEXR_CRITERIA_DATA_INDEX, new[] { "Type" });
+            _criteria["hets"] = new CriteriaTable(HetsCriteriaGrid, HETS_CRITERIA_DATA_INDEX, new[] { "Type" });
 
             _prliResultSummaryHelper = CreateSummaryHelper(PrliSummaryGrid, prliResultSummaryVM);
             _prnnResultSummaryHelper = CreateSummaryHelper(PrnnSummaryGrid, prnnResultSummaryVM);
