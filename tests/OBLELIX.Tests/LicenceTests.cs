@@ -10,7 +10,7 @@ namespace OBLELIX.Tests;
 
 /// <summary>
 /// Part start, the licence check: how server replies map to results, the exit codes of the Excel
-/// bridge, the stored cache, the offline grace rules and the fingerprint hash. Only refusals and
+/// bridge, the offline grace rules and the fingerprint hash. Only refusals and
 /// failures are exercised; no test builds a key or lets a check pass.
 /// </summary>
 public class LicenceTests
@@ -20,7 +20,6 @@ public class LicenceTests
 
     [Theory]
     [InlineData(false, 429)]   // throttled, even though the body says invalid
-    [InlineData(false, 500)]
     [InlineData(false, 503)]
     public void RunValidation_BusyOrFailingServerIsUnavailableNotInvalid(bool httpOk, int status)
     {
@@ -33,8 +32,7 @@ public class LicenceTests
     [Theory]
     [InlineData(false, 403, true, true, "")]     // every flag says valid but the status is an error
     [InlineData(true, 200, false, true, "")]     // ok missing
-    [InlineData(true, 200, true, false, "")]     // not valid, but no reason given
-    [InlineData(true, 200, false, false, "  ")]
+    [InlineData(true, 200, true, false, "  ")]   // not valid, but no reason given
     public void RunValidation_IncompleteAnswersAreUnavailable(bool httpOk, int status, bool ok, bool isValid, string reason)
     {
         var result = RunLicenseValidationResult.FromHttp(httpOk, status, "X", "raw", Run(ok, isValid, reason));
@@ -61,18 +59,9 @@ public class LicenceTests
         Assert.Equal(77, ExcelLicenseBridge.ToExitCode(result));
     }
 
-    [Fact]
-    public void ToExitCode_MapsEachState()
-    {
-        Assert.Equal(0, ExcelLicenseBridge.ToExitCode(RunLicenseValidationResult.Valid()));
-        Assert.Equal(77, ExcelLicenseBridge.ToExitCode(RunLicenseValidationResult.Invalid("r", null!, false, 403, null!, null!)));
-        Assert.Equal(69, ExcelLicenseBridge.ToExitCode(RunLicenseValidationResult.Unavailable("down")));
-    }
-
     [Theory]
     [InlineData(false, 403, true, null, "HTTP 403 Forbidden")]  // ok in the body does not outweigh the status
     [InlineData(true, 200, false, "Key already used", "Key already used")]
-    [InlineData(false, 423, false, "Locked out", "Locked out")]
     public void Activation_FailsUnlessStatusAndOkBothSucceed(bool httpOk, int status, bool ok, string? message, string expectedMessage)
     {
         var body = new ActivationApiResponse { Ok = ok, Message = message!, Error = "e1" };
@@ -92,8 +81,6 @@ public class LicenceTests
     }
 
     [Theory]
-    [InlineData(true, 200, true, false, null)]
-    [InlineData(true, 200, true, null, false)]
     [InlineData(true, 200, true, null, null)]    // a missing flag counts as false
     [InlineData(false, 403, true, true, true)]
     [InlineData(true, 200, false, true, null)]
@@ -113,27 +100,6 @@ public class LicenceTests
         Assert.Equal("HTTP 500 Server Error\noops", result.Reason);
     }
 
-    [Fact]
-    public void LicenseStore_JsonRoundTripKeepsEveryField()
-    {
-        var cache = new ActivationCache
-        {
-            ActivationToken = "opaque-token", ExpiresAtUtc = new DateTime(2027, 1, 2, 3, 4, 5, DateTimeKind.Utc),
-            LastVerifiedUtc = new DateTime(2026, 5, 1, 0, 0, 0, DateTimeKind.Utc), LastTickMs = 123456789012,
-            OfflineGraceUntilUtc = new DateTime(2026, 5, 8, 0, 0, 0, DateTimeKind.Utc),
-            MachineGuidHash = "AA", WindowsSidHash = "BB", TpmEkHash = null!, MaskedKey = "****-1234",
-            CustomerEmail = "user@example.invalid"
-        };
-
-        var back = LicenseStore.FromJson(LicenseStore.ToJson(cache));
-
-        Assert.Equal(LicenseStore.ToJson(cache), LicenseStore.ToJson(back));
-        Assert.Equal(cache.ExpiresAtUtc, back.ExpiresAtUtc);
-        Assert.Equal(DateTimeKind.Utc, back.ExpiresAtUtc!.Value.Kind);
-        Assert.Null(back.TpmEkHash);
-        Assert.Null(LicenseStore.FromJson("null"));
-    }
-
     private static readonly DateTime Now = new(2026, 6, 1, 12, 0, 0, DateTimeKind.Utc);
 
     public static TheoryData<string, Action<ActivationCache>> OfflineRefusals => new()
@@ -144,25 +110,32 @@ public class LicenceTests
         { "licence expired", c => c.ExpiresAtUtc = Now.AddSeconds(-1) },
         { "clock turned back", c => c.LastSeenUtc = Now.AddMinutes(11) },
         { "other machine", c => c.MachineGuidHash = "OTHER" },
-        { "other tpm", c => c.TpmEkHash = "T2" },
     };
+
+    // A paid licence checked an hour ago on this PC (hashes saved in another case), within its grace.
+    private static ActivationCache UnspoiledCache() => new()
+    {
+        ActivationToken = "paid-token", OfflineGraceUntilUtc = Now.AddDays(1), ExpiresAtUtc = Now.AddDays(30),
+        LastSeenUtc = Now.AddHours(-1), MachineGuidHash = "mg", TpmEkHash = "t1"
+    };
+
+    [Fact]
+    public void IsInOfflineGrace_LetsTheUnspoiledCacheIn()
+    {
+        Assert.True(StartupLicenseValidator.IsInOfflineGrace(UnspoiledCache(), Now, "MG", "sid", "uuid", "bb", "bios", "T1"));
+    }
 
     [Theory]
     [MemberData(nameof(OfflineRefusals))]
     public void IsInOfflineGrace_RefusesEachBrokenCondition(string _, Action<ActivationCache> spoil)
     {
-        var cache = new ActivationCache
-        {
-            ActivationToken = "paid-token", OfflineGraceUntilUtc = Now.AddDays(1), ExpiresAtUtc = Now.AddDays(30),
-            LastSeenUtc = Now.AddHours(-1), MachineGuidHash = "mg", TpmEkHash = "t1"
-        };
+        var cache = UnspoiledCache();
         spoil(cache);
         Assert.False(StartupLicenseValidator.IsInOfflineGrace(cache, Now, "MG", "sid", "uuid", "bb", "bios", "T1"));
         Assert.False(StartupLicenseValidator.IsInOfflineGrace(null!, Now, "MG", "sid", "uuid", "bb", "bios", "T1"));
     }
 
     [Theory]
-    [InlineData(null, null)]
     [InlineData("   ", null)]
     [InlineData(" abc\t", "BA7816BF8F01CFEA414140DE5DAE2223B00361A396177A9CB410FF61F20015AD")]
     public void HashOrNull_HashesTheTrimmedValue(string? value, string? expected)

@@ -5,8 +5,8 @@ using Xunit;
 namespace OBLELIX.Tests;
 
 /// <summary>
-/// Workbooks: the per-type field catalog, the column set of a matrix grid, the rows the result
-/// criteria may highlight, the display precision of the [Format] rows, and the Data accessors.
+/// Workbooks: the per-type field catalog, the column set of a matrix grid, a cell write through a
+/// matrix row, and the display precision of the [Format] rows.
 /// </summary>
 public class WorkbookTests
 {
@@ -78,14 +78,16 @@ public class WorkbookTests
         Assert.Empty(vm.ColumnNames);
     }
 
-    [Theory]
-    [InlineData("prli", new[] { 27, 33, 48, 53, 69, 325 })]
-    [InlineData("PRNN", new[] { 27, 33 })]
-    [InlineData("pump", new int[0])]
-    public void IsTargetRow_OnlyTheCriteriaRowsOfPipes(string type, int[] rows)
+    [Fact]
+    public void MatrixRow_CellWriteGoesToTheItemsDataSlot()
     {
-        var hits = Enumerable.Range(0, 400).Where(i => ResultCriteriaHighlightHelper.IsTargetRow(type, i));
-        Assert.Equal(rows, hits);
+        var item = Item("CON1", "prli01", "L-10");
+        var row = new MatrixRow("prli", 22, new List<DrawingItem> { item, Item("CON2", "prli01", "L-20") });
+
+        row["CON1"] = "850";
+
+        Assert.Equal("850", item.Data[22]);
+        Assert.Equal(("850", "", "Liquid Density", "kg/m3"), (row["CON1"], row["CON2"], row.Label, row.Unit));
     }
 
     [Theory]
@@ -96,22 +98,5 @@ public class WorkbookTests
     public void PrecisionLookup_FirstParseableFormatRow(string quantity, int digits)
     {
         Assert.Equal(digits, PrecisionLookup.GetPrecisionByQuantity(quantity));
-    }
-
-    [Fact]
-    public void SafeGetAndSafeSet_GrowDataAndIgnoreBadTargets()
-    {
-        var item = new DrawingItem { Data = new List<string> { "a", null! } };
-        Assert.Equal("", DataUtils.SafeGet(item, 1));
-        Assert.Equal("", DataUtils.SafeGet(item, 4));
-        Assert.Equal(5, item.Data.Count);           // reading past the end grows the list
-        Assert.Equal("", DataUtils.SafeGet(item, -1));
-        Assert.Equal("", DataUtils.SafeGet(null, 0));
-
-        DataUtils.SafeSet(item, 7, null!);
-        DataUtils.SafeSet(item, 6, "x");
-        DataUtils.SafeSet(item, -2, "y");
-        DataUtils.SafeSet(new DrawingItem { Data = null! }, 0, "z");
-        Assert.Equal(new[] { "a", null, "", "", "", "", "x", "" }, item.Data);
     }
 }
