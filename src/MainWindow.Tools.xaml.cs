@@ -121,7 +121,7 @@ namespace OBLELIX
             // max(1, gridSize) of the target. That tolerance allows for the native commit snapping
             // differently.
             var pipes=AllItems.Where(i=>IsAiPipeConnector(i)&&i.SheetId==_activeFlowSheetId&&(PipeData(i,391)==PipeData(plan.Item,2)||PipeData(i,392)==PipeData(plan.Item,2))).ToArray();bool network=same&&pipes.All(i=>VerifyAiMovedPipe(plan.Snapshot,i));var moved=(rect.TopLeft-plan.Before.TopLeft).Length>0.5;var exact=(rect.TopLeft-plan.Target.TopLeft).Length<=Math.Max(1,gridSize);
-            return new{status=network&&moved&&exact?"moved":"move_not_verified",queried=port.Item.Id,before=AiRectData(plan.Before),target=AiRectData(plan.Target),actual=AiRectData(rect),connectionsVerified=network,movedPipes=pipes.Select(i=>i.Id).ToArray(),message=network&&moved&&exact?"Native move completed; topology, endpoint identities and rendered pipes verified. Read fresh ports before connecting.":"Do not repeat blindly. Inspect obstacles/actual bounds. A native reroute failure may restore the original position."};
+            return new{status=network&&moved&&exact?"moved":"move_not_verified",queried=port.Item.Id,before=AiRectData(plan.Before),target=AiRectData(plan.Target),actual=AiRectData(rect),existing_connections_verified=network,movedPipes=pipes.Select(i=>i.Id).ToArray(),message=network&&moved&&exact?"Native move completed; topology, endpoint identities and rendered pipes verified. Read fresh ports before connecting.":"Do not repeat blindly. Inspect obstacles/actual bounds. A native reroute failure may restore the original position."};
         }
         string AiWorkspaceSignature()
         {

@@ -819,7 +819,7 @@ internal sealed class PesDesktopBridge
             // Any error drops the snapshot, because the layout may have changed. The caller must
             // read state again before the next move.
             _pipeSnapshot = null;
-            var json = JsonSerializer.SerializeToElement(new { type = started ? "shape_group_move_not_verified" : "shape_group_move_rejected",
+            var json = JsonSerializer.SerializeToElement(new { status = started ? "shape_group_move_not_verified" : "shape_group_move_rejected",
                 message = ex.Message, sent_clicks = 0, method = "native_move", started, restored = false,
                 resume = "Inspect fresh state before any further move. Do not repeat automatically." });
             log("shape_group_move_error", json); return new PesPipeToolReply(json, false, true, 0);
@@ -870,7 +870,7 @@ internal sealed class PesDesktopBridge
                 // and the shape's top-left is within 0.01 DIP of the start.
                 bool restored = !methodSent && verification.GetProperty("existing_connections_verified").GetBoolean() &&
                     (main.ResolveAiGroupMoveBounds(finalPlan).TopLeft - plan.Before.TopLeft).Length <= 0.01;
-                return new PesPipeToolReply(JsonSerializer.SerializeToElement(new { status = "shape_move_result", verification, state = state.PublicResult, sent_clicks = 0, method = "native_move", restored, partial_changes_possible = failed && !restored, retryable = false }), false, failed, 0);
+                return new PesPipeToolReply(JsonSerializer.SerializeToElement(new { status = "shape_move_result", result = verification, state = state.PublicResult, sent_clicks = 0, method = "native_move", restored, partial_changes_possible = failed && !restored, retryable = false }), false, failed, 0);
             });
             log("shape_move_result", reply.Result); return reply;
         }
@@ -945,7 +945,9 @@ internal sealed class PesDesktopBridge
                     {
                         var fresh = main.GetAiPipeConnectionState(); _pipeSnapshot = fresh.Snapshot; state = fresh.PublicResult;
                     }
-                    var json = JsonSerializer.SerializeToElement(new { type = tool + "_result", result, state, sent_clicks = 0 });
+                    var reply = JsonSerializer.SerializeToNode(result)!.AsObject();
+                    reply["state"] = JsonSerializer.SerializeToNode(state); reply["sent_clicks"] = 0;
+                    var json = JsonSerializer.SerializeToElement(reply);
                     log("pipe_batch_feedback", json);
                     return new PesPipeToolReply(json, false, false, 0);
                 });
