@@ -161,7 +161,7 @@ namespace OBLELIX
             _aiLayoutCaseId = _case.CaseId;
             return new
             {
-                kind = "hmb_paste_layout",
+                status = "hmb_paste_layout",
                 layout_id = _aiLayoutId,
                 case_id = _case.CaseId,
                 cases = AppSettings.GlobalProjectData.CurrentHmbFile.Cases.Select(x => new { case_id = x.CaseId, name = x.CaseName }).ToArray(),
@@ -195,7 +195,7 @@ namespace OBLELIX
                 throw new PesHmbPasteValidationException("Units do not match the HMB rows.");
 
             int cells = PasteBlock(startRow, startStream, block);
-            return new { kind = "hmb_pasted", case_id = caseId, cells };
+            return new { status = "hmb_pasted", case_id = caseId, committed_cells = cells };
         }
     }
 }

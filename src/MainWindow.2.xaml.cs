@@ -151,11 +151,11 @@ namespace OBLELIX
             groupedGrids.RemoveAll(g => g.Tag is DrawingItem item && !AllItems.Contains(item));
             return new
             {
-                title = "anchor_reconnect_batch_result",
+                status = "anchor_reconnect_batch_result",
                 requested = requests.Length,
                 attempted,
-                completed,
-                complete = !halted && completed == requests.Length,
+                reconnected = completed,
+                completed = !halted && completed == requests.Length,
                 stopped = halted,
                 auditRequiredBeforeRetry = mayHaveData,
                 anchorResults = results,

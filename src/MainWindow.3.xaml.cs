@@ -137,7 +137,7 @@ namespace OBLELIX
                 if (ids.Length == 0)
                     return new
                     {
-                        kind = "workbook_catalog",
+                        status = "workbook_catalog",
                         workbook,
                         kind_id = kind,
                         section,
@@ -225,7 +225,7 @@ namespace OBLELIX
                     document.Content, grid, ids, rows, PesWorkbookPaste.Signature(grid, ids));
                 return new
                 {
-                    kind = "workbook_paste_layout",
+                    status = "workbook_paste_layout",
                     layout_id = _aiWorkbookLayout.Id,
                     workbook,
                     kind_id = kind,
@@ -371,7 +371,7 @@ namespace OBLELIX
             if (requestedSchema != null && requestedSchema != schemaId)
                 return new
                 {
-                    kind = "workbook_schema_changed",
+                    status = "workbook_schema_changed",
                     note = "Workbook layout/units/targets changed. Query catalog with schema_id=null before continuing. No values returned.",
                 };
             if (mode == "catalog")
@@ -386,7 +386,7 @@ namespace OBLELIX
                 }).ToArray();
                 return new
                 {
-                    kind = "workbook_read_catalog",
+                    status = "workbook_read_catalog",
                     workbook,
                     kind_id = kind,
                     section,
@@ -423,7 +423,7 @@ namespace OBLELIX
             }
             return new
             {
-                kind = "workbook_data",
+                status = "workbook_data",
                 workbook,
                 kind_id = kind,
                 section,
@@ -431,8 +431,8 @@ namespace OBLELIX
                 captured_at_utc = DateTime.UtcNow.ToString("O", CultureInfo.InvariantCulture),
                 item_ids = requestedIds,
                 row_indices = rows,
-                returned_row_count = rows.Length,
-                returned_item_count = requestedIds.Length,
+                value_rows = rows.Length,
+                value_columns = requestedIds.Length,
                 tsv = tsv.ToString(),
                 row_data_locale = CultureInfo.CurrentCulture.Name,
                 note = "Workbook-bound strings; no extra display rounding or unit conversion. Preserve blank/<empty> as missing, never interpret as zero. TSV uses double-quote escaping for embedded tabs/newlines/quotes.",

@@ -253,7 +253,7 @@ namespace OBLELIX
             // reported alongside so the caller can tell how much was omitted.
             return new
             {
-                kind = "routing_obstacles",
+                status = "routing_obstacles",
                 epoch = snapshot.Id,
                 bounds = AiRectData(region),
                 gridCellSize = 20,

@@ -558,7 +558,7 @@ public partial class MainWindow : Fluent.RibbonWindow
             status = "opc_pair_batch_result",
             requested = pairs.Length,
             processed,
-            created,
+            paired = created,
             already_paired = existing,
             failed = stopped ? 1 : 0,
             not_executed = pairs.Length - processed,

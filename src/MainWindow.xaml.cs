@@ -196,11 +196,11 @@ namespace OBLELIX
             bool verified = (failure == null && plannedIds.All(id => !remaining.Contains(id))) & tagsOK & anchorsOK;
             return new
             {
-                status = "delete_batch_result", verified, partial = !verified, stateInspectionRequired = !verified, requested = ids,
-                deletedCount = deletedItems.Length, deletedItems,
+                status = "delete_batch_result", completed = verified, partial = !verified, stateInspectionRequired = !verified, requested = ids,
+                deleted_count = deletedItems.Length, deletedItems,
                 deletedItemIds = deletedItems.Where(i => !remaining.Contains(i.id)).Select(i => i.id).ToArray(),
                 remainingItemIds = ids.Where(remaining.Contains).ToArray(), skipped = ids.Where(i => !attempted.Contains(i)).ToArray(),
-                newAnchors = newAnchors.Select(a => new { id = a.Id, tag = PipeData(a, 2), sheetId = a.SheetId, standardType = PipeData(a, 3), anchorCategory = PipeData(a, 23) }).ToArray(),
+                created_anchors = newAnchors.Select(a => new { id = a.Id, tag = PipeData(a, 2), sheetId = a.SheetId, standardType = PipeData(a, 3), anchorCategory = PipeData(a, 23) }).ToArray(),
                 anchorRequestVerified = anchorsOK,
                 retainedAnchorItemIds = expectedAnchors.Select(e => e.Item.Id).Distinct().Where(remaining.Contains).ToArray(),
                 tagsLookRight = tagsOK,

@@ -298,6 +298,7 @@ public class WorkbookGrid : WorkbookGridBase
         checkReady();
         var results = new List<object>();
         var changed = new List<string>();
+        var rejected = 0;
         for (var r = 0; r < block.Length && startRow + r < Rows.Count; r++)
         {
             var row = Rows[startRow + r];
@@ -307,6 +308,8 @@ public class WorkbookGrid : WorkbookGridBase
                 var outcome = CanWrite(row, key) ? CommitCell(row, key, ReadCell(row, key), block[r][c], true) : false;
                 if (outcome == true)
                     changed.Add(key);
+                else if (outcome == false)
+                    rejected++;
                 results.Add(new
                 {
                     row_index = startRow + r,
@@ -320,7 +323,7 @@ public class WorkbookGrid : WorkbookGridBase
         RaiseBulkCompleted(changed);
         var actualTsv = string.Join("\n", Enumerable.Range(0, Math.Min(block.Length, Math.Max(0, Rows.Count - startRow)))
             .Select(r => string.Join("\t", itemKeys.Select(k => ReadCell(Rows[startRow + r], k)))));
-        return new { kind = "workbook_paste_result", written = changed.Count, cell_results = results, actual_tsv = actualTsv };
+        return new { status = rejected == 0 ? "workbook_pasted" : "workbook_paste_partial", committed_cells = changed.Count, cell_results = results, actual_tsv = actualTsv };
     }
 
     protected override void OnBeginningEdit(DataGridBeginningEditEventArgs e)
