@@ -45,6 +45,8 @@ public partial class AiApiChatPanel
         {
             if (!ApiModeEnabled || !AppSettings.DeveloperMode || initialized) return;
             initialized = true;
+            Visibility = Visibility.Visible;
+            IsEnabled = true;
             try { LoadUserConversation(); }
             catch (Exception ex) { AppendMessage("PES", "Could not load chat: " + ex.Message); }
             LoadSavedApiKey();
