@@ -356,6 +356,7 @@ namespace OBLELIX
             }
             if (_mcpHost != null || _mcpStopping || IsApiChatBusy) return;
             if (Owner is not MainWindow) return;
+            LoadMcpTaskDuration();
             var connectionHwnd = new WindowInteropHelper(this).EnsureHandle();
             try
             {
