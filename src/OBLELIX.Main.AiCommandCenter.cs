@@ -193,7 +193,7 @@ namespace OBLELIX
         /// </summary>
         private void UpdateAiUiState()
         {
-            if (_aiController != null && !IsAiBridgeSwitchingOn)
+            if (!IsAiBridgeSwitchingOn)
                 _lastAiBridgeStatus = _aiSqlAgentBridgeMcpService.GetStatus();
             AiConnectionToggle.Tag = IsAiBridgeSwitchingOn ? "RUNNING" : IsAiReadyForInput() ? "ON" : "OFF";
             UpdateAiActivityStatus(_aiCommandState);
