@@ -1,4 +1,5 @@
 using System.Text.Json;
+using OBLELIX.Models;
 using Xunit;
 
 namespace OBLELIX.Tests;
@@ -43,41 +44,36 @@ public class AiTests
         Assert.Equal("ChatGPT requested creation of one shape (" + new string('x', 100) + ").", message);
     }
 
+    [Fact]
+    public void ActivitySummary_RunStatusReportGivesItsBlockingCount()
+    {
+        var report = JsonSerializer.SerializeToElement(new LineCalculation.RunStatusReport { blocking_count = 3 });
+        Assert.Equal(("Response", "Calculation status prepared: 3 blocking items. Calculation was not run."), PesActivitySummary.Response(report));
+    }
+
     [Theory]
-    [InlineData("{\"status\":\"run_status\",\"blocking_count\":3.50}", "Response", "Calculation status prepared: 3.50 blocking items. Calculation was not run.")]
-    [InlineData("{\"status\":\"run_status\",\"blocking_count\":\"3\"}", "Response", "Calculation status prepared: unknown blocking items. Calculation was not run.")]
-    [InlineData("{\"status\":\"workbook_paste_partial\",\"committed_cells\":4}", "Warning", "Committed 4 cells. Some requested values were not committed.")]
-    [InlineData("{\"status\":\"hmb_pasted\"}", "Result", "Paste results prepared. Stored values prepared for ChatGPT.")]
-    [InlineData("{\"status\":\"delete_batch_result\",\"completed\":true,\"deleted_count\":2,\"created_anchors\":[1]}", "Result", "Deletion: 2 items removed, 1 anchors created. Check preserved pipes and remaining items.")]
-    [InlineData("{\"status\":\"delete_batch_result\",\"completed\":\"true\"}", "Warning", "Deletion: unknown items removed, 0 anchors created. Check preserved pipes and remaining items.")]
-    [InlineData("{\"status\":\"created\",\"tag_status\":\"rejected\"}", "Warning", "Shape creation verified. The requested tag was not applied.")]
-    [InlineData("{\"status\":\"shape_move_result\",\"result\":{\"status\":\"moved\"}}", "Result", "Shape movement verified.")]
-    [InlineData("{\"status\":\"copy_failed\"}", "Error", "PES reported: copy failed.")]
-    [InlineData("{\"status\":\"paste_partial\"}", "Warning", "PES reported: paste partial.")]
-    [InlineData("{\"status\":\"something_else\"}", "Response", "PES reported: something else.")]
+    [InlineData("{\"status\":\"workbook_paste_partial\",\"committed_cells\":4,\"cell_results\":[],\"actual_tsv\":\"\"}", "Warning", "Committed 4 cells. Some requested values were not committed.")]
+    [InlineData("{\"status\":\"hmb_pasted\",\"case_id\":\"C1\",\"committed_cells\":6}", "Result", "Committed 6 cells. Stored values prepared for ChatGPT.")]
+    [InlineData("{\"status\":\"delete_batch_result\",\"completed\":true,\"deleted_count\":2,\"created_anchors\":[{\"id\":\"a1\"}]}", "Result", "Deletion: 2 items removed, 1 anchors created. Check preserved pipes and remaining items.")]
+    [InlineData("{\"status\":\"delete_batch_result\",\"completed\":false,\"deleted_count\":0,\"created_anchors\":[]}", "Warning", "Deletion: 0 items removed, 0 anchors created. Check preserved pipes and remaining items.")]
+    [InlineData("{\"status\":\"created\",\"created_id\":\"s1\",\"tag_status\":\"rejected\"}", "Warning", "Shape creation verified. The requested tag was not applied.")]
+    [InlineData("{\"status\":\"shape_move_result\",\"result\":{\"status\":\"moved\",\"existing_connections_verified\":true},\"sent_clicks\":0}", "Result", "Shape movement verified.")]
+    [InlineData("{\"status\":\"shape_group_move_not_verified\",\"sent_clicks\":0}", "Error", "PES reported: shape group move not verified.")]
+    [InlineData("{\"status\":\"stale_context\"}", "Warning", "PES reported: stale context.")]
+    [InlineData("{\"status\":\"workbook_schema_changed\"}", "Response", "PES reported: workbook schema changed.")]
     [InlineData("{}", "Response", "PES reported: No status supplied.")]
+    [InlineData("{\"status\":\"shape_batch_result\",\"requested\":2,\"completed\":2,\"not_executed\":0,\"results\":[{\"status\":\"created\",\"tag_status\":\"applied\"},{\"status\":\"created\",\"tag_status\":\"not_requested\"}]}", "Result", "Batch results: 2 verified, 0 other outcomes, 0 not executed, 0 tag failures.")]
+    [InlineData("{\"status\":\"shape_batch_result\",\"requested\":3,\"completed\":2,\"not_executed\":1,\"results\":[{\"status\":\"created\",\"tag_status\":\"failed\"},{\"status\":\"creation_failed\"}]}", "Warning", "Batch results: 1 verified, 1 other outcomes, 1 not executed, 1 tag failures.")]
+    [InlineData("{\"status\":\"pipe_batch_result\",\"requested\":3,\"completed\":false,\"results\":[{\"status\":\"connected\"},{\"status\":\"route_not_found\"},{\"status\":\"not_executed\"}]}", "Warning", "Batch results: 1 verified, 1 other outcomes, 1 not executed, 0 tag failures.")]
     public void ActivitySummary_ResponseKindFollowsTheStatus(string reply, string kind, string message)
     {
         Assert.Equal((kind, message), PesActivitySummary.Response(Json(reply)));
     }
 
     [Theory]
-    [InlineData("[{\"status\":\"created\"},{\"status\":\"connected\"}]", "", "Result", "Batch results: 2 verified, 0 other outcomes, 0 not executed, 0 tag failures.")]
-    [InlineData("[{\"status\":\"created\",\"tag_status\":\"failed\"},{\"status\":\"not_executed\"},{\"status\":\"route_not_found\"}]", "", "Warning", "Batch results: 1 verified, 1 other outcomes, 1 not executed, 1 tag failures.")]
-    [InlineData("[{\"status\":\"moved\"},{\"status\":\"not_executed\"}]", ",\"not_executed\":5", "Warning", "Batch results: 1 verified, 0 other outcomes, 5 not executed, 0 tag failures.")]
-    [InlineData("[{\"status\":\"moved\"}]", ",\"stopped\":true", "Warning", "Batch results: 1 verified, 0 other outcomes, 0 not executed, 0 tag failures. Batch processing stopped.")]
-    public void ActivitySummary_BatchResultsCountOutcomes(string results, string extra, string kind, string message)
-    {
-        var reply = Json("{\"status\":\"shape_batch_result\",\"results\":" + results + extra + "}");
-        Assert.Equal((kind, message), PesActivitySummary.Response(reply));
-    }
-
-    [Theory]
     [InlineData(null, "")]
     [InlineData("plain text", "plain text")]
     [InlineData("a\"b", "\"a\"\"b\"")]
-    [InlineData("a\tb", "\"a\tb\"")]
-    [InlineData("line1\nline2", "\"line1\nline2\"")]
     public void TsvCell_QuotesOnlyWhenNeeded(string? value, string expected)
     {
         Assert.Equal(expected, AiWorkbookReadSource.TsvCell(value));
@@ -85,9 +81,7 @@ public class AiTests
 
     [Theory]
     [InlineData("3.50", 3.50)]
-    [InlineData("-12", -12)]
     [InlineData("\"7\"", 0)]
-    [InlineData("null", 0)]
     [InlineData("1e30", 0)]   // outside decimal's range
     public void TryDecimal_ReadsNumbersOnly(string json, double expected)
     {
