@@ -74,18 +74,18 @@ namespace OBLELIX.Helpers
 
         private sealed class SavedVec3
         {
-            public float X { get; set; }
-            public float Y { get; set; }
-            public float Z { get; set; }
+            [JsonPropertyName("x")] public float X { get; set; }
+            [JsonPropertyName("y")] public float Y { get; set; }
+            [JsonPropertyName("z")] public float Z { get; set; }
             public Vector3 ToVector3() => new Vector3(X, Y, Z);
         }
 
         private sealed class SavedRouteMeta
         {
-            public SavedVec3 StartPoint { get; set; }
-            public SavedVec3 StartDir { get; set; }
-            public SavedVec3 EndPoint { get; set; }
-            public SavedVec3 EndDir { get; set; }
+            [JsonPropertyName("startPoint")] public SavedVec3 StartPoint { get; set; }
+            [JsonPropertyName("startDir")] public SavedVec3 StartDir { get; set; }
+            [JsonPropertyName("endPoint")] public SavedVec3 EndPoint { get; set; }
+            [JsonPropertyName("endDir")] public SavedVec3 EndDir { get; set; }
             public string RouteKind { get; set; } = "";
             public bool IsAxisAligned { get; set; }
         }
