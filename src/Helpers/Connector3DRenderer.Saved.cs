@@ -23,9 +23,12 @@ namespace OBLELIX.Helpers
         public static Vector3? ParseFlangePosition(string text)
             => Shape3DRenderer.TryParseFlangeSlot(text, out Vector3 pos, out _) ? pos : null;
 
-        /// <summary>Pipe colour Data[424] with the transparency percent of Data[501].</summary>
+        /// <summary>
+        /// Pipe colour Data[424], or the user colour Data[422] in the 3D colour mode "User Defined",
+        /// with the transparency percent of Data[501].
+        /// </summary>
         public static bool TryCreatePipeDisplayMaterial(DrawingItem item, out Material material, out bool isTransparent)
-            => Shape3DRenderer.TryCreateDisplayMaterial(item, 424, 501, out material, out isTransparent);
+            => Shape3DRenderer.TryCreateDisplayMaterial(item, Shape3DRenderer.IsUserDefinedColorMode() ? 422 : 424, 501, out material, out isTransparent);
 
         /// <summary>
         /// Draws the pipe from its saved path (Data[521]) with its elbows, end flanges and

@@ -401,9 +401,15 @@ public static partial class Shape3DRenderer
     }
 
     // ---------------------------------------------------------------- materials
-    /// <summary>Shape colour Data[440] with the transparency percent of Data[123].</summary>
+    /// <summary>
+    /// Shape colour Data[440], or the user colour Data[121] in the 3D colour mode "User Defined"
+    /// (settings Data[262]), with the transparency percent of Data[123].
+    /// </summary>
     public static bool TryCreateShapeDisplayMaterial(DrawingItem item, out Material material, out bool isTransparent)
-        => TryCreateDisplayMaterial(item, 440, 123, out material, out isTransparent);
+        => TryCreateDisplayMaterial(item, IsUserDefinedColorMode() ? 121 : 440, 123, out material, out isTransparent);
+
+    internal static bool IsUserDefinedColorMode()
+        => string.Equals(AppSettings.GlobalProjectData.UserSetItem.Data[262]?.Trim(), "User Defined", StringComparison.OrdinalIgnoreCase);
 
     internal static bool TryCreateDisplayMaterial(DrawingItem item, int colorIndex, int transparencyIndex,
         out Material material, out bool isTransparent)
