@@ -228,15 +228,15 @@ public static partial class Shape3DRenderer
         }
         else if (code.StartsWith("pits") || code.StartsWith("floo") || code.StartsWith("rack"))
         {
-            // Pits, floors and racks: the stored point is a plan corner; depth 1982 runs along the
-            // plan axis, width 1981 across it, height 1983 (a rack up to its highest tier).
+            // Pits, floors and racks: a block standing on its point as the drop preview and the
+            // selection bounds place it; depth 1982 runs along the plan axis, width 1981 across it,
+            // height 1983 (a rack up to its highest tier).
             bool pit = code.StartsWith("pits"), floor = code.StartsWith("floo");
             float w = F(item, 1981, pit || floor ? 1f : 6f), dp = F(item, 1982, pit || floor ? 1f : 12f);
             float ht = F(item, 1983, pit ? 0.5f : floor ? 0.2f : 8f);
             if (!pit && !floor)
                 for (int i = 2013; i <= 2022; i++) ht = MathF.Max(ht, F(item, i, ht));
-            var perp = DxVector3.Cross(axis, DxVector3.UnitY);
-            parts.Add(ShapePart.Box(basePt - axis * (dp / 2f) - perp * (w / 2f), new DxVector3(dp, ht, w), rot));
+            parts.Add(ShapePart.Box(basePt + DxVector3.UnitY * (ht / 2f), new DxVector3(dp, ht, w), rot));
         }
         else if (code.StartsWith("tlor"))
         {
@@ -493,9 +493,9 @@ public static partial class Shape3DRenderer
     }
 
     /// <summary>
-    /// Adds the paved ground (tag "Ground"): the plot of the settings (width Data[501] along X,
-    /// length Data[502] along Z, from the origin), grown to hold the given items, open where a pit
-    /// among them lies. An existing ground is kept unless forceShow, which builds it again.
+    /// Adds the paved ground (tag "Ground"): the plot of the settings (width Data[601] along X,
+    /// length Data[602] along Z, in metres, from the origin), grown to hold the given items, open
+    /// where a pit among them lies. An existing ground is kept unless forceShow, which builds it again.
     /// </summary>
     public static void AddGroundPaved(Viewport3DX view, List<DrawingItem> items = null, bool forceShow = false)
     {
@@ -514,8 +514,7 @@ public static partial class Shape3DRenderer
         {
             Geometry = mb.ToMeshGeometry3D(),
             Material = new PhongMaterial { DiffuseColor = new SharpDX.Color4(0.75f, 0.75f, 0.72f, 1f) },
-            Tag = GroundTag,
-            IsHitTestVisible = false
+            Tag = GroundTag
         });
     }
 
@@ -549,11 +548,11 @@ public static partial class Shape3DRenderer
         return cells;
     }
 
-    /// <summary>Plot rectangle (X, Z) of the ground: settings 501 x 502, grown by the items' positions with a 1 m margin.</summary>
+    /// <summary>Plot rectangle (X, Z) of the ground: settings 601 x 602 (metres), grown by the items' positions with a 1 m margin.</summary>
     public static (float MinX, float MinZ, float MaxX, float MaxZ) GetGroundRect(List<DrawingItem> items)
     {
         var set = AppSettings.GlobalProjectData.UserSetItem;
-        float width = set != null ? F(set, 501, 0f) : 0f, length = set != null ? F(set, 502, 0f) : 0f;
+        float width = set != null ? F(set, 601, 0f) : 0f, length = set != null ? F(set, 602, 0f) : 0f;
         float minX = 0f, minZ = 0f, maxX = MathF.Max(width, 1f), maxZ = MathF.Max(length, 1f);
         foreach (var it in items ?? [])
         {
