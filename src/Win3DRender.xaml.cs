@@ -500,8 +500,8 @@ namespace OBLELIX
                         ? con.Data[2]
                         : "";
 
-                // Visibility follows the current tag filter at load time. Hidden pipes are still
-                // rendered so that a later change to the filter can reveal them.
+                // Visibility follows the current tag filter at load time. A hidden pipe is laid
+                // out (route and obstacle) but not drawn, as hidden shapes are.
                 bool pipeVisible =
                     IsTagVisibleInCurrentFilter(pipeTag);
 
@@ -513,7 +513,7 @@ namespace OBLELIX
                 // saved and avoids re-routing every pipe on open.
                 bool pipeRendered =
                     Connector3DRenderer.RenderPipeFromSavedPathOnly(
-                        view1,
+                        pipeVisible ? view1 : null,
                         allItems,
                         con,
                         pipeVisible,
