@@ -8,7 +8,7 @@ namespace OBLELIX.Tests;
 
 /// <summary>
 /// 3D helpers: box geometry of cylinders and turned blocks, the flange slot text, the obstacle and
-/// bounds registries keyed by tag, and the paved ground cells around pits.
+/// bounds registries keyed by tag, the placement of racks, and the paved ground cells around pits.
 /// </summary>
 public class Geometry3DTests
 {
@@ -151,6 +151,15 @@ public class Geometry3DTests
         return item;
     }
 
+    [Fact]
+    public void BuildShapeBody_RackStandsCentredOnItsPoint()
+    {
+        // As the drop preview and the selection bounds place it: 12 deep along X, 6 wide, 8 high.
+        var box = Combine(BuildShapeBody(Placed("rack01", 10, 20, 6, 12)).Select(p => p.Bounds));
+        Near(new V(4, 0, 17), box.Min);
+        Near(new V(16, 8, 23), box.Max);
+    }
+
     private static float Area(IEnumerable<(float MinX, float MinZ, float MaxX, float MaxZ)> cells)
         => cells.Sum(c => (c.MaxX - c.MinX) * (c.MaxZ - c.MinZ));
 
@@ -158,14 +167,15 @@ public class Geometry3DTests
     public void GetGroundCells_LeavesOutThePits()
     {
         var plot = (0f, 0f, 10f, 10f);
-        // A pit's stored point is its far plan corner: 2 x 2 from (3, 3) to (5, 5).
+        // A pit stands centred on its stored point: 2 x 2 from (4, 4) to (6, 6).
         var cells = GetGroundCells(plot, new List<DrawingItem> { Placed("pits01", 5, 5), Placed("vdru01", 8, 8) });
         Assert.Equal(8, cells.Count);
         Assert.Equal(96f, Area(cells), 3);
-        Assert.DoesNotContain((3f, 3f, 5f, 5f), cells);
+        Assert.Contains((6f, 6f, 10f, 10f), cells);
+        Assert.DoesNotContain((4f, 4f, 6f, 6f), cells);
 
         // A pit reaching past the plot is clipped to it.
-        Assert.Equal(99f, Area(GetGroundCells(plot, new List<DrawingItem> { Placed("PITS", 1, 1) })), 3);
+        Assert.Equal(99f, Area(GetGroundCells(plot, new List<DrawingItem> { Placed("PITS", 0, 0) })), 3);
         Assert.Equal(new[] { (0f, 0f, 10f, 10f) }, GetGroundCells(plot, null!));
     }
 }
