@@ -295,13 +295,13 @@ namespace OBLELIX.Models
                         : (ToDouble(connectorItem.Data[363]) * (1 + (0.347 * Math.Sqrt(ToDouble(connectorItem.Data[122]) * 39.37008) + 0.216) * ToDouble(connectorItem.Data[119]))).ToString());
 
                 // Pressure 관련 계산
-                connectorItem.Data[135] = IsPhase(connectorItem.Data[110], "LIQUID") || IsPhase(connectorItem.Data[110], "2PH")
-                    ? (ToDouble(connectorItem.Data[113]) - ToDouble(connectorItem.Data[136]) - ToDouble(connectorItem.Data[137])).ToString()
-                    : "";
                 // Darcy drop ρ·f·(L/D)·v²/2 in Pa, divided by 1e5 and 0.980665 to give kg/cm². For
                 // example, ρ = 1000, f = 0.02, L/D = 500, v = 2 gives 20000 Pa ≈ 0.204 kg/cm².
                 connectorItem.Data[136] = IsPhase(connectorItem.Data[110], "LIQUID") || IsPhase(connectorItem.Data[110], "2PH")
                     ? (ToDouble(connectorItem.Data[127]) * ToDouble(connectorItem.Data[134]) * ToDouble(connectorItem.Data[121]) / ToDouble(connectorItem.Data[122]) * Math.Pow(ToDouble(connectorItem.Data[132]), 2) / 2 / 100000 / 0.980665).ToString()
+                    : "";
+                connectorItem.Data[135] = IsPhase(connectorItem.Data[110], "LIQUID") || IsPhase(connectorItem.Data[110], "2PH")
+                    ? (ToDouble(connectorItem.Data[113]) - ToDouble(connectorItem.Data[136]) - ToDouble(connectorItem.Data[137])).ToString()
                     : "";
                 // Liquid drop per 100 m of equivalent length.
                 connectorItem.Data[138] = ToStringCustom(connectorItem.Data[110]) == "LIQUID"
