@@ -171,7 +171,13 @@ namespace OBLELIX
 
         private void ClearAiActivityLog_Click(object sender, RoutedEventArgs e)
         {
-            AiActivityLogBox.Document.Blocks.Clear();
+            // The entries are cleared under the lock that appends use, so the next append, which
+            // rebuilds the document from them, does not bring the cleared lines back.
+            lock (_aiLogLock)
+            {
+                _aiLogEntries.Clear();
+                AiActivityLogBox.Document.Blocks.Clear();
+            }
             // After a clear there is nothing to scroll, so following the tail is switched back on
             // for the next entries.
             _aiActivityFollowTail = true;
