@@ -357,8 +357,7 @@ namespace OBLELIX
             item.Data[0] = id;
             item.Data[1] = "imag01";
             item.Data[5] = $"{Math.Round(left)}, {Math.Round(top)}";
-            // The view reads the picture from slot 10 and the saver embeds the file named in slot 11.
-            item.Data[10] = open.FileName;
+            // The view reads the picture from slot 11, and the saver embeds the file named there.
             item.Data[11] = open.FileName;
             item.Data[22] = "1";
             item.Data[23] = "Solid";

@@ -194,9 +194,9 @@ namespace OBLELIX
         {
             // 0: ANN_XXX
             string annoId = item.Data[0];
-            // Unlike the other fields, index 10 is read with a plain indexer, so the data must
-            // already have at least 11 entries.
-            string imageValue = item.Data[10] ?? "";
+            // Unlike the other fields, index 11 (the picture's path, which the save embeds and
+            // rewrites) is read with a plain indexer, so the data must have at least 12 entries.
+            string imageValue = item.Data[11] ?? "";
             double annoAngle = double.TryParse(item.Data.ElementAtOrDefault(6), out var aa) ? aa : 0;
             var (topLeftX, topLeftY) = ParsePointString(
                 item.Data.ElementAtOrDefault(5),
