@@ -56,10 +56,10 @@ namespace OBLELIX
 
         #region Home tab: run
         /// <summary>
-        /// Runs the line calculation over the whole project. The run happens on the UI thread
-        /// because it refreshes tables and windows as it goes; Stop cancels it through _runCts.
+        /// Runs the line calculation over the whole project on a worker thread (it refreshes
+        /// tables and windows through the dispatcher as it goes); Stop cancels it through _runCts.
         /// </summary>
-        private void Run_Click(object sender, RoutedEventArgs e)
+        private async void Run_Click(object sender, RoutedEventArgs e)
         {
             if (_runCts != null)
                 return;
@@ -70,7 +70,8 @@ namespace OBLELIX
             AppendRunHeader("Run started", DateTime.Now);
             try
             {
-                calc.Run(AllItems, _runCts.Token);
+                var token = _runCts.Token;
+                await Task.Run(() => calc.Run(AllItems, token));
                 AppendRunHeader(_runCts.IsCancellationRequested ? "Run stopped" : "Run finished", DateTime.Now);
             }
             catch (Exception ex)
