@@ -10,8 +10,8 @@ namespace OBLELIX
     public partial class MainWindow
     {
         /// <summary>
-        /// Ctrl+V and the flowsheet menu. A pending cut pastes its own buffers; otherwise flowsheet
-        /// items on the Windows clipboard (written by Copy in this or another window) are loaded
+        /// Ctrl+V, the ribbon Paste and the flowsheet menu. A pending cut pastes its own buffers;
+        /// otherwise flowsheet items on the Windows clipboard (written by Copy in this or another window) are loaded
         /// into the copy buffers first, and the paste preview starts from those buffers.
         /// </summary>
         private void PasteCopiedItems()

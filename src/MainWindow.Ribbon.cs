@@ -20,7 +20,7 @@ namespace OBLELIX
         #region Home tab: clipboard
         private void Cut_Click(object sender, RoutedEventArgs e) => CutSelectedShapes();
         private void Copy_Click(object sender, RoutedEventArgs e) => CopySelectedShapes();
-        private void Paste_Click(object sender, RoutedEventArgs e) => StartPastePreview();
+        private void Paste_Click(object sender, RoutedEventArgs e) => PasteCopiedItems();
 
         /// <summary>
         /// Same deletes as the Delete key: the group first, then the single shape, connector or
