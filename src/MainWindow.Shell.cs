@@ -41,6 +41,7 @@ namespace OBLELIX
         {
             _userSettings = UserSettingsStore.Load();
             LoadQuickAccessToolbar();
+            HookQuickAccessItemOrderTracking();
             LoadRecentProjects();
             WireAiCommandCenter();
             _isFontEventReady = true;

@@ -19,5 +19,12 @@ namespace Fluent
             get => (Control)GetValue(TargetProperty);
             set => SetValue(TargetProperty, value);
         }
+
+        /// <summary>A click on the item also clicks its target, as the toolbar's copy of the target does.</summary>
+        protected override void OnClick()
+        {
+            base.OnClick();
+            Target?.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
+        }
     }
 }
