@@ -20,7 +20,7 @@ namespace OBLELIX
         #region Home tab: clipboard
         private void Cut_Click(object sender, RoutedEventArgs e) => CutSelectedShapes();
         private void Copy_Click(object sender, RoutedEventArgs e) => CopySelectedShapes();
-        private void Paste_Click(object sender, RoutedEventArgs e) => StartPastePreview();
+        private void Paste_Click(object sender, RoutedEventArgs e) => PasteCopiedItems();
 
         /// <summary>
         /// Same deletes as the Delete key: the group first, then the single shape, connector or
@@ -56,10 +56,10 @@ namespace OBLELIX
 
         #region Home tab: run
         /// <summary>
-        /// Runs the line calculation over the whole project. The run happens on the UI thread
-        /// because it refreshes tables and windows as it goes; Stop cancels it through _runCts.
+        /// Runs the line calculation over the whole project on a worker thread (it refreshes
+        /// tables and windows through the dispatcher as it goes); Stop cancels it through _runCts.
         /// </summary>
-        private void Run_Click(object sender, RoutedEventArgs e)
+        private async void Run_Click(object sender, RoutedEventArgs e)
         {
             if (_runCts != null)
                 return;
@@ -70,7 +70,8 @@ namespace OBLELIX
             AppendRunHeader("Run started", DateTime.Now);
             try
             {
-                calc.Run(AllItems, _runCts.Token);
+                var token = _runCts.Token;
+                await Task.Run(() => calc.Run(AllItems, token));
                 AppendRunHeader(_runCts.IsCancellationRequested ? "Run stopped" : "Run finished", DateTime.Now);
             }
             catch (Exception ex)
@@ -357,8 +358,7 @@ namespace OBLELIX
             item.Data[0] = id;
             item.Data[1] = "imag01";
             item.Data[5] = $"{Math.Round(left)}, {Math.Round(top)}";
-            // The view reads the picture from slot 10 and the saver embeds the file named in slot 11.
-            item.Data[10] = open.FileName;
+            // The view reads the picture from slot 11, and the saver embeds the file named there.
             item.Data[11] = open.FileName;
             item.Data[22] = "1";
             item.Data[23] = "Solid";
