@@ -255,7 +255,7 @@ namespace OBLELIX.Helpers
             // another obstacle adds that obstacle and searches again.
             for (int attempt = 0; attempt < 4; attempt++)
             {
-                if (!TrySearchAabbGraph(start, startDir, goal, arriveDir, source, routeGrid, outerDiameter, out List<Vector3> found))
+                if (!TrySearchAabbGraphInStages(start, startDir, goal, arriveDir, source, routeGrid, outerDiameter, debugLabel, out List<Vector3> found))
                     return false;
 
                 var missed = new List<Shape3DRenderer.AabbBox>();
@@ -278,14 +278,74 @@ namespace OBLELIX.Helpers
             return false;
         }
 
+        /// <summary>
+        /// The search in the stages the routing settings name: few-bend detours on a few axis
+        /// lines first (detour lines in one plane, then in two), then a relaxed search whose route
+        /// must still hold the minimum straights, then the full search, which a budget stop of the
+        /// relaxed search skips.
+        /// </summary>
+        private static bool TrySearchAabbGraphInStages(
+            Vector3 start, Vector3 startDir, Vector3 goal, Vector3 arriveDir,
+            List<Shape3DRenderer.AabbBox> source, float routeGrid, float outerDiameter,
+            string debugLabel, out List<Vector3> path)
+        {
+            if (AabbGraphUseFastCandidatePrecheck)
+            {
+                // One plane: the axis off the plane keeps only its start, goal and approach lines.
+                for (int flatAxis = 0; flatAxis < 3; flatAxis++)
+                {
+                    if (TrySearchAabbGraph(start, startDir, goal, arriveDir, source, routeGrid, outerDiameter,
+                            false, AabbGraphFastDetourValuesPerAxis, flatAxis, out path, out _))
+                        return true;
+                }
+                if (AabbGraphUseTwoPlaneFastCandidatePrecheck &&
+                    TrySearchAabbGraph(start, startDir, goal, arriveDir, source, routeGrid, outerDiameter,
+                        false, AabbGraphFastDetourValuesPerAxis, -1, out path, out _))
+                    return true;
+            }
+
+            if (AabbGraphUseRelaxedSearchFirst)
+            {
+                bool found = TrySearchAabbGraph(start, startDir, goal, arriveDir, source, routeGrid, outerDiameter,
+                    true, int.MaxValue, -1, out path, out bool budgetStop);
+                string reason = "";
+                if (found && IsAabbGraphPathMinStraightOk(path, outerDiameter, routeGrid, startDir, arriveDir, out reason))
+                    return true;
+                DbgAabbGraph(debugLabel, $"AABB GRAPH RELAXED found={found}, budgetStop={budgetStop}, reason={reason}");
+                if (budgetStop && AabbGraphSkipFallbackAfterBudgetStop)
+                {
+                    path = null;
+                    return false;
+                }
+            }
+
+            return TrySearchAabbGraph(start, startDir, goal, arriveDir, source, routeGrid, outerDiameter,
+                false, int.MaxValue, -1, out path, out _);
+        }
+
+        /// <summary>
+        /// One search over (axis line crossing, direction) states. A relaxed search holds no
+        /// minimum straights, and its first move may run against startDir unless
+        /// AabbGraphRelaxedSearchKeepsStartNoReverse. detourValues limits the obstacle lines of
+        /// each axis to about that many, and flatAxis (0..2, -1 none) keeps none on that axis;
+        /// every obstacle of source still blocks.
+        /// </summary>
         private static bool TrySearchAabbGraph(
             Vector3 start, Vector3 startDir, Vector3 goal, Vector3 arriveDir,
-            List<Shape3DRenderer.AabbBox> source, float routeGrid, float outerDiameter, out List<Vector3> path)
+            List<Shape3DRenderer.AabbBox> source, float routeGrid, float outerDiameter,
+            bool relaxed, int detourValues, int flatAxis,
+            out List<Vector3> path, out bool budgetStop)
         {
             path = null;
-            var xs = BuildAabbGraphAxisValues(start.X, goal.X, source, 0, outerDiameter, routeGrid);
-            var ys = BuildAabbGraphAxisValues(start.Y, goal.Y, source, 1, outerDiameter, routeGrid);
-            var zs = BuildAabbGraphAxisValues(start.Z, goal.Z, source, 2, outerDiameter, routeGrid);
+            budgetStop = false;
+            // Each obstacle gives two lines per axis, so the lines come from the detourValues / 2
+            // obstacles nearest the start-goal box.
+            var lineSource = detourValues < int.MaxValue
+                ? source.OrderBy(o => DistanceAabbCenterToSegmentBox(o, start, goal)).Take(detourValues / 2).ToList()
+                : source;
+            var xs = BuildAabbGraphAxisValues(start.X, goal.X, flatAxis == 0 ? null : lineSource, 0, outerDiameter, routeGrid);
+            var ys = BuildAabbGraphAxisValues(start.Y, goal.Y, flatAxis == 1 ? null : lineSource, 1, outerDiameter, routeGrid);
+            var zs = BuildAabbGraphAxisValues(start.Z, goal.Z, flatAxis == 2 ? null : lineSource, 2, outerDiameter, routeGrid);
             AddAabbGraphApproachAxisValues(xs, ys, zs, start, goal,
                 startDir.LengthSquared() > 1e-12f ? startDir : null,
                 arriveDir.LengthSquared() > 1e-12f ? arriveDir : null,
@@ -301,7 +361,8 @@ namespace OBLELIX.Helpers
             float bendCost = TangentLen(outerDiameter * ElbowRadiusFactor, MathF.PI / 2f) * 2f + routeGrid;
             float bendToBendMin = GetAabbGraphBendToBendCornerMin(outerDiameter);
             float endToBendMin = GetAabbGraphEndToBendCornerMin(outerDiameter);
-            var startState = new AabbGraphState(sx, sy, sz, (sbyte)MathF.Sign(startDir.X), (sbyte)MathF.Sign(startDir.Y), (sbyte)MathF.Sign(startDir.Z));
+            Vector3 firstDir = relaxed && !AabbGraphRelaxedSearchKeepsStartNoReverse ? Vector3.Zero : startDir;
+            var startState = new AabbGraphState(sx, sy, sz, (sbyte)MathF.Sign(firstDir.X), (sbyte)MathF.Sign(firstDir.Y), (sbyte)MathF.Sign(firstDir.Z));
             var open = new PriorityQueue<AabbGraphState, float>();
             var g = new Dictionary<AabbGraphState, float> { [startState] = 0f };
             // Length of the straight run that ends in each state; the run off the start stub has
@@ -316,7 +377,10 @@ namespace OBLELIX.Helpers
             {
                 if (closed.Count > AabbGraphMaxClosedNodes || open.Count > AabbGraphMaxOpenNodes ||
                     clock.ElapsedMilliseconds > AabbGraphMaxElapsedMs)
+                {
+                    budgetStop = true;
                     return false;
+                }
 
                 var cur = open.Dequeue();
                 if (!closed.Add(cur))
@@ -342,11 +406,11 @@ namespace OBLELIX.Helpers
                     Vector3 nextPos = ToAabbGraphPoint(next, xs, ys, zs);
                     float hop = (nextPos - curPos).Length();
                     bool turn = HasAabbGraphDir(cur) && Vector3.Dot(dir, curDir) < 0.99f;
-                    if (turn && run[cur] + 1e-4f < bendToBendMin)
+                    if (!relaxed && turn && run[cur] + 1e-4f < bendToBendMin)
                         continue;
                     float nextRun = turn || !HasAabbGraphDir(cur) ? hop : MathF.Min(float.MaxValue, run[cur] + hop);
                     bool turnAtGoal = atGoal && arriveDir.LengthSquared() > 1e-12f && Vector3.Dot(dir, arriveDir) < 0.99f;
-                    if (atGoal && nextRun + 1e-4f < (turnAtGoal ? bendToBendMin : endToBendMin) && (turn || turnAtGoal))
+                    if (!relaxed && atGoal && nextRun + 1e-4f < (turnAtGoal ? bendToBendMin : endToBendMin) && (turn || turnAtGoal))
                         continue;
                     float cost = g[cur] + hop;
                     if (turn)
