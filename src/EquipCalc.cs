@@ -144,7 +144,8 @@ namespace OBLELIX
             shp.Data[2140] = inConn.Data[128];
             shp.Data[2159] = outConn.Data[128];
             shp.Data[2142] = inConn.Data[334];
-            // The vapour values exist only on a Newtonian line.
+            // The vapour values exist only on a Newtonian line; for a node, Data[2134] and the other
+            // fields keep their previous values.
             if (outConn.Data[1].StartsWith("prli"))
             {
                 shp.Data[2134] = inConn.Data[146];

@@ -290,31 +290,7 @@ public partial class mvlvWindow : Window
 		if(outConn == null) return;
 
 		// 최신 연결 정보 가져오기
-		shp.Data[2131] = inConn.Data[114];
-		shp.Data[2151] = outConn.Data[113];
-		shp.Data[2133] = inConn.Data[130];
-		shp.Data[2152] = outConn.Data[130];
-		shp.Data[2135] = inConn.Data[112];
-		shp.Data[2154] = outConn.Data[112];
-		shp.Data[2136] = inConn.Data[127];
-		shp.Data[2155] = outConn.Data[127];
-		shp.Data[2140] = inConn.Data[128];
-		shp.Data[2159] = outConn.Data[128];
-		shp.Data[2142] = inConn.Data[334];
-
-		// The extra stream fields are copied only when the outlet connection is a line ("prli").
-		// For a node, Data[2134] and the other fields keep their previous values.
-		if(outConn.Data[1].StartsWith("prli"))
-		{
-			shp.Data[2134] = inConn.Data[146];
-			shp.Data[2137] = inConn.Data[152];
-			shp.Data[2138] = inConn.Data[143];
-			shp.Data[2139] = inConn.Data[144];
-			shp.Data[2141] = inConn.Data[145];
-			shp.Data[2153] = outConn.Data[146];
-			shp.Data[2156] = outConn.Data[148];
-			shp.Data[2160] = outConn.Data[145];
-		}
+		EquipCalc.CopyStreams(shp, inConn, outConn);
 
 		// SUMM
 		var inPressure_ = CalculationHelper.ToDouble(shp.Data.Count > 2131 ? shp.Data[2131] : "");
