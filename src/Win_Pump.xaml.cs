@@ -298,8 +298,8 @@ namespace OBLELIX
             if (IsEmptyInput(item.Data[1095]))
                 Errors.Add($"pumpE101");
 
-            // Pump111 - Power specified with Curve
-            if (Enumerable.Range(1193, 8).Any(i => !IsEmptyInput(item.Data[i])) && item.Data[1109] == "Curve")
+            // Pump111 - Curve mode with a curve coefficient that is not a number
+            if (Enumerable.Range(1193, 8).Any(i => !IsEmptyOrNullOrNumeric(item.Data[i])) && item.Data[1109] == "Curve")
                 Errors.Add($"pumpE111");
 
             // Pump999-m - Returns if there are no errors.
