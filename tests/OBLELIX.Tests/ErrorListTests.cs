@@ -23,9 +23,9 @@ public class ErrorListTests
 
         // Split on ',' as every reader does. 2D: text, background, foreground, state (a colour: it
         // replaces MainColor in the symbol XAML and colours the pipe), caption. 3D: text,
-        // background, foreground, render colour.
+        // background, foreground, render colour, caption.
         var colour = new Regex("^#([0-9A-F]{6}|[0-9A-F]{8})$", RegexOptions.IgnoreCase);
-        foreach (var (entries, count) in new[] { (list, 5), (list3D, 4) })
+        foreach (var (entries, count) in new[] { (list, 5), (list3D, 5) })
             foreach (var (code, value) in entries)
             {
                 string[] f = value.Split(',').Select(x => x.Trim()).ToArray();
