@@ -252,10 +252,11 @@ public static partial class Shape3DRenderer
     }
 
     /// <summary>
-    /// Nozzles of the connected slots 3..22. Vessels: allocation 1940+slot (Top, Middle, Bottom),
-    /// angle 900+slot (degrees from the plan axis), height 2010+slot above the bottom, radial
-    /// offset 1820+slot and projection 1840+slot. In-line items (valves, fittings, pumps): slot
-    /// order gives inlet end, outlet end, then branches.
+    /// Nozzles of the connected slots 3..22. Vessels: allocation 940+slot on hdru, hets, comp and
+    /// hexr (Top, Bottom, a side), 1940+slot on the others (Top, Middle, Bottom), angle 900+slot
+    /// (degrees from the plan axis), height 2010+slot above the bottom, radial offset 1820+slot and
+    /// projection 1840+slot. In-line items (valves, fittings, pumps): slot order gives inlet end,
+    /// outlet end, then branches.
     /// </summary>
     public static List<NozzleGeometry> BuildNozzles(DrawingItem item, List<DrawingItem> allItems)
     {
@@ -309,7 +310,8 @@ public static partial class Shape3DRenderer
             }
             else
             {
-                string alloc = Get(item, 1940 + slot).Trim();
+                bool sideAlloc = code.StartsWith("hdru") || code.StartsWith("hets") || code.StartsWith("comp") || code.StartsWith("hexr");
+                string alloc = Get(item, (sideAlloc ? 940 : 1940) + slot).Trim();
                 float ang = (F(item, 900 + slot, 0f) + rot) * MathF.PI / 180f;
                 var radial = new DxVector3(MathF.Cos(ang), 0f, MathF.Sin(ang));
                 float offset = F(item, 1820 + slot, 0f);

@@ -8,7 +8,8 @@ namespace OBLELIX.Tests;
 
 /// <summary>
 /// 3D helpers: box geometry of cylinders and turned blocks, the flange slot text, the obstacle and
-/// bounds registries keyed by tag, the placement of racks, and the paved ground cells around pits.
+/// bounds registries keyed by tag, the placement of racks and of a vessel's nozzles, and the paved
+/// ground cells around pits.
 /// </summary>
 public class Geometry3DTests
 {
@@ -158,6 +159,16 @@ public class Geometry3DTests
         var box = Combine(BuildShapeBody(Placed("rack01", 10, 20, 6, 12)).Select(p => p.Bounds));
         Near(new V(4, 0, 17), box.Min);
         Near(new V(16, 8, 23), box.Max);
+    }
+
+    [Fact]
+    public void BuildNozzles_HorizontalDrumTakesTheAllocationItsWindowWrites()
+    {
+        // The hdru window keeps nozzle 1's allocation in 943 (940 + slot 3).
+        var drum = Placed("hdru01", 0, 0);
+        drum.Data[3] = "iL-1";
+        drum.Data[943] = "Top";
+        Near(V.UnitY, Assert.Single(BuildNozzles(drum, new List<DrawingItem> { drum })).Dir);
     }
 
     private static float Area(IEnumerable<(float MinX, float MinZ, float MaxX, float MaxZ)> cells)
