@@ -189,7 +189,7 @@ namespace OBLELIX
             // The view is shrunk by 20 DIPs on each side, so a small loss at the edges still
             // counts as fully visible.
             var placement=AiVisiblePlacementArea();var visible=view;visible.Inflate(-20,-20);var complete=placement.Contains(visible);
-            return new{status=complete?"workspace_prepared":"workspace_view_incomplete",applied=true,sizeChanged,request=AiRectData(view),actual_visible=AiRectData(placement),final_zoom=AiNumber(currentZoom),message=complete?"Workspace prepared using PES size/refresh/zoom paths. Use fresh placement state; previous pipe/obstacle IDs are invalid. Get fresh ports before connecting.":"Size/zoom were applied but the requested view is not fully visible. Do not place yet; replan using actual_visible."};
+            return new{status=complete?"workspace_prepared":"workspace_view_incomplete",applied=true,changed=sizeChanged,request=AiRectData(view),actual_visible=AiRectData(placement),final_zoom=AiNumber(currentZoom),message=complete?"Workspace prepared using PES size/refresh/zoom paths. Use fresh placement state; previous pipe/obstacle IDs are invalid. Get fresh ports before connecting.":"Size/zoom were applied but the requested view is not fully visible. Do not place yet; replan using actual_visible."};
         }
     }
 }

@@ -127,11 +127,11 @@ namespace OBLELIX
                 // the candidate can set the result.
                 if (ReferenceEquals(pipe, attempt.Candidate))
                 {
-                    var checks = verification.GetType().GetProperty("pipe")?.GetValue(verification) as bool?;
-                    if (checks == true)
+                    var checks = verification.GetType().GetProperty("status")?.GetValue(verification) as string;
+                    if (checks == "connected")
                     {
                         initialVerification = verification;
-                        verifiedResult = new { status = "connected_initially_verified", pair, verification, nextAction = "Do not recreate this pair. Re-read the affected pipe. Repair only proven endpoints/path/selected attributes with atomic update_pipe, with expectedUpdatedAt, or restore the exact result of undo." };
+                        verifiedResult = new { status = "connected", pair, verification, nextAction = "Do not recreate this pair. Re-read the affected pipe. Repair only proven endpoints/path/selected attributes with atomic update_pipe, with expectedUpdatedAt, or restore the exact result of undo." };
                     }
                 }
             };

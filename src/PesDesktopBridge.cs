@@ -727,7 +727,7 @@ internal sealed class PesDesktopBridge
                 results.Add(new { index, item_id = id, status = success ? "moved" : "failed", attempt_count = attempts.Count, attempts = attempts.ToArray() });
                 if (success) moved++;
                 // The batch stops at the first failure. Moves already done are kept and the
-                // remaining ones are reported as skipped.
+                // remaining ones are reported as not_executed.
                 if (!success || finalState == null) { stopped = true; break; }
             }
         }
@@ -753,7 +753,7 @@ internal sealed class PesDesktopBridge
             requested_count = moves.Length,
             processed_count = results.Count,
             moved_count = moved,
-            skipped_count = moves.Length - results.Count,
+            not_executed = moves.Length - results.Count,
             failed_index = stopped ? results.Count - 1 : (int?)null,
             completed = !stopped && moved == moves.Length,
             results = results.ToArray(),
@@ -801,7 +801,7 @@ internal sealed class PesDesktopBridge
                 // Restored only when the native move reported failure, connections verified, and
                 // every member is back within 0.01 DIP of where it started.
                 bool restored = !wholeGroup && safetyVerified && plans.Select((p, n) => (actual[n].TopLeft - p.Before.TopLeft).Length <= 0.01).All(v => v);
-                return JsonSerializer.SerializeToElement(new { status = "shape_group_move_result", completed, moved_count = plans.Length,
+                return JsonSerializer.SerializeToElement(new { status = "shape_group_move_result", completed, requested = plans.Length,
                     verifications, uniform_translation = uniform,
                     existing_connections_and_paths_verified = safetyVerified,
                     restored, partial_changes_possible = !completed && !restored, retryable = false,

@@ -101,7 +101,7 @@ bool listed=resultStatus is"context"or"created"or"help"or"shape_batch_result"or"
 bool awaiting=!listed&&!(resultStatus=="opc_state"||resultStatus=="ui_control_none"||resultStatus=="ui_control_pending"||resultStatus=="ui_control_granted"||resultStatus=="ui_control_declined"||resultStatus=="ui_control_expired"||resultStatus=="ui_control_released"||resultStatus=="decision_pending"||resultStatus=="decision_answered"||resultStatus=="decision_cancelled");
 // For batch tools the error flag depends only on "completed" being JSON true. A missing flag or a
 // false one marks the result as an error, even if some items succeeded.
-if(resultStatus=="opc_pair_batch_result"||resultStatus=="delete_batch_result"||resultStatus=="anchor_reconnect_batch_result")awaiting=!(element.TryGetProperty("completed",out var completed)&&completed.ValueKind==JsonValueKind.True);
+if(resultStatus=="opc_pair_batch_result"||resultStatus=="delete_batch_result"||resultStatus=="anchor_reconnect_batch_result"||resultStatus=="shape_move_batch_result"||resultStatus=="shape_group_move_result")awaiting=!(element.TryGetProperty("completed",out var completed)&&completed.ValueKind==JsonValueKind.True);
 // The final result overwrites the "outcome_unknown" reservation, so an identical retry now replays
 // this result.
 var result=ToolResult(data,awaiting);if(reserved)_operations[operation]=(signature,result);Log("mcp_tool_result","PES 실행 결과 반환",new{Tool=name,Result=metadata});return result;}

@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Text.Json;
 using OBLELIX.Models;
 using Xunit;
@@ -6,7 +7,8 @@ namespace OBLELIX.Tests;
 
 /// <summary>
 /// Part ai: the single-holder execution lock, the activity-log wording of tool calls and replies,
-/// TSV quoting of workbook cells, the log viewer's number reading and the published MCP tool list.
+/// TSV quoting of workbook cells, the log viewer's number reading, the published MCP tool list and
+/// the host's error flag for a tool reply.
 /// </summary>
 public class AiTests
 {
@@ -113,5 +115,17 @@ public class AiTests
             // Every live tool is bound to the control session, except help and the session's start.
             Assert.Equal(name is not ("pes_get_help" or "pes_begin_control"), required.Contains("control_id"));
         }
+    }
+
+    // The host judges the move replies by their completed flag, as it does the other batch replies.
+    [Theory]
+    [InlineData("pes_move_shapes", "{\"status\":\"shape_move_batch_result\",\"completed\":true,\"not_executed\":0,\"results\":[]}")]
+    [InlineData("pes_move_shape_group", "{\"status\":\"shape_group_move_result\",\"completed\":true,\"requested\":2}")]
+    public async Task McpHost_CompletedMoveReplyIsNoError(string tool, string reply)
+    {
+        var host = new PesMcpHost((_, _, _) => Task.FromResult<object>(Json(reply)), _ => { });
+        var call = typeof(PesMcpHost).GetMethod("CallAsync", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        var result = await (Task<object>)call.Invoke(host, [tool, Json("{\"arguments\":{\"operation_id\":\"move-0001\"}}"), "1"])!;
+        Assert.False(JsonSerializer.SerializeToElement(result).GetProperty("isError").GetBoolean());
     }
 }
