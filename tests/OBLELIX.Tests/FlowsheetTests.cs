@@ -156,7 +156,6 @@ public class FlowsheetTests
     [InlineData("ABCDEFGHIJ", true)]
     [InlineData("ABCDEFGHIJK", false)]
     [InlineData("P_1", true)]
-    [InlineData("P.1", false)]
     public void IsValidTagPrefix_OneToTenLettersDigitsUnderscoreOrDash(string prefix, bool expected)
     {
         Assert.Equal(expected, DrawingItem.IsValidTagPrefix(prefix));

@@ -11,6 +11,7 @@ namespace OBLELIX.Tests;
 /// bounds registries keyed by tag, the placement of racks and of a vessel's nozzles, and the paved
 /// ground cells around pits.
 /// </summary>
+[Collection("ObstacleManager")]
 public class Geometry3DTests
 {
     private static void Near(V expected, V actual)

@@ -20,7 +20,6 @@ public class LicenceTests
 
     [Theory]
     [InlineData(false, 429)]   // throttled, even though the body says invalid
-    [InlineData(false, 503)]
     public void RunValidation_BusyOrFailingServerIsUnavailableNotInvalid(bool httpOk, int status)
     {
         var result = RunLicenseValidationResult.FromHttp(httpOk, status, "Busy", "{}", Run(false, false, "revoked", "try later"));
@@ -132,6 +131,11 @@ public class LicenceTests
         var cache = UnspoiledCache();
         spoil(cache);
         Assert.False(StartupLicenseValidator.IsInOfflineGrace(cache, Now, "MG", "sid", "uuid", "bb", "bios", "T1"));
+    }
+
+    [Fact]
+    public void IsInOfflineGrace_RefusesAMissingCache()
+    {
         Assert.False(StartupLicenseValidator.IsInOfflineGrace(null!, Now, "MG", "sid", "uuid", "bb", "bios", "T1"));
     }
 

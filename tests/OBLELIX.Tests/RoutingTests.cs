@@ -11,6 +11,7 @@ namespace OBLELIX.Tests;
 /// 3D pipe routing: a pipe from a vessel to a pump is led around the wall that stands between
 /// them, by the leg solver the pipe route runs for each leg.
 /// </summary>
+[Collection("ObstacleManager")]
 public class RoutingTests
 {
     private static DrawingItem Item(string kind, string code, string tag)

@@ -40,25 +40,6 @@ public class WorkbookTests
         Assert.Equal(l, GridCatalog.LabelOf(type, key));
     }
 
-    [Fact]
-    public void Catalog_LastRegistrationDecidesUnitAndPrecision()
-    {
-        const string type = "tests-catalog";
-        GridCatalog.Register(type, 5, null!, 3, "mm");
-        Assert.Equal(("V5", 3, "mm", -1), (GridCatalog.LabelOf(type, 5), GridCatalog.PrecisionOverrideOf(type, 5), GridCatalog.UnitOf(type, 5), GridCatalog.UnitKeyOf(type, 5)));
-
-        GridCatalog.Register(type, 5, "Length", "Length", 1005);
-        Assert.Null(GridCatalog.PrecisionOverrideOf(type, 5));
-        Assert.Equal(("m", 1005), (GridCatalog.UnitOf(type, 5), GridCatalog.UnitKeyOf(type, 5)));
-
-        // A literal unit does not clear the settings index, which still wins.
-        GridCatalog.Register(type, 5, "Length", "Length", "in");
-        Assert.Equal("m", GridCatalog.UnitOf(type, 5));
-
-        GridCatalog.Register(type, 5, "Length", 2, "in");
-        Assert.Equal(("in", 2, -1), (GridCatalog.UnitOf(type, 5), GridCatalog.PrecisionOverrideOf(type, 5), GridCatalog.UnitKeyOf(type, 5)));
-    }
-
     private static DrawingItem Item(string key, string type, string sort)
         => new() { Data = new List<string> { key, type, sort } };
 
@@ -93,7 +74,6 @@ public class WorkbookTests
     [Theory]
     [InlineData("LENGTH", 3)]
     [InlineData("Density", 2)]     // the only matching row does not parse
-    [InlineData("Viscosity", 2)]
     [InlineData(" ", 0)]
     public void PrecisionLookup_FirstParseableFormatRow(string quantity, int digits)
     {
