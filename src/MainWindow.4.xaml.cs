@@ -398,10 +398,8 @@ namespace OBLELIX
         // Connector Style
         public IReadOnlyList<double> ConnectorThicknessOption { get; } =
             OBLELIX.Helpers.StrokeStyleHelper.ThicknessOptions;
-        double _selectedConnectorThicknessOption = 2;
         public IReadOnlyList<string> ConnectorStyleOption { get; } =
             OBLELIX.Helpers.StrokeStyleHelper.StyleOptions;
-        string _selectedConnectorStyleOption = "Solid";
         Color _selectedConnectorColorOption = Colors.Black;
 
         // Datagrid style

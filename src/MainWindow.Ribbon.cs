@@ -94,16 +94,8 @@ namespace OBLELIX
         private void ReportSet_Click(object sender, RoutedEventArgs e) => SetReport_Click(sender, e);
         private void Report_Click(object sender, RoutedEventArgs e) => Print_Click(sender, e);
 
-        private void Manual_Click(object sender, RoutedEventArgs e)
-        {
-            var existing = Application.Current.Windows.OfType<manualWindow>().FirstOrDefault();
-            if (existing != null)
-            {
-                existing.Activate();
-                return;
-            }
-            new manualWindow { Owner = this }.Show();
-        }
+        private void Manual_Click(object sender, RoutedEventArgs e) =>
+            manualWindow.OpenManualPage(System.IO.Path.Combine("md", "000_Overview.md"), this);
 
         private void About_Click(object sender, RoutedEventArgs e) => ShowSettingsDialog(new aboutWindow(AllItems));
         private void License_Click(object sender, RoutedEventArgs e) => ShowSettingsDialog(new setLicenseWindow(AllItems));
@@ -258,8 +250,18 @@ namespace OBLELIX
         private void ConnectorSetting_Changed(object sender, SelectionChangedEventArgs e)
         {
             if (sender is not ComboBox combo || combo.SelectedItem == null) return;
-            if (double.TryParse(combo.SelectedItem.ToString(), out double thickness)) _selectedConnectorThickness = thickness;
-            else _selectedConnectorStyle = combo.SelectedItem.ToString();
+            // The choice goes to project slot 321 (thickness) or 323 (style), which new pipes copy.
+            if (double.TryParse(combo.SelectedItem.ToString(), out double thickness))
+            {
+                _selectedConnectorThickness = thickness;
+                AppSettings.GlobalProjectData.UserSetItem.Data[321] = combo.SelectedItem.ToString();
+            }
+            else
+            {
+                _selectedConnectorStyle = combo.SelectedItem.ToString();
+                AppSettings.GlobalProjectData.UserSetItem.Data[323] = _selectedConnectorStyle;
+            }
+            WinHelper.MarkDirty("Pipe line setting changed");
         }
 
         /// <summary>
@@ -270,6 +272,7 @@ namespace OBLELIX
         {
             if (_isLoadingPipeColorOption || string.IsNullOrWhiteSpace(SelectedPipeColorOption)) return;
             AppSettings.GlobalProjectData.UserSetItem.Data[320] = SelectedPipeColorOption;
+            ShowParameterRange();
             foreach (var name in AllItems.Where(i => i.Data[0].StartsWith("CON")).Select(i => i.Data[2]).Distinct().ToList())
                 ChangePipeColor(name);
             WinHelper.MarkDirty("Pipe color option changed");
@@ -299,6 +302,25 @@ namespace OBLELIX
         }
 
         private void TextBox_LostFocus2(object sender, KeyboardFocusChangedEventArgs e) => CommitParameterRange();
+
+        /// <summary>
+        /// Puts the stored "min,max,minColor,maxColor" of the current colour rule into the two
+        /// boxes, the two colour fields and their borders, which CommitParameterRange writes back.
+        /// A rule with no stored range shows empty boxes and the blue and red defaults.
+        /// </summary>
+        private void ShowParameterRange()
+        {
+            string key = AppSettings.GlobalProjectData.UserSetItem.Data[320]?.ToLower()?.Trim() ?? "";
+            string[] range = PropertyIndexMap.TryGetValue(key, out var indexes)
+                ? (AppSettings.GlobalProjectData.UserSetItem.Data[indexes.Hot] ?? "").Split(',') : [];
+            if (range.Length < 4) range = ["", "", "#0000FF", "#FF0000"];
+            MinimumParameterBox.Text = _minimumParameter = range[0];
+            MaximumParameterBox.Text = _maximumParameter = range[1];
+            _minimumParameterColor = range[2];
+            _maximumParameterColor = range[3];
+            MinimumColorBorder.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(range[2]));
+            MaximumColorBorder.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(range[3]));
+        }
 
         /// <summary>
         /// Writes the range of the current colour rule as "min,max,minColor,maxColor" into the

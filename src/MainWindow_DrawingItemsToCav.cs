@@ -262,6 +262,7 @@ namespace OBLELIX
             {
                 _isLoadingPipeColorOption = false;
             }
+            ShowParameterRange();
             ApplyCanvasSettings();
             DrawOuterBorderLine(); // Draw the final border
 
