@@ -373,6 +373,16 @@ namespace OBLELIX
             if (_buildCts?.IsCancellationRequested == true)
                 throw new OperationCanceledException();
 
+            if (IsPrintOn(1221))
+            {
+                prog.ReportTask("Creating Compressor summary...");
+                AddSection(doc, "Compressor", compR1VM);
+                prog.StepTask("Compressor summary completed", CountOrOne("comp"));
+            }
+
+            if (_buildCts?.IsCancellationRequested == true)
+                throw new OperationCanceledException();
+
             if (IsPrintOn(1223))
             {
                 prog.ReportTask("Creating Heater summary...");
