@@ -236,9 +236,7 @@ public partial class App : Application
             }
             else
             {
-                var newManual = new manualWindow();
-                newManual.Owner = Application.Current.MainWindow;
-                newManual.Show();
+                manualWindow.OpenManualPage(System.IO.Path.Combine("md", "000_Overview.md"), Application.Current.MainWindow);
             }
             e.Handled = true;
         }
