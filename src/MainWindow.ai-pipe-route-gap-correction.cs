@@ -145,7 +145,10 @@ namespace OBLELIX
                 FlowSheet.UpdateLayout();
                 // Verifies again after UpdateLayout so the rendered-path check sees the final
                 // geometry. A failure here reaches the catch with attempt.Verified set.
+                verifiedResult = null;
                 attempt.Verify(attempt.Candidate!);
+                if (verifiedResult == null)
+                    throw new PesPipeRejectedException("Final verification after layout failed.", "connection_not_verified");
                 return verifiedResult;
             }
             catch (Exception ex)
