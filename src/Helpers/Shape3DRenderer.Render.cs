@@ -251,12 +251,17 @@ public static partial class Shape3DRenderer
         return parts;
     }
 
+    private static readonly string[] SideFaces = { "Right", "Front", "Left", "Back" };
+
     /// <summary>
-    /// Nozzles of the connected slots 3..22. Vessels: allocation 940+slot on hdru, hets, comp and
-    /// hexr (Top, Bottom, a side), 1940+slot on the others (Top, Middle, Bottom), angle 900+slot
-    /// (degrees from the plan axis), height 2010+slot above the bottom, radial offset 1820+slot and
-    /// projection 1840+slot. In-line items (valves, fittings, pumps): slot order gives inlet end,
-    /// outlet end, then branches.
+    /// Nozzles of the connected slots 3..22. Vessels: the allocation in the column each kind's window
+    /// writes: 940+slot on hdru, hets, comp, a rectangular tank and a horizontal shell-and-tube or
+    /// kettle hexr (Top, Bottom, Front, Back, Right, Left), 880+slot (Right, Left) or 860+slot (Top,
+    /// Bottom) on a horizontal or vertical plate hexr, 1940+slot on the others (Top, Middle, Bottom).
+    /// Front, Back, Right and Left take the face across or along the plan axis (Right along it, Front
+    /// towards +Z unturned), turned with the item; Middle the angle 900+slot (degrees from the plan
+    /// axis). Height 2010+slot above the bottom, radial offset 1820+slot and projection 1840+slot.
+    /// In-line items (valves, fittings, pumps): slot order gives inlet end, outlet end, then branches.
     /// </summary>
     public static List<NozzleGeometry> BuildNozzles(DrawingItem item, List<DrawingItem> allItems)
     {
@@ -273,6 +278,12 @@ public static partial class Shape3DRenderer
                       code.StartsWith("bran") || code.StartsWith("batl") || code.StartsWith("flow") || code.StartsWith("redu") ||
                       code.StartsWith("pump");
         bool usedStart = false, usedEnd = false;
+        string sub = Get(item, 994).Trim();
+        bool vertical = Get(item, 995).Trim().Equals("Vertical", StringComparison.OrdinalIgnoreCase);
+        int allocAt = code.StartsWith("hexr") && sub.Equals("Plate", StringComparison.OrdinalIgnoreCase) ? (vertical ? 860 : 880)
+            : code.StartsWith("hdru") || code.StartsWith("hets") || code.StartsWith("comp") ||
+              (code.StartsWith("tank") && sub.Equals("Rectangular", StringComparison.OrdinalIgnoreCase)) ||
+              (code.StartsWith("hexr") && (!vertical || sub.Equals("Kettle", StringComparison.OrdinalIgnoreCase))) ? 940 : 1940;
 
         for (int slot = 3; slot <= 22 && slot < item.Data.Count; slot++)
         {
@@ -310,9 +321,9 @@ public static partial class Shape3DRenderer
             }
             else
             {
-                bool sideAlloc = code.StartsWith("hdru") || code.StartsWith("hets") || code.StartsWith("comp") || code.StartsWith("hexr");
-                string alloc = Get(item, (sideAlloc ? 940 : 1940) + slot).Trim();
-                float ang = (F(item, 900 + slot, 0f) + rot) * MathF.PI / 180f;
+                string alloc = Get(item, allocAt + slot).Trim();
+                int face = Array.FindIndex(SideFaces, f => f.Equals(alloc, StringComparison.OrdinalIgnoreCase));
+                float ang = ((face >= 0 ? face * 90f : F(item, 900 + slot, 0f)) + rot) * MathF.PI / 180f;
                 var radial = new DxVector3(MathF.Cos(ang), 0f, MathF.Sin(ang));
                 float offset = F(item, 1820 + slot, 0f);
                 var center = (bounds.Min + bounds.Max) * 0.5f;
@@ -329,7 +340,9 @@ public static partial class Shape3DRenderer
                 else
                 {
                     float halfX = (bounds.Max.X - bounds.Min.X) / 2f, halfZ = (bounds.Max.Z - bounds.Min.Z) / 2f;
-                    float reach = body.IsBox ? MathF.Min(halfX / MathF.Max(1e-3f, MathF.Abs(radial.X)), halfZ / MathF.Max(1e-3f, MathF.Abs(radial.Z)))
+                    float reach = face >= 0 ? (body.IsBox ? (face % 2 == 0 ? body.Size.X : body.Size.Z) / 2f
+                                                          : MathF.Max(body.Diameter / 2f, MathF.Abs(DxVector3.Dot(body.P2 - body.P1, radial)) / 2f))
+                                : body.IsBox ? MathF.Min(halfX / MathF.Max(1e-3f, MathF.Abs(radial.X)), halfZ / MathF.Max(1e-3f, MathF.Abs(radial.Z)))
                                              : MathF.Min(halfX, halfZ);
                     float y = F(item, 2001, 0f) + F(item, 2010 + slot, (bounds.Max.Y - bounds.Min.Y) / 2f);
                     basePt = new DxVector3(center.X, y, center.Z) + radial * reach;

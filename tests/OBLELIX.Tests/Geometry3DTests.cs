@@ -163,13 +163,28 @@ public class Geometry3DTests
     }
 
     [Fact]
-    public void BuildNozzles_HorizontalDrumTakesTheAllocationItsWindowWrites()
+    public void BuildNozzles_TakeTheAllocationItsWindowWritesOnTheMatchingFace()
     {
-        // The hdru window keeps nozzle 1's allocation in 943 (940 + slot 3).
+        // The hdru window keeps the allocation in 940 + slot; turned 90 degrees, Left is the drum's
+        // head at -Z (diameter 1, length 2 by default).
         var drum = Placed("hdru01", 0, 0);
+        drum.Data[996] = "90";
         drum.Data[3] = "iL-1";
         drum.Data[943] = "Top";
-        Near(V.UnitY, Assert.Single(BuildNozzles(drum, new List<DrawingItem> { drum })).Dir);
+        drum.Data[4] = "oL-2";
+        drum.Data[944] = "Left";
+        var nozzles = BuildNozzles(drum, new List<DrawingItem> { drum });
+        Near(V.UnitY, nozzles[0].Dir);
+        Near(-V.UnitZ, nozzles[1].Dir);
+        Near(new V(0, 0.5f, -1), nozzles[1].Base);
+
+        // A vertical shell-and-tube exchanger's window writes the allocation in 1940 + slot.
+        var hexr = Placed("hexr01", 0, 0);
+        hexr.Data[994] = "Shell and Tube";
+        hexr.Data[995] = "Vertical";
+        hexr.Data[3] = "iL-1";
+        hexr.Data[1943] = "Top";
+        Near(V.UnitY, Assert.Single(BuildNozzles(hexr, new List<DrawingItem> { hexr })).Dir);
     }
 
     private static float Area(IEnumerable<(float MinX, float MinZ, float MaxX, float MaxZ)> cells)
