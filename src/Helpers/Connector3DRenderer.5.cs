@@ -907,7 +907,7 @@ namespace OBLELIX.Helpers
         /// </summary>
         /// <param name="code"></param>
         /// <returns>16진수 RGB 문자열</returns>
-        private static string GetPipeRenderingColor(string code)
+        internal static string GetPipeRenderingColor(string code)
         {
             code = (code ?? "").Trim();
 

@@ -24,11 +24,13 @@ namespace OBLELIX.Helpers
             => Shape3DRenderer.TryParseFlangeSlot(text, out Vector3 pos, out _) ? pos : null;
 
         /// <summary>
-        /// Pipe colour Data[424], or the user colour Data[422] in the 3D colour mode "User Defined",
-        /// with the transparency percent of Data[501].
+        /// Pipe colour Data[424] (its run status colour, also in the 3D colour mode "Run Status"), or
+        /// the user colour Data[422] in "User Defined", the colour of its 3D code Data[533] in
+        /// "Rendering Status" while it has one; with the transparency percent of Data[501].
         /// </summary>
         public static bool TryCreatePipeDisplayMaterial(DrawingItem item, out Material material, out bool isTransparent)
-            => Shape3DRenderer.TryCreateDisplayMaterial(item, Shape3DRenderer.IsUserDefinedColorMode() ? 422 : 424, 501, out material, out isTransparent);
+            => Shape3DRenderer.TryCreateDisplayMaterial(item, Shape3DRenderer.DisplayColor(item, AppSettings.GlobalProjectData.UserSetItem.Data[262], 422, 424, 533, 424),
+                501, out material, out isTransparent);
 
         /// <summary>
         /// Draws the pipe from its saved path (Data[521]) with its elbows, end flanges and

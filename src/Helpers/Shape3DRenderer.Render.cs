@@ -417,21 +417,36 @@ public static partial class Shape3DRenderer
 
     // ---------------------------------------------------------------- materials
     /// <summary>
-    /// Shape colour Data[440], or the user colour Data[121] in the 3D colour mode "User Defined"
-    /// (settings Data[262]), with the transparency percent of Data[123].
+    /// Shape colour Data[440], or in the 3D colour mode (settings Data[262]) "User Defined" the user
+    /// colour Data[121], "Run Status" the run status colour Data[122], "Rendering Status" the colour
+    /// of its 3D code Data[439]; with the transparency percent of Data[123].
     /// </summary>
     public static bool TryCreateShapeDisplayMaterial(DrawingItem item, out Material material, out bool isTransparent)
-        => TryCreateDisplayMaterial(item, IsUserDefinedColorMode() ? 121 : 440, 123, out material, out isTransparent);
+        => TryCreateDisplayMaterial(item, DisplayColor(item, AppSettings.GlobalProjectData.UserSetItem.Data[262], 121, 122, 439, 440), 123, out material, out isTransparent);
 
-    internal static bool IsUserDefinedColorMode()
-        => string.Equals(AppSettings.GlobalProjectData.UserSetItem.Data[262]?.Trim(), "User Defined", StringComparison.OrdinalIgnoreCase);
+    /// <summary>
+    /// The colour the 3D colour mode takes from the item: the user colour, the run status colour
+    /// (from its errorlist.json entry), the colour of its first 3D code (field [3] of its
+    /// errorlist3D.json entry), or, in any other mode and while there is no 3D code, the default colour.
+    /// </summary>
+    internal static string DisplayColor(DrawingItem item, string mode, int userIndex, int runIndex, int codeIndex, int defaultIndex)
+    {
+        string code = Get(item, codeIndex).Split(',')[0].Trim();
+        return (mode ?? "").Trim().ToLowerInvariant() switch
+        {
+            "user defined" => Get(item, userIndex),
+            "run status" => Get(item, runIndex),
+            "rendering status" when code.Length > 0 && code != "<empty>" => Connector3DRenderer.GetPipeRenderingColor(code),
+            _ => Get(item, defaultIndex)
+        };
+    }
 
-    internal static bool TryCreateDisplayMaterial(DrawingItem item, int colorIndex, int transparencyIndex,
+    internal static bool TryCreateDisplayMaterial(DrawingItem item, string colorText, int transparencyIndex,
         out Material material, out bool isTransparent)
     {
         material = null;
         isTransparent = false;
-        string colorText = Get(item, colorIndex).Trim();
+        colorText = colorText.Trim();
         if (string.IsNullOrEmpty(colorText) || colorText == "<empty>")
             return false;
         System.Windows.Media.Color color;

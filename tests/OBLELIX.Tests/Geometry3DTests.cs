@@ -8,8 +8,8 @@ namespace OBLELIX.Tests;
 
 /// <summary>
 /// 3D helpers: box geometry of cylinders and turned blocks, the flange slot text, the obstacle and
-/// bounds registries keyed by tag, the placement of racks and of a vessel's nozzles, and the paved
-/// ground cells around pits.
+/// bounds registries keyed by tag, the placement of racks and of a vessel's nozzles, the colour the
+/// 3D colour modes take, and the paved ground cells around pits.
 /// </summary>
 [Collection("ObstacleManager")]
 public class Geometry3DTests
@@ -185,6 +185,20 @@ public class Geometry3DTests
         hexr.Data[3] = "iL-1";
         hexr.Data[1943] = "Top";
         Near(V.UnitY, Assert.Single(BuildNozzles(hexr, new List<DrawingItem> { hexr })).Dir);
+    }
+
+    [Fact]
+    public void DisplayColor_StatusModesTakeTheRunStatusOrThe3DCodeColour()
+    {
+        // The shipped 3D error list, as the main window loads it: a collision renders in #FFCC00.
+        typeof(AppSettings).GetProperty(nameof(AppSettings.ErrorMessages3D))!.SetValue(null, System.Text.Json.JsonSerializer
+            .Deserialize<Dictionary<string, string>>(File.ReadAllText(CalcTests.RepoFile("src", "Data", "errorlist3D.json"))));
+        var shape = Placed("vdru01", 0, 0);
+        shape.Data[122] = "#FF00FF00";
+        shape.Data[439] = ShapeCrashStatusId;
+        shape.Data[440] = "#FF808080";
+        Assert.Equal("#FF00FF00", DisplayColor(shape, "Run Status", 121, 122, 439, 440));
+        Assert.Equal("#FFCC00", DisplayColor(shape, "Rendering Status", 121, 122, 439, 440));
     }
 
     private static float Area(IEnumerable<(float MinX, float MinZ, float MaxX, float MaxZ)> cells)
