@@ -25,6 +25,7 @@ namespace OBLELIX.Helpers
         private const int Index521_SavedPipePathPoint = 521;
         private const int Index522_WayPointSpools = 522;
         private const int Index533_RenderingStatus = 533;
+        private const int Index534_RenderingStatusColor = 534;
         /// <summary>Colliding item tags of the pipe (JSON list), read back by the pipe window as Data[535].</summary>
         private const int Index535_SavedPipePathPoint = 535;
 

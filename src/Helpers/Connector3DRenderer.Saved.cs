@@ -432,13 +432,15 @@ namespace OBLELIX.Helpers
 
         /// <summary>
         /// Render status of the pipe in Data[533]: no saved route gives the fail id, a collision or
-        /// a leg drawn through obstacles ("...crash" kind) the crash id, else "&lt;empty&gt;".
+        /// a leg drawn through obstacles ("...crash" kind) the crash id, else "&lt;empty&gt;"; its
+        /// colour (field [3] of the code's errorlist3D.json entry) in Data[534], which the flowsheet's
+        /// Rendering Status rule paints.
         /// </summary>
         private static void CheckConnectorRenderingStatus(DrawingItem pipe, bool hasAabbCrash)
         {
             if (pipe?.Data == null)
                 return;
-            while (pipe.Data.Count <= Index533_RenderingStatus) pipe.Data.Add("");
+            while (pipe.Data.Count <= Index534_RenderingStatusColor) pipe.Data.Add("");
 
             bool routed = TryGetSavedPipePath(pipe, out _);
             bool crashKind = false;
@@ -458,6 +460,8 @@ namespace OBLELIX.Helpers
             pipe.Data[Index533_RenderingStatus] = !routed ? PipeRouteFailStatusId
                 : hasAabbCrash || crashKind ? PipeCrashStatusId
                 : "<empty>";
+            pipe.Data[Index534_RenderingStatusColor] = pipe.Data[Index533_RenderingStatus] == "<empty>"
+                ? "<empty>" : GetPipeRenderingColor(pipe.Data[Index533_RenderingStatus]);
         }
 
         private static Material CreatePipeMaterial(DrawingItem pipe, bool ignoreCrash, out bool transparent)

@@ -9,7 +9,8 @@ namespace OBLELIX.Tests;
 
 /// <summary>
 /// 3D pipe routing: a pipe from a vessel to a pump is led around the wall that stands between
-/// them, by the leg solver the pipe route runs for each leg.
+/// them, by the leg solver the pipe route runs for each leg; a pipe without a route gets the
+/// route-fail status and its colour.
 /// </summary>
 [Collection("ObstacleManager")]
 public class RoutingTests
@@ -90,5 +91,15 @@ public class RoutingTests
             var seg = new AabbBox(V.Min(path[i], path[i + 1]) - new V(outer / 2f), V.Max(path[i], path[i + 1]) + new V(outer / 2f));
             Assert.False(Intersects(seg, wall), $"segment {i} crosses the wall");
         }
+    }
+
+    [Fact]
+    public void RenderingStatus_WritesTheCodesColourForTheFlowsheet()
+    {
+        // A pipe with no saved route: 533 takes the route-fail code, 534 its render colour.
+        var pipe = Item("CON", "prli01", "L-9");
+        Connector3DRenderer.RefreshConnectorRenderingStatusOnly(pipe);
+        Assert.Equal(Connector3DRenderer.PipeRouteFailStatusId, pipe.Data[533]);
+        Assert.Equal("#FF6565", pipe.Data[534]);
     }
 }
