@@ -22,7 +22,8 @@ namespace OBLELIX
 
             // コネクタ名に対応する全要素を削除
             foreach (var line in FlowSheet.Children.OfType<UIElement>()
-                .Where(e => e is Line ln && (string)ln.GetValue(FrameworkElement.NameProperty) == connName || // Line
+                .Where(e => e is Shape s && s.Tag is DrawingItem d && IsDrawable2DConnector(d) && string.Equals(d.Data[2], connName, StringComparison.OrdinalIgnoreCase) || // paths and end marks DrawConnectorPath tags with the pipe
+                            e is Line ln && (string)ln.GetValue(FrameworkElement.NameProperty) == connName || // Line
                             e is Ellipse ellipse && (string)ellipse.GetValue(FrameworkElement.NameProperty) == connName || // Ellipse
                             e is Polygon polygon && (string)polygon.GetValue(FrameworkElement.NameProperty) == connName || // Polygon
                             e is System.Windows.Shapes.Path path && (string)path.GetValue(FrameworkElement.NameProperty) == connName || // Path
