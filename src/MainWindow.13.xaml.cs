@@ -536,6 +536,15 @@ namespace OBLELIX
                 Content = context.View
             };
             context.Document = document;
+            // A click on the sheet's tab makes it the active sheet, as a press inside it does;
+            // activations that the code makes itself find the sheet already active.
+            document.IsActiveChanged += (_, __) =>
+            {
+                if (document.IsActive && !_suppressFlowSheetActivation && !ReferenceEquals(_activeFlowSheetContext, context))
+                {
+                    SwitchFlowSheet(sheet.Id);
+                }
+            };
             _flowSheetContexts.Add(sheet.Id, context);
             WireFlowSheetView(context);
 
