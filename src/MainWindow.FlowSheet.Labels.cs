@@ -242,7 +242,7 @@ namespace OBLELIX
         #region Line annotation handles
         /// <summary>
         /// A selected line annotation: it becomes the current annotation and the ribbon shows its
-        /// line style, thickness, colour and transparency.
+        /// line style, thickness, colour, transparency and end styles.
         /// </summary>
         private void HandleLineSelected(Grid lineGrid, Line mainLine)
         {
@@ -271,6 +271,8 @@ namespace OBLELIX
                 SelectedLineColorAnno = Colors.Black;
             }
             LineTransparency = double.TryParse(item.Data[28], out double transparency) ? transparency : 0;
+            SymbolWindow.SelectLineMarkerComboItem(LeftArrowStyleCombo, LineArrowCodes(item)[0]);
+            SymbolWindow.SelectLineMarkerComboItem(RightArrowStyleCombo, LineArrowCodes(item)[1]);
             _suppressFontEvents = false;
             SyncAnnoColorHighlight("line");
         }
@@ -393,8 +395,9 @@ namespace OBLELIX
 
         /// <summary>
         /// Keeps the other lines of a line annotation (the wide transparent hit line) on the main
-        /// line. No arrow style is stored with line annotations in this build, so no arrowheads
-        /// are drawn.
+        /// line, and draws the heads its item keeps in slot 25: the start's and the end's marker
+        /// code, as the line preset's "NN" (none, none), drawn and sized from the line width by
+        /// the symbol editor's line marker code.
         /// </summary>
         private void UpdateLineArrows(Grid lineGrid, Line mainLine)
         {
@@ -408,7 +411,13 @@ namespace OBLELIX
                 line.X2 = mainLine.X2;
                 line.Y2 = mainLine.Y2;
             }
+
+            string codes = LineArrowCodes(AllItems.FirstOrDefault(i => i.Data.Count > 25 && Equals(i.Data[0], lineGrid.Tag)));
+            SymbolWindow.UpdateLineMarkers(lineGrid, mainLine, codes[0], codes[1]);
         }
+
+        // Slot 25 of a line annotation, padded with 'N' (no head) to a code for each end.
+        private static string LineArrowCodes(DrawingItem item) => (item?.Data[25] ?? "") + "NN";
 
         /// <summary>
         /// Fits the line annotation's grid around its line again, with the same margin

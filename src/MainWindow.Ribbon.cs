@@ -351,9 +351,13 @@ namespace OBLELIX
         private void LeftArrowStyleCombo_SelectionChanged(object sender, SelectionChangedEventArgs e) => RefreshSelectedLineArrows();
         private void RightArrowStyleCombo_SelectionChanged(object sender, SelectionChangedEventArgs e) => RefreshSelectedLineArrows();
 
+        // The two combos' marker codes (item tags) go into slot 25 of the selected line, start's
+        // first, where UpdateLineArrows reads them.
         private void RefreshSelectedLineArrows()
         {
-            if (_suppressFontEvents || _selectedLineGridAnno == null || _selectedLineMainAnno == null) return;
+            if (_suppressFontEvents || _selectedLineGridAnno == null || _selectedLineMainAnno == null || _selectedLineItemAnno == null) return;
+            static string Code(ComboBox combo) => (combo.SelectedItem as ComboBoxItem)?.Tag as string ?? "N";
+            _selectedLineItemAnno.Data[25] = Code(LeftArrowStyleCombo) + Code(RightArrowStyleCombo);
             UpdateLineArrows(_selectedLineGridAnno, _selectedLineMainAnno);
             WinHelper.MarkDirty("Annotation arrow changed");
         }

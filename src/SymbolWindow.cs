@@ -324,7 +324,7 @@ namespace OBLELIX
             // Markers are rebuilt only after the new endpoints are set, because their positions
             // and directions are taken from X1/Y1/X2/Y2.
             if (lineState != null)
-                UpdateLineMarkers(surface, line, lineState);
+                UpdateLineMarkers(surface, line, lineState.LineStartMarker, lineState.LineEndMarker);
         }
 
         private static Shape? CreateLineMarkerShape(System.Windows.Shapes.Line line, double size, char code, bool isStart)
@@ -412,7 +412,7 @@ namespace OBLELIX
             return null;
         }
 
-        private static void UpdateLineMarkers(Canvas surface, System.Windows.Shapes.Line line, ComponentTransformState state)
+        internal static void UpdateLineMarkers(Panel surface, System.Windows.Shapes.Line line, char startCode, char endCode)
         {
             // Old markers are removed by their tag prefix before new ones are added, so repeated
             // updates never stack duplicate markers on the surface. ToList copies the matches
@@ -426,8 +426,8 @@ namespace OBLELIX
             // The marker size is at least 1 so a very thin line still shows a visible marker. Here
             // the thickness factor is not floored at 0.1, unlike the padding calculation.
             var markerSize = Math.Max(1.0, line.StrokeThickness * LineMarkerSizeFactor);
-            var startMarker = CreateLineMarkerShape(line, markerSize, state.LineStartMarker, isStart: true);
-            var endMarker = CreateLineMarkerShape(line, markerSize, state.LineEndMarker, isStart: false);
+            var startMarker = CreateLineMarkerShape(line, markerSize, startCode, isStart: true);
+            var endMarker = CreateLineMarkerShape(line, markerSize, endCode, isStart: false);
 
             if (startMarker != null) surface.Children.Add(startMarker);
             if (endMarker != null) surface.Children.Add(endMarker);
@@ -465,7 +465,7 @@ namespace OBLELIX
             MarkSymbolDirty();
         }
 
-        private static void SelectLineMarkerComboItem(ComboBox combo, char code)
+        internal static void SelectLineMarkerComboItem(ComboBox combo, char code)
         {
             foreach (var item in combo.Items.OfType<ComboBoxItem>())
             {

@@ -682,7 +682,8 @@ namespace OBLELIX.Models
                 newItem.Data[22] = "2"; // Border Thickness
                 newItem.Data[23] = "Solid"; // Border Style
                 newItem.Data[24] = "#FF000000"; // Border Color
-                // Slot 25 is set only for the line preset.
+                // Slot 25 is set only for the line preset: the start's and end's arrow style (N: none),
+                // which UpdateLineArrows draws.
                 newItem.Data[25] = "NN";
                 newItem.Data[28] = "0"; //Rotate Angle
 
