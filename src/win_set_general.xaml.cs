@@ -200,6 +200,8 @@ namespace OBLELIX
         {
             if (sender is System.Windows.Controls.TextBox tb)
             {
+                // As in TextBox_LostFocus2: SaveMinorData reads only the view model.
+                tb.GetBindingExpression(System.Windows.Controls.TextBox.TextProperty)?.UpdateSource();
                 String sendertag = tb.Text?.Trim() ?? "";
                 String previoustag = "";
                 switch (((FrameworkElement)sender).Name)
