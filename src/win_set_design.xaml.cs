@@ -265,8 +265,9 @@ namespace OBLELIX
             if (string.Equals(sourceType, "hexr", StringComparison.OrdinalIgnoreCase)) return tableSetWindow.HexrPropertyAddresses;
             if (string.Equals(sourceType, "hets", StringComparison.OrdinalIgnoreCase)) return tableSetWindow.HetsPropertyAddresses;
             if (string.Equals(sourceType, "prnn", StringComparison.OrdinalIgnoreCase)) return tableSetWindow.PrnnPropertyAddresses;
-            // Any type not matched above uses the Prli address list. This includes "prli", "pump"
-            // and unknown strings.
+            if (string.Equals(sourceType, "pump", StringComparison.OrdinalIgnoreCase)) return tableSetWindow.PumpPropertyAddresses;
+            // Any type not matched above uses the Prli address list. This includes "prli" and
+            // unknown strings.
             return tableSetWindow.PrliPropertyAddresses;
         }
 
@@ -277,7 +278,8 @@ namespace OBLELIX
             if (string.Equals(sourceType, "prnn", StringComparison.OrdinalIgnoreCase)) return "Pipe Summary - Non-newtonian";
             if (string.Equals(sourceType, "hexr", StringComparison.OrdinalIgnoreCase)) return "Heat Exchanger Summary";
             if (string.Equals(sourceType, "hets", StringComparison.OrdinalIgnoreCase)) return "Heater Summary";
-            // Any type not matched above gets the Newtonian pipe name, including "pump".
+            if (string.Equals(sourceType, "pump", StringComparison.OrdinalIgnoreCase)) return "Pump Summary";
+            // Any type not matched above gets the Newtonian pipe name.
             return "Pipe Summary - Newtonian";
         }
 
