@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
@@ -76,6 +77,17 @@ namespace OBLELIX
 
         internal void PickDataGridColor_Click(object sender, RoutedEventArgs e) =>
             PickProjectColor(sender, 316, color => _selectedDataGridColor = color, "Table text color option changed");
+
+        // The B, I and U toggles keep "true" or "false" in the project slot their Tag names:
+        // 203..205 equipment labels, 303..305 pipe labels, 313..315 tables.
+        internal void ToggleProjectStyle_Click(object sender, RoutedEventArgs e)
+        {
+            if (sender is not ToggleButton { Tag: string slot } toggle)
+                return;
+
+            AppSettings.GlobalProjectData.UserSetItem.Data[int.Parse(slot)] = toggle.IsChecked == true ? "true" : "false";
+            WinHelper.MarkDirty("Label style option changed");
+        }
 
         // Copies project slots first.. onto item slots target.. for count slots.
         private static void CopyProjectSlots(DrawingItem item, int first, int target, int count)

@@ -1,5 +1,7 @@
+using OBLELIX.Models;
 using System;
 using System.Windows;
+using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 
 namespace OBLELIX
@@ -25,6 +27,9 @@ namespace OBLELIX
             // Bindings resolve against the main window rather than this dialog, so the options
             // shown are the live project values.
             DataContext = _mainWindow;
+            // Each B, I and U toggle shows the project slot its Tag names, the slot it stores.
+            foreach (ToggleButton toggle in new[] { EquipLabelBold, EquipLabelItalic, EquipLabelUnderline, LineLabelBold, LineLabelItalic, LineLabelUnderline, DataGridBold, DataGridItalic, DataGridUnderline })
+                toggle.IsChecked = string.Equals(AppSettings.GlobalProjectData.UserSetItem.Data[int.Parse((string)toggle.Tag)], "true", StringComparison.OrdinalIgnoreCase);
             // Runs after InitializeComponent because the tab fields are only assigned once the
             // XAML has loaded.
             SelectSection(initialSection);
@@ -87,6 +92,11 @@ namespace OBLELIX
         private void PickDataGridColor_Click(object sender, RoutedEventArgs e)
         {
             _mainWindow.PickDataGridColor_Click(sender, e);
+        }
+
+        private void StyleToggle_Click(object sender, RoutedEventArgs e)
+        {
+            _mainWindow.ToggleProjectStyle_Click(sender, e);
         }
 
         private void ApplyAllEquipmentAsOption_Click(object sender, RoutedEventArgs e)
