@@ -1386,6 +1386,7 @@ namespace OBLELIX.Models
                 item.OpcConnectedItemName = "<empty>";
                 item.OpcToSheetId = "";
                 item.OpcFromSheetId = "";
+                item.Data[409] ??= string.IsNullOrWhiteSpace(AppSettings.GlobalProjectData.UserSetItem.Data[229]) || string.Equals(AppSettings.GlobalProjectData.UserSetItem.Data[229], "visible", System.StringComparison.OrdinalIgnoreCase) ? "show" : "hide";
                 item.Data[419] ??= string.IsNullOrWhiteSpace(AppSettings.GlobalProjectData.UserSetItem.Data[973]) || string.Equals(AppSettings.GlobalProjectData.UserSetItem.Data[973], "invisible", System.StringComparison.OrdinalIgnoreCase) ? "hide" :"show";
                 item.Data[440] = "#FF204C8C";
                 item.Data[1091] = "opccN101";
