@@ -35,7 +35,8 @@ namespace OBLELIX
 
         /// <summary>
         /// Work deferred until the window is shown: the saved user settings (quick access toolbar,
-        /// recent projects and backups) and the AI status panel.
+        /// recent projects and backups) and the AI status panel, switched ON as the AI toggle does
+        /// when the last connection left its resume flag.
         /// </summary>
         private void MainWindow_Loaded(object sender, RoutedEventArgs e)
         {
@@ -44,6 +45,8 @@ namespace OBLELIX
             HookQuickAccessItemOrderTracking();
             LoadRecentProjects();
             WireAiCommandCenter();
+            if (PesMcpSettings.ResumeEnabled)
+                SetAiControlMode("ON");
         }
 
         public enum TableVariableProfile { Table, QuickView }

@@ -56,8 +56,8 @@ namespace OBLELIX
             _aiWindowsUserCheckTimer.Interval = TimeSpan.FromMilliseconds(350);
             _aiWindowsUserCheckTimer.Tick += AiWindowsUserCheckTimer_Tick;
 
-            // The panel starts in the OFF state. The bridge is not started until the user switches
-            // AI on.
+            // The panel starts in the OFF state. The bridge is not started until AI is switched
+            // on (by the user, or by MainWindow_Loaded when the resume flag is set).
             SetAiPanelState("OFF", "AI 연결 끔", "OFF", isBusy: false);
             AppendAiActivityLog("AI command center initialized. AgentBridge starts only after AI ON.");
         }
