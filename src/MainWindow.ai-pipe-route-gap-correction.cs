@@ -144,7 +144,7 @@ namespace OBLELIX
                 CheckAiPipeSnapshot(s);
                 FlowSheet.UpdateLayout();
                 // Verifies again after UpdateLayout so the rendered-path check sees the final
-                // geometry. A failure here reaches the catch with attempt.Verified set.
+                // geometry. A failure here reaches the catch with initialVerification set.
                 verifiedResult = null;
                 attempt.Verify(attempt.Candidate!);
                 if (verifiedResult == null)
@@ -156,7 +156,7 @@ namespace OBLELIX
                 // Once the candidate has passed its initial verification, nothing is rolled back.
                 // The pipe stays on the sheet, and the error names it so the caller can repair it
                 // instead of creating a second one.
-                if (attempt.Verified)
+                if (initialVerification != null)
                     throw new PesPipeExecutionException("connected_update_failed", "Pipe " + PipeData(attempt.Candidate!, 2) + " (" + attempt.Candidate!.Id + ") was initially verified; a subsequent native update or final verification failed: " + ex.Message, true, ex);
                 var cleanupErrors = new List<Exception>();
                 var candidate = attempt.Candidate;
