@@ -26,9 +26,7 @@ namespace OBLELIX.Models
                     : CalculationHelper.ToDouble(connectorItem.Data[362]).ToString();
             }
 
-            // Design flow is the flow plus a percentage margin. For example, 100 with a 10 %
-            // margin gives 110. A zero flow leaves the cell blank.
-            connectorItem.Data[130] = CalculationHelper.ToDouble(connectorItem.Data[125]) != 0 ? (CalculationHelper.ToDouble(connectorItem.Data[125]) * (1 + CalculationHelper.ToDouble(connectorItem.Data[126]) / 100)).ToString() : "";
+            prnnRatesAndPhase(connectorItem);
             connectorItem.Data[302] = CalculationHelper.ToDouble(connectorItem.Data[256]).ToString();
             connectorItem.Data[303] = CalculationHelper.ToDouble(connectorItem.Data[257]).ToString();
             connectorItem.Data[307] = CalculationHelper.ToDouble(connectorItem.Data[259]).ToString();
@@ -36,9 +34,6 @@ namespace OBLELIX.Models
             // Converts the diameter from metres to inches (÷0.0254). The fitting and reducer
             // formulas below expect inches. For example, 0.1 m gives 3.937 in.
             connectorItem.Data[220] = CalculationHelper.ToDouble(connectorItem.Data[122]) != 0 ? (CalculationHelper.ToDouble(connectorItem.Data[122]) / 0.0254).ToString() : "";
-            // The phase is set to "LIQUID" whenever the design flow is non-zero, otherwise to
-            // "Error". The branches below key off this value.
-            connectorItem.Data[110] = CalculationHelper.ToDouble(connectorItem.Data[130]) != 0 ? "LIQUID" : "Error";
             // Reducer contraction K scaled by the reducer count. It is blank when the count is
             // zero.
             connectorItem.Data[304] = CalculationHelper.ToDouble(connectorItem.Data[258]) == 0
@@ -201,6 +196,20 @@ namespace OBLELIX.Models
             // Pressure drop per 100 length units of the equivalent length. It is left blank unless
             // the phase is exactly "LIQUID". A zero equivalent length gives infinity or NaN.
             connectorItem.Data[149] = connectorItem.Data[142] == "Laminar" ? connectorItem.Data[146] : connectorItem.Data[147];
+        }
+
+        /// <summary>
+        /// Margined rate (130) and the phase (110) it gives; the Run gives every pipe these before
+        /// its first round too, as prliRatesAndPhase does for prli.
+        /// </summary>
+        private void prnnRatesAndPhase(DrawingItem connectorItem)
+        {
+            // Design flow is the flow plus a percentage margin. For example, 100 with a 10 %
+            // margin gives 110. A zero flow leaves the cell blank.
+            connectorItem.Data[130] = CalculationHelper.ToDouble(connectorItem.Data[125]) != 0 ? (CalculationHelper.ToDouble(connectorItem.Data[125]) * (1 + CalculationHelper.ToDouble(connectorItem.Data[126]) / 100)).ToString() : "";
+            // The phase is set to "LIQUID" whenever the design flow is non-zero, otherwise to
+            // "Error". The branches of prnnCalculations2 key off this value.
+            connectorItem.Data[110] = CalculationHelper.ToDouble(connectorItem.Data[130]) != 0 ? "LIQUID" : "Error";
         }
     }
 }

@@ -51,11 +51,13 @@ namespace OBLELIX.Models
                 if (prlinn.Data[1].StartsWith("prli"))
                 {
                     prliCalculations1(prlinn); // Calculations performed on PRLI only.
+                    prliRatesAndPhase(prlinn); // Rates and phase before the first round: Head/Curve pumps and compressors read them.
                 }
 
                 if (prlinn.Data[1].StartsWith("prnn"))
                 {
                     prnnCalculations1(prlinn); // Calculations performed on PRNN only.
+                    prnnRatesAndPhase(prlinn); // Rates and phase before the first round: Head/Curve pumps and compressors read them.
                 }
 
                 prlinn.Data[148] = "<empty>"; // Default 0 → <empty>

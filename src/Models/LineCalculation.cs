@@ -20,13 +20,7 @@ namespace OBLELIX.Models
                 ? ToDouble(connectorItem.Data[118]).ToString()
                 : (connectorItem.Data[362] == "<empty>" ? "<empty>" : ToDouble(connectorItem.Data[362]).ToString());
 
-                // Adds a percentage margin to the base rate, e.g. 1000 with a 10 % margin gives
-                // 1000 * 1.10 = 1100. A zero base rate leaves the field blank, so the phase test
-                // below sees no liquid.
-                connectorItem.Data[130] = ToDouble(connectorItem.Data[125]) == 0 ? "" : (ToDouble(connectorItem.Data[125]) * (1 + ToDouble(connectorItem.Data[126]) / 100)).ToString();
-                // Same margin rule as the liquid rate above. A blank result here means no vapor
-                // for the phase test.
-                connectorItem.Data[146] = ToDouble(connectorItem.Data[140]) == 0 ? "" : (ToDouble(connectorItem.Data[140]) * (1 + ToDouble(connectorItem.Data[141]) / 100)).ToString();
+                prliRatesAndPhase(connectorItem);
                 connectorItem.Data[302] = ToDouble(connectorItem.Data[256]).ToString();
                 connectorItem.Data[303] = ToDouble(connectorItem.Data[257]).ToString();
                 connectorItem.Data[307] = ToDouble(connectorItem.Data[259]).ToString();
@@ -35,12 +29,6 @@ namespace OBLELIX.Models
                 // = 4 in. Every fitting K below uses this inch value, while the velocity and
                 // pressure formulas use the metre value in Data[122].
                 connectorItem.Data[220] = ToDouble(connectorItem.Data[122]) == 0 ? "" : (ToDouble(connectorItem.Data[122]) / 0.0254).ToString();
-                // Phase 계산
-
-                connectorItem.Data[110] = ToDouble(connectorItem.Data[130]) != 0
-                    ? (ToDouble(connectorItem.Data[146]) != 0 ? "2PH" : "LIQUID")
-                    : (ToDouble(connectorItem.Data[146]) != 0 ? "VAPOR" : "");
-
                 // Reducer terms are computed only when the count in Data[258] is nonzero. The K
                 // from ReducerK is multiplied by that count.
                 connectorItem.Data[304] = ToDouble(connectorItem.Data[258]) != 0
@@ -431,6 +419,26 @@ namespace OBLELIX.Models
                 connectorItem.Data[336] = (ToDouble(connectorItem.Data[125]) + ToDouble(connectorItem.Data[140])).ToString();
             }
             #endregion
+        }
+
+        /// <summary>
+        /// Margined rates (130, 146) and the phase (110) they give. The Run gives every pipe these
+        /// before its first round too, as a Head/Curve pump or compressor reads its suction pipe's
+        /// phase before that pipe has a pressure.
+        /// </summary>
+        private void prliRatesAndPhase(DrawingItem connectorItem)
+        {
+            // Adds a percentage margin to the base rate, e.g. 1000 with a 10 % margin gives
+            // 1000 * 1.10 = 1100. A zero base rate leaves the field blank, so the phase test
+            // below sees no liquid.
+            connectorItem.Data[130] = ToDouble(connectorItem.Data[125]) == 0 ? "" : (ToDouble(connectorItem.Data[125]) * (1 + ToDouble(connectorItem.Data[126]) / 100)).ToString();
+            // Same margin rule as the liquid rate above. A blank result here means no vapor
+            // for the phase test.
+            connectorItem.Data[146] = ToDouble(connectorItem.Data[140]) == 0 ? "" : (ToDouble(connectorItem.Data[140]) * (1 + ToDouble(connectorItem.Data[141]) / 100)).ToString();
+            // Phase 계산
+            connectorItem.Data[110] = ToDouble(connectorItem.Data[130]) != 0
+                ? (ToDouble(connectorItem.Data[146]) != 0 ? "2PH" : "LIQUID")
+                : (ToDouble(connectorItem.Data[146]) != 0 ? "VAPOR" : "");
         }
     }
 }
