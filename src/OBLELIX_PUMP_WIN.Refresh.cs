@@ -634,7 +634,8 @@ namespace OBLELIX
 
         /// <summary>
         /// The three *_ENTERED flags track whether inlet, outlet and pressure drop were given.
-        /// Blank text and "&lt;empty&gt;" both count as not entered.
+        /// Blank text and "&lt;empty&gt;" both count as not entered. Head/Curve mode (1109) gives
+        /// the pressure drop too, as in the workbook path.
         /// </summary>
         public void SavePressuresStatus(DrawingItem currentItem)
         {
@@ -643,7 +644,7 @@ namespace OBLELIX
 
             currentItem.Data[1098] = IsEmpty(currentItem.Data[1101]) ? "<empty>" : "INLET_ENTERED";
             currentItem.Data[1099] = IsEmpty(currentItem.Data[1102]) ? "<empty>" : "OUTLET_ENTERED";
-            currentItem.Data[1100] = IsEmpty(currentItem.Data[1103]) ? "<empty>" : "PRESSDROP_ENTERED";
+            currentItem.Data[1100] = IsEmpty(currentItem.Data[1109]) && IsEmpty(currentItem.Data[1103]) ? "<empty>" : "PRESSDROP_ENTERED";
         }
 
         // Otherdata focus out시 saving 

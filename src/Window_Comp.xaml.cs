@@ -662,6 +662,7 @@ namespace OBLELIX
         /// <summary>
         /// The flags [1098]–[1100] record which of the inlet, outlet and pressure-drop values the
         /// user actually entered; blank, whitespace or "&lt;empty&gt;" counts as not entered.
+        /// Head/Curve mode (1109) gives the pressure drop too, as in the workbook path.
         /// </summary>
         public void SavePressuresStatus(DrawingItem currentItem)
         {
@@ -670,7 +671,7 @@ namespace OBLELIX
 
             currentItem.Data[1098] = IsEmpty(currentItem.Data[1101]) ? "<empty>" : "INLET_ENTERED";
             currentItem.Data[1099] = IsEmpty(currentItem.Data[1102]) ? "<empty>" : "OUTLET_ENTERED";
-            currentItem.Data[1100] = IsEmpty(currentItem.Data[1103]) ? "<empty>" : "PRESSDROP_ENTERED";
+            currentItem.Data[1100] = IsEmpty(currentItem.Data[1109]) && IsEmpty(currentItem.Data[1103]) ? "<empty>" : "PRESSDROP_ENTERED";
         }
         private void SaveOtherData()
         {
