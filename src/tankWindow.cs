@@ -1745,10 +1745,10 @@ namespace OBLELIX
                     return;
                 }
 
-                // Offsets from the slot: +2010 is the nozzle height (slot 3 → 2013), +2110 the
-                // pressure drop (2113), +2030 the base liquid location (2033). Each one falls back
-                // to 0 when it does not parse.
-                double levelInputValue = double.TryParse(shp.Data[(int)conn1Slot + 2010], out double level) ? level : 0;
+                // Offsets from the slot: the nozzle height base of GetTankNozzleHeightBaseIndex
+                // (slot 3 → 2013, 2053 when rectangular), +2110 the pressure drop (2113), +2030 the
+                // base liquid location (2033). Each one falls back to 0 when it does not parse.
+                double levelInputValue = double.TryParse(shp.Data[GetTankNozzleHeightBaseIndex(shp) + (int)conn1Slot], out double level) ? level : 0;
                 double pressDropValue = double.TryParse(shp.Data[(int)conn1Slot + 2110], out double pressDrop) ? pressDrop : 0;
                 double nozzleLocationValue = double.TryParse(shp.Data[(int)conn1Slot + 2030], out double nozzleLocation) ? nozzleLocation : 0;
                 double inputDensity = double.TryParse(shp.Data[2111], out double dens) ? dens : 0;
@@ -1812,7 +1812,7 @@ namespace OBLELIX
                     return;
                 }
 
-                double levelInputValue = double.TryParse(shp.Data[(int)conn2Slot + 2010], out double level) ? level : 0;
+                double levelInputValue = double.TryParse(shp.Data[GetTankNozzleHeightBaseIndex(shp) + (int)conn2Slot], out double level) ? level : 0;
                 double pressDropValue = double.TryParse(shp.Data[(int)conn2Slot + 2110], out double pressDrop) ? pressDrop : 0;
                 double nozzleLocationValue = double.TryParse(shp.Data[(int)conn2Slot + 2030], out double nozzleLocation) ? nozzleLocation : 0;
                 double inputDensity = double.TryParse(shp.Data[2111], out double dens) ? dens : 0;
