@@ -44,7 +44,7 @@ namespace OBLELIX
             // base slot holds a number.
             item.Data[1121] = ((item.Data[1109] == "Curve" || item.Data[1124] != "<empty>") && item.Data[2121] != "-") ? (OBLELIX.Utils.CalculationHelper.ToDouble(item.Data[2121]) * UnitSettingWindow.GetA("Power")).ToString() : "-";  // Calculate Absorbed Power
             item.Data[1122] = item.Data[2122] == "-" ? "-" : (OBLELIX.Utils.CalculationHelper.ToDouble(item.Data[2122]) * UnitSettingWindow.GetA("Power")).ToString();  // Driver Power
-            item.Data[1123] = item.Data[2123] == "-" ? "-" : (OBLELIX.Utils.CalculationHelper.ToDouble(item.Data[2123]) * UnitSettingWindow.GetA("Presg")).ToString();  // Differencial Power
+            item.Data[1123] = item.Data[2123] == "<empty>" ? "<empty>" : (OBLELIX.Utils.CalculationHelper.ToDouble(item.Data[2123]) * UnitSettingWindow.GetA("Presg")).ToString();  // Differencial Power
             // MTBF is copied without any unit factor.
             item.Data[1125] = item.Data[2125] == "-" ? "-" : OBLELIX.Utils.CalculationHelper.ToDouble(item.Data[2125]).ToString();  // MTBF
             item.Data[1131] = item.Data[2131] == "<empty>" ? "<empty>" : (OBLELIX.Utils.CalculationHelper.ToDouble(item.Data[2131]) * UnitSettingWindow.GetA("Presg")).ToString(); // MDMT 
@@ -160,7 +160,7 @@ namespace OBLELIX
             // the base value is not "-".
             item.Data[1121] = item.Data[2121] == "-" ? "-" : (OBLELIX.Utils.CalculationHelper.ToDouble(item.Data[2121]) * UnitSettingWindow.GetA("Power")).ToString();  // Calculate Absorbed Power
             item.Data[1122] = item.Data[2122] == "-" ? "-" : (OBLELIX.Utils.CalculationHelper.ToDouble(item.Data[2122]) * UnitSettingWindow.GetA("Power")).ToString();  // Driver Power
-            item.Data[1123] = item.Data[2123] == "-" ? "-" : OBLELIX.Utils.CalculationHelper.ToCleanDoubleString15(OBLELIX.Utils.CalculationHelper.ToDouble(item.Data[2123]) * UnitSettingWindow.GetA("Presg")); // Differencial Power
+            item.Data[1123] = item.Data[2123] == "<empty>" ? "<empty>" : OBLELIX.Utils.CalculationHelper.ToCleanDoubleString15(OBLELIX.Utils.CalculationHelper.ToDouble(item.Data[2123]) * UnitSettingWindow.GetA("Presg")); // Differencial Power
             item.Data[1201] = item.Data[2201] == "<empty>" ? "<empty>" : (OBLELIX.Utils.CalculationHelper.ToDouble(item.Data[2201]) * UnitSettingWindow.GetA("Elevation")).ToString(); // Head Differencial
             // The efficiency difference is dimensionless, so it is re-formatted without scaling.
             item.Data[1202] = item.Data[2202] == "<empty>" ? "<empty>" : (OBLELIX.Utils.CalculationHelper.ToDouble(item.Data[2202])).ToString(); // Efficiency Differencial
