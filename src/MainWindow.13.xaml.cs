@@ -599,6 +599,9 @@ namespace OBLELIX
             view.MainScrollViewer.PreviewMouseWheel += Window_PreviewMouseWheel;
             view.MainScrollViewer.PreviewMouseUp += Window_PreviewMouseUp;
             view.MainScrollViewer.PreviewMouseDown += Window_PreviewMouseDown;
+            // WPF raises the drag events below only over an element that allows drops; the
+            // sheet's canvases inherit this.
+            view.MainScrollViewer.AllowDrop = true;
             // Drag events are also registered with handledEventsToo, so a palette drag switches to
             // this sheet even if a child handles the event.
             view.MainScrollViewer.AddHandler(DragDrop.DragEnterEvent, new DragEventHandler((sender, e) => ActivateFlowSheetForPaletteDrag(context, e)), true);

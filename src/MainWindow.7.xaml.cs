@@ -23,9 +23,10 @@ public partial class MainWindow : RibbonWindow, INotifyPropertyChanged
     #region --- Shape drop into Flowsheet ---
     /// <summary>
     /// Shows the drop preview and decides whether a drop is allowed. Both "Shape" and "Icon" must
-    /// be present. Dragging an existing shape gives Move, while a palette item gives Copy. A shape
-    /// from another sheet, an unresolvable definition or an overlap disables the drop. The position
-    /// recorded here is the one Drop later uses.
+    /// be present. Both an existing shape and a palette item give Move, the effect both drags allow
+    /// (an effect the drag does not allow is never dropped). A shape from another sheet, an
+    /// unresolvable definition or an overlap disables the drop. The position recorded here is the
+    /// one Drop later uses.
     /// </summary>
     private void FlowSheet_DragOver(object sender, System.Windows.DragEventArgs e)
     {
@@ -36,7 +37,7 @@ public partial class MainWindow : RibbonWindow, INotifyPropertyChanged
         if (e.Data.GetDataPresent("Shape") && e.Data.GetDataPresent("Icon"))
         {
             bool isFromExisting = e.Data.GetDataPresent("FromExisting");
-            e.Effects = isFromExisting ? DragDropEffects.Move : DragDropEffects.Copy;
+            e.Effects = DragDropEffects.Move;
 
             string shapeType = e.Data.GetData("Shape") as string;
             UIElement originalElement = e.Data.GetDataPresent("OriginalElement")
