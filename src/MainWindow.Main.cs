@@ -508,17 +508,14 @@ namespace OBLELIX
                     grid.PreviewMouseLeftButtonUp -= main.mouseUpHandler;
 
                     var data = new DataObject();
-                    // "GridPosition" = "click" marks the drag as starting from an existing shape
-                    // on the sheet.
-                    data.SetData("ShapeData", new Dictionary<string, object>
-                    {
-                        { "Type", main.shapeType },
-                        { "IconPath", main.iconPath },
-                        { "StartPoint", main.startCanvasPoint },
-                        { "GridPosition", "click" }
-                    });
+                    // "FromExisting" marks the drag as starting from an existing shape on the
+                    // sheet; "OriginalElement" is the grid that FlowSheet_Drop moves.
+                    data.SetData("Shape", main.shapeType);
+                    data.SetData("Icon", main.iconPath);
+                    data.SetData("FromExisting", true);
+                    data.SetData("OriginalElement", grid);
 
-                    DragDrop.DoDragDrop(main.OverallSheet, data, DragDropEffects.Copy);
+                    DragDrop.DoDragDrop(main.OverallSheet, data, DragDropEffects.Move);
                     main.PreviewImage.Visibility = Visibility.Hidden;
                 };
 
