@@ -320,6 +320,7 @@ namespace OBLELIX
                 if (!string.IsNullOrEmpty(item.Data[0]) && item.Data[0].StartsWith("CON"))
                 {
                     DrawConnectorPath(item.Data[2]);
+                    MarkConnectorAsObstacle(item);
                     AddConnectionLabel(item.Data[2], true);
                     RefreshDataGrid(item.Data[2], true); // Update connector label values
                 }
