@@ -166,7 +166,8 @@ namespace OBLELIX
                 Header = "Open Window",
                 Icon = MakeSvgIcon("pack://application:,,,/PHASER ES;component/Icon/FlowsheetTab_OpenWindow.svg", 16)
             };
-            openWindowItem.Click += (_, __) => { };
+            // Opens the pipe's window as its double-click does.
+            openWindowItem.Click += (_, __) => OpenConnectorWindow(d);
 
             // ---------- Reconnection ----------
             var reconItem = new Fluent.MenuItem
@@ -187,7 +188,19 @@ namespace OBLELIX
                 reconItem.ToolTip = "Delete the continuation segment first before reconnecting an OPC master pipe.";
             }
 
-            reconItem.Click += (_, __) => { };
+            // Reconnection runs in connect mode: the next start and end ports picked replace the
+            // pipe, which keeps its name and values (DrawPreviewPath), and ExitCtrlConnectMode
+            // undoes the dimming and this state.
+            reconItem.Click += (_, __) =>
+            {
+                _isReconnecting = true;
+                _reconnectItem = d;
+                _reconnectName = d.Data[2];
+                _reconnectObstacle.Add(d.Data[2]);
+                foreach (var shape in new[] { d.UiPath, d.UiArrowPath, d.UiStartMark, d.UiEndMark }.Where(s => s != null))
+                    shape.Opacity = 0.5;
+                EnterConnectMode(sticky: true);
+            };
 
             // ---------- Reroute Path ----------
             var reroutePathItem = new Fluent.MenuItem
@@ -195,7 +208,12 @@ namespace OBLELIX
                 Header = "Reroute Pipe Path",
                 Icon = MakeSvgIcon("pack://application:,,,/PHASER ES;component/Icon/HomeTab_Reroute.svg", 16)
             };
-            reroutePathItem.Click += (_, __) => { };
+            // The pipe is routed again between its two ports; without a route it keeps its path.
+            reroutePathItem.Click += (_, __) =>
+            {
+                if (!RerouteConnector(d, new HashSet<string>(StringComparer.OrdinalIgnoreCase) { d.Data[2] }))
+                    MarkConnectorAsObstacle(d);
+            };
 
             // ---------- Show Name(체크) ----------
             bool nameVisible = IsNameLabelVisible(d);
@@ -206,8 +224,9 @@ namespace OBLELIX
                 IsChecked = nameVisible,
                 Icon = MakeSvgIcon("pack://application:,,,/PHASER ES;component/Icon/name.svg", 16)
             };
-            showNameItem.Checked += (_, __) => { };
-            showNameItem.Unchecked += (_, __) => { };
+            // Slot 409 holds the name-label visibility, as for shapes.
+            showNameItem.Checked += (_, __) => { d.Data[409] = "show"; RefreshNameLabel(d, true); WinHelper.MarkDirty($"Show Name Label ({d.Data[2]})"); };
+            showNameItem.Unchecked += (_, __) => { d.Data[409] = "hide"; RefreshNameLabel(d, true); WinHelper.MarkDirty($"Hide Name Label ({d.Data[2]})"); };
 
             // ---------- Show Table(체크) ----------
             bool tableVisible = d?.Data?.ElementAtOrDefault(419)?.Equals("show", StringComparison.OrdinalIgnoreCase) == true;
@@ -218,8 +237,9 @@ namespace OBLELIX
                 IsChecked = tableVisible,
                 Icon = MakeSvgIcon("pack://application:,,,/PHASER ES;component/Icon/FlowsheetTab_ShowTable.svg", 16)
             };
-            showTableItem.Checked += (_, __) => { };
-            showTableItem.Unchecked += (_, __) => { };
+            // Slot 419 holds the table visibility, as for shapes.
+            showTableItem.Checked += (_, __) => { d.Data[419] = "show"; RefreshDataGrid(d.Data[2], true, true); };
+            showTableItem.Unchecked += (_, __) => { d.Data[419] = "hide"; DelDataGrid(d.Data[2], true); };
 
             // ---------- Delete ----------
             var deleteItem = new Fluent.MenuItem
@@ -227,7 +247,7 @@ namespace OBLELIX
                 Header = "Delete Pipe",
                 Icon = MakeSvgIcon("pack://application:,,,/PHASER ES;component/Icon/HomeTab_Delete.svg", 16)
             };
-            deleteItem.Click += (_, __) => { };
+            deleteItem.Click += (_, __) => DeleteSelectedConnector(d, true);
 
             menu.Items.Add(openWindowItem);
             menu.Items.Add(reconItem);

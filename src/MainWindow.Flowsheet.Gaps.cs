@@ -148,7 +148,7 @@ namespace OBLELIX
         /// A click on a connector selects it; a double click opens the window of its pipe, or of
         /// the master pipe for a continuation segment.
         /// </summary>
-        private async void ConnectorPath_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        private void ConnectorPath_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             if (sender is not Path path || path.Tag is not DrawingItem item || isConnecting || isPastePreviewing)
                 return;
@@ -162,6 +162,13 @@ namespace OBLELIX
             if (e.ClickCount != 2)
                 return;
 
+            OpenConnectorWindow(item);
+        }
+
+        // Opens the window of a pipe, or of the master pipe for a continuation segment; one
+        // already open is brought forward.
+        private async void OpenConnectorWindow(DrawingItem item)
+        {
             DrawingItem owner = GetConnectorWindowOwner(item);
             foreach (Window w in Application.Current.Windows)
             {
@@ -223,19 +230,31 @@ namespace OBLELIX
             var movedNames = connectors.Select(c => c.Data[2]).ToHashSet(StringComparer.OrdinalIgnoreCase);
             foreach (DrawingItem conn in connectors)
             {
-                string connName = conn.Data[2];
-                if (!TryGetEndpointFromConnectorParents(connName, 'o', out Point startPt) ||
-                    !TryGetEndpointFromConnectorParents(connName, 'i', out Point endPt))
-                {
-                    continue;
-                }
-
-                UnmarkConnectorAsObstacle(connName);
-                if (!DrawReroutingPath(connName, startPt, endPt, movedNames))
+                if (!RerouteConnector(conn, movedNames))
                     return false;
-                MarkConnectorAsObstacle(conn);
             }
 
+            return true;
+        }
+
+        /// <summary>
+        /// Routes one connector again between the ports its ends name; the connectors in
+        /// excludeConnNames do not block it. False when no route is found: the connector is then
+        /// no longer registered as an obstacle.
+        /// </summary>
+        private bool RerouteConnector(DrawingItem conn, HashSet<string> excludeConnNames)
+        {
+            string connName = conn.Data[2];
+            if (!TryGetEndpointFromConnectorParents(connName, 'o', out Point startPt) ||
+                !TryGetEndpointFromConnectorParents(connName, 'i', out Point endPt))
+            {
+                return true;
+            }
+
+            UnmarkConnectorAsObstacle(connName);
+            if (!DrawReroutingPath(connName, startPt, endPt, excludeConnNames))
+                return false;
+            MarkConnectorAsObstacle(conn);
             return true;
         }
 
