@@ -55,29 +55,29 @@ namespace OBLELIX
             string head = type.Length >= 4 ? type.Substring(0, 4) : type;
             switch (head)
             {
-                case "batl": batlWindow.batlApplyUnitChange(item); break;
-                case "bran": branWindow.branApplyUnitChange(item); break;
-                case "chek": chekWindow.chekApplyUnitChange(item); break;
-                case "comp": compWindow.compApplyUnitChange(item); break;
-                case "hets": hetsWindow.hetsApplyUnitChange(item); break;
-                case "hexr": hexrWindow.hexrApplyUnitChange(item); break;
-                case "mvlv": mvlvWindow.mvlvApplyUnitChange(item); break;
-                case "pump": pumpWindow.pumpApplyUnitChange(item); break;
-                case "stra": straWindow.straApplyUnitChange(item); break;
-                case "tank": tankWindow.tankApplyUnitChange(item); break;
-                case "vdru": vdruWindow.vdruApplyUnitChange(item); break;
-                case "colu": coluWindow.coluApplyUnitChange(item); break;
-                case "hdru": hdruWindow.hdruApplyUnitChange(item); break;
-                case "cvlv": cvlvWindow.cvlvApplyUnitChange(item); break;
-                case "redu": reduWindow.reduApplyUnitChange(item); break;
-                case "flow": flowWindow.flowApplyUnitChange(item); break;
+                case "batl": batlWindow.batlApplyUnitChange(item); batlWindow.batlCalculations3(item); break;
+                case "bran": branWindow.branApplyUnitChange(item); branWindow.branCalculations3(item); break;
+                case "chek": chekWindow.chekApplyUnitChange(item); chekWindow.chekCalculations3(item); break;
+                case "comp": compWindow.compApplyUnitChange(item); compWindow.compCalculations3(item); break;
+                case "hets": hetsWindow.hetsApplyUnitChange(item); hetsWindow.hetsCalculations3(item); break;
+                case "hexr": hexrWindow.hexrApplyUnitChange(item); hexrWindow.hexrCalculations3(item); break;
+                case "mvlv": mvlvWindow.mvlvApplyUnitChange(item); mvlvWindow.mvlvCalculations3(item); break;
+                case "pump": pumpWindow.pumpApplyUnitChange(item); pumpWindow.pumpCalculations3(item); break;
+                case "stra": straWindow.straApplyUnitChange(item); straWindow.straCalculations3(item); break;
+                case "tank": tankWindow.tankApplyUnitChange(item); tankWindow.tankCalculations3(item); break;
+                case "vdru": vdruWindow.vdruApplyUnitChange(item); vdruWindow.vdruCalculations3(item); break;
+                case "colu": coluWindow.coluApplyUnitChange(item); coluWindow.coluCalculations3(item); break;
+                case "hdru": hdruWindow.hdruApplyUnitChange(item); hdruWindow.hdruCalculations3(item); break;
+                case "cvlv": cvlvWindow.cvlvApplyUnitChange(item); cvlvWindow.cvlvCalculations3(item); break;
+                case "redu": reduWindow.reduApplyUnitChange(item); reduWindow.reduCalculations3(item); break;
+                case "flow": flowWindow.flowApplyUnitChange(item); flowWindow.flowCalculations3(item); break;
                 case "pits": a3dsWindows.pitsApplyUnitChange(item); break;
                 case "floo": a3dsWindows.flooApplyUnitChange(item); break;
                 case "tlor": a3dsWindows.tlorApplyUnitChange(item); break;
                 case "rack": a3dsWindows.rackApplyUnitChange(item); break;
                 case "wayp": a3dsWindows.waypApplyUnitChange(item); break;
-                case "prli": new LineCalculation().prliApplyUnitChange(item); break;
-                case "prnn": new LineCalculation().prnnApplyUnitChange(item); break;
+                case "prli": new LineCalculation().prliApplyUnitChange(item); new LineCalculation().prliCalculations3(item); break;
+                case "prnn": new LineCalculation().prnnApplyUnitChange(item); new LineCalculation().prnnCalculations3(item); break;
                 default: return;
             }
 
