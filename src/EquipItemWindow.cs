@@ -29,7 +29,7 @@ namespace OBLELIX
         protected List<DrawingItem> AllItems;
         private bool skipNextLostKeyboardFocus;
         private bool refreshing;
-        private readonly List<(Field Field, Control Editor)> editors = new();
+        private readonly List<(Field Field, Control Editor, TextBlock Unit)> editors = new();
 
         protected abstract IReadOnlyList<Field> Fields { get; }
         /// <summary>The kind's Calculations1: display values into base units.</summary>
@@ -96,7 +96,6 @@ namespace OBLELIX
                 }
                 var unit = new TextBlock
                 {
-                    Text = f.UnitSlot >= 0 ? AppSettings.GlobalProjectData.UserSetItem.Data[f.UnitSlot] : "",
                     Margin = new Thickness(6, 2, 0, 2),
                     VerticalAlignment = VerticalAlignment.Center
                 };
@@ -106,7 +105,7 @@ namespace OBLELIX
                 grid.Children.Add(label);
                 grid.Children.Add(editor);
                 grid.Children.Add(unit);
-                editors.Add((f, editor));
+                editors.Add((f, editor, unit));
             }
         }
 
@@ -116,8 +115,9 @@ namespace OBLELIX
             currentItem = item;
             refreshing = true;
             NameBoxEl.Text = item.Data[2];
-            foreach (var (f, editor) in editors)
+            foreach (var (f, editor, unit) in editors)
             {
+                unit.Text = f.UnitSlot >= 0 ? AppSettings.GlobalProjectData.UserSetItem.Data[f.UnitSlot] : "";
                 // A choice or a read-only row keeps a blank slot "<empty>" rather than writing "-" into it.
                 string value = SafeGet(f.Index, f.Options != null || f.ReadOnly ? "<empty>" : "-");
                 if (editor is ComboBox cb) cb.SelectedItem = f.Options.Contains(value) ? value : null;
