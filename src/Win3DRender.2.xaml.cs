@@ -353,7 +353,7 @@ namespace OBLELIX
 
                 return grid;
             }
-            TextBox MakeBox(string value) => new TextBox { Text = value, VerticalContentAlignment = VerticalAlignment.Center };
+            TextBox MakeBox(string name, string value) => new TextBox { Name = name, Text = value, VerticalContentAlignment = VerticalAlignment.Center };
             // 記錄原始值以便取消還原
             string oldWidth = viewModel.GridWidth;
             string oldDepth = viewModel.GridDepth;
@@ -367,13 +367,29 @@ namespace OBLELIX
             string oldZ = viewModel.GridY;
 
             // === TextBox改為使用記錄的原始值而非ViewModel中的屬性 ===
-            var widthBox = MakeBox(oldWidth);   // 寬度控制 (X)
-            var depthBox = MakeBox(oldDepth);   // 深度控制 (Y)
-            var heightBox = MakeBox(oldHeight); // 高度控制 (Z)
-            var sizeBox = MakeBox(oldSize); // 格線尺寸
-            var xBox = MakeBox(oldX);           // 起點X
-            var yBox = MakeBox(oldY);           // 起點Y
-            var zBox = MakeBox(oldZ);           // 起點Z
+            var widthBox = MakeBox("GridWidthBox", oldWidth);   // 寬度控制 (X)
+            var depthBox = MakeBox("GridDepthBox", oldDepth);   // 深度控制 (Y)
+            var heightBox = MakeBox("GridHeightBox", oldHeight); // 高度控制 (Z)
+            var sizeBox = MakeBox("GridSizeBox", oldSize); // 格線尺寸
+            var xBox = MakeBox("GridXBox", oldX);           // 起點X
+            var yBox = MakeBox("GridYBox", oldY);           // 起點Y
+            var zBox = MakeBox("GridZBox", oldZ);           // 起點Z
+
+            // The boxes go into the ViewModel, from which SaveOtherData stores 511 to 517. A box
+            // that does not parse keeps the current ViewModel value rather than becoming zero.
+            void TakeBoxes()
+            {
+                viewModel.GridWidth = double.TryParse(widthBox.Text, out double w) ? w.ToString() : viewModel.GridWidth;
+                viewModel.GridDepth = double.TryParse(depthBox.Text, out double d) ? d.ToString() : viewModel.GridDepth;
+                viewModel.GridHeight = double.TryParse(heightBox.Text, out double h) ? h.ToString() : viewModel.GridHeight;
+                viewModel.GridSize = double.TryParse(sizeBox.Text, out double sgcc) ? sgcc.ToString() : viewModel.GridSize;
+                viewModel.GridX = double.TryParse(xBox.Text, out double x) ? x.ToString() : viewModel.GridX;
+                viewModel.GridZ = double.TryParse(yBox.Text, out double y) ? y.ToString() : viewModel.GridZ;
+                viewModel.GridY = double.TryParse(zBox.Text, out double z) ? z.ToString() : viewModel.GridY;
+            }
+            // Leaving a box stores it through TextBox_LostFocus2, which goes by the box names above.
+            foreach (var box in new[] { widthBox, depthBox, heightBox, sizeBox, xBox, yBox, zBox })
+                box.LostKeyboardFocus += (s, e) => { TakeBoxes(); TextBox_LostFocus2(s, e); };
             string unit = string.IsNullOrWhiteSpace(viewModel.GridUnit) ? "" : viewModel.GridUnit;
             // 排版
             var panel = new StackPanel { Margin = new Thickness(0, 10, 0, 0) };
@@ -414,27 +430,16 @@ namespace OBLELIX
 
             okBtn.Click += (s, e) =>
             {
-                // A box that does not parse keeps the current ViewModel value rather than becoming
-                // zero.
-                viewModel.GridWidth = double.TryParse(widthBox.Text, out double w) ? w.ToString() : viewModel.GridWidth;
-                viewModel.GridDepth = double.TryParse(depthBox.Text, out double d) ? d.ToString() : viewModel.GridDepth;
-                viewModel.GridHeight = double.TryParse(heightBox.Text, out double h) ? h.ToString() : viewModel.GridHeight;
-                viewModel.GridX = double.TryParse(xBox.Text, out double x) ? x.ToString() : viewModel.GridX;
-                viewModel.GridZ = double.TryParse(yBox.Text, out double y) ? y.ToString() : viewModel.GridZ;
-                viewModel.GridY = double.TryParse(zBox.Text, out double z) ? z.ToString() : viewModel.GridY;
-
-                // Failed parses here leave the value at 0f because TryParse sets its out value to
-                // default.
-                float.TryParse(AppSettings.GlobalProjectData.UserSetItem.Data[611], out float sgc);
-                float.TryParse(AppSettings.GlobalProjectData.UserSetItem.Data[612], out float mgc);
-                float.TryParse(AppSettings.GlobalProjectData.UserSetItem.Data[613], out float lgc);
+                TakeBoxes();
 
                 // 渲染格線
                 try
                 {
-                    // The argument order here differs from GridCheckBox_Click. Mind which position
-                    // each value takes if the signature changes.
-                    Shape3DRenderer.RenderFull3DGrid(view1, (float)Utils.CalculationHelper.ToDouble(viewModel.GridWidth), (float)Utils.CalculationHelper.ToDouble(viewModel.GridHeight), (float)Utils.CalculationHelper.ToDouble(viewModel.GridDepth), sgc, mgc, lgc, (float)Utils.CalculationHelper.ToDouble(viewModel.GridSize), "MAIN_GRID");
+                    // Stored and drawn as a box does on losing focus: SaveOtherData keeps 511 to
+                    // 517, converts them into 611 to 617 and, when a value changed and the grid is
+                    // shown, draws from those in the other callers' order (X, Z, Y, width, height,
+                    // depth, size).
+                    SaveOtherData();
                 }
                 catch (Exception ex)
                 {
@@ -442,10 +447,8 @@ namespace OBLELIX
                 }
                 finally
                 {
-                    // Because this is in finally, GridSize is assigned and the dialog closes even
-                    // when rendering throws. The wrapping exception still propagates out of the
-                    // click handler.
-                    viewModel.GridSize = double.TryParse(sizeBox.Text, out double sgcc) ? sgcc.ToString() : viewModel.GridSize; //渲染成功才賦值
+                    // Because this is in finally, the dialog closes even when storing or drawing
+                    // throws. The wrapping exception still propagates out of the click handler.
                     WinHelper.MarkDirty(nameof(GridSetup_Click));
                     win.DialogResult = true;
                     win.Close();
@@ -462,6 +465,7 @@ namespace OBLELIX
                 viewModel.GridX = oldX;
                 viewModel.GridY = oldZ;
                 viewModel.GridZ = oldY;
+                SaveOtherData(); // a box left before Cancel has already stored its value
                 WinHelper.MarkDirty(nameof(GridSetup_Click));
                 win.DialogResult = false;
                 win.Close();
