@@ -120,6 +120,18 @@ namespace OBLELIX
             if (item == null)
                 return;
 
+            // The rows write the display slots (997, 981, 1013...); the body is built from the
+            // stored ones (1997, 1981, 2013...), so the kind's conversion runs first.
+            switch (GetItemTypeKey(item))
+            {
+                case "pits": a3dsWindows.pitsCalculations1(item); break;
+                case "floo": a3dsWindows.flooCalculations1(item); break;
+                case "tlor": a3dsWindows.tlorCalculations1(item); break;
+                case "rack": a3dsWindows.rackCalculations1(item); break;
+                case "wayp": a3dsWindows.waypCalculations1(item); break;
+                default: LineCalculation.Calculations1(item); break;
+            }
+
             if (IsShapeItem(item))
                 RefreshShape3D(AllItems, item, true, true);
             else if (IsConnectorItem(item))
