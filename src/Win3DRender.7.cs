@@ -230,11 +230,12 @@ public partial class Win3DRender : Window
         if (pipe?.Data == null)
             return false;
 
-        // Slot 511 is tried before slot 1001. Each slot is read first as JSON and then as pipe
-        // text. The first result with at least two points wins.
+        // Slot 521 (the route in metres, as clicked points and way points are) is tried before
+        // slot 1001; 511 holds it in display units. Each slot is read first as JSON and then as
+        // pipe text. The first result with at least two points wins.
         int[] candidateIndexes =
         {
-            511,
+            521,
             1001
         };
 
