@@ -88,8 +88,8 @@ namespace OBLELIX
                 // If the table has no column for this pump, the first column is shown instead, so
                 // the page never gets an empty table; with no columns at all the key list is
                 // empty.
-                var activeKeys = pumpR1VM.ColumnNames.Contains(pumpName)
-                    ? new List<string> { pumpName }
+                var activeKeys = pumpR1VM.ColumnNames.Contains(gpypsyItem.Data[0])
+                    ? new List<string> { gpypsyItem.Data[0] }
                     : pumpR1VM.ColumnNames.Take(1).ToList();
 
                 double nameColWidth = 220;

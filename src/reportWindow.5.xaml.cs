@@ -83,9 +83,9 @@ namespace OBLELIX
 				List<string> vdruColumnsToShow;
 				// Only one property column is shown, the drum's own. If no column matches, the
 				// first column is used. If ColumnNames is empty, the list is empty.
-				if (vdruR1VM.ColumnNames.Contains(drumName))
+				if (vdruR1VM.ColumnNames.Contains(item.Data[0]))
 				{
-					vdruColumnsToShow = new List<string> { drumName };
+					vdruColumnsToShow = new List<string> { item.Data[0] };
 				}
 				else
 				{
@@ -275,16 +275,16 @@ namespace OBLELIX
 				double page2ViewerWidth = (totalWidthDip - page2Gap) * .49;
 
 				List<string> page2ColsToShow;
-				// Only one property column is shown, the one matching colName if present,
+				// Only one property column is shown, the one matching the column's id if present,
 				// otherwise the first. It is empty when there are no columns.
-				if (vdruR1VM.ColumnNames.Contains(colName))
-				{ page2ColsToShow = new List<string> { colName }; }
-				else { page2ColsToShow = vdruR1VM.ColumnNames.Take(1).ToList(); }
+				if (coluR1VM.ColumnNames.Contains(item.Data[0]))
+				{ page2ColsToShow = new List<string> { item.Data[0] }; }
+				else { page2ColsToShow = coluR1VM.ColumnNames.Take(1).ToList(); }
 
 				double layoutPage2FirstColW = 220;
 				double layoutPage2W = 60;
 				double layoutPage2RotW = 90;
-				Section page2Table = MakeMatrixTable(vdruR1VM, page2ColsToShow, labelW: layoutPage2FirstColW, unitW: layoutPage2W, itemW: layoutPage2RotW);
+				Section page2Table = MakeMatrixTable(coluR1VM, page2ColsToShow, labelW: layoutPage2FirstColW, unitW: layoutPage2W, itemW: layoutPage2RotW);
 				page2Table.Margin = new Thickness(0);
 
 				var inletRows = new ObservableCollection<NozzleConditionRow>();

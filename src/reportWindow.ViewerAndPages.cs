@@ -62,13 +62,13 @@ namespace OBLELIX
                 double leftColumnWidthDip = (printableWidthDip - gapDip) * 0.50;
                 double rightColumnWidthDip = (printableWidthDip - gapDip) * 0.49;  // sisa
 
-                // Both drum and tank pages read their data table from hdruR1VM. When the item's
-                // name is not one of its columns, the first column is shown instead, so a page for
-                // an unknown name still shows data rather than an empty table. An empty
+                // The drum page reads its data table from hdruR1VM (the tank page from tankR1VM).
+                // When the item's id is not one of its columns, the first column is shown instead, so
+                // a page for an unknown id still shows data rather than an empty table. An empty
                 // ColumnNames gives an empty name list.
                 var vm = hdruR1VM;
-                var namesForMatrixTables = vm.ColumnNames.Contains(hdruName)
-               ? new List<string> { hdruName }
+                var namesForMatrixTables = vm.ColumnNames.Contains(hdruItem.Data[0])
+               ? new List<string> { hdruItem.Data[0] }
                : vm.ColumnNames.Take(1).ToList();
 
                 double labelWidthDip = 220;
@@ -357,9 +357,9 @@ namespace OBLELIX
                 double leftColumnWidthDip = (printableWidthDip - gapDip) * 0.50;
                 double rightColumnWidthDip = (printableWidthDip - gapDip) * 0.49;  // sisa
 
-                var vm = hdruR1VM;
-                var namesForMatrixTables = vm.ColumnNames.Contains(tankName)
-               ? new List<string> { tankName }
+                var vm = tankR1VM;
+                var namesForMatrixTables = vm.ColumnNames.Contains(tankItem.Data[0])
+               ? new List<string> { tankItem.Data[0] }
                : vm.ColumnNames.Take(1).ToList();
 
                 double labelWidthDip = 220;
