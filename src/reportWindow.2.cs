@@ -47,7 +47,7 @@ namespace OBLELIX
                     BatlGridR1AddRows();
                 }
 
-                if (IsPrintOn(1211))
+                if (IsPrintOn(1211) || IsPrintOn(1212))
                 {
                     PumpReportInitial();
                     PumpGridR1AddRows();
@@ -59,19 +59,19 @@ namespace OBLELIX
                     BranGridR1AddRows();
                 }
 
-                if (IsPrintOn(1215))
+                if (IsPrintOn(1215) || IsPrintOn(1216))
                 {
                     VdruReportInitial();
                     VdruGridR1AddRows();
                 }
 
-                if (IsPrintOn(1217))
+                if (IsPrintOn(1217) || IsPrintOn(1218))
                 {
                     HdruReportInitial();
                     HdruGridR1AddRows();
                 }
 
-                if (IsPrintOn(1219))
+                if (IsPrintOn(1219) || IsPrintOn(1220))
                 {
                     ColuReportInitial();
                     ColuGridR1AddRows();
@@ -95,7 +95,7 @@ namespace OBLELIX
                     HexrGridR1AddRows();
                 }
 
-                if (IsPrintOn(1227))
+                if (IsPrintOn(1227) || IsPrintOn(1228))
                 {
                     TankReportInitial();
                     TankGridR1AddRows();
