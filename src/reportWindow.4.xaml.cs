@@ -347,7 +347,7 @@ namespace OBLELIX
 
             // Axis labels (use user's units from settings)
             string unit_Q = AppSettings.GlobalProjectData.UserSetItem.Data[1010];
-            string unit_DH = AppSettings.GlobalProjectData.UserSetItem.Data[1005];
+            string unit_DH = AppSettings.GlobalProjectData.UserSetItem.Data[1016];
 
             // Curve chart: chart window object (setting axis & data range, name, marking, font..)
             var model = new PlotModel
@@ -495,12 +495,12 @@ namespace OBLELIX
                     if (head_Ok)
                     {
                         // Head from the polynomial is in the base length unit and is scaled by the
-                        // "Length" factor to match the head axis. Efficiency gets no scaling
+                        // "Elevation" factor to match the head axis. Efficiency gets no scaling
                         // because its axis is a fixed 0..100 %.
                         double headVal =
                             (HDa * Math.Pow(X, 3) +
                              HDb * Math.Pow(X, 2) +
-                             HDc * X + HDd) * UnitSettingWindow.GetA("Length");
+                             HDc * X + HDd) * UnitSettingWindow.GetA("Elevation");
                         curve_H.Points.Add(new DataPoint(q, headVal));
                     }
                 }
