@@ -409,6 +409,8 @@ public class WorkbookGrid : WorkbookGridBase
     /// <summary>Null when nothing changed, false when the committing handlers cancelled.</summary>
     private bool? CommitCell(MatrixRow row, string key, string oldValue, string value, bool bulk)
     {
+        // Blank or whitespace input is stored as the "<empty>" marker, as ShapeWinGrid does.
+        value = string.IsNullOrWhiteSpace(value) ? "<empty>" : value;
         var args = new WorkbookGridCellEditEventArgs(row, key, oldValue, value, bulk);
         CellEditCommitting?.Invoke(this, args);
         if (args.Cancel)
