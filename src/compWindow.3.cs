@@ -194,7 +194,9 @@ namespace OBLELIX
             {
                 return;
             }
-            if (rho <= 0) return;
+            // Only the suction-known branch needs the stream density; the discharge-known branch
+            // works it out from MW, Z and T, so an unknown density stops only the former.
+            if (rho <= 0 && hasSuction) return;
 
             // Margin is a percentage on the normal mass flow. For example, 1000 kg/h with margin
             // 10 gives a rated flow of 1100 kg/h.
