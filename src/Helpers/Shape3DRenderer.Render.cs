@@ -260,7 +260,9 @@ public static partial class Shape3DRenderer
     /// Bottom) on a horizontal or vertical plate hexr, 1940+slot on the others (Top, Middle, Bottom).
     /// Front, Back, Right and Left take the face across or along the plan axis (Right along it, Front
     /// towards +Z unturned), turned with the item; Middle the angle 900+slot (degrees from the plan
-    /// axis). Height 2010+slot above the bottom, radial offset 1820+slot and projection 1840+slot.
+    /// axis). Height above the bottom in the column beside the allocation: 2050+slot on a rectangular
+    /// tank or a horizontal plate hexr, 2060+slot on a vertical plate hexr, 2020+slot on a vertical
+    /// shell-and-tube hexr, 2010+slot on the others; radial offset 1820+slot and projection 1840+slot.
     /// In-line items (valves, fittings, pumps): slot order gives inlet end, outlet end, then branches.
     /// </summary>
     public static List<NozzleGeometry> BuildNozzles(DrawingItem item, List<DrawingItem> allItems)
@@ -284,6 +286,8 @@ public static partial class Shape3DRenderer
             : code.StartsWith("hdru") || code.StartsWith("hets") || code.StartsWith("comp") ||
               (code.StartsWith("tank") && sub.Equals("Rectangular", StringComparison.OrdinalIgnoreCase)) ||
               (code.StartsWith("hexr") && (!vertical || sub.Equals("Kettle", StringComparison.OrdinalIgnoreCase))) ? 940 : 1940;
+        int heightAt = allocAt == 880 || (allocAt == 940 && code.StartsWith("tank")) ? 2050 : allocAt == 860 ? 2060
+            : allocAt == 1940 && code.StartsWith("hexr") ? 2020 : 2010;
 
         for (int slot = 3; slot <= 22 && slot < item.Data.Count; slot++)
         {
@@ -344,7 +348,7 @@ public static partial class Shape3DRenderer
                                                           : MathF.Max(body.Diameter / 2f, MathF.Abs(DxVector3.Dot(body.P2 - body.P1, radial)) / 2f))
                                 : body.IsBox ? MathF.Min(halfX / MathF.Max(1e-3f, MathF.Abs(radial.X)), halfZ / MathF.Max(1e-3f, MathF.Abs(radial.Z)))
                                              : MathF.Min(halfX, halfZ);
-                    float y = F(item, 2001, 0f) + F(item, 2010 + slot, (bounds.Max.Y - bounds.Min.Y) / 2f);
+                    float y = F(item, 2001, 0f) + F(item, heightAt + slot, (bounds.Max.Y - bounds.Min.Y) / 2f);
                     basePt = new DxVector3(center.X, y, center.Z) + radial * reach;
                     dir = radial;
                 }

@@ -188,6 +188,22 @@ public class Geometry3DTests
     }
 
     [Fact]
+    public void LayoutShape_PutsASideNozzleAtTheHeightItsWindowWritesBesideTheAllocation()
+    {
+        // A rectangular tank 4 m high: its window keeps the height beside the 940 + slot allocation
+        // in 2050 + slot; the flange written to 2510 + slot, which tankCalculations2 prefers, follows it.
+        var tank = Placed("tank01", 0, 0);
+        tank.Data[2] = "T-1";
+        tank.Data[994] = "Rectangular";
+        tank.Data[1983] = "4";
+        tank.Data[3] = "iL-1";
+        tank.Data[943] = "Right";
+        tank.Data[2053] = "0.5";
+        Assert.True(LayoutShape(tank, new List<DrawingItem> { tank }, out _, out _));
+        Assert.Equal(0.5, GetNozzleFlangeY(tank, 1)!.Value, 4);
+    }
+
+    [Fact]
     public void DisplayColor_StatusModesTakeTheRunStatusOrThe3DCodeColour()
     {
         // The shipped 3D error list, as the main window loads it: a collision renders in #FFCC00.
