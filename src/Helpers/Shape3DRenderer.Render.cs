@@ -374,7 +374,7 @@ public static partial class Shape3DRenderer
             : OffPageConnectionCore.ResolvePhysicalPipeFromConnection(allItems, connectorId);
 
     // ---------------------------------------------------------------- status
-    /// <summary>Refreshes the collision status of every shape (Data[439] id, Data[441] crash tags).</summary>
+    /// <summary>Refreshes the collision status of every shape (Data[439] id, Data[440] its colour, Data[441] crash tags).</summary>
     public static void CheckAllShapeRenderingStatus(List<DrawingItem> allItems)
     {
         if (allItems == null) return;
@@ -405,6 +405,7 @@ public static partial class Shape3DRenderer
         while (item.Data.Count <= 441) item.Data.Add("");
         item.Data[441] = SerializeCrashTags(crash);
         item.Data[439] = crash.Count > 0 ? ShapeCrashStatusId : "<empty>";
+        item.Data[440] = item.Data[439] == "<empty>" ? "#FF808080" : Connector3DRenderer.GetPipeRenderingColor(item.Data[439]);
     }
 
     private static List<AabbBox> GetShapeBoxes(DrawingItem item)
@@ -421,19 +422,20 @@ public static partial class Shape3DRenderer
 
     // ---------------------------------------------------------------- materials
     /// <summary>
-    /// Shape colour Data[440], or in the 3D colour mode (settings Data[262]) "User Defined" the user
+    /// Shape colour #FF808080, or in the 3D colour mode (settings Data[262]) "User Defined" the user
     /// colour Data[121], "Run Status" the run status colour Data[122], "Rendering Status" the colour
     /// of its 3D code Data[439]; with the transparency percent of Data[123].
     /// </summary>
     public static bool TryCreateShapeDisplayMaterial(DrawingItem item, out Material material, out bool isTransparent)
-        => TryCreateDisplayMaterial(item, DisplayColor(item, AppSettings.GlobalProjectData.UserSetItem.Data[262], 121, 122, 439, 440), 123, out material, out isTransparent);
+        => TryCreateDisplayMaterial(item, DisplayColor(item, AppSettings.GlobalProjectData.UserSetItem.Data[262], 121, 122, 439, -1, "#FF808080"), 123, out material, out isTransparent);
 
     /// <summary>
     /// The colour the 3D colour mode takes from the item: the user colour, the run status colour
     /// (from its errorlist.json entry), the colour of its first 3D code (field [3] of its
-    /// errorlist3D.json entry), or, in any other mode and while there is no 3D code, the default colour.
+    /// errorlist3D.json entry), or, in any other mode and while there is no 3D code, the default colour
+    /// (defaultColor if given, else the item's defaultIndex).
     /// </summary>
-    internal static string DisplayColor(DrawingItem item, string mode, int userIndex, int runIndex, int codeIndex, int defaultIndex)
+    internal static string DisplayColor(DrawingItem item, string mode, int userIndex, int runIndex, int codeIndex, int defaultIndex, string defaultColor = null)
     {
         string code = Get(item, codeIndex).Split(',')[0].Trim();
         return (mode ?? "").Trim().ToLowerInvariant() switch
@@ -441,7 +443,7 @@ public static partial class Shape3DRenderer
             "user defined" => Get(item, userIndex),
             "run status" => Get(item, runIndex),
             "rendering status" when code.Length > 0 && code != "<empty>" => Connector3DRenderer.GetPipeRenderingColor(code),
-            _ => Get(item, defaultIndex)
+            _ => defaultColor ?? Get(item, defaultIndex)
         };
     }
 

@@ -187,6 +187,11 @@ public class Geometry3DTests
         Near(V.UnitY, Assert.Single(BuildNozzles(hexr, new List<DrawingItem> { hexr })).Dir);
     }
 
+    /// <summary>The shipped 3D error list, as the main window loads it: a collision renders in #FFCC00.</summary>
+    internal static void Load3DErrorList()
+        => typeof(AppSettings).GetProperty(nameof(AppSettings.ErrorMessages3D))!.SetValue(null, System.Text.Json.JsonSerializer
+            .Deserialize<Dictionary<string, string>>(File.ReadAllText(CalcTests.RepoFile("src", "Data", "errorlist3D.json"))));
+
     [Fact]
     public void LayoutShape_PutsASideNozzleAtTheHeightItsWindowWritesBesideTheAllocation()
     {
@@ -206,15 +211,34 @@ public class Geometry3DTests
     [Fact]
     public void DisplayColor_StatusModesTakeTheRunStatusOrThe3DCodeColour()
     {
-        // The shipped 3D error list, as the main window loads it: a collision renders in #FFCC00.
-        typeof(AppSettings).GetProperty(nameof(AppSettings.ErrorMessages3D))!.SetValue(null, System.Text.Json.JsonSerializer
-            .Deserialize<Dictionary<string, string>>(File.ReadAllText(CalcTests.RepoFile("src", "Data", "errorlist3D.json"))));
+        Load3DErrorList();
         var shape = Placed("vdru01", 0, 0);
         shape.Data[122] = "#FF00FF00";
         shape.Data[439] = ShapeCrashStatusId;
         shape.Data[440] = "#FF808080";
         Assert.Equal("#FF00FF00", DisplayColor(shape, "Run Status", 121, 122, 439, 440));
         Assert.Equal("#FFCC00", DisplayColor(shape, "Rendering Status", 121, 122, 439, 440));
+    }
+
+    [Fact]
+    public void CheckShapeRenderingStatus_WritesTheCodesColourForTheFlowsheet()
+    {
+        // Two drums 1 m across half a metre apart collide: 439 takes the code, 440 its colour.
+        Load3DErrorList();
+        ShapeBoundsManager.InvalidateAll();
+        var drum = Placed("vdru01", 0, 0);
+        var other = Placed("vdru01", 0.5f, 0);
+        (drum.Data[2], other.Data[2]) = ("V-1", "V-2");
+        var all = new List<DrawingItem> { drum, other };
+        Assert.True(LayoutShape(drum, all, out _, out _) && LayoutShape(other, all, out _, out _));
+        CheckShapeRenderingStatus(drum, all);
+        Assert.Equal((ShapeCrashStatusId, "#FFCC00"), (drum.Data[439], drum.Data[440]));
+
+        // Moved apart, the drum has no code and its creation grey.
+        other.Data[1997] = "5";
+        LayoutShape(other, all, out _, out _);
+        CheckShapeRenderingStatus(drum, all);
+        Assert.Equal(("<empty>", "#FF808080"), (drum.Data[439], drum.Data[440]));
     }
 
     private static float Area(IEnumerable<(float MinX, float MinZ, float MaxX, float MaxZ)> cells)

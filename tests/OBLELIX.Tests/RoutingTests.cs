@@ -9,8 +9,8 @@ namespace OBLELIX.Tests;
 
 /// <summary>
 /// 3D pipe routing: a pipe from a vessel to a pump is led around the wall that stands between
-/// them, by the leg solver the pipe route runs for each leg; a pipe without a route gets the
-/// route-fail status and its colour.
+/// them, by the leg solver the pipe route runs for each leg; a pipe whose saved route crashes gets
+/// the collision status and its colour.
 /// </summary>
 [Collection("ObstacleManager")]
 public class RoutingTests
@@ -96,10 +96,14 @@ public class RoutingTests
     [Fact]
     public void RenderingStatus_WritesTheCodesColourForTheFlowsheet()
     {
-        // A pipe with no saved route: 533 takes the route-fail code, 534 its render colour.
+        // A pipe whose saved route runs straight through a wall (the "case3crash" fallback): 533
+        // takes the collision code, 534 its render colour.
+        Geometry3DTests.Load3DErrorList();
         var pipe = Item("CON", "prli01", "L-9");
+        pipe.Data[521] = "[{\"x\":0,\"y\":1,\"z\":0},{\"x\":6,\"y\":1,\"z\":0}]";
+        pipe.Data[513] = "[{\"SegNo\":1,\"Kind\":\"case3crash\"}]";
         Connector3DRenderer.RefreshConnectorRenderingStatusOnly(pipe);
-        Assert.Equal(Connector3DRenderer.PipeRouteFailStatusId, pipe.Data[533]);
-        Assert.Equal("#FF6565", pipe.Data[534]);
+        Assert.Equal(Connector3DRenderer.PipeCrashStatusId, pipe.Data[533]);
+        Assert.Equal("#FFCC00", pipe.Data[534]);
     }
 }
