@@ -129,6 +129,8 @@ namespace OBLELIX
                 case "tlor": a3dsWindows.tlorCalculations1(item); break;
                 case "rack": a3dsWindows.rackCalculations1(item); break;
                 case "wayp": a3dsWindows.waypCalculations1(item); break;
+                case "prli": new LineCalculation().prliCalculations1(item); break;
+                case "prnn": new LineCalculation().prnnCalculations1(item); break;
                 default: LineCalculation.Calculations1(item); break;
             }
 
