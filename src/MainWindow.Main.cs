@@ -485,6 +485,7 @@ namespace OBLELIX
 
                 main.startPoint = e.GetPosition(null);
                 main.startCanvasPoint = e.GetPosition(main.FlowSheet);
+                main.dragOffset = new Point(main.startCanvasPoint.X - Canvas.GetLeft(grid), main.startCanvasPoint.Y - Canvas.GetTop(grid));
 
                 // The old handlers are dropped before new closures are made. The LostMouseCapture
                 // handler from an earlier press is never unsubscribed, so those handlers build up
