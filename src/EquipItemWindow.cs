@@ -120,7 +120,7 @@ namespace OBLELIX
                 unit.Text = f.UnitSlot >= 0 ? AppSettings.GlobalProjectData.UserSetItem.Data[f.UnitSlot] : "";
                 // A choice or a read-only row keeps a blank slot "<empty>" rather than writing "-" into it.
                 string value = SafeGet(f.Index, f.Options != null || f.ReadOnly ? "<empty>" : "-");
-                if (editor is ComboBox cb) cb.SelectedItem = f.Options.Contains(value) ? value : null;
+                if (editor is ComboBox cb) cb.SelectedItem = f.Options.FirstOrDefault(o => string.Equals(o, value, StringComparison.OrdinalIgnoreCase));
                 else if (editor is TextBox tb)
                 {
                     tb.Text = value;

@@ -563,10 +563,11 @@ namespace OBLELIX
                     if (!groupedConnectors.Any(c => string.Equals(c.Data[2], conn.Data[2], StringComparison.OrdinalIgnoreCase)))
                         groupedConnectors.Add(conn);
                 }
-                // This second pass adds connectors that the rectangle itself selects, whatever
+                // This second pass adds connectors on the visible sheet that the rectangle selects, whatever
                 // their ends are attached to.
                 foreach (var conn in AllItems
                     .Where(IsConnectorItem)
+                    .Where(IsItemOnActiveFlowSheet)
                     .Where(conn => IsConnectorSelectedByCadSelection(conn, groupRect,
                                                                      isCrossingSelection)).ToList())
                 {

@@ -561,7 +561,7 @@ namespace OBLELIX
                 }
 
                 // normal path for currently visible sheet
-                Grid g = AddOrUpdateShapeUI(item, def, false);
+                Grid g = AddOrUpdateShapeUI(item, def, true);
                 if (g != null)
                 {
                     g.Opacity = 1;

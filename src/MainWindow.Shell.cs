@@ -204,6 +204,7 @@ namespace OBLELIX
             _projectUserShapes[userShape.SymbolId] = userShape;
             WinHelper.MarkDirty("User symbol saved (" + userShape.SymbolId + ")");
             RefreshOpenPaletteUserShapes();
+            RedrawProjectUserShapeInstances(new[] { userShape.SymbolId });
         }
 
         internal bool RemoveProjectUserShape(string symbolId)

@@ -169,6 +169,15 @@ namespace OBLELIX
             CriteriaTable table = _criteria[kind];
             table.Grid.CommitPendingEdit();
             table.Save();
+            // An open workbook reapplies the saved type list to its Criteria Type rows.
+            switch (kind)
+            {
+                case "pipe": PipeWorkbookView.Active?.RefreshWorkPipeCriteriaAfterSave(); break;
+                case "hexr": EquipmentWorkbookView.Active?.RefreshWorkHexrCriteriaTypeRows(); break;
+                case "hets": EquipmentWorkbookView.Active?.RefreshWorkHetsCriteriaTypeRows(); break;
+                case "cvlv": InstrumentWorkbookView.Active?.RefreshWorkCvlvCriteriaTypeRows(); break;
+                case "flow": InstrumentWorkbookView.Active?.RefreshWorkFlowCriteriaTypeRows(); break;
+            }
             WinHelper.MarkDirty($"Win_Set_Design {kind.ToUpper()} Criteria");
             if (showMessage)
                 MessageBox.Show("Design criteria saved.", "Design Criteria", MessageBoxButton.OK, MessageBoxImage.Information);

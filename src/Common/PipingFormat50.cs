@@ -5,16 +5,16 @@ namespace OBLELIX.Common
     {
         ShapeName = 2,
         /// <summary>Tag of the item the start end is drawn on; the end side is ChildOppTag.</summary>
-        ParentOppTag = 381,
-        ChildOppTag = 382,
+        ParentOppTag = 391,
+        ChildOppTag = 392,
         /// <summary>"shell", "tube" or "&lt;empty&gt;" for the drawn heat-exchanger side of each end.</summary>
-        StartVisualHexrSide = 383,
-        EndVisualHexrSide = 384,
+        StartVisualHexrSide = 393,
+        EndVisualHexrSide = 394,
         /// <summary>Item each end is joined to in the process sense, also for continuation connectors.</summary>
-        StartSemanticParentOppTag = 391,
-        EndSemanticParentOppTag = 392,
-        StartSemanticHexrSide = 393,
-        EndSemanticHexrSide = 394,
+        StartSemanticParentOppTag = 381,
+        EndSemanticParentOppTag = 382,
+        StartSemanticHexrSide = 383,
+        EndSemanticHexrSide = 384,
         /// <summary>JSON list of the path's way points.</summary>
         PathModel522 = 522
     }
