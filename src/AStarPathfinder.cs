@@ -68,8 +68,9 @@ public class AStarPathfinder
         {
             Node current = openSet.Min;
             // Improved nodes are added again rather than updated, so stale entries can still be
-            // popped. They are expanded with the newer gScore of their cell.
+            // popped. They are skipped when their cost is above the current gScore of their cell.
             openSet.Remove(current);
+            if (current.G > gScore[(current.X, current.Y)]) continue;
 
             if (current.X == goalX && current.Y == goalY)
             {
