@@ -503,6 +503,7 @@ namespace OBLELIX
             // Use left-side head axis because that's the one we sync with the scrollbar
             var axis = CompCurvePlot.Model?.Axes?.FirstOrDefault(a => a.Position == OxyPlot.Axes.AxisPosition.Left) as OxyPlot.Axes.LinearAxis;
             if (axis == null) return;
+            if (double.IsNaN(yAbsMin) || double.IsNaN(yAbsMax)) { YScrollBar.Visibility = Visibility.Collapsed; return; }
 
             _updatingFromAxis = true;
 

@@ -198,14 +198,18 @@ namespace OBLELIX
             XScrollBar.Value = Math.Max(XScrollBar.Minimum, Math.Min(xAxis.ActualMinimum, XScrollBar.Maximum));
 
             // Y: Maximum stays at yAbsMax always. Thumb top = yAbsMax - viewSize - offsetFromBottom.
-            YScrollBar.Minimum = yAbsMin;
-            YScrollBar.Maximum = yAbsMax;
-            YScrollBar.ViewportSize = yViewSize;
-            var viewOffset = yAxis.ActualMinimum - yAbsMin;
-            // Y scroll bars run top-down while the axis runs bottom-up, so the value is mirrored:
-            // with yAbsMin 0, yAbsMax 100, view 20 and axis minimum 30, the value is 0 + (100 - 30
-            // - 20) = 50.
-            YScrollBar.Value = yAbsMin + (yRange - viewOffset - yViewSize);
+            // A blank head bound leaves the range NaN, which the scroll bar rejects.
+            if (!double.IsNaN(yRange))
+            {
+                YScrollBar.Minimum = yAbsMin;
+                YScrollBar.Maximum = yAbsMax;
+                YScrollBar.ViewportSize = yViewSize;
+                var viewOffset = yAxis.ActualMinimum - yAbsMin;
+                // Y scroll bars run top-down while the axis runs bottom-up, so the value is mirrored:
+                // with yAbsMin 0, yAbsMax 100, view 20 and axis minimum 30, the value is 0 + (100 - 30
+                // - 20) = 50.
+                YScrollBar.Value = yAbsMin + (yRange - viewOffset - yViewSize);
+            }
             _updatingFromAxis = false;
 
             // The bars show only when the view is smaller than the full range, with the same 1e-9
