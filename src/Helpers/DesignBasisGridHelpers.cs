@@ -429,7 +429,7 @@ namespace OBLELIX.Helpers
             {
                 return double.TryParse(
                            value,
-                           NumberStyles.Float | NumberStyles.AllowThousands,
+                           NumberStyles.Float,
                            CultureInfo.InvariantCulture,
                            out number)
                        ||
