@@ -57,6 +57,7 @@ namespace OBLELIX.Helpers
             maps.Label[addressKey] = label ?? $"V{addressKey}";
             maps.QuantityKey[addressKey] = quantityKey ?? "";
             maps.Unit[addressKey] = unit ?? "";
+            maps.UnitKey.Remove(addressKey);
             // A quantity registration drops any fixed precision left by an earlier precision-form
             // call for the same key.
             maps.PrecisionOverride.Remove(addressKey);
