@@ -1123,10 +1123,10 @@ namespace OBLELIX.Helpers
                     if (vIndex >= cols.Count) break;
 
                     var col = cols[vIndex];
-                    // cellToDataIndex is keyed by (row, grid.Columns index), not by visible
+                    // cellToDataIndex is keyed by (row, DisplayIndex), not by visible
                     // position. A block pasted over a hidden column therefore still maps each
                     // value to its own Data slot.
-                    int wpf = grid.Columns.IndexOf(col);   // 원래 위치
+                    int wpf = col.DisplayIndex;   // DisplayIndex
 
                     /* 읽기전용 셀은 붙여넣기 제외 */
                     if (IsReadOnlyCell(row, col)) continue;
