@@ -389,6 +389,7 @@ public sealed class MatrixGrid : UserControl, IDisposable
                 if (!_separateSelection.Add((row, column))) _separateSelection.Remove((row, column));
                 _row = row;
                 _column = column;
+                SelectionChanged?.Invoke(this, EventArgs.Empty);
             }
             else
             {
