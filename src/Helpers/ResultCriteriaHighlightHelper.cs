@@ -268,7 +268,7 @@ namespace OBLELIX.Helpers
 
             return double.TryParse(
                        text,
-                       NumberStyles.Float | NumberStyles.AllowThousands,
+                       NumberStyles.Float,
                        CultureInfo.InvariantCulture,
                        out value)
                    || double.TryParse(
