@@ -451,8 +451,14 @@ namespace OBLELIX
             }
 
             // 限制可用區域 (以  圖紙限制範圍做限制, 而不是以  網格線限制範圍 做限制)
-            double sheetW = double.Parse(AppSettings.GlobalProjectData.UserSetItem.Data[104]);
-            double sheetH = double.Parse(AppSettings.GlobalProjectData.UserSetItem.Data[105]);
+            if (!double.TryParse(AppSettings.GlobalProjectData.UserSetItem.Data[104], out double sheetW))
+            {
+                sheetW = AnnotationSheet.ActualWidth;
+            }
+            if (!double.TryParse(AppSettings.GlobalProjectData.UserSetItem.Data[105], out double sheetH))
+            {
+                sheetH = AnnotationSheet.ActualHeight;
+            }
 
             // 計算限制範圍
             double absX1 = left + line.X1;
