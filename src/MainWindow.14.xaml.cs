@@ -460,7 +460,7 @@ public partial class MainWindow : RibbonWindow, INotifyPropertyChanged
         // Polygons belonging to this pipe carry the tag "LINE:" followed by the pipe name.
         var toRemove = FlowSheet.Children
             .OfType<UIElement>()
-            .Where(child => child is Polyline || (child is Polygon pg && pg.Tag is string pTag && pTag == $"LINE:{connName}"))
+            .Where(child => (child is Polyline pl && ReferenceEquals(pl.Tag, connItem)) || (child is Polygon pg && pg.Tag is string pTag && pTag == $"LINE:{connName}"))
             .ToList();
 
         foreach (var el in toRemove)
