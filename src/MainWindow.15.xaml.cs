@@ -4,6 +4,7 @@ using OBLELIX.Models;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Windows;
@@ -442,8 +443,8 @@ namespace OBLELIX
                 // to default placement and also resets the rotation to 0.
                 var parts = item.Data[401]?.Split(',');
                 if (parts is { Length: 2 } &&
-                    double.TryParse(parts[0], out left) &&
-                    double.TryParse(parts[1], out top))
+                    double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out left) &&
+                    double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out top))
                 {
                     // restore rotation too
                     _ = double.TryParse(item.Data.ElementAtOrDefault(402), out rotationAngleDeg);
@@ -493,7 +494,7 @@ namespace OBLELIX
                 }
 
                 // save initial coordinates/rotation
-                item.Data[401] = $"{left:F2},{top:F2}";
+                item.Data[401] = FormattableString.Invariant($"{left:F2},{top:F2}");
                 item.Data[402] = "0";   // default rotation = 0
             }
 

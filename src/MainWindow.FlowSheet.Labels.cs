@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -50,7 +51,8 @@ namespace OBLELIX
             double left = 0, top = 0, angle = 0;
             string[] saved = item.Data[401]?.Split(',');
             bool restored = useSavedPosition && saved is { Length: 2 } &&
-                            double.TryParse(saved[0], out left) && double.TryParse(saved[1], out top);
+                            double.TryParse(saved[0], NumberStyles.Float, CultureInfo.InvariantCulture, out left) &&
+                            double.TryParse(saved[1], NumberStyles.Float, CultureInfo.InvariantCulture, out top);
             if (restored)
             {
                 _ = double.TryParse(item.Data[402], out angle);
@@ -65,7 +67,7 @@ namespace OBLELIX
                 Point middle = points[longest] + (points[longest + 1] - points[longest]) / 2;
                 left = middle.X + 4;
                 top = middle.Y - 22;
-                item.Data[401] = $"{left:F2},{top:F2}";
+                item.Data[401] = FormattableString.Invariant($"{left:F2},{top:F2}");
                 item.Data[402] = "0";
             }
 

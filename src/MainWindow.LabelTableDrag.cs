@@ -112,7 +112,7 @@ namespace OBLELIX
             if (element.Tag is not string name) return;
             var item = AllItems.FirstOrDefault(i => i.Data.Count > positionIndex && string.Equals(i.Data[2], name, StringComparison.OrdinalIgnoreCase));
             if (item != null)
-                item.Data[positionIndex] = $"{Canvas.GetLeft(element):F2},{Canvas.GetTop(element):F2}";
+                item.Data[positionIndex] = FormattableString.Invariant($"{Canvas.GetLeft(element):F2},{Canvas.GetTop(element):F2}");
         }
 
         // A label leaving selection shows its item's name again, dropping unapplied typing.
