@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
+using System.Globalization;
 using System.IO.Compression;
 using System.Linq;
 using System.Net.Http;
@@ -330,7 +331,7 @@ namespace OBLELIX
             Panel.SetZIndex(border, 8001);
             // The clamped position is written back, so the next refresh with a saved position
             // reuses exactly where the table was drawn.
-            item.Data[411] = $"{finalLeft:F2},{finalTop:F2}";
+            item.Data[411] = string.Create(CultureInfo.InvariantCulture, $"{finalLeft:F2},{finalTop:F2}");
             FlowSheet.Children.Add(border);
 
             border.MouseLeftButtonDown += DataGrid_MouseLeftButtonDown;
@@ -569,8 +570,8 @@ namespace OBLELIX
             {
                 var parts = item.Data[411].Split(',');
                 if (parts.Length == 2
-                    && double.TryParse(parts[0], out labelX)
-                    && double.TryParse(parts[1], out labelY))
+                    && double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out labelX)
+                    && double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out labelY))
                 {
                     double.TryParse(item.Data.ElementAtOrDefault(412), out angle);
                     return true;
@@ -625,7 +626,7 @@ namespace OBLELIX
             // 방금 계산한 기본 위치를 저장
             if (saveToData411)
             {
-                string newData411 = $"{labelX:F2},{labelY:F2}";
+                string newData411 = string.Create(CultureInfo.InvariantCulture, $"{labelX:F2},{labelY:F2}");
                 // Data[411] is written, and the project marked dirty, only when the formatted
                 // value actually changes.
                 if (!string.Equals(item.Data[411], newData411, StringComparison.Ordinal))
