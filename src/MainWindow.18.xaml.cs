@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
@@ -53,8 +54,8 @@ namespace OBLELIX
             {
                 var po = copiedShapes[0].Data[101]?.Split(',');
                 if (po?.Length == 2 &&
-                    double.TryParse(po[0], out originX) &&
-                    double.TryParse(po[1], out originY))
+                    double.TryParse(po[0], NumberStyles.Float, CultureInfo.InvariantCulture, out originX) &&
+                    double.TryParse(po[1], NumberStyles.Float, CultureInfo.InvariantCulture, out originY))
                 { /* loaded */ }
             }
             else if (copiedAnnotations.Count > 0)
@@ -127,19 +128,19 @@ namespace OBLELIX
                 // offset data[101]
                 var p0 = item.Data[101]?.Split(',');
                 if (p0?.Length == 2 &&
-                    double.TryParse(p0[0], out var px) &&
-                    double.TryParse(p0[1], out var py))
+                    double.TryParse(p0[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var px) &&
+                    double.TryParse(p0[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var py))
                 {
-                    item.Data[101] = $"{px + delta.X:F2},{py + delta.Y:F2}";
+                    item.Data[101] = string.Format(CultureInfo.InvariantCulture, "{0:F2},{1:F2}", px + delta.X, py + delta.Y);
                 }
 
                 // offset data[111]
                 var p1 = item.Data[111]?.Split(',');
                 if (p1?.Length == 2 &&
-                    double.TryParse(p1[0], out var qx) &&
-                    double.TryParse(p1[1], out var qy))
+                    double.TryParse(p1[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var qx) &&
+                    double.TryParse(p1[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var qy))
                 {
-                    item.Data[111] = $"{qx + delta.X:F2},{qy + delta.Y:F2}";
+                    item.Data[111] = string.Format(CultureInfo.InvariantCulture, "{0:F2},{1:F2}", qx + delta.X, qy + delta.Y);
                 }
 
                 // Data[23..42] hold optional "x,y" points that move with the shape. Blank or
@@ -152,10 +153,10 @@ namespace OBLELIX
 
                     var pair = pZeroScope.Split(',');
                     if (pair.Length == 2 &&
-                        double.TryParse(pair[0], out var zeroScopeX) &&
-                        double.TryParse(pair[1], out var zeroScopeY))
+                        double.TryParse(pair[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var zeroScopeX) &&
+                        double.TryParse(pair[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var zeroScopeY))
                     {
-                        item.Data[dataIndex] = $"{zeroScopeX + delta.X:F2},{zeroScopeY + delta.Y:F2}";
+                        item.Data[dataIndex] = string.Format(CultureInfo.InvariantCulture, "{0:F2},{1:F2}", zeroScopeX + delta.X, zeroScopeY + delta.Y);
                     }
                 }
 
@@ -462,7 +463,7 @@ namespace OBLELIX
 
                 // remember original point
                 var parts = item.Data[101].Split(',');
-                if (parts.Length == 2 && double.TryParse(parts[0], out var ox) && double.TryParse(parts[1], out var oy))
+                if (parts.Length == 2 && double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var ox) && double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var oy))
                     groupOriginalPositions[grid] = new Point(ox, oy);
             }
 

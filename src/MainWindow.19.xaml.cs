@@ -138,8 +138,8 @@ namespace OBLELIX
                     if (i < item.Data.Count && !string.IsNullOrWhiteSpace(item.Data[i]))
                     {
                         var parts = item.Data[i].Split(',');
-                        if (parts.Length == 2 && double.TryParse(parts[0], out double oldX) && double.TryParse(parts[1], out double oldY))
-                            item.Data[i] = $"{oldX + deltaAnchorX:F2},{oldY + deltaAnchorY:F2}";
+                        if (parts.Length == 2 && double.TryParse(parts[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double oldX) && double.TryParse(parts[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double oldY))
+                            item.Data[i] = FormattableString.Invariant($"{oldX + deltaAnchorX:F2},{oldY + deltaAnchorY:F2}");
                     }
                 }
 

@@ -258,10 +258,10 @@ public partial class MainWindow : RibbonWindow, INotifyPropertyChanged
                 {
                     string[] connectorTokens = item.Data[i].Split(',');
                     if (connectorTokens.Length == 2
-                        && double.TryParse(connectorTokens[0], out double connectorX)
-                        && double.TryParse(connectorTokens[1], out double connectorY))
+                        && double.TryParse(connectorTokens[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double connectorX)
+                        && double.TryParse(connectorTokens[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double connectorY))
                     {
-                        item.Data[i] = $"{connectorX + target.X - newTopLeftX:F2},{connectorY + target.Y - newTopLeftY:F2}";
+                        item.Data[i] = FormattableString.Invariant($"{connectorX + target.X - newTopLeftX:F2},{connectorY + target.Y - newTopLeftY:F2}");
                     }
                 }
             }
@@ -345,10 +345,10 @@ public partial class MainWindow : RibbonWindow, INotifyPropertyChanged
                         {
                             string[] connectorTokens = item.Data[i].Split(',');
                             if (connectorTokens.Length == 2
-                                && double.TryParse(connectorTokens[0], out double connectorX)
-                                && double.TryParse(connectorTokens[1], out double connectorY))
+                                && double.TryParse(connectorTokens[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double connectorX)
+                                && double.TryParse(connectorTokens[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double connectorY))
                             {
-                                item.Data[i] = $"{connectorX + deltaX:F2},{connectorY + deltaY:F2}";
+                                item.Data[i] = FormattableString.Invariant($"{connectorX + deltaX:F2},{connectorY + deltaY:F2}");
                             }
                         }
                     }
