@@ -101,7 +101,7 @@ namespace OBLELIX
                     // Anchors store their center in slot 23 and their placed position in both 101
                     // and 111, and their delta is zeroed, so they skip the shape offset logic
                     // below.
-                    item.Data[23] = $"{centerX:F2},{centerY:F2}";
+                    item.Data[23] = FormattableString.Invariant($"{centerX:F2},{centerY:F2}");
                     item.Data[101] = $"{currentLeft:F2},{currentTop:F2}";
                     item.Data[111] = $"{currentLeft:F2},{currentTop:F2}";
                     item.Data[105] = $"{anchorW:F2},{anchorH:F2}";

@@ -201,7 +201,7 @@ namespace OBLELIX
 
             // Data[23] holds the anchor centre. The bounds below hold the top-left corner of a
             // 10x10 box, e.g. a centre of (100,60) gives a top-left of (95,55).
-            anchor.Data[23] = $"{anchorPoint.X:F2},{anchorPoint.Y:F2}";
+            anchor.Data[23] = FormattableString.Invariant($"{anchorPoint.X:F2},{anchorPoint.Y:F2}");
             anchor.Data[101] = $"{x:F2},{y:F2}";
             anchor.Data[105] = $"{size:F2},{size:F2}";
             anchor.Data[111] = $"{x:F2},{y:F2}";
