@@ -205,10 +205,10 @@ namespace OBLELIX
                 if (connectorIndex >= 20) break; // Connector는 최대 20개까지
 
                 string connectorData = item.Data[j + connectorIndex];
-                if (string.IsNullOrWhiteSpace(connectorData)) continue;
+                if (string.IsNullOrWhiteSpace(connectorData)) { connectorIndex++; continue; }
 
                 string[] pos = connectorData.Split(',');
-                if (pos.Length != 2 || !double.TryParse(pos[0], out double posX) || !double.TryParse(pos[1], out double posY)) continue;
+                if (pos.Length != 2 || !double.TryParse(pos[0], out double posX) || !double.TryParse(pos[1], out double posY)) { connectorIndex++; continue; }
 
                 // === [Hex C1~C4 툴팁: UI 좌표(1..4)만 사용] ===
                 // Scroll Drum은 기존 hexr 규칙(1,2=Shell Side / 3,4=Tube Side) 유지.
