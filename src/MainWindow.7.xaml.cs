@@ -81,14 +81,14 @@ public partial class MainWindow : RibbonWindow, INotifyPropertyChanged
                 originalDraggedGrid = FlowSheet.Children.OfType<Grid>().FirstOrDefault(g => g.Tag == draggedItemForPreview);
             }
 
-            // Connector text boxes stay disabled for the whole drag. Drop and its early-exit paths
-            // re-enable them.
+            // Connector text boxes stay disabled for the whole drag. Drop, its early-exit paths
+            // and DragLeave re-enable them.
             foreach (var connector in FlowSheet.Children.OfType<TextBox>()) connector.IsEnabled = false;
             PreviewImage.RenderTransform = null;
             if (originalDraggedGrid != null)
             {
                 // The preview clone is built once per shape key and reused on later DragOver
-                // events. Drop clears it so the next drag builds a fresh clone.
+                // events. Drop and DragLeave clear it so the next drag builds a fresh clone.
                 string cacheKey = userShapeId ?? shapeType;
                 if (cachedPreviewShapeId != cacheKey || cachedPreviewViewbox == null)
                 {
@@ -437,6 +437,9 @@ public partial class MainWindow : RibbonWindow, INotifyPropertyChanged
         PreviewImage.Visibility = Visibility.Hidden;
         if (!isDropAllowed)
         {
+            foreach (var connector in FlowSheet.Children.OfType<TextBox>()) connector.IsEnabled = true;
+            cachedPreviewViewbox = null;
+            cachedPreviewShapeId = null;
             e.Handled = true;
             return;
         }
@@ -550,6 +553,9 @@ public partial class MainWindow : RibbonWindow, INotifyPropertyChanged
 
         UpdatePreviewBox(null); // Clear selection adorner
         PreviewImage.Visibility = Visibility.Hidden;
+        foreach (var connector in FlowSheet.Children.OfType<TextBox>()) connector.IsEnabled = true;
+        cachedPreviewViewbox = null;
+        cachedPreviewShapeId = null;
         e.Handled = true;
     }
 
