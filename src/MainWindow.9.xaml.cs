@@ -225,11 +225,13 @@ public partial class MainWindow : RibbonWindow, INotifyPropertyChanged
 
             if (isReconnecting && _reconnectItem != null)
             {
-                // The reconnect check below only shows a message box, even when an attempt is
-                // running, so an attempt call returns here without an exception or a candidate.
+                // The reconnect check below throws when an attempt is running and otherwise
+                // shows a message box.
                 bool existingIsPsed = OffPageConnectionCore.IsPsed(_reconnectItem);
                 if (createPsedShape != existingIsPsed)
                 {
+                    if (attempt != null)
+                        throw new PesPipeRejectedException("Reconnection cannot change a physical pipe into a continuation segment or vice versa.", "connection_rejected");
                     MessageBox.Show(
                         "Reconnection cannot change a physical pipe into a continuation segment or vice versa.",
                         "Connector Reconnection",
@@ -253,10 +255,10 @@ public partial class MainWindow : RibbonWindow, INotifyPropertyChanged
                 : GetNextConnectorTag(pipeType);
             // For attempts, the tag must be unique across all items, compared case-insensitively.
             // A reconnection keeps _reconnectName while the old pipe is still in AllItems at this
-            // point, so a matching tag would be rejected here.
+            // point, so the old pipe is left out of this comparison.
             if (attempt != null)
             {
-                if (AllItems.Any(i => string.Equals(i.Data.ElementAtOrDefault(2), connectorItem.Data[2], StringComparison.OrdinalIgnoreCase)))
+                if (AllItems.Any(i => !(isReconnecting && i == _reconnectItem) && string.Equals(i.Data.ElementAtOrDefault(2), connectorItem.Data[2], StringComparison.OrdinalIgnoreCase)))
                     throw new PesPipeRejectedException("Native pipe tag is not unique.", "connection_rejected");
                 // The candidate is published before the defaults are filled in and before
                 // finalization, so the same object continues to be filled after this point.
