@@ -720,7 +720,7 @@ namespace OBLELIX
                 // If the user closes the popup window by itself, close the dispatcher loop too.
                 _loadingPopup.Closed += (_, __) =>
                 {
-                    try { _loadingDispatcher?.BeginInvokeShutdown(DispatcherPriority.Background); }
+                    try { Dispatcher.CurrentDispatcher.BeginInvokeShutdown(DispatcherPriority.Background); }
                     catch { }
                 };
 
