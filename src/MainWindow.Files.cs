@@ -388,6 +388,38 @@ namespace OBLELIX
 
                 // From here on the current project is being replaced. An exception past this point
                 // still returns false, but the earlier state may already be partly overwritten.
+                if (loadResult.PipeJson != null)
+                {
+                    AppSettings.LoadPipeScheduleTableFromPESfile(loadResult.PipeJson);
+                }
+                else
+                {
+                    // ✅ [안전 장치] UserPipeSize 데이터가 없을 경우 시스템 기본값 사용
+                    AppSettings.LoadPipeScheduleTableFromDefault();
+
+                    // ✅ [메시지 출력] 사용자에게 알림
+                    MessageBox.Show(
+                        "Unable to read pipe data from the PES file. Restored the system default pipedata.",
+                        "Pipe Data Recovery",
+                        MessageBoxButton.OK,
+                        MessageBoxImage.Warning
+                    );
+                }
+
+                if (loadResult.Hmb != null)
+                {
+                    AppSettings.GlobalProjectData.CurrentHmbFile = loadResult.Hmb;
+                }
+                else
+                {
+                    AppSettings.GlobalProjectData.CurrentHmbFile = AppSettings.CreateDefaultHmbFile();
+                    AppSettings.EnsureCurrentHmbFile();
+                }
+
+                _embeddedAnnoImages.Clear();
+                foreach (var image in loadResult.EmbeddedImages)
+                    _embeddedAnnoImages[image.Key] = image.Value;
+
                 PrepareForProjectSwitch();
                 MainErrorWindowTextBox.Clear();
 
@@ -543,32 +575,19 @@ namespace OBLELIX
                 using (var ms = new MemoryStream(zipBytes))
                 using (var zip = new ZipArchive(ms, ZipArchiveMode.Read, leaveOpen: false))
                 {
-                    // Pipe and HMB data are applied to global settings while the file is still
-                    // being read. If a later step in this method fails, those globals are already
-                    // replaced even though the open is reported as failed.
+                    // Pipe, HMB and image data are only read here. OpenPesFromPath applies them to
+                    // global state once every check on the file has passed.
+                    string pipeJson = null;
                     var pipeEntry = zip.GetEntry("data/pipedata.json");
                     if (pipeEntry != null)
                     {
                         using var entryStream = pipeEntry.Open();
                         using var reader = new StreamReader(entryStream, Encoding.UTF8);
-                        string pipeJson = reader.ReadToEnd();
-                        AppSettings.LoadPipeScheduleTableFromPESfile(pipeJson);
-                    }
-                    else
-                    {
-                        // ✅ [안전 장치] UserPipeSize 데이터가 없을 경우 시스템 기본값 사용
-                        AppSettings.LoadPipeScheduleTableFromDefault();
-
-                        // ✅ [메시지 출력] 사용자에게 알림
-                        MessageBox.Show(
-                            "Unable to read pipe data from the PES file. Restored the system default pipedata.",
-                            "Pipe Data Recovery",
-                            MessageBoxButton.OK,
-                            MessageBoxImage.Warning
-                        );
+                        pipeJson = reader.ReadToEnd();
                     }
 
                     var hmbEntry = zip.GetEntry("data/hmb01.json");
+                    AppSettings.HmbFile loadedHmb = null;
 
                     // A missing or unreadable HMB entry falls back to defaults instead of failing
                     // the load.
@@ -580,25 +599,19 @@ namespace OBLELIX
                             using var reader = new StreamReader(entryStream, Encoding.UTF8);
                             string hmbJson = reader.ReadToEnd();
 
-                            AppSettings.GlobalProjectData.CurrentHmbFile = JsonSerializer.Deserialize<AppSettings.HmbFile>(hmbJson);
+                            loadedHmb = JsonSerializer.Deserialize<AppSettings.HmbFile>(hmbJson);
 
-                            AppSettings.GlobalProjectData.CurrentHmbFile ??= AppSettings.CreateDefaultHmbFile();
-                            AppSettings.NormalizeHmbFile(AppSettings.GlobalProjectData.CurrentHmbFile);
+                            loadedHmb ??= AppSettings.CreateDefaultHmbFile();
+                            AppSettings.NormalizeHmbFile(loadedHmb);
                         }
                         catch
                         {
-                            AppSettings.GlobalProjectData.CurrentHmbFile = AppSettings.CreateDefaultHmbFile();
-                            AppSettings.EnsureCurrentHmbFile();
+                            loadedHmb = null;
                         }
-                    }
-                    else
-                    {
-                        AppSettings.GlobalProjectData.CurrentHmbFile = AppSettings.CreateDefaultHmbFile();
-                        AppSettings.EnsureCurrentHmbFile();
                     }
 
                     // 이미지 로드
-                    _embeddedAnnoImages.Clear();
+                    var loadedImages = new Dictionary<string, byte[]>();
 
                     // Entries whose Name is empty are folder entries and are skipped. The images
                     // are keyed by their full archive path, which is the same string the saver
@@ -609,7 +622,7 @@ namespace OBLELIX
                         using var ms2 = new MemoryStream();
                         s.CopyTo(ms2);
 
-                        _embeddedAnnoImages[ent.FullName] = ms2.ToArray();
+                        loadedImages[ent.FullName] = ms2.ToArray();
                     }
 
                     var userShapes = ReadProjectUserShapesFromZip(zip);
@@ -644,7 +657,10 @@ namespace OBLELIX
                     {
                         Items = loaded,
                         UserShapes = userShapes,
-                        FlowSheets = projectData
+                        FlowSheets = projectData,
+                        PipeJson = pipeJson,
+                        Hmb = loadedHmb,
+                        EmbeddedImages = loadedImages
                     };
                 }
             }

@@ -68,6 +68,9 @@ public sealed class PesLoadResult
     public List<DrawingItem> Items { get; set; } = new();
     public List<ProjectUserShape> UserShapes { get; set; } = new();
     public FlowSheetProjectData FlowSheets { get; set; } = new();
+    public string PipeJson { get; set; }
+    public AppSettings.HmbFile Hmb { get; set; }
+    public Dictionary<string, byte[]> EmbeddedImages { get; set; } = new();
 }
 
 /// <summary>
