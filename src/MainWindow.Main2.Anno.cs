@@ -134,8 +134,10 @@ namespace OBLELIX
             if (string.IsNullOrWhiteSpace(s)) return new Thickness(0);
             var parts = s.Split(',').Select(p => p.Trim()).ToArray();
             if (parts.Length != 4) return new Thickness(0);
-            if (double.TryParse(parts[0], out double l) && double.TryParse(parts[1], out double t) &&
-                double.TryParse(parts[2], out double r) && double.TryParse(parts[3], out double b))
+            if (double.TryParse(parts[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double l) &&
+                double.TryParse(parts[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double t) &&
+                double.TryParse(parts[2], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double r) &&
+                double.TryParse(parts[3], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double b))
                 return new Thickness(Math.Max(0, l), Math.Max(0, t), Math.Max(0, r), Math.Max(0, b));
             return new Thickness(0);
         }
