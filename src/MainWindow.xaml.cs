@@ -120,7 +120,7 @@ namespace OBLELIX
             // The caller's snapshot must match the current fingerprint exactly; any change to
             // items or links since then rejects the batch.
             if (snapshot.DeleteFingerprint != AiDeleteFingerprint()) throw new PesPipeRejectedException("Items or connections changed. Request fresh pipe state.", "stale_delete_state");
-            if (ids.Length < 1 || ids.Length > USER_SHAPE_ID_DATA_INDEX || ids.Distinct(StringComparer.Ordinal).Count() != ids.Length) throw new PesPipeRejectedException("Supply 1..100 unique item IDs.", "delete_rejected");
+            if (ids.Length < 1 || ids.Length > 100 || ids.Distinct(StringComparer.Ordinal).Count() != ids.Length) throw new PesPipeRejectedException("Supply 1..100 unique item IDs.", "delete_rejected");
             var all = AllItems.ToArray(); var requested = new HashSet<string>(ids, StringComparer.Ordinal);
             // Every requested ID must resolve to an existing item, otherwise the whole batch is
             // rejected before anything is deleted.
