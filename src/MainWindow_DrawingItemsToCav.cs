@@ -518,15 +518,15 @@ namespace OBLELIX
                 // Each leg works on a copy of the shape map so marking route cells never changes
                 // the shared shapeObstacleMap; only its own start and end cells are forced open.
                 var localMap = (bool[,])shapeObstacleMap.Clone();
-                localMap[(int)startGridCenter.X, (int)startGridCenter.Y] = false;
-                localMap[(int)endGridCenter.X, (int)endGridCenter.Y] = false;
                 foreach (var obs in allObstacles)
                 {
                     // Route cells outside the map bounds are skipped; route points can fall at -1
                     // or past GRID_WIDTH/GRID_HEIGHT after rounding.
                     if (obs.gx >= 0 && obs.gy >= 0 && obs.gx < localMap.GetLength(0) && obs.gy < localMap.GetLength(1))
-                        localMap[obs.gx, obs.gy] = false;
+                        localMap[obs.gx, obs.gy] = true;
                 }
+                localMap[(int)startGridCenter.X, (int)startGridCenter.Y] = false;
+                localMap[(int)endGridCenter.X, (int)endGridCenter.Y] = false;
 
                 var localSegmentPath = AStarPathfinder.FindPath(startGridCenter, endGridCenter, localMap, existingSegments, 20, addedStartEnd);
                 // On a failed leg the method returns before SetConnectorPathPoints, so the stored
