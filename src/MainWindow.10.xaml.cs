@@ -322,9 +322,9 @@ namespace OBLELIX
             // while X keeps its value.
             string[]? pos = item.Data[101]?.Split(',');
             if (pos != null && pos.Length == 2 && pos[0] != null && pos[1] != null &&
-                double.TryParse(pos[0], out marginX))
+                double.TryParse(pos[0], NumberStyles.Float, CultureInfo.InvariantCulture, out marginX))
             {
-                double.TryParse(pos[1], out marginY);
+                double.TryParse(pos[1], NumberStyles.Float, CultureInfo.InvariantCulture, out marginY);
             }
 
             // Data[105] = 幅,高さ
@@ -333,8 +333,8 @@ namespace OBLELIX
             if (size != null)
             {
                 string[] wh = size.Split(',');
-                if (wh.Length == 2 && double.TryParse(wh[0], out w))
-                    double.TryParse(wh[1], out h);
+                if (wh.Length == 2 && double.TryParse(wh[0], NumberStyles.Float, CultureInfo.InvariantCulture, out w))
+                    double.TryParse(wh[1], NumberStyles.Float, CultureInfo.InvariantCulture, out h);
             }
 
             // 余白として周囲に1マス分ずつ広げる
@@ -389,9 +389,9 @@ namespace OBLELIX
             double marginX = 0, marginY = 0;
             string[]? pos = item.Data[101]?.Split(',');
             if (pos != null && pos.Length == 2 && pos[0] != null && pos[1] != null &&
-                double.TryParse(pos[0], out marginX))
+                double.TryParse(pos[0], NumberStyles.Float, CultureInfo.InvariantCulture, out marginX))
             {
-                double.TryParse(pos[1], out marginY);
+                double.TryParse(pos[1], NumberStyles.Float, CultureInfo.InvariantCulture, out marginY);
             }
 
             // Data[105] = 幅,高さ
@@ -400,8 +400,8 @@ namespace OBLELIX
             if (size != null)
             {
                 string[] wh = size.Split(',');
-                if (wh.Length == 2 && double.TryParse(wh[0], out w))
-                    double.TryParse(wh[1], out h);
+                if (wh.Length == 2 && double.TryParse(wh[0], NumberStyles.Float, CultureInfo.InvariantCulture, out w))
+                    double.TryParse(wh[1], NumberStyles.Float, CultureInfo.InvariantCulture, out h);
             }
 
             double rentboxX = w + 2 * spacing;

@@ -136,16 +136,16 @@ namespace OBLELIX
             }
 
             string[] size = item.Data[105].ToString().Split(',');
-            double BasicSize_W = double.Parse(size[0]);
-            double BasicSize_H = double.Parse(size[1]);
+            double BasicSize_W = double.Parse(size[0], System.Globalization.CultureInfo.InvariantCulture);
+            double BasicSize_H = double.Parse(size[1], System.Globalization.CultureInfo.InvariantCulture);
 
             string[] postion = item.Data[115].ToString().Split(',');
-            double Position_X = double.Parse(postion[0]);
-            double Position_Y = double.Parse(postion[1]);
+            double Position_X = double.Parse(postion[0], System.Globalization.CultureInfo.InvariantCulture);
+            double Position_Y = double.Parse(postion[1], System.Globalization.CultureInfo.InvariantCulture);
 
             string[] position = item.Data[111].ToString().Split(',');
-            double PositionX = double.Parse(position[0]);
-            double PositionY = double.Parse(position[1]);
+            double PositionX = double.Parse(position[0], System.Globalization.CultureInfo.InvariantCulture);
+            double PositionY = double.Parse(position[1], System.Globalization.CultureInfo.InvariantCulture);
 
             // 1. 도형을 Grid로 감싸기
             double pngWidth = BasicSize_W + margin * 2;
@@ -208,7 +208,7 @@ namespace OBLELIX
                 if (string.IsNullOrWhiteSpace(connectorData)) { connectorIndex++; continue; }
 
                 string[] pos = connectorData.Split(',');
-                if (pos.Length != 2 || !double.TryParse(pos[0], out double posX) || !double.TryParse(pos[1], out double posY)) { connectorIndex++; continue; }
+                if (pos.Length != 2 || !double.TryParse(pos[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double posX) || !double.TryParse(pos[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double posY)) { connectorIndex++; continue; }
 
                 // === [Hex C1~C4 툴팁: UI 좌표(1..4)만 사용] ===
                 // Scroll Drum은 기존 hexr 규칙(1,2=Shell Side / 3,4=Tube Side) 유지.

@@ -500,13 +500,13 @@ public partial class MainWindow : RibbonWindow, INotifyPropertyChanged
                 SetDrawingItemUserShapeId(newItem, userShapeId);
             }
 
-            newItem.Data[101] = $"{lastPreviewPosition.X:F2},{lastPreviewPosition.Y:F2}";
+            newItem.Data[101] = FormattableString.Invariant($"{lastPreviewPosition.X:F2},{lastPreviewPosition.Y:F2}");
             string[] centerTokens = newItem.Data[114].ToString().Split(',');
-            double halfwidth = double.Parse(centerTokens[0]);
-            double halfheight = double.Parse(centerTokens[1]);
+            double halfwidth = double.Parse(centerTokens[0], System.Globalization.CultureInfo.InvariantCulture);
+            double halfheight = double.Parse(centerTokens[1], System.Globalization.CultureInfo.InvariantCulture);
             // The center is the top-left plus the half-size in Data[114]. For example, top-left
             // 200,100 and half-size 30,20 give 230,120.
-            newItem.Data[111] = $"{lastPreviewPosition.X + halfwidth:F2},{lastPreviewPosition.Y + halfheight:F2}";
+            newItem.Data[111] = FormattableString.Invariant($"{lastPreviewPosition.X + halfwidth:F2},{lastPreviewPosition.Y + halfheight:F2}");
 
             bool addNew = (originalItem == null);
             Grid box = AddOrUpdateShapeUI(newItem, sd, addNew);

@@ -129,9 +129,9 @@ namespace OBLELIX
         {
             DrawingItem newItem = DrawingItem.CreateNew(shapeType, shapeDef, topLeft, AllItems);
             SetDrawingItemUserShapeId(newItem, userShapeId);
-            newItem.Data[101] = $"{topLeft.X:F2},{topLeft.Y:F2}";
+            newItem.Data[101] = FormattableString.Invariant($"{topLeft.X:F2},{topLeft.Y:F2}");
             string[] halfSize = newItem.Data[114].Split(',');
-            newItem.Data[111] = $"{topLeft.X + double.Parse(halfSize[0]):F2},{topLeft.Y + double.Parse(halfSize[1]):F2}";
+            newItem.Data[111] = FormattableString.Invariant($"{topLeft.X + double.Parse(halfSize[0], System.Globalization.CultureInfo.InvariantCulture):F2},{topLeft.Y + double.Parse(halfSize[1], System.Globalization.CultureInfo.InvariantCulture):F2}");
 
             Grid box = AddOrUpdateShapeUI(newItem, shapeDef, true);
             calc.SelectConnectorCalculationDirection(AllItems, null);

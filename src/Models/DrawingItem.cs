@@ -456,14 +456,14 @@ namespace OBLELIX.Models
             item.Data[2] = "";
             // Position and size are stored as "x,y" text with two decimals. For example, (12.5,
             // 40) becomes "12.50,40.00".
-            item.Data[101] = $"{position.X:F2},{position.Y:F2}";
+            item.Data[101] = System.FormattableString.Invariant($"{position.X:F2},{position.Y:F2}");
             item.Data[102] = "0";
-            item.Data[105] = $"{shapeDef.Width:F2},{shapeDef.Height:F2}";
+            item.Data[105] = System.FormattableString.Invariant($"{shapeDef.Width:F2},{shapeDef.Height:F2}");
             // New items start in orientation "HRT", the first state in StateTransitionTable.
             item.Data[106] = "HRT";
-            item.Data[111] = $"{position.X:F2},{position.Y:F2}";
-            item.Data[114] = $"{0:F2},{0:F2}";
-            item.Data[115] = $"{shapeDef.Width:F2},{shapeDef.Height:F2}";
+            item.Data[111] = System.FormattableString.Invariant($"{position.X:F2},{position.Y:F2}");
+            item.Data[114] = System.FormattableString.Invariant($"{0:F2},{0:F2}");
+            item.Data[115] = System.FormattableString.Invariant($"{shapeDef.Width:F2},{shapeDef.Height:F2}");
             item.Data[121] = AppSettings.GlobalProjectData.UserSetItem.Data[207];
             item.Data[122] = "#FF808080";
             item.Data[440] = "#FF808080";
@@ -1408,8 +1408,8 @@ namespace OBLELIX.Models
                 
                 double worldX = connX + cDef.X;
                 double worldY = connY + cDef.Y;
-                item.Data[actualCol + currentRowIndex] = $"{worldX:F2},{worldY:F2}";
-                item.Data[actualCol + 20 + currentRowIndex] = $"{cDef.X:F2},{cDef.Y:F2}";
+                item.Data[actualCol + currentRowIndex] = System.FormattableString.Invariant($"{worldX:F2},{worldY:F2}");
+                item.Data[actualCol + 20 + currentRowIndex] = System.FormattableString.Invariant($"{cDef.X:F2},{cDef.Y:F2}");
                 currentRowIndex++;
             }
 
