@@ -182,9 +182,9 @@ namespace OBLELIX.Models
                 return;
             }
 
-            // The route payload is divided by this factor, while the columns set in the other
+            // The route payload is multiplied by this factor, like the columns set in the other
             // methods are multiplied by GetA. For example, with a factor of 1000 a stored Length
-            // of 2500 becomes 2.5.
+            // of 2.5 becomes 2500.
             double lengthFactor = UnitSettingWindow.GetA("Length");
 
             // Guard against invalid/zero factors
@@ -211,12 +211,12 @@ namespace OBLELIX.Models
 
                     // Convert ONLY known numeric fields (Length/Elevation). Angle stays untouched.
                     if (pt["Length"] is JsonValue lv && lv.TryGetValue<double>(out double lenVal) && lenVal.ToString().Length > 0)
-                        pt["Length"] = lenVal / lengthFactor;
+                        pt["Length"] = lenVal * lengthFactor;
 
                     // TryGetValue fails for strings, booleans and non-numeric values, so such an
                     // Elevation is written back unchanged.
                     if (pt["Elevation"] is JsonValue ev && ev.TryGetValue<double>(out double elVal) && elVal.ToString().Length > 0)
-                        pt["Elevation"] = elVal / lengthFactor;
+                        pt["Elevation"] = elVal * lengthFactor;
                 }
 
                 // The start and end points use the same factor. Any other keys in the object are
