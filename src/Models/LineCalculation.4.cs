@@ -417,7 +417,7 @@ namespace OBLELIX.Models
                     // Adding option to the divisor keeps the test finite when NewTemp2 is zero;
                     // the first pass compares against -99999, so at least two passes run before
                     // convergence can be reported.
-                    if (Math.Abs(NewTemp3 - NewTemp1) / (NewTemp3 + option) < option)
+                    if (Math.Abs(NewTemp3 - NewTemp1) / (Math.Abs(NewTemp3) + option) < option)
                     {
                         isConverged = true;
                         break;
