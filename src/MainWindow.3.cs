@@ -200,7 +200,7 @@ namespace OBLELIX
             int connectorIndex = 0; // 이 도형의 connector index 카운터
 
             connectorIndex = 0;
-            foreach (var connectorDef in shapeDef.Connectors)
+            foreach (var connectorDef in shapeDef.Connectors ?? Enumerable.Empty<Models.ConnectorDefinition>())
             {
                 if (connectorIndex >= 20) break; // Connector는 최대 20개까지
 

@@ -1400,7 +1400,7 @@ namespace OBLELIX.Models
             int actualCol = 23;
             int currentRowIndex = 0;
 
-            foreach (var cDef in shapeDef.Connectors)
+            foreach (var cDef in shapeDef.Connectors ?? Enumerable.Empty<ConnectorDefinition>())
             {
                 // A 21st connector would overrun into the offset block, so extra connectors are
                 // ignored.

@@ -85,7 +85,7 @@ namespace OBLELIX.Models
             shapeGrid.Children.Add(shapeImage);
 
             // コネクタ追加
-            foreach (var conn in Connectors)
+            foreach (var conn in Connectors ?? Enumerable.Empty<ConnectorDefinition>())
             {
                 // The 10x10 dot is shifted by half its size, so its centre sits on (conn.X,
                 // conn.Y) in grid coordinates. Connector coordinates therefore already include the
