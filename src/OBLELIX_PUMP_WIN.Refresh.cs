@@ -149,9 +149,10 @@ namespace OBLELIX
 
             // 조건에 부합하는 item 찾기
             var matched = allItems.FirstOrDefault(conn =>
+                conn?.Data != null &&
+                conn.Data.Count > 382 &&
                 conn.Data[0].StartsWith("CON") &&
                 (conn.Data[1].StartsWith("prli") || conn.Data[1].StartsWith("prnn")) &&
-                conn.Data.Count > 382 &&
                 conn.Data[382] == item.Data[2]
             );
             // Slot 110 and the LIQUID density slot 127 lie below 382, which the match already
