@@ -440,6 +440,7 @@ namespace OBLELIX
                 MainWindow.isPaletteClickMode = false;
                 MainWindow.clickedShapeType = null;
                 MainWindow.clickedUserShapeId = null;
+                Mouse.OverrideCursor = null;
 
                 // DoDragDrop blocks until the drop or cancel. The finally ensures pass-through
                 // ends even if the drag throws.
