@@ -363,7 +363,7 @@ internal sealed partial class PesComputerUseAgent
             }
         }
         if (summaryChanged) foreach (var id in oldContextIds) remove.Add(id);
-        foreach (var fresh2 in items.Where(p => Field(p, "role") == "user")) remove.Remove(Field(fresh2, "id"));
+        foreach (var fresh2 in fresh.Where(p => Field(p, "role") == "user")) remove.Remove(Field(fresh2, "id"));
         if (remove.Count == 0) return history;
         var additions = new List<object>();
         if (summaryChanged)
