@@ -423,6 +423,7 @@ namespace OBLELIX
         {
             // Rows 13 and 501 and the check rows return without any recalculation or dirty
             // marking. The check rows are committed by WorkPrnnGridW2_CheckClicked instead.
+            if (e.EditAction != DataGridEditAction.Commit) return;
             if (e.Row.Item is not MatrixRow row) return;
             object headerObj = e.Column?.Header;
             string colName = headerObj as string;
