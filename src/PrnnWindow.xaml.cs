@@ -1209,7 +1209,7 @@ namespace OBLELIX
                 if (index >= item.Data.Count) return "";
                 return item.Data[index]?.Trim() ?? "";
             }
-            bool IsEmpty(string value) => string.IsNullOrWhiteSpace(value) || value == "<empty>";
+            bool IsEmpty(string value) => string.IsNullOrWhiteSpace(value) || value == "<empty>" || value == "-";
             bool IsAnchorParent(string value) => !IsEmpty(value) && value.StartsWith("ANC-", StringComparison.OrdinalIgnoreCase);
             if (item == null) return;
             while (item.Data.Count <= 212) item.Data.Add("");

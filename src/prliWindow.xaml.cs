@@ -82,7 +82,7 @@ namespace OBLELIX
         {
             if (item == null) return;
             string Get(int index) => index >= item.Data.Count ? "" : item.Data[index]?.Trim() ?? "";
-            bool Empty(int index) => EquipCalc.IsEmpty(Get(index));
+            bool Empty(int index) => EquipCalc.IsEmpty(Get(index)) || Get(index) == "-";
             bool Anchor(int index) => !Empty(index) && Get(index).StartsWith("ANC-", StringComparison.OrdinalIgnoreCase);
             while (item.Data.Count <= 212) item.Data.Add("");
             var codes = new List<string>();
