@@ -519,7 +519,7 @@ namespace OBLELIX
 
             text = text.Trim();
 
-            if (!double.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out value) &&
+            if (!double.TryParse(text, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value) &&
                 !double.TryParse(text, NumberStyles.Any, CultureInfo.CurrentCulture, out value))
                 return false;
 
@@ -751,7 +751,7 @@ namespace OBLELIX
                 : Convert.ToString(value, CultureInfo.CurrentCulture) ?? "";
 
         private static bool TryParseScheduleDouble(string text, out double value) =>
-            double.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out value) ||
+            double.TryParse(text, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value) ||
             double.TryParse(text, NumberStyles.Any, CultureInfo.CurrentCulture, out value);
 
         private void NpsFilterBox_TextChanged(object sender, TextChangedEventArgs e)
