@@ -623,6 +623,8 @@ public partial class SymbolWindow
 
                 if (visual is null)
                 {
+                    ClearEditorAfterSymbolDelete();
+                    RefreshCurrentSymbols();
                     throw new InvalidOperationException(
                         savedComponent.InstanceId + ": " + loadError);
                 }
