@@ -188,8 +188,8 @@ namespace OBLELIX
                 }
                 else
                 {
-                    // An invalid target clears the pending drop, so releasing the button keeps the
-                    // last valid position, and the point is dimmed as feedback.
+                    // An invalid target clears the pending drop, so releasing the button returns
+                    // the point to its original position, and the point is dimmed as feedback.
                     _movingEllipTargetCanvasPoint = null;
                     _movingEllip.Opacity = 0.55;
                 }
@@ -566,7 +566,7 @@ namespace OBLELIX
                     _movingEllip.ToolTip = GetPlacedEllipToolTip(movedKind, savePoint);
                 }
 
-                CancelMovingEllip(restoreOriginalPosition: false);
+                CancelMovingEllip(restoreOriginalPosition: !_movingEllipTargetCanvasPoint.HasValue);
                 if (changed)
                 {
                     MarkSymbolDirty();
