@@ -117,7 +117,7 @@ namespace OBLELIX.Utils
             return (Y2 > 0.87) ? "Churn" : "Slug";
         }
         /// <summary>
-        /// Xk is never read; Fr against Kc3 first splits the upper and lower regions of the map.
+        /// Xk decides Wavy against Stratified; Fr against Kc3 first splits the upper and lower regions of the map.
         /// </summary>
         public static string DuklerH(double Xp, double Fr, double Xt, double Xk)
         {
@@ -146,9 +146,9 @@ namespace OBLELIX.Utils
             else
             {
                 if (Xp <= 0.7)
-                    return (Xp >= Kc5) ? "Wavy" : "Stratified";
+                    return (Xk >= Kc5) ? "Wavy" : "Stratified";
 
-                return (Xp >= Kc6) ? "Wavy" : "Stratified";
+                return (Xk >= Kc6) ? "Wavy" : "Stratified";
             }
         }
         /// <summary>
@@ -904,8 +904,8 @@ namespace OBLELIX.Utils
 
 
                 // Derivative of the residual with respect to pout; if it reaches 0, or choking
-                // makes the residual unsolvable, the loop can yield NaN or run without end,
-                // because there is no iteration cap.
+                // makes the residual unsolvable, the loop can yield NaN or stop unconverged
+                // after 500 passes.
                 tmp = 2 * pout - (2 * pin1 * dns * vel * vel / pout);
 
                 pout -= (pout * pout - pin1 * pin1 +
@@ -913,7 +913,7 @@ namespace OBLELIX.Utils
                         (ffactor * elength / dia + 2 * Math.Log(pin1 / pout)) *
                         dns * vel * vel / 2.0) / tmp;
 
-            } while (Math.Abs(pout - oldout) / pout >= 0.0000000001);
+            } while (Math.Abs(pout - oldout) / pout >= 0.0000000001 && temp_j <= 500);
 
             // Pa absolute back to gauge kgf/cm2; this inverts the conversion at the top.
             return pout / 100000.0 / 0.9806 - 1.033;

@@ -128,6 +128,14 @@ public class CalcTests
     }
 
     [Theory]
+    [InlineData(10.0, "Wavy")]        // X = 1, F = 0.1 lies below Kc3; K above the Kc6 curve (about 5.7)
+    [InlineData(1.0, "Stratified")]
+    public void DuklerH_KDecidesWavyAgainstStratified(double k, string expected)
+    {
+        Assert.Equal(expected, CalculationHelper.DuklerH(1.0, 0.1, 1.0, k));
+    }
+
+    [Theory]
     [InlineData(30, 2.484662832984199)]   // 0.8 sin15 (1 - 0.25) / 0.0625
     [InlineData(60, 4.242640687119286)]   // 0.5 sqrt(sin30) (1 - 0.25) / 0.0625
     public void ReducerK_SwitchesFormulaAbove45Degrees(double theta, double expected)
