@@ -302,7 +302,8 @@ namespace OBLELIX
 		    // anything else, including a missing or unparsable value, falls back to 271.
 		    int filterIndex = 271;
 		
-		    if (int.TryParse(
+		    if (AppSettings.GlobalProjectData.UserSetItem.Data.Count > 270 &&
+		        int.TryParse(
 		            AppSettings.GlobalProjectData.UserSetItem.Data[270],
 		            out int savedIndex) &&
 		        savedIndex >= 271 &&
