@@ -87,7 +87,7 @@ namespace OBLELIX
 
         private double GetMoveGizmoDisplayFactor(string axis)
         {
-            double factor = UnitSettingWindow.GetA("Length");
+            double factor = UnitSettingWindow.GetA(axis == "Y" ? "Elevation" : "Length");
             // A factor near zero would make the display values all 0 and turn the input division
             // into a division by zero, so 1.0 is used instead.
             if (Math.Abs(factor) < 0.000000001) return 1.0;
@@ -99,10 +99,11 @@ namespace OBLELIX
         /// </summary>
         private string GetMoveGizmoUnitText(string axis)
         {
-            // Index 1005 holds the length unit label. A shorter list returns "" rather than
-            // throwing, so the unit captions go blank.
-            if (AppSettings.GlobalProjectData.UserSetItem.Data.Count <= 1005) return "";
-            return AppSettings.GlobalProjectData.UserSetItem.Data[1005] ?? "";
+            // Index 1005 holds the length unit label and 1016 the elevation one, used for Y. A
+            // shorter list returns "" rather than throwing, so the unit captions go blank.
+            int slot = axis == "Y" ? 1016 : 1005;
+            if (AppSettings.GlobalProjectData.UserSetItem.Data.Count <= slot) return "";
+            return AppSettings.GlobalProjectData.UserSetItem.Data[slot] ?? "";
         }
 
         private void RefreshMoveGizmoUnits()
@@ -110,10 +111,10 @@ namespace OBLELIX
             string unitLength = GetMoveGizmoUnitText("X");
 
             MoveGizmoManualUnitTextdX.Text = unitLength;
-            MoveGizmoManualUnitTextdY.Text = unitLength;
+            MoveGizmoManualUnitTextdY.Text = GetMoveGizmoUnitText("Y");
             MoveGizmoManualUnitTextdZ.Text = unitLength;
             MoveGizmoManualUnitTextX.Text = unitLength;
-            MoveGizmoManualUnitTextY.Text = unitLength;
+            MoveGizmoManualUnitTextY.Text = GetMoveGizmoUnitText("Y");
             MoveGizmoManualUnitTextZ.Text = unitLength;
 
             if (MoveGizmoManualPanel.Visibility == Visibility.Visible)
