@@ -124,11 +124,12 @@ namespace OBLELIX
             if (SavedCameraViewComboBox == null)
                 return;
 
-            // The combo is emptied here rather than refilled, so any SelectedItem-based handler
-            // sees null until something else sets ItemsSource.
+            // The combo is cleared and refilled from the current list, so SelectedItem-based
+            // handlers see the saved views once one is selected.
             SavedCameraViewComboBox.SelectedIndex = -1;
             SavedCameraViewComboBox.Text = "";
             SavedCameraViewComboBox.ItemsSource = null;
+            SavedCameraViewComboBox.ItemsSource = SavedCameraViews.ToList();
         }
 
         private void SavedCameraViewComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -282,8 +283,8 @@ namespace OBLELIX
 
             bool isPers = view1.Camera is HelixToolkit.Wpf.SharpDX.PerspectiveCamera;
 
-            // Orthographic cameras record 45 degrees and an infinite far plane, since only the
-            // perspective camera exposes those values here.
+            // Orthographic cameras record 45 degrees, since only the perspective camera exposes
+            // that value here.
             double fovNow =
                 view1.Camera is HelixToolkit.Wpf.SharpDX.PerspectiveCamera pc
                     ? pc.FieldOfView
@@ -291,10 +292,7 @@ namespace OBLELIX
 
             double nearNow = view1.Camera.NearPlaneDistance;
 
-            double farNow =
-                view1.Camera is HelixToolkit.Wpf.SharpDX.PerspectiveCamera pc2
-                    ? pc2.FarPlaneDistance
-                    : double.PositiveInfinity;
+            double farNow = view1.Camera.FarPlaneDistance;
 
             // A missing resource returns null from the indexer and takes the fallback brush; a
             // resource of another type would throw on the cast.
