@@ -1214,7 +1214,7 @@ namespace OBLELIX
             if (name is "pes_get_ui_screenshot" or "pes_execute_ui_actions")
                 return await ExecuteMcpUiAsync(owner, name, args, token);
             if (!owner.IsEnabled)
-                throw new InvalidOperationException("Handle the PES modal dialog first.");
+                return new { status = "modal_dialog_open", notice = "No action executed. Handle the PES modal dialog first." };
             if (name == "pes_get_context")
             {
                 _mcpBridge = new PesDesktopBridge(new WindowInteropHelper(owner).Handle);
@@ -1359,7 +1359,11 @@ namespace OBLELIX
             if (actions.ValueKind != JsonValueKind.Array || actions.GetArrayLength() is < 1 or > 20)
                 return new { status = "invalid_arguments", notice = "Use 1..20 UI actions." };
             var batch = actions.EnumerateArray().Select(a => a.Clone()).ToArray();
-            foreach (var action in batch) ValidateMcpUiAction(action);
+            try { foreach (var action in batch) ValidateMcpUiAction(action); }
+            catch (Exception ex)
+            {
+                return new { status = "invalid_arguments", notice = "No input sent. " + ex.Message };
+            }
             _mcpScreenId = "";
             _mcpContext = "";
             var completed = 0;
