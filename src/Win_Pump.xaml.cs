@@ -263,8 +263,8 @@ namespace OBLELIX
         {
             if (item == null) return;
 
-            // Expand data length to 1092 if shorter
-            while (item.Data.Count <= 1091)
+            // Expand data length to 1201 if shorter
+            while (item.Data.Count <= 1200)
             {
                 item.Data.Add("");
             }
