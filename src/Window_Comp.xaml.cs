@@ -138,9 +138,11 @@ namespace OBLELIX
                     else
                         item.Data[2104] = (outlet - dpBar).ToString(CultureInfo.InvariantCulture);
 
-                // This uses the local outlet value, not the one just written to [2105]. When only
-                // an inlet was parsed, outlet is still 0 and the ratio comes out as 0 / -dpBar.
-                pressureRatio = outlet / (outlet - dpBar);
+                // The ratio uses the resolved inlet and outlet, converted to absolute by adding
+                // 1.03323, as in the gas branch.
+                double absIn = (hasInlet ? inlet : outlet - dpBar) + 1.03323;
+                double absOut = (hasInlet ? inlet + dpBar : outlet) + 1.03323;
+                pressureRatio = absOut / absIn;
                 item.Data[2106] = dpBar.ToString(CultureInfo.InvariantCulture);
                 // Head is not used in liquid mode, so the head result is shown as "-".
                 item.Data[1126] = "-";
