@@ -205,7 +205,7 @@ namespace OBLELIX
                 .ToList();
             if (directions.Count == 0 || directions.All(c => c == 'i') || directions.All(c => c == 'o'))
                 codes.Add(kind + "N101");
-            if (item.Data[1090] != "<empty>")
+            if (!IsEmpty(item.Data[1090]))
                 codes.Add(kind + item.Data[1090]);
             return codes;
         }

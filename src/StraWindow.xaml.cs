@@ -1271,7 +1271,7 @@ namespace OBLELIX
 
 
             // === Error / Warning 判定 ===
-            if (item.Data[1090] != "<empty>")
+            if (!IsEmpty(item.Data[1090]))
             {
                 errorIds.Add($"stra{item.Data[1090]}");
             }

@@ -291,7 +291,7 @@ namespace OBLELIX
                 Errors.Add($"pumpN101");
 
             // Pump102 - Pressure Drop cannot be obtained
-            if (item.Data[1090] != "<empty>")
+            if (!IsEmptyInput(item.Data[1090]))
                 Errors.Add($"pump{item.Data[1090]}");
 
             // Pump103 - Curve was not obtained

@@ -670,7 +670,7 @@ namespace OBLELIX
                 result.Add("batlN101");
 
             // A non-empty value in 1090 is added as an extra code with the same prefix.
-            if (item.Data[1090] != "<empty>")
+            if (!IsEmpty(item.Data[1090]))
                 result.Add("batl" + item.Data[1090]);
 
             // A missing calculation mode in 1095 is reported as its own error.

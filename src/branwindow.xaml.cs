@@ -1294,9 +1294,9 @@ namespace OBLELIX
             }
 
 
-            // Slot 1090 holds a code suffix that becomes a "bran"-prefixed status key. Only the
-            // literal "<empty>" suppresses it, so an empty string adds a bare "bran".
-            if(item.Data[1090] != "<empty>")
+            // Slot 1090 holds a code suffix that becomes a "bran"-prefixed status key. A blank
+            // value or the literal "<empty>" suppresses it.
+            if(!IsEmpty(item.Data[1090]))
                errorList.Add("bran" + item.Data[1090]);
 
             if (IsEmpty(GetCell(1095)))

@@ -1134,7 +1134,7 @@ namespace OBLELIX
             }
 
             // Data[1090] holds a suffix that is turned into a code by prefixing "chek".
-            if (item.Data[1090] != "<empty>")
+            if (!IsEmpty(item.Data[1090]))
             {
                 errors.Add("chek" + item.Data[1090]);
             }

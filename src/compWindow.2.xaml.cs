@@ -285,10 +285,10 @@ namespace OBLELIX
             }
 
             // === 1090: isNormWorking (not "<empty>") ===
-            if (item.Data[1090] != ("<empty>"))
+            if (!IsBlank(item.Data[1090]))
             {
-                // Any 1090 value other than "<empty>" becomes a code with the "comp" prefix,
-                // including a blank value, which gives the bare "comp".
+                // Any 1090 value other than a blank or "<empty>" becomes a code with the "comp"
+                // prefix.
                 detectedIssues.Add($"comp{item.Data[1090]}");
 
             }

@@ -1235,7 +1235,7 @@ namespace OBLELIX
                 errorCodes.Add("hetsN101");
 
             // Connector 측에서 전달된 오류
-            if (item.Data[1090] != "<empty>")
+            if (!IsEmptyValue(item.Data[1090]))
                 errorCodes.Add("hets" + item.Data[1090]);
 
             // E101

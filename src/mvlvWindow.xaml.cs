@@ -2051,7 +2051,7 @@ public partial class mvlvWindow
 			codes.Add("mvlvN101");
 		}
 
-		if(item.Data[1090] != "<empty>")
+		if(!IsEmpty(item.Data[1090]))
 			codes.Add("mvlv" + item.Data[1090]);
 
 		if(IsEmpty(GetData(1095)))

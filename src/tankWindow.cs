@@ -2497,7 +2497,7 @@ namespace OBLELIX
             }
 
             // Copy non-empty error text from Data[1090].
-            if (item.Data[1090] != "<empty>")
+            if (!IsBlankDataValue(item.Data[1090]))
                 errors.Add("tank" + item.Data[1090]);
 
             // Report missing pressure values.

@@ -1657,7 +1657,7 @@ namespace OBLELIX
             if (directions.Count == 0 || directions.All(c => c == 'i') || directions.All(c => c == 'o'))
                 errors.Add("vdruN101");
 
-            if (item.Data[1090] != "<empty>")
+            if (!IsEmpty(item.Data[1090]))
                 errors.Add("vdru" + item.Data[1090]);
 
             bool blank1098 = IsEmpty(GetTrimmed(1098));

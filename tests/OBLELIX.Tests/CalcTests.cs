@@ -398,4 +398,12 @@ public class CalcTests
             (EquipCalc.IsPressureLocked(item, 1101), EquipCalc.IsPressureLocked(item, 1102),
              EquipCalc.IsPressureLocked(item, 1103), EquipCalc.IsPressureLocked(item, 1108)));
     }
+
+    // A blank structure slot 1090, as the padding of a short data list leaves it, adds no code.
+    [Fact]
+    public void StartErrorCheck_AddsNoCodeForABlankStructureSlot()
+    {
+        var item = Item("SHP1", (3, "i01"), (4, "o02"));
+        Assert.Empty(EquipCalc.StartErrorCheck(item, "colu"));
+    }
 }
