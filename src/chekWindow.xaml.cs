@@ -1193,7 +1193,7 @@ namespace OBLELIX
                                 {
                                     background = (Brush)new BrushConverter().ConvertFromString(parts[1].Trim());
                                     foreground = (Brush)new BrushConverter().ConvertFromString(parts[2].Trim());
-                                    statusText = parts.Length >= 4 ? parts[4].Trim() : statusText;
+                                    statusText = parts.Length >= 5 ? parts[4].Trim() : statusText;
                                 }
                                 catch
                                 {
@@ -1277,7 +1277,7 @@ namespace OBLELIX
                                 {
                                     background = (Brush)new BrushConverter().ConvertFromString(parts[1].Trim());
                                     foreground = (Brush)new BrushConverter().ConvertFromString(parts[2].Trim());
-                                    statusText = parts.Length >= 4 ? parts[4].Trim() : statusText;
+                                    statusText = parts.Length >= 5 ? parts[4].Trim() : statusText;
                                 }
                                 catch
                                 {

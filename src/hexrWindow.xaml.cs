@@ -2121,7 +2121,7 @@ namespace OBLELIX
                                             .ConvertFromString(parts[2].Trim());
 
                                     firstStatusText =
-                                        parts.Length >= 4
+                                        parts.Length >= 5
                                             ? parts[4].Trim()
                                             : firstStatusText;
                                 }
@@ -2209,7 +2209,7 @@ namespace OBLELIX
                                 {
                                     firstBackground = (Brush)new BrushConverter().ConvertFromString(parts[1].Trim());
                                     firstForeground = (Brush)new BrushConverter().ConvertFromString(parts[2].Trim());
-                                    firstStatusText = parts.Length >= 4 ? parts[4].Trim() : firstStatusText;
+                                    firstStatusText = parts.Length >= 5 ? parts[4].Trim() : firstStatusText;
                                 }
                                 catch { /* Ignore invalid color formats safely */ }
                             }
