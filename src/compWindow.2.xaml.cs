@@ -369,7 +369,7 @@ namespace OBLELIX
                             {
                                 bgBrush = (Brush)new BrushConverter().ConvertFromString(alarmBg);
                                 fgBrush = (Brush)new BrushConverter().ConvertFromString(alarmFg);
-                                statusFromFirstIssue = parts.Length >= 4 ? parts[4].Trim() : statusFromFirstIssue;
+                                statusFromFirstIssue = parts.Length >= 5 ? parts[4].Trim() : statusFromFirstIssue;
                             }
                             catch
                             {
@@ -468,7 +468,7 @@ namespace OBLELIX
                             {
                                 bgBrush = (Brush)new BrushConverter().ConvertFromString(alarmBg);
                                 fgBrush = (Brush)new BrushConverter().ConvertFromString(alarmFg);
-                                statusFromFirstIssue = parts.Length >= 4 ? parts[4].Trim() : statusFromFirstIssue;
+                                statusFromFirstIssue = parts.Length >= 5 ? parts[4].Trim() : statusFromFirstIssue;
                             }
                             catch
                             {
