@@ -491,6 +491,14 @@ namespace OBLELIX
             var axis = PumpCurvePlot.Model?.Axes.FirstOrDefault(a => a.Position == AxisPosition.Left);
             if (axis == null) return;
 
+            // Without a defined absolute head range there is nothing for the scrollbar to track.
+            if (double.IsNaN(yAbsMin) || double.IsNaN(yAbsMax))
+            {
+                YScrollBar.Visibility = System.Windows.Visibility.Collapsed;
+                WinHelper.MarkDirty($"OnYAxisChanged ({currentItem.Data[2]})");
+                return;
+            }
+
             _updatingFromAxis = true;
 
             yViewSize = Math.Max(1e-9, axis.ActualMaximum - axis.ActualMinimum);

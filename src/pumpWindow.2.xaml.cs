@@ -464,6 +464,14 @@ namespace OBLELIX
             if (xAxis == null || yAxis == null)
                 return;
 
+            // Without a defined absolute head range the Y bar has nothing to track, and a new plot
+            // shows the whole X range, so neither bar is needed until an axis changes.
+            if (double.IsNaN(yAbsMin) || double.IsNaN(yAbsMax))
+            {
+                XScrollBar.Visibility = YScrollBar.Visibility = Visibility.Collapsed;
+                return;
+            }
+
             // The visible span is floored at 1e-9 so a collapsed or inverted axis never gives the
             // scrollbar a zero or negative viewport size.
             xViewSize = Math.Max(1e-9, xAxis.ActualMaximum - xAxis.ActualMinimum);
