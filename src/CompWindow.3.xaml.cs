@@ -509,9 +509,9 @@ namespace OBLELIX
 
             yViewSize = Math.Max(1e-9, axis.ActualMaximum - axis.ActualMinimum);
 
-            // Put the scrollbar maximum aligned with data maximum (so Value ranges from yAbsMin moving up to yAbsMax)
+            // Value ranges from yAbsMin up to yAbsMax - yViewSize, the mirrored axis minimum
             YScrollBar.Minimum = yAbsMin;
-            YScrollBar.Maximum = yAbsMax;
+            YScrollBar.Maximum = Math.Max(yAbsMin, yAbsMax - yViewSize);
             YScrollBar.ViewportSize = yViewSize;
 
             // Compute visible bottom distance from yAbsMin
@@ -522,7 +522,7 @@ namespace OBLELIX
             // thumbValue increases upward: compute value so that thumb bottom == distFromYMin
             double newVal = yAbsMin + (range - distFromYMin - yViewSize);
 
-            // Clamp within scrollbar range (which is yAbsMin..yAbsMax)
+            // Clamp within scrollbar range
             newVal = Math.Max(YScrollBar.Minimum, Math.Min(newVal, YScrollBar.Maximum));
 
             YScrollBar.Value = newVal;

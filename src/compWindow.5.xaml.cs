@@ -197,12 +197,12 @@ namespace OBLELIX
             // axis past the stored data limits.
             XScrollBar.Value = Math.Max(XScrollBar.Minimum, Math.Min(xAxis.ActualMinimum, XScrollBar.Maximum));
 
-            // Y: Maximum stays at yAbsMax always. Thumb top = yAbsMax - viewSize - offsetFromBottom.
+            // Y: Maximum is yAbsMax - viewSize. Thumb top = yAbsMax - viewSize - offsetFromBottom.
             // A blank head bound leaves the range NaN, which the scroll bar rejects.
             if (!double.IsNaN(yRange))
             {
                 YScrollBar.Minimum = yAbsMin;
-                YScrollBar.Maximum = yAbsMax;
+                YScrollBar.Maximum = Math.Max(yAbsMin, yAbsMax - yViewSize);
                 YScrollBar.ViewportSize = yViewSize;
                 var viewOffset = yAxis.ActualMinimum - yAbsMin;
                 // Y scroll bars run top-down while the axis runs bottom-up, so the value is mirrored:

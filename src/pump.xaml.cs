@@ -504,9 +504,8 @@ namespace OBLELIX
             yViewSize = Math.Max(1e-9, axis.ActualMaximum - axis.ActualMinimum);
 
             YScrollBar.Minimum = yAbsMin;
-            // Unlike X, the maximum is not reduced by the view size, because the value is mirrored
-            // below.
-            YScrollBar.Maximum = yAbsMax;
+            // As for X, the maximum is reduced by the view size; the value is mirrored below.
+            YScrollBar.Maximum = Math.Max(yAbsMin, yAbsMax - yViewSize);
             YScrollBar.ViewportSize = yViewSize;
 
             // Posisi thumb sesuai axis.ActualMinimum  

@@ -367,6 +367,7 @@ namespace OBLELIX
                     if (_isHeadMode == value) return;
                     _isHeadMode = value;
                     OnPropertyChanged(nameof(IsHeadMode));
+                    OnPropertyChanged(nameof(ModeValue));
                 }
             }
 
@@ -379,6 +380,7 @@ namespace OBLELIX
                     if (_isCurveMode == value) return;
                     _isCurveMode = value;
                     OnPropertyChanged(nameof(IsCurveMode));
+                    OnPropertyChanged(nameof(ModeValue));
                 }
             }
 
@@ -413,9 +415,9 @@ namespace OBLELIX
                 {
                     if (IsHeadMode) HeadValue = value;
                     else if (IsCurveMode) CurveValue = value;
-                    // Only ModeValue is notified here. When IsHeadMode or IsCurveMode flips,
-                    // nothing raises a change for ModeValue, so a binding to it keeps showing the
-                    // old mode's value until it is written again.
+                    // ModeValue is notified here. When IsHeadMode or IsCurveMode flips, their
+                    // setters also raise a change for ModeValue, so a binding to it follows the
+                    // active mode's value.
                     OnPropertyChanged(nameof(ModeValue));
                 }
             }
@@ -503,7 +505,7 @@ namespace OBLELIX
             XScrollBar.Value = Math.Max(XScrollBar.Minimum, Math.Min(xAxis.ActualMinimum, XScrollBar.Maximum));
 
             YScrollBar.Minimum = yAbsMin;
-            YScrollBar.Maximum = yAbsMax;
+            YScrollBar.Maximum = Math.Max(yAbsMin, yAbsMax - yViewSize);
             YScrollBar.ViewportSize = yViewSize;
 
             // 🔹 Balikkan posisinya agar Y muncul dari atas
