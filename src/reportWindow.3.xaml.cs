@@ -657,7 +657,7 @@ namespace OBLELIX
                         CompressionOption.SuperFast,
                         writeUri.ToString()))
                     {
-                        _previewWriter = System.Windows.Xps.Packaging.XpsDocument.CreateXpsDocumentWriter(writeXps);
+                        var writer = _previewWriter = System.Windows.Xps.Packaging.XpsDocument.CreateXpsDocumentWriter(writeXps);
 
                         // Continuations run asynchronously so code after the await does not run
                         // inside the writer's event handler while the package is still being
@@ -682,8 +682,8 @@ namespace OBLELIX
 
                         using var tokenRegistration = token.Register(() =>
                         {
-                            try { _previewWriter?.CancelAsync(); } catch { }
-                            try { _previewWriteTcs?.TrySetCanceled(token); } catch { }
+                            try { writer.CancelAsync(); }
+                            catch { try { tcs.TrySetCanceled(token); } catch { } }
                         });
 
                         // WriteAsync returns at once; tcs completes only from WritingCompleted,

@@ -705,7 +705,6 @@ namespace OBLELIX
             try { _buildCts?.Cancel(); } catch { }
             try { _previewCts?.Cancel(); } catch { }
             try { _previewWriter?.CancelAsync(); } catch { }
-            try { _previewWriteTcs?.TrySetCanceled(); } catch { }
 
             DisposeActivePreviewScope();
         }
