@@ -450,34 +450,43 @@ namespace OBLELIX
             }
 
             _previewPackage?.Close();
-            _previewCts?.Dispose();
-            // The linked source is cancelled when the caller's token is, and the previous source
-            // is disposed before it is replaced.
-            _previewCts = CancellationTokenSource.CreateLinkedTokenSource(token);
+            _previewCts?.Cancel();
+            // The linked source is cancelled when the caller's token is; the previous source is
+            // cancelled here and disposed by the rebuild that created it.
+            CancellationTokenSource cts = CancellationTokenSource.CreateLinkedTokenSource(token);
+            _previewCts = cts;
 
             ReportBuildScope scope = this.BuildMergedPaginatorScope();
             // The scope is set as the active preview scope before the build, and the finally block
-            // disposes it even if the build throws or is cancelled.
+            // disposes it even if the build throws or is cancelled, unless a newer rebuild took over.
             this.SetActivePreviewScope(scope);
 
             try
             {
-                await this.BuildPreviewXpsFromPaginatorAsync(scope.Paginator, _previewCts.Token);
+                await this.BuildPreviewXpsFromPaginatorAsync(scope.Paginator, cts.Token);
             }
             finally
             {
-                this.DisposeActivePreviewScope();
+                bool isCurrent = ReferenceEquals(_previewCts, cts);
+                if (isCurrent)
+                {
+                    this.DisposeActivePreviewScope();
+                }
+
                 try
                 {
-                    _previewCts?.Dispose();
+                    cts.Dispose();
                 }
                 catch
                 {
                 }
 
-                // The field is cleared so the next rebuild does not dispose this source a second
-                // time.
-                _previewCts = null;
+                // The field is cleared so the next rebuild does not cancel this source after it
+                // is disposed.
+                if (isCurrent)
+                {
+                    _previewCts = null;
+                }
             }
         }
     }
