@@ -495,8 +495,7 @@ namespace OBLELIX
         }
 
         /// <summary>
-        /// This follows the same clear-then-add pattern. Each AddRow call produces one row, so a
-        /// field number listed twice yields two rows.
+        /// This follows the same clear-then-add pattern. Each AddRow call produces one row.
         /// </summary>
         private void BranGridR1AddRows()
         {
@@ -506,7 +505,6 @@ namespace OBLELIX
             branR1VM.AddRow("bran", 1104, AllItems);   //type
             branR1VM.AddRow("bran", 1105, AllItems);   //fluid type
             branR1VM.AddRow("bran", 1106, AllItems);   //schedule
-            branR1VM.AddRow("bran", 2, AllItems);   //discharge nozzle dia
             branR1VM.AddRow("bran", 997, AllItems);   //flange type
             branR1VM.AddRow("bran", 998, AllItems);   //flange class
             branR1VM.AddRow("bran", 1001, AllItems);   //flange rating
