@@ -2558,7 +2558,7 @@ namespace OBLELIX
                             {
                                 bg = (SolidColorBrush)new BrushConverter().ConvertFromString(parts[1].Trim());
                                 fg = (Brush)new BrushConverter().ConvertFromString(parts[2].Trim());
-                                status = parts.Length >= 4 ? parts[4].Trim() : status;
+                                status = parts.Length >= 5 ? parts[4].Trim() : status;
                             }
                             catch { }
                         }
@@ -2639,7 +2639,7 @@ namespace OBLELIX
                             {
                                 bg = (SolidColorBrush)new BrushConverter().ConvertFromString(parts[1].Trim());
                                 fg = (Brush)new BrushConverter().ConvertFromString(parts[2].Trim());
-                                status = parts.Length >= 4 ? parts[4].Trim() : status;
+                                status = parts.Length >= 5 ? parts[4].Trim() : status;
                             }
                             catch { }
                         }

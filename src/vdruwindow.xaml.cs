@@ -1713,7 +1713,7 @@ namespace OBLELIX
                                 {
                                     brushInside = (Brush)new BrushConverter().ConvertFromString(parts[1].Trim());
                                     statusFore = (Brush)new BrushConverter().ConvertFromString(parts[2].Trim());
-                                    status = parts.Length >= 4 ? parts[4].Trim() : status;
+                                    status = parts.Length >= 5 ? parts[4].Trim() : status;
                                 }
                                 catch { }
                             }
@@ -1789,7 +1789,7 @@ namespace OBLELIX
                                 {
                                     brushInside = (Brush)new BrushConverter().ConvertFromString(parts[1].Trim());
                                     statusFore = (Brush)new BrushConverter().ConvertFromString(parts[2].Trim());
-                                    status = parts.Length >= 4 ? parts[4].Trim() : status;
+                                    status = parts.Length >= 5 ? parts[4].Trim() : status;
                                 }
                                 catch { }
                             }
