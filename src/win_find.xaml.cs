@@ -97,7 +97,7 @@ namespace OBLELIX
 
             // Unlike the list filter, the prefix is tested here without trimming. Non-3DA items go
             // to the 2D locator, and every hit then also goes to the 3D locator.
-            if (!hit.Data[0].StartsWith("3DA", StringComparison.OrdinalIgnoreCase))
+            if (!(hit.Data[0] ?? "").StartsWith("3DA", StringComparison.OrdinalIgnoreCase))
                 LocateByNameRequested?.Invoke(name);
 
             // 3DA は 3D 選択にも投げる
