@@ -610,6 +610,8 @@ namespace OBLELIX
         var item = GetTreeViewItem(TocTree, targetNode);
         if (item != null)
         {
+          // An already selected item raises no change event, so render it directly
+          if (item.IsSelected) LoadPage(targetNode);
           item.IsSelected = true;
           item.BringIntoView();
           item.Focus();
