@@ -371,6 +371,11 @@ namespace OBLELIX
                         // The class entry keeps its old roughness when the piss01 item is missing,
                         // although the pipe items below are still updated.
                         currentEntry.Roughness = newText;
+                        foreach (var pipeEntry in PipeDataEntries)
+                        {
+                            if (pipeEntry.PipeClass == currentEntry.PipeClass)
+                                pipeEntry.Roughness = newText;
+                        }
                     }
 
                     foreach (var item in _allItems)
