@@ -67,7 +67,7 @@ namespace OBLELIX
             public int CurrentColumn;
             public int PlacedCount;
 
-            // The workbook paste layout issued by get_workbook_paste_layout (MainWindow.3.xaml.cs):
+            // The workbook paste layout issued by get_workbook_paste_layout (MainWindow.AiWorkbook.xaml.cs):
             // a paste must come back with this id, on this view and grid, for these items.
             public AiWorkbookLayout(string id, string revision, string workbook, string kind, string section,
                 object view, WorkbookGrid grid, string[] itemIds, int[] rowIndices, string signature)
