@@ -17,7 +17,7 @@ namespace OBLELIX
     internal enum AgentChatMessageRole { User, Assistant }
 
     /// <summary>
-    /// One line of the AI activity log kept by the command center (OBLELIX.Main.xaml.cs).
+    /// One line of the AI activity log kept by the command center (MainWindow.AiCommandCenterHooks.xaml.cs).
     /// </summary>
     internal sealed record AiChatLogEntry(DateTime Timestamp, string Operation, AgentChatMessageRole Role, string SourceLabel, string Message);
 
