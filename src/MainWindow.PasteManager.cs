@@ -23,7 +23,7 @@ namespace OBLELIX
             if (conn?.Data == null)
                 return new Point(0, 0);
 
-            string sequence = conn.Data.Count > 2 ? conn.Data[2] : "";
+            string sequence = conn.Data.Count > (int)PipingConnectionFormat50.ShapeName ? conn.Data[(int)PipingConnectionFormat50.ShapeName] : "";
             string parentName = conn.Data.Count > (isStart ? (int)PipingConnectionFormat50.ParentOppTag : (int)PipingConnectionFormat50.ChildOppTag)
                 ? conn.Data[isStart ? (int)PipingConnectionFormat50.ParentOppTag : (int)PipingConnectionFormat50.ChildOppTag]
                 : "";
@@ -33,7 +33,7 @@ namespace OBLELIX
             var ownerShape = AllItems.FirstOrDefault(i =>
                 i?.Data != null &&
                 i.Data.Count > 42 &&
-                string.Equals(i.Data[2], parentName, StringComparison.OrdinalIgnoreCase));
+                string.Equals(i.Data[(int)PipingShapeFormat50.ShapeName], parentName, StringComparison.OrdinalIgnoreCase));
 
             if (ownerShape != null)
             {
@@ -45,7 +45,7 @@ namespace OBLELIX
                 // An OPC owner has only slots 3 and 4; any other marker is searched up to Slot20.
                 int lastSlotIndex = OffPageConnectionCore.IsOpc(ownerShape) ? 4 : (int)PipingShapeFormat50.Slot20;
 
-                for (int slotIndex = 3; slotIndex <= lastSlotIndex; slotIndex++)
+                for (int slotIndex = (int)PipingShapeFormat50.Slot01; slotIndex <= lastSlotIndex; slotIndex++)
                 {
                     if (!string.Equals(ownerShape.Data[slotIndex], wantedReference, StringComparison.OrdinalIgnoreCase))
                         continue;

@@ -14,19 +14,14 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using AxisPos = OxyPlot.Axes.AxisPosition;
-using DP = System.Windows.DependencyProperty;
-using HcAxis = OxyPlot.Axes.LinearAxis;
 using LA = OxyPlot.Annotations.LineAnnotation;
+using LinearAxis = OxyPlot.Axes.LinearAxis;
 using LS = OxyPlot.Series.LineSeries;
 using MkType = OxyPlot.MarkerType;
 using PA = OxyPlot.Annotations.PointAnnotation;
 using PlotM = OxyPlot.PlotModel;
-using Pos = OxyPlot.Axes.AxisPosition;
-using PsiAxis = OxyPlot.Axes.LinearAxis;
-using RedAxis = OxyPlot.Axes.LinearAxis;
 using ScS = OxyPlot.Series.ScatterSeries;
 using SPt = OxyPlot.Series.ScatterPoint;
-using WinCtrl = System.Windows.Controls.TextBox;
 
 
 namespace OBLELIX
@@ -66,8 +61,8 @@ namespace OBLELIX
                 TitleFontSize = 18
             };
 
-            var _UnitAdensi = OBLELIX.Models.AppSettings.GlobalProjectData.UserSetItem.Data[1011];
-            var _UnitHead = OBLELIX.Models.AppSettings.GlobalProjectData.UserSetItem.Data[1016];
+            var capacityUnit = OBLELIX.Models.AppSettings.GlobalProjectData.UserSetItem.Data[1011];
+            var headUnit = OBLELIX.Models.AppSettings.GlobalProjectData.UserSetItem.Data[1016];
 
             // The operating-point marker is drawn only when a connection exists whose Data[382]
             // names this item (Data[2]). The Count check keeps short connections from throwing.
@@ -210,10 +205,10 @@ namespace OBLELIX
                               double.TryParse(currentItem.Data[1200], out double effD);
 
 
-            var HeadAxis = new HcAxis
+            var HeadAxis = new LinearAxis
             {
                 Position = AxisPos.Left,
-                Title = $"Head ({_UnitHead})",
+                Title = $"Head ({headUnit})",
                 Key = "HeadAxis",
                 Minimum = yMin,
                 Maximum = yMax,
@@ -225,10 +220,10 @@ namespace OBLELIX
             };
 
 
-            var PsiAxis = new RedAxis
+            var CapacityAxis = new LinearAxis
             {
                 Position = AxisPos.Bottom,
-                Title = $"Capacity ({_UnitAdensi})",
+                Title = $"Capacity ({capacityUnit})",
                 Minimum = xMin,
                 Maximum = xMax,
                 IsZoomEnabled = true,
@@ -236,7 +231,7 @@ namespace OBLELIX
                 MajorGridlineStyle = LineStyle.Solid,
                 MinorGridlineStyle = LineStyle.None
             };
-            var EffAxis = new RedAxis
+            var EffAxis = new LinearAxis
             {
                 Position = AxisPos.Right,
                 Title = "Efficiency [%]",
@@ -254,14 +249,14 @@ namespace OBLELIX
 
             // Absolute limits stop zoom and pan from leaving the computed range. With NaN bounds,
             // OxyPlot's own limits stay in place.
-            if (rangeExplicitX) { PsiAxis.AbsoluteMinimum = xAbsMin; PsiAxis.AbsoluteMaximum = xAbsMax; }
+            if (rangeExplicitX) { CapacityAxis.AbsoluteMinimum = xAbsMin; CapacityAxis.AbsoluteMaximum = xAbsMax; }
             if (rangeExplicitY) { HeadAxis.AbsoluteMinimum = yAbsMin; HeadAxis.AbsoluteMaximum = yAbsMax; }
 
             // After axes created
-            PsiAxis.AxisChanged += OnXAxisChanged;
+            CapacityAxis.AxisChanged += OnXAxisChanged;
             HeadAxis.AxisChanged += OnYAxisChanged;
 
-            NewPlotModel.Axes.Add(PsiAxis);
+            NewPlotModel.Axes.Add(CapacityAxis);
             NewPlotModel.Axes.Add(HeadAxis);
             NewPlotModel.Axes.Add(EffAxis);
 
@@ -392,8 +387,8 @@ namespace OBLELIX
                     MarkerFill = OxyColors.Red,
                     MarkerSize = 5,
                     TrackerFormatString = $"Operating Point\n" +
-                      $"Capacity : {{2:F1}} {_UnitAdensi}\n" +
-                      $"Head : {{4:F1}} {_UnitHead}"
+                      $"Capacity : {{2:F1}} {capacityUnit}\n" +
+                      $"Head : {{4:F1}} {headUnit}"
                 };
                 opMarker.Points.Add(new SPt(opX, opY));
                 NewPlotModel.Series.Add(opMarker);
@@ -408,7 +403,7 @@ namespace OBLELIX
                     Fill = OxyColors.Red,
                     Stroke= OxyColors.Red,
                     StrokeThickness= 1,
-                    Text = $"Q = {opX:F1} {_UnitAdensi}\nH = {opY:F1} {_UnitHead}",
+                    Text = $"Q = {opX:F1} {capacityUnit}\nH = {opY:F1} {headUnit}",
 
                     TextHorizontalAlignment = OxyPlot.HorizontalAlignment.Left,
                     TextVerticalAlignment = OxyPlot.VerticalAlignment.Bottom,
