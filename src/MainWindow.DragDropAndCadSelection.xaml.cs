@@ -120,7 +120,7 @@ public partial class MainWindow : RibbonWindow, INotifyPropertyChanged
 
                 if (originalDraggedGrid.Tag is DrawingItem draggedItem)
                 {
-                    string[] centerTokens = draggedItem.Data[114].ToString().Split(',');
+                    string[] centerTokens = draggedItem.Data[114].Split(',');
                     double originalCenterX = double.Parse(centerTokens[0]);
                     double originalCenterY = double.Parse(centerTokens[1]);
 
@@ -320,14 +320,14 @@ public partial class MainWindow : RibbonWindow, INotifyPropertyChanged
             {
                 if (grid.Tag is DrawingItem item)
                 {
-                    string[] centerTokens = item.Data[114].ToString().Split(',');
+                    string[] centerTokens = item.Data[114].Split(',');
                     double w = double.Parse(centerTokens[0]);
                     double h = double.Parse(centerTokens[1]);
 
                     double newLeft = Canvas.GetLeft(grid) - w;
                     double newTop = Canvas.GetTop(grid) - h;
 
-                    string[] oldTopLeftTokens = item.Data[101].ToString().Split(',');
+                    string[] oldTopLeftTokens = item.Data[101].Split(',');
                     double oldLeft = double.Parse(oldTopLeftTokens[0]);
                     double oldTop = double.Parse(oldTopLeftTokens[1]);
                     // The delta is taken per item from the stored top-left. For example, stored
@@ -501,7 +501,7 @@ public partial class MainWindow : RibbonWindow, INotifyPropertyChanged
             }
 
             newItem.Data[101] = FormattableString.Invariant($"{lastPreviewPosition.X:F2},{lastPreviewPosition.Y:F2}");
-            string[] centerTokens = newItem.Data[114].ToString().Split(',');
+            string[] centerTokens = newItem.Data[114].Split(',');
             double halfwidth = double.Parse(centerTokens[0], System.Globalization.CultureInfo.InvariantCulture);
             double halfheight = double.Parse(centerTokens[1], System.Globalization.CultureInfo.InvariantCulture);
             // The center is the top-left plus the half-size in Data[114]. For example, top-left

@@ -132,13 +132,13 @@ namespace OBLELIX
                 item.Data[102] = ((yValue + 270) % 360).ToString("F0");
             var shapeName = item.Data[1];
             if (!TryResolveShapeDefinition(item, out var shapeDef, out var userShape)) return;
-            var size_ = item.Data[105].ToString().Split(',');
+            var size_ = item.Data[105].Split(',');
             double oldW = double.Parse(size_[0]);
             double oldH = double.Parse(size_[1]);
 
             // Data[115] is read before it is rewritten below, so newW and newH are the size before
             // this rotation.
-            var pressureSize = item.Data[115].ToString().Split(',');
+            var pressureSize = item.Data[115].Split(',');
             double newW = double.Parse(pressureSize[0]);
             double newH = double.Parse(pressureSize[1]);
             // The old grid is removed and unmarked as an obstacle so rerouting does not treat the
@@ -255,11 +255,11 @@ namespace OBLELIX
                 item.Data[102] = ((yValue + 90) % 360).ToString("F0");
             var shapeName = item.Data[1];
             if (!TryResolveShapeDefinition(item, out var shapeDef, out var userShape)) return;
-            var size_ = item.Data[105].ToString().Split(',');
+            var size_ = item.Data[105].Split(',');
             double oldW = double.Parse(size_[0]);
             double oldH = double.Parse(size_[1]);
 
-            var pressureSize = item.Data[115].ToString().Split(',');
+            var pressureSize = item.Data[115].Split(',');
             double newW = double.Parse(pressureSize[0]);
             double newH = double.Parse(pressureSize[1]);
             foreach (var child in FlowSheet.Children.OfType<Grid>().ToList())

@@ -135,15 +135,15 @@ namespace OBLELIX
                     break;
             }
 
-            string[] size = item.Data[105].ToString().Split(',');
+            string[] size = item.Data[105].Split(',');
             double BasicSize_W = double.Parse(size[0], System.Globalization.CultureInfo.InvariantCulture);
             double BasicSize_H = double.Parse(size[1], System.Globalization.CultureInfo.InvariantCulture);
 
-            string[] postion = item.Data[115].ToString().Split(',');
+            string[] postion = item.Data[115].Split(',');
             double Position_X = double.Parse(postion[0], System.Globalization.CultureInfo.InvariantCulture);
             double Position_Y = double.Parse(postion[1], System.Globalization.CultureInfo.InvariantCulture);
 
-            string[] position = item.Data[111].ToString().Split(',');
+            string[] position = item.Data[111].Split(',');
             double PositionX = double.Parse(position[0], System.Globalization.CultureInfo.InvariantCulture);
             double PositionY = double.Parse(position[1], System.Globalization.CultureInfo.InvariantCulture);
 
