@@ -6,7 +6,7 @@ using Xunit;
 namespace OBLELIX.Tests;
 
 /// <summary>
-/// Part ai: the single-holder execution lock, the activity-log wording of tool calls and replies,
+/// The AI assistant: the single-holder execution lock, the activity-log wording of tool calls and replies,
 /// TSV quoting of workbook cells, the log viewer's number reading, the published MCP tool list and
 /// the host's error flag for a tool reply.
 /// </summary>

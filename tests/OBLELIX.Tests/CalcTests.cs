@@ -7,7 +7,7 @@ using Xunit;
 namespace OBLELIX.Tests;
 
 /// <summary>
-/// Part calc: the pipe-sizing formulas of CalculationHelper, the static rules of LineCalculation
+/// Calculations: the pipe-sizing formulas of CalculationHelper, the static rules of LineCalculation
 /// and the pipe schedule / HMB helpers of AppSettings. Expected values follow each method's own
 /// formula.
 /// </summary>

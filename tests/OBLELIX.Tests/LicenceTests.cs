@@ -9,7 +9,7 @@ using Xunit;
 namespace OBLELIX.Tests;
 
 /// <summary>
-/// Part start, the licence check: how server replies map to results, the exit codes of the Excel
+/// The licence check at start: how server replies map to results, the exit codes of the Excel
 /// bridge, the offline grace rules and the fingerprint hash. Only refusals and
 /// failures are exercised; no test builds a key or lets a check pass.
 /// </summary>
