@@ -194,15 +194,15 @@ namespace OBLELIX
 
             // The non-short-circuit & makes all four TryParse calls run, so every out variable is
             // assigned. The flag is true only when all four coefficients parse.
-            bool hasHeadData = double.TryParse(currentItem.Data[1193], out double headA) &
-                               double.TryParse(currentItem.Data[1194], out double headB) &
-                               double.TryParse(currentItem.Data[1195], out double headC) &
-                               double.TryParse(currentItem.Data[1196], out double headD);
+            bool hasEffData = double.TryParse(currentItem.Data[1193], out double effA) &
+                               double.TryParse(currentItem.Data[1194], out double effB) &
+                               double.TryParse(currentItem.Data[1195], out double effC) &
+                               double.TryParse(currentItem.Data[1196], out double effD);
 
-            bool hasEffData = double.TryParse(currentItem.Data[1197], out double effA) &
-                              double.TryParse(currentItem.Data[1198], out double effB) &
-                              double.TryParse(currentItem.Data[1199], out double effC) &
-                              double.TryParse(currentItem.Data[1200], out double effD);
+            bool hasHeadData = double.TryParse(currentItem.Data[1197], out double headA) &
+                              double.TryParse(currentItem.Data[1198], out double headB) &
+                              double.TryParse(currentItem.Data[1199], out double headC) &
+                              double.TryParse(currentItem.Data[1200], out double headD);
 
 
             var HeadAxis = new LinearAxis
@@ -356,16 +356,16 @@ namespace OBLELIX
                     // factor of 2, a display capacity of 50 gives qGV = 25.
                     double qGV = qStandard / UnitSettingWindow.GetA("GVflow");
 
-                    if (hasHeadData)
-                    {
-                        double heads = headA * Math.Pow(qGV, 3) + headB * Math.Pow(qGV, 2) + headC * qGV + headD;
-                        polyStyleFillEff_L.Points.Add(new DataPoint(qStandard, heads));
-                    }
-
                     if (hasEffData)
                     {
-                        double efiss = (effA * Math.Pow(qGV, 3) + effB * Math.Pow(qGV, 2) + effC * qGV + effD) * UnitSettingWindow.GetA("Elevation");
-                        polyStyleFillHead_L.Points.Add(new DataPoint(qStandard, efiss));
+                        double efficiency = effA * Math.Pow(qGV, 3) + effB * Math.Pow(qGV, 2) + effC * qGV + effD;
+                        polyStyleFillEff_L.Points.Add(new DataPoint(qStandard, efficiency));
+                    }
+
+                    if (hasHeadData)
+                    {
+                        double head = (headA * Math.Pow(qGV, 3) + headB * Math.Pow(qGV, 2) + headC * qGV + headD) * UnitSettingWindow.GetA("Elevation");
+                        polyStyleFillHead_L.Points.Add(new DataPoint(qStandard, head));
                     }
                 }
             }

@@ -122,17 +122,17 @@ namespace OBLELIX
             for (int k = 0; k < 10; k++)
             {
                 if (double.TryParse(item.Data[2210 + k], out var flow)
-                    && double.TryParse(item.Data[1230 + k], out var head))
+                    && double.TryParse(item.Data[1230 + k], out var efficiency))
                 {
                     validRows.Add(flow);
-                    validEffs.Add(head);
+                    validEffs.Add(efficiency);
                 }
 
                 if (double.TryParse(item.Data[2210 + k], out var flowRow)
-                    && double.TryParse(item.Data[2220 + k], out var efficiency))
+                    && double.TryParse(item.Data[2220 + k], out var head))
                 {
                     validHeadRows.Add(flowRow);
-                    validHeadValues.Add(efficiency);
+                    validHeadValues.Add(head);
                 }
             }
 
