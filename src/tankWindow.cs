@@ -1655,22 +1655,22 @@ namespace OBLELIX
                 if (!seenIds.Add(connPhysicalConn.Id))
                     continue;
 
-                // A density that does not parse or is zero or negative skips that pipe for this
+                // A flow that does not parse or is zero or negative skips that pipe for this
                 // sum. The other sum is still tried on its own.
-                if (double.TryParse(connPhysicalConn.Data[130], out double density)
-                 && double.TryParse(connPhysicalConn.Data[127], out double flow)
-                 && density > 0.0)
+                if (double.TryParse(connPhysicalConn.Data[130], out double flow)
+                 && double.TryParse(connPhysicalConn.Data[127], out double density)
+                 && flow > 0.0)
                 {
-                    totalFlow += density;
-                    totalWeightedDensity += density * flow;
+                    totalFlow += flow;
+                    totalWeightedDensity += flow * density;
                 }
 
-                if (double.TryParse(connPhysicalConn.Data[146], out double densityOut)
-                 && double.TryParse(connPhysicalConn.Data[152], out double flowOut)
-                 && densityOut > 0.0)
+                if (double.TryParse(connPhysicalConn.Data[146], out double flowOut)
+                 && double.TryParse(connPhysicalConn.Data[152], out double densityOut)
+                 && flowOut > 0.0)
                 {
-                    totalFlowOut += densityOut;
-                    totalWeightedDensityOut += densityOut * flowOut;
+                    totalFlowOut += flowOut;
+                    totalWeightedDensityOut += flowOut * densityOut;
                 }
 
             }
