@@ -463,7 +463,7 @@ namespace OBLELIX.Helpers
             // -----------------------------------------------------------------
             string gridName = GetEffectiveGridName();
 
-            LineCalculation copitem = new LineCalculation();
+            LineCalculation lineCalc = new LineCalculation();
             // Both flags are reset on every key press, so state from an earlier paste never leaks
             // into this one's post-processing.
             isBulkPasting = false;
@@ -610,16 +610,16 @@ namespace OBLELIX.Helpers
                 case "StreamConditionGrid":
                 case "LiquidConditionGrid":
                 case "VaporConditionGrid":
-                    copitem.prliCalculations1(currentItem);
-                    copitem.CheckAllErrorsAndRefreshOpenWindowsLocal(allItems, currentItem);
+                    lineCalc.prliCalculations1(currentItem);
+                    lineCalc.CheckAllErrorsAndRefreshOpenWindowsLocal(allItems, currentItem);
                     PipeWorkbookView.Active?.PipeworkRefreshByItem(currentItem.Data[0]);
                     break;
 
                 case "PrnnStreamConditionGrid":
                 case "PrnnLiquidConditionGrid":
                 case "NnConditionGrid":
-                    copitem.prnnCalculations1(currentItem);
-                    copitem.CheckAllErrorsAndRefreshOpenWindowsLocal(allItems, currentItem);
+                    lineCalc.prnnCalculations1(currentItem);
+                    lineCalc.CheckAllErrorsAndRefreshOpenWindowsLocal(allItems, currentItem);
                     PipeWorkbookView.Active?.PipeworkRefreshByItem(currentItem.Data[0]);
                     break;
 
@@ -631,7 +631,7 @@ namespace OBLELIX.Helpers
                     vdruWindow.vdruCalculations1(currentItem);
                     //계산식이나, 다른 데이터의 변경이 있으면
                     Win3DRender.RefreshShape3D(allItems, currentItem, true, true);
-                    copitem.CheckAllErrorsAndRefreshOpenWindowsLocal(allItems, currentItem);
+                    lineCalc.CheckAllErrorsAndRefreshOpenWindowsLocal(allItems, currentItem);
                     break;
 
                 case "TankInletConditionGrid":
@@ -641,7 +641,7 @@ namespace OBLELIX.Helpers
                     tankWindow.tankCalculations1(currentItem);
                     //계산식이나, 다른 데이터의 변경이 있으면
                     Win3DRender.RefreshShape3D(allItems, currentItem, true, true);
-                    copitem.CheckAllErrorsAndRefreshOpenWindowsLocal(allItems, currentItem);
+                    lineCalc.CheckAllErrorsAndRefreshOpenWindowsLocal(allItems, currentItem);
                     break;
 
                 case "ColuInletConditionGrid":
@@ -651,7 +651,7 @@ namespace OBLELIX.Helpers
                     coluWindow.coluCalculations1(currentItem);
                     //계산식이나, 다른 데이터의 변경이 있으면
                     Win3DRender.RefreshShape3D(allItems, currentItem, true, true);
-                    copitem.CheckAllErrorsAndRefreshOpenWindowsLocal(allItems, currentItem);
+                    lineCalc.CheckAllErrorsAndRefreshOpenWindowsLocal(allItems, currentItem);
                     break;
 
                 case "HdruInletConditionGrid":
@@ -661,7 +661,7 @@ namespace OBLELIX.Helpers
                     hdruWindow.hdruCalculations1(currentItem);
                     //계산식이나, 다른 데이터의 변경이 있으면
                     Win3DRender.RefreshShape3D(allItems, currentItem, true, true);
-                    copitem.CheckAllErrorsAndRefreshOpenWindowsLocal(allItems, currentItem);
+                    lineCalc.CheckAllErrorsAndRefreshOpenWindowsLocal(allItems, currentItem);
                     break;
 
                 case "HetsInletNozzleGrid":
@@ -669,7 +669,7 @@ namespace OBLELIX.Helpers
                     hetsWindow.hetsCalculations1(currentItem);
                     //계산식이나, 다른 데이터의 변경이 있으면
                     Win3DRender.RefreshShape3D(allItems, currentItem, true, true);
-                    copitem.CheckAllErrorsAndRefreshOpenWindowsLocal(allItems, currentItem);
+                    lineCalc.CheckAllErrorsAndRefreshOpenWindowsLocal(allItems, currentItem);
                     break;
 
                 case "CompInletNozzleGrid":
@@ -677,7 +677,7 @@ namespace OBLELIX.Helpers
                     compWindow.compCalculations1(currentItem);
                     //계산식이나, 다른 데이터의 변경이 있으면
                     Win3DRender.RefreshShape3D(allItems, currentItem, true, true);
-                    copitem.CheckAllErrorsAndRefreshOpenWindowsLocal(allItems, currentItem);
+                    lineCalc.CheckAllErrorsAndRefreshOpenWindowsLocal(allItems, currentItem);
                     break;
 
                 case "BranInletNozzleGrid":
@@ -685,7 +685,7 @@ namespace OBLELIX.Helpers
                     branWindow.branCalculations1(currentItem);
                     //계산식이나, 다른 데이터의 변경이 있으면
                     Win3DRender.RefreshShape3D(allItems, currentItem, true, true);
-                    copitem.CheckAllErrorsAndRefreshOpenWindowsLocal(allItems, currentItem);
+                    lineCalc.CheckAllErrorsAndRefreshOpenWindowsLocal(allItems, currentItem);
                     break;
 
                 case "HexrInletNozzleGrid":
@@ -693,7 +693,7 @@ namespace OBLELIX.Helpers
                     hexrWindow.hexrCalculations1(currentItem);
                     //계산식이나, 다른 데이터의 변경이 있으면
                     Win3DRender.RefreshShape3D(allItems, currentItem, true, true);
-                    copitem.CheckAllErrorsAndRefreshOpenWindowsLocal(allItems, currentItem);
+                    lineCalc.CheckAllErrorsAndRefreshOpenWindowsLocal(allItems, currentItem);
                     break;
 
                 case "PumpInletNozzleGrid":
@@ -701,15 +701,15 @@ namespace OBLELIX.Helpers
                     pumpWindow.pumpCalculations1(currentItem);
                     //계산식이나, 다른 데이터의 변경이 있으면
                     Win3DRender.RefreshShape3D(allItems, currentItem, true, true);
-                    copitem.CheckAllErrorsAndRefreshOpenWindowsLocal(allItems, currentItem);
+                    lineCalc.CheckAllErrorsAndRefreshOpenWindowsLocal(allItems, currentItem);
                     break;
 
                 case "PrliFittingGridW3":
-                    copitem.CheckAllErrorsAndRefreshOpenWindowsLocal(allItems, currentItem);
+                    lineCalc.CheckAllErrorsAndRefreshOpenWindowsLocal(allItems, currentItem);
                     PipeWorkbookView.Active?.PipeworkRefreshByItem(currentItem.Data[0]);
                     break;
                 case "PrnnFittingGridW3":
-                    copitem.CheckAllErrorsAndRefreshOpenWindowsLocal(allItems, currentItem);
+                    lineCalc.CheckAllErrorsAndRefreshOpenWindowsLocal(allItems, currentItem);
                     PipeWorkbookView.Active?.PipeworkRefreshByItem(currentItem.Data[0]);
                     break;
 
@@ -717,7 +717,7 @@ namespace OBLELIX.Helpers
                     vdruWindow.vdruCalculations1(currentItem);
                     //계산식이나, 다른 데이터의 변경이 있으면
                     Win3DRender.RefreshShape3D(allItems, currentItem, true, true);
-                    copitem.CheckAllErrorsAndRefreshOpenWindowsLocal(allItems, currentItem);
+                    lineCalc.CheckAllErrorsAndRefreshOpenWindowsLocal(allItems, currentItem);
                     EquipmentWorkbookView.Active?.EquipmentworkRefreshByItem(currentItem.Data[0]);
                     break;
 
@@ -725,7 +725,7 @@ namespace OBLELIX.Helpers
                     tankWindow.tankCalculations1(currentItem);
                     //계산식이나, 다른 데이터의 변경이 있으면
                     Win3DRender.RefreshShape3D(allItems, currentItem, true, true);
-                    copitem.CheckAllErrorsAndRefreshOpenWindowsLocal(allItems, currentItem);
+                    lineCalc.CheckAllErrorsAndRefreshOpenWindowsLocal(allItems, currentItem);
                     EquipmentWorkbookView.Active?.EquipmentworkRefreshByItem(currentItem.Data[0]);
                     break;
 
@@ -733,7 +733,7 @@ namespace OBLELIX.Helpers
                     coluWindow.coluCalculations1(currentItem);
                     //계산식이나, 다른 데이터의 변경이 있으면
                     Win3DRender.RefreshShape3D(allItems, currentItem, true, true);
-                    copitem.CheckAllErrorsAndRefreshOpenWindowsLocal(allItems, currentItem);
+                    lineCalc.CheckAllErrorsAndRefreshOpenWindowsLocal(allItems, currentItem);
                     EquipmentWorkbookView.Active?.EquipmentworkRefreshByItem(currentItem.Data[0]);
                     break;
 
@@ -741,7 +741,7 @@ namespace OBLELIX.Helpers
                     hdruWindow.hdruCalculations1(currentItem);
                     //계산식이나, 다른 데이터의 변경이 있으면
                     Win3DRender.RefreshShape3D(allItems, currentItem, true, true);
-                    copitem.CheckAllErrorsAndRefreshOpenWindowsLocal(allItems, currentItem);
+                    lineCalc.CheckAllErrorsAndRefreshOpenWindowsLocal(allItems, currentItem);
                     EquipmentWorkbookView.Active?.EquipmentworkRefreshByItem(currentItem.Data[0]);
                     break;
 
@@ -773,16 +773,16 @@ namespace OBLELIX.Helpers
                 
                 // ───── Rigorous Pipe W1의 셀 A ------
                 case "SelectedPrliGrid" when (currentItem?.Data?[1].StartsWith("prli", StringComparison.OrdinalIgnoreCase) == true):
-                    copitem.prliCalculations1(currentItem);
+                    lineCalc.prliCalculations1(currentItem);
                     Win3DRender.RefreshConnector3D(allItems, currentItem, true, true, false);
-                    copitem.CheckAllErrorsAndRefreshOpenWindowsLocal(allItems, currentItem);
+                    lineCalc.CheckAllErrorsAndRefreshOpenWindowsLocal(allItems, currentItem);
                     PipeWorkbookView.Active?.PipeworkRefreshByItem(currentItem.Data[0]);
                     break;
 
                 case "SelectedPrnnGrid" when (currentItem?.Data?[1].StartsWith("prnn", StringComparison.OrdinalIgnoreCase) == true):
-                    copitem.prnnCalculations1(currentItem);
+                    lineCalc.prnnCalculations1(currentItem);
                     Win3DRender.RefreshConnector3D(allItems, currentItem, true, true, false);
-                    copitem.CheckAllErrorsAndRefreshOpenWindowsLocal(allItems, currentItem);
+                    lineCalc.CheckAllErrorsAndRefreshOpenWindowsLocal(allItems, currentItem);
                     PipeWorkbookView.Active?.PipeworkRefreshByItem(currentItem.Data[0]);
                     break;
                 
@@ -858,7 +858,7 @@ namespace OBLELIX.Helpers
                             EquipmentWorkbookView.Active?.EquipmentworkRefreshByItem(currentItem.Data[0]);
                             break;
                     }
-                    copitem.CheckAllErrorsAndRefreshOpenWindowsLocal(allItems, currentItem);
+                    lineCalc.CheckAllErrorsAndRefreshOpenWindowsLocal(allItems, currentItem);
                     Win3DRender.RefreshShape3D(allItems, currentItem, true, true);
                     break;
                 
@@ -873,27 +873,27 @@ namespace OBLELIX.Helpers
 
                     foreach (var item in connGroups)
                     {
-                        copitem.prliCalculations1(item);
+                        lineCalc.prliCalculations1(item);
                         PipeWorkbookView.Active?.PipeworkRefreshByItem(item.Data[0]);
                         Win3DRender.Active?.RefreshSelectedGridByItem(item.Data[0]);
                     }
 
                     Win3DRender.RefreshPipesAndConnectedShapes3D(allItems, connGroups);
                     if (connGroups.Count > 0)
-                        copitem.CheckAllErrorsAndRefreshOpenWindowsLocal(allItems, connGroups);
+                        lineCalc.CheckAllErrorsAndRefreshOpenWindowsLocal(allItems, connGroups);
                     break;
 
                 case "WorkPrliGridW1":
                 case "WorkPrliGridW3":
                     foreach (var item in impactedItems.Where(x => x.Data[1].StartsWith("prli", StringComparison.OrdinalIgnoreCase)))
                     {
-                        copitem.prliCalculations1(item);
+                        lineCalc.prliCalculations1(item);
                         PipeWorkbookView.Active?.PipeworkRefreshByItem(item.Data[0]);
                         Win3DRender.Active?.RefreshSelectedGridByItem(item.Data[0]);
                     }
                     foreach (var item in impactedItems.Where(x => x.Data[1].StartsWith("prli", StringComparison.OrdinalIgnoreCase)))
                     {
-                        copitem.CheckAllErrorsAndRefreshOpenWindowsLocal(allItems, item);
+                        lineCalc.CheckAllErrorsAndRefreshOpenWindowsLocal(allItems, item);
                     }
                     break;
 
@@ -906,79 +906,79 @@ namespace OBLELIX.Helpers
 
                     foreach (var item in prnnConnGroups)
                     {
-                        copitem.prnnCalculations1(item);
+                        lineCalc.prnnCalculations1(item);
                         PipeWorkbookView.Active?.PipeworkRefreshByItem(item.Data[0]);
                         Win3DRender.Active?.RefreshSelectedGridByItem(item.Data[0]);
                     }
 
                     Win3DRender.RefreshPipesAndConnectedShapes3D(allItems, prnnConnGroups);
                     if (prnnConnGroups.Count > 0)
-                        copitem.CheckAllErrorsAndRefreshOpenWindowsLocal(allItems, prnnConnGroups);
+                        lineCalc.CheckAllErrorsAndRefreshOpenWindowsLocal(allItems, prnnConnGroups);
                     break;
 
                 case "WorkPrnnGridW1":
                 case "WorkPrnnGridW3":
                     foreach (var item in impactedItems.Where(x => x.Data[1].StartsWith("prnn", StringComparison.OrdinalIgnoreCase)))
                     {
-                        copitem.prnnCalculations1(item);
+                        lineCalc.prnnCalculations1(item);
                         PipeWorkbookView.Active?.PipeworkRefreshByItem(item.Data[0]);
                         Win3DRender.Active?.RefreshSelectedGridByItem(item.Data[0]);
                     }
                     foreach (var item in impactedItems.Where(x => x.Data[1].StartsWith("prnn", StringComparison.OrdinalIgnoreCase)))
                     {
-                        copitem.CheckAllErrorsAndRefreshOpenWindowsLocal(allItems, item);
+                        lineCalc.CheckAllErrorsAndRefreshOpenWindowsLocal(allItems, item);
                     }
                     break;
 
                 // Tag교체를 통해 Grid 이름과 실제 계산할 Grid명 다르기 때문에, 분리하여 실행
                 // batl은 W1-1101/1102/1103 붙여넣기/Del 시 압력 타입·W2 보호·lock grid가 필요해 별도 경로
                 case "WorkBatlGridW1":
-                    RunW1PressurePostProcess(copitem, "batl", impactedItems);
+                    RunW1PressurePostProcess(lineCalc, "batl", impactedItems);
                     break;
                 case "WorkBranGridW1":
-                    RunW1PressurePostProcess(copitem, "bran", impactedItems);
+                    RunW1PressurePostProcess(lineCalc, "bran", impactedItems);
                     break;
                 case "WorkReduGridW1":
-                    RunW1PressurePostProcess(copitem, "redu", impactedItems);
+                    RunW1PressurePostProcess(lineCalc, "redu", impactedItems);
                     break;
                 case "WorkCvlvGridW1":
-                    RunW1PressurePostProcess(copitem, "cvlv", impactedItems);
+                    RunW1PressurePostProcess(lineCalc, "cvlv", impactedItems);
                     break;
                 case "WorkMvlvGridW1":
-                    RunW1PressurePostProcess(copitem, "mvlv", impactedItems);
+                    RunW1PressurePostProcess(lineCalc, "mvlv", impactedItems);
                     break;
                 case "WorkPumpGridW1":
-                    RunW1PressurePostProcess(copitem, "pump", impactedItems);
+                    RunW1PressurePostProcess(lineCalc, "pump", impactedItems);
                     break;
                 case "WorkCompGridW1":
-                    RunW1PressurePostProcess(copitem, "comp", impactedItems);
+                    RunW1PressurePostProcess(lineCalc, "comp", impactedItems);
                     break;
                 case "WorkFlowGridW1":
-                    RunW1PressurePostProcess(copitem, "flow", impactedItems);
+                    RunW1PressurePostProcess(lineCalc, "flow", impactedItems);
                     break;
                 case "WorkStraGridW1":
-                    RunW1PressurePostProcess(copitem, "stra", impactedItems);
+                    RunW1PressurePostProcess(lineCalc, "stra", impactedItems);
                     break;
                 case "WorkChekGridW1":
-                    RunW1PressurePostProcess(copitem, "chek", impactedItems);
+                    RunW1PressurePostProcess(lineCalc, "chek", impactedItems);
                     break;
                 case "WorkHetsGridW1":
-                    RunW1PressurePostProcess(copitem, "hets", impactedItems);
+                    RunW1PressurePostProcess(lineCalc, "hets", impactedItems);
                     break;
                 case "WorkHexrGridW1":
-                    RunW1PressurePostProcess(copitem, "hexr", impactedItems);
+                    RunW1PressurePostProcess(lineCalc, "hexr", impactedItems);
                     break;
                 case "WorkVdruGridW1":
-                    RunW1PressurePostProcess(copitem, "vdru", impactedItems);
+                    RunW1PressurePostProcess(lineCalc, "vdru", impactedItems);
                     break;
                 case "WorkTankGridW1":
-                    RunW1PressurePostProcess(copitem, "tank", impactedItems);
+                    RunW1PressurePostProcess(lineCalc, "tank", impactedItems);
                     break;
                 case "WorkColuGridW1":
-                    RunW1PressurePostProcess(copitem, "colu", impactedItems);
+                    RunW1PressurePostProcess(lineCalc, "colu", impactedItems);
                     break;
                 case "WorkHdruGridW1":
-                    RunW1PressurePostProcess(copitem, "hdru", impactedItems);
+                    RunW1PressurePostProcess(lineCalc, "hdru", impactedItems);
                     break;
 
                 case "WorkPumpGridW2":
@@ -1032,7 +1032,7 @@ namespace OBLELIX.Helpers
                     if (!isEquipmentW2)
                         Win3DRender.RefreshShapesAndConnectedPipes3D(allItems, impactedItems);
                     if (impactedItems.Count > 0)
-                        copitem.CheckAllErrorsAndRefreshOpenWindowsLocal(allItems, impactedItems);
+                        lineCalc.CheckAllErrorsAndRefreshOpenWindowsLocal(allItems, impactedItems);
                     break;
             }
 
@@ -1958,8 +1958,8 @@ namespace OBLELIX.Helpers
             while (child != null)
             {
                 parent = VisualTreeHelper.GetParent(child);
-                if (parent is T patTarent)
-                    return patTarent;
+                if (parent is T typedParent)
+                    return typedParent;
                 child = parent;
             }
             return null;
