@@ -41,16 +41,16 @@ namespace OBLELIX
             // ======================================================================
             // MAIN LOOP: Iterate pump items and build the pump detail page
             // ======================================================================
-            var gpypsyItems = AllItems.Where(item =>
+            var pumpItems = AllItems.Where(item =>
                 item.Data.Count > 2 &&
                 item.Data[1].StartsWith("pump")
             ).ToList();
 
             // Only items whose Data[1] starts with "pump" and that have more than two fields get a
             // page, so Data[2] (the pump name) is always present here.
-            foreach (var gpypsyItem in gpypsyItems)
+            foreach (var pumpItem in pumpItems)
             {
-                string pumpName = gpypsyItem.Data[2];
+                string pumpName = pumpItem.Data[2];
 
                 // Cancellation is checked before each pump, so a cancelled build stops between
                 // pages and never leaves a half-built pump page behind.
@@ -88,8 +88,8 @@ namespace OBLELIX
                 // If the table has no column for this pump, the first column is shown instead, so
                 // the page never gets an empty table; with no columns at all the key list is
                 // empty.
-                var activeKeys = pumpR1VM.ColumnNames.Contains(gpypsyItem.Data[0])
-                    ? new List<string> { gpypsyItem.Data[0] }
+                var activeKeys = pumpR1VM.ColumnNames.Contains(pumpItem.Data[0])
+                    ? new List<string> { pumpItem.Data[0] }
                     : pumpR1VM.ColumnNames.Take(1).ToList();
 
                 double nameColWidth = 220;
@@ -139,7 +139,7 @@ namespace OBLELIX
                     1000);      // 1000OK,bigger may cause more 3D object movement
 
                 // cameraview of 3D object on Report's pump part
-                var bmp = Capture3D_Offscreen_Blocking(gpypsyItem, w3d, h3d, "South");
+                var bmp = Capture3D_Offscreen_Blocking(pumpItem, w3d, h3d, "South");
 
                 // Holds either the captured image or the fallback text, so the bordered box keeps
                 // the same size in both cases.
@@ -183,7 +183,7 @@ namespace OBLELIX
 
                 // Field 202 holds the free-text note. A short Data list or a null entry gives a
                 // note with only the "Note" heading.
-                string styleNote = "Note\n" + ((gpypsyItem.Data.Count > 202 ? gpypsyItem.Data[202] : "") ?? "");
+                string styleNote = "Note\n" + ((pumpItem.Data.Count > 202 ? pumpItem.Data[202] : "") ?? "");
 
                 // Right: bordered memo text block below the 3D image
                 var noteBorder = new Border
@@ -243,7 +243,7 @@ namespace OBLELIX
                 });
 
                 // Curve - directly on FlowDocument (FlowDocument) page
-                var pumpCurveModel = BuildPumpCurveModel(gpypsyItem);
+                var pumpCurveModel = BuildPumpCurveModel(pumpItem);
 
                 double plotWidthDip = totalWidthDip;          // same width as other blocks
                 double plotHeightDip = MmToDip(120);     // 120 mm height
