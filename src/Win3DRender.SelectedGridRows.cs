@@ -231,12 +231,12 @@ namespace OBLELIX
                     selecteditemresultsR1VM.Rows.Add(orientationRowContavlv);
 
                     selecteditemresultsR1VM.AddRow("cvlv", 996, AllItems);
-                    var flippedRowcontavlv = new MatrixRow("cvlv", 993, AllItems)
+                    var flippedRowContavlv = new MatrixRow("cvlv", 993, AllItems)
                     {
                         UseCombo = true,
                         ComboSource = { "Normal", "Flipped" }
                     };
-                    selecteditemresultsR1VM.Rows.Add(flippedRowcontavlv);
+                    selecteditemresultsR1VM.Rows.Add(flippedRowContavlv);
                     selecteditemresultsR1VM.AddRow("cvlv", 994, AllItems);
                     break;
 
@@ -258,14 +258,14 @@ namespace OBLELIX
                     // No ComboSource is given in the initializer. The list is filled afterwards by
                     // WinHelper.ApplyFlowTypeComboSource, so the row must not be added before that
                     // call.
-                    var flellTypeRow = new MatrixRow("flow", 991, AllItems)
+                    var flowTypeRow = new MatrixRow("flow", 991, AllItems)
                     {
                         UseCombo = true,
                     };
 
-                    WinHelper.ApplyFlowTypeComboSource(flellTypeRow);
+                    WinHelper.ApplyFlowTypeComboSource(flowTypeRow);
 
-                    selecteditemresultsR1VM.Rows.Add(flellTypeRow);
+                    selecteditemresultsR1VM.Rows.Add(flowTypeRow);
                     var flippedRow_flow = new MatrixRow("flow", 993, AllItems)
                     {
                         UseCombo = true,
@@ -354,13 +354,13 @@ namespace OBLELIX
 
                     // Filled from WinHelper.DrumHeadTypes instead of an inline list, so vdru and
                     // colu always offer the same head types. hdru adds no 994 row at all.
-                    var typeRowvruho = new MatrixRow("vdru", 994, AllItems)
+                    var headTypeRow = new MatrixRow("vdru", 994, AllItems)
                     {
                         UseCombo = true,
                     };
 
-                    WinHelper.ApplyComboSource(typeRowvruho, WinHelper.DrumHeadTypes);
-                    selecteditemresultsR1VM.Rows.Add(typeRowvruho);
+                    WinHelper.ApplyComboSource(headTypeRow, WinHelper.DrumHeadTypes);
+                    selecteditemresultsR1VM.Rows.Add(headTypeRow);
                     break;
 
                 case "tank":
