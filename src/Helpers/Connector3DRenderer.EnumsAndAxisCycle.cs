@@ -59,13 +59,13 @@ namespace OBLELIX.Helpers
             var ordered = remaining
                 .OrderBy(axis =>
                 {
-                    Vector3 thioMove = GetSignedAxisMove(from, to, axis, eps);
+                    Vector3 axisMove = GetSignedAxisMove(from, to, axis, eps);
                     Vector3 firstStartDir = SafeNorm(startDir);
 
                     int reversePenalty = 0;
                     if (firstStartDir.LengthSquared() > 1e-12f &&
-                        thioMove.LengthSquared() > 1e-12f &&
-                        Vector3.Dot(thioMove, firstStartDir) < -0.5f)
+                        axisMove.LengthSquared() > 1e-12f &&
+                        Vector3.Dot(axisMove, firstStartDir) < -0.5f)
                     {
                         // A move along this axis that points against the start direction (cosine
                         // below -0.5) sorts after every non-reversing axis, so the route does not

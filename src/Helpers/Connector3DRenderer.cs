@@ -218,14 +218,12 @@ namespace OBLELIX.Helpers
             float requiredCase2Straight = TangentLen(wtkOuter * ElbowRadiusFactor, MathF.PI / 2f) + wtkOuter * AstarStubODFactor;
             float requiredFlangeBendStraight = TangentLen(wtkOuter * ElbowRadiusFactor, MathF.PI / 2f) * 2f + wtkOuter * BendToBendExtraStraightODFactor;
 
-            string ignoreSlave1 = pipe.Data[2];
-            string ignoreSlave2 = pipe.Data[381];
-            string ignoreSlave3 = pipe.Data[382];
+            string pipeName = pipe.Data[2];
 
             // The case boxes and the search boxes are fetched separately so that waypoint spool
             // boxes can be added to the search list without affecting the case checks.
-            List<AabbBox> caseAabbs = ObstacleManager.GetAabbsExcept(ignoreSlave1);
-            List<AabbBox> astarAabbs = ObstacleManager.GetAabbsExcept(ignoreSlave1);
+            List<AabbBox> caseAabbs = ObstacleManager.GetAabbsExcept(pipeName);
+            List<AabbBox> astarAabbs = ObstacleManager.GetAabbsExcept(pipeName);
             List<AabbBox> astarAabbsWithWayPoints = new List<AabbBox>(astarAabbs);
             AddWayPointSpoolVirtualAabbs(astarAabbsWithWayPoints, wayPointSpools, wtkOuter);
 
