@@ -701,7 +701,7 @@ namespace OBLELIX
                 var inletOpenClose = item.Data[1096];
                 var outletOpenClose = item.Data[1097];
                 var cracked = item.Data[1109];
-                var convensional_deferential = item.Data[1100];
+                var pressCalc = item.Data[1100];
 
                 int chek_row_Open = 1101;
                 int chek_row_Close = 1102;
@@ -754,7 +754,7 @@ namespace OBLELIX
                 // When Data[1100] marks the pressure drop as given or entered, the cracked
                 // checkbox is locked unless it is already set. This keeps it from being turned on
                 // over a given drop, while a valve that is already cracked can still be unticked.
-                if (convensional_deferential == "PRESSDROP" || convensional_deferential == "PRESSDROP_ENTERED")
+                if (pressCalc == "PRESSDROP" || pressCalc == "PRESSDROP_ENTERED")
                 {
                     // 차압 선탁
                     if (cracked != "True")

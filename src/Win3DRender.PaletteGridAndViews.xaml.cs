@@ -382,7 +382,7 @@ namespace OBLELIX
                 viewModel.GridWidth = double.TryParse(widthBox.Text, out double w) ? w.ToString() : viewModel.GridWidth;
                 viewModel.GridDepth = double.TryParse(depthBox.Text, out double d) ? d.ToString() : viewModel.GridDepth;
                 viewModel.GridHeight = double.TryParse(heightBox.Text, out double h) ? h.ToString() : viewModel.GridHeight;
-                viewModel.GridSize = double.TryParse(sizeBox.Text, out double sgcc) ? sgcc.ToString() : viewModel.GridSize;
+                viewModel.GridSize = double.TryParse(sizeBox.Text, out double size) ? size.ToString() : viewModel.GridSize;
                 viewModel.GridX = double.TryParse(xBox.Text, out double x) ? x.ToString() : viewModel.GridX;
                 viewModel.GridZ = double.TryParse(yBox.Text, out double y) ? y.ToString() : viewModel.GridZ;
                 viewModel.GridY = double.TryParse(zBox.Text, out double z) ? z.ToString() : viewModel.GridY;
