@@ -111,16 +111,6 @@ namespace OBLELIX.Models
                 connector.MouseEnter += (s, e) =>
                 {
                     connector.Fill = Brushes.Yellow;
-
-                    if (s is Ellipse hovered)
-                    {
-                        // コネクター座標（Grid上の座標に補正）
-                        var margin = (Thickness)hovered.Margin;
-                        // Left + Width/2 recovers the connector centre. A margin of 35 gives connX
-                        // = 40.
-                        double connX = (double)margin.Left + hovered.Width / 2;
-                        double connY = (double)margin.Top + hovered.Height / 2;
-                    }
                 };
                 connector.MouseLeave += (s, e) =>
                 {
