@@ -1012,9 +1012,9 @@ namespace OBLELIX.Helpers
                     Angle = Math.Round(bendAngle, 3),
                     RadiusOverDiameter = Math.Round(R, 3),
                     Radius = Math.Round(radius, 6),
-                    X = Math.Round((double)clean[i].X, 6),
-                    Y = Math.Round((double)clean[i].Y, 6),
-                    Z = Math.Round((double)clean[i].Z, 6)
+                    X = Math.Round(clean[i].X, 6),
+                    Y = Math.Round(clean[i].Y, 6),
+                    Z = Math.Round(clean[i].Z, 6)
                 });
 
                 flowDir = outDir;
