@@ -1072,8 +1072,8 @@ namespace OBLELIX
             foreach (var item in AllItems.Where(x => x.Data[1].StartsWith("hets")))
             {
                 string name = item.Data[2];
-                string feederIsum = item.Data[1096];
-                string plusIsum = item.Data[1097];
+                string firstLock = item.Data[1096];
+                string equationLock = item.Data[1097];
                 string deltaCheck = item.Data[1109];
                 string exist = item.Data[1100];
                 int inIdx = 1101;
@@ -1081,52 +1081,52 @@ namespace OBLELIX
                 int pdIdx = 1103;
                 int checkIdx = 1109;
 
-                // The feeder setting locks at most one of the in, out or pd cells.
-                if (feederIsum == "LOCK_IN")
+                // The first lock (1096) locks at most one of the in, out or pd cells.
+                if (firstLock == "LOCK_IN")
                 {
                     _hetsHelperW1.SetRO_ByName(name, inIdx);
                 }
-                else if (feederIsum == "LOCK_OUT")
+                else if (firstLock == "LOCK_OUT")
                 {
                     _hetsHelperW1.SetRO_ByName(name, outIdx);
                 }
-                else if (feederIsum == "LOCK_PD")
+                else if (firstLock == "LOCK_PD")
                 {
                     _hetsHelperW1.SetRO_ByName(name, pdIdx);
                 }
 
-                // The plus setting is applied in addition to the feeder setting, and the locks
-                // combine. For example, feeder "LOCK_IN" with plus "LOCK_OUT_PD" locks all three
+                // The equation lock (1097) is applied in addition to the first lock, and the locks
+                // combine. For example, first "LOCK_IN" with equation "LOCK_OUT_PD" locks all three
                 // cells. Values that match no branch, including null, lock nothing.
-                if (plusIsum == "LOCK_ALL")
+                if (equationLock == "LOCK_ALL")
                 {
                     _hetsHelperW1.SetRO_ByName(name, inIdx);
                     _hetsHelperW1.SetRO_ByName(name, outIdx);
                     _hetsHelperW1.SetRO_ByName(name, pdIdx);
                 }
-                else if (plusIsum == "LOCK_OUT_PD")
+                else if (equationLock == "LOCK_OUT_PD")
                 {
                     _hetsHelperW1.SetRO_ByName(name, outIdx);
                     _hetsHelperW1.SetRO_ByName(name, pdIdx);
                 }
-                else if (plusIsum == "LOCK_PD")
+                else if (equationLock == "LOCK_PD")
                 {
                     _hetsHelperW1.SetRO_ByName(name, pdIdx);
                 }
-                else if (plusIsum == "LOCK_IN_OUT")
+                else if (equationLock == "LOCK_IN_OUT")
                 {
                     _hetsHelperW1.SetRO_ByName(name, inIdx);
                     _hetsHelperW1.SetRO_ByName(name, outIdx);
                 }
-                else if (plusIsum == "LOCK_IN")
+                else if (equationLock == "LOCK_IN")
                 {
                     _hetsHelperW1.SetRO_ByName(name, inIdx);
                 }
-                else if (plusIsum == "LOCK_OUT")
+                else if (equationLock == "LOCK_OUT")
                 {
                     _hetsHelperW1.SetRO_ByName(name, outIdx);
                 }
-                else if (plusIsum == "LOCK_IN_PD")
+                else if (equationLock == "LOCK_IN_PD")
                 {
                     _hetsHelperW1.SetRO_ByName(name, inIdx);
                     _hetsHelperW1.SetRO_ByName(name, pdIdx);
@@ -1323,8 +1323,8 @@ namespace OBLELIX
             foreach (var item in AllItems.Where(x => x.Data[1].StartsWith("hexr")))
             {
                 string name = item.Data[2];
-                string feederIsum = item.Data[1096];
-                string plusIsum = item.Data[1097];
+                string firstLock = item.Data[1096];
+                string equationLock = item.Data[1097];
                 string deltaCheck = item.Data[1109];
                 string exist = item.Data[1100];
                 const int inIdx = 1101;
@@ -1332,48 +1332,48 @@ namespace OBLELIX
                 const int pdIdx = 1103;
                 const int checkIdx = 1109;
 
-                if (feederIsum == "LOCK_IN")
+                if (firstLock == "LOCK_IN")
                 {
                     _hexrHelperW1.SetRO_ByName(name, inIdx);
                 }
-                else if (feederIsum == "LOCK_OUT")
+                else if (firstLock == "LOCK_OUT")
                 {
                     _hexrHelperW1.SetRO_ByName(name, outIdx);
                 }
-                else if (feederIsum == "LOCK_PD")
+                else if (firstLock == "LOCK_PD")
                 {
                     _hexrHelperW1.SetRO_ByName(name, pdIdx);
                 }
 
-                if (plusIsum == "LOCK_ALL")
+                if (equationLock == "LOCK_ALL")
                 {
                     _hexrHelperW1.SetRO_ByName(name, inIdx);
                     _hexrHelperW1.SetRO_ByName(name, outIdx);
                     _hexrHelperW1.SetRO_ByName(name, pdIdx);
                 }
-                else if (plusIsum == "LOCK_OUT_PD")
+                else if (equationLock == "LOCK_OUT_PD")
                 {
                     _hexrHelperW1.SetRO_ByName(name, outIdx);
                     _hexrHelperW1.SetRO_ByName(name, pdIdx);
                 }
-                else if (plusIsum == "LOCK_PD")
+                else if (equationLock == "LOCK_PD")
                 {
                     _hexrHelperW1.SetRO_ByName(name, pdIdx);
                 }
-                else if (plusIsum == "LOCK_IN_OUT")
+                else if (equationLock == "LOCK_IN_OUT")
                 {
                     _hexrHelperW1.SetRO_ByName(name, inIdx);
                     _hexrHelperW1.SetRO_ByName(name, outIdx);
                 }
-                else if (plusIsum == "LOCK_IN")
+                else if (equationLock == "LOCK_IN")
                 {
                     _hexrHelperW1.SetRO_ByName(name, inIdx);
                 }
-                else if (plusIsum == "LOCK_OUT")
+                else if (equationLock == "LOCK_OUT")
                 {
                     _hexrHelperW1.SetRO_ByName(name, outIdx);
                 }
-                else if (plusIsum == "LOCK_IN_PD")
+                else if (equationLock == "LOCK_IN_PD")
                 {
                     _hexrHelperW1.SetRO_ByName(name, inIdx);
                     _hexrHelperW1.SetRO_ByName(name, pdIdx);
@@ -1393,8 +1393,8 @@ namespace OBLELIX
                 }
 
                 // Hexr side 2.
-                string feederIsum2 = item.Data[1196];
-                string plusIsum2 = item.Data[1197];
+                string firstLock2 = item.Data[1196];
+                string equationLock2 = item.Data[1197];
                 string deltaCheck2 = item.Data[1209];
                 string exist2 = item.Data[1200];
                 const int inIdx2 = 1201;
@@ -1402,48 +1402,48 @@ namespace OBLELIX
                 const int pdIdx2 = 1203;
                 const int checkIdx2 = 1209;
 
-                if (feederIsum2 == "LOCK_IN")
+                if (firstLock2 == "LOCK_IN")
                 {
                     _hexrHelperW1.SetRO_ByName(name, inIdx2);
                 }
-                else if (feederIsum2 == "LOCK_OUT")
+                else if (firstLock2 == "LOCK_OUT")
                 {
                     _hexrHelperW1.SetRO_ByName(name, outIdx2);
                 }
-                else if (feederIsum2 == "LOCK_PD")
+                else if (firstLock2 == "LOCK_PD")
                 {
                     _hexrHelperW1.SetRO_ByName(name, pdIdx2);
                 }
 
-                if (plusIsum2 == "LOCK_ALL")
+                if (equationLock2 == "LOCK_ALL")
                 {
                     _hexrHelperW1.SetRO_ByName(name, inIdx2);
                     _hexrHelperW1.SetRO_ByName(name, outIdx2);
                     _hexrHelperW1.SetRO_ByName(name, pdIdx2);
                 }
-                else if (plusIsum2 == "LOCK_OUT_PD")
+                else if (equationLock2 == "LOCK_OUT_PD")
                 {
                     _hexrHelperW1.SetRO_ByName(name, outIdx2);
                     _hexrHelperW1.SetRO_ByName(name, pdIdx2);
                 }
-                else if (plusIsum2 == "LOCK_PD")
+                else if (equationLock2 == "LOCK_PD")
                 {
                     _hexrHelperW1.SetRO_ByName(name, pdIdx2);
                 }
-                else if (plusIsum2 == "LOCK_IN_OUT")
+                else if (equationLock2 == "LOCK_IN_OUT")
                 {
                     _hexrHelperW1.SetRO_ByName(name, inIdx2);
                     _hexrHelperW1.SetRO_ByName(name, outIdx2);
                 }
-                else if (plusIsum2 == "LOCK_IN")
+                else if (equationLock2 == "LOCK_IN")
                 {
                     _hexrHelperW1.SetRO_ByName(name, inIdx2);
                 }
-                else if (plusIsum2 == "LOCK_OUT")
+                else if (equationLock2 == "LOCK_OUT")
                 {
                     _hexrHelperW1.SetRO_ByName(name, outIdx2);
                 }
-                else if (plusIsum2 == "LOCK_IN_PD")
+                else if (equationLock2 == "LOCK_IN_PD")
                 {
                     _hexrHelperW1.SetRO_ByName(name, inIdx2);
                     _hexrHelperW1.SetRO_ByName(name, pdIdx2);
@@ -1569,16 +1569,16 @@ namespace OBLELIX
             if (_vdruHelperW1 == null) _vdruHelperW1 = new WorkbookGridDataHelper<MatrixRow>(WorkVdruGridW1, vdruW1VM.Rows, null, null, AllItems);
             _vdruHelperW1?.ResetRO();
 
-            // Drums, tanks and columns have a single lockable W1 cell, locked only when the plus
-            // setting is exactly "LOCK_OPER".
+            // Drums, tanks and columns have a single lockable W1 cell, locked only when the equation
+            // lock is exactly "LOCK_OPER".
             const int idx1108 = 1108;
 
             foreach (var item in AllItems.Where(x => x.Data[1].StartsWith("vdru")))
             {
                 string name = item.Data[2];
-                string plusIsum = item.Data[1097];
+                string equationLock = item.Data[1097];
 
-                if (plusIsum == "LOCK_OPER")
+                if (equationLock == "LOCK_OPER")
                 {
                     _vdruHelperW1.SetRO_ByName(name, idx1108);
                 }
@@ -1663,9 +1663,9 @@ namespace OBLELIX
             foreach (var item in AllItems.Where(x => x.Data[1].StartsWith("tank")))
             {
                 string name = item.Data[2];
-                string plusIsum = item.Data[1097];
+                string equationLock = item.Data[1097];
 
-                if (plusIsum == "LOCK_OPER")
+                if (equationLock == "LOCK_OPER")
                 {
                     _tankHelperW1.SetRO_ByName(name, idx1108);
                 }
@@ -1747,9 +1747,9 @@ namespace OBLELIX
             foreach (var item in AllItems.Where(x => x.Data[1].StartsWith("colu")))
             {
                 string name = item.Data[2];
-                string plusIsum = item.Data[1097];
+                string equationLock = item.Data[1097];
 
-                if (plusIsum == "LOCK_OPER")
+                if (equationLock == "LOCK_OPER")
                 {
                     _coluHelperW1.SetRO_ByName(name, idx1108);
                 }
@@ -1823,9 +1823,9 @@ namespace OBLELIX
             foreach (var item in AllItems.Where(x => x.Data[1].StartsWith("hdru")))
             {
                 string name = item.Data[2];
-                string plusIsum = item.Data[1097];
+                string equationLock = item.Data[1097];
 
-                if (plusIsum == "LOCK_OPER")
+                if (equationLock == "LOCK_OPER")
                 {
                     _hdruHelperW1.SetRO_ByName(name, idx1108);
                 }
@@ -1932,53 +1932,53 @@ namespace OBLELIX
             foreach (var item in AllItems.Where(x => x.Data[1].StartsWith("pump")))
             {
                 string name = item.Data[2];
-                string feederIsum = item.Data[1096];
-                string plusIsum = item.Data[1097];
+                string firstLock = item.Data[1096];
+                string equationLock = item.Data[1097];
                 string deltaCheck = item.Data[1109];
                 string exist = item.Data[1100];
 
-                if (feederIsum == "LOCK_IN")
+                if (firstLock == "LOCK_IN")
                 {
                     _pumpHelperW1.SetRO_ByName(name, 1101);
                 }
-                else if (feederIsum == "LOCK_OUT")
+                else if (firstLock == "LOCK_OUT")
                 {
                     _pumpHelperW1.SetRO_ByName(name, 1102);
                 }
-                else if (feederIsum == "LOCK_PD")
+                else if (firstLock == "LOCK_PD")
                 {
                     _pumpHelperW1.SetRO_ByName(name, 1103);
                 }
 
-                if (plusIsum == "LOCK_ALL")
+                if (equationLock == "LOCK_ALL")
                 {
                     _pumpHelperW1.SetRO_ByName(name, 1101);
                     _pumpHelperW1.SetRO_ByName(name, 1102);
                     _pumpHelperW1.SetRO_ByName(name, 1103);
                 }
-                else if (plusIsum == "LOCK_OUT_PD")
+                else if (equationLock == "LOCK_OUT_PD")
                 {
                     _pumpHelperW1.SetRO_ByName(name, 1102);
                     _pumpHelperW1.SetRO_ByName(name, 1103);
                 }
-                else if (plusIsum == "LOCK_PD")
+                else if (equationLock == "LOCK_PD")
                 {
                     _pumpHelperW1.SetRO_ByName(name, 1103);
                 }
-                else if (plusIsum == "LOCK_IN_OUT")
+                else if (equationLock == "LOCK_IN_OUT")
                 {
                     _pumpHelperW1.SetRO_ByName(name, 1101);
                     _pumpHelperW1.SetRO_ByName(name, 1102);
                 }
-                else if (plusIsum == "LOCK_IN")
+                else if (equationLock == "LOCK_IN")
                 {
                     _pumpHelperW1.SetRO_ByName(name, 1101);
                 }
-                else if (plusIsum == "LOCK_OUT")
+                else if (equationLock == "LOCK_OUT")
                 {
                     _pumpHelperW1.SetRO_ByName(name, 1102);
                 }
-                else if (plusIsum == "LOCK_IN_PD")
+                else if (equationLock == "LOCK_IN_PD")
                 {
                     _pumpHelperW1.SetRO_ByName(name, 1101);
                     _pumpHelperW1.SetRO_ByName(name, 1103);
@@ -2101,53 +2101,53 @@ namespace OBLELIX
             foreach (var item in AllItems.Where(x => x.Data[1].StartsWith("comp")))
             {
                 string name = item.Data[2];
-                string feederIsum = item.Data[1096];
-                string plusIsum = item.Data[1097];
+                string firstLock = item.Data[1096];
+                string equationLock = item.Data[1097];
                 string deltaCheck = item.Data[1109];
                 string exist = item.Data[1100];
 
-                if (feederIsum == "LOCK_IN")
+                if (firstLock == "LOCK_IN")
                 {
                     _compHelperW1.SetRO_ByName(name, 1101);
                 }
-                else if (feederIsum == "LOCK_OUT")
+                else if (firstLock == "LOCK_OUT")
                 {
                     _compHelperW1.SetRO_ByName(name, 1102);
                 }
-                else if (feederIsum == "LOCK_PD")
+                else if (firstLock == "LOCK_PD")
                 {
                     _compHelperW1.SetRO_ByName(name, 1103);
                 }
 
-                if (plusIsum == "LOCK_ALL")
+                if (equationLock == "LOCK_ALL")
                 {
                     _compHelperW1.SetRO_ByName(name, 1101);
                     _compHelperW1.SetRO_ByName(name, 1102);
                     _compHelperW1.SetRO_ByName(name, 1103);
                 }
-                else if (plusIsum == "LOCK_OUT_PD")
+                else if (equationLock == "LOCK_OUT_PD")
                 {
                     _compHelperW1.SetRO_ByName(name, 1102);
                     _compHelperW1.SetRO_ByName(name, 1103);
                 }
-                else if (plusIsum == "LOCK_PD")
+                else if (equationLock == "LOCK_PD")
                 {
                     _compHelperW1.SetRO_ByName(name, 1103);
                 }
-                else if (plusIsum == "LOCK_IN_OUT")
+                else if (equationLock == "LOCK_IN_OUT")
                 {
                     _compHelperW1.SetRO_ByName(name, 1101);
                     _compHelperW1.SetRO_ByName(name, 1102);
                 }
-                else if (plusIsum == "LOCK_IN")
+                else if (equationLock == "LOCK_IN")
                 {
                     _compHelperW1.SetRO_ByName(name, 1101);
                 }
-                else if (plusIsum == "LOCK_OUT")
+                else if (equationLock == "LOCK_OUT")
                 {
                     _compHelperW1.SetRO_ByName(name, 1102);
                 }
-                else if (plusIsum == "LOCK_IN_PD")
+                else if (equationLock == "LOCK_IN_PD")
                 {
                     _compHelperW1.SetRO_ByName(name, 1101);
                     _compHelperW1.SetRO_ByName(name, 1103);

@@ -557,20 +557,20 @@ namespace OBLELIX
             foreach (var it in AllItems.Where(x => x.Data[1].StartsWith("cvlv")))
             {
                 var name = it.Data[2];
-                var inputLockType = it.Data[1096];
-                var inputLockType2 = it.Data[1097];
+                var firstLock = it.Data[1096];
+                var equationLock = it.Data[1097];
                 var cldIndex = 1101;
                 var idIndex = 1102;
                 var pdIndex = 1103;
 
                 // Items whose two lock fields both hold "<empty>" are skipped. A null or other
                 // value still goes through the switches, which match nothing and so lock nothing.
-                if (inputLockType == "<empty>" && inputLockType2 == "<empty>")
+                if (firstLock == "<empty>" && equationLock == "<empty>")
                     continue;
 
                 // The two lock fields are applied together, and locks only add up. For example,
                 // LOCK_IN with LOCK_OUT_PD makes 1101, 1102 and 1103 all read-only.
-                switch (inputLockType)
+                switch (firstLock)
                 {
                     case "LOCK_IN":
                         _cvlvHelperW1.SetRO_ByName(name, cldIndex);
@@ -583,7 +583,7 @@ namespace OBLELIX
                         break;
                 }
 
-                switch (inputLockType2)
+                switch (equationLock)
                 {
                     case "LOCK_ALL":
                         _cvlvHelperW1.SetRO_ByName(name, cldIndex);
@@ -766,8 +766,8 @@ namespace OBLELIX
             foreach (var it in AllItems.Where(x => x.Data[1].StartsWith("flow")))
             {
                 var name = it.Data[2];
-                string inputLockType = it.Data[1096];
-                string inputLockType2 = it.Data[1097];
+                string firstLock = it.Data[1096];
+                string equationLock = it.Data[1097];
                 string pumpType = it.Data[1109];
                 string equation = it.Data[1100];
                 var cldIndex = 1101;
@@ -775,7 +775,7 @@ namespace OBLELIX
                 var pdIndex = 1103;
                 var pumpIndex = 1109;
 
-                switch (inputLockType)
+                switch (firstLock)
                 {
                     case "LOCK_IN":
                         _flowHelperW1.SetRO_ByName(name, cldIndex);
@@ -788,7 +788,7 @@ namespace OBLELIX
                         break;
                 }
 
-                switch (inputLockType2)
+                switch (equationLock)
                 {
                     case "LOCK_ALL":
                         _flowHelperW1.SetRO_ByName(name, cldIndex);

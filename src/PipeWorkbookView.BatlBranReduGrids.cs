@@ -99,8 +99,8 @@ namespace OBLELIX
             foreach (var batlItem in branItems)
             {
                 string name = batlItem.Data[2];
-                string types = batlItem.Data[1096];
-                string types1 = batlItem.Data[1097];
+                string firstLock = batlItem.Data[1096];
+                string equationLock = batlItem.Data[1097];
 
                 int IndexInlet = 1101;
                 int IndexOutlet = 1102;
@@ -109,40 +109,40 @@ namespace OBLELIX
                 // Data[1096] can lock one cell. Data[1097] is checked separately and can add more,
                 // so both codes together lock the union of their cells. For example, LOCK_IN with
                 // LOCK_OUT_PD makes all three read-only.
-                if (types == "<empty>" && types1 == "<empty>") { }
-                else if (types == "LOCK_IN") { _batlHelperW1.SetRO_ByName(name, IndexInlet); }
-                else if (types == "LOCK_OUT") { _batlHelperW1.SetRO_ByName(name, IndexOutlet); }
-                else if (types == "LOCK_PD") { _batlHelperW1.SetRO_ByName(name, IndexPressDrop); }
+                if (firstLock == "<empty>" && equationLock == "<empty>") { }
+                else if (firstLock == "LOCK_IN") { _batlHelperW1.SetRO_ByName(name, IndexInlet); }
+                else if (firstLock == "LOCK_OUT") { _batlHelperW1.SetRO_ByName(name, IndexOutlet); }
+                else if (firstLock == "LOCK_PD") { _batlHelperW1.SetRO_ByName(name, IndexPressDrop); }
 
-                if (types1 == "LOCK_ALL")
+                if (equationLock == "LOCK_ALL")
                 {
                     _batlHelperW1.SetRO_ByName(name, IndexInlet);
                     _batlHelperW1.SetRO_ByName(name, IndexOutlet);
                     _batlHelperW1.SetRO_ByName(name, IndexPressDrop);
                 }
-                else if (types1 == "LOCK_OUT_PD")
+                else if (equationLock == "LOCK_OUT_PD")
                 {
                     _batlHelperW1.SetRO_ByName(name, IndexOutlet);
                     _batlHelperW1.SetRO_ByName(name, IndexPressDrop);
                 }
-                else if (types1 == "LOCK_PD")
+                else if (equationLock == "LOCK_PD")
                 {
                     _batlHelperW1.SetRO_ByName(name, IndexPressDrop);
                 }
-                else if (types1 == "LOCK_IN_OUT")
+                else if (equationLock == "LOCK_IN_OUT")
                 {
                     _batlHelperW1.SetRO_ByName(name, IndexInlet);
                     _batlHelperW1.SetRO_ByName(name, IndexOutlet);
                 }
-                else if (types1 == "LOCK_IN")
+                else if (equationLock == "LOCK_IN")
                 {
                     _batlHelperW1.SetRO_ByName(name, IndexInlet);
                 }
-                else if (types1 == "LOCK_OUT")
+                else if (equationLock == "LOCK_OUT")
                 {
                     _batlHelperW1.SetRO_ByName(name, IndexOutlet);
                 }
-                else if (types1 == "LOCK_IN_PD")
+                else if (equationLock == "LOCK_IN_PD")
                 {
                     _batlHelperW1.SetRO_ByName(name, IndexInlet);
                     _batlHelperW1.SetRO_ByName(name, IndexPressDrop);
@@ -511,8 +511,8 @@ namespace OBLELIX
             foreach (var batlItem in branItems)
             {
                 string name = batlItem.Data[2];
-                string types = batlItem.Data[1096];
-                string types1 = batlItem.Data[1097];
+                string firstLock = batlItem.Data[1096];
+                string equationLock = batlItem.Data[1097];
 
                 int IndexInlet = 1101;
                 int IndexOutlet = 1102;
@@ -520,40 +520,40 @@ namespace OBLELIX
 
                 // The Data[1096] and Data[1097] codes are applied independently, and their locks
                 // add up.
-                if (types == "<empty>" && types1 == "<empty>") { }
-                else if (types == "LOCK_IN") { _branHelperW1.SetRO_ByName(name, IndexInlet); }
-                else if (types == "LOCK_OUT") { _branHelperW1.SetRO_ByName(name, IndexOutlet); }
-                else if (types == "LOCK_PD") { _branHelperW1.SetRO_ByName(name, IndexPressDrop); }
+                if (firstLock == "<empty>" && equationLock == "<empty>") { }
+                else if (firstLock == "LOCK_IN") { _branHelperW1.SetRO_ByName(name, IndexInlet); }
+                else if (firstLock == "LOCK_OUT") { _branHelperW1.SetRO_ByName(name, IndexOutlet); }
+                else if (firstLock == "LOCK_PD") { _branHelperW1.SetRO_ByName(name, IndexPressDrop); }
 
-                if (types1 == "LOCK_ALL")
+                if (equationLock == "LOCK_ALL")
                 {
                     _branHelperW1.SetRO_ByName(name, IndexInlet);
                     _branHelperW1.SetRO_ByName(name, IndexOutlet);
                     _branHelperW1.SetRO_ByName(name, IndexPressDrop);
                 }
-                else if (types1 == "LOCK_OUT_PD")
+                else if (equationLock == "LOCK_OUT_PD")
                 {
                     _branHelperW1.SetRO_ByName(name, IndexOutlet);
                     _branHelperW1.SetRO_ByName(name, IndexPressDrop);
                 }
-                else if (types1 == "LOCK_PD")
+                else if (equationLock == "LOCK_PD")
                 {
                     _branHelperW1.SetRO_ByName(name, IndexPressDrop);
                 }
-                else if (types1 == "LOCK_IN_OUT")
+                else if (equationLock == "LOCK_IN_OUT")
                 {
                     _branHelperW1.SetRO_ByName(name, IndexInlet);
                     _branHelperW1.SetRO_ByName(name, IndexOutlet);
                 }
-                else if (types1 == "LOCK_IN")
+                else if (equationLock == "LOCK_IN")
                 {
                     _branHelperW1.SetRO_ByName(name, IndexInlet);
                 }
-                else if (types1 == "LOCK_OUT")
+                else if (equationLock == "LOCK_OUT")
                 {
                     _branHelperW1.SetRO_ByName(name, IndexOutlet);
                 }
-                else if (types1 == "LOCK_IN_PD")
+                else if (equationLock == "LOCK_IN_PD")
                 {
                     _branHelperW1.SetRO_ByName(name, IndexInlet);
                     _branHelperW1.SetRO_ByName(name, IndexPressDrop);
@@ -913,48 +913,48 @@ namespace OBLELIX
             foreach (var batlItem in branItems)
             {
                 string name = batlItem.Data[2];
-                string types = batlItem.Data[1096];
-                string types1 = batlItem.Data[1097];
+                string firstLock = batlItem.Data[1096];
+                string equationLock = batlItem.Data[1097];
 
                 int IndexInlet = 1101;
                 int IndexOutlet = 1102;
                 int IndexPressDrop = 1103;
 
                 // Both lock codes are applied, and any code not listed locks nothing.
-                if (types == "<empty>" && types1 == "<empty>") { }
-                else if (types == "LOCK_IN") { _reduHelperW1.SetRO_ByName(name, IndexInlet); }
-                else if (types == "LOCK_OUT") { _reduHelperW1.SetRO_ByName(name, IndexOutlet); }
-                else if (types == "LOCK_PD") { _reduHelperW1.SetRO_ByName(name, IndexPressDrop); }
+                if (firstLock == "<empty>" && equationLock == "<empty>") { }
+                else if (firstLock == "LOCK_IN") { _reduHelperW1.SetRO_ByName(name, IndexInlet); }
+                else if (firstLock == "LOCK_OUT") { _reduHelperW1.SetRO_ByName(name, IndexOutlet); }
+                else if (firstLock == "LOCK_PD") { _reduHelperW1.SetRO_ByName(name, IndexPressDrop); }
 
-                if (types1 == "LOCK_ALL")
+                if (equationLock == "LOCK_ALL")
                 {
                     _reduHelperW1.SetRO_ByName(name, IndexInlet);
                     _reduHelperW1.SetRO_ByName(name, IndexOutlet);
                     _reduHelperW1.SetRO_ByName(name, IndexPressDrop);
                 }
-                else if (types1 == "LOCK_OUT_PD")
+                else if (equationLock == "LOCK_OUT_PD")
                 {
                     _reduHelperW1.SetRO_ByName(name, IndexOutlet);
                     _reduHelperW1.SetRO_ByName(name, IndexPressDrop);
                 }
-                else if (types1 == "LOCK_PD")
+                else if (equationLock == "LOCK_PD")
                 {
                     _reduHelperW1.SetRO_ByName(name, IndexPressDrop);
                 }
-                else if (types1 == "LOCK_IN_OUT")
+                else if (equationLock == "LOCK_IN_OUT")
                 {
                     _reduHelperW1.SetRO_ByName(name, IndexInlet);
                     _reduHelperW1.SetRO_ByName(name, IndexOutlet);
                 }
-                else if (types1 == "LOCK_IN")
+                else if (equationLock == "LOCK_IN")
                 {
                     _reduHelperW1.SetRO_ByName(name, IndexInlet);
                 }
-                else if (types1 == "LOCK_OUT")
+                else if (equationLock == "LOCK_OUT")
                 {
                     _reduHelperW1.SetRO_ByName(name, IndexOutlet);
                 }
-                else if (types1 == "LOCK_IN_PD")
+                else if (equationLock == "LOCK_IN_PD")
                 {
                     _reduHelperW1.SetRO_ByName(name, IndexInlet);
                     _reduHelperW1.SetRO_ByName(name, IndexPressDrop);

@@ -392,8 +392,8 @@ namespace OBLELIX
             foreach (var item in AllItems.Where(x => x.Data[1].StartsWith("stra")))
             {
                 string matchName = item.Data[2];
-                string inletCheck = item.Data[1096];
-                string outletCheck = item.Data[1097];
+                string firstLock = item.Data[1096];
+                string equationLock = item.Data[1097];
                 string pressCheck = item.Data[1109];
                 string pressCalc = item.Data[1100];
 
@@ -404,7 +404,7 @@ namespace OBLELIX
 
                 // Data[1096] locks at most one field; Data[1097] below may add more, and locks
                 // from both are combined.
-                switch (inletCheck)
+                switch (firstLock)
                 {
                     case "LOCK_IN":
                         _straHelperW1.SetRO_ByName(matchName, IN_ROW);
@@ -419,7 +419,7 @@ namespace OBLELIX
                         break;
                 }
 
-                switch (outletCheck)
+                switch (equationLock)
                 {
                     case "LOCK_ALL":
                         _straHelperW1.SetRO_ByName(matchName, IN_ROW);

@@ -345,8 +345,8 @@ namespace OBLELIX
                 // 키
                 var tag = item.Data[2];
 
-                var inletOpenClose = item.Data[1096];
-                var outletOpenClose = item.Data[1097];
+                var firstLock = item.Data[1096];
+                var equationLock = item.Data[1097];
 
                 // Rows 1101, 1102 and 1103 are the same three pressure rows that LostFocus treats
                 // as entered inlet, outlet and pressure drop.
@@ -357,14 +357,14 @@ namespace OBLELIX
                 // The inlet state (Data[1096]) and the outlet state (Data[1097]) are applied one
                 // after the other. Their locks add together and neither clears the other, so a row
                 // stays read-only if either state locks it.
-                switch (inletOpenClose)
+                switch (firstLock)
                 {
                     case "LOCK_IN": _mvlvHelperW1.SetRO_ByName(tag, mvlv_row_Open); break;
                     case "LOCK_OUT": _mvlvHelperW1.SetRO_ByName(tag, mvlv_row_Close); break;
                     case "LOCK_PD": _mvlvHelperW1.SetRO_ByName(tag, mvlv_row_Valid); break;
                 }
 
-                switch (outletOpenClose)
+                switch (equationLock)
                 {
                     case "LOCK_ALL":
                         _mvlvHelperW1.SetRO_ByName(tag, mvlv_row_Open);
@@ -698,8 +698,8 @@ namespace OBLELIX
                 var tag = item.Data[2];
 
                 // 연결
-                var inletOpenClose = item.Data[1096];
-                var outletOpenClose = item.Data[1097];
+                var firstLock = item.Data[1096];
+                var equationLock = item.Data[1097];
                 var cracked = item.Data[1109];
                 var pressCalc = item.Data[1100];
 
@@ -708,14 +708,14 @@ namespace OBLELIX
                 int chek_row_Valid = 1103;
                 int chek_row_Cracked = 1109;
 
-                switch (inletOpenClose)
+                switch (firstLock)
                 {
                     case "LOCK_IN": _chekHelperW1.SetRO_ByName(tag, chek_row_Open); break;
                     case "LOCK_OUT": _chekHelperW1.SetRO_ByName(tag, chek_row_Close); break;
                     case "LOCK_PD": _chekHelperW1.SetRO_ByName(tag, chek_row_Valid); break;
                 }
 
-                switch (outletOpenClose)
+                switch (equationLock)
                 {
                     case "LOCK_ALL":
                         _chekHelperW1.SetRO_ByName(tag, chek_row_Open);

@@ -586,22 +586,22 @@ namespace OBLELIX.Models
                 if (!module.StartsWith("hexr", StringComparison.OrdinalIgnoreCase))
                     return false;
 
-                string outputDP = item.Data[1196];
-                string targetDP = item.Data[1197];
+                string firstLock2 = item.Data[1196];
+                string equationLock2 = item.Data[1197];
                 string value = item.Data[1209];
 
                 // LOCK_PD in the first-lock slot means the pressure drop came from the network
                 // first, so it cannot also be typed in.
-                if (string.Equals(outputDP, "LOCK_PD", StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(firstLock2, "LOCK_PD", StringComparison.OrdinalIgnoreCase))
                     return false;
 
                 // These equation locks all include the pressure drop as network-driven or derived.
                 // The exact string comparison here is case-sensitive, unlike the LOCK_PD check
                 // above.
-                if (targetDP == "LOCK_ALL" ||
-                    targetDP == "LOCK_OUT_PD" ||
-                    targetDP == "LOCK_PD" ||
-                    targetDP == "LOCK_IN_PD")
+                if (equationLock2 == "LOCK_ALL" ||
+                    equationLock2 == "LOCK_OUT_PD" ||
+                    equationLock2 == "LOCK_PD" ||
+                    equationLock2 == "LOCK_IN_PD")
                     return false;
 
                 if (string.Equals(value, "True", StringComparison.OrdinalIgnoreCase))
@@ -617,17 +617,17 @@ namespace OBLELIX.Models
                 module.StartsWith("hdru", StringComparison.OrdinalIgnoreCase))
                 return false;
 
-            string outputDP1 = item.Data[1096];
-            string targetDP1 = item.Data[1097];
+            string firstLock1 = item.Data[1096];
+            string equationLock1 = item.Data[1097];
             string calcSelection = item.Data[1109];
 
-            if (string.Equals(outputDP1, "LOCK_PD", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(firstLock1, "LOCK_PD", StringComparison.OrdinalIgnoreCase))
                 return false;
 
-            if (targetDP1 == "LOCK_ALL" ||
-                targetDP1 == "LOCK_OUT_PD" ||
-                targetDP1 == "LOCK_PD" ||
-                targetDP1 == "LOCK_IN_PD")
+            if (equationLock1 == "LOCK_ALL" ||
+                equationLock1 == "LOCK_OUT_PD" ||
+                equationLock1 == "LOCK_PD" ||
+                equationLock1 == "LOCK_IN_PD")
                 return false;
 
             // For these modules the calculation-selection flag "True" means the pressure drop is
