@@ -95,8 +95,8 @@ namespace OBLELIX
             // ---------------------------------------------
             // 4) Apply custom locks (RO for specific col)
             // ---------------------------------------------
-            var branItems = AllItems.Where(x => x.Data[1].StartsWith("batl")).ToList();
-            foreach (var batlItem in branItems)
+            var batlItems = AllItems.Where(x => x.Data[1].StartsWith("batl")).ToList();
+            foreach (var batlItem in batlItems)
             {
                 string name = batlItem.Data[2];
                 string firstLock = batlItem.Data[1096];
@@ -170,8 +170,8 @@ namespace OBLELIX
 
             _batlHelperW2?.ResetRO();
 
-            var branItems = AllItems.Where(x => x.Data[1].StartsWith("batl")).ToList();
-            foreach (var batlItem in branItems)
+            var batlItems = AllItems.Where(x => x.Data[1].StartsWith("batl")).ToList();
+            foreach (var batlItem in batlItems)
             {
                 string name = batlItem.Data[2];
                 _batlHelperW2.SetRO_ByName(name, 2);
@@ -508,11 +508,11 @@ namespace OBLELIX
             // 4) Apply custom locks (RO for specific col)
             // ---------------------------------------------
             var branItems = AllItems.Where(x => x.Data[1].StartsWith("bran")).ToList();
-            foreach (var batlItem in branItems)
+            foreach (var branItem in branItems)
             {
-                string name = batlItem.Data[2];
-                string firstLock = batlItem.Data[1096];
-                string equationLock = batlItem.Data[1097];
+                string name = branItem.Data[2];
+                string firstLock = branItem.Data[1096];
+                string equationLock = branItem.Data[1097];
 
                 int IndexInlet = 1101;
                 int IndexOutlet = 1102;
@@ -581,9 +581,9 @@ namespace OBLELIX
             _branHelperW2?.ResetRO();
 
             var branItems = AllItems.Where(x => x.Data[1].StartsWith("bran")).ToList();
-            foreach (var batlItem in branItems)
+            foreach (var branItem in branItems)
             {
-                string name = batlItem.Data[2];
+                string name = branItem.Data[2];
                 _branHelperW2.SetRO_ByName(name, 2);
             }
         }
@@ -909,12 +909,12 @@ namespace OBLELIX
             // ---------------------------------------------
             // 4) Apply custom locks (RO for specific col)
             // ---------------------------------------------
-            var branItems = AllItems.Where(x => x.Data[1].StartsWith("redu")).ToList();
-            foreach (var batlItem in branItems)
+            var reduItems = AllItems.Where(x => x.Data[1].StartsWith("redu")).ToList();
+            foreach (var reduItem in reduItems)
             {
-                string name = batlItem.Data[2];
-                string firstLock = batlItem.Data[1096];
-                string equationLock = batlItem.Data[1097];
+                string name = reduItem.Data[2];
+                string firstLock = reduItem.Data[1096];
+                string equationLock = reduItem.Data[1097];
 
                 int IndexInlet = 1101;
                 int IndexOutlet = 1102;
@@ -981,10 +981,10 @@ namespace OBLELIX
 
             _reduHelperW2?.ResetRO();
 
-            var branItems = AllItems.Where(x => x.Data[1].StartsWith("redu")).ToList();
-            foreach (var batlItem in branItems)
+            var reduItems = AllItems.Where(x => x.Data[1].StartsWith("redu")).ToList();
+            foreach (var reduItem in reduItems)
             {
-                string name = batlItem.Data[2];
+                string name = reduItem.Data[2];
                 _reduHelperW2.SetRO_ByName(name, 2);
             }
         }
