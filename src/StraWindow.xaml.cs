@@ -499,10 +499,10 @@ namespace OBLELIX
             if (portA.Data.Count <= 147)
                 return;
 
-            double strDnBln1 = CalculationHelper.ToDouble(portA.Data[131]);
-            double strDnBln2 = CalculationHelper.ToDouble(portA.Data[147]);
+            double liquidVolumeFlow = CalculationHelper.ToDouble(portA.Data[131]);
+            double vaporVolumeFlow = CalculationHelper.ToDouble(portA.Data[147]);
             // 计算表压下的差压 (kPa)
-            var pd = Math.Pow((strDnBln1 + strDnBln2) / kvOld, 2) / 98.0665;
+            var pd = Math.Pow((liquidVolumeFlow + vaporVolumeFlow) / kvOld, 2) / 98.0665;
 
 
             item.Data[2106] = pd.ToString();

@@ -403,14 +403,14 @@ namespace OBLELIX
         };
 
         /// <summary>
-        /// Computes the drop as ((V + gamma) / Q)² / 98.0665. For example, if (V + gamma) / Q is
-        /// 9.80665, the drop is 96.1704 / 98.0665 ≈ 0.9807. A Q of zero or below leaves Data[2106]
-        /// untouched, and so does a missing or short upstream connector.
+        /// Computes the drop as ((liquid volume flow + vapor volume flow) / KV)² / 98.0665. For
+        /// example, if that sum over KV is 9.80665, the drop is 96.1704 / 98.0665 ≈ 0.9807. A KV of
+        /// zero or below leaves Data[2106] untouched, and so does a missing or short upstream connector.
         /// </summary>
         public static void DiffPressCalculation2(DrawingItem item, List<DrawingItem> allItems)
         {
-            double Q = ToDouble(item.Data[1107]);   // KV値
-            if (Q <= 0) return;
+            double kv = ToDouble(item.Data[1107]);   // KV値
+            if (kv <= 0) return;
 
             // チェック弁上流ストリームのConnectorを探す
             DrawingItem? linkedConnector = allItems.FirstOrDefault(conn =>
@@ -422,10 +422,10 @@ namespace OBLELIX
             if (linkedConnector == null || linkedConnector.Data.Count <= 147)
                 return;
 
-            double V = ToDouble(linkedConnector.Data[131]);      // 比容積 [m3/kg]
-            double gamma = ToDouble(linkedConnector.Data[147]);  // 重度 [N/m3]
+            double liquidVolumeFlow = ToDouble(linkedConnector.Data[131]);
+            double vaporVolumeFlow = ToDouble(linkedConnector.Data[147]);
 
-            item.Data[2106] = (Math.Pow((V + gamma) / Q, 2) / 98.0665).ToString();  //  kgf/cm2  
+            item.Data[2106] = (Math.Pow((liquidVolumeFlow + vaporVolumeFlow) / kv, 2) / 98.0665).ToString();  //  kgf/cm2  
         }
 
         /// <summary>

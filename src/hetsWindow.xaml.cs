@@ -552,11 +552,11 @@ namespace OBLELIX
             // Data[147] must exist before both fields are read.
             if (connected == null || connected.Data.Count <= 147) return;
 
-            double field131 = Utils.CalculationHelper.ToDouble(connected.Data[131]);   // 기존 density
-            double field147 = Utils.CalculationHelper.ToDouble(connected.Data[147]);   // 추가 density
+            double liquidVolumeFlow = Utils.CalculationHelper.ToDouble(connected.Data[131]);
+            double vaporVolumeFlow = Utils.CalculationHelper.ToDouble(connected.Data[147]);
             // Drop = ((Data[131] + Data[147]) / KV)^2 / 98.0665. Example: a sum of 10 with KV 5
             // gives 4 / 98.0665 ≈ 0.0408. This is the inverse of the formula in CalculateKV_Click.
-            double diffPress = Math.Pow((field131 + field147) / kvForOut, 2) / 98.0665;
+            double diffPress = Math.Pow((liquidVolumeFlow + vaporVolumeFlow) / kvForOut, 2) / 98.0665;
             item.Data[2106] = diffPress.ToString();
         }
 

@@ -920,8 +920,8 @@ namespace OBLELIX
         /// </summary>
         public static void DiffPressCalculation2Shell(DrawingItem item, List<DrawingItem> allItems)
         {
-            double dc = CalculationHelper.ToDouble(item.Data[1107]);
-            if (dc <= 0) return;
+            double kv = CalculationHelper.ToDouble(item.Data[1107]);
+            if (kv <= 0) return;
 
             // A connector matches only if it is a CON whose type starts with prli or prnn, whose
             // Data[382] equals this item's name, and whose Data[384] is "shell". The first match
@@ -942,9 +942,9 @@ namespace OBLELIX
             });
             if (shp == null || shp.Data.Count <= 147) return;
 
-            double qt = CalculationHelper.ToDouble(shp.Data[131]);
-            double pint = CalculationHelper.ToDouble(shp.Data[147]);
-            double pdt = Math.Pow(((qt + pint) / dc), 2) / 98.0665;
+            double liquidVolumeFlow = CalculationHelper.ToDouble(shp.Data[131]);
+            double vaporVolumeFlow = CalculationHelper.ToDouble(shp.Data[147]);
+            double pdt = Math.Pow(((liquidVolumeFlow + vaporVolumeFlow) / kv), 2) / 98.0665;
 
             item.Data[2106] = pdt.ToString();
         }
@@ -954,8 +954,8 @@ namespace OBLELIX
         /// </summary>
         public static void DiffPressCalculation2Tube(DrawingItem item, List<DrawingItem> allItems)
         {
-            double dc = CalculationHelper.ToDouble(item.Data[1207]);
-            if (dc <= 0) return;
+            double kv = CalculationHelper.ToDouble(item.Data[1207]);
+            if (kv <= 0) return;
 
             DrawingItem shp = allItems.FirstOrDefault(conn =>
             {
@@ -973,9 +973,9 @@ namespace OBLELIX
             });
             if (shp == null || shp.Data.Count <= 147) return;
 
-            double qt = CalculationHelper.ToDouble(shp.Data[131]);
-            double pint = CalculationHelper.ToDouble(shp.Data[147]);
-            double pdt = Math.Pow(((qt + pint) / dc), 2) / 98.0665;
+            double liquidVolumeFlow = CalculationHelper.ToDouble(shp.Data[131]);
+            double vaporVolumeFlow = CalculationHelper.ToDouble(shp.Data[147]);
+            double pdt = Math.Pow(((liquidVolumeFlow + vaporVolumeFlow) / kv), 2) / 98.0665;
 
             item.Data[2206] = pdt.ToString();
         }
