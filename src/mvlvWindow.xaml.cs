@@ -743,9 +743,9 @@ public partial class mvlvWindow : Window
 						double SG = CalculationHelper.ToDouble(shp.Data[2136]);
 						double GD = CalculationHelper.ToDouble(shp.Data[2137]);
 
-						double iwl = CalculationHelper.ToDouble(inConn.Data[147]) * 3600.0;
-						double igg = CalculationHelper.ToDouble(inConn.Data[131]);
-						double gf = iwl / (iwl + igg);
+						double vaporVolumeFlow = CalculationHelper.ToDouble(inConn.Data[147]) * 3600.0;
+						double liquidVolumeFlow = CalculationHelper.ToDouble(inConn.Data[131]);
+						double gf = vaporVolumeFlow / (vaporVolumeFlow + liquidVolumeFlow);
 
 						// 1) 클램프(0~1)
 						gf = Math.Clamp(gf, 0.0, 1.0);
@@ -927,12 +927,12 @@ public partial class mvlvWindow : Window
 					}
 					else
 					{
-						var iwl = CalculationHelper.ToDouble(inConn.Data[147]) * 3600.0;
-						var igg = CalculationHelper.ToDouble(inConn.Data[131]);
+						var vaporVolumeFlow = CalculationHelper.ToDouble(inConn.Data[147]) * 3600.0;
+						var liquidVolumeFlow = CalculationHelper.ToDouble(inConn.Data[131]);
 						var ym = CalculationHelper.ToDouble(inConn.Data[127]);
 						var wm = CalculationHelper.ToDouble(inConn.Data[152]);
 
-						double gf = iwl / (iwl + igg);
+						double gf = vaporVolumeFlow / (vaporVolumeFlow + liquidVolumeFlow);
 
 						// 1) 클램프(0~1)
 						gf = Math.Clamp(gf, 0.0, 1.0);
