@@ -342,14 +342,14 @@ namespace OBLELIX
                 shp.Data[2160] = portB1.Data[145];
             }
 
-            double tin = double.TryParse(shp.Data[2104], out double t1) ? t1 : double.NaN;
-            double tis = double.TryParse(shp.Data[2105], out double t2) ? t2 : double.NaN;
-            double tps = double.TryParse(shp.Data[2106], out double t3) ? t3 : double.NaN;
+            double inletPressure = double.TryParse(shp.Data[2104], out double t1) ? t1 : double.NaN;
+            double outletPressure = double.TryParse(shp.Data[2105], out double t2) ? t2 : double.NaN;
+            double pressDrop = double.TryParse(shp.Data[2106], out double t3) ? t3 : double.NaN;
 
             // 这里改为使用归一化差值，避免绝对压力变化理论ok但pd没变化的场景被误判
-            double inletDiffNormalized = CalculationHelper.GetNormalizedDifference(tin, inletPrevBase);
-            double outletDiffNormalized = CalculationHelper.GetNormalizedDifference(tis, outletPrevBase);
-            double pressDropDiffNormalized = CalculationHelper.GetNormalizedDifference(tps, pressDropPrevBase);
+            double inletDiffNormalized = CalculationHelper.GetNormalizedDifference(inletPressure, inletPrevBase);
+            double outletDiffNormalized = CalculationHelper.GetNormalizedDifference(outletPressure, outletPrevBase);
+            double pressDropDiffNormalized = CalculationHelper.GetNormalizedDifference(pressDrop, pressDropPrevBase);
 
 
             // The limit comes from the project settings, and 1e-3 is used when that setting is not

@@ -20,10 +20,10 @@ namespace OBLELIX
         {
             // Captures the pressures as they were before this pass; the convergence check at the
             // end compares them with the values this call leaves behind.
-            double normInput, normInput2;
-            normInput = double.TryParse(shp.Data[2104], out var tmp_normInput2) ? tmp_normInput2 : double.NaN;
-            normInput2 = double.TryParse(shp.Data[2105], out var tmp_normInput3) ? tmp_normInput3 : double.NaN;
-            var normInput5 = double.TryParse(shp.Data[2106], out var normInput6) ? normInput6 : double.NaN;
+            double prevIn, prevOut;
+            prevIn = double.TryParse(shp.Data[2104], out var parsedIn) ? parsedIn : double.NaN;
+            prevOut = double.TryParse(shp.Data[2105], out var parsedOut) ? parsedOut : double.NaN;
+            var prevDrop = double.TryParse(shp.Data[2106], out var parsedDrop) ? parsedDrop : double.NaN;
             
             // Curve and Head modes run their own routines first, so the pressure relation below
             // sees whatever pressures those routines wrote.
@@ -306,9 +306,9 @@ namespace OBLELIX
             dpOutSet    = double.TryParse(shp.Data[2105], out tmpV) ? tmpV : double.NaN;
             dpDrop      = double.TryParse(shp.Data[2106], out tmpV) ? tmpV : double.NaN;
             
-            double diffIn  = CalculationHelper.GetNormalizedDifference(dpInSet,  normInput);
-            double diffOut = CalculationHelper.GetNormalizedDifference(dpOutSet, normInput2);
-            double diffDrop = CalculationHelper.GetNormalizedDifference(dpDrop, normInput5);
+            double diffIn  = CalculationHelper.GetNormalizedDifference(dpInSet,  prevIn);
+            double diffOut = CalculationHelper.GetNormalizedDifference(dpOutSet, prevOut);
+            double diffDrop = CalculationHelper.GetNormalizedDifference(dpDrop, prevDrop);
             
             // The user precision comes from the project settings and falls back to 0.001 when it
             // cannot be parsed.

@@ -998,9 +998,9 @@ public partial class mvlvWindow : Window
 		double newDrop = double.TryParse(shp.Data[2106], out var newPd) ? newPd : double.NaN;
 
 		// 정규화된 차이(비율)
-		double rU = CalculationHelper.GetNormalizedDifference(newInlet, inletPressure);
-		double rA = CalculationHelper.GetNormalizedDifference(newOutlet, outletPressure);
-		double rG = CalculationHelper.GetNormalizedDifference(newDrop, pressureDrop);
+		double diffIn = CalculationHelper.GetNormalizedDifference(newInlet, inletPressure);
+		double diffOut = CalculationHelper.GetNormalizedDifference(newOutlet, outletPressure);
+		double diffDrop = CalculationHelper.GetNormalizedDifference(newDrop, pressureDrop);
 
 		// 전역값 판단(프로젝트 설정 불러오기)
 		var gTol = AppSettings.GlobalProjectData.UserSetItem.Data[52];
@@ -1008,14 +1008,14 @@ public partial class mvlvWindow : Window
 		double mEps = double.TryParse(gTol, out var _e) ? _e : 1e-3; // 기본 0.001
 
 		// 모든 비율이 mEps 미만 -> '일치'
-		bool bonusPass = (rU < mEps) && (rA < mEps) && (rG < mEps);
+		bool isConverged = (diffIn < mEps) && (diffOut < mEps) && (diffDrop < mEps);
 
 		// 에러 코드/값 기록
-		shp.Data[1091] = bonusPass ? "mvlvC101" : "mvlvX101";
+		shp.Data[1091] = isConverged ? "mvlvC101" : "mvlvX101";
 		// Stores the largest of the three relative changes as the convergence residual.
-		shp.Data[1092] = Math.Max(Math.Max(rU, rA), rG).ToString();
+		shp.Data[1092] = Math.Max(Math.Max(diffIn, diffOut), diffDrop).ToString();
 
-		if(bonusPass && double.TryParse(shp.Data[2106], out var finalDrop) && finalDrop < 0)
+		if(isConverged && double.TryParse(shp.Data[2106], out var finalDrop) && finalDrop < 0)
 		{
 			shp.Data[1091] = "mvlvW101";
 		}

@@ -432,13 +432,13 @@ namespace OBLELIX
             }
 
             // === Determine convergence ===
-            double oldS = double.TryParse(shp.Data[2104], out var s) ? s : double.NaN;
-            double oldD = double.TryParse(shp.Data[2105], out var d) ? d : double.NaN;
-            double oldP = double.TryParse(shp.Data[2106], out var p) ? p : double.NaN;
+            double newSuctionP = double.TryParse(shp.Data[2104], out var s) ? s : double.NaN;
+            double newDischargeP = double.TryParse(shp.Data[2105], out var d) ? d : double.NaN;
+            double newPressureDrop = double.TryParse(shp.Data[2106], out var p) ? p : double.NaN;
 
-            double diffS = CalculationHelper.GetNormalizedDifference(oldS, oldSuctionP);
-            double diffD = CalculationHelper.GetNormalizedDifference(oldD, oldDischargeP);
-            double diffP = CalculationHelper.GetNormalizedDifference(oldP, oldPressureDrop);
+            double diffS = CalculationHelper.GetNormalizedDifference(newSuctionP, oldSuctionP);
+            double diffD = CalculationHelper.GetNormalizedDifference(newDischargeP, oldDischargeP);
+            double diffP = CalculationHelper.GetNormalizedDifference(newPressureDrop, oldPressureDrop);
 
             // The tolerance comes from project settings; when that entry does not parse, 0.001 is
             // used instead.
