@@ -517,9 +517,9 @@ namespace OBLELIX
             // This equals yAbsMax + yAbsMin - ActualMaximum, which flips the vertical bar so the
             // thumb top follows the plot top. Example: absolute 0..50 with a view of 10..30 gives
             // a value of 20.
-            double cek = yAbsMin + (dataSpan - topMinusBottom - yViewSize);
-            cek = Math.Max(YScrollBar.Minimum, Math.Min(cek, YScrollBar.Maximum));
-            YScrollBar.Value = cek;
+            double newVal = yAbsMin + (dataSpan - topMinusBottom - yViewSize);
+            newVal = Math.Max(YScrollBar.Minimum, Math.Min(newVal, YScrollBar.Maximum));
+            YScrollBar.Value = newVal;
 
             bool dataAreaSmallerThanView = yViewSize < (yAbsMax - yAbsMin) - 1e-9;
             YScrollBar.Visibility = (dataAreaSmallerThanView) ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
