@@ -894,10 +894,10 @@ namespace OBLELIX
 
         private static void GetDensity(DrawingItem shp, List<DrawingItem> allItems)
         {
-            double sgnsum = 0.0;
-            double rhoanvsum = 0.0;
-            double sganvsum = 0.0;
-            double rhonsum = 0.0;
+            double liquidFlowSum = 0.0;
+            double liquidWeightedDensitySum = 0.0;
+            double vaporWeightedDensitySum = 0.0;
+            double vaporFlowSum = 0.0;
             var visitedPhysical = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
             for (int i = 3; i <= 22; i++)
@@ -911,28 +911,28 @@ namespace OBLELIX
                 // Adding each pipe only once keeps its flow from being counted twice.
                 if (!visitedPhysical.Add(physical.Id)) continue; // ⭐ Pipes that are parallel to multiple systems are counted only once.
 
-                // Liquid density is a flow-weighted average: the sum of w times sgnf, divided by
+                // Liquid density is a flow-weighted average: the sum of w times its density, divided by
                 // the sum of w, over rows with w > 0. For example, with w = 2 and sg 0.8, and w =
                 // 1 and sg 1.1, the result is (1.6 + 1.1) / 3 = 0.9.
-                if (double.TryParse(physical.Data[130], out double w) && double.TryParse(physical.Data[127], out double sgnf) && w > 0)
+                if (double.TryParse(physical.Data[130], out double w) && double.TryParse(physical.Data[127], out double liquidDensity) && w > 0)
                 {
-                    sgnsum += w;
-                    rhoanvsum += w * sgnf;
+                    liquidFlowSum += w;
+                    liquidWeightedDensitySum += w * liquidDensity;
                 }
 
                 // Gas density is averaged the same way, weighted by qg. It goes into 2111, while
                 // the liquid value goes into 2112.
-                if (double.TryParse(physical.Data[146], out double qg) && double.TryParse(physical.Data[152], out double sgnn) && qg > 0)
+                if (double.TryParse(physical.Data[146], out double qg) && double.TryParse(physical.Data[152], out double vaporDensity) && qg > 0)
                 {
-                    rhonsum += qg;
-                    sganvsum += qg * sgnn;
+                    vaporFlowSum += qg;
+                    vaporWeightedDensitySum += qg * vaporDensity;
                 }
             }
 
             // When no row has positive flow, the density is "<empty>" rather than 0. The pressure
             // formulas later parse that as 0.
-            shp.Data[2111] = rhonsum > 0 ? (sganvsum / rhonsum).ToString() : "<empty>";
-            shp.Data[2112] = sgnsum > 0 ? (rhoanvsum / sgnsum).ToString() : "<empty>";
+            shp.Data[2111] = vaporFlowSum > 0 ? (vaporWeightedDensitySum / vaporFlowSum).ToString() : "<empty>";
+            shp.Data[2112] = liquidFlowSum > 0 ? (liquidWeightedDensitySum / liquidFlowSum).ToString() : "<empty>";
         }        
     
         private static void GetOperatingPressure(DrawingItem shp, List<DrawingItem> allItems)
