@@ -116,23 +116,23 @@ namespace OBLELIX
 
             // The inlet stream is the connection whose field 382 equals this item's id. The outlet
             // stream, found below, matches field 381. Both must exist or nothing is calculated.
-            var prei = allItems.FirstOrDefault(conn =>
+            var inletStream = allItems.FirstOrDefault(conn =>
                 conn?.Data != null && conn.Data.Count > 382 &&
                 conn.Data[0].StartsWith("CON") &&
                 (conn.Data[1].StartsWith("prli") || conn.Data[1].StartsWith("prnn")) &&
                 conn.Data[382] == item.Data[2]);
 
-            if (prei == null) return;
+            if (inletStream == null) return;
 
-            var prej = allItems.FirstOrDefault(conn =>
+            var outletStream = allItems.FirstOrDefault(conn =>
                 conn?.Data != null && conn.Data.Count > 381 &&
                 conn.Data[0].StartsWith("CON") &&
                 (conn.Data[1].StartsWith("prli") || conn.Data[1].StartsWith("prnn")) &&
                 conn.Data[381] == item.Data[2]);
 
-            if (prej == null) return;
+            if (outletStream == null) return;
 
-            string phase_i = prei?.Data[0110];  // "LIQUID", "VAPOR", "2PH"
+            string phase_i = inletStream?.Data[0110];  // "LIQUID", "VAPOR", "2PH"
 
             // head curve coefficients
             double ee = double.TryParse(item.Data[1197], System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double e) ? e : 0;
@@ -146,11 +146,11 @@ namespace OBLELIX
             double qe = double.TryParse(item.Data[1195], System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double q) ? q : 0;
             double se = double.TryParse(item.Data[1196], System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double s) ? s : 0;
 
-            double Z1 = CalculationHelper.ToDouble(prei.Data[144]);
-            double T1C = CalculationHelper.ToDouble(prei.Data[112]);
-            double Z2 = CalculationHelper.ToDouble(prej.Data[144]);
-            double T2C = CalculationHelper.ToDouble(prej.Data[112]);
-            double MW = CalculationHelper.ToDouble(prei.Data[143]);
+            double Z1 = CalculationHelper.ToDouble(inletStream.Data[144]);
+            double T1C = CalculationHelper.ToDouble(inletStream.Data[112]);
+            double Z2 = CalculationHelper.ToDouble(outletStream.Data[144]);
+            double T2C = CalculationHelper.ToDouble(outletStream.Data[112]);
+            double MW = CalculationHelper.ToDouble(inletStream.Data[143]);
             // MW is a divisor for the specific gas constant, so a missing or non-positive value
             // stops the calculation.
             if (double.IsNaN(MW) || MW <= 0) return;
@@ -163,8 +163,8 @@ namespace OBLELIX
             double R_spec = 8314.462618 / MW;  // J/(kg·K)
 
             // 흡입압력 또는 토출압력 입력 여부
-            bool hasSuction = double.TryParse(prei.Data[114], System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double P1g);
-            bool hasDischarge = double.TryParse(prej.Data[113], System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double P2g);
+            bool hasSuction = double.TryParse(inletStream.Data[114], System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double P1g);
+            bool hasDischarge = double.TryParse(outletStream.Data[113], System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double P2g);
 
             // At least one gauge pressure is needed. Suction pressure wins when both are present,
             // and the discharge pressure is then recalculated from it.
@@ -177,18 +177,18 @@ namespace OBLELIX
             // inlet phase. Any other phase value stops the calculation.
             if (phase_i == "LIQUID")
             {
-                rho = CalculationHelper.ToDouble(prei.Data[127]);
-                massNormal = CalculationHelper.ToDouble(prei.Data[125]);
+                rho = CalculationHelper.ToDouble(inletStream.Data[127]);
+                massNormal = CalculationHelper.ToDouble(inletStream.Data[125]);
             }
             else if (phase_i == "VAPOR")
             {
-                rho = CalculationHelper.ToDouble(prei.Data[152]);
-                massNormal = CalculationHelper.ToDouble(prei.Data[140]);
+                rho = CalculationHelper.ToDouble(inletStream.Data[152]);
+                massNormal = CalculationHelper.ToDouble(inletStream.Data[140]);
             }
             else if (phase_i == "2PH")
             {
-                rho = CalculationHelper.ToDouble(prei.Data[331]);
-                massNormal = CalculationHelper.ToDouble(prei.Data[336]);
+                rho = CalculationHelper.ToDouble(inletStream.Data[331]);
+                massNormal = CalculationHelper.ToDouble(inletStream.Data[336]);
             }
             else
             {
