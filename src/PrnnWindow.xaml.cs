@@ -1608,9 +1608,9 @@ namespace OBLELIX
         }
         private Dictionary<(int row, int col), int> GetConditionDataMap(object sender)
         {
-            if (sender == (object)PrnnStreamConditionGrid) return streamConditionMap;
-            if (sender == (object)PrnnLiquidConditionGrid) return liquidConditionMap;
-            if (sender == (object)NnConditionGrid) return nnConditionMap;
+            if (sender == PrnnStreamConditionGrid) return streamConditionMap;
+            if (sender == PrnnLiquidConditionGrid) return liquidConditionMap;
+            if (sender == NnConditionGrid) return nnConditionMap;
             return null;
         }
         private void ConditionGrid_CellEditCommitting(object sender, ShapeWinGridCellEditEventArgs e)

@@ -1748,9 +1748,9 @@ namespace OBLELIX
                 // Offsets from the slot: the nozzle height base of GetTankNozzleHeightBaseIndex
                 // (slot 3 → 2013, 2053 when rectangular), +2110 the pressure drop (2113), +2030 the
                 // base liquid location (2033). Each one falls back to 0 when it does not parse.
-                double levelInputValue = double.TryParse(shp.Data[GetTankNozzleHeightBaseIndex(shp) + (int)conn1Slot], out double level) ? level : 0;
-                double pressDropValue = double.TryParse(shp.Data[(int)conn1Slot + 2110], out double pressDrop) ? pressDrop : 0;
-                double nozzleLocationValue = double.TryParse(shp.Data[(int)conn1Slot + 2030], out double nozzleLocation) ? nozzleLocation : 0;
+                double levelInputValue = double.TryParse(shp.Data[GetTankNozzleHeightBaseIndex(shp) + conn1Slot], out double level) ? level : 0;
+                double pressDropValue = double.TryParse(shp.Data[conn1Slot + 2110], out double pressDrop) ? pressDrop : 0;
+                double nozzleLocationValue = double.TryParse(shp.Data[conn1Slot + 2030], out double nozzleLocation) ? nozzleLocation : 0;
                 double inputDensity = double.TryParse(shp.Data[2111], out double dens) ? dens : 0;
                 double outputDensity = double.TryParse(shp.Data[2112], out double outdens) ? outdens : 0;
                 double inputHead = double.TryParse(shp.Data[2000], out double inhead) ? inhead : 0;
@@ -1758,7 +1758,7 @@ namespace OBLELIX
                 double diffLiquidLevelValue;
                 // Flange positions are stored at 2510+slot, the same layout GetNozzlePressure
                 // reads as 2513+j.
-                double? nozzleFlangeY1 = GetNozzleFlangeElevation(shp, 2510 + (int)conn1Slot);
+                double? nozzleFlangeY1 = GetNozzleFlangeElevation(shp, 2510 + conn1Slot);
 
                 // With a rendered flange, the liquid difference is the base elevation minus the
                 // flange Y. Without one, the typed nozzle height is used, negated.
@@ -1812,15 +1812,15 @@ namespace OBLELIX
                     return;
                 }
 
-                double levelInputValue = double.TryParse(shp.Data[GetTankNozzleHeightBaseIndex(shp) + (int)conn2Slot], out double level) ? level : 0;
-                double pressDropValue = double.TryParse(shp.Data[(int)conn2Slot + 2110], out double pressDrop) ? pressDrop : 0;
-                double nozzleLocationValue = double.TryParse(shp.Data[(int)conn2Slot + 2030], out double nozzleLocation) ? nozzleLocation : 0;
+                double levelInputValue = double.TryParse(shp.Data[GetTankNozzleHeightBaseIndex(shp) + conn2Slot], out double level) ? level : 0;
+                double pressDropValue = double.TryParse(shp.Data[conn2Slot + 2110], out double pressDrop) ? pressDrop : 0;
+                double nozzleLocationValue = double.TryParse(shp.Data[conn2Slot + 2030], out double nozzleLocation) ? nozzleLocation : 0;
                 double inputDensity = double.TryParse(shp.Data[2111], out double dens) ? dens : 0;
                 double outputDensity = double.TryParse(shp.Data[2112], out double outdens) ? outdens : 0;
                 double inputHead = double.TryParse(shp.Data[2000], out double inhead) ? inhead : 0;
                 double outputHead = double.TryParse(shp.Data[2001], out double outhead) ? outhead : 0;
                 double diffLiquidLevelValue;
-                double? nozzleFlangeY2 = GetNozzleFlangeElevation(shp, 2510 + (int)conn2Slot);
+                double? nozzleFlangeY2 = GetNozzleFlangeElevation(shp, 2510 + conn2Slot);
 
                 if (nozzleFlangeY2.HasValue)
                 {
