@@ -57,8 +57,8 @@ namespace OBLELIX
             MemoBox.Text = string.Equals(currentItem.Data[203], "<empty>", StringComparison.OrdinalIgnoreCase)
                 ? ""
                 : currentItem.Data[203];
-            ConnectedFlowSheetBox.Text = string.IsNullOrWhiteSpace(currentItem.Data[14]) ? "<empty>" : currentItem.Data[14];
-            ConnectedItemBox.Text = string.IsNullOrWhiteSpace(currentItem.Data[19]) ? "<empty>" : currentItem.Data[19];
+            ConnectedFlowSheetBox.Text = string.IsNullOrWhiteSpace(currentItem.Data[DrawingItem.OPC_CONNECTED_SHEET_NAME_DATA_INDEX]) ? "<empty>" : currentItem.Data[DrawingItem.OPC_CONNECTED_SHEET_NAME_DATA_INDEX];
+            ConnectedItemBox.Text = string.IsNullOrWhiteSpace(currentItem.Data[DrawingItem.OPC_CONNECTED_ITEM_NAME_DATA_INDEX]) ? "<empty>" : currentItem.Data[DrawingItem.OPC_CONNECTED_ITEM_NAME_DATA_INDEX];
             Title = DrawingItem.GetWindowTitle(currentItem);
 
             LoadPairOptions();
