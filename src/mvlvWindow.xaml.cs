@@ -345,11 +345,11 @@ public partial class mvlvWindow : Window
 				// The outlet is taken as inlet gauge minus the calculated drop in Data[2132], not
 				// the outlet stream pressure.
 				double pout = ((CalculationHelper.ToDouble(shp.Data[2131]) - CalculationHelper.ToDouble(shp.Data[2132])) * 0.980665 + 1.01325) * 14.50377;
-				double T = CalculationHelper.ToDouble(shp.Data[2136]);
+				double liquidDensity = CalculationHelper.ToDouble(shp.Data[2136]);
 				double xg = 1.0;
-				double gge = CalculationHelper.ToDouble(shp.Data[2133]) / T;
-				double sg = T / 1000.0;
-				double cv = (gge * 4.402867539302480) / (xg * nObj * Math.Sqrt((pin - pout) / sg));
+				double liquidVolumeFlow = CalculationHelper.ToDouble(shp.Data[2133]) / liquidDensity;
+				double sg = liquidDensity / 1000.0;
+				double cv = (liquidVolumeFlow * 4.402867539302480) / (xg * nObj * Math.Sqrt((pin - pout) / sg));
 
 				// The result is "-" if any ISA input is still "<empty>" or the pressure difference
 				// is negative. The Cv expression is evaluated beforehand regardless of this check.
@@ -399,9 +399,9 @@ public partial class mvlvWindow : Window
 				double GD = CalculationHelper.ToDouble(shp.Data[2137]);
 				double T = (CalculationHelper.ToDouble(shp.Data[2135]) + 273.15) * 1.8;
 				double xg = 1.0;
-				double gge = CalculationHelper.ToDouble(shp.Data[2133]) / SG;
+				double liquidVolumeFlow = CalculationHelper.ToDouble(shp.Data[2133]) / SG;
 				double sg = SG / 1000.0;
-				double ao = gge * 4.402867 / (xg * nObj * Math.Sqrt((Pin - Pout) / sg));
+				double ao = liquidVolumeFlow * 4.402867 / (xg * nObj * Math.Sqrt((Pin - Pout) / sg));
 				double N = 1360.0;
 				double wt = CalculationHelper.ToDouble(shp.Data[2134]) / GD;
 				double k = CalculationHelper.ToDouble(shp.Data[2139]);
