@@ -44,8 +44,8 @@ namespace OBLELIX
             {
                 // Data[115] holds the current "w,h" of a placed shape; if it is missing or
                 // malformed the grid's own size is used.
-                var pressurePointStr = di2.Data.Count > 115 ? di2.Data[115] : null;
-                var parts = pressurePointStr?.Split(',');
+                var placedSizeStr = di2.Data.Count > 115 ? di2.Data[115] : null;
+                var parts = placedSizeStr?.Split(',');
                 if (parts != null && parts.Length == 2 &&
                     double.TryParse(parts[0], out double pw) &&
                     double.TryParse(parts[1], out double ph))
@@ -138,9 +138,9 @@ namespace OBLELIX
 
             // Data[115] is read before it is rewritten below, so newW and newH are the size before
             // this rotation.
-            var pressureSize = item.Data[115].Split(',');
-            double newW = double.Parse(pressureSize[0]);
-            double newH = double.Parse(pressureSize[1]);
+            var placedSize = item.Data[115].Split(',');
+            double newW = double.Parse(placedSize[0]);
+            double newH = double.Parse(placedSize[1]);
             // The old grid is removed and unmarked as an obstacle so rerouting does not treat the
             // block's previous footprint as blocked.
             foreach (var child in FlowSheet.Children.OfType<Grid>().ToList())
@@ -259,9 +259,9 @@ namespace OBLELIX
             double oldW = double.Parse(size_[0]);
             double oldH = double.Parse(size_[1]);
 
-            var pressureSize = item.Data[115].Split(',');
-            double newW = double.Parse(pressureSize[0]);
-            double newH = double.Parse(pressureSize[1]);
+            var placedSize = item.Data[115].Split(',');
+            double newW = double.Parse(placedSize[0]);
+            double newH = double.Parse(placedSize[1]);
             foreach (var child in FlowSheet.Children.OfType<Grid>().ToList())
             {
                 if (child.Tag == item)

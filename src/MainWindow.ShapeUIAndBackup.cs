@@ -139,9 +139,9 @@ namespace OBLELIX
             double BasicSize_W = double.Parse(size[0], System.Globalization.CultureInfo.InvariantCulture);
             double BasicSize_H = double.Parse(size[1], System.Globalization.CultureInfo.InvariantCulture);
 
-            string[] postion = item.Data[115].Split(',');
-            double Position_X = double.Parse(postion[0], System.Globalization.CultureInfo.InvariantCulture);
-            double Position_Y = double.Parse(postion[1], System.Globalization.CultureInfo.InvariantCulture);
+            string[] placedSize = item.Data[115].Split(',');
+            double PlacedWidth = double.Parse(placedSize[0], System.Globalization.CultureInfo.InvariantCulture);
+            double PlacedHeight = double.Parse(placedSize[1], System.Globalization.CultureInfo.InvariantCulture);
 
             string[] position = item.Data[111].Split(',');
             double PositionX = double.Parse(position[0], System.Globalization.CultureInfo.InvariantCulture);
