@@ -147,16 +147,16 @@ namespace OBLELIX
                 // unparseable entries are left untouched.
                 for (int dataIndex = 23; dataIndex <= 42; dataIndex++)
                 {
-                    var pZeroScope = item.Data[dataIndex];
-                    if (string.IsNullOrWhiteSpace(pZeroScope))
+                    var pointStr = item.Data[dataIndex];
+                    if (string.IsNullOrWhiteSpace(pointStr))
                         continue;
 
-                    var pair = pZeroScope.Split(',');
+                    var pair = pointStr.Split(',');
                     if (pair.Length == 2 &&
-                        double.TryParse(pair[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var zeroScopeX) &&
-                        double.TryParse(pair[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var zeroScopeY))
+                        double.TryParse(pair[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var pointX) &&
+                        double.TryParse(pair[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var pointY))
                     {
-                        item.Data[dataIndex] = string.Format(CultureInfo.InvariantCulture, "{0:F2},{1:F2}", zeroScopeX + delta.X, zeroScopeY + delta.Y);
+                        item.Data[dataIndex] = string.Format(CultureInfo.InvariantCulture, "{0:F2},{1:F2}", pointX + delta.X, pointY + delta.Y);
                     }
                 }
 
