@@ -405,15 +405,15 @@ namespace OBLELIX
             }
             // The state is captured before the lookup so the error message shows the state that
             // had no transition.
-            var ccc = item.Data[106];
-            if (DrawingItem.StateTransitionTable.TryGetValue(ccc, out var shapeTable) &&
+            var oldState = item.Data[106];
+            if (DrawingItem.StateTransitionTable.TryGetValue(oldState, out var shapeTable) &&
                shapeTable.TryGetValue(DrawingItem.ActionType.FlipX, out var nextState))
             {
                 item.Data[106] = nextState;
             }
             else
             {
-                MessageBox.Show($"No FlipX transition found in the state transition table: {ccc} → FlipX", "Fatal Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show($"No FlipX transition found in the state transition table: {oldState} → FlipX", "Fatal Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
             if (TryResolveShapeDefinition(item, out var shapeDef, out var userShape))
@@ -497,15 +497,15 @@ namespace OBLELIX
                     pointCount++;
                 }
             }
-            var ccc = item.Data[106];
-            if (DrawingItem.StateTransitionTable.TryGetValue(ccc, out var shapeTable) &&
+            var oldState = item.Data[106];
+            if (DrawingItem.StateTransitionTable.TryGetValue(oldState, out var shapeTable) &&
                 shapeTable.TryGetValue(DrawingItem.ActionType.FlipY, out var nextState))
             {
                 item.Data[106] = nextState;
             }
             else
             {
-                MessageBox.Show($"No FlipY transition found in the state transition table: {ccc} → FlipY", "Fatal Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show($"No FlipY transition found in the state transition table: {oldState} → FlipY", "Fatal Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
             if (TryResolveShapeDefinition(item, out var shapeDef, out var userShape))
