@@ -338,15 +338,15 @@ namespace OBLELIX
             }
 
             // 余白として周囲に1マス分ずつ広げる
-            double rentboxX = w + 2 * spacing;
-            double rentboxY = h + 2 * spacing;
+            double boxWidth = w + 2 * spacing;
+            double boxHeight = h + 2 * spacing;
 
             // Data[106] が "V" で始まる場合は縦向きとして幅と高さを入れ替える
             if (!string.IsNullOrEmpty(item.Data[106]) && item.Data[106].StartsWith("V"))
             {
-                double tmp = rentboxY;
-                rentboxY = rentboxX;
-                rentboxX = tmp;
+                double tmp = boxHeight;
+                boxHeight = boxWidth;
+                boxWidth = tmp;
             }
 
             // グリッド座標に変換（外周1マスは障害物にしない）
@@ -355,8 +355,8 @@ namespace OBLELIX
             // Cells run from one past the start to one short of the far edge, so the spacing ring
             // around the shape stays free for pipes. Example: x=100, w=60 gives a box of 100, so
             // cells 6 through 9 are marked.
-            int gridX2 = (int)((marginX + rentboxX) / spacing) - 1;
-            int gridY2 = (int)((marginY + rentboxY) / spacing) - 1;
+            int gridX2 = (int)((marginX + boxWidth) / spacing) - 1;
+            int gridY2 = (int)((marginY + boxHeight) / spacing) - 1;
 
             int rows = shapeObstacleMap.GetLength(0);
             int cols = shapeObstacleMap.GetLength(1);
@@ -404,22 +404,22 @@ namespace OBLELIX
                     double.TryParse(wh[1], NumberStyles.Float, CultureInfo.InvariantCulture, out h);
             }
 
-            double rentboxX = w + 2 * spacing;
-            double rentboxY = h + 2 * spacing;
+            double boxWidth = w + 2 * spacing;
+            double boxHeight = h + 2 * spacing;
 
             // Data[106] が "V" で始まる場合は縦向きとして幅と高さを入れ替える
             if (!string.IsNullOrEmpty(item.Data[106]) && item.Data[106].StartsWith("V"))
             {
-                double tmp = rentboxY;
-                rentboxY = rentboxX;
-                rentboxX = tmp;
+                double tmp = boxHeight;
+                boxHeight = boxWidth;
+                boxWidth = tmp;
             }
 
             // グリッド座標に変換（外周も含めてクリア）
             int gridX1 = (int)(marginX / spacing);
             int gridY1 = (int)(marginY / spacing);
-            int gridX2 = (int)((marginX + rentboxX) / spacing);
-            int gridY2 = (int)((marginY + rentboxY) / spacing);
+            int gridX2 = (int)((marginX + boxWidth) / spacing);
+            int gridY2 = (int)((marginY + boxHeight) / spacing);
 
             int rows = shapeObstacleMap.GetLength(0);
             int cols = shapeObstacleMap.GetLength(1);
