@@ -37,8 +37,8 @@ namespace OBLELIX
 
             // The legend counts as visible unless setting 419 is "hide", so an empty or unknown
             // value shows it. The grid is the opposite: it shows only when setting 102 is "true".
-            bool _legendVisible = !string.Equals(AppSettings.GlobalProjectData.UserSetItem.Data[419], "hide", StringComparison.OrdinalIgnoreCase);
-            var miShowLegend = new MenuItem { Header = "Show Legend", IsCheckable = true, IsChecked = _legendVisible };
+            bool legendVisible = !string.Equals(AppSettings.GlobalProjectData.UserSetItem.Data[419], "hide", StringComparison.OrdinalIgnoreCase);
+            var miShowLegend = new MenuItem { Header = "Show Legend", IsCheckable = true, IsChecked = legendVisible };
             // The click is forwarded through the ribbon toggle, which keeps the ribbon button and
             // this menu check in step, and then runs the same handler.
             miShowLegend.Click += (s, e) =>
@@ -58,9 +58,9 @@ namespace OBLELIX
                 16
             );
             var menu = new ContextMenu();
-            var SizeSetpaste = new MenuItem { Header = "Flowsheet Size" };
-            SizeSetpaste.Click += (s, e) => FlowsheetSizeSet_Click(s, e);
-            SizeSetpaste.Icon = MakeSvgIcon(
+            var flowsheetSize = new MenuItem { Header = "Flowsheet Size" };
+            flowsheetSize.Click += (s, e) => FlowsheetSizeSet_Click(s, e);
+            flowsheetSize.Icon = MakeSvgIcon(
                 "pack://application:,,,/PHASER ES;component/Icon/ViewTab_Canvas.svg",
                 16
             );
@@ -98,7 +98,7 @@ namespace OBLELIX
             menu.Items.Add(miShowLegend);
             menu.Items.Add(ShowGrid);
             menu.Items.Add(pan);
-            menu.Items.Add(SizeSetpaste);
+            menu.Items.Add(flowsheetSize);
             menu.Items.Add(zoomfit);
             menu.Items.Add(zoomin);
             menu.Items.Add(zoomout);
