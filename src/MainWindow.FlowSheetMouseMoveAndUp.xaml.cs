@@ -287,8 +287,8 @@ namespace OBLELIX
                 Point cp = e.GetPosition(FlowSheet);
                 // The position is rounded to the nearest multiple of gridSize. For example, with
                 // gridSize 20, a cursor at 47 rounds to 40.
-                double gx = Math.Round(cp.X / (double)gridSize) * gridSize;
-                double gy = Math.Round(cp.Y / (double)gridSize) * gridSize;
+                double gx = Math.Round(cp.X / gridSize) * gridSize;
+                double gy = Math.Round(cp.Y / gridSize) * gridSize;
                 Point shapeOrigin = new Point(gx, gy);
                 // The collision test uses the raw cursor point, while the preview is drawn at the
                 // grid-rounded origin.
