@@ -243,8 +243,8 @@ namespace OBLELIX
         /// </summary>
         private (int X, int Y) GetMinimumCanvasSizeFromContent()
         {
-            double minLeft = 50;
-            double minTop = 50;
+            double minWidth = 50;
+            double minHeight = 50;
 
             foreach (UIElement child in FlowSheet.Children)
             {
@@ -270,17 +270,17 @@ namespace OBLELIX
                 double bottom = top + height;
 
                 // Expand bounds
-                minLeft = Math.Max(minLeft, right);
-                minTop = Math.Max(minTop, bottom);
+                minWidth = Math.Max(minWidth, right);
+                minHeight = Math.Max(minHeight, bottom);
             }
 
-            minLeft = Math.Ceiling(minLeft / 20);
-            minTop = Math.Ceiling(minTop / 20);
+            minWidth = Math.Ceiling(minWidth / 20);
+            minHeight = Math.Ceiling(minHeight / 20);
 
-            minLeft = Math.Min(minLeft, 1000);
-            minTop = Math.Min(minTop, 1000);
+            minWidth = Math.Min(minWidth, 1000);
+            minHeight = Math.Min(minHeight, 1000);
 
-            return ((int)minLeft, (int)minTop);
+            return ((int)minWidth, (int)minHeight);
         }
 
         // Modeless single-instance palette
