@@ -93,7 +93,7 @@ namespace OBLELIX
             double fitZoom = Math.Min(zoomX, zoomY);
 
             // clamp zoom to reasonable limits
-            fitZoom = Math.Max(MinZoom, Math.Min(4.0, fitZoom));
+            fitZoom = Math.Max(MinZoom, Math.Min(MaxZoom, fitZoom));
             currentZoom = fitZoom;
 
             // 3) Apply zoom using your existing method
@@ -118,14 +118,14 @@ namespace OBLELIX
         // =====================================================
         private void ZoomIn_Click(object sender, RoutedEventArgs e)
         {
-            if (currentZoom < 4.0)
+            if (currentZoom < MaxZoom)
             {
                 double baseStep = 0.02;              // minimum step
                 double scaleFactor = 0.08;            // how much of current zoom to add
                 // The step grows with the zoom so it feels even. Example: at 1.0 a step adds 0.10
                 // to give 1.10; at 3.0 it adds 0.26.
                 double delta = baseStep + currentZoom * scaleFactor;
-                currentZoom = Math.Min(4.0, currentZoom + delta);
+                currentZoom = Math.Min(MaxZoom, currentZoom + delta);
                 ApplyZoom(true);
             }
         }

@@ -432,14 +432,14 @@ namespace OBLELIX
                     throw new InvalidDataException($"A duplicate flowsheet ID was found: {sheetId}");
                 }
 
-                // Zoom of zero or less becomes 1 and is then held between MinZoom and 4.0;
+                // Zoom of zero or less becomes 1 and is then held between MinZoom and MaxZoom;
                 // negative scroll offsets become 0.
                 var info = new Models.FlowSheetInfo
                 {
                     Id = sheetId,
                     Name = sheetName,
                     TabColor = savedSheet.TabColor ?? "",
-                    Zoom = Math.Clamp(savedSheet.Zoom <= 0 ? 1 : savedSheet.Zoom, MinZoom, 4.0),
+                    Zoom = Math.Clamp(savedSheet.Zoom <= 0 ? 1 : savedSheet.Zoom, MinZoom, MaxZoom),
                     HorizontalOffset = Math.Max(0, savedSheet.HorizontalOffset),
                     VerticalOffset = Math.Max(0, savedSheet.VerticalOffset)
                 };

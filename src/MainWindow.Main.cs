@@ -265,14 +265,14 @@ namespace OBLELIX
                 e.Handled = true;
                 if (e.Delta > 0)
                 {
-                    if (currentZoom < 4.0)
+                    if (currentZoom < MaxZoom)
                     {
                         // The step grows with the zoom: at 1.0 it is 0.10 in and 0.05 out. The
                         // step in is larger than the step out, so one wheel notch in followed by
                         // one out does not return to the same zoom.
                         double zoomStep = 0.02 + (currentZoom * 0.08);
-                        // Zoom is capped at 4.0 and floored at MinZoom.
-                        currentZoom = Math.Min(4.0, currentZoom + zoomStep);
+                        // Zoom is capped at MaxZoom and floored at MinZoom.
+                        currentZoom = Math.Min(MaxZoom, currentZoom + zoomStep);
                     }
                 }
                 else if (e.Delta < 0)

@@ -174,7 +174,7 @@ namespace OBLELIX
                 AppSettings.GlobalProjectData.UserSetItem.Data[104]=width.ToString(CultureInfo.CurrentCulture);AppSettings.GlobalProjectData.UserSetItem.Data[105]=height.ToString(CultureInfo.CurrentCulture);WinHelper.MarkDirty("AI Flowsheet workspace expanded");
                 ApplyCanvasSettings();DrawOuterBorderLine();RefreshFlowSheet(false);
             }
-            currentZoom=Math.Min(4.0,requestedZoom);
+            currentZoom=Math.Min(MaxZoom,requestedZoom);
             ApplyZoom(fromMouseWheel:false);
             OverallSheet.UpdateLayout();MainScrollViewer.UpdateLayout();
             // Centres the view: its midpoint is scaled by the zoom, then half the viewport is
