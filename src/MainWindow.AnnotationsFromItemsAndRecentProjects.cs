@@ -581,7 +581,7 @@ namespace OBLELIX
                 .Where(path => !string.IsNullOrWhiteSpace(path))
                 .Select(NormalizeRecentProjectPath)
                 .Distinct(StringComparer.OrdinalIgnoreCase)
-                .Take(20))
+                .Take(MaxRecentProjectCount))
             {
                 RecentProjects.Add(new RecentProjectItem(path));
             }
@@ -608,7 +608,7 @@ namespace OBLELIX
 
             RecentProjects.Insert(0, new RecentProjectItem(normalizedPath));
             // Drops the oldest entries from the end to keep the same cap of 20 used when loading.
-            while (RecentProjects.Count > 20)
+            while (RecentProjects.Count > MaxRecentProjectCount)
             {
                 RecentProjects.RemoveAt(RecentProjects.Count - 1);
             }
