@@ -131,7 +131,7 @@ namespace OBLELIX
                     .Select(x => x.GetInt32()).ToArray();
                 // Item ids must be unique and present in the grid. An empty list is allowed and
                 // returns the catalog below.
-                if (ids.Length > USER_SHAPE_ID_DATA_INDEX
+                if (ids.Length > 100
                     || ids.Distinct().Count() != ids.Length || ids.Any(x => !keys.Contains(x)))
                     return Err("Unknown/duplicate item IDs or more than 100 targets. Query with empty item_ids to list targets.");
                 if (ids.Length == 0)
@@ -297,7 +297,7 @@ namespace OBLELIX
             int offset = args.GetProperty("item_offset").GetInt32();
             int pageSize = args.GetProperty("page_size").GetInt32();
             if ((mode != "catalog" && mode != "values") || offset < 0 || pageSize < 1
-                || pageSize > USER_SHAPE_ID_DATA_INDEX || requestedIds.Length > USER_SHAPE_ID_DATA_INDEX
+                || pageSize > 100 || requestedIds.Length > 100
                 || rows.Length > 500 || requestedIds.Distinct().Count() != requestedIds.Length
                 || rows.Distinct().Count() != rows.Length)
                 return Err("Invalid mode, paging or duplicate/oversized selection.");

@@ -220,10 +220,10 @@ namespace OBLELIX
 
         string GetNextConnectorTag(string lineType)
         {
-            // Numbering starts at USER_SHAPE_ID_DATA_INDEX and rises until no item's Data[2]
+            // Numbering starts at 100 and rises until no item's Data[2]
             // matches the tag, ignoring case. Taken tags S-5 and S-6 with a start of 5 give S-7.
             // Each probe scans all items.
-            int id = USER_SHAPE_ID_DATA_INDEX;
+            int id = 100;
             string tagPrefix = string.Equals(lineType, "psed01", StringComparison.OrdinalIgnoreCase) ? "PSED" : "S";
 
             string tag = $"{tagPrefix}-{id}";

@@ -174,10 +174,10 @@ namespace OBLELIX
 
         private string GetNextAnchorTag()
         {
-            // Tags are found by a linear probe that starts at USER_SHAPE_ID_DATA_INDEX and takes
+            // Tags are found by a linear probe that starts at 100 and takes
             // the first "ANC-n" not yet used as a name by any item. The cost grows with the number
             // of existing anchors.
-            int next = USER_SHAPE_ID_DATA_INDEX;
+            int next = 100;
             while (AllItems.Any(i => i?.Data != null && i.Data.Count > 2 && string.Equals(i.Data[2], $"ANC-{next}", StringComparison.OrdinalIgnoreCase)))
                 next++;
             return $"ANC-{next}";

@@ -768,13 +768,13 @@ namespace OBLELIX
         }
 
         /// <summary>
-        /// Numbering starts at USER_SHAPE_ID_DATA_INDEX and counts up past names already reserved;
+        /// Numbering starts at 100 and counts up past names already reserved;
         /// the chosen name is added to reservedNames so repeated calls in one paste never return
         /// the same tag.
         /// </summary>
         string GetNextPasteAnchorTag(HashSet<string> reservedNames)
         {
-            int next = USER_SHAPE_ID_DATA_INDEX;
+            int next = 100;
             string candidate = $"ANC-{next}";
 
             while (reservedNames.Contains(candidate))

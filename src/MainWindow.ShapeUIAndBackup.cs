@@ -280,7 +280,7 @@ namespace OBLELIX
 
                                 // 강제 포커스 확보 (OS 잠금 우회)
                                 w.Topmost = true;
-                                await Task.Delay(USER_SHAPE_ID_DATA_INDEX); // 100 약간 대기
+                                await Task.Delay(100); // 100 약간 대기
                                 w.Topmost = false;
 
                                 w.Activate();

@@ -448,7 +448,7 @@ public partial class MainWindow : Fluent.RibbonWindow
             throw new PesPipeRejectedException("OPC state changed. Request get_opc_state again.", "stale_opc_state");
         }
 
-        if (pairs.Length < 1 || pairs.Length > USER_SHAPE_ID_DATA_INDEX)
+        if (pairs.Length < 1 || pairs.Length > 100)
         {
             throw new PesPipeRejectedException("An OPC batch must contain 1..100 pairs.", "opc_batch_rejected");
         }
