@@ -116,7 +116,7 @@ namespace OBLELIX
                     // changed the sheet.
                     var plan = PrepareAiAnchorReconnect(snapshot, request);
                     var beforeIds = AllItems.Select(i => i.Id).ToHashSet(StringComparer.Ordinal);
-                    string oldAnchorId = plan.pipe.Id, oldSuffix = PipeData(plan.pipe, 2), oldNumber = PipeData(plan.pipe, 1), beforeFingerprint = AiDeleteFingerprint(), beforeOpc = PipeData(plan.pipe, PesUnitStartIndex);
+                    string oldAnchorId = plan.pipe.Id, oldSuffix = PipeData(plan.pipe, 2), oldNumber = PipeData(plan.pipe, 1), beforeFingerprint = AiDeleteFingerprint(), beforeOpc = PipeData(plan.pipe, 1001);
                     // Past this point a failure may have left partial changes, so errors are
                     // reported as update failures that need an audit, not as plain refusals.
                     started = true;
@@ -129,7 +129,7 @@ namespace OBLELIX
                         // A failed reconnect only counts as restored if the anchor is still
                         // present and the fingerprint, the OPC slot and the drawn path all look as
                         // they did before.
-                        bool restored = AllItems.Contains(plan.anchor) && AiDeleteFingerprint() == beforeFingerprint && PipeData(plan.pipe, PesUnitStartIndex) == beforeOpc && VerifyAiReconnectedPath(plan.pipe);
+                        bool restored = AllItems.Contains(plan.anchor) && AiDeleteFingerprint() == beforeFingerprint && PipeData(plan.pipe, 1001) == beforeOpc && VerifyAiReconnectedPath(plan.pipe);
                         results.Add(new { status = restored ? "reconnect_failed_restored" : "reconnect_failed_unverified", anchorId = request.AnchorId, pipeId = oldAnchorId, oldPathRestored = restored, actionRequired = !restored }); mayHaveData = !restored; halted = true; break;
                     }
                     var refetchedOnOriginalSuffix = ResolveAiPipePort(snapshot, request.TargetItem, request.TargetPort);

@@ -132,9 +132,9 @@ namespace OBLELIX
         private List<Point> GetConnectorPathPoints(DrawingItem item)
         {
             var result = new List<Point>();
-            if (item?.Data == null || item.Data.Count <= PesUnitStartIndex) return result;
+            if (item?.Data == null || item.Data.Count <= 1001) return result;
 
-            string raw = item.Data[PesUnitStartIndex];
+            string raw = item.Data[1001];
             if (string.IsNullOrWhiteSpace(raw)) return result;
 
             // Empty or malformed pairs are dropped rather than failing the whole path, so a partly
@@ -148,8 +148,8 @@ namespace OBLELIX
 
         private void SetConnectorPathPoints(DrawingItem item, IEnumerable<Point> points)
         {
-            if (item?.Data == null || item.Data.Count <= PesUnitStartIndex) return;
-            item.Data[PesUnitStartIndex] = SerializeConnectorPathPoints(points);
+            if (item?.Data == null || item.Data.Count <= 1001) return;
+            item.Data[1001] = SerializeConnectorPathPoints(points);
         }
 
         public static bool IsAnchorItem(DrawingItem item)

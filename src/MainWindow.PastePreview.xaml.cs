@@ -238,9 +238,9 @@ namespace OBLELIX
                 itemConn.Data[411] = "";
                 itemConn.Data[412] = "";
 
-                // The Data[PesUnitStartIndex] field is cleared so the pasted connector starts
+                // The Data[1001] field is cleared so the pasted connector starts
                 // without the source's value there.
-                itemConn.Data[PesUnitStartIndex] = "";
+                itemConn.Data[1001] = "";
 
                 previewPasteConnectors.Add(itemConn);
             }
