@@ -44,7 +44,7 @@ namespace OBLELIX
             }
             if (annotationHeight <= 0)
             {
-                annotationHeight = ConnectAutoScrollEdge;
+                annotationHeight = 40;
             }
 
             borderGrid.Width = annotationWidth;

@@ -616,9 +616,9 @@ namespace OBLELIX
                             }
                         }
                         // A shape's table goes 20 right of its start and below its height plus
-                        // ConnectAutoScrollEdge. A missing size counts as height 0.
+                        // 40. A missing size counts as height 0.
                         labelX = x + 20;
-                        labelY = y + height + ConnectAutoScrollEdge;
+                        labelY = y + height + 40;
                     }
                 }
             }
