@@ -337,13 +337,13 @@ namespace OBLELIX
             if (!TryGetTableRange(typeKey, out var startIndex, out var endIndex))
                 return variables;
 
-            // QuickView reuses the Table range shifted by MaxBackupCount, but only once the type's
+            // QuickView reuses the Table range shifted by 1000, but only once the type's
             // QuickView profile is marked configured; until then hover tables list the same slots
             // as the on-canvas table.
             if (profile == TableVariableProfile.QuickView && IsQuickViewProfileConfigured(typeKey))
             {
-                startIndex += MaxBackupCount;
-                endIndex += MaxBackupCount;
+                startIndex += 1000;
+                endIndex += 1000;
             }
 
             // The catalog is loaded before the loop because labels, units and quantities are
@@ -410,13 +410,13 @@ namespace OBLELIX
                 _ => (701, 702)
             };
 
-            // The same MaxBackupCount shift as in BuildTableVariables keeps the label and unit
+            // The same 1000 shift as in BuildTableVariables keeps the label and unit
             // flags aligned with the shifted variable range. Without it, hover columns would
             // follow the Table settings while the rows follow QuickView.
             if (profile == TableVariableProfile.QuickView && IsQuickViewProfileConfigured(typeKey))
             {
-                labelFlag += MaxBackupCount;
-                unitFlag += MaxBackupCount;
+                labelFlag += 1000;
+                unitFlag += 1000;
             }
 
             return (labelFlag, unitFlag);
