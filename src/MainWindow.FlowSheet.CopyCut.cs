@@ -755,13 +755,13 @@ namespace OBLELIX
             if (!usedNames.Contains(baseTag))
                 return baseTag;
 
-            int newTag = 1;
-            string check_tag = $"{baseTag}-{newTag}";
+            int suffix = 1;
+            string check_tag = $"{baseTag}-{suffix}";
 
             while (usedNames.Contains(check_tag))
             {
-                newTag++;
-                check_tag = $"{baseTag}-{newTag}";
+                suffix++;
+                check_tag = $"{baseTag}-{suffix}";
             }
 
             return check_tag;
