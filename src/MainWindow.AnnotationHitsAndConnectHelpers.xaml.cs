@@ -104,12 +104,12 @@ namespace OBLELIX
                 var local = new Point(cx + Math.Cos(theta) * rx, cy + Math.Sin(theta) * ry);
                 // Points are taken into FlowSheet coordinates, so any transform on the grid
                 // applies to the outline.
-                var flow = anno.TranslatePoint(local, FlowSheet);
+                var sheetPoint = anno.TranslatePoint(local, FlowSheet);
 
-                if (prev != null && IsSegmentHitRect(prev.Value, flow, selectionRect))
+                if (prev != null && IsSegmentHitRect(prev.Value, sheetPoint, selectionRect))
                     return true;
 
-                prev = flow;
+                prev = sheetPoint;
             }
 
             return false;
