@@ -528,16 +528,16 @@ namespace OBLELIX
                 // The gradient is used only when the mode is not a fixed colour mode, the master
                 // allows it, and the mode maps to a pair of data indices; in every other case the
                 // discrete brush further down is used.
-                if (CanUseGradientPipeColor(colorMaster, mode) && PropertyIndexMap.TryGetValue(mode, out var pressureIdx))
+                if (CanUseGradientPipeColor(colorMaster, mode) && PropertyIndexMap.TryGetValue(mode, out var propertyIdx))
                 {
-                    // Failed parses leave the pressure at 0, so a blank or non-numeric value is
-                    // coloured as zero pressure instead of raising an error.
-                    double.TryParse(colorMaster.Data[pressureIdx.Item1], out double pressure0);
-                    double.TryParse(colorMaster.Data[pressureIdx.Item2], out double pressure1);
+                    // Failed parses leave the value at 0, so a blank or non-numeric value is
+                    // coloured as zero instead of raising an error.
+                    double.TryParse(colorMaster.Data[propertyIdx.Item1], out double value0);
+                    double.TryParse(colorMaster.Data[propertyIdx.Item2], out double value1);
 
                     // 美しい色ロジック
-                    Color color0 = PressureToColor(pressure0);
-                    Color color1 = PressureToColor(pressure1);
+                    Color color0 = PressureToColor(value0);
+                    Color color1 = PressureToColor(value1);
 
                     var dataGeometry2 = line3.Data as PathGeometry;
 
