@@ -37,7 +37,7 @@ namespace OBLELIX
 {
     public partial class MainWindow : RibbonWindow, INotifyPropertyChanged
     {
-        private Color PressureToColor(double value)
+        private Color PropertyValueToColor(double value)
         {
             // Data[320] holds the pipe colour mode; its lower-cased, trimmed text is the key into
             // PropertyIndexMap.

@@ -324,7 +324,7 @@ namespace OBLELIX
 
         /// <summary>
         /// Writes the range of the current colour rule as "min,max,minColor,maxColor" into the
-        /// slot PressureToColor reads, then recolours the pipes. Rules without a range are left.
+        /// slot PropertyValueToColor reads, then recolours the pipes. Rules without a range are left.
         /// </summary>
         private void CommitParameterRange()
         {

@@ -536,8 +536,8 @@ namespace OBLELIX
                     double.TryParse(colorMaster.Data[propertyIdx.Item2], out double value1);
 
                     // 美しい色ロジック
-                    Color color0 = PressureToColor(value0);
-                    Color color1 = PressureToColor(value1);
+                    Color color0 = PropertyValueToColor(value0);
+                    Color color1 = PropertyValueToColor(value1);
 
                     var dataGeometry2 = line3.Data as PathGeometry;
 
