@@ -352,10 +352,10 @@ namespace OBLELIX
                     return; // 여는 규칙이 없으면 조용히 종료
 
                 // Window 크기 & 위치
-                int winHeigh = (head == "prli" || head == "prli") ? 420 : 120;
+                int winHeight = (head == "prli" || head == "prli") ? 420 : 120;
                 // The window is positioned before it is shown, so it first appears at its final
                 // place near the item.
-                WinHelper.SetWindowOpenPosition(this, win, d, winHeigh);
+                WinHelper.SetWindowOpenPosition(this, win, d, winHeight);
 
                 // 실제 표시는 비동기 블록에서 Show (레이아웃 안정화 고려)
                 Dispatcher.InvokeAsync(() => { win.Show(); }, DispatcherPriority.Background);
