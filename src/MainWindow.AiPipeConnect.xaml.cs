@@ -116,7 +116,7 @@ namespace OBLELIX
                     // changed the sheet.
                     var plan = PrepareAiAnchorReconnect(snapshot, request);
                     var beforeIds = AllItems.Select(i => i.Id).ToHashSet(StringComparer.Ordinal);
-                    string oldAnchorId = plan.pipe.Id, oldSuffix = PipeData(plan.pipe, 2), oldNumber = PipeData(plan.pipe, 1), beforeFingerprint = AiDeleteFingerprint(), beforeOpc = PipeData(plan.pipe, 1001);
+                    string oldPipeId = plan.pipe.Id, oldSuffix = PipeData(plan.pipe, 2), oldNumber = PipeData(plan.pipe, 1), beforeFingerprint = AiDeleteFingerprint(), beforeOpc = PipeData(plan.pipe, 1001);
                     // Past this point a failure may have left partial changes, so errors are
                     // reported as update failures that need an audit, not as plain refusals.
                     started = true;
@@ -130,15 +130,15 @@ namespace OBLELIX
                         // present and the fingerprint, the OPC slot and the drawn path all look as
                         // they did before.
                         bool restored = AllItems.Contains(plan.anchor) && AiDeleteFingerprint() == beforeFingerprint && PipeData(plan.pipe, 1001) == beforeOpc && VerifyAiReconnectedPath(plan.pipe);
-                        results.Add(new { status = restored ? "reconnect_failed_restored" : "reconnect_failed_unverified", anchorId = request.AnchorId, pipeId = oldAnchorId, oldPathRestored = restored, actionRequired = !restored }); mayHaveData = !restored; halted = true; break;
+                        results.Add(new { status = restored ? "reconnect_failed_restored" : "reconnect_failed_unverified", anchorId = request.AnchorId, pipeId = oldPipeId, oldPathRestored = restored, actionRequired = !restored }); mayHaveData = !restored; halted = true; break;
                     }
                     var refetchedOnOriginalSuffix = ResolveAiPipePort(snapshot, request.TargetItem, request.TargetPort);
                     // A successful move must reuse the same pipe with the same id, suffix and
                     // number, remove only the anchor, and add no new items. The target port then
                     // has to carry the direction letter plus the original suffix.
-                    bool preserved = AllItems.Contains(plan.pipe) && plan.pipe.Id == oldAnchorId && PipeData(plan.pipe, 2) == oldSuffix && PipeData(plan.pipe, 1) == oldNumber && !AllItems.Contains(plan.anchor) && beforeIds.Except(AllItems.Select(i => i.Id)).SequenceEqual(new[] { request.AnchorId }) && AllItems.All(i => beforeIds.Contains(i.Id)) && PipeData(plan.pipe, plan.eOwner ? 391 : 392) == PipeData(refetchedOnOriginalSuffix.Item, 2) && PipeData(refetchedOnOriginalSuffix.Item, PipePortIndex(refetchedOnOriginalSuffix.Ellipse)) == (plan.eOwner ? "o" : "i") + oldSuffix && VerifyAiReconnectedPath(plan.pipe);
+                    bool preserved = AllItems.Contains(plan.pipe) && plan.pipe.Id == oldPipeId && PipeData(plan.pipe, 2) == oldSuffix && PipeData(plan.pipe, 1) == oldNumber && !AllItems.Contains(plan.anchor) && beforeIds.Except(AllItems.Select(i => i.Id)).SequenceEqual(new[] { request.AnchorId }) && AllItems.All(i => beforeIds.Contains(i.Id)) && PipeData(plan.pipe, plan.eOwner ? 391 : 392) == PipeData(refetchedOnOriginalSuffix.Item, 2) && PipeData(refetchedOnOriginalSuffix.Item, PipePortIndex(refetchedOnOriginalSuffix.Ellipse)) == (plan.eOwner ? "o" : "i") + oldSuffix && VerifyAiReconnectedPath(plan.pipe);
                     bool verified = preserved & VerifyAiReconnectedOpcTopology(plan.pipe);
-                    results.Add(new { status = verified ? "reconnected" : "reconnect_not_verified", anchorId = request.AnchorId, pipeId = oldAnchorId, originalSuffix = oldSuffix, targetItem = request.TargetItem, targetPort = request.TargetPort, verified, actionRequired = !verified }); if (!verified) { halted = true; mayHaveData = true; break; } completed++;
+                    results.Add(new { status = verified ? "reconnected" : "reconnect_not_verified", anchorId = request.AnchorId, pipeId = oldPipeId, originalSuffix = oldSuffix, targetItem = request.TargetItem, targetPort = request.TargetPort, verified, actionRequired = !verified }); if (!verified) { halted = true; mayHaveData = true; break; } completed++;
                 }
                 catch (Exception ex) { halted = true; bool mightMutate = started; mayHaveData = mightMutate; results.Add(new { status = mightMutate ? "reconnect_update_failed" : "anchor_reconnect_rejected", anchorId = request.AnchorId, message = ex.Message, actionRequired = mightMutate }); break; }
             }
