@@ -119,7 +119,7 @@ namespace OBLELIX
             {
                 if (double.TryParse(pointStr[0], out oldX) && double.TryParse(pointStr[1], out oldY)) { }
             }
-            double size = 20;
+            double margin = 20;
             double yValue = 0;
             var rotationStr = item.Data[102];
             if (rotationStr != null && double.TryParse(rotationStr, out double rotval))
@@ -168,12 +168,12 @@ namespace OBLELIX
                     // Points are made relative to the body, which sits 20 inside the stored
                     // top-left; (dx, dy) becomes (h - dy, dx). Example with h 40: (10, 5) turns
                     // into (35, 10).
-                    double dx = px - oldX - size;
-                    double dy = py - oldY - size;
+                    double dx = px - oldX - margin;
+                    double dy = py - oldY - margin;
                     double ndy = newH - dy;
                     double ndx = (dx);
-                    double newX = oldX + ndy + size;
-                    double newY = oldY + ndx + size;
+                    double newX = oldX + ndy + margin;
+                    double newY = oldY + ndx + margin;
                     // ndx, ndy는 회전된 상대 좌표
                     // newW, newH는 회전 후 크기
                     item.Data[pointStart + nextIdx] = $"{newX:F2},{newY:F2}";
@@ -242,7 +242,7 @@ namespace OBLELIX
             {
                 if (double.TryParse(pointStr[0], out oldX) && double.TryParse(pointStr[1], out oldY)) { }
             }
-            double size = 20;
+            double margin = 20;
             double yValue = 0;
             var rotationStr = item.Data[102];
             if (rotationStr != null && double.TryParse(rotationStr, out double rotval))
@@ -284,12 +284,12 @@ namespace OBLELIX
                 {
                     // The left turn maps (dx, dy) to (dy, w - dx) using the width before rotation.
                     // Example with w 100: (10, 5) turns into (5, 90).
-                    double dx = px - oldX - size;
-                    double dy = py - oldY - size;
+                    double dx = px - oldX - margin;
+                    double dy = py - oldY - margin;
                     double ndy = (dy);
                     double ndx = newW - dx;
-                    double newX = oldX + ndy + size;
-                    double newY = oldY + ndx + size;
+                    double newX = oldX + ndy + margin;
+                    double newY = oldY + ndx + margin;
                     // ndx, ndy는 회전된 상대 좌표
                     // newW, newH는 회전 후 크기
                     item.Data[pointStart + nextIdx] = $"{newX:F2},{newY:F2}";
@@ -351,7 +351,7 @@ namespace OBLELIX
             {
                 if (double.TryParse(pointStr[0], out oldX) && double.TryParse(pointStr[1], out oldY)) { }
             }
-            double size = 20;
+            double margin = 20;
             int pointStart = 23;
             int pointCount = 0;
             // Mirror 플래그 토글
@@ -387,7 +387,7 @@ namespace OBLELIX
                 newW = newH;
             }
             // 채널 포인트 X만 반전 (패턴 맞추기)
-            double flipBaseX = oldX + size + newW / 2.0;
+            double flipBaseX = oldX + margin + newW / 2.0;
             for (int i = 0; i < 20; i++)
             {
                 var ptStr = item.Data[pointStart + i];
@@ -446,7 +446,7 @@ namespace OBLELIX
             {
                 if (double.TryParse(pointStr[0], out oldX) && double.TryParse(pointStr[1], out oldY)) { }
             }
-            double size = 20;
+            double margin = 20;
             int pointStart = 23;
             int pointCount = 0;
 
@@ -481,7 +481,7 @@ namespace OBLELIX
                 newH = newW;
             }
             // 채널 포인트 Y만 반전 (패턴 맞추기)
-            double flipBaseY = oldY + size + newH / 2.0;
+            double flipBaseY = oldY + margin + newH / 2.0;
             for (int i = 0; i < 20; i++)
             {
                 var ptStr = item.Data[pointStart + i];
