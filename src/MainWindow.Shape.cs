@@ -120,16 +120,16 @@ namespace OBLELIX
                 if (double.TryParse(pointStr[0], out oldX) && double.TryParse(pointStr[1], out oldY)) { }
             }
             double margin = 20;
-            double yValue = 0;
+            double rotation = 0;
             var rotationStr = item.Data[102];
             if (rotationStr != null && double.TryParse(rotationStr, out double rotval))
-                yValue = rotval;
+                rotation = rotval;
             // When mirrored (Data[103] true) the visible turn is reversed, so a right turn adds
             // 270 instead of 90.
             if (item.Data[103]?.ToLower() != "true")
-                item.Data[102] = ((yValue + 90) % 360).ToString("F0");
+                item.Data[102] = ((rotation + 90) % 360).ToString("F0");
             else
-                item.Data[102] = ((yValue + 270) % 360).ToString("F0");
+                item.Data[102] = ((rotation + 270) % 360).ToString("F0");
             var shapeName = item.Data[1];
             if (!TryResolveShapeDefinition(item, out var shapeDef, out var userShape)) return;
             var size_ = item.Data[105].Split(',');
@@ -243,16 +243,16 @@ namespace OBLELIX
                 if (double.TryParse(pointStr[0], out oldX) && double.TryParse(pointStr[1], out oldY)) { }
             }
             double margin = 20;
-            double yValue = 0;
+            double rotation = 0;
             var rotationStr = item.Data[102];
             if (rotationStr != null && double.TryParse(rotationStr, out double rotval))
-                yValue = rotval;
+                rotation = rotval;
             // Mirror-reversed like RotateRight: a left turn adds 270 normally and 90 when
             // mirrored.
             if (item.Data[103]?.ToLower() != "true")
-                item.Data[102] = ((yValue + 270) % 360).ToString("F0");
+                item.Data[102] = ((rotation + 270) % 360).ToString("F0");
             else
-                item.Data[102] = ((yValue + 90) % 360).ToString("F0");
+                item.Data[102] = ((rotation + 90) % 360).ToString("F0");
             var shapeName = item.Data[1];
             if (!TryResolveShapeDefinition(item, out var shapeDef, out var userShape)) return;
             var size_ = item.Data[105].Split(',');
