@@ -667,8 +667,7 @@ namespace OBLELIX
 
             // Flow direction and the run button state are recalculated once the connection graph
             // is complete again.
-            LineCalculation _lineCalc = new LineCalculation();
-            _lineCalc.SelectConnectorCalculationDirection(AllItems);
+            new LineCalculation().SelectConnectorCalculationDirection(AllItems);
             LineCalculation.UpdateRunButtonEnabledStatus(AllItems);
 
             _cutCreatedAnchors.Clear();
