@@ -71,7 +71,7 @@ namespace OBLELIX
             if (!TryReadShapeXamlText(shapeDef, userShape, out string xamlText, out error)) return false;
             try
             {
-                viewbox = XamlReader.Parse(xamlText) as Viewbox;
+                viewbox = XamlReader.Parse(xamlText, useRestrictiveXamlReader: true) as Viewbox;
             }
             catch (XamlParseException ex)
             {

@@ -72,7 +72,7 @@ namespace OBLELIX
                 viewboxContent = Regex.Replace(viewboxContent, @"\{StaticResource\s+MainBrush\s*\}", viewBoxLevelMainColor, RegexOptions.IgnoreCase);
             }
 
-            Viewbox? viewbox = XamlReader.Parse(viewboxContent) as Viewbox;
+            Viewbox? viewbox = XamlReader.Parse(viewboxContent, useRestrictiveXamlReader: true) as Viewbox;
 
             if (viewbox == null)
             {

@@ -287,7 +287,7 @@ public partial class SymbolWindow
                 PreviewMainColorHex,
                 RegexOptions.IgnoreCase);
 
-            if (XamlReader.Parse(previewXaml) is not FrameworkElement visual)
+            if (XamlReader.Parse(previewXaml, useRestrictiveXamlReader: true) is not FrameworkElement visual)
             {
                 error = "The saved component root is not a FrameworkElement.";
                 return null;
@@ -808,7 +808,7 @@ public partial class SymbolWindow
                 PreviewMainColorHex,
                 RegexOptions.IgnoreCase);
 
-            if (XamlReader.Parse(previewXaml) is not Viewbox viewbox)
+            if (XamlReader.Parse(previewXaml, useRestrictiveXamlReader: true) is not Viewbox viewbox)
             {
                 error = "The cached root element is not a Viewbox.";
                 return null;

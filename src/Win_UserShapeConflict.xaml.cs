@@ -122,7 +122,7 @@ namespace OBLELIX
                 xaml = Regex.Replace(xaml, @"\{StaticResource\s+MainColor\s*\}", "#5B9BD5", RegexOptions.IgnoreCase);
                 xaml = Regex.Replace(xaml, @"\{StaticResource\s+MainBrush\s*\}", "#5B9BD5", RegexOptions.IgnoreCase);
 
-                if (XamlReader.Parse(xaml) is not Viewbox viewbox)
+                if (XamlReader.Parse(xaml, useRestrictiveXamlReader: true) is not Viewbox viewbox)
                     throw new InvalidOperationException("The symbol root element is not a Viewbox.");
 
                 viewbox.Width = userShape.Width > 0 ? userShape.Width : viewbox.Width;
