@@ -63,6 +63,12 @@ namespace OBLELIX.Models
             // Velocity in m/s: m³/h ÷ 3600 ÷ (πD²/4). For example, 36 m³/h in a 0.1 m pipe gives
             // about 1.27 m/s.
             connectorItem.Data[132] = CalculationHelper.IsPhase(connectorItem.Data[110], "LIQUID") || CalculationHelper.IsPhase(connectorItem.Data[110], "2PH") ? (CalculationHelper.ToDouble(connectorItem.Data[131]) / 3600 / (Math.PI * Math.Pow(CalculationHelper.ToDouble(connectorItem.Data[122]), 2) / 4)).ToString() : "";
+            // Wall shear rate of a power-law fluid: (3n+1)/(4n)·8V/D, with n in Data[141]. If n is
+            // 0, the division yields infinity or NaN, and so do all the dependent cells below.
+            connectorItem.Data[140] = ((3 * CalculationHelper.ToDouble(connectorItem.Data[141]) + 1) / (4 * CalculationHelper.ToDouble(connectorItem.Data[141])) * 8 * CalculationHelper.ToDouble(connectorItem.Data[132]) / CalculationHelper.ToDouble(connectorItem.Data[122])).ToString();
+            // Apparent viscosity from the power-law model, K·γ^(n−1)·1000. It is written before
+            // the Reynolds step below, which reads Data[128].
+            connectorItem.Data[128] = (CalculationHelper.ToDouble(connectorItem.Data[143]) * Math.Pow(CalculationHelper.ToDouble(connectorItem.Data[140]), CalculationHelper.ToDouble(connectorItem.Data[141]) - 1) * 1000).ToString();
             connectorItem.Data[133] = connectorItem.Data[20] == "<empty>" ? "-" : CalculationHelper.Reynold(CalculationHelper.ToStringCustom(connectorItem.Data[110]), CalculationHelper.ToDouble(connectorItem.Data[122]), CalculationHelper.ToDouble(connectorItem.Data[132]), CalculationHelper.ToDouble(connectorItem.Data[127]), CalculationHelper.ToDouble(connectorItem.Data[128])).ToString();
             connectorItem.Data[134] = connectorItem.Data[20] == "<empty>" ? "-" : CalculationHelper.Lffactor(CalculationHelper.ToStringCustom(connectorItem.Data[110]), CalculationHelper.ToDouble(connectorItem.Data[123]), CalculationHelper.ToDouble(connectorItem.Data[122]), CalculationHelper.ToDouble(connectorItem.Data[133])).ToString();
             // Picks the Reynolds number for the current phase. For two-phase flow the Dukler or
@@ -151,13 +157,6 @@ namespace OBLELIX.Models
             connectorItem.Data[121] = CalculationHelper.ToDouble(connectorItem.Data[363]) != 0 ? (CalculationHelper.ToStringCustom(connectorItem.Data[119]) == "Fitting"
                 ? (CalculationHelper.ToDouble(connectorItem.Data[313]) + addcalEquivalentLengthOfElbow + CalculationHelper.ToDouble(connectorItem.Data[363])).ToString()
                 : (CalculationHelper.ToDouble(connectorItem.Data[363]) * (1 + ((0.347 * Math.Sqrt(CalculationHelper.ToDouble(connectorItem.Data[122]) * 39.37008) + 0.216) * CalculationHelper.ToDouble(connectorItem.Data[119])))).ToString()) : "";
-            // Wall shear rate of a power-law fluid: (3n+1)/(4n)·8V/D, with n in Data[141]. If n is
-            // 0, the division yields infinity or NaN, and so do all the dependent cells below.
-            connectorItem.Data[140] = ((3 * CalculationHelper.ToDouble(connectorItem.Data[141]) + 1) / (4 * CalculationHelper.ToDouble(connectorItem.Data[141])) * 8 * CalculationHelper.ToDouble(connectorItem.Data[132]) / CalculationHelper.ToDouble(connectorItem.Data[122])).ToString();
-            // Apparent viscosity from the power-law model, K·γ^(n−1)·1000, is written here. The
-            // Reynolds call above reads Data[128] before this line, so it sees whatever value the
-            // cell held when the method started.
-            connectorItem.Data[128] = (CalculationHelper.ToDouble(connectorItem.Data[143]) * Math.Pow(CalculationHelper.ToDouble(connectorItem.Data[140]), CalculationHelper.ToDouble(connectorItem.Data[141]) - 1) * 1000).ToString();
             // K' = K·((3n+1)/(4n))^n. For a Newtonian fluid (n = 1) this reduces to K.
             connectorItem.Data[144] = (CalculationHelper.ToDouble(connectorItem.Data[143]) * Math.Pow((3 * CalculationHelper.ToDouble(connectorItem.Data[141]) + 1) / (4 * CalculationHelper.ToDouble(connectorItem.Data[141])), CalculationHelper.ToDouble(connectorItem.Data[141]))).ToString();
             // Generalised Reynolds number D^n·V^(2−n)·ρ / (K'·8^(n−1)). With n = 1 it becomes
