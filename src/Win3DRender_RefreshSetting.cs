@@ -212,11 +212,6 @@ bool forcePipeUpdate = false)
         /// </summary>
         public void RerenderConnector3D(DrawingItem conn)
         {
-            var mainWin =
-            Application.Current.MainWindow as MainWindow;
-
-            // Unlike the static version, a missing main window throws here.
-            mainWin.LogAutoCaller(conn, nameof(RerenderConnector3D));
             // [1] UI 스레드 보호: 현재 스레드가 3D 객체를 렌더링할 권한이 있는지 확인
             if (!Dispatcher.CheckAccess())
             {
@@ -224,6 +219,12 @@ bool forcePipeUpdate = false)
                 Dispatcher.Invoke(() => RerenderConnector3D(conn));
                 return;
             }
+
+            var mainWin =
+            Application.Current.MainWindow as MainWindow;
+
+            // Unlike the static version, a missing main window throws here.
+            mainWin.LogAutoCaller(conn, nameof(RerenderConnector3D));
 
             // [2] 유효성 검사: 커넥터나 뷰포트(view1)가 없으면 중단
             if (conn == null || view1 == null)
