@@ -107,11 +107,11 @@ namespace OBLELIX.Utils
             if (Y3 >= Kb3)
                 return "Annular";
 
-            // At X2 up to 40 the Churn/Slug boundary is the Kb3 curve; above that it is the fixed
-            // value 0.87.
+            // At X2 up to 40 the Churn/Slug boundary is the Ka1·Ka2 curve; above that it is the
+            // fixed value 0.87.
             if (X2 <= 40)
             {
-                return (Y2 >= Kb3) ? "Churn" : "Slug";
+                return (Y2 >= Ka1 * Ka2) ? "Churn" : "Slug";
             }
 
             return (Y2 > 0.87) ? "Churn" : "Slug";

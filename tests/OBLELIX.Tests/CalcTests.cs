@@ -135,6 +135,13 @@ public class CalcTests
         Assert.Equal(expected, CalculationHelper.DuklerH(1.0, 0.1, 1.0, k));
     }
 
+    [Fact]
+    public void DuklerV_BelowX2Of40_ChurnIsTheKaCurve()
+    {
+        // X2 = 10 puts Ka1·Ka2 near 0.965, so Y2 = 0.99 is Churn; the Kb3 curve of X3 = 1 is about 2.4.
+        Assert.Equal("Churn", CalculationHelper.DuklerV(1, 0.1, 10, 0.99, 0, 1, 1));
+    }
+
     [Theory]
     [InlineData(30, 2.484662832984199)]   // 0.8 sin15 (1 - 0.25) / 0.0625
     [InlineData(60, 4.242640687119286)]   // 0.5 sqrt(sin30) (1 - 0.25) / 0.0625
